@@ -1,0 +1,7 @@
+namespace LoadResources
+{
+    public interface ICancelable
+    {
+        void CancelCheck();
+    }
+}

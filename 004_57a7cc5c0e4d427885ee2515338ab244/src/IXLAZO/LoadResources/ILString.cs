@@ -1,0 +1,9 @@
+using System.Globalization;
+
+namespace LoadResources
+{
+    public interface ILString
+    {
+        string Translate(CultureInfo renderCulture = null);
+    }
+}

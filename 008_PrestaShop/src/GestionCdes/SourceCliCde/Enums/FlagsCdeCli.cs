@@ -1,0 +1,11 @@
+using System;
+
+namespace sydaZo.GestionCdes.Enums
+{
+    [Flags]
+    public enum FlagsCdeCli
+    {
+        Normale = 0,
+        ConfirmationDemandee = 1,
+    }
+}

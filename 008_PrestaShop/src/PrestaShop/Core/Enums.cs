@@ -1,0 +1,64 @@
+using System;
+using System.ComponentModel;
+
+namespace sydaZo.PrestaShop
+{
+    [Flags]
+    public enum PrestaShopSyncOptions
+    {
+        PAHT = 1,
+        NoSales = 2,
+        ManageDimensions = 4,
+        ManageTags = 8,
+        ManageDescriptions = 16,
+        ManageLibelles = 32,
+        ManageCategories = 64,
+        ManageURL = 128,
+        AutoActive = 256,
+        AutoActiveOnStock = 512,
+        ManagePhotos = 1024,
+        DontUseGENCODEToSync = 2048,
+        SyncPromos = 4096,
+        iAutoNiveau1 = 8192,
+        iAutoNiveau2 = 16384,
+        iAutoNiveau3 = 32768,
+        iAutoNiveau4 = 65536,
+
+        AutoNiveau1 = iAutoNiveau1,
+        AutoNiveau2 = iAutoNiveau2,
+        AutoNiveau3 = iAutoNiveau3,
+        AutoNiveau4 = iAutoNiveau4,
+
+        MonoNiveau = 131072,
+        DontManagePrice = 262144,
+        SyncRayon = 524288,
+        SyncFamille = 1048576,
+        ExportInfos = 2097152,
+        NoStockSync = 4194304
+    }
+
+    public interface IFilter
+    {
+        void CompleteQuery(System.Text.StringBuilder str);
+    }
+
+    public enum PrestaShopNiveauDetail
+    {
+        [Description("Automatique")]
+        Automatique,
+        [Description("Oui, si utilisé")]
+        Toujours,
+        [Description("Non, si possible")]
+        Jamais
+    }
+
+    public enum PrestaShopCatalogMethod
+    {
+        [Description("Méthode naturelle")]
+        Natural,
+        [Description("Méthode stricte")]
+        Strict,
+        [Description("Méthode laxiste")]
+        Unstrict
+    }
+}

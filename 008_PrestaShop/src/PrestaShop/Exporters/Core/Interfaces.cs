@@ -1,0 +1,7 @@
+namespace sydaZo.PrestaShop.Exporters
+{
+    public interface IPrestaShopExporter
+    {
+        void MarkForResyncAll();
+    }
+}

@@ -1,0 +1,24 @@
+namespace WebServiceCore.SecurityPolicy.Model
+{
+    public class GrantOnInterfaceDialogue : PolicySecurity
+    {
+        private PolicySecurity _InternalSecurity;
+
+        public GrantOnInterfaceDialogue()
+        {
+            _InternalSecurity = new PolicyOR(new GrantOnLinkType(EmbeddedHttpServer.LinkType.HTML), new GrantOnLinkType(EmbeddedHttpServer.LinkType.SemiStandalonePage), new GrantOnRight(IOLicence.CSTRights.CNX));
+        }
+
+        public override bool Check(PHCAPISecurityEnvironment envSec)
+        {
+            return _InternalSecurity.Check(envSec);
+        }
+
+        public override void BuildDocumentation(EmbeddedHttpServer.Core.HttpResponse response)
+        {
+            _InternalSecurity.BuildDocumentation(response);
+        }
+
+
+    }    
+}
