@@ -243,7 +243,7 @@ namespace RepGestionSQL
                     SqlConnection SConnection = _ConnectionsAvailable.Dequeue();
 
                     // Re-vérifions la validité de la connexion.
-                    if ((DateTime.UtcNow - SConnection.ConnectionDate).TotalSeconds > _TimeBeforeChecking || SConnection.DbConnection.State == ConnectionState.Closed)
+                    if ((DateTime.UtcNow - SConnection.LastChecked).TotalSeconds > _TimeBeforeChecking || SConnection.DbConnection.State == ConnectionState.Closed)
                     {
                         try
                         {
@@ -300,10 +300,10 @@ namespace RepGestionSQL
             {
                 try
                 {
+                    Connection.InUse = false;
                     Delock(Connection.DbConnection);
                     _ConnectionsAll.Remove(Connection);
                     _DbConnection2SqlConnection.Remove(Connection.DbConnection);
-                    Connection.InUse = false;
                     Connection.DbConnection.Close();
                 }
                 catch { }

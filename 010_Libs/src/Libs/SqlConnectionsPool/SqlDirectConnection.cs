@@ -82,7 +82,7 @@ namespace RepGestionSQL
                     c = _DbConnection2SqlConnection[SqlConnection];
                 }
             }
-            if (c != null) c.SetOptimisation(geqo_threshold, join_collapse_limit, from_collapse_limit);
+            if (c != null) c.SetOptimisation(geqo_threshold, join_collapse_limit, from_collapse_limit); else _BasePooler.SetOptimisation(SqlConnection, geqo_threshold, join_collapse_limit, from_collapse_limit);
         }
 
         public void RestaureOptimisation(IDbConnection SqlConnection)
@@ -95,7 +95,7 @@ namespace RepGestionSQL
                     c = _DbConnection2SqlConnection[SqlConnection];
                 }
             }
-            if (c != null) c.RestaureOptimisation();
+            if (c != null) c.RestaureOptimisation(); else _BasePooler.RestaureOptimisation(SqlConnection);
         }
     }
 }

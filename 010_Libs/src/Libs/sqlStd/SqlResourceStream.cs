@@ -72,7 +72,7 @@ namespace RepGestionSQL
             {
                 case SeekOrigin.Begin: _Position = offset; break;
                 case SeekOrigin.Current: _Position += offset; break;
-                case SeekOrigin.End: _Position = Length - offset; break;
+                case SeekOrigin.End: _Position = Length + offset; break;
                 default: throw new NotSupportedException();
             }
             _BufferLength = 0;

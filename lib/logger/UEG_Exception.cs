@@ -1,0 +1,70 @@
+using System;
+using System.Collections.Generic;
+using System.Data.Common;
+
+namespace logger
+{
+    /// <summary>Une erreur codée : son numéro et ses arguments.</summary>
+    public class UEG_Error
+    {
+        /// <summary>Textes des codes connus ; les autres codes affichent leurs arguments.</summary>
+        static readonly Dictionary<uint, string> Catalogue = new Dictionary<uint, string>
+        {
+            { 16777231, "La requête SQL a échoué : {0}" },
+            { 16777251, "Impossible de se connecter au serveur SQL {0}" },
+            { 16777252, "Aucune connexion SQL n'est disponible" },
+            { 33554570, "Le nom du serveur est vide" },
+            { 33554595, "Erreur de communication réseau" },
+        };
+
+        public readonly uint IdErr;
+        public readonly object[] Args;
+
+        public UEG_Error(int idErr, params object[] args)
+        {
+            IdErr = unchecked((uint)idErr);
+            Args = args ?? new object[0];
+        }
+
+        public string Message
+        {
+            get
+            {
+                string format;
+                if (Catalogue.TryGetValue(IdErr, out format))
+                {
+                    try { return string.Format(format, Args); }
+                    catch (FormatException) { }
+                }
+                if (Args.Length == 0) return string.Format("Erreur n°{0}", IdErr);
+                return string.Join(" ", Array.ConvertAll(Args, a => Convert.ToString(a)));
+            }
+        }
+    }
+
+    /// <summary>Exception portant une erreur codée (UEG_Error).</summary>
+    public class UEG_Exception : Exception
+    {
+        public readonly UEG_Error UError;
+
+        public UEG_Exception(int idErr, params object[] args)
+            : base(new UEG_Error(idErr, args).Message)
+        {
+            UError = new UEG_Error(idErr, args);
+        }
+
+        public UEG_Exception(Exception inner, int idErr, params object[] args)
+            : base(new UEG_Error(idErr, args).Message, inner)
+        {
+            UError = new UEG_Error(idErr, args);
+        }
+
+        /// <summary>Cherche une erreur de base de données dans l'exception ou ses causes.</summary>
+        public static DbException ContainsDbError(Exception e)
+        {
+            for (; e != null; e = e.InnerException)
+                if (e is DbException) return (DbException)e;
+            return null;
+        }
+    }
+}
