@@ -12,7 +12,7 @@ namespace Ralrifen
     /// L'hôte du programme : ouvre le pool de connexions sur la base, et sur une base qui ne les a pas,
     /// crée les tables du fichier schema.sql livré avec le programme.
     /// </summary>
-    public static class Hote
+    public static partial class Hote
     {
         public const string BaseParDefaut = "postgresql://ralrifen:ralrifen@localhost:5432/ralrifen";
         public const int ConnexionsMax = 8;
