@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.IO;
+using LoadResources;
 using logger;
 using NetworkLayer.Utilitaires;
 using RepGestionSQL;
@@ -29,14 +30,14 @@ namespace Ralrifen
             pool.MaxConcurrentConnect = ConnexionsMax;
             pool.PrepareOriginalSqlConnection += PreparerBase;
             pool.DbURL = new VNWURL(url);
-            using (traitment.Logs.Do("Connexion à la base {0}", pool.DbURL.ToSecureString()))
+            using (traitment.Logs.Do(LoadPack.StringFormat("Connexion à la base {0}", pool.DbURL.ToSecureString())))
             {
                 IDbConnection connexion = pool.GetConnection(traitment);
                 pool.Delock(connexion);
             }
             if (!pool.Is_SGBDM_Updated)
-                traitment.Logs.Warning("Le serveur PostgreSQL {0} est plus ancien que la version conseillée {1}", pool.Version_Actuelle, pool.Version_A_Avoir);
-            traitment.Logs.Info("Base ouverte : {0}, PostgreSQL {1}, NUR {2}, {3} tables", pool.DbURL.ToSecureString(), pool.Version_Actuelle, pool.BDD_NUR, pool.BaseSchema.Count);
+                traitment.Logs.Warning(LoadPack.StringFormat("Le serveur PostgreSQL {0} est plus ancien que la version conseillée {1}", pool.Version_Actuelle, pool.Version_A_Avoir));
+            traitment.Logs.Info(LoadPack.StringFormat("Base ouverte : {0}, PostgreSQL {1}, NUR {2}, {3} tables", pool.DbURL.ToSecureString(), pool.Version_Actuelle, pool.BDD_NUR, pool.BaseSchema.Count));
             return pool;
         }
 

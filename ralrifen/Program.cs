@@ -32,7 +32,7 @@ namespace Ralrifen
                 try
                 {
                     if (commande.Count == 0) return 0;
-                    ULog.AppLog.Error("Commande inconnue : {0}", commande[0]);
+                    ULog.AppLog.Error(LoadResources.LoadPack.StringFormat("Commande inconnue : {0}", commande[0]));
                     return 2;
                 }
                 finally
