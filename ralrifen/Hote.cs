@@ -29,6 +29,7 @@ namespace Ralrifen
             SqlConnectionsPool pool = new SqlConnectionsPool();
             pool.MaxConcurrentConnect = ConnexionsMax;
             pool.PrepareOriginalSqlConnection += PreparerBase;
+            pool.OriginalSqlConnection += ConstruireListeTable;
             pool.DbURL = new VNWURL(url);
             using (traitment.Logs.Do(LoadPack.StringFormat("Connexion à la base {0}", pool.DbURL.ToSecureString())))
             {

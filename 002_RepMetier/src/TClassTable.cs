@@ -6,14 +6,11 @@ using System.Linq;
 using System.Text;
 using logger;
 using RepCommon;
-using RepCommon.Dialog;
 using RepGestionBase;
-using RepGestionBase.Requete;
 using RepGestionBase.Replication;
 using RepGestionSQL;
 using TemplateObjet;
 using LoadResources;
-using RepMetier.Writers;
 using RepMetier.Lecteur;
 
 namespace RepMetier
@@ -401,7 +398,7 @@ namespace RepMetier
         {
             get
             {
-                if (_TableDonnee.ContainsKey(Index))
+                if (_TableDonnee.ContainsKey(Index.ToLower()))
                     return _TableDonnee[Index.ToLower()].Valeur;
                 else if (_DicTable != null && _DicTable.ContainsKey(Index))
                     return _DicTable[Index];
@@ -411,7 +408,7 @@ namespace RepMetier
             }
             set
             {
-                if (_TableDonnee.ContainsKey(Index))
+                if (_TableDonnee.ContainsKey(Index.ToLower()))
                     _TableDonnee[Index.ToLower()].Valeur = value;
                 else if(value is TClassTable)
                 {
@@ -1114,6 +1111,7 @@ namespace RepMetier
                                 if (_TableDonnee[iChampStruct.Champ]._MagicField != null)
                                 {
                                     RetourField = _TableDonnee[iChampStruct.Champ]._MagicField;
+                                    ContexteDeSauvegarde.SetIDMagic(_TableDonnee[iChampStruct.Champ]._MagicField.MagicID, _TableDonnee[iChampStruct.Champ]);
                                 }
                                 else if (IsNew(iChampStruct.Champ))
                                 {
@@ -1271,7 +1269,7 @@ namespace RepMetier
         {
             if (TypeRW.HasFlag(TypeRW.Ecriture))
             {
-                BlockInstructions BlockInstructions = new RepMetier.Writers.BlockInstructions();
+                BlockInstructions BlockInstructions = new RepMetier.BlockInstructions();
                 _Write(BlockInstructions, ContexteDeSauvegarde, BlockInstructions.RetourEnCours(ContexteDeSauvegarde._ListMagasin.ToArray()), false);
 
                 return BlockInstructions;
@@ -1280,7 +1278,7 @@ namespace RepMetier
             return null;
         }
 
-        protected internal virtual void _Write(RepMetier.Writers.BlockInstructions BlockInstructions, ContexteDeSauvegarde ContexteDeSauvegarde, List<Instruction> EnCours, bool Segmentation)
+        protected internal virtual void _Write(RepMetier.BlockInstructions BlockInstructions, ContexteDeSauvegarde ContexteDeSauvegarde, List<Instruction> EnCours, bool Segmentation)
         {
             if (_A_Supprimer && IsCreation)
                 return;

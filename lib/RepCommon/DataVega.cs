@@ -36,11 +36,13 @@ namespace RepCommon
         public Guid GetGuid(int i) { return _Reader.GetGuid(i); }
         public short GetInt16(int i) { return _Reader.GetInt16(i); }
         public int GetInt32(int i) { return _Reader.GetInt32(i); }
-        public long GetInt64(int i) { return _Reader.GetInt64(i); }
+        /// <summary>NULL vaut 0 (un enregistrement absent d'un LEFT JOIN) ; les entiers plus petits sont convertis.</summary>
+        public long GetInt64(int i) { object v = _Reader.GetValue(i); return v == DBNull.Value ? 0 : Convert.ToInt64(v); }
         public string GetName(int i) { return _Reader.GetName(i); }
         public int GetOrdinal(string name) { return _Reader.GetOrdinal(name); }
         public DataTable GetSchemaTable() { return _Reader.GetSchemaTable(); }
-        public string GetString(int i) { return _Reader.GetString(i); }
+        /// <summary>Toute valeur en texte (les numéros lus en texte) ; NULL vaut null.</summary>
+        public string GetString(int i) { object v = _Reader.GetValue(i); return v == DBNull.Value ? null : Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture); }
         public object GetValue(int i) { return _Reader.GetValue(i); }
         public int GetValues(object[] values) { return _Reader.GetValues(values); }
         public bool IsDBNull(int i) { return _Reader.IsDBNull(i); }

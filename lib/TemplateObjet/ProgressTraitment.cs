@@ -84,12 +84,20 @@ namespace TemplateObjet
             if (IsCancelled) throw new CancelException();
         }
 
-        public void Register(ProgressTraitment enfant)
+        /// <summary>Enregistre un traitement enfant ; faux si un enfant du même nom (non nul) l'est déjà.</summary>
+        public bool Register(ProgressTraitment enfant)
         {
-            lock (_Enfants) _Enfants.Add(enfant);
+            lock (_Enfants)
+            {
+                if (enfant.Name != null && _Enfants.Exists(e => e.Name == enfant.Name)) return false;
+                _Enfants.Add(enfant);
+            }
             enfant.Parent = this;
             if (IsCancelled) enfant.Cancel();
+            return true;
         }
+
+        public override string ToString() { return Name ?? base.ToString(); }
 
         public void Unregister(ProgressTraitment enfant)
         {

@@ -50,7 +50,7 @@ namespace logger
             if (niveau == Niveau.Debug && !DebugGlobal) return;
             lock (_Sync)
             {
-                Sortie.WriteLine("{0:yyyy-MM-dd HH:mm:ss} {1,-7} [{2}] {3}{4}", DateTime.Now, niveau, Journal, _Indent, texte);
+                Sortie.WriteLine("{0:yyyy-MM-dd HH:mm:ss} {1,-7} [{2}] {3}{4}", DateTime.Now, niveau, Journal + _Contexte, _Indent, texte);
                 Sortie.Flush();
             }
         }

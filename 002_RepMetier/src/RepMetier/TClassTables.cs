@@ -6,13 +6,12 @@ using System.Linq;
 using System.Data;
 using logger;
 using RepGestionBase;
-using RepGestionBase.Action;
 using RepGestionBase.Replication;
 using RepMetier.Lecteur;
 using RepCommon;
 using TemplateObjet;
 
-using CMetier = RepMetier.Metier;
+using CMetier = RepMetier.CMetier;
 
 namespace RepMetier
 {
@@ -106,12 +105,12 @@ namespace RepMetier
         {
         }
 
-        public TClassTables(TRefTable RefTable, RepMetier.Metier.ContexteCMetier ContexteCMetier)
+        public TClassTables(TRefTable RefTable, RepMetier.CMetier.ContexteCMetier ContexteCMetier)
             : base(null, null, RefTable, ContexteCMetier)
         {
         }
 
-        public TClassTables(TClassTable Parent, TRefTable RefTable, RepMetier.Metier.ContexteCMetier ContexteCMetier)
+        public TClassTables(TClassTable Parent, TRefTable RefTable, RepMetier.CMetier.ContexteCMetier ContexteCMetier)
             : base(null, Parent, RefTable, Parent == null ? ContexteCMetier : Parent._ContexteCMetier)
         {
         }

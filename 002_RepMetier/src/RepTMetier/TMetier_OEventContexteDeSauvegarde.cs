@@ -4,7 +4,7 @@ using logger;
 
 using RepGestionBase.Replication;
 using RepGestionBase;
-using CMetier = RepMetier.Metier;
+using CMetier = RepMetier.CMetier;
 
 namespace RepMetier
 {

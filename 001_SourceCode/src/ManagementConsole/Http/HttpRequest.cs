@@ -249,7 +249,7 @@ namespace EmbeddedHttpServer.Core
 
 			if (_Chunked)
 			{
-				_ContentStream = new ChunkedTransfertStream(pds);
+				_ContentStream = new ChunkedTransfertStream(pds, false);
 			}
 			else
 			{

@@ -65,7 +65,8 @@ namespace EmbeddedHttpServer.Core
 					{
 						while (!r.EndOfStream)
 						{
-							GetFromString(r.ReadLine());
+							foreach (string pair in r.ReadLine().Split('&'))
+								GetFromString(pair);
 						}
 					}
 

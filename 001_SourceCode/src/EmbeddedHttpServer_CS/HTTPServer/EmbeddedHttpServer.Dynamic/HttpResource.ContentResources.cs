@@ -10,6 +10,8 @@ namespace EmbeddedHttpServer.Core
         private Stream _BaseStream = null;
         private byte[] _ChunkTerm = new byte[] { 0x0D, 0x0A }; // 13,10
         private bool _WriteMode = true;
+        private long _ChunkRemaining;   // lecture : octets restant dans le bloc courant
+        private bool _ChunkStarted, _LastChunkRead;
 
         public ChunkedTransfertStream(Stream baseStream, bool writeMode=true)
         {
@@ -74,7 +76,35 @@ namespace EmbeddedHttpServer.Core
         {
             if (_WriteMode) throw new NotSupportedException();
 
-            throw new NotSupportedException();
+            if (_ChunkRemaining == 0)
+            {
+                if (_LastChunkRead) return 0;
+                if (_ChunkStarted) ReadChunkLine(); // fin de ligne après les données du bloc précédent
+                _ChunkStarted = true;
+                _ChunkRemaining = Convert.ToInt64(ReadChunkLine().Split(';')[0].Trim(), 16);
+                if (_ChunkRemaining == 0)
+                {
+                    while (ReadChunkLine() != "") { } // en-têtes de fin
+                    _LastChunkRead = true;
+                    return 0;
+                }
+            }
+            int n = _BaseStream.Read(buffer, offset, (int)Math.Min(count, _ChunkRemaining));
+            if (n == 0) throw new IOException("flux de blocs interrompu");
+            _ChunkRemaining -= n;
+            return n;
+        }
+
+        private string ReadChunkLine()
+        {
+            StringBuilder line = new StringBuilder();
+            int b;
+            while ((b = _BaseStream.ReadByte()) != '\n')
+            {
+                if (b < 0) throw new IOException("flux de blocs interrompu");
+                if (b != '\r') line.Append((char)b);
+            }
+            return line.ToString();
         }
 
         public override long Seek(long offset, SeekOrigin origin)
@@ -457,6 +487,7 @@ namespace EmbeddedHttpServer.Core
                         }
                     }
                 }
+                return;
             }
 
             else

@@ -787,7 +787,7 @@ namespace EmbeddedHttpServer.Core
 							_ContentLength = 0;
 							foreach (var i in ranges)
 							{
-								if (i.Length <= 0 || i.Length > contentLength)
+								if (i.Length <= 0 || i.Begin < 0 || i.End >= contentLength)
 								{
 									_ResponseCode = HttpResponseCode.PartialContentError;
 									return;

@@ -11,7 +11,6 @@ using System.Net.NetworkInformation;
 using System.Collections.Concurrent;
 using EmbeddedHttpServer.Utils;
 using EmbeddedHttpServer.Constants;
-using System.Web;
 using System.Reflection;
 using System.Linq;
 using ICSharpCode.SharpZipLib.Zip;
@@ -129,7 +128,7 @@ namespace EmbeddedHttpServer
         #region resources
         public void AddResource(HttpResource resource)
         {
-          _Resources.AddOrUpdate(resource.Path, resource, (key, oldValue) => { return resource; });
+          _Resources.AddOrUpdate(resource.UrlPath, resource, (key, oldValue) => { return resource; });
         }
 
         public void AddResourcesFromManifest(string path, string nameSpace,  Assembly assembly = null, string contentType = null, bool cacheNeverExpire = false)
@@ -532,7 +531,7 @@ namespace EmbeddedHttpServer
 
         public void ResetStatistics()
         {
-            
+            _Statitics.Reset();
         }
         /// <summary>
         /// retourne les statistiques du serveur

@@ -1,0 +1,20 @@
+namespace IOLicence
+{
+    /// <summary>Options (modules) qu'une licence peut ouvrir.</summary>
+    public enum IOLicenceOptions
+    {
+        iCatalog,
+        IPSIO,
+        RepInternetEcommerce,
+        Export_Prestashop,
+        TREFERENCIER,
+        piGestion_GrilleTarifaire,
+        GestionUniteFabrication,
+    }
+
+    /// <summary>Façon dont un utilisateur s'est identifié.</summary>
+    public enum TokenKind
+    {
+        Keycode = 1,
+    }
+}
