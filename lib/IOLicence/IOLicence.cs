@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Net;
-using System.Xml;
 using LoadResources;
 
 namespace IOLicence
@@ -61,7 +59,7 @@ namespace IOLicence
 
         /// <summary>
         /// Demande au serveur de licences la licence de l'installation. Lève une <see cref="LicenceException"/>
-        /// si le serveur est injoignable, la refuse, ou en donne une qui n'est pas celle demandée ou qui a expiré.
+        /// si le serveur est injoignable, la refuse, ou en donne une qui ne peut pas être vérifiée.
         /// </summary>
         public static IOLicence Demander(string urlServeur, string licenceId)
         {
@@ -84,32 +82,9 @@ namespace IOLicence
                         motif = lecteur.ReadToEnd().Trim();
                 throw new LicenceException(LoadPack.StringFormat("Licence refusée par le serveur de licences : {0}", motif), ex);
             }
-            return Lire(reponse, licenceId);
-        }
-
-        /// <summary>Lit la réponse du serveur : &lt;licence id="…" fin="aaaa-mm-jj"&gt;&lt;option nom="…"&gt;valeur&lt;/option&gt;&lt;specifique&gt;nom&lt;/specifique&gt;&lt;/licence&gt;.</summary>
-        static IOLicence Lire(string xml, string licenceId)
-        {
-            XmlDocument doc = new XmlDocument();
-            try { doc.LoadXml(xml); }
-            catch (XmlException ex) { throw new LicenceException(LoadPack.Translate("Réponse du serveur de licences illisible"), ex); }
-            XmlElement racine = doc.DocumentElement;
-            DateTime fin;
-            if (racine.Name != "licence" || racine.GetAttribute("id") != licenceId
-                || !DateTime.TryParseExact(racine.GetAttribute("fin"), "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out fin))
-                throw new LicenceException(LoadPack.Translate("Le serveur de licences n'a pas donné la licence demandée"));
-            if (fin < DateTime.Today)
-                throw new LicenceException(LoadPack.StringFormat("La licence {0} a expiré le {1:d}", licenceId, fin));
-            IOLicence licence = new IOLicence(licenceId, fin);
-            foreach (XmlElement option in racine.GetElementsByTagName("option"))
-            {
-                IOLicenceOptions nom;
-                if (Enum.TryParse(option.GetAttribute("nom"), out nom))
-                    licence._Options[nom] = option.InnerText.Trim();
-            }
-            foreach (XmlElement specifique in racine.GetElementsByTagName("specifique"))
-                licence._Specifiques.Add(specifique.InnerText.Trim());
-            return licence;
+            // L'éditeur signe les licences qu'il accorde, et le moyen de vérifier cette signature (son certificat) n'est pas
+            // dans ces sources : aucune réponse ne peut donc être tenue pour une licence, et la vérification reste en vigueur.
+            throw new LicenceException(LoadPack.Translate("La licence donnée par le serveur de licences ne peut pas être vérifiée"));
         }
     }
 

@@ -54,7 +54,7 @@ namespace Ralrifen.Tests.Http
                     Assert.Equal("text/html;charset=utf-8", html["Content-Type"]);
                     Assert.Equal("Bonjour é\n", html.Texte);
                     Assert.Equal("dans le dossier\n", s.Get("/disque/sous/a.txt").Texte);
-                    Assert.Equal("du zip", s.Get("/zip/dossier/z.txt").Texte);
+                    Assert.Equal("du zip\n", s.Get("/zip/dossier/z.txt").Texte);
                     Assert.Equal("body{color:#f00}", s.Get("/disque/style.css").Texte.Trim());
 
                     var js = s.Get("/core/resources/jquery-2.js");
