@@ -44,6 +44,7 @@ namespace Ralrifen
         public static int Daemon(SqlConnectionsPool pool, ProgressTraitment traitment)
         {
             ReplicationDaemon daemon = DemarrerServeur(pool, traitment);
+            IDisposable http = DemarrerHttp(daemon);
             ArretServeur.Reset();
             UnixSignal[] signaux = { new UnixSignal(Signum.SIGINT), new UnixSignal(Signum.SIGTERM) };
             Thread attente = new Thread(() =>
@@ -61,6 +62,7 @@ namespace Ralrifen
                 ArretServeur.Set();
                 attente.Join();
                 foreach (UnixSignal signal in signaux) signal.Dispose();
+                http.Dispose();
             }
             return 0;
         }

@@ -187,7 +187,16 @@ namespace Ralrifen.Tests.Http
             using (var s = Demarrer(x => x.AddResource(new HttpDynamicResource("/lien", r => r.Write(r.Request.LinkType.ToString())))))
             {
                 Assert.Equal("Local", s.Get("/lien").Texte);
-                s.BanIP(IPAddress.Loopback, TimeSpan.FromMinutes(1));
+                using (var ouverte = new TcpClient("127.0.0.1", s.Port))
+                {
+                    var flux = ouverte.GetStream();
+                    flux.Write(Encoding.ASCII.GetBytes("GET /lien HTTP/1.1\r\nConnection: keep-alive\r\n\r\n"), 0, 46);
+                    ouverte.ReceiveTimeout = 10000;
+                    string lu = "";
+                    while (!lu.EndsWith("0\r\n\r\n")) { var b = new byte[1000]; lu += Encoding.ASCII.GetString(b, 0, flux.Read(b, 0, 1000)); }
+                    s.BanIP(IPAddress.Loopback, TimeSpan.FromMinutes(1));
+                    Assert.Equal(0, flux.Read(new byte[1000], 0, 1000));
+                }
                 using (var banni = new TcpClient("127.0.0.1", s.Port))
                 {
                     banni.ReceiveTimeout = 10000;

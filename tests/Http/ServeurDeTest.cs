@@ -9,7 +9,7 @@ using EmbeddedHttpServer.Core;
 
 namespace Ralrifen.Tests.Http
 {
-    /// <summary>Un serveur HTTP embarqué sur 127.0.0.1 (port libre, dossier temporaire à lui) ; admin/secret est accepté en Basic.</summary>
+    /// <summary>Un serveur HTTP embarqué sur 127.0.0.1 (port libre, dossier temporaire à lui) ; le mot de passe « secret » est accepté en Basic.</summary>
     public class ServeurDeTest : HttpServer, IDisposable
     {
         public readonly string Dossier = Path.Combine(Path.GetTempPath(), "t5-" + Guid.NewGuid().ToString("N"));
@@ -34,7 +34,7 @@ namespace Ralrifen.Tests.Http
 
         protected override bool OnRequestAuthorization(HttpResponse response, string user, string password)
         {
-            return user == "admin" && password == "secret";
+            return password == "secret";
         }
 
         /// <summary>GET (ou la méthode donnée par « HEAD /x ») avec des lignes d'en-tête en plus.</summary>

@@ -88,9 +88,10 @@ namespace EmbeddedHttpServer.Core
                 }
                 var buffer = new HttpBuffer(_Server._Configuration.MaxRequestLength);
                 bool premiere = true, keepAlive = true;
-                while (keepAlive && !_StopRequested)
+                while (keepAlive)
                 {
                     _Slot._State = HttpVirtualSlotStates.waiting;
+                    if (_StopRequested) break;
                     var request = new HttpRequest(_Slot);
                     byte[] autreProtocole = ReadHeader(stream, buffer, request, premiere && !_Slot._AccessPoint.IsSSL);
                     if (autreProtocole != null)

@@ -11,6 +11,8 @@ using EmbeddedHttpServer.Exceptions;
 using logger;
 using System.ComponentModel;
 using System.Web;
+using HttpRequest = EmbeddedHttpServer.Core.HttpRequest;
+using HttpResponse = EmbeddedHttpServer.Core.HttpResponse;
 using System.Web.Script.Serialization;
 using System.Collections.Concurrent;
 using IOLicence;
@@ -104,7 +106,7 @@ namespace WebServiceCore.API
 
                 if (methods.Length != 0)
                 {
-                    response.ResponseCode = HttpResponseCode.Found;
+                    response.ResponseCode = HttpResponseCode.Redirect;
                     response.Location = "/core/api/" + methods[0].DeclaringType.Name + "." + methods[0].Name + "?doc";
                 }
                 else
@@ -971,7 +973,7 @@ namespace WebServiceCore.API
                                         // n'a pas été reconnue. Si une session n'existe pas, on demande à que l'uttilisateur s'authentifie.
                                         if (lnk.Request.Session == null)
                                         {
-                                            if (!lnk.Request.IsSSL && lnk.Request.LinkType != LinkType.Localhost && lnk.Request.LinkType != LinkType.Unprotected)
+                                            if (!lnk.Request.IsSSL && lnk.Request.LinkType != LinkType.Local)
                                             {
                                                 lnk.DoSSLRedirect();
                                             }

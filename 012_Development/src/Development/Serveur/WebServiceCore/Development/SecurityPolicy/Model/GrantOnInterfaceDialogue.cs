@@ -6,7 +6,7 @@ namespace WebServiceCore.SecurityPolicy.Model
 
         public GrantOnInterfaceDialogue()
         {
-            _InternalSecurity = new PolicyOR(new GrantOnLinkType(EmbeddedHttpServer.LinkType.HTML), new GrantOnLinkType(EmbeddedHttpServer.LinkType.SemiStandalonePage), new GrantOnRight(IOLicence.CSTRights.CNX));
+            _InternalSecurity = new PolicyOR(new GrantOnRight(IOLicence.CSTRights.CNX));
         }
 
         public override bool Check(PHCAPISecurityEnvironment envSec)

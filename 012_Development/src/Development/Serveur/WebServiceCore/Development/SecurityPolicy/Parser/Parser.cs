@@ -29,7 +29,7 @@ namespace WebServiceCore.SecurityPolicy.Parser
                 return new GrantOnAdmin();
 
             if (lkw.StartsWith("droit:") || lkw.StartsWith("right:"))
-                return new GrantOnRight((CSTRights)Enum.Parse(typeof(CSTRights), kw.Substring(kw.IndexOf(':') + 1)));
+                return new GrantOnRight((IOLicence.CSTRights)Enum.Parse(typeof(IOLicence.CSTRights), kw.Substring(kw.IndexOf(':') + 1)));
 
             if (lkw.StartsWith("licence:") || lkw.StartsWith("option:"))
                 return new GrantOnLicenceOption((IOLicence.IOLicenceOptions)Enum.Parse(typeof(IOLicence.IOLicenceOptions), kw.Substring(kw.IndexOf(':') + 1)));
