@@ -29,7 +29,6 @@ namespace Ralrifen
             try
             {
                 SqlConnectionsPool pool = Hote.OuvrirBase(url, traitment);
-                RepGestionBase.ContexteMetier contexte = Hote.OuvrirContexte(pool, traitment);
                 try
                 {
                     if (commande.Count == 0) return 0;

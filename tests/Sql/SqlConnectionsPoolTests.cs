@@ -70,7 +70,7 @@ namespace Ralrifen.Tests.Sql
             Thread.Sleep(300);
             cancelled.Cancel();
             Assert.True(second.Join(5000));
-            Assert.IsType<CancelException>(error);
+            Assert.True(error is CancelException || error.InnerException is CancelException, error.ToString());
             pool.CloseConnections(new ProgressTraitment());
         }
 

@@ -1,10 +1,10 @@
+// Stand-in for the YUI Compressor for .NET (package YUICompressor.NET, not served here): its two compressors,
+// as HttpResourceFromStream calls them, hand the work on to the NuGet package NUglify.
 using System;
 using NUglify;
 
 namespace Yahoo.Yui.Compressor
 {
-    // The YUI Compressor for .NET (package YUICompressor.NET) is not served here: these two classes give its
-    // Compress calls, as HttpResourceFromStream uses them, over the NuGet package NUglify.
 
     /// <summary>Minifie un script JavaScript.</summary>
     public class JavaScriptCompressor
