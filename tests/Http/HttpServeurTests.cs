@@ -78,7 +78,7 @@ namespace Ralrifen.Tests.Http
         [Fact]
         public void Cache_plages_et_compression()
         {
-            byte[] donnees = Enumerable.Range(0, 5000).Select(i => (byte)i).ToArray();
+            byte[] donnees = Enumerable.Range(0, 300000).Select(i => (byte)i).ToArray();
             using (var s = Demarrer(x => x.AddResource(new HttpResourceFromStream("/d.bin", null, () => new MemoryStream(donnees))))) 
             {
                 var r = s.Get("/d.bin");
@@ -89,10 +89,15 @@ namespace Ralrifen.Tests.Http
 
                 var plage = s.Get("/d.bin", "Range: bytes=10-19");
                 Assert.Equal(206, plage.Code);
-                Assert.Equal("bytes 10-19/5000", plage["Content-Range"]);
+                Assert.Equal("bytes 10-19/300000", plage["Content-Range"]);
                 Assert.Equal(donnees.Skip(10).Take(10).ToArray(), plage.Corps);
+                Assert.Equal(donnees.Take(200000).ToArray(), s.Get("/d.bin", "Range: bytes=0-199999").Corps);
+                var parties = s.Get("/d.bin", "Range: bytes=0-1,10-11");
+                Assert.StartsWith("multipart/byteranges; boundary=", parties["Content-Type"]);
+                string limite = parties["Content-Type"].Substring(31);
+                Assert.EndsWith("\r\nContent-Range: bytes 10-11/300000\r\n\r\n\n\v\r\n--" + limite + "--\r\n", parties.Texte);
                 Assert.Equal(416, s.Get("/d.bin", "Range: bytes=4000-3000").Code);
-                Assert.Equal(416, s.Get("/d.bin", "Range: bytes=9000-9100").Code);
+                Assert.Equal(416, s.Get("/d.bin", "Range: bytes=400000-400100").Code);
             }
             using (var s = Demarrer(x => x.AddResource(new HttpDynamicResource("/t", rep => rep.Write(new string('a', 3000))))))
             {

@@ -804,8 +804,8 @@ namespace EmbeddedHttpServer.Core
 							else
 							{
 								string boundary = "PC_BOUND_" + DateTime.UtcNow.Ticks.ToString();
-								partBoundary = Encoding.ASCII.GetBytes("--" + boundary + "\r\nContent-Type: " + _ContentType + "\r\n");
-								_ContentType = "multipart/byteranges; boundary=" + boundary;
+								partBoundary = Encoding.ASCII.GetBytes("\r\n--" + boundary + "\r\nContent-Type: " + _ContentType + "\r\n");
+								_ContentType = "multipart/byteranges; boundary=" + boundary; _ContentLength = -1; // avec les séparateurs, la longueur n'est connue qu'à la fin : envoi par morceaux
 							}
 
 							byte[] tmpBuffer = new byte[__COPY_BUFFER_SIZE];
@@ -824,13 +824,14 @@ namespace EmbeddedHttpServer.Core
 									while (readData < length)
 									{
 										_OriginalRequest.Logs.DoStep("{0:p0}", (double)readData / (double)length);
-										int _length = stream.Read(tmpBuffer, 0, length > tmpBuffer.Length ? tmpBuffer.Length : (int)length);
+										int _length = stream.Read(tmpBuffer, 0, length - readData > tmpBuffer.Length ? tmpBuffer.Length : (int)(length - readData));
 										if (_length == 0) throw new IOException("Problème dans la lecture des données");
 										readData += _length;
 										Write(tmpBuffer, 0, _length);
 									}
 								}
 							}
+							if (partBoundary != null) Write("\r\n--{0}--\r\n", _ContentType.Substring(_ContentType.IndexOf('=') + 1));
 						}
 					}
 				}
