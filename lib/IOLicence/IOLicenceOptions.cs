@@ -11,10 +11,4 @@ namespace IOLicence
         piGestion_GrilleTarifaire,
         GestionUniteFabrication,
     }
-
-    /// <summary>Façon dont un utilisateur s'est identifié.</summary>
-    public enum TokenKind
-    {
-        Keycode = 1,
-    }
 }

@@ -46,38 +46,6 @@ namespace PlugIns
             instance.RunPlug(this, Param);
         }
 
-        #region Informations publiées
-
-        public class CustomInfosEventArgs : EventArgs
-        {
-            public readonly string TextInfos;
-            public CustomInfosEventArgs(string textInfos) { TextInfos = textInfos; }
-        }
-
-        public delegate void CustomInfosEventHandler(PluginEntry pluginEntry, CustomInfosEventArgs args);
-
-        /// <summary>Les informations que l'entrée publie (une pastille sur un bouton…).</summary>
-        public event CustomInfosEventHandler CustomInfos;
-
-        CustomInfosEventArgs _DernieresInfos;
-
-        /// <summary>Publie des informations aux abonnés.</summary>
-        public void PostCustomInfos(string textInfos)
-        {
-            _DernieresInfos = new CustomInfosEventArgs(textInfos);
-            RepostCustomInfos();
-        }
-
-        /// <summary>Republie les dernières informations (null si aucune) aux abonnés.</summary>
-        public void RepostCustomInfos()
-        {
-            CustomInfosEventHandler abonnes = CustomInfos;
-            if (abonnes != null)
-                abonnes(this, _DernieresInfos);
-        }
-
-        #endregion
-
         public override string ToString()
         {
             return Name;

@@ -87,12 +87,6 @@ namespace PlugIns
             lock (_Sync) return _Entries.FirstOrDefault(e => string.Equals(e.Name, name, StringComparison.OrdinalIgnoreCase));
         }
 
-        /// <summary>Le récepteur SOAP de ce nom, null si aucun.</summary>
-        public PluginSOAP SearchSOAPByEntryName(string name)
-        {
-            lock (_Sync) return _Entries.OfType<PluginSOAP>().FirstOrDefault(e => e.Name == name);
-        }
-
         /// <summary>Les paramètres que déclarent tous les modules.</summary>
         public ParamsSet GetParamsSet(ULog log)
         {

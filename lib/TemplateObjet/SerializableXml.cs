@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Xml.Serialization;
 
@@ -21,22 +20,6 @@ namespace TemplateObjet
                 Serializer.Serialize(sw, this);
                 return sw.ToString();
             }
-        }
-
-        /// <summary>Relit un objet ; lève une exception si le XML est vide ou invalide.</summary>
-        public static T LoadFromXMLWithError(string xml)
-        {
-            if (string.IsNullOrEmpty(xml))
-                throw new ArgumentException(LoadResources.LoadPack.StringFormat("Aucun XML à lire pour {0}", typeof(T).Name));
-            using (StringReader sr = new StringReader(xml))
-                return (T)Serializer.Deserialize(sr);
-        }
-
-        /// <summary>Relit un objet ; null si le XML est vide ou invalide.</summary>
-        public static T LoadFromXML(string xml)
-        {
-            try { return LoadFromXMLWithError(xml); }
-            catch (Exception) { return null; }
         }
     }
 }

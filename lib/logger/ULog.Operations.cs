@@ -17,7 +17,7 @@ namespace logger
         /// <summary>Ouvre une opération (une requête, un traitement) : un journal enfant, du même nom par défaut, qui garde le contexte.</summary>
         public ULog CreateLogOperation(string nom = null)
         {
-            return new ULog(nom ?? Journal, this) { _Contexte = _Contexte };
+            return new ULog(nom ?? Journal) { _Contexte = _Contexte };
         }
 
         /// <summary>Fixe le contexte de l'opération ; les valeurs nulles (ou 0) laissent le contexte déjà connu.</summary>

@@ -21,32 +21,22 @@ namespace logger
         public static readonly ULog AppLog = new ULog("Application");
 
         public readonly string Journal;
-        public readonly ULog Parent;
 
-        public ULog(string journal) : this(journal, null) { }
-
-        ULog(string journal, ULog parent)
+        public ULog(string journal)
         {
             Journal = journal ?? "";
-            Parent = parent;
         }
 
-        /// <summary>Ouvre un journal nommé, enfant de celui-ci.</summary>
+        /// <summary>Ouvre un journal nommé, qui écrit au même endroit.</summary>
         public ULog OpenLog(string journal)
         {
-            return new ULog(journal, this);
+            return new ULog(journal);
         }
-
-        public bool DebugMode { get { return DebugGlobal; } }
-        public bool HasWarning { get; private set; }
-        public bool HasErrors { get; private set; }
 
         string _Indent = "";
 
         void Write(Niveau niveau, string texte)
         {
-            if (niveau == Niveau.Warning) { for (ULog l = this; l != null; l = l.Parent) l.HasWarning = true; }
-            if (niveau == Niveau.Error) { for (ULog l = this; l != null; l = l.Parent) l.HasErrors = true; }
             if (niveau == Niveau.Debug && !DebugGlobal) return;
             lock (_Sync)
             {

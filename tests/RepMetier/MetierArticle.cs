@@ -32,7 +32,7 @@ INSERT INTO t3_stock VALUES (20, 10, 'M1', 3, 0), (21, 10, 'M2', 5, 0), (22, 11,
                 ListeTable.Charger(Db.Pool.BaseSchema, c);
             }
             finally { Db.Pool.Delock(c); }
-            return Hote.OuvrirContexte(Db.Pool, new ProgressTraitment());
+            return new ContexteMetier(new ProgressTraitment(), Db.Pool);
         }
 
         class RefFamille : TRefTable { public RefFamille() : base("t3_famille", TypeRW.Lecture) { } }

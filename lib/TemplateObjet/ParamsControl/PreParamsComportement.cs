@@ -1,5 +1,3 @@
-using System;
-
 namespace TemplateObjet.ParamsControl
 {
     /// <summary>
@@ -9,20 +7,5 @@ namespace TemplateObjet.ParamsControl
     public partial class PreParamsComportement
     {
         public int TailleDecimal = 2;
-        public string PaysDefaut = "";
-        public string CollectionDefaut = "";
-        public string EtiquetteDefault = "";
-        public string TaxeDefault = "";
-        public bool ForceEtiquette;
-        public bool ForceTaxe;
-        public int UCategorie1;
-        public int UCategorie2;
-        public int UCategorie3;
-        public int UCategorie4;
-        public int USous_Famille;
-        public string EvtClient1 = "";
-        public string EvtClient2 = "";
-        public DateTime DateDActivation;
-        public bool RbRemise;
     }
 }

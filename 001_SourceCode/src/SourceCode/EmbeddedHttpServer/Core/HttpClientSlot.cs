@@ -188,7 +188,7 @@ namespace EmbeddedHttpServer.Core
                     {
                         _Server.OnRequest(response);
                         HttpResource resource;
-                        if (response.HeaderSent) { }
+                        if (response.HeaderSent) { } // OnRequest a déjà répondu
                         else if (_Server._Resources.TryGetValue(Uri.UnescapeDataString(request.URI.AbsolutePath), out resource))
                             resource.ServeResponse(response);
                         else
