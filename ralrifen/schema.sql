@@ -64,3 +64,1440 @@ CREATE TABLE IF NOT EXISTS crontab (
     derniere_erreur BOOLEAN NOT NULL DEFAULT FALSE,
     dernier_message TEXT NOT NULL DEFAULT ''
 );
+
+-- =====================================================================================================================
+-- Partie 007 (gestion de stock, norteRo.*) : tables, vues et fonctions que ses tâches lisent et écrivent.
+-- Conventions : numéros internes no_<table> BIGINT (donnés par le réplicateur), 16384 = l'enregistrement « aucun »,
+-- quarantaine 0 actif / 1 supprimé / 2 à purger, maj = état (2 = validé), colonnes t_* tenues par des déclencheurs.
+-- =====================================================================================================================
+
+-- Les numéros internes donnés commencent au-delà des enregistrements fixes (16384 « aucun », 1949696 France…).
+SELECT setval('no_interne', 1000, true) FROM no_interne WHERE last_value < 1000;
+
+-- Division sûre : 0 quand le diviseur est nul ou NULL (prix moyens pondérés).
+CREATE OR REPLACE FUNCTION sdiv(a NUMERIC, b NUMERIC) RETURNS NUMERIC AS $$
+    SELECT CASE WHEN b IS NULL OR b = 0 THEN 0 ELSE COALESCE(a, 0) / b END
+$$ LANGUAGE sql IMMUTABLE;
+
+-- Date de dernière modification (t_lastmodif) : la purge (MetierSuppressionBASE) ne supprime que ce qui est en
+-- quarantaine depuis plus d'un mois.
+CREATE OR REPLACE FUNCTION ralrifen_t_lastmodif() RETURNS trigger AS $$
+BEGIN
+    NEW.t_lastmodif := now();
+    RETURN NEW;
+END
+$$ LANGUAGE plpgsql;
+
+-- ---------------------------------------------------------------------------------------------------------------------
+-- Référentiel : pays, monnaies, sociétés, magasins, groupes de magasins, codes postaux
+-- ---------------------------------------------------------------------------------------------------------------------
+CREATE TABLE IF NOT EXISTS pays (
+    no_pays BIGINT PRIMARY KEY,
+    pays VARCHAR(100) NOT NULL DEFAULT '',
+    province VARCHAR(100) NOT NULL DEFAULT '',
+    codeiso VARCHAR(10) NOT NULL DEFAULT '',
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS monnaies (
+    no_monnaies BIGINT PRIMARY KEY,
+    libelle VARCHAR(100) NOT NULL DEFAULT '',
+    symbole VARCHAR(10) NOT NULL DEFAULT '',
+    codeiso VARCHAR(10) NOT NULL DEFAULT '',
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+-- Parités datées : 1 unité de la monnaie de référence vaut « parite » unités de la monnaie (MetierMonnaiesParites).
+CREATE TABLE IF NOT EXISTS parites (
+    no_parites BIGINT PRIMARY KEY,
+    no_monnaies BIGINT NOT NULL,
+    date DATE NOT NULL DEFAULT current_date,
+    parite NUMERIC(18,8) NOT NULL DEFAULT 1,
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS rev_entite (
+    no_rev_entite BIGINT PRIMARY KEY,
+    nom VARCHAR(255) NOT NULL DEFAULT '',
+    raisonsociale VARCHAR(255) NOT NULL DEFAULT '',
+    code_naf VARCHAR(20) NOT NULL DEFAULT '',
+    code_ape VARCHAR(20) NOT NULL DEFAULT '',
+    tva_intra VARCHAR(30) NOT NULL DEFAULT '',
+    siret VARCHAR(30) NOT NULL DEFAULT '',
+    adresse1 VARCHAR(255) NOT NULL DEFAULT '',
+    adresse2 VARCHAR(255) NOT NULL DEFAULT '',
+    adresse3 VARCHAR(255) NOT NULL DEFAULT '',
+    code_poste VARCHAR(20) NOT NULL DEFAULT '',
+    ville VARCHAR(100) NOT NULL DEFAULT '',
+    pays VARCHAR(100) NOT NULL DEFAULT '',
+    no_magasin BIGINT,
+    no_societe BIGINT,
+    date TIMESTAMP NOT NULL DEFAULT now()
+);
+CREATE TABLE IF NOT EXISTS societe (
+    no_societe BIGINT PRIMARY KEY,
+    nom VARCHAR(255) NOT NULL DEFAULT '',
+    adresse1 VARCHAR(255) NOT NULL DEFAULT '',
+    adresse2 VARCHAR(255) NOT NULL DEFAULT '',
+    adresse3 VARCHAR(255) NOT NULL DEFAULT '',
+    code_postal VARCHAR(20) NOT NULL DEFAULT '',
+    ville VARCHAR(100) NOT NULL DEFAULT '',
+    no_pays BIGINT,
+    tel1 VARCHAR(30) NOT NULL DEFAULT '',
+    mail1 VARCHAR(255) NOT NULL DEFAULT '',
+    code_naf VARCHAR(20) NOT NULL DEFAULT '',
+    siret VARCHAR(30) NOT NULL DEFAULT '',
+    tva_intra VARCHAR(30) NOT NULL DEFAULT '',
+    no_rev_entite BIGINT,
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS magasin (
+    no_magasin BIGINT PRIMARY KEY,
+    code_magasin SMALLINT NOT NULL DEFAULT 0,
+    nom VARCHAR(255) NOT NULL DEFAULT '',
+    adresse1 VARCHAR(255) NOT NULL DEFAULT '',
+    adresse2 VARCHAR(255) NOT NULL DEFAULT '',
+    adresse3 VARCHAR(255) NOT NULL DEFAULT '',
+    code_postal VARCHAR(20) NOT NULL DEFAULT '',
+    ville VARCHAR(100) NOT NULL DEFAULT '',
+    tel1 VARCHAR(30) NOT NULL DEFAULT '',
+    tel2 VARCHAR(30) NOT NULL DEFAULT '',
+    tel3 VARCHAR(30) NOT NULL DEFAULT '',
+    fax VARCHAR(30) NOT NULL DEFAULT '',
+    mail1 VARCHAR(255) NOT NULL DEFAULT '',
+    web1 VARCHAR(255) NOT NULL DEFAULT '',
+    no_pays BIGINT,
+    no_monnaies BIGINT,
+    no_double_monnaie BIGINT,
+    no_societe BIGINT,
+    code_depot BIGINT,
+    exterieur BOOLEAN NOT NULL DEFAULT FALSE,
+    situationgeo INTEGER NOT NULL DEFAULT 0,
+    jourouverture INTEGER NOT NULL DEFAULT 0,
+    taille INTEGER NOT NULL DEFAULT 0,
+    attrs INTEGER NOT NULL DEFAULT 0,
+    fact_lib TEXT,
+    no_rev_entite BIGINT,
+    t_nomsociete VARCHAR(255) NOT NULL DEFAULT '',
+    t_symbole VARCHAR(10) NOT NULL DEFAULT '',
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+-- t_nomsociete / t_symbole : copies du nom de la société et du symbole de la monnaie du magasin.
+CREATE OR REPLACE FUNCTION ralrifen_magasin_t() RETURNS trigger AS $$
+BEGIN
+    NEW.t_nomsociete := COALESCE((SELECT nom FROM societe WHERE no_societe = NEW.no_societe), '');
+    NEW.t_symbole := COALESCE((SELECT symbole FROM monnaies WHERE no_monnaies = NEW.no_monnaies), '');
+    RETURN NEW;
+END
+$$ LANGUAGE plpgsql;
+DROP TRIGGER IF EXISTS magasin_t ON magasin;
+CREATE TRIGGER magasin_t BEFORE INSERT OR UPDATE OF no_societe, no_monnaies, t_nomsociete, t_symbole ON magasin
+    FOR EACH ROW EXECUTE FUNCTION ralrifen_magasin_t();
+CREATE OR REPLACE FUNCTION ralrifen_societe_t() RETURNS trigger AS $$
+BEGIN
+    UPDATE magasin SET t_nomsociete = NEW.nom WHERE no_societe = NEW.no_societe AND t_nomsociete IS DISTINCT FROM NEW.nom;
+    RETURN NULL;
+END
+$$ LANGUAGE plpgsql;
+DROP TRIGGER IF EXISTS societe_t ON societe;
+CREATE TRIGGER societe_t AFTER INSERT OR UPDATE OF nom ON societe FOR EACH ROW EXECUTE FUNCTION ralrifen_societe_t();
+CREATE OR REPLACE FUNCTION ralrifen_monnaies_t() RETURNS trigger AS $$
+BEGIN
+    UPDATE magasin SET t_symbole = NEW.symbole WHERE no_monnaies = NEW.no_monnaies AND t_symbole IS DISTINCT FROM NEW.symbole;
+    RETURN NULL;
+END
+$$ LANGUAGE plpgsql;
+DROP TRIGGER IF EXISTS monnaies_t ON monnaies;
+CREATE TRIGGER monnaies_t AFTER INSERT OR UPDATE OF symbole ON monnaies FOR EACH ROW EXECUTE FUNCTION ralrifen_monnaies_t();
+
+-- Photos (fichier dans ressource) et séquences ordonnées de photos (des déclinaisons, des logos des magasins).
+CREATE TABLE IF NOT EXISTS photo (
+    no_photo BIGINT PRIMARY KEY,
+    md5 VARCHAR(32) NOT NULL DEFAULT '',
+    size INTEGER NOT NULL DEFAULT 0,
+    no_ressource VARCHAR(64),
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS sequencephoto (
+    no_sequencephoto BIGINT PRIMARY KEY,
+    libelle VARCHAR(255) NOT NULL DEFAULT '',
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS listesequencephoto (
+    no_listesequencephoto BIGINT PRIMARY KEY,
+    no_sequencephoto BIGINT NOT NULL,
+    no_photo BIGINT NOT NULL,
+    index INTEGER NOT NULL DEFAULT 0,
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS magasinphoto (
+    no_magasinphoto BIGINT PRIMARY KEY,
+    no_magasin BIGINT NOT NULL,
+    type INTEGER NOT NULL DEFAULT 0,
+    no_sequencephoto BIGINT,
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS groupe_magasins (
+    no_groupe_magasins BIGINT PRIMARY KEY,
+    libelle VARCHAR(255) NOT NULL DEFAULT '',
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS magasin_groupe (
+    no_groupe_magasins BIGINT NOT NULL,
+    no_magasin BIGINT NOT NULL,
+    PRIMARY KEY (no_groupe_magasins, no_magasin)
+);
+CREATE TABLE IF NOT EXISTS code_postal (
+    no_code_postal BIGINT PRIMARY KEY,
+    code_poste VARCHAR(20) NOT NULL DEFAULT '',
+    ville VARCHAR(100) NOT NULL DEFAULT '',
+    no_pays BIGINT,
+    lat DOUBLE PRECISION,
+    lng DOUBLE PRECISION,
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+
+-- Les magasins d'où un utilisateur peut émettre (d : débit) et où il peut recevoir (c : crédit) des marchandises :
+-- les magasins actifs ; le filtre de l'utilisateur (CreateFilter) y ajoute ses restrictions.
+CREATE OR REPLACE VIEW _view_magasind AS SELECT m.no_magasin AS no_magasind, m.* FROM magasin AS m WHERE m.quarantaine = 0;
+CREATE OR REPLACE VIEW _view_magasinc AS SELECT m.no_magasin AS no_magasinc, m.* FROM magasin AS m WHERE m.quarantaine = 0;
+
+-- ---------------------------------------------------------------------------------------------------------------------
+-- Taxes (groupes de TVA, taxes par pays et par ordre, taux datés)
+-- ---------------------------------------------------------------------------------------------------------------------
+CREATE TABLE IF NOT EXISTS groupe_taxe (
+    no_groupe_taxe BIGINT PRIMARY KEY,
+    libelle VARCHAR(255) NOT NULL DEFAULT '',
+    code_tva INTEGER NOT NULL DEFAULT 0,
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS taxe (
+    no_taxe BIGINT PRIMARY KEY,
+    no_groupe_taxe BIGINT NOT NULL,
+    no_pays BIGINT NOT NULL,
+    ordre INTEGER NOT NULL DEFAULT 1,
+    libelle VARCHAR(255) NOT NULL DEFAULT '',
+    flag INTEGER NOT NULL DEFAULT 0,
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+-- Un taux s'applique à partir de sa date (date_debut = date) jusqu'à la veille du taux suivant de la même taxe
+-- (date_fin ; 9999-12-31 pour le dernier) : le déclencheur tient date_debut / date_fin.
+CREATE TABLE IF NOT EXISTS tauxtaxe (
+    no_tauxtaxe BIGINT PRIMARY KEY,
+    no_taxe BIGINT NOT NULL,
+    taux NUMERIC(10,6) NOT NULL DEFAULT 0,
+    date DATE,
+    date_debut DATE NOT NULL DEFAULT '0001-01-01',
+    date_fin DATE NOT NULL DEFAULT '9999-12-31',
+    ptr INTEGER NOT NULL DEFAULT 0,
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE OR REPLACE FUNCTION ralrifen_tauxtaxe_periodes(taxe BIGINT) RETURNS void AS $$
+    UPDATE tauxtaxe AS t SET date_debut = COALESCE(t.date, '0001-01-01'),
+        date_fin = COALESCE((SELECT min(s.date) - 1 FROM tauxtaxe AS s
+                             WHERE s.no_taxe = t.no_taxe AND s.quarantaine = 0 AND s.no_tauxtaxe <> t.no_tauxtaxe
+                               AND COALESCE(s.date, '0001-01-01') > COALESCE(t.date, '0001-01-01')), '9999-12-31')
+    WHERE t.no_taxe = taxe
+$$ LANGUAGE sql;
+CREATE OR REPLACE FUNCTION ralrifen_tauxtaxe_t() RETURNS trigger AS $$
+BEGIN
+    IF pg_trigger_depth() > 1 THEN RETURN NULL; END IF;
+    IF TG_OP <> 'INSERT' THEN PERFORM ralrifen_tauxtaxe_periodes(OLD.no_taxe); END IF;
+    IF TG_OP <> 'DELETE' THEN PERFORM ralrifen_tauxtaxe_periodes(NEW.no_taxe); END IF;
+    RETURN NULL;
+END
+$$ LANGUAGE plpgsql;
+DROP TRIGGER IF EXISTS tauxtaxe_t ON tauxtaxe;
+CREATE TRIGGER tauxtaxe_t AFTER INSERT OR DELETE OR UPDATE OF date, no_taxe, quarantaine ON tauxtaxe
+    FOR EACH ROW EXECUTE FUNCTION ralrifen_tauxtaxe_t();
+
+-- ---------------------------------------------------------------------------------------------------------------------
+-- Catalogue : modèles, déclinaisons (critmod), tailles, articles, codes barres, disponibilités
+-- ---------------------------------------------------------------------------------------------------------------------
+CREATE TABLE IF NOT EXISTS grille_taille (
+    no_grille_taille BIGINT PRIMARY KEY,
+    libelle VARCHAR(255) NOT NULL DEFAULT '',
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS libtaille (
+    no_libtaille BIGINT PRIMARY KEY,
+    no_grille_taille BIGINT NOT NULL,
+    libelle VARCHAR(100) NOT NULL DEFAULT '',
+    ordre INTEGER,
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS collection (
+    no_collection BIGINT PRIMARY KEY,
+    libelle VARCHAR(255) NOT NULL DEFAULT '',
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS saison (
+    no_saison BIGINT PRIMARY KEY,
+    libelle VARCHAR(255) NOT NULL DEFAULT '',
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS marque (
+    no_marque BIGINT PRIMARY KEY,
+    libelle VARCHAR(255) NOT NULL DEFAULT '',
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+-- gdefectueux : que faire des articles rendus défectueux (MetierFournisseur.GDefectueux) ; franco : montant minimal de commande.
+CREATE TABLE IF NOT EXISTS fournisseur (
+    no_fournisseur BIGINT PRIMARY KEY,
+    nom VARCHAR(255) NOT NULL DEFAULT '',
+    code VARCHAR(50) NOT NULL DEFAULT '',
+    franco NUMERIC(14,4) NOT NULL DEFAULT 0,
+    gdefectueux INTEGER NOT NULL DEFAULT 0,
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS lienfourmarque (
+    no_marque BIGINT NOT NULL,
+    no_fournisseur BIGINT NOT NULL,
+    PRIMARY KEY (no_marque, no_fournisseur)
+);
+CREATE TABLE IF NOT EXISTS theme (
+    no_theme BIGINT PRIMARY KEY,
+    libelle VARCHAR(255) NOT NULL DEFAULT '',
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS thememodele (
+    no_thememodele BIGINT PRIMARY KEY,
+    no_theme BIGINT NOT NULL,
+    no_modele BIGINT NOT NULL,
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS niveau1 (no_niveau1 BIGINT PRIMARY KEY, libelle VARCHAR(255) NOT NULL DEFAULT '', quarantaine INTEGER NOT NULL DEFAULT 0);
+CREATE TABLE IF NOT EXISTS niveau2 (no_niveau2 BIGINT PRIMARY KEY, libelle VARCHAR(255) NOT NULL DEFAULT '', quarantaine INTEGER NOT NULL DEFAULT 0);
+CREATE TABLE IF NOT EXISTS niveau3 (no_niveau3 BIGINT PRIMARY KEY, libelle VARCHAR(255) NOT NULL DEFAULT '', quarantaine INTEGER NOT NULL DEFAULT 0);
+CREATE TABLE IF NOT EXISTS niveau4 (no_niveau4 BIGINT PRIMARY KEY, libelle VARCHAR(255) NOT NULL DEFAULT '', quarantaine INTEGER NOT NULL DEFAULT 0);
+CREATE TABLE IF NOT EXISTS categorie1 (no_categorie1 BIGINT PRIMARY KEY, libelle VARCHAR(255) NOT NULL DEFAULT '', quarantaine INTEGER NOT NULL DEFAULT 0);
+CREATE TABLE IF NOT EXISTS categorie2 (no_categorie2 BIGINT PRIMARY KEY, libelle VARCHAR(255) NOT NULL DEFAULT '', quarantaine INTEGER NOT NULL DEFAULT 0);
+CREATE TABLE IF NOT EXISTS categorie3 (no_categorie3 BIGINT PRIMARY KEY, libelle VARCHAR(255) NOT NULL DEFAULT '', quarantaine INTEGER NOT NULL DEFAULT 0);
+CREATE TABLE IF NOT EXISTS categorie4 (no_categorie4 BIGINT PRIMARY KEY, libelle VARCHAR(255) NOT NULL DEFAULT '', quarantaine INTEGER NOT NULL DEFAULT 0);
+CREATE TABLE IF NOT EXISTS modele (
+    no_modele BIGINT PRIMARY KEY,
+    code_modele VARCHAR(100) NOT NULL DEFAULT '',
+    libelle VARCHAR(255) NOT NULL DEFAULT '',
+    codedouane VARCHAR(50) NOT NULL DEFAULT '',
+    no_categorie1 BIGINT NOT NULL DEFAULT 16384,
+    no_categorie2 BIGINT NOT NULL DEFAULT 16384,
+    no_categorie3 BIGINT NOT NULL DEFAULT 16384,
+    no_categorie4 BIGINT NOT NULL DEFAULT 16384,
+    no_marque BIGINT NOT NULL DEFAULT 16384,
+    no_pays BIGINT,
+    no_sous_famille BIGINT,
+    no_grille_taille BIGINT,
+    no_groupe_taxe BIGINT,
+    no_etiquette BIGINT,
+    unite INTEGER NOT NULL DEFAULT 0,
+    tailleenvente INTEGER NOT NULL DEFAULT 0,
+    tailleenachat INTEGER NOT NULL DEFAULT 0,
+    volume INTEGER[],
+    poids INTEGER,
+    encombrement INTEGER,
+    ecotaxeht NUMERIC(14,4) NOT NULL DEFAULT 0,
+    decalage INTEGER NOT NULL DEFAULT 0,
+    flag INTEGER NOT NULL DEFAULT 0,
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS critmod (
+    no_critmod BIGINT PRIMARY KEY,
+    no_modele BIGINT NOT NULL,
+    no_niveau1 BIGINT NOT NULL DEFAULT 16384,
+    no_niveau2 BIGINT NOT NULL DEFAULT 16384,
+    no_niveau3 BIGINT NOT NULL DEFAULT 16384,
+    no_niveau4 BIGINT NOT NULL DEFAULT 16384,
+    no_collection BIGINT NOT NULL DEFAULT 16384,
+    no_saison BIGINT NOT NULL DEFAULT 16384,
+    libelle VARCHAR(255) NOT NULL DEFAULT '',
+    tag VARCHAR(255) NOT NULL DEFAULT '',
+    pm BOOLEAN NOT NULL DEFAULT FALSE,
+    vrac BOOLEAN NOT NULL DEFAULT TRUE,
+    no_sequencephoto BIGINT,
+    no_colisgrille BIGINT,
+    premiere_date_liv DATE,
+    derniere_date_liv DATE,
+    t_dispo BOOLEAN NOT NULL DEFAULT FALSE,
+    t_n_artenstock INTEGER NOT NULL DEFAULT 0,
+    t_n_artencde INTEGER NOT NULL DEFAULT 0,
+    t_n_artenalerte INTEGER NOT NULL DEFAULT 0,
+    t_n_artavecstockmin INTEGER NOT NULL DEFAULT 0,
+    t_updaterecherche TIMESTAMP,
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+-- Un article : une déclinaison (critmod) dans une taille (libtaille) dans un magasin, avec ses compteurs de stock.
+CREATE TABLE IF NOT EXISTS article (
+    no_article BIGINT PRIMARY KEY,
+    no_critmod BIGINT NOT NULL,
+    no_libtaille BIGINT NOT NULL,
+    no_magasin BIGINT NOT NULL,
+    stock INTEGER NOT NULL DEFAULT 0,
+    pamp NUMERIC(14,4) NOT NULL DEFAULT 0,
+    pa NUMERIC(14,4) NOT NULL DEFAULT 0,
+    pa_hc NUMERIC(14,4) NOT NULL DEFAULT 0,
+    paht NUMERIC(14,4) NOT NULL DEFAULT 0,
+    pva NUMERIC(14,4) NOT NULL DEFAULT 0,
+    pvb NUMERIC(14,4) NOT NULL DEFAULT 0,
+    pvc NUMERIC(14,4) NOT NULL DEFAULT 0,
+    pvd NUMERIC(14,4) NOT NULL DEFAULT 0,
+    pve NUMERIC(14,4) NOT NULL DEFAULT 0,
+    pvf NUMERIC(14,4) NOT NULL DEFAULT 0,
+    qsm INTEGER NOT NULL DEFAULT 0,
+    cde INTEGER NOT NULL DEFAULT 0,
+    qcip INTEGER NOT NULL DEFAULT 0,
+    qcim INTEGER NOT NULL DEFAULT 0,
+    qtrarep INTEGER NOT NULL DEFAULT 0,
+    qtraem INTEGER NOT NULL DEFAULT 0,
+    qt_dispo INTEGER NOT NULL DEFAULT 0,
+    std INTEGER NOT NULL DEFAULT 0,
+    qlv INTEGER NOT NULL DEFAULT 0,
+    qrc INTEGER NOT NULL DEFAULT 0,
+    qrd INTEGER NOT NULL DEFAULT 0,
+    qvt INTEGER NOT NULL DEFAULT 0,
+    qvs INTEGER NOT NULL DEFAULT 0,
+    qrev INTEGER NOT NULL DEFAULT 0,
+    qloc INTEGER NOT NULL DEFAULT 0,
+    qret INTEGER NOT NULL DEFAULT 0,
+    canet NUMERIC(14,4) NOT NULL DEFAULT 0,
+    catheo NUMERIC(14,4) NOT NULL DEFAULT 0,
+    premiere_date_vte DATE,
+    derniere_date_vte DATE,
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE INDEX IF NOT EXISTS article_critmod ON article (no_critmod, no_libtaille, no_magasin);
+CREATE TABLE IF NOT EXISTS code (
+    no_code BIGINT PRIMARY KEY,
+    code VARCHAR(100) NOT NULL,
+    type INTEGER NOT NULL DEFAULT 0,
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE INDEX IF NOT EXISTS code_code ON code (code);
+CREATE TABLE IF NOT EXISTS critcode (
+    no_critcode BIGINT PRIMARY KEY,
+    no_code BIGINT NOT NULL,
+    no_critmod BIGINT NOT NULL,
+    no_libtaille BIGINT NOT NULL,
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+-- Disponibilité par taille (MetierDisponibilite.TypeDispo ; 0 = Jamais) ; critmod.t_dispo : une taille au moins disponible.
+CREATE TABLE IF NOT EXISTS dispotaille (
+    no_dispotaille BIGINT PRIMARY KEY,
+    no_critmod BIGINT NOT NULL,
+    no_libtaille BIGINT NOT NULL,
+    dispo INTEGER NOT NULL DEFAULT 0,
+    dispopack INTEGER NOT NULL DEFAULT 0,
+    vractaille BOOLEAN NOT NULL DEFAULT TRUE,
+    date_dispo DATE,
+    date_dispopack DATE,
+    date_mep DATE,
+    stockfourn INTEGER NOT NULL DEFAULT 0,
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE OR REPLACE FUNCTION ralrifen_dispotaille_t() RETURNS trigger AS $$
+DECLARE c BIGINT;
+BEGIN
+    FOREACH c IN ARRAY ARRAY[CASE WHEN TG_OP <> 'INSERT' THEN OLD.no_critmod END, CASE WHEN TG_OP <> 'DELETE' THEN NEW.no_critmod END] LOOP
+        IF c IS NOT NULL THEN
+            UPDATE critmod SET t_dispo = EXISTS (SELECT 1 FROM dispotaille AS d WHERE d.no_critmod = c AND d.quarantaine = 0 AND GREATEST(d.dispo, d.dispopack) > 0)
+            WHERE no_critmod = c;
+        END IF;
+    END LOOP;
+    RETURN NULL;
+END
+$$ LANGUAGE plpgsql;
+DROP TRIGGER IF EXISTS dispotaille_t ON dispotaille;
+CREATE TRIGGER dispotaille_t AFTER INSERT OR UPDATE OR DELETE ON dispotaille FOR EACH ROW EXECUTE FUNCTION ralrifen_dispotaille_t();
+-- Priorités de réassort enregistrées par déclinaison : codes magasins « code.code.code » (CalculPrioReapro).
+CREATE TABLE IF NOT EXISTS prioreappro (
+    no_critmod BIGINT PRIMARY KEY,
+    code_reappro TEXT NOT NULL DEFAULT ''
+);
+
+-- ---------------------------------------------------------------------------------------------------------------------
+-- Documents de stock (MetierMvt) : entête, documents par magasin, lignes par déclinaison, détails par taille
+-- ---------------------------------------------------------------------------------------------------------------------
+CREATE TABLE IF NOT EXISTS mvtent (
+    no_mvtent BIGINT PRIMARY KEY,
+    libelle VARCHAR(255) NOT NULL DEFAULT '',
+    textinfo TEXT NOT NULL DEFAULT '',
+    frais NUMERIC(14,4) NOT NULL DEFAULT 0,
+    coef_pa NUMERIC(14,6) NOT NULL DEFAULT 1,
+    parite NUMERIC(18,8) NOT NULL DEFAULT 1,
+    multi BOOLEAN NOT NULL DEFAULT FALSE,
+    tarification INTEGER NOT NULL DEFAULT 0,
+    no_collection BIGINT,
+    autocoef BOOLEAN NOT NULL DEFAULT FALSE,
+    politiquedesaisie INTEGER NOT NULL DEFAULT 0,
+    politiqueprixcession INTEGER NOT NULL DEFAULT 0,
+    politiqueprixboutique INTEGER NOT NULL DEFAULT 0,
+    no_fournisseur BIGINT,
+    no_membre BIGINT,
+    t_lastmodif TIMESTAMP NOT NULL DEFAULT now(),
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS mvtmagasin (
+    no_mvtmagasin BIGINT PRIMARY KEY,
+    no_mvtent BIGINT NOT NULL,
+    no_magasin BIGINT NOT NULL,
+    no_magasinlien BIGINT,
+    typeent INTEGER NOT NULL DEFAULT 0,
+    soustype INTEGER NOT NULL DEFAULT 0,
+    soustypeclone INTEGER,
+    sens INTEGER NOT NULL DEFAULT 0,
+    maj INTEGER NOT NULL DEFAULT 0,
+    flag INTEGER NOT NULL DEFAULT 0,
+    annulation BOOLEAN NOT NULL DEFAULT FALSE,
+    anciencode VARCHAR(100) NOT NULL DEFAULT '',
+    tag VARCHAR(255) NOT NULL DEFAULT '',
+    action BOOLEAN NOT NULL DEFAULT FALSE,
+    coef_pa NUMERIC(14,6) NOT NULL DEFAULT 1,
+    code_ent BIGINT,
+    no_collection BIGINT,
+    datevaleur DATE,
+    datevalidation DATE,
+    t_dateoriginale DATE,
+    t_qt_cde INTEGER NOT NULL DEFAULT 0,
+    t_qt_mvtcde INTEGER NOT NULL DEFAULT 0,
+    t_qt_a INTEGER NOT NULL DEFAULT 0,
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE INDEX IF NOT EXISTS mvtmagasin_mvtent ON mvtmagasin (no_mvtent);
+CREATE TABLE IF NOT EXISTS mvtlig (
+    no_mvtlig BIGINT PRIMARY KEY,
+    no_mvtmagasin BIGINT NOT NULL,
+    no_critmod BIGINT NOT NULL,
+    code_ligne BIGINT,
+    ligmulti BIGINT,
+    flag INTEGER NOT NULL DEFAULT 0,
+    maj INTEGER NOT NULL DEFAULT 0,
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE INDEX IF NOT EXISTS mvtlig_mvtmagasin ON mvtlig (no_mvtmagasin);
+CREATE TABLE IF NOT EXISTS mvtdet (
+    no_mvtdet BIGINT PRIMARY KEY,
+    no_mvtlig BIGINT NOT NULL,
+    no_article BIGINT,
+    ordre INTEGER NOT NULL DEFAULT 0,
+    no_libtaille BIGINT,
+    qt_cde INTEGER NOT NULL DEFAULT 0,
+    qt_mvt INTEGER NOT NULL DEFAULT 0,
+    qt_mvtcde INTEGER NOT NULL DEFAULT 0,
+    qt_a INTEGER NOT NULL DEFAULT 0,
+    manuel INTEGER NOT NULL DEFAULT 0,
+    tarification INTEGER NOT NULL DEFAULT 0,
+    pcf NUMERIC(14,4),
+    paht NUMERIC(14,4),
+    pvht NUMERIC(14,4),
+    pvttc NUMERIC(14,4),
+    t_typeent INTEGER NOT NULL DEFAULT 0,
+    t_sens INTEGER NOT NULL DEFAULT 0,
+    t_taxe1 NUMERIC(10,6) NOT NULL DEFAULT 0,
+    t_code_tva INTEGER NOT NULL DEFAULT 0,
+    t_tva NUMERIC(14,4) NOT NULL DEFAULT 0,
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE INDEX IF NOT EXISTS mvtdet_mvtlig ON mvtdet (no_mvtlig);
+-- mvtdet.t_typeent / t_sens : type et sens du document du magasin ; t_tva : TVA unitaire (pvttc - pvht) ;
+-- t_taxe1 / t_code_tva : coefficient (1 + taux, comme detvte.taxe1) et code de TVA du modèle dans le pays du magasin à la date de valeur.
+CREATE OR REPLACE FUNCTION ralrifen_mvtdet_t() RETURNS trigger AS $$
+BEGIN
+    SELECT mm.typeent, mm.sens INTO NEW.t_typeent, NEW.t_sens
+        FROM mvtlig AS l JOIN mvtmagasin AS mm ON mm.no_mvtmagasin = l.no_mvtmagasin WHERE l.no_mvtlig = NEW.no_mvtlig;
+    NEW.t_typeent := COALESCE(NEW.t_typeent, 0);
+    NEW.t_sens := COALESCE(NEW.t_sens, 0);
+    NEW.t_tva := COALESCE(NEW.pvttc, 0) - COALESCE(NEW.pvht, 0);
+    SELECT 1 + COALESCE(tt.taux, 0), COALESCE(g.code_tva, 0) INTO NEW.t_taxe1, NEW.t_code_tva
+        FROM mvtlig AS l JOIN mvtmagasin AS mm ON mm.no_mvtmagasin = l.no_mvtmagasin
+        JOIN magasin AS mag ON mag.no_magasin = mm.no_magasin
+        JOIN critmod AS c ON c.no_critmod = l.no_critmod JOIN modele AS m ON m.no_modele = c.no_modele
+        LEFT JOIN groupe_taxe AS g ON g.no_groupe_taxe = m.no_groupe_taxe
+        LEFT JOIN taxe AS t ON t.no_groupe_taxe = m.no_groupe_taxe AND t.no_pays = mag.no_pays AND t.ordre = 1 AND t.quarantaine = 0
+        LEFT JOIN tauxtaxe AS tt ON tt.no_taxe = t.no_taxe AND tt.quarantaine = 0
+             AND COALESCE(mm.datevaleur, current_date) BETWEEN tt.date_debut AND tt.date_fin
+        WHERE l.no_mvtlig = NEW.no_mvtlig LIMIT 1;
+    NEW.t_taxe1 := COALESCE(NEW.t_taxe1, 1);
+    NEW.t_code_tva := COALESCE(NEW.t_code_tva, 0);
+    RETURN NEW;
+END
+$$ LANGUAGE plpgsql;
+DROP TRIGGER IF EXISTS mvtdet_t ON mvtdet;
+CREATE TRIGGER mvtdet_t BEFORE INSERT OR UPDATE OF no_mvtlig, pvht, pvttc, t_typeent, t_sens ON mvtdet
+    FOR EACH ROW EXECUTE FUNCTION ralrifen_mvtdet_t();
+-- mvtmagasin.t_qt_cde / t_qt_mvtcde / t_qt_a : sommes des quantités de ses détails.
+CREATE OR REPLACE FUNCTION ralrifen_mvtmagasin_qt(mvtmag BIGINT) RETURNS void AS $$
+    UPDATE mvtmagasin AS mm SET t_qt_cde = s.cde, t_qt_mvtcde = s.mvtcde, t_qt_a = s.a
+    FROM (SELECT COALESCE(SUM(d.qt_cde), 0) AS cde, COALESCE(SUM(d.qt_mvtcde), 0) AS mvtcde, COALESCE(SUM(d.qt_a), 0) AS a
+          FROM mvtdet AS d JOIN mvtlig AS l ON l.no_mvtlig = d.no_mvtlig WHERE l.no_mvtmagasin = mvtmag AND d.quarantaine = 0) AS s
+    WHERE mm.no_mvtmagasin = mvtmag
+$$ LANGUAGE sql;
+CREATE OR REPLACE FUNCTION ralrifen_mvtdet_qt() RETURNS trigger AS $$
+BEGIN
+    IF TG_OP <> 'INSERT' THEN PERFORM ralrifen_mvtmagasin_qt(l.no_mvtmagasin) FROM mvtlig AS l WHERE l.no_mvtlig = OLD.no_mvtlig; END IF;
+    IF TG_OP <> 'DELETE' THEN PERFORM ralrifen_mvtmagasin_qt(l.no_mvtmagasin) FROM mvtlig AS l WHERE l.no_mvtlig = NEW.no_mvtlig; END IF;
+    RETURN NULL;
+END
+$$ LANGUAGE plpgsql;
+DROP TRIGGER IF EXISTS mvtdet_qt ON mvtdet;
+CREATE TRIGGER mvtdet_qt AFTER INSERT OR DELETE OR UPDATE OF no_mvtlig, qt_cde, qt_mvtcde, qt_a, quarantaine ON mvtdet
+    FOR EACH ROW EXECUTE FUNCTION ralrifen_mvtdet_qt();
+-- Le stock de l'article suit la quantité mouvementée des documents : stock += t_sens * qt_mvt (une ligne nouvelle part de 0,
+-- une ligne supprimée rend sa quantité ; émission -1, réception +1, commandes / devis / tarifs / étiquettes 0).
+CREATE OR REPLACE FUNCTION ralrifen_mvtdet_stock() RETURNS trigger AS $$
+BEGIN
+    IF TG_OP <> 'INSERT' AND OLD.no_article IS NOT NULL AND OLD.qt_mvt <> 0 AND OLD.t_sens <> 0 THEN
+        UPDATE article SET stock = stock - OLD.t_sens * OLD.qt_mvt WHERE no_article = OLD.no_article;
+    END IF;
+    IF TG_OP <> 'DELETE' AND NEW.no_article IS NOT NULL AND NEW.qt_mvt <> 0 AND NEW.t_sens <> 0 THEN
+        UPDATE article SET stock = stock + NEW.t_sens * NEW.qt_mvt WHERE no_article = NEW.no_article;
+    END IF;
+    RETURN NULL;
+END
+$$ LANGUAGE plpgsql;
+DROP TRIGGER IF EXISTS mvtdet_stock ON mvtdet;
+CREATE TRIGGER mvtdet_stock AFTER INSERT OR DELETE OR UPDATE OF qt_mvt, no_article, t_sens ON mvtdet
+    FOR EACH ROW EXECUTE FUNCTION ralrifen_mvtdet_stock();
+-- Le type ou le sens d'un document change : ses détails reprennent les nouveaux.
+CREATE OR REPLACE FUNCTION ralrifen_mvtmagasin_t() RETURNS trigger AS $$
+BEGIN
+    UPDATE mvtdet AS d SET t_typeent = NEW.typeent, t_sens = NEW.sens
+    FROM mvtlig AS l WHERE l.no_mvtlig = d.no_mvtlig AND l.no_mvtmagasin = NEW.no_mvtmagasin;
+    RETURN NULL;
+END
+$$ LANGUAGE plpgsql;
+DROP TRIGGER IF EXISTS mvtmagasin_t ON mvtmagasin;
+CREATE TRIGGER mvtmagasin_t AFTER UPDATE OF typeent, sens ON mvtmagasin FOR EACH ROW EXECUTE FUNCTION ralrifen_mvtmagasin_t();
+-- La date de valeur d'origine d'un document (avant ses reports).
+CREATE OR REPLACE FUNCTION ralrifen_mvtmagasin_dateoriginale() RETURNS trigger AS $$
+BEGIN
+    IF TG_OP = 'INSERT' OR OLD.t_dateoriginale IS NULL THEN NEW.t_dateoriginale := NEW.datevaleur; END IF;
+    RETURN NEW;
+END
+$$ LANGUAGE plpgsql;
+DROP TRIGGER IF EXISTS mvtmagasin_dateoriginale ON mvtmagasin;
+CREATE TRIGGER mvtmagasin_dateoriginale BEFORE INSERT OR UPDATE OF datevaleur ON mvtmagasin
+    FOR EACH ROW EXECUTE FUNCTION ralrifen_mvtmagasin_dateoriginale();
+DROP TRIGGER IF EXISTS mvtent_lastmodif ON mvtent;
+CREATE TRIGGER mvtent_lastmodif BEFORE UPDATE ON mvtent FOR EACH ROW EXECUTE FUNCTION ralrifen_t_lastmodif();
+
+CREATE TABLE IF NOT EXISTS mvtcde (
+    no_mvtcde BIGINT PRIMARY KEY,
+    no_mvtent BIGINT NOT NULL,
+    no_entcde BIGINT NOT NULL,
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS mvtrec (
+    no_mvtrec BIGINT PRIMARY KEY,
+    no_mvtent BIGINT NOT NULL,
+    no_entmvt BIGINT NOT NULL,
+    no_magasin BIGINT,
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS mvtmagasinlien (
+    no_mvtmagasinref BIGINT NOT NULL,
+    no_mvtmagasinvers BIGINT NOT NULL,
+    tag VARCHAR(255) NOT NULL DEFAULT '',
+    CONSTRAINT mvtmagasinlien_cle UNIQUE (no_mvtmagasinref, no_mvtmagasinvers)
+);
+CREATE TABLE IF NOT EXISTS mvtdetdate (
+    no_mvtdetdate BIGINT PRIMARY KEY,
+    no_mvtdet BIGINT NOT NULL,
+    qt_mvt INTEGER NOT NULL DEFAULT 0,
+    qt_mvtcde INTEGER NOT NULL DEFAULT 0,
+    datevaleur DATE
+);
+
+-- Saisies par codes barres (transferts, réceptions, prix, mouvements).
+CREATE TABLE IF NOT EXISTS enttrabar (
+    no_enttrabar BIGINT PRIMARY KEY,
+    libelle VARCHAR(255) NOT NULL DEFAULT '',
+    no_collection BIGINT,
+    soustype INTEGER NOT NULL DEFAULT 0,
+    date DATE,
+    coef_pa NUMERIC(14,6) NOT NULL DEFAULT 1,
+    maj INTEGER NOT NULL DEFAULT 0,
+    t_lastmodif TIMESTAMP NOT NULL DEFAULT now(),
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS tracode (
+    no_tracode BIGINT PRIMARY KEY,
+    no_enttrabar BIGINT NOT NULL,
+    code VARCHAR(100) NOT NULL DEFAULT '',
+    qte_d INTEGER NOT NULL DEFAULT 0,
+    qte_m INTEGER NOT NULL DEFAULT 0,
+    no_magasin BIGINT,
+    no_magasinlien BIGINT,
+    maj INTEGER NOT NULL DEFAULT 0,
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS tralienbar (
+    no_enttrabar BIGINT NOT NULL,
+    no_mvtmagasin BIGINT NOT NULL
+);
+CREATE TABLE IF NOT EXISTS entmvtbar (
+    no_entmvtbar BIGINT PRIMARY KEY,
+    libelle VARCHAR(255) NOT NULL DEFAULT '',
+    no_magasin BIGINT,
+    date DATE,
+    maj INTEGER NOT NULL DEFAULT 0,
+    t_lastmodif TIMESTAMP NOT NULL DEFAULT now(),
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS entprixbar (LIKE entmvtbar INCLUDING DEFAULTS);
+CREATE TABLE IF NOT EXISTS entrecbar (LIKE entmvtbar INCLUDING DEFAULTS);
+DO $$ BEGIN
+    ALTER TABLE entprixbar RENAME COLUMN no_entmvtbar TO no_entprixbar;
+EXCEPTION WHEN undefined_column THEN NULL; END $$;
+DO $$ BEGIN
+    ALTER TABLE entrecbar RENAME COLUMN no_entmvtbar TO no_entrecbar;
+EXCEPTION WHEN undefined_column THEN NULL; END $$;
+CREATE TABLE IF NOT EXISTS entech (
+    no_entech BIGINT PRIMARY KEY,
+    libelle VARCHAR(255) NOT NULL DEFAULT '',
+    no_magasin BIGINT,
+    date DATE,
+    maj INTEGER NOT NULL DEFAULT 0,
+    t_lastmodif TIMESTAMP NOT NULL DEFAULT now(),
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+
+-- Réceptions fournisseurs et ajustements (entmvt / ligmvt / detmvt), commandes fournisseurs (entcde / ligcde / detcde).
+CREATE TABLE IF NOT EXISTS entmvt (
+    no_entmvt BIGINT PRIMARY KEY,
+    no_magasin BIGINT NOT NULL,
+    no_fournisseur BIGINT,
+    no_collection BIGINT,
+    libelle VARCHAR(255) NOT NULL DEFAULT '',
+    date_ent DATE,
+    flag_type INTEGER NOT NULL DEFAULT 0,
+    maj INTEGER NOT NULL DEFAULT 0,
+    code_ent BIGINT,
+    entmulti BIGINT,
+    frais NUMERIC(14,4) NOT NULL DEFAULT 0,
+    multi BOOLEAN NOT NULL DEFAULT FALSE,
+    parite NUMERIC(18,8) NOT NULL DEFAULT 1,
+    coef_pa NUMERIC(14,6) NOT NULL DEFAULT 1,
+    flag INTEGER NOT NULL DEFAULT 0,
+    flag2 INTEGER NOT NULL DEFAULT 0,
+    annulation BOOLEAN NOT NULL DEFAULT FALSE,
+    compta BOOLEAN NOT NULL DEFAULT FALSE,
+    action BOOLEAN NOT NULL DEFAULT FALSE,
+    tag VARCHAR(255) NOT NULL DEFAULT '',
+    qt_liv INTEGER NOT NULL DEFAULT 0,
+    pa NUMERIC(14,4) NOT NULL DEFAULT 0,
+    pv NUMERIC(14,4) NOT NULL DEFAULT 0,
+    pvht NUMERIC(14,4) NOT NULL DEFAULT 0,
+    t_lastmodif TIMESTAMP NOT NULL DEFAULT now(),
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS ligmvt (
+    no_ligmvt BIGINT PRIMARY KEY,
+    no_entmvt BIGINT NOT NULL,
+    no_critmod BIGINT NOT NULL,
+    no_ligcde BIGINT,
+    code_ligne BIGINT,
+    ligmulti BIGINT,
+    flag INTEGER NOT NULL DEFAULT 0,
+    pm BOOLEAN NOT NULL DEFAULT FALSE,
+    qt_liv INTEGER NOT NULL DEFAULT 0,
+    pa NUMERIC(14,4) NOT NULL DEFAULT 0,
+    pv NUMERIC(14,4) NOT NULL DEFAULT 0,
+    pvht NUMERIC(14,4) NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS detmvt (
+    no_detmvt BIGINT PRIMARY KEY,
+    no_ligmvt BIGINT NOT NULL,
+    no_article BIGINT,
+    no_detcde BIGINT,
+    no_libtaille BIGINT,
+    qt_liv INTEGER NOT NULL DEFAULT 0,
+    pa_hc NUMERIC(14,4) NOT NULL DEFAULT 0,
+    pa NUMERIC(14,4) NOT NULL DEFAULT 0,
+    pv NUMERIC(14,4) NOT NULL DEFAULT 0,
+    taxe1 NUMERIC(10,6) NOT NULL DEFAULT 1,
+    taxe2 NUMERIC(10,6) NOT NULL DEFAULT 1,
+    flag_type INTEGER NOT NULL DEFAULT 0,
+    qt_lcde INTEGER NOT NULL DEFAULT 0,
+    pa_hc2 NUMERIC(14,4) NOT NULL DEFAULT 0,
+    pa2 NUMERIC(14,4) NOT NULL DEFAULT 0,
+    qtegratuite INTEGER NOT NULL DEFAULT 0,
+    metriqueqte NUMERIC(14,4) NOT NULL DEFAULT 1,
+    metriquepv NUMERIC(14,4) NOT NULL DEFAULT 1
+);
+-- Totaux d'une réception (ligmvt, entmvt : qt_liv, pa, pv, pvht) et type de l'entête recopié dans ses détails (flag_type).
+CREATE OR REPLACE FUNCTION ralrifen_entmvt_totaux(ent BIGINT) RETURNS void AS $$
+    UPDATE ligmvt AS l SET qt_liv = s.q, pa = s.pa, pv = s.pv, pvht = s.pvht
+    FROM (SELECT d.no_ligmvt, COALESCE(SUM(d.qt_liv), 0) AS q, COALESCE(SUM(d.qt_liv * d.pa), 0) AS pa,
+                 COALESCE(SUM(d.qt_liv * d.pv), 0) AS pv, COALESCE(SUM(d.qt_liv * sdiv(d.pv, d.taxe1)), 0) AS pvht
+          FROM detmvt AS d JOIN ligmvt AS l2 ON l2.no_ligmvt = d.no_ligmvt WHERE l2.no_entmvt = ent GROUP BY d.no_ligmvt) AS s
+    WHERE l.no_ligmvt = s.no_ligmvt;
+    UPDATE entmvt AS e SET qt_liv = s.q, pa = s.pa, pv = s.pv, pvht = s.pvht
+    FROM (SELECT COALESCE(SUM(qt_liv), 0) AS q, COALESCE(SUM(pa), 0) AS pa, COALESCE(SUM(pv), 0) AS pv, COALESCE(SUM(pvht), 0) AS pvht
+          FROM ligmvt WHERE no_entmvt = ent) AS s
+    WHERE e.no_entmvt = ent;
+$$ LANGUAGE sql;
+CREATE OR REPLACE FUNCTION ralrifen_detmvt_t() RETURNS trigger AS $$
+BEGIN
+    IF TG_WHEN = 'BEFORE' THEN
+        NEW.flag_type := COALESCE((SELECT e.flag_type FROM ligmvt AS l JOIN entmvt AS e ON e.no_entmvt = l.no_entmvt WHERE l.no_ligmvt = NEW.no_ligmvt), 0);
+        RETURN NEW;
+    END IF;
+    IF TG_OP <> 'INSERT' THEN PERFORM ralrifen_entmvt_totaux(l.no_entmvt) FROM ligmvt AS l WHERE l.no_ligmvt = OLD.no_ligmvt; END IF;
+    IF TG_OP <> 'DELETE' THEN PERFORM ralrifen_entmvt_totaux(l.no_entmvt) FROM ligmvt AS l WHERE l.no_ligmvt = NEW.no_ligmvt; END IF;
+    RETURN NULL;
+END
+$$ LANGUAGE plpgsql;
+DROP TRIGGER IF EXISTS detmvt_flag_type ON detmvt;
+CREATE TRIGGER detmvt_flag_type BEFORE INSERT OR UPDATE OF no_ligmvt ON detmvt FOR EACH ROW EXECUTE FUNCTION ralrifen_detmvt_t();
+DROP TRIGGER IF EXISTS detmvt_totaux ON detmvt;
+CREATE TRIGGER detmvt_totaux AFTER INSERT OR DELETE OR UPDATE OF no_ligmvt, qt_liv, pa, pv, taxe1 ON detmvt
+    FOR EACH ROW EXECUTE FUNCTION ralrifen_detmvt_t();
+CREATE OR REPLACE FUNCTION ralrifen_entmvt_flag_type() RETURNS trigger AS $$
+BEGIN
+    UPDATE detmvt AS d SET flag_type = NEW.flag_type FROM ligmvt AS l WHERE l.no_ligmvt = d.no_ligmvt AND l.no_entmvt = NEW.no_entmvt;
+    RETURN NULL;
+END
+$$ LANGUAGE plpgsql;
+DROP TRIGGER IF EXISTS entmvt_flag_type ON entmvt;
+CREATE TRIGGER entmvt_flag_type AFTER UPDATE OF flag_type ON entmvt FOR EACH ROW EXECUTE FUNCTION ralrifen_entmvt_flag_type();
+
+CREATE TABLE IF NOT EXISTS entcde (
+    no_entcde BIGINT PRIMARY KEY,
+    no_fournisseur BIGINT,
+    no_magasin BIGINT NOT NULL,
+    no_collection BIGINT,
+    date_ent DATE,
+    libelle VARCHAR(255) NOT NULL DEFAULT '',
+    coef_pa NUMERIC(14,6) NOT NULL DEFAULT 1,
+    maj INTEGER NOT NULL DEFAULT 0,
+    flag_type INTEGER NOT NULL DEFAULT 0,
+    code_ent BIGINT,
+    entmulti BIGINT,
+    t_lastmodif TIMESTAMP NOT NULL DEFAULT now(),
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS ligcde (
+    no_ligcde BIGINT PRIMARY KEY,
+    no_entcde BIGINT NOT NULL,
+    no_critmod BIGINT NOT NULL,
+    date_liv DATE,
+    code_ligne BIGINT,
+    ligmulti BIGINT,
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS detcde (
+    no_detcde BIGINT PRIMARY KEY,
+    no_ligcde BIGINT NOT NULL,
+    no_article BIGINT,
+    qt_cde INTEGER NOT NULL DEFAULT 0,
+    qt_liv INTEGER NOT NULL DEFAULT 0,
+    qt_ann INTEGER NOT NULL DEFAULT 0,
+    pa NUMERIC(14,4) NOT NULL DEFAULT 0,
+    pa_hc NUMERIC(14,4) NOT NULL DEFAULT 0,
+    pv NUMERIC(14,4) NOT NULL DEFAULT 0,
+    taxe1 NUMERIC(10,6) NOT NULL DEFAULT 1,
+    taxe2 NUMERIC(10,6) NOT NULL DEFAULT 1,
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+
+-- ---------------------------------------------------------------------------------------------------------------------
+-- Clients, ventes en caisse, factures
+-- ---------------------------------------------------------------------------------------------------------------------
+CREATE TABLE IF NOT EXISTS adresses (
+    no_adresses BIGINT PRIMARY KEY,
+    raisonsociale VARCHAR(255) NOT NULL DEFAULT '',
+    adresse1 VARCHAR(255) NOT NULL DEFAULT '',
+    adresse2 VARCHAR(255) NOT NULL DEFAULT '',
+    adresse3 VARCHAR(255) NOT NULL DEFAULT '',
+    code_postal VARCHAR(20) NOT NULL DEFAULT '',
+    ville VARCHAR(100) NOT NULL DEFAULT '',
+    no_pays BIGINT,
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS familleclient (
+    no_familleclient BIGINT PRIMARY KEY,
+    no_adresses BIGINT,
+    flag INTEGER NOT NULL DEFAULT 0,
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS membre (
+    no_membre BIGINT PRIMARY KEY,
+    no_familleclient BIGINT,
+    chef BOOLEAN NOT NULL DEFAULT FALSE,
+    civilite VARCHAR(20) NOT NULL DEFAULT '',
+    nom VARCHAR(255) NOT NULL DEFAULT '',
+    prenom VARCHAR(255) NOT NULL DEFAULT '',
+    mail VARCHAR(255) NOT NULL DEFAULT '',
+    tel VARCHAR(30) NOT NULL DEFAULT '',
+    no_magasin BIGINT,
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS carte (
+    no_carte BIGINT PRIMARY KEY,
+    code VARCHAR(100) NOT NULL DEFAULT '',
+    no_membre BIGINT,
+    points INTEGER NOT NULL DEFAULT 0,
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS entvte (
+    no_entvte BIGINT PRIMARY KEY,
+    no_magasin BIGINT NOT NULL,
+    date_vte DATE,
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS ligvte (
+    no_ligvte BIGINT PRIMARY KEY,
+    no_entvte BIGINT NOT NULL,
+    no_carte BIGINT,
+    annulation BOOLEAN NOT NULL DEFAULT FALSE,
+    no_ligvteann BIGINT,
+    flag BIGINT NOT NULL DEFAULT 0,
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS detvte (
+    no_detvte BIGINT PRIMARY KEY,
+    no_ligvte BIGINT NOT NULL,
+    no_article BIGINT,
+    no_critmod BIGINT,
+    qt_vte INTEGER NOT NULL DEFAULT 0,
+    date_vte DATE,
+    maj INTEGER NOT NULL DEFAULT 0,
+    defectueux BOOLEAN NOT NULL DEFAULT FALSE,
+    gdefectueux BOOLEAN NOT NULL DEFAULT FALSE,
+    pvtht NUMERIC(14,4) NOT NULL DEFAULT 0,
+    pvtttc NUMERIC(14,4) NOT NULL DEFAULT 0,
+    taxe1 NUMERIC(10,6) NOT NULL DEFAULT 0,
+    code_tva INTEGER NOT NULL DEFAULT 0,
+    tva NUMERIC(14,4) NOT NULL DEFAULT 0,
+    remise NUMERIC(14,4) NOT NULL DEFAULT 0,
+    remiseht NUMERIC(14,4) NOT NULL DEFAULT 0,
+    remiseartttc NUMERIC(14,4) NOT NULL DEFAULT 0,
+    remiseartht NUMERIC(14,4) NOT NULL DEFAULT 0,
+    ecotaxeht NUMERIC(14,4) NOT NULL DEFAULT 0,
+    ecotaxettc NUMERIC(14,4) NOT NULL DEFAULT 0,
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE INDEX IF NOT EXISTS detvte_article ON detvte (no_article);
+CREATE TABLE IF NOT EXISTS reglement (
+    no_reglement BIGINT PRIMARY KEY,
+    libelle VARCHAR(255) NOT NULL DEFAULT '',
+    flag BIGINT NOT NULL DEFAULT 0,
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS modreg (
+    no_modreg BIGINT PRIMARY KEY,
+    no_ligvte BIGINT NOT NULL,
+    no_reglement BIGINT,
+    montant NUMERIC(14,4) NOT NULL DEFAULT 0,
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS profil (
+    no_profil BIGINT PRIMARY KEY,
+    nom VARCHAR(255) NOT NULL DEFAULT '',
+    mail VARCHAR(255) NOT NULL DEFAULT '',
+    no_rev_user BIGINT,
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+-- Abonnements des profils aux messages du système (ralrifen_Systeme.IMail.MetierMsg.SystemSend) : chaque profil abonné à un type
+-- d'information (TypeInfoSyst : 1 = alertes de stock) reçoit ces messages à l'adresse profil.mail ; il s'en désabonne en supprimant la ligne.
+CREATE TABLE IF NOT EXISTS abonnement_infosyst (
+    no_profil BIGINT NOT NULL,
+    typeinfosyst INTEGER NOT NULL,
+    PRIMARY KEY (no_profil, typeinfosyst)
+);
+-- Groupes de profils : de droits (rights <> '*') ou de diffusion (rights = '*') ; composition : lien profil → groupe.
+CREATE TABLE IF NOT EXISTS groupe_profils (
+    no_groupe_profils BIGINT PRIMARY KEY,
+    groupname VARCHAR(255) NOT NULL DEFAULT '',
+    rights TEXT NOT NULL DEFAULT '',
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS groupe_profils_composition (
+    no_groupe_profils_composition BIGINT PRIMARY KEY,
+    no_profil BIGINT NOT NULL,
+    no_groupe_profils BIGINT NOT NULL,
+    actif BOOLEAN NOT NULL DEFAULT TRUE
+);
+
+CREATE TABLE IF NOT EXISTS facture (
+    no_facture BIGINT PRIMARY KEY,
+    annee INTEGER,
+    codefacture BIGINT,
+    type INTEGER NOT NULL DEFAULT 0,
+    sens INTEGER NOT NULL DEFAULT 1,
+    date DATE,
+    datecreation TIMESTAMP,
+    dateexigibilite DATE,
+    dateimpression TIMESTAMP,
+    heure TIMESTAMP,
+    note TEXT NOT NULL DEFAULT '',
+    ticket INTEGER NOT NULL DEFAULT 0,
+    version BIGINT NOT NULL DEFAULT 0,
+    signature TEXT,
+    montantpartaux TEXT NOT NULL DEFAULT '',
+    n_ligne INTEGER NOT NULL DEFAULT 0,
+    nolien INTEGER NOT NULL DEFAULT 0,
+    pvtht NUMERIC(14,4) NOT NULL DEFAULT 0,
+    pvtttc NUMERIC(14,4) NOT NULL DEFAULT 0,
+    ecotaxeht NUMERIC(14,4) NOT NULL DEFAULT 0,
+    ecotaxettc NUMERIC(14,4) NOT NULL DEFAULT 0,
+    no_membre BIGINT,
+    no_familleclient BIGINT,
+    no_societe BIGINT,
+    no_magasin BIGINT,
+    no_societee BIGINT,
+    no_magasine BIGINT,
+    no_last_facture BIGINT,
+    no_rev_entite BIGINT,
+    no_rev_client BIGINT,
+    no_rev_profil BIGINT,
+    ac_nom VARCHAR(255) NOT NULL DEFAULT '',
+    ac_raisonsociale VARCHAR(255) NOT NULL DEFAULT '',
+    ac_adresse1 VARCHAR(255) NOT NULL DEFAULT '',
+    ac_adresse2 VARCHAR(255) NOT NULL DEFAULT '',
+    ac_adresse3 VARCHAR(255) NOT NULL DEFAULT '',
+    ac_code_poste VARCHAR(20) NOT NULL DEFAULT '',
+    ac_ville VARCHAR(100) NOT NULL DEFAULT '',
+    ac_pays VARCHAR(100) NOT NULL DEFAULT '',
+    action BOOLEAN NOT NULL DEFAULT FALSE,
+    t_annulation BOOLEAN NOT NULL DEFAULT FALSE,
+    t_nolien INTEGER NOT NULL DEFAULT 0,
+    t_no_new_facture BIGINT,
+    t_lastmodif TIMESTAMP NOT NULL DEFAULT now(),
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS tvafacture (
+    no_tvafacture BIGINT PRIMARY KEY,
+    no_facture BIGINT NOT NULL,
+    code_ligne INTEGER NOT NULL DEFAULT 0,
+    code_tva INTEGER NOT NULL DEFAULT 0,
+    taxe1 NUMERIC(10,6) NOT NULL DEFAULT 0,
+    tva NUMERIC(14,4) NOT NULL DEFAULT 0,
+    pvtht NUMERIC(14,4) NOT NULL DEFAULT 0,
+    pvtttc NUMERIC(14,4) NOT NULL DEFAULT 0,
+    remisettc NUMERIC(14,4) NOT NULL DEFAULT 0,
+    remiseht NUMERIC(14,4) NOT NULL DEFAULT 0,
+    remiseartttc NUMERIC(14,4) NOT NULL DEFAULT 0,
+    remiseartht NUMERIC(14,4) NOT NULL DEFAULT 0,
+    ecotaxeht NUMERIC(14,4) NOT NULL DEFAULT 0,
+    ecotaxettc NUMERIC(14,4) NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS ligvtefacture (
+    no_ligvtefacture BIGINT PRIMARY KEY,
+    no_facture BIGINT NOT NULL,
+    no_ligvte BIGINT NOT NULL,
+    no_magasin BIGINT
+);
+CREATE TABLE IF NOT EXISTS mvtmagasinfacture (
+    no_mvtmagasinfacture BIGINT PRIMARY KEY,
+    no_facture BIGINT NOT NULL,
+    no_mvtmagasin BIGINT NOT NULL,
+    no_magasin BIGINT
+);
+CREATE TABLE IF NOT EXISTS duplicata (
+    no_duplicata BIGINT PRIMARY KEY,
+    no_facture BIGINT NOT NULL,
+    ticket INTEGER NOT NULL DEFAULT 0,
+    heure TIMESTAMP,
+    type_impression INTEGER NOT NULL DEFAULT 0,
+    no_rev_user BIGINT,
+    signature TEXT
+);
+-- facture.t_nolien : nombre de liens (lignes de vente et documents de stock) ; t_no_new_facture / t_annulation : la facture
+-- qui la remplace (no_last_facture = elle) et si elle est annulée par elle.
+CREATE OR REPLACE FUNCTION ralrifen_facture_nolien(fac BIGINT) RETURNS void AS $$
+    UPDATE facture SET t_nolien = (SELECT count(*) FROM ligvtefacture WHERE no_facture = fac) + (SELECT count(*) FROM mvtmagasinfacture WHERE no_facture = fac)
+    WHERE no_facture = fac
+$$ LANGUAGE sql;
+CREATE OR REPLACE FUNCTION ralrifen_facturelien_t() RETURNS trigger AS $$
+BEGIN
+    IF TG_OP <> 'INSERT' THEN PERFORM ralrifen_facture_nolien(OLD.no_facture); END IF;
+    IF TG_OP <> 'DELETE' THEN PERFORM ralrifen_facture_nolien(NEW.no_facture); END IF;
+    RETURN NULL;
+END
+$$ LANGUAGE plpgsql;
+DROP TRIGGER IF EXISTS ligvtefacture_t ON ligvtefacture;
+CREATE TRIGGER ligvtefacture_t AFTER INSERT OR UPDATE OR DELETE ON ligvtefacture FOR EACH ROW EXECUTE FUNCTION ralrifen_facturelien_t();
+DROP TRIGGER IF EXISTS mvtmagasinfacture_t ON mvtmagasinfacture;
+CREATE TRIGGER mvtmagasinfacture_t AFTER INSERT OR UPDATE OR DELETE ON mvtmagasinfacture FOR EACH ROW EXECUTE FUNCTION ralrifen_facturelien_t();
+CREATE OR REPLACE FUNCTION ralrifen_facture_t() RETURNS trigger AS $$
+BEGIN
+    IF TG_OP <> 'INSERT' AND OLD.no_last_facture IS NOT NULL AND OLD.no_last_facture IS DISTINCT FROM NEW.no_last_facture THEN
+        UPDATE facture SET t_no_new_facture = NULL, t_annulation = FALSE WHERE no_facture = OLD.no_last_facture;
+    END IF;
+    IF NEW.no_last_facture IS NOT NULL AND NEW.quarantaine = 0 THEN
+        UPDATE facture SET t_no_new_facture = NEW.no_facture, t_annulation = TRUE WHERE no_facture = NEW.no_last_facture;
+    END IF;
+    RETURN NULL;
+END
+$$ LANGUAGE plpgsql;
+DROP TRIGGER IF EXISTS facture_t ON facture;
+CREATE TRIGGER facture_t AFTER INSERT OR UPDATE OF no_last_facture, quarantaine ON facture FOR EACH ROW EXECUTE FUNCTION ralrifen_facture_t();
+
+-- ---------------------------------------------------------------------------------------------------------------------
+-- Soldes (démarques), inventaires, alertes de stock, top des ventes, définitions d'analyses, mailings
+-- ---------------------------------------------------------------------------------------------------------------------
+CREATE TABLE IF NOT EXISTS soldeentete (
+    no_soldeentete BIGINT PRIMARY KEY,
+    libelle VARCHAR(255) NOT NULL DEFAULT '',
+    code VARCHAR(100) NOT NULL DEFAULT '',
+    ndemarque INTEGER NOT NULL DEFAULT 1,
+    periode1 INTEGER NOT NULL DEFAULT 0,
+    periode2 INTEGER NOT NULL DEFAULT 0,
+    periode3 INTEGER NOT NULL DEFAULT 0,
+    periode4 INTEGER NOT NULL DEFAULT 0,
+    periode5 INTEGER NOT NULL DEFAULT 0,
+    periode6 INTEGER NOT NULL DEFAULT 0,
+    promotion BOOLEAN NOT NULL DEFAULT FALSE,
+    magasin BOOLEAN NOT NULL DEFAULT TRUE,
+    internet BOOLEAN NOT NULL DEFAULT TRUE,
+    alldate BOOLEAN NOT NULL DEFAULT TRUE,
+    date_debut DATE,
+    date_fin DATE,
+    typearrondi TEXT,
+    t_lastmodif TIMESTAMP NOT NULL DEFAULT now(),
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS soldemagasin (
+    no_soldemagasin BIGINT PRIMARY KEY,
+    no_soldeentete BIGINT NOT NULL,
+    no_magasin BIGINT NOT NULL,
+    date1 DATE,
+    date2 DATE,
+    date3 DATE,
+    date4 DATE,
+    date5 DATE,
+    date6 DATE,
+    date_fin DATE,
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS soldeprix (
+    no_soldeprix BIGINT PRIMARY KEY,
+    no_soldemagasin BIGINT NOT NULL,
+    no_article BIGINT NOT NULL,
+    p1 NUMERIC(10,4) NOT NULL DEFAULT 0,
+    p2 NUMERIC(10,4) NOT NULL DEFAULT 0,
+    p3 NUMERIC(10,4) NOT NULL DEFAULT 0,
+    p4 NUMERIC(10,4) NOT NULL DEFAULT 0,
+    p5 NUMERIC(10,4) NOT NULL DEFAULT 0,
+    p6 NUMERIC(10,4) NOT NULL DEFAULT 0,
+    pvs1 NUMERIC(14,4) NOT NULL DEFAULT 0,
+    pvs2 NUMERIC(14,4) NOT NULL DEFAULT 0,
+    pvs3 NUMERIC(14,4) NOT NULL DEFAULT 0,
+    pvs4 NUMERIC(14,4) NOT NULL DEFAULT 0,
+    pvs5 NUMERIC(14,4) NOT NULL DEFAULT 0,
+    pvs6 NUMERIC(14,4) NOT NULL DEFAULT 0,
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+
+CREATE TABLE IF NOT EXISTS invent (
+    no_invent BIGINT PRIMARY KEY,
+    libelle VARCHAR(255) NOT NULL DEFAULT '',
+    date DATE,
+    filtre TEXT NOT NULL DEFAULT '',
+    state INTEGER NOT NULL DEFAULT 0,
+    no_monnaies BIGINT,
+    no_entmvt BIGINT,
+    newformat BOOLEAN NOT NULL DEFAULT TRUE,
+    percentprepa INTEGER NOT NULL DEFAULT 0,
+    date_derniere_prepa TIMESTAMP,
+    priv BOOLEAN NOT NULL DEFAULT FALSE,
+    t_lastmodif TIMESTAMP NOT NULL DEFAULT now(),
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS invmagasin (
+    no_invmagasin BIGINT PRIMARY KEY,
+    no_invent BIGINT NOT NULL,
+    no_magasin BIGINT NOT NULL,
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS invnewarticle (
+    no_article BIGINT NOT NULL,
+    no_invmagasin BIGINT NOT NULL,
+    qsr INTEGER NOT NULL DEFAULT 0,
+    qsb INTEGER NOT NULL DEFAULT 0,
+    qsi INTEGER NOT NULL DEFAULT 0,
+    pamp NUMERIC(14,4) NOT NULL DEFAULT 0,
+    qtransit INTEGER NOT NULL DEFAULT 0,
+    decote NUMERIC(10,4) NOT NULL DEFAULT 0,
+    CONSTRAINT invnewarticle_cle UNIQUE (no_invmagasin, no_article)
+);
+CREATE TABLE IF NOT EXISTS invnewcritmod (
+    no_critmod BIGINT NOT NULL,
+    no_invent BIGINT NOT NULL,
+    CONSTRAINT invnewcritmod_cle UNIQUE (no_invent, no_critmod)
+);
+CREATE TABLE IF NOT EXISTS invarticle (
+    no_invarticle BIGINT PRIMARY KEY,
+    no_invent BIGINT NOT NULL,
+    no_article BIGINT NOT NULL,
+    qsr INTEGER NOT NULL DEFAULT 0,
+    qsb INTEGER NOT NULL DEFAULT 0,
+    qsi INTEGER NOT NULL DEFAULT 0,
+    pamp NUMERIC(14,4) NOT NULL DEFAULT 0,
+    decote NUMERIC(10,4) NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS invcritmod (
+    no_invcritmod BIGINT PRIMARY KEY,
+    no_invent BIGINT NOT NULL,
+    no_critmod BIGINT NOT NULL
+);
+CREATE TABLE IF NOT EXISTS entinvbar (
+    no_entinvbar BIGINT PRIMARY KEY,
+    libelle VARCHAR(255) NOT NULL DEFAULT '',
+    no_magasin BIGINT,
+    no_invent BIGINT,
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS invcode (
+    no_invcode BIGINT PRIMARY KEY,
+    no_entinvbar BIGINT NOT NULL,
+    code VARCHAR(100) NOT NULL DEFAULT '',
+    qte_d INTEGER NOT NULL DEFAULT 0,
+    qte_m INTEGER NOT NULL DEFAULT 0,
+    maj INTEGER NOT NULL DEFAULT 0,
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+
+-- Historiques des mouvements par article (MetierInventaire : stock théorique à une date) : qte en unités, paqte la
+-- valeur d'achat, datevaleur la date où le mouvement a pris effet, no_magasin le magasin de l'article. Documents et ventes validés (maj = 2) seulement.
+CREATE OR REPLACE VIEW _view_histo_vte AS
+    SELECT d.no_article, d.qt_vte AS qte, d.qt_vte * COALESCE(a.pamp, 0) AS paqte, d.date_vte AS datevaleur, a.no_magasin
+    FROM detvte AS d JOIN article AS a ON a.no_article = d.no_article
+    WHERE d.maj = 2 AND d.quarantaine = 0;
+CREATE OR REPLACE VIEW _view_histo_vtegros AS
+    SELECT d.no_article, d.qt_mvt AS qte, d.qt_mvt * d.paht AS paqte, mm.datevaleur, mm.no_magasin
+    FROM mvtdet AS d JOIN mvtlig AS l ON l.no_mvtlig = d.no_mvtlig JOIN mvtmagasin AS mm ON mm.no_mvtmagasin = l.no_mvtmagasin
+    WHERE mm.typeent = 192 AND mm.maj = 2 AND mm.quarantaine = 0 AND d.quarantaine = 0;
+CREATE OR REPLACE VIEW _view_histo_traemission AS
+    SELECT d.no_article, d.qt_mvt AS qte, d.qt_mvt * d.paht AS paqte, mm.datevaleur, mm.no_magasin
+    FROM mvtdet AS d JOIN mvtlig AS l ON l.no_mvtlig = d.no_mvtlig JOIN mvtmagasin AS mm ON mm.no_mvtmagasin = l.no_mvtmagasin
+    WHERE mm.typeent = 64 AND mm.maj = 2 AND mm.quarantaine = 0 AND d.quarantaine = 0;
+CREATE OR REPLACE VIEW _view_histo_trareception AS
+    SELECT d.no_article, d.qt_mvt AS qte, d.qt_mvt * d.paht AS paqte, mm.datevaleur, mm.no_magasin
+    FROM mvtdet AS d JOIN mvtlig AS l ON l.no_mvtlig = d.no_mvtlig JOIN mvtmagasin AS mm ON mm.no_mvtmagasin = l.no_mvtmagasin
+    WHERE mm.typeent = 128 AND mm.maj = 2 AND mm.quarantaine = 0 AND d.quarantaine = 0;
+-- Transit (compteur qtraem de l'article émetteur) : émis après la date (entré en transit) et reçu après la date (sorti du
+-- transit, compté sur l'article émetteur de la même déclinaison et taille).
+CREATE OR REPLACE VIEW _view_histo_traemissiontheorique AS
+    SELECT d.no_article, d.qt_mvt AS qte, d.qt_mvt * d.paht AS paqte, mm.datevaleur, mm.no_magasin
+    FROM mvtdet AS d JOIN mvtlig AS l ON l.no_mvtlig = d.no_mvtlig JOIN mvtmagasin AS mm ON mm.no_mvtmagasin = l.no_mvtmagasin
+    WHERE mm.typeent = 64 AND mm.maj = 2 AND mm.quarantaine = 0 AND d.quarantaine = 0;
+CREATE OR REPLACE VIEW _view_histo_receptransit AS
+    SELECT ae.no_article, d.qt_mvt AS qte, d.qt_mvt * d.paht AS paqte, mm.datevaleur, ae.no_magasin
+    FROM mvtdet AS d JOIN mvtlig AS l ON l.no_mvtlig = d.no_mvtlig JOIN mvtmagasin AS mm ON mm.no_mvtmagasin = l.no_mvtmagasin
+    JOIN article AS ar ON ar.no_article = d.no_article
+    JOIN article AS ae ON ae.no_critmod = ar.no_critmod AND ae.no_libtaille = ar.no_libtaille AND ae.no_magasin = mm.no_magasinlien
+    WHERE mm.typeent = 128 AND mm.maj = 2 AND mm.quarantaine = 0 AND d.quarantaine = 0;
+CREATE OR REPLACE VIEW _view_histo_mvt AS
+    SELECT d.no_article, d.qt_liv AS qte, d.qt_liv * d.pa AS paqte, e.date_ent AS datevaleur, e.no_magasin
+    FROM detmvt AS d JOIN ligmvt AS l ON l.no_ligmvt = d.no_ligmvt JOIN entmvt AS e ON e.no_entmvt = l.no_entmvt
+    WHERE e.quarantaine = 0 AND NOT e.annulation;
+
+-- Alertes de stock (ScanStockIdealAlerts) : règles (valeur = ParamsAlerte en XML, filtre = filtre d'articles en XML)
+-- et articles en alerte.
+CREATE TABLE IF NOT EXISTS alerte (
+    no_alerte BIGINT PRIMARY KEY,
+    libelle VARCHAR(255) NOT NULL DEFAULT '',
+    date DATE NOT NULL DEFAULT current_date,
+    filtre TEXT NOT NULL DEFAULT '',
+    nb_jours INTEGER NOT NULL DEFAULT 0,
+    type_alerte INTEGER NOT NULL DEFAULT 0,
+    valeur TEXT NOT NULL DEFAULT '',
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS alerte_article (
+    no_alerte_article BIGINT PRIMARY KEY,
+    no_alerte BIGINT NOT NULL,
+    no_article BIGINT NOT NULL,
+    enalerte BOOLEAN NOT NULL DEFAULT FALSE,
+    date_debut TIMESTAMP
+);
+
+-- Top des ventes : un seul entête (l'enregistrement supprime tous les entêtes), ses lignes partent avec lui.
+CREATE TABLE IF NOT EXISTS topventeent (
+    no_topventeent BIGINT PRIMARY KEY,
+    date DATE,
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS topvente (
+    no_topvente BIGINT PRIMARY KEY,
+    no_topventeent BIGINT NOT NULL REFERENCES topventeent(no_topventeent) ON DELETE CASCADE,
+    description VARCHAR(255) NOT NULL DEFAULT '',
+    info1 VARCHAR(255) NOT NULL DEFAULT '',
+    info2 VARCHAR(255) NOT NULL DEFAULT '',
+    position INTEGER NOT NULL DEFAULT 0,
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+
+CREATE TABLE IF NOT EXISTS definitions (
+    no_definitions BIGINT PRIMARY KEY,
+    uid VARCHAR(100) NOT NULL DEFAULT '',
+    libelle VARCHAR(255) NOT NULL DEFAULT '',
+    path VARCHAR(500) NOT NULL DEFAULT '',
+    revision INTEGER NOT NULL DEFAULT 0,
+    category INTEGER NOT NULL DEFAULT 0,
+    selector VARCHAR(255) NOT NULL DEFAULT '',
+    md5 VARCHAR(32) NOT NULL DEFAULT '',
+    def TEXT NOT NULL DEFAULT '',
+    no_profil TEXT,
+    protected BOOLEAN NOT NULL DEFAULT FALSE,
+    enabled BOOLEAN NOT NULL DEFAULT TRUE,
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS mini_report_profil (
+    no_mini_report_profil BIGINT PRIMARY KEY,
+    no_definitions BIGINT NOT NULL,
+    no_profil BIGINT NOT NULL,
+    location VARCHAR(100) NOT NULL DEFAULT ''
+);
+
+-- Mailings (MetierMailing) : l'envoi, ses destinataires et les bons qu'il a générés.
+CREATE TABLE IF NOT EXISTS mailing (
+    no_mailing BIGINT PRIMARY KEY,
+    libelle VARCHAR(255) NOT NULL DEFAULT '',
+    date TIMESTAMP NOT NULL DEFAULT now(),
+    type INTEGER NOT NULL DEFAULT 0,
+    params TEXT NOT NULL DEFAULT '',
+    message TEXT NOT NULL DEFAULT '',
+    t_lastmodif TIMESTAMP NOT NULL DEFAULT now(),
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS mailingmembre (
+    no_mailingmembre BIGINT PRIMARY KEY,
+    no_mailing BIGINT NOT NULL,
+    no_membre BIGINT NOT NULL,
+    envoye BOOLEAN NOT NULL DEFAULT FALSE,
+    no_bon BIGINT
+);
+
+-- Système : opérations différées, journaux applicatifs, correspondance des numéros fusionnés, chaînes de signatures NF525.
+CREATE TABLE IF NOT EXISTS operations (
+    no_operations BIGINT PRIMARY KEY,
+    flag INTEGER NOT NULL DEFAULT 0,
+    date TIMESTAMP NOT NULL DEFAULT now(),
+    instructions TEXT NOT NULL DEFAULT ''
+);
+CREATE TABLE IF NOT EXISTS logapplicatif (
+    no_logapplicatif BIGINT PRIMARY KEY,
+    date TIMESTAMP NOT NULL DEFAULT now(),
+    type INTEGER NOT NULL DEFAULT 0,
+    libelle VARCHAR(255) NOT NULL DEFAULT '',
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS detlog (
+    no_detlog BIGINT PRIMARY KEY,
+    no_logapplicatif BIGINT NOT NULL,
+    date TIMESTAMP NOT NULL DEFAULT now(),
+    type INTEGER NOT NULL DEFAULT 0,
+    message TEXT NOT NULL DEFAULT ''
+);
+-- Correspondance des numéros internes fusionnés (RepGestionBase.Replication.InstMappage, MetierModele.Fusion) :
+-- l'ancien numéro vno_interne de la table nomtable est remplacé par rno_interne.
+CREATE TABLE IF NOT EXISTS mappage (
+    nomtable VARCHAR(64) NOT NULL,
+    vno_interne BIGINT NOT NULL,
+    rno_interne BIGINT NOT NULL,
+    date TIMESTAMP NOT NULL DEFAULT now(),
+    PRIMARY KEY (nomtable, vno_interne)
+);
+-- NF525 (RepGestionBase.Replication.InsSignerVente) : la dernière signature de chaque chaîne ("facture:<NUR>", "duplicata:<NUR>"),
+-- verrouillée (FOR UPDATE) pendant la signature d'un document, et le nombre de documents signés dans la chaîne.
+CREATE TABLE IF NOT EXISTS nf525_chaine (
+    chaine VARCHAR(64) PRIMARY KEY,
+    derniere_signature TEXT NOT NULL DEFAULT '',
+    nombre BIGINT NOT NULL DEFAULT 0
+);
+-- NF525 : les clés publiques (RSA, XML) qui vérifient les signatures des documents signés sur le nœud nur.
+CREATE TABLE IF NOT EXISTS nf525_cle (
+    empreinte VARCHAR(64) PRIMARY KEY,
+    nur INTEGER NOT NULL,
+    cle_publique TEXT NOT NULL,
+    date_creation TIMESTAMP NOT NULL DEFAULT now()
+);
+
+-- Tables d'autres modules que la fusion de modèles (MetierModele.Fusion) repointe : leurs colonnes de liens seulement.
+CREATE TABLE IF NOT EXISTS detplan (no_detplan BIGINT PRIMARY KEY, no_niveau1 BIGINT, no_niveau2 BIGINT, no_niveau3 BIGINT, no_niveau4 BIGINT,
+    no_categorie1 BIGINT, no_categorie2 BIGINT, no_categorie3 BIGINT, no_categorie4 BIGINT);
+CREATE TABLE IF NOT EXISTS historique (no_historique BIGINT PRIMARY KEY, no_modele BIGINT, no_categorie1 BIGINT, no_categorie2 BIGINT,
+    no_categorie3 BIGINT, no_categorie4 BIGINT);
+CREATE TABLE IF NOT EXISTS lot (no_lot BIGINT PRIMARY KEY, no_critmod BIGINT, quarantaine INTEGER NOT NULL DEFAULT 0);
+CREATE TABLE IF NOT EXISTS lotcomposant (no_lotcomposant BIGINT PRIMARY KEY, no_lot BIGINT, no_critmod BIGINT, no_libtaille BIGINT);
+CREATE TABLE IF NOT EXISTS lotprix (no_lotprix BIGINT PRIMARY KEY, no_article BIGINT);
+CREATE TABLE IF NOT EXISTS location (no_location BIGINT PRIMARY KEY, no_critmod BIGINT);
+CREATE TABLE IF NOT EXISTS modcrit (no_modcrit BIGINT PRIMARY KEY, no_modele BIGINT, no_critmod BIGINT);
+CREATE TABLE IF NOT EXISTS cp_param (no_cp_param BIGINT PRIMARY KEY, no_critmod BIGINT);
+CREATE TABLE IF NOT EXISTS re_critmod (no_re_critmod BIGINT PRIMARY KEY, no_critmod BIGINT);
+CREATE TABLE IF NOT EXISTS ts_params (no_ts_params BIGINT PRIMARY KEY, no_critmod BIGINT);
+CREATE TABLE IF NOT EXISTS si_critmod (no_si_critmod BIGINT PRIMARY KEY, no_critmod BIGINT);
+CREATE TABLE IF NOT EXISTS si_modele (no_si_modele BIGINT PRIMARY KEY, no_modele BIGINT);
+CREATE TABLE IF NOT EXISTS si_userrating (no_si_userrating BIGINT PRIMARY KEY, no_modele BIGINT);
+CREATE TABLE IF NOT EXISTS si_ligcdecli (no_si_ligcdecli BIGINT PRIMARY KEY, no_critmod BIGINT);
+CREATE TABLE IF NOT EXISTS si_detcdecli (no_si_detcdecli BIGINT PRIMARY KEY, no_article BIGINT);
+CREATE TABLE IF NOT EXISTS dettar (no_dettar BIGINT PRIMARY KEY, no_article BIGINT);
+CREATE TABLE IF NOT EXISTS pamonnaies (no_pamonnaies BIGINT PRIMARY KEY, no_article BIGINT, no_monnaies BIGINT, pa NUMERIC(14,4) NOT NULL DEFAULT 0);
+DO $$
+DECLARE t TEXT;
+BEGIN
+    FOREACH t IN ARRAY ARRAY['niveau1', 'niveau2', 'niveau3', 'niveau4', 'categorie1', 'categorie2', 'categorie3', 'categorie4'] LOOP
+        EXECUTE format('CREATE TABLE IF NOT EXISTS si_%1$s (no_si_%1$s BIGINT PRIMARY KEY, no_%1$s BIGINT)', t);
+        EXECUTE format('CREATE TABLE IF NOT EXISTS ref_%1$s (no_ref_%1$s BIGINT PRIMARY KEY, no_%1$s BIGINT)', t);
+    END LOOP;
+END $$;
+
+-- Un document supprimé (purge MetierSuppressionBASE : entête seul, en quarantaine depuis plus d'un mois) emporte ses lignes.
+CREATE OR REPLACE FUNCTION ralrifen_supprime_lignes() RETURNS trigger AS $$
+BEGIN
+    CASE TG_TABLE_NAME
+        WHEN 'entmvt' THEN
+            DELETE FROM detmvt WHERE no_ligmvt IN (SELECT no_ligmvt FROM ligmvt WHERE no_entmvt = OLD.no_entmvt);
+            DELETE FROM ligmvt WHERE no_entmvt = OLD.no_entmvt;
+        WHEN 'entcde' THEN
+            DELETE FROM detcde WHERE no_ligcde IN (SELECT no_ligcde FROM ligcde WHERE no_entcde = OLD.no_entcde);
+            DELETE FROM ligcde WHERE no_entcde = OLD.no_entcde;
+        WHEN 'enttrabar' THEN
+            DELETE FROM tracode WHERE no_enttrabar = OLD.no_enttrabar;
+            DELETE FROM tralienbar WHERE no_enttrabar = OLD.no_enttrabar;
+        WHEN 'facture' THEN
+            DELETE FROM tvafacture WHERE no_facture = OLD.no_facture;
+            DELETE FROM ligvtefacture WHERE no_facture = OLD.no_facture;
+            DELETE FROM mvtmagasinfacture WHERE no_facture = OLD.no_facture;
+            DELETE FROM duplicata WHERE no_facture = OLD.no_facture;
+    END CASE;
+    RETURN NULL;
+END
+$$ LANGUAGE plpgsql;
+DO $$
+DECLARE t TEXT;
+BEGIN
+    FOREACH t IN ARRAY ARRAY['entmvt', 'entcde', 'enttrabar', 'facture'] LOOP
+        EXECUTE format('DROP TRIGGER IF EXISTS %1$s_supprime_lignes ON %1$s', t);
+        EXECUTE format('CREATE TRIGGER %1$s_supprime_lignes AFTER DELETE ON %1$s FOR EACH ROW EXECUTE FUNCTION ralrifen_supprime_lignes()', t);
+    END LOOP;
+END $$;
+
+-- Date de dernière modification des documents que la purge parcourt.
+DO $$
+DECLARE t TEXT;
+BEGIN
+    FOREACH t IN ARRAY ARRAY['entech', 'entmvt', 'entcde', 'facture', 'enttrabar', 'entmvtbar', 'entprixbar', 'entrecbar',
+                             'soldeentete', 'invent', 'mailing'] LOOP
+        EXECUTE format('DROP TRIGGER IF EXISTS %1$s_lastmodif ON %1$s', t);
+        EXECUTE format('CREATE TRIGGER %1$s_lastmodif BEFORE UPDATE ON %1$s FOR EACH ROW EXECUTE FUNCTION ralrifen_t_lastmodif()', t);
+    END LOOP;
+END $$;
+
+-- Les enregistrements « aucun » (16384) vers lesquels pointent les modèles et déclinaisons sans valeur, et la France
+-- (1949696), pays par défaut des magasins et des taxes.
+INSERT INTO niveau1 (no_niveau1) VALUES (16384) ON CONFLICT DO NOTHING;
+INSERT INTO niveau2 (no_niveau2) VALUES (16384) ON CONFLICT DO NOTHING;
+INSERT INTO niveau3 (no_niveau3) VALUES (16384) ON CONFLICT DO NOTHING;
+INSERT INTO niveau4 (no_niveau4) VALUES (16384) ON CONFLICT DO NOTHING;
+INSERT INTO categorie1 (no_categorie1) VALUES (16384) ON CONFLICT DO NOTHING;
+INSERT INTO categorie2 (no_categorie2) VALUES (16384) ON CONFLICT DO NOTHING;
+INSERT INTO categorie3 (no_categorie3) VALUES (16384) ON CONFLICT DO NOTHING;
+INSERT INTO categorie4 (no_categorie4) VALUES (16384) ON CONFLICT DO NOTHING;
+INSERT INTO collection (no_collection) VALUES (16384) ON CONFLICT DO NOTHING;
+INSERT INTO saison (no_saison) VALUES (16384) ON CONFLICT DO NOTHING;
+INSERT INTO marque (no_marque) VALUES (16384) ON CONFLICT DO NOTHING;
+-- Pays, monnaie et société « aucun » : les valeurs par défaut des paramètres PaysDefaut, MonnaieDefaut, SocieteDefaut.
+INSERT INTO pays (no_pays) VALUES (16384) ON CONFLICT DO NOTHING;
+INSERT INTO monnaies (no_monnaies) VALUES (16384) ON CONFLICT DO NOTHING;
+INSERT INTO societe (no_societe) VALUES (16384) ON CONFLICT DO NOTHING;
+INSERT INTO pays (no_pays, pays, codeiso) VALUES (1949696, 'france', 'FR') ON CONFLICT DO NOTHING;

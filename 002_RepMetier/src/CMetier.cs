@@ -1217,6 +1217,36 @@ namespace RepMetier
               ContexteMetier.SendToReplicateur(TBlockInstructions, RepCommon.Constantes.RepPriorities.Reception, RepCommon.Constantes.JobTypes.OrdreManuel);
 
         }
+        /// <summary>
+        /// Supprime les enregistrements que la requête donne : condition null, par leurs numéros (colonne 0) ; sinon avec la
+        /// condition, {0}, {1}… prenant les valeurs des colonnes 0, 1… sous les noms de champs refconditions.
+        /// </summary>
+        protected static void DeleteMasseSQL(ContexteMetier ContexteMetier, string query, string Table, string condition, params string[] refconditions)
+        {
+            if (condition == null)
+            {
+                DeleteMasseSQL(ContexteMetier, query, Table);
+                return;
+            }
+            Instructions ins = new Instructions();
+            ContexteMetier.SQLReader(query, data =>
+            {
+                Field[] Champs = new Field[refconditions.Length];
+                for (int i = 0; i < refconditions.Length; i++)
+                    Champs[i] = new Field(refconditions[i], data.DataReader.GetString(i));
+                var InsTmp = new InstructionDeleteWithCondition(Table, condition, Champs);
+                InsTmp.Erreur = false;
+                ins.Add(InsTmp);
+                if (ins.Count >= 1000)
+                {
+                    ContexteMetier.SendToReplicateur(ins, RepCommon.Constantes.RepPriorities.Reception, RepCommon.Constantes.JobTypes.OrdreManuel);
+                    ins = new Instructions();
+                }
+            });
+            if (ins.Count > 0)
+                ContexteMetier.SendToReplicateur(ins, RepCommon.Constantes.RepPriorities.Reception, RepCommon.Constantes.JobTypes.OrdreManuel);
+        }
+
         protected static bool IsDeleteMasseSQL(ContexteMetier ContexteMetier, string Table, long no)
         {
             int quarantaine = 0;

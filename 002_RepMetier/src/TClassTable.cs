@@ -205,7 +205,7 @@ namespace RepMetier
                     return true;
 
                 if (_A_Supprimer &&
-                    _RefTable.TypeInsWrite == TypeInsWrite.Lien)
+                    _RefTable.EstLien)
                 {
                     return true;
                 }
@@ -252,7 +252,7 @@ namespace RepMetier
             get
             {
                 if (_A_Supprimer &&
-                    _RefTable.TypeInsWrite == TypeInsWrite.Lien)
+                    _RefTable.EstLien)
                 {
                     return true;
                 }
@@ -1100,9 +1100,10 @@ namespace RepMetier
             {
                 try
                 {
-                    if (iChampStruct.TypeChamp.HasFlag(TypeRW.Ecriture))
+                    if (iChampStruct.TypeChamp.HasFlag(TypeRW.Ecriture) || (ForceCreation && iChampStruct.TypeChamp.HasFlag(TypeRW.CREATION)))
                     {
-                        if (_TableDonnee[iChampStruct.Champ].IsModification(ForceCreation) || iChampStruct.UseCleUnique || iChampStruct.ClePrimaire)
+                        if (_TableDonnee[iChampStruct.Champ].IsModification(ForceCreation) || iChampStruct.UseCleUnique || iChampStruct.ClePrimaire
+                            || (ForceAll && _TableDonnee[iChampStruct.Champ].Valeur != null))
                         {
                             Field RetourField = null;
 
@@ -1139,7 +1140,8 @@ namespace RepMetier
                             }
                             else if (iChampStruct.Type == TClassChampStruct.TypeDeChamps.Int)
                             {
-                                RetourField = new NumField(iChampStruct.Champ, _TableDonnee[iChampStruct.Champ].Valeur.ToString());
+                                object Valeur = _TableDonnee[iChampStruct.Champ].Valeur;
+                                RetourField = new NumField(iChampStruct.Champ, Valeur is Enum ? Convert.ToInt64(Valeur).ToString() : Valeur.ToString());
                             }
                             else if (iChampStruct.Type == TClassChampStruct.TypeDeChamps.Decimal)
                             {
@@ -1153,7 +1155,7 @@ namespace RepMetier
                                 }
                                 else
                                 {
-                                    RetourField = new NumField(iChampStruct.Champ, StringSQL.FormatSQLDate((DateTime)_TableDonnee[iChampStruct.Champ].Valeur));
+                                    RetourField = new Field(iChampStruct.Champ, StringSQL.FormatSQLDate((DateTime)_TableDonnee[iChampStruct.Champ].Valeur));
                                 }
                             }
                             else if (iChampStruct.Type == TClassChampStruct.TypeDeChamps.String)
@@ -1173,7 +1175,7 @@ namespace RepMetier
                             }
                             else if (iChampStruct.Type == TClassChampStruct.TypeDeChamps.DateHeure)
                             {
-                                RetourField = new NumField(iChampStruct.Champ, StringSQL.FormatSQLDateTime((DateTime)_TableDonnee[iChampStruct.Champ].Valeur));
+                                RetourField = new Field(iChampStruct.Champ, StringSQL.FormatSQLDateTime((DateTime)_TableDonnee[iChampStruct.Champ].Valeur));
                             }
                             // BOOL /ENUM
                             else if (_TableDonnee[iChampStruct.Champ].Valeur is Enum)
@@ -1225,6 +1227,12 @@ namespace RepMetier
             return ReturnFields;
         }
 
+        /// <summary>Table de référence en création différée (TypeInsWrite.CreationQuandEcriture + TypeRW.CreationDifferee) : écrite pour être créée.</summary>
+        internal bool IsCreationQuandEcriture
+        {
+            get { return _RefTable.TypeInsWrite == TypeInsWrite.CreationQuandEcriture && TypeRW.HasFlag(TypeRW.CreationDifferee) && IsCreation; }
+        }
+
         private void _WriteFils(BlockInstructions BlockInstructions, ContexteDeSauvegarde ContexteDeSauvegarde, List<Instruction> EnCours, bool Segmentation)
         {
             object No = this[_Comportement.NomNo_Interne];
@@ -1233,7 +1241,7 @@ namespace RepMetier
             {
                 foreach (TClassTable iTable in _DicTable.Values)
                 {
-                    if (iTable.TypeRW.HasFlag(TypeRW.Ecriture))
+                    if (iTable.TypeRW.HasFlag(TypeRW.Ecriture) || iTable.IsCreationQuandEcriture)
                     {
                         if (No != null)
                         {
@@ -1310,7 +1318,7 @@ namespace RepMetier
             // et on fait ça juste pour la table actuel
             if (IsModificationChamp)
             {
-                Fields = AutoFields(ContexteDeSauvegarde, false);
+                Fields = AutoFields(ContexteDeSauvegarde, _RefTable.TypeInsWrite == TypeInsWrite.AllFields);
             }
 
             // Construction des instruction sql
@@ -1343,7 +1351,7 @@ namespace RepMetier
                     ConstructionWrite(Fields, EnCours, -1);
                 }
             }
-            else if (_A_Supprimer && _RefTable.TypeInsWrite == TypeInsWrite.Lien)
+            else if (_A_Supprimer && _RefTable.EstLien)
             {
                 ConstructionWrite(Fields, EnCours, -1);
             }
@@ -1397,6 +1405,9 @@ namespace RepMetier
             switch (_RefTable.TypeInsWrite)
             {
                 case TypeInsWrite.Normal:
+                case TypeInsWrite.AllFields:
+                case TypeInsWrite.CreationQuandEcriture:
+                case TypeInsWrite.EcritureQuandLectureSeul:
                     if (IsCreation)
                     {
                         if (_AutoCalCuls == null || _AutoCalCuls.Count == 0)
@@ -1407,6 +1418,22 @@ namespace RepMetier
                         {
                             _Instruction = new InsInsertMagic(_Comportement.Table, Fields, _AutoCalCuls.ToArray());
                         }
+                    }
+                    else if (this[_Comportement.NomNo_Interne] == null)
+                    {
+                        _Instruction = new InsUpdateMagic(_Comportement.Table, Fields, MagicNumber.CreateMagic(GetMagicField(_Comportement.NomNo_Interne).MagicID));
+                    }
+                    else
+                    {
+                        _Instruction = new InsUpdateMagic(_Comportement.Table, Fields, Convert.ToString(this[_Comportement.NomNo_Interne]));
+                    }
+                    break;
+                case TypeInsWrite.IWUpdateInsert:
+                    if (IsCreation || !_Comportement.IsChampExist(_Comportement.NomNo_Interne))
+                    {
+                        if (_AutoCalCuls != null && _AutoCalCuls.Count > 0)
+                            throw new UEG_Exception((int)ErrorReplicationIdMessageCustom.Remonterr, new object[] { LoadPack.Translate("AutoCalCuls n'est pas pris en charge par IWUpdateInsert") });
+                        _Instruction = new InstInsertToUpdateMagic(_Comportement.Table, Fields);
                     }
                     else if (this[_Comportement.NomNo_Interne] == null)
                     {
@@ -1474,6 +1501,7 @@ namespace RepMetier
                     break;
 
                 case TypeInsWrite.Lien:
+                case TypeInsWrite.CASCADE_2:
                     if (IsCreation)
                     {
                         if (_AutoCalCuls == null || _AutoCalCuls.Count == 0)
@@ -1873,7 +1901,8 @@ namespace RepMetier
 
         public virtual void SetTable(string Nom, TClassTable TClass)
         {
-            if (TClass._Comportement.TypeRW == TypeRW.Lecture)
+            if (TClass._Comportement.TypeRW == TypeRW.Lecture
+                || (_RefTable.TypeInsWrite == TypeInsWrite.EcritureQuandLectureSeul && TClass._Comportement.TypeRW.HasFlag(TypeRW.Lecture) && !TClass._Comportement.TypeRW.HasFlag(TypeRW.Ecriture)))
             {
                 if(_DicTable != null &&
                     _DicTable.ContainsKey(Nom))
@@ -2046,6 +2075,14 @@ namespace RepMetier
         {
             _TableDonnee._ExistBase = false;
 
+            if (_RefTable.TypeInsWrite == TypeInsWrite.CASCADE_2 && this.TypeRW.HasFlag(TypeRW.Ecriture))
+            {
+                // Nouveau lien vers le même enregistrement lié.
+                this._MagicNumber = MagicNumber.CreateMagic();
+                SetLecture(_Comportement.NomNo_Interne, null);
+                return;
+            }
+
             if (_RefTable.TypeInsWrite != TypeInsWrite.Lien && (this.TypeRW.HasFlag(TypeRW.Ecriture)))
             {
                 this._MagicNumber = MagicNumber.CreateMagic();
@@ -2092,6 +2129,10 @@ namespace RepMetier
 
                 SetLecture(_Comportement.NomNo_Interne, null);
             }
+
+            // Un lien CASCADE_2 cloné garde l'enregistrement lié.
+            if (_RefTable.TypeInsWrite == TypeInsWrite.CASCADE_2)
+                return;
 
             foreach (TClassTable Item in this.GetTable())
             {

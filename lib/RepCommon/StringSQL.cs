@@ -113,5 +113,35 @@ namespace RepCommon
             }
             return sb.Length == 0 ? "NULL" : sb.ToString();
         }
+
+        /// <summary>La liste des textes entre apostrophes (échappées) séparés par des virgules, pour un IN(...).</summary>
+        public static string GenerationINCote(IEnumerable valeurs)
+        {
+            StringBuilder sb = new StringBuilder();
+            foreach (object v in valeurs)
+            {
+                if (sb.Length > 0) sb.Append(',');
+                sb.Append('\'').Append(AddSlash(Convert.ToString(v, CultureInfo.InvariantCulture))).Append('\'');
+            }
+            return sb.Length == 0 ? "NULL" : sb.ToString();
+        }
+
+        /// <summary>Un nombre décimal lu en texte dans la base ("" ou NULL : 0).</summary>
+        public static decimal SQLToDecimal(string texte)
+        {
+            if (string.IsNullOrWhiteSpace(texte)) return 0M;
+            return decimal.Parse(texte.Trim(), NumberStyles.Number | NumberStyles.AllowExponent, CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>
+        /// Un numéro interne (ou un code tiré d'un compteur) tel qu'on le montre : le nœud de la base (bits 0 à 13)
+        /// puis le compteur (bits 14 et plus), "NUR-000000". Un texte qui n'est pas un numéro est rendu tel quel.
+        /// </summary>
+        public static string FormatNoInterne(string no)
+        {
+            long valeur;
+            if (!long.TryParse((no ?? "").Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out valeur)) return no;
+            return string.Format(CultureInfo.InvariantCulture, "{0}-{1:000000}", valeur & 16383, valeur >> 14);
+        }
     }
 }

@@ -19,10 +19,13 @@ namespace RepCommon
         Special = 16,
         MAJ = 32,
         Global = 64,
-        CREATION = 128, Create = CREATION,
+        /// <summary>Lu, et écrit seulement à la création de l'enregistrement.</summary>
+        CREATION = Lecture | 128, Create = CREATION,
         CreationDifferee = 256,
-        Save = 512,
-        CustomRW = 1024,
+        /// <summary>Écrit à la sauvegarde (avec sa marque).</summary>
+        Save = Ecriture | 512,
+        /// <summary>Copie lue à part (jamais sauvegardée).</summary>
+        CustomRW = Lecture | 1024,
     }
 
     /// <summary>Valeur de la colonne quarantaine : 0 actif, 1 en quarantaine (supprimé).</summary>

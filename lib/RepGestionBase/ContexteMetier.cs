@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using LoadResources;
 using logger;
 using RepCommon.Constantes;
 using RepGestionBase.Replication;
@@ -50,7 +51,6 @@ namespace RepGestionBase
         int _Niveau;
         bool _Reload;
         NoReturns _RetoursTransaction;
-        ULog _Log;
 
         public ContexteMetier(ProgressTraitment ProgressTraitment, ISqlConnectionsPool Pool)
         {
@@ -63,30 +63,59 @@ namespace RepGestionBase
 
         public ISqlConnectionsPool Pool { get; protected set; }
 
-        /// <summary>Le journal du contexte : celui ouvert par UseLog, sinon celui du traitement.</summary>
-        public ULog Logs { get { return _Log ?? ProgressTraitment.Logs; } }
+        /// <summary>Le journal du contexte : celui du traitement (celui ouvert par UseLog jusqu'à son Dispose).</summary>
+        public ULog Logs { get { return ProgressTraitment.Logs; } }
 
         /// <summary>Écrit dans le journal nommé jusqu'au Dispose.</summary>
-        public IDisposable UseLog(string Journal)
+        public ProgressTraitment.LogSwitch UseLog(string Journal)
         {
-            return new JournalEnCours(this, Logs.OpenLog(Journal));
+            return UseLog(Journal, false, false, false, false);
         }
 
-        class JournalEnCours : IDisposable
+        /// <summary>Écrit dans le journal nommé jusqu'au Dispose ; Debut : une ligne l'ouvre ; Fin : une ligne le ferme avec ses nombres d'avertissements et d'erreurs.</summary>
+        public ProgressTraitment.LogSwitch UseLog(string Journal, bool Debut, bool Fin)
         {
-            readonly ContexteMetier _Contexte;
-            readonly ULog _Precedent;
+            return UseLog(Journal, Debut, Fin, false, false);
+        }
 
-            public JournalEnCours(ContexteMetier Contexte, ULog Log)
+        /// <summary>
+        /// Écrit dans le journal nommé jusqu'au Dispose. Debut : une ligne l'ouvre ; Fin : une ligne le ferme avec ses nombres
+        /// d'avertissements et d'erreurs ; Detail : les lignes de mise au point (Debug) sont écrites tant qu'il est ouvert ;
+        /// SousJournal : il porte le nom du journal en cours suivi du sien (« Transfert/Ctrl-Diff »).
+        /// </summary>
+        public ProgressTraitment.LogSwitch UseLog(string Journal, bool Debut, bool Fin, bool Detail, bool SousJournal)
+        {
+            ULog Actuel = Logs;
+            ULog Log = Actuel.OpenLog(SousJournal && Actuel.Journal != "" ? Actuel.Journal + "/" + Journal : Journal);
+            return new JournalEnCours(ProgressTraitment, Log, Fin, Detail, Debut);
+        }
+
+        /// <summary>Le journal ouvert par UseLog ; l'écriture de fin et la remise du mode Debug se font à son Dispose (par IDisposable).</summary>
+        class JournalEnCours : ProgressTraitment.LogSwitch, IDisposable
+        {
+            readonly bool _Fin;
+            readonly bool _Detail;
+            readonly bool _DebugAvant;
+            bool _Ferme;
+
+            public JournalEnCours(ProgressTraitment Traitment, ULog Log, bool Fin, bool Detail, bool Debut) : base(Traitment, Log)
             {
-                _Contexte = Contexte;
-                _Precedent = Contexte._Log;
-                Contexte._Log = Log;
+                _Fin = Fin;
+                _Detail = Detail;
+                _DebugAvant = ULog.DebugGlobal;
+                if (Detail) ULog.DebugGlobal = true;
+                if (Debut) Log.Info(LoadPack.StringFormat("Début du journal {0}", Log.Journal));
             }
 
-            public void Dispose()
+            void IDisposable.Dispose()
             {
-                _Contexte._Log = _Precedent;
+                if (!_Ferme)
+                {
+                    _Ferme = true;
+                    if (_Fin) Log.Info(LoadPack.StringFormat("Fin du journal {0} : {1} avertissement(s), {2} erreur(s)", Log.Journal, Log.NbWarnings, Log.NbErreurs));
+                    if (_Detail) ULog.DebugGlobal = _DebugAvant;
+                }
+                Dispose();
             }
         }
 
@@ -174,13 +203,13 @@ namespace RepGestionBase
             Compteur += Instructions.Count;
             if (_Transaction != null)
             {
-                NoReturns Retours = _Replicateur.Executer(Instructions);
+                NoReturns Retours = _Replicateur.Executer(Instructions, No_Magasins);
                 _RetoursTransaction.Add(Retours);
                 return Retours;
             }
             try
             {
-                NoReturns Retours = _Replicateur.Executer(Instructions);
+                NoReturns Retours = _Replicateur.Executer(Instructions, No_Magasins);
                 _Replicateur.Valider();
                 return Retours;
             }
@@ -189,6 +218,15 @@ namespace RepGestionBase
                 _Replicateur.Annuler();
                 throw;
             }
+        }
+
+        /// <summary>
+        /// Comme l'envoi à cinq arguments ; AttendreRetours faux, l'envoyeur n'attend pas les numéros donnés (le réplicateur d'un
+        /// réseau peut différer l'écriture) : le réplicateur local écrit tout de suite et les rend toujours.
+        /// </summary>
+        public NoReturns SendToReplicateur(Instructions Instructions, RepPriorities RepPriorities, JobTypes JobTypes, string[] No_Magasins, bool Differee, bool AttendreRetours)
+        {
+            return SendToReplicateur(Instructions, RepPriorities, JobTypes, No_Magasins, Differee);
         }
 
         public NoReturns SendToReplicateur(Instruction Instruction, RepPriorities RepPriorities = RepPriorities.Normal, JobTypes JobTypes = JobTypes.OrdreManuel)
@@ -208,6 +246,14 @@ namespace RepGestionBase
                     ParLigne(Resultat);
                 }
             };
+            Reader.Execute(ProgressTraitment);
+        }
+
+        /// <summary>Ouvre une connexion du pool et y fait travailler le lecteur : Traitement y crée et exécute ses commandes (SQLDirectReader.CreateCommand).</summary>
+        public void SQLReader(Action<SQLDirectReader> Traitement)
+        {
+            SQLDirectReader Reader = new SQLDirectReader(Pool);
+            Reader.RawTraitement += iReader => Traitement(iReader);
             Reader.Execute(ProgressTraitment);
         }
 

@@ -119,6 +119,15 @@ namespace RepGestionBase
         /// </summary>
         public CronTache.CronTacheRunOutArgs Lancer(PluginEntry entry, string argumentsXml, RepEnvironment env, DateTime derniereExecution)
         {
+            return Lancer(entry, argumentsXml, env, derniereExecution, false);
+        }
+
+        /// <summary>
+        /// Exécute l'entrée ; planifiee : le battement l'a lancée et enregistre lui-même son résultat dans crontab. Lancée hors
+        /// planification, une tâche qui a l'option ForceTaskAccounting y enregistre le sien (lignes de crontab de son nom).
+        /// </summary>
+        CronTache.CronTacheRunOutArgs Lancer(PluginEntry entry, string argumentsXml, RepEnvironment env, DateTime derniereExecution, bool planifiee)
+        {
             entry.Verifier(env.Rights, Licence);
             if (!(entry is PluginCronTache) && !(entry is PluginMAJTraitment))
                 throw new NotSupportedException(LoadPack.StringFormat("« {0} » ne s'exécute pas ainsi : c'est un récepteur SOAP", entry.Name));
@@ -133,7 +142,11 @@ namespace RepGestionBase
                     tache.LastExecution = derniereExecution;
                     tache.NoProfil = env.UserParams.No_Profil;
                     tache.Configurer(argumentsXml);
-                    return tache.Executer(ctx);
+                    CronTache.CronTacheRunOutArgs Resultat = tache.Executer(ctx);
+                    if (!planifiee && (tache.Flags & CronTabOptions.ForceTaskAccounting) != 0)
+                        foreach (TachePlanifiee ligne in TachePlanifiee.Lire(Traitment, SqlPool))
+                            if (ligne.Nom == entry.Name) ligne.Enregistrer(connexion, DateTime.Now, Resultat.IsError, Resultat.Message);
+                    return Resultat;
                 }
                 CronTache.CronTacheRunOutArgs OutArgs = new CronTache.CronTacheRunOutArgs();
                 using (ctx.Logs.DoAndLog(LoadPack.StringFormat("Traitement {0}", entry.Name)))
@@ -173,7 +186,7 @@ namespace RepGestionBase
                 {
                     if (!(entry is PluginCronTache))
                         throw new InvalidOperationException(LoadPack.StringFormat("Aucun module chargé n'a la tâche « {0} »", tache.Nom));
-                    OutArgs = Lancer(entry, tache.Arguments, CreateEnvironment(tache.NoProfil, "", Rights), tache.DerniereExecution ?? DateTime.MinValue);
+                    OutArgs = Lancer(entry, tache.Arguments, CreateEnvironment(tache.NoProfil, "", Rights), tache.DerniereExecution ?? DateTime.MinValue, true);
                 }
                 catch (Exception ex)
                 {

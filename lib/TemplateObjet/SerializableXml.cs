@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Xml.Serialization;
 
@@ -19,6 +20,42 @@ namespace TemplateObjet
             {
                 Serializer.Serialize(sw, this);
                 return sw.ToString();
+            }
+        }
+
+        /// <summary>L'objet relu du XML ; null si le XML est vide ou illisible.</summary>
+        public static T LoadFromXML(string Xml)
+        {
+            Exception Erreur;
+            return LoadFromXMLWithError(Xml, out Erreur);
+        }
+
+        /// <summary>L'objet relu du XML ; lève l'erreur de lecture (XML vide ou illisible).</summary>
+        public static T LoadFromXMLWithError(string Xml)
+        {
+            Exception Erreur;
+            T Resultat = LoadFromXMLWithError(Xml, out Erreur);
+            if (Erreur != null) throw Erreur;
+            return Resultat;
+        }
+
+        static T LoadFromXMLWithError(string Xml, out Exception Erreur)
+        {
+            Erreur = null;
+            if (string.IsNullOrWhiteSpace(Xml))
+            {
+                Erreur = new InvalidOperationException(LoadResources.LoadPack.StringFormat("Le XML de {0} est vide", typeof(T).Name));
+                return null;
+            }
+            try
+            {
+                using (StringReader sr = new StringReader(Xml))
+                    return (T)Serializer.Deserialize(sr);
+            }
+            catch (Exception ex)
+            {
+                Erreur = new InvalidOperationException(LoadResources.LoadPack.StringFormat("Le XML de {0} est illisible : {1}", typeof(T).Name, ex.InnerException != null ? ex.InnerException.Message : ex.Message), ex);
+                return null;
             }
         }
     }

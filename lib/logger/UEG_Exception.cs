@@ -4,6 +4,15 @@ using System.Data.Common;
 
 namespace logger
 {
+    /// <summary>Codes d'erreur génériques : le texte de l'erreur est dans ses arguments.</summary>
+    public enum ErrorType
+    {
+        /// <summary>Erreur due à une donnée ou une action de l'utilisateur : elle lui est montrée telle quelle.</summary>
+        UserBAD = 0x01000001,
+        /// <summary>Erreur de programmation (donnée incompatible, cas non prévu) : pour le développeur.</summary>
+        DEVMessage = 0x01000002,
+    }
+
     /// <summary>Une erreur codée : son numéro et ses arguments.</summary>
     public class UEG_Error
     {
@@ -24,6 +33,31 @@ namespace logger
         {
             IdErr = unchecked((uint)idErr);
             Args = args ?? new object[0];
+        }
+
+        /// <summary>Le titre de l'erreur : sa nature et son numéro.</summary>
+        public string Titre
+        {
+            get
+            {
+                string nature = IdErr == (uint)ErrorType.UserBAD ? "Donnée incorrecte"
+                    : IdErr == (uint)ErrorType.DEVMessage ? "Erreur de programmation" : "Erreur";
+                return LoadResources.LoadPack.StringFormat("{0} n°{1}", LoadResources.LoadPack.Translate(nature), IdErr);
+            }
+        }
+
+        /// <summary>La cause de l'erreur (son texte).</summary>
+        public string Cause { get { return Message; } }
+
+        /// <summary>Ce que l'utilisateur peut faire.</summary>
+        public string Solution
+        {
+            get
+            {
+                return LoadResources.LoadPack.Translate(IdErr == (uint)ErrorType.UserBAD
+                    ? "Corrigez la donnée indiquée puis recommencez"
+                    : "Si l'erreur se répète, transmettez ce message à votre administrateur");
+            }
         }
 
         public string Message
@@ -57,6 +91,17 @@ namespace logger
             : base(new UEG_Error(idErr, args).Message, inner)
         {
             UError = new UEG_Error(idErr, args);
+        }
+
+        /// <summary>La première UEG_Exception de l'exception ou de ses causes qui porte ce code ; null si aucune.</summary>
+        public static UEG_Exception SearchFirstMatchingException(Exception e, int idErr)
+        {
+            for (; e != null; e = e.InnerException)
+            {
+                UEG_Exception u = e as UEG_Exception;
+                if (u != null && u.UError.IdErr == unchecked((uint)idErr)) return u;
+            }
+            return null;
         }
 
         /// <summary>Cherche une erreur de base de données dans l'exception ou ses causes.</summary>

@@ -37,6 +37,7 @@ namespace logger
 
         void Write(Niveau niveau, string texte)
         {
+            Compter(niveau);
             if (niveau == Niveau.Debug && !DebugGlobal) return;
             lock (_Sync)
             {

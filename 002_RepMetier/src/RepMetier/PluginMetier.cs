@@ -259,7 +259,7 @@ namespace RepMetier
 				TClassTable TClassTable = this._List[i];
 				if (TClassTable._TableDonnee.ContainsKey("quarantaine"))
 				{
-					if ((int)TClassTable._TableDonnee["quarantaine"].Valeur == 0) return true;
+					if (System.Convert.ToInt32(TClassTable._TableDonnee["quarantaine"].Valeur ?? 0) == 0) return true;
 				}
 				else if (!TClassTable._A_Supprimer)
 					return true;

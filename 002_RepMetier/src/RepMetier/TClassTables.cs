@@ -19,7 +19,7 @@ namespace RepMetier
     {
         public override void Read(SQLDirectReader Reader, ContexteDeLecture ContexteDeLecture, List<ChampWhere> ChampWheres)
         {
-            if (TypeRW != TypeRW.READ && TypeRW != TypeRW.READWRITE) return;
+            if (!TypeRW.HasFlag(TypeRW.Lecture)) return;
 
             ContexteDeLecture.InitRead();
 

@@ -160,7 +160,7 @@ namespace norteRo.Metier.Mouvement
                                                         new object[]{ItemSqlRead.DataReader.GetInt32(6),//Ordre
                                                         ItemSqlRead.DataReader.GetString(5)},//LibTaille
                                                         LoadResources.LoadPack.Translate("Reliquat de commande"),
-                                                        Utilitaire.Typeligne.VariationQte_Article,
+                                                        RepGestionBase.Utilitaire.Typeligne.VariationQte_Article,
                                                         reliquat,
                                                         ItemSqlRead.DataReader.GetString(7),
                                                         ItemSqlRead.DataReader.GetInt64(8)));
@@ -176,7 +176,7 @@ namespace norteRo.Metier.Mouvement
                                                         new object[]{ItemSqlRead.DataReader.GetInt32(6),//Ordre
                                                         ItemSqlRead.DataReader.GetString(5)},//LibTaille
                                                         LoadResources.LoadPack.Translate("En surplus de réception"),
-                                                        Utilitaire.Typeligne.VariationQte_Article,
+                                                        RepGestionBase.Utilitaire.Typeligne.VariationQte_Article,
                                                         mvt - mvtcde,
                                                         ItemSqlRead.DataReader.GetString(7),
                                                         ItemSqlRead.DataReader.GetInt64(8)));                                                    
@@ -213,7 +213,7 @@ namespace norteRo.Metier.Mouvement
                                                                                               ""},
                                 new object[]{0,""} ,
                                 LoadResources.LoadPack.Translate("Code barres inconnue"),
-                                Utilitaire.Typeligne.SansReference,
+                                RepGestionBase.Utilitaire.Typeligne.SansReference,
                                 item.Value));
                         }
 
@@ -253,7 +253,7 @@ namespace norteRo.Metier.Mouvement
                                                     new object[]{ItemSqlRead.DataReader.GetInt32(6),//Ordre
                                                     ItemSqlRead.DataReader.GetString(5)},//LibTaille
                                                     LoadResources.LoadPack.Translate("Reliquat de commande"),
-                                                    Utilitaire.Typeligne.VariationQte_Article,
+                                                    RepGestionBase.Utilitaire.Typeligne.VariationQte_Article,
                                                     taille.Qte,
                                                     ItemSqlRead.DataReader.GetString(7),
                                                     ItemSqlRead.DataReader.GetInt64(8)));
@@ -294,7 +294,7 @@ namespace norteRo.Metier.Mouvement
                                                 LoadResources.LoadPack.StringFormat("Appartenant à aucun bon : Mag {0} -> Mag {1}", 
                                                                                                              ItemSqlRead.DataReader.GetInt32(6),
                                                                                                              ItemSqlRead.DataReader.GetInt32(7)),
-                                                Utilitaire.Typeligne.SansReference,
+                                                RepGestionBase.Utilitaire.Typeligne.SansReference,
                                                 item.Qte
                                                 ));
                                 });
@@ -373,7 +373,7 @@ namespace norteRo.Metier.Mouvement
                                     {
                                         ListDiff.Add(new MetierDiff(Key1, Key2,
                                         LoadResources.LoadPack.Translate("Reliquat de commande"),
-                                        Utilitaire.Typeligne.VariationQte_Article,
+                                        RepGestionBase.Utilitaire.Typeligne.VariationQte_Article,
                                         Qte - tra.Qte_d,
                                         collection,
                                         Code_Ent));
@@ -382,7 +382,7 @@ namespace norteRo.Metier.Mouvement
                                     {
                                         ListDiff.Add(new MetierDiff(Key1, Key2,
                                         LoadResources.LoadPack.Translate("En surplus de réception"),
-                                        Utilitaire.Typeligne.VariationQte_Article,
+                                        RepGestionBase.Utilitaire.Typeligne.VariationQte_Article,
                                         tra.Qte_d - Qte,
                                         collection,
                                         Code_Ent));
@@ -398,7 +398,7 @@ namespace norteRo.Metier.Mouvement
                             {
                                 ListDiff.Add(new MetierDiff(Key1, Key2,
                                 LoadResources.LoadPack.Translate("Reliquat de commande"),
-                                Utilitaire.Typeligne.VariationQte_Article,
+                                RepGestionBase.Utilitaire.Typeligne.VariationQte_Article,
                                 Qte,
                                 collection,
                                 Code_Ent));
@@ -410,7 +410,7 @@ namespace norteRo.Metier.Mouvement
                             {
                                 ListDiff.Add(new MetierDiff(Key1, Key2,
                                 LoadResources.LoadPack.Translate("Reliquat de commande"),
-                                Utilitaire.Typeligne.VariationQte_Article,
+                                RepGestionBase.Utilitaire.Typeligne.VariationQte_Article,
                                 Qte,
                                 collection,
                                 Code_Ent));
@@ -423,7 +423,7 @@ namespace norteRo.Metier.Mouvement
                         {
                             ListDiff.Add(new MetierDiff(Key1, Key2,
                             LoadResources.LoadPack.Translate("Reliquat de commande"),
-                            Utilitaire.Typeligne.VariationQte_Article,
+                            RepGestionBase.Utilitaire.Typeligne.VariationQte_Article,
                             Qte,
                             collection,
                             Code_Ent));
@@ -485,7 +485,7 @@ namespace norteRo.Metier.Mouvement
 
                                 ListDiff.Add(new MetierDiff(Key1, Key2,
                                 LoadResources.LoadPack.Translate("En surplus de réception"),
-                                Utilitaire.Typeligne.VariationQte_Article,
+                                RepGestionBase.Utilitaire.Typeligne.VariationQte_Article,
                                 itm.Qte_d,
                                 collection,
                                 Code_Ent));

@@ -36,16 +36,29 @@ namespace RepGestionBase.Replication
         /// <summary>L'expression SQL d'un nouveau numéro interne.</summary>
         public string ExpressionNo_Interne
         {
+            get { return string.Format("((nextval('no_interne') << {0}) | {1})", BitsNUR, NURCode); }
+        }
+
+        /// <summary>Le numéro de nœud écrit dans les 14 bits de poids faible des numéros et des codes (0 sans NUR).</summary>
+        public int NURCode
+        {
             get
             {
                 int NUR = _Contexte.NUR;
-                return string.Format("((nextval('no_interne') << {0}) | {1})", BitsNUR, NUR >= 0 ? NUR & ((1 << BitsNUR) - 1) : 0);
+                return NUR >= 0 ? NUR & ((1 << BitsNUR) - 1) : 0;
             }
         }
 
+        /// <summary>Le contexte qui envoie les instructions.</summary>
+        public ContexteMetier Contexte { get { return _Contexte; } }
+
+        /// <summary>Les magasins auxquels l'envoi en cours est destiné (segmentation de SendToReplicateur), vide s'il n'en nomme pas.</summary>
+        public string[] Magasins { get; private set; } = new string[0];
+
         /// <summary>Exécute les instructions dans la transaction (ouverte au besoin) et rend les numéros donnés.</summary>
-        internal NoReturns Executer(Instructions Instructions)
+        internal NoReturns Executer(Instructions Instructions, string[] Magasins = null)
         {
+            this.Magasins = Magasins ?? new string[0];
             if (_Connexion == null)
             {
                 IDbConnection Connexion = _Contexte.Pool.GetConnection(_Contexte.ProgressTraitment);
@@ -110,6 +123,58 @@ namespace RepGestionBase.Replication
         internal void OublierMagics()
         {
             _Magics.Clear();
+        }
+
+        readonly Dictionary<string, HashSet<string>> _Colonnes = new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase);
+        readonly Dictionary<string, HashSet<string>> _Uniques = new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>Les colonnes de la table (ou vue) du schéma courant : d'après ListeTable.TableRefGeneral, sinon lues dans information_schema.</summary>
+        public HashSet<string> Colonnes(string Table)
+        {
+            HashSet<string> Result;
+            if (_Colonnes.TryGetValue(Table, out Result)) return Result;
+            Result = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            Dictionary<string, TClassChampStruct> Structure = ListeTable.TableRefGeneral == null ? null : ListeTable.TableRefGeneral.CloneChamp(Table);
+            if (Structure != null && Structure.Count > 0)
+                Result.UnionWith(Structure.Keys);
+            else
+                Lire(string.Format("SELECT column_name FROM information_schema.columns WHERE table_schema = current_schema() AND table_name = '{0}'", StringSQL.AddSlash(Table)),
+                    Ligne => Result.Add(Ligne.GetString(0)));
+            _Colonnes[Table] = Result;
+            return Result;
+        }
+
+        public bool ColonneExiste(string Table, string Colonne)
+        {
+            return Colonnes(Table).Contains(Colonne);
+        }
+
+        /// <summary>Les colonnes de la table qui font partie d'une contrainte UNIQUE.</summary>
+        public HashSet<string> ColonnesUniques(string Table)
+        {
+            HashSet<string> Result;
+            if (_Uniques.TryGetValue(Table, out Result)) return Result;
+            Result = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            Dictionary<string, TClassChampStruct> Structure = ListeTable.TableRefGeneral == null ? null : ListeTable.TableRefGeneral.CloneChamp(Table);
+            if (Structure != null && Structure.Count > 0)
+            {
+                foreach (TClassChampStruct Champ in Structure.Values)
+                    if (Champ.UseCleUnique) Result.Add(Champ.Champ);
+            }
+            else
+                Lire(string.Format("SELECT k.column_name FROM information_schema.table_constraints c " +
+                    "JOIN information_schema.key_column_usage k ON k.constraint_schema = c.constraint_schema " +
+                    "AND k.constraint_name = c.constraint_name AND k.table_name = c.table_name " +
+                    "WHERE c.constraint_type = 'UNIQUE' AND c.table_schema = current_schema() AND c.table_name = '{0}'", StringSQL.AddSlash(Table)),
+                    Ligne => Result.Add(Ligne.GetString(0)));
+            _Uniques[Table] = Result;
+            return Result;
+        }
+
+        /// <summary>Prend jusqu'à la fin de la transaction le verrou nommé (pg_advisory_xact_lock) : les transactions qui le demandent passent une à une.</summary>
+        public void Verrouiller(string Nom)
+        {
+            NonQuery("SELECT pg_advisory_xact_lock(hashtext('" + StringSQL.AddSlash(Nom) + "'))");
         }
 
         void Liberer()

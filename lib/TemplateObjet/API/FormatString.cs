@@ -1,3 +1,6 @@
+using System.Globalization;
+using System.Text;
+
 namespace TemplateObjet.API
 {
     public static partial class FormatString
@@ -6,6 +9,53 @@ namespace TemplateObjet.API
         public static string SqlEscape(string texte)
         {
             return texte == null ? null : texte.Replace("'", "''");
+        }
+
+        /// <summary>Le texte en minuscules avec une majuscule au début de chaque mot (après une espace, un tiret ou une apostrophe).</summary>
+        public static string StylePrenom(this string texte)
+        {
+            if (string.IsNullOrEmpty(texte)) return texte ?? "";
+            StringBuilder sb = new StringBuilder(texte.Length);
+            bool debut = true;
+            foreach (char c in texte.ToLower(CultureInfo.CurrentCulture))
+            {
+                sb.Append(debut ? char.ToUpper(c, CultureInfo.CurrentCulture) : c);
+                debut = c == ' ' || c == '-' || c == '\'' || c == '.';
+            }
+            return sb.ToString();
+        }
+
+        /// <summary>Les textes non vides (après Trim), séparés par une espace.</summary>
+        public static string SansChaineVide(params string[] textes)
+        {
+            StringBuilder sb = new StringBuilder();
+            if (textes != null)
+                foreach (string texte in textes)
+                {
+                    string t = texte == null ? "" : texte.Trim();
+                    if (t.Length == 0) continue;
+                    if (sb.Length > 0) sb.Append(' ');
+                    sb.Append(t);
+                }
+            return sb.ToString();
+        }
+
+        /// <summary>Vrai si le texte est un nombre entier (chiffres, avec un signe éventuel).</summary>
+        public static bool IsNumeric(string texte)
+        {
+            if (string.IsNullOrEmpty(texte)) return false;
+            int debut = texte[0] == '-' || texte[0] == '+' ? 1 : 0;
+            if (debut == texte.Length) return false;
+            for (int i = debut; i < texte.Length; i++)
+                if (texte[i] < '0' || texte[i] > '9') return false;
+            return true;
+        }
+
+        /// <summary>Un identifiant (GUID…) sous sa forme simple : sans espaces ni accolades, en minuscules.</summary>
+        public static string SimpleUID(string uid)
+        {
+            if (uid == null) return "";
+            return uid.Trim().Trim('{', '}').Trim().ToLowerInvariant();
         }
     }
 }

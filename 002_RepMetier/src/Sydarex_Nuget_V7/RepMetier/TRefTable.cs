@@ -11,6 +11,12 @@ namespace RepMetier
         protected internal readonly string Table = "";
         protected internal string Alias = "";
 
+        /// <summary>Vrai pour une table de lien (Lien, CASCADE_2) : créée avec son parent, supprimée pour de bon.</summary>
+        protected internal bool EstLien
+        {
+            get { return TypeInsWrite == TypeInsWrite.Lien || TypeInsWrite == TypeInsWrite.CASCADE_2; }
+        }
+
         public event EventHandler<EventArgsConstruction> EvConstruction;
         public event EventHandler<EventArgsAddNewClassTable> EvAddNewClassTable;
 

@@ -7,7 +7,7 @@ using TemplateObjet.ParamsControl;
 using IOLicence;
 using TemplateObjet;
 using RepCommon;
-using norteRo.Metier.Mouvement.MetierMvt;
+using static norteRo.Metier.Mouvement.MetierMvt;
 using norteRo.StockMini;
 using norteRo.Utilitaire.Inventaires;
 using norteRo.Utilitaire;
@@ -15,7 +15,7 @@ using LoadResources;
 using logger;
 using RepGestionBase.Utilitaire;
 using norteRo.GeoLocalisation;
-using norteRo.Metier.Mouvement.MetierFacture;
+using static norteRo.Metier.Mouvement.MetierFacture;
 
 namespace norteRo
 {
@@ -296,7 +296,7 @@ namespace norteRo
             Params.AddParam(new Param("TypeParDefaut", "istypedefaut1", LoadPack.Translate("Réceptions fournisseurs"), ParamType.Boolean, false, ParamLocation.forall, LoadPack.Translate("Réceptions fournisseurs")));
             Params.AddParam(new Param("TypeParDefaut", "istypedefaut2", LoadPack.Translate("Ajustements de stocks"), ParamType.Boolean, false, ParamLocation.forall, LoadPack.Translate("Ajustements de stocks")));
             Params.AddParam(new Param("TypeParDefaut", "istypedefaut4", LoadPack.Translate("Changements de tarifications"), ParamType.Boolean, false, ParamLocation.forall, LoadPack.Translate("Changements de tarifications")));
-            Params.AddParam(new Param("TypeParDefaut", "gistypedefaut8", LoadPack.Translate("Demandes d'étiquettes"), ParamType.Boolean, false, ParamLocation.forall, LoadPack.Translate("Demandes d'étiquettes")));
+            Params.AddParam(new Param("TypeParDefaut", "istypedefaut8", LoadPack.Translate("Demandes d'étiquettes"), ParamType.Boolean, false, ParamLocation.forall, LoadPack.Translate("Demandes d'étiquettes")));
             Params.AddParam(new Param("TypeParDefaut", "istypedefaut16", LoadPack.Translate("Commandes fournisseurs"), ParamType.Boolean, false, ParamLocation.forall, LoadPack.Translate("Commandes fournisseurs")));
             Params.AddParam(new Param("TypeParDefaut", "istypedefaut32", LoadPack.Translate("Commandes internes d'un magasin vers un autre"), ParamType.Boolean, false, ParamLocation.forall,
                 LoadPack.Translate("Commandes internes d'un magasin vers un autre")));
@@ -662,6 +662,8 @@ namespace norteRo
             Params.ModificationEmetteur = ParamsValues.GetBool("OptionsModificationEmetteur");
             Params.OptionsSaisieNegatif = ParamsValues.GetBool("OptionsSaisieNegatif");
             Params.OptionsOneFournisseur = ParamsValues.GetBool("OptionsOneFournisseur");
+            Params.OptionsRRTParDepot = ParamsValues.GetBool("OptionsRRTParDepot");
+            Params.NumFormatFacture = ParamsValues.GetString("NumFormatFacture");
             Params.GenerationScriptGencod = ParamsValues.GetBool("ParamGenerationScriptGencod");
 
             Params.DateDebutSolde = ParamsValues.GetDateTime("ParamDateSoleDebut").Date;

@@ -26,7 +26,7 @@ namespace norteRo.Metier.BaseSetup
         {
             TransactionClient = false;
             SegmentationMagasin = false;
-            RepPriorities = Constantes.RepPriorities.AucunServeur;
+            RepPriorities = RepCommon.Constantes.RepPriorities.AucunServeur;
         }
 
         protected override TClassTable[] NewClass(TClassTable Parent, CMetier.ContexteCMetier ContexteCMetier)

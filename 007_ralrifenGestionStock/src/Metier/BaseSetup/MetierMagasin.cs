@@ -35,7 +35,7 @@ namespace norteRo.Metier.BaseSetup
         public MetierMagasin(List<PluginMetier> PluginMetiers = null, IOLicence.IOLicence Licence = null, ParamsSet Set = null) : base(PluginMetiers, false)
         {
             TransactionClient = true;
-            RepPriorities = Constantes.RepPriorities.AucunServeur;
+            RepPriorities = RepCommon.Constantes.RepPriorities.AucunServeur;
             SegmentationMagasin = false;
             _Licence = Licence;
             _Set = Set;

@@ -7,12 +7,10 @@ using Microsoft.Win32;
 using RepGestionSQL;
 
 using TemplateObjet;
-using TemplateObjet.Control;
 using RepMetier;
 using RepGestionBase;
 using RepGestionBase.Replication;
 using RepCommon;
-using RepCommon.Exceptions;
 
 namespace norteRo.Utilitaire
 {
@@ -131,12 +129,12 @@ namespace norteRo.Utilitaire
 
 			public void SetMetierMvtDetMvtNoArticle(MagicNumber MagicLigMvt, MagicNumber MagicDetMvt, long No_Article)
 			{
-				((RepMetier.TClassTable)((RepMetier.TClassTable)_EntMvt.GetTables("ligmvt"))[MagicLigMvt].GetTables("detvte"))[MagicDetMvt]["No_Article"] = No_Article;
+				((RepMetier.TClassTable)((RepMetier.TClassTable)_EntMvt.GetTables("ligmvt"))[MagicLigMvt].GetTables("detmvt"))[MagicDetMvt]["no_article"] = No_Article;
 			}
 
 			public void SetMetierMvtDetMvt(MagicNumber MagicLigMvt, MagicNumber MagicDetMvt, int Qt_Liv, decimal PCF, decimal Pa, decimal Pv, decimal Taxe1)
 			{
-				TClassTable TClassTable = ((RepMetier.TClassTable)((RepMetier.TClassTable)_EntMvt.GetTables("ligmvt"))[MagicLigMvt].GetTables("detvte"));
+				TClassTable TClassTable = ((RepMetier.TClassTable)((RepMetier.TClassTable)_EntMvt.GetTables("ligmvt"))[MagicLigMvt].GetTables("detmvt"));
 				TClassTable[MagicDetMvt]["qt_liv"] = Qt_Liv;
 				TClassTable[MagicDetMvt]["pa_hc"] = PCF;
 				TClassTable[MagicDetMvt]["pa"] = Pa;

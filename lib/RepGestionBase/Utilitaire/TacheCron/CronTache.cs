@@ -6,6 +6,15 @@ using RepGestionBase;
 
 namespace ralrifen_Systeme.Utilitaire
 {
+    /// <summary>Options d'une tâche planifiée (CronTache.Flags).</summary>
+    [Flags]
+    public enum CronTabOptions
+    {
+        Aucune = 0,
+        /// <summary>L'exécution est comptée dans la table crontab (dernière exécution, erreur, message) même lancée hors planification.</summary>
+        ForceTaskAccounting = 1,
+    }
+
     /// <summary>
     /// Une tâche planifiée : le serveur (ReplicationDaemon) la crée à chaque exécution, lui donne sa dernière
     /// exécution et son profil, puis appelle Run avec un contexte sur la base ; Run rend son état dans OutArgs.
@@ -24,6 +33,9 @@ namespace ralrifen_Systeme.Utilitaire
 
         /// <summary>Le profil pour qui la tâche est planifiée ("" si aucun).</summary>
         public string NoProfil { get; set; } = "";
+
+        /// <summary>Les options de la tâche.</summary>
+        public CronTabOptions Flags { get; set; }
 
         /// <summary>Le journal où la tâche écrit.</summary>
         public virtual string LogName { get { return "cron"; } }

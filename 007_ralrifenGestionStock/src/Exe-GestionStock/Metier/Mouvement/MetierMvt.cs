@@ -64,8 +64,8 @@ namespace norteRo.Metier.Mouvement
                     LigneTra.Coef_Pa = Coef_Pa;
                     LigneTra.No_Collection = SqlDataResult.DataReader.GetInt64(12).ToString();
                     LigneTra.No_MvtMagasin = No_MvtMag;
-                    LigneTra.PolitiquePrixBoutique = SqlDataResult.DataReader.GetInt32(15);
-                    LigneTra.PolitiquePrixCession = SqlDataResult.DataReader.GetInt32(16);
+                    LigneTra.PolitiquePrixBoutique = SqlDataResult.DataReader.GetInt32(16);
+                    LigneTra.PolitiquePrixCession = SqlDataResult.DataReader.GetInt32(15);
                     LigneTra.Pm = SqlDataResult.DataReader.GetBoolean(18);
                     LigneTra.DateTra = (DateValidite.HasValue == false) ? SqlDataResult.DataReader.GetDateTime(21) : DateValidite.Value;
                     dicCde[cleunicitecommande].Add(No_MvtMag, LigneTra);

@@ -4,18 +4,13 @@ using System.Linq;
 using Filters;
 using logger;
 using LoadResources;
-using RepClient;
 using RepCommon;
 using RepCommon.Constantes;
-using RepCommon.Interfaces;
-using RepCommon.Repopulation.DTO;
 using RepGestionBase;
 using RepGestionBase.Replication;
-using RepGestionSQL.Update;
 using RepMetier;
 using TemplateObjet;
 using TemplateObjet.ParamsControl;
-using TemplateObjet.Traductions;
 
 namespace norteRo.Metier.Mouvement
 {

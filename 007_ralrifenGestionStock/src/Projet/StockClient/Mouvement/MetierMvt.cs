@@ -3,13 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Data;
 using TemplateObjet;
-using GestionOffre;
 using RepCommon;
 using GestionBase;
 using RepGestionBase;
 using System.Data.SqlClient;
 using RepGestionSQL;
-using RepClient;
 namespace norteRo.Metier.Mouvement {
     /// <summary>
     /// Métier Fonction qui contient les valeurs génériques
@@ -50,7 +48,7 @@ namespace norteRo.Metier.Mouvement {
                         result++;
                     }
                 }
-                return result++;
+                return result;
             }
             return _NLigne;
         }
@@ -259,7 +257,7 @@ namespace norteRo.Metier.Mouvement {
             RepMetier.TClassTable GrilleCriteria = null;
             foreach (RepMetier.TClassTable Critmod in (RepMetier.TClassTables)_ModeleEnCours.GetTables("critmod")) {
                 if ((long)Critmod["no_critmod"] != No_CritMod) {
-                    break;
+                    continue;
                 }
                 GrilleCriteria = Critmod;
                 break;
@@ -469,7 +467,7 @@ namespace norteRo.Metier.Mouvement {
         void _LectureMvtMagasinTraDirect(RepGestionBase.ContexteMetier ContexteMetier, long No_MvtMagasin, long No_Magasin, long No_MagasinLien, TypeRealMvt TypeRealMvt, Dictionary<long, RepGestionBase.Replication.Instructions> DicOperation) {
             string RequèteSQL = string.Format("SELECT d.no_mvtdet, d.qt_cde, a.no_libtaille, a.no_critmod FROM mvtdet AS d LEFT JOIN mvtlig AS l ON(l.no_mvtlig = d.no_mvtlig) LEFT JOIN article AS a On(a.no_article = d.no_article) WHERE l.no_mvtmagasin = {0}", No_MvtMagasin);
             SQLDirectReader ReaderTraitment = new SQLDirectReader(ContexteMetier.Pool, RequèteSQL);
-            ReaderTraitment.DatasTraitment += delegate(object sender, SqlDataReader reader, ProgressTraitment _TraitmentStep, out long _CurrentOp, out long OpMax) {
+            ReaderTraitment.DatasTraitment += delegate(SQLDirectReader _TraitmentStep, SQLReaderResult Resultat) { IDataReader reader = Resultat.DataReader; long _CurrentOp, OpMax;
                 _CurrentOp = 0;
                 OpMax = -1;
 

@@ -290,7 +290,7 @@ namespace norteRo.Metier.Mouvement
 									{
 										if (ContexteMetier.IsTLR || !ContexteMetier.IsSegmentation ||
 											(ContexteMetier.MagasinsSegmentation.Contains(Convert.ToInt64(kvpLigBt.Value.No_MagasinE)) &&
-											ContexteMetier.MagasinsSegmentation.Contains(Convert.ToInt64(kvpLigBt.Value.No_MagasinE))))
+											ContexteMetier.MagasinsSegmentation.Contains(Convert.ToInt64(kvpLigBt.Value.No_MagasinR))))
 										{
 											clelecode2 = CalculCleUniciteCritere(kvpLigBt.Value);
 											if (!ListLigneTra.ContainsKey(clelecode2))
@@ -458,9 +458,14 @@ namespace norteRo.Metier.Mouvement
 										if (!DicActualisationMemoire2[clelecode2].Contains(tBonCdes2))
 											DicActualisationMemoire2[clelecode2].Add(tBonCdes2);
 								}
-								else foreach (long tBonCdes2 in tBonCdes.Value)
+								else
+								{
+									if (!DicActualisationMemoire2.ContainsKey(tBonCdes.Key))
+										DicActualisationMemoire2.Add(tBonCdes.Key, new HashSet<long>());
+									foreach (long tBonCdes2 in tBonCdes.Value)
 										if (!DicActualisationMemoire2[tBonCdes.Key].Contains(tBonCdes2))
 											DicActualisationMemoire2[tBonCdes.Key].Add(tBonCdes2);
+								}
 							}
 							Dictionary<string, MetierMvt> tDicMetierMvt1 = new Dictionary<string, MetierMvt>();
 							CreateTransfert(ContexteMetier, DicLignesDifferentes, ulog, DicActualisationMemoire2, Coef_Pa, Libelle, false, ListInstr, tDicMetierMvt1);
@@ -484,9 +489,14 @@ namespace norteRo.Metier.Mouvement
 										if (!DicActualisationMemoire3[clelecode2].Contains(tBonCdes2))
 											DicActualisationMemoire3[clelecode2].Add(tBonCdes2);
 								}
-								else foreach (long tBonCdes2 in tBonCdes.Value)
+								else
+								{
+									if (!DicActualisationMemoire3.ContainsKey(tBonCdes.Key))
+										DicActualisationMemoire3.Add(tBonCdes.Key, new HashSet<long>());
+									foreach (long tBonCdes2 in tBonCdes.Value)
 									if (!DicActualisationMemoire3[tBonCdes.Key].Contains(tBonCdes2))
 										DicActualisationMemoire3[tBonCdes.Key].Add(tBonCdes2);
+								}
 							}
 							CreateTransfert(ContexteMetier, DicLignesInvers, ulog, DicActualisationMemoire3, Coef_Pa, Libelle, false, ListInstr, tDicMetierMvt2);
 							foreach (var metiermvt in tDicMetierMvt2)

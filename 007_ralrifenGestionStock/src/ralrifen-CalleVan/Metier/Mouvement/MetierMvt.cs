@@ -17,7 +17,6 @@ using RepGestionSQL;
 
 using TemplateObjet;
 
-using norteRo.Metier.Service;
 
 namespace norteRo.Metier.Mouvement
 {

@@ -1,10 +1,8 @@
 using logger;
 using Npgsql;
 using norteRo.Sortied.CompteursGestion.Anonymes;
-using norteRo.Variantes.DeclinaisonsCouleurTaille;
 using RepCommon;
 using RepCommon.Constantes;
-using RepCommon.Filter;
 using RepGestionBase;
 using RepGestionBase.Replication;
 using RepGestionSQL;
@@ -135,7 +133,7 @@ namespace norteRo.Utilitaire.Inventaires
                     {
                         critmods.Add(no_critmod);
 
-                        InstInsertToUpdateMagic item2 = new InstInsertToUpdateMagic("invnewcritmod ", new Field[]{  new Field("no_critmod", no_critmod),
+                        InstInsertToUpdateMagic item2 = new InstInsertToUpdateMagic("invnewcritmod", new Field[]{  new Field("no_critmod", no_critmod),
                                                                                                                     this._Inventaires[0].GetMagicField("no_invent")});
                         listeIArticle.Add(item2);
                     }
@@ -574,7 +572,7 @@ namespace norteRo.Utilitaire.Inventaires
                     {
                         ulog.Info(LoadResources.LoadPack.Translate("Les modèles suivants ne font pas partir de l'inventaire : "));
                         ContexteMetier.SQLReader(string.Format(@"SELECT mod.code_modele, n1.libelle AS niv1, n2.libelle AS niv2, n3.libelle AS niv3, n4.libelle AS niv4
-                                                FROM JOIN critmod AS cm   
+                                                FROM critmod AS cm   
                                                 LEFT JOIN modele AS mod ON (mod.no_modele = cm.no_modele) 
                                                 LEFT JOIN niveau1 AS n1 ON (n1.no_niveau1 = cm.no_niveau1)
                                                 LEFT JOIN niveau2 AS n2 ON (n2.no_niveau2 = cm.no_niveau2)
@@ -1200,7 +1198,7 @@ namespace norteRo.Utilitaire.Inventaires
                     ContexteMetier.SQLReader(stringBuilderrcritmod.ToString(), delegate (SQLReaderResult Data)
                     {
                         string no_critmod = Data.DataReader.GetInt64(0).ToString();
-                        InstInsertToUpdateMagic itemCritmod = new InstInsertToUpdateMagic("invnewcritmod ", new Field[]{   new Field("no_critmod", no_critmod),
+                        InstInsertToUpdateMagic itemCritmod = new InstInsertToUpdateMagic("invnewcritmod", new Field[]{   new Field("no_critmod", no_critmod),
                                                                                                     this._Inventaires[cptentete].GetMagicField("no_invent")});
                         imaginvent.Add(itemCritmod);
                         if (!critmods.Contains(no_critmod))
@@ -1304,7 +1302,7 @@ namespace norteRo.Utilitaire.Inventaires
             if (this._Inventaires.Count > Cpt)
             {
                 this._Inventaires[Cpt].Restore();
-                this._Inventaires[Cpt]["stat"] = 1;
+                this._Inventaires[Cpt]["state"] = 1;
                 this._Inventaires[Cpt]["no_monnaies"] = No_Monnaies;
                 this._Inventaires[Cpt]["date_derniere_prepa"] = DateTime.Now.ToUniversalTime();
                 return this._Inventaires[Cpt].MagicNumber;
@@ -1313,7 +1311,7 @@ namespace norteRo.Utilitaire.Inventaires
             invent["date"] = this._Inventaires[0]["date"];
             invent["libelle"] = this._Inventaires[0]["libelle"];
             invent["filtre"] = this._Inventaires[0]["filtre"];
-            invent["stat"] = 1;
+            invent["state"] = 1;
             invent["no_monnaies"] = No_Monnaies;
             invent["date_derniere_prepa"] = DateTime.Now.ToUniversalTime();
             return invent.MagicNumber;
@@ -1389,7 +1387,7 @@ namespace norteRo.Utilitaire.Inventaires
             ContexteMetier.SQLReader("DROP TABLE IF EXISTS _solid_view_histo_vte", delegate (SQLReaderResult data)
             {
             });
-            ContexteMetier.SQLReader(string.Format("CREATE LOCAL TEMPORARY TABLE _solid_view_histo_vte AS SELECT * FROM _view_histo_vte WHERE qte <> 0", crit), delegate (SQLReaderResult data)
+            ContexteMetier.SQLReader(string.Format("CREATE LOCAL TEMPORARY TABLE _solid_view_histo_vte AS SELECT * FROM _view_histo_vte WHERE qte <> 0{0}", crit), delegate (SQLReaderResult data)
             {
             });
             ContexteMetier.SQLReader("CREATE INDEX ix__solid_view_histo_vteno_article ON _solid_view_histo_vte USING btree(no_article)", delegate (SQLReaderResult data)
@@ -1398,7 +1396,7 @@ namespace norteRo.Utilitaire.Inventaires
             ContexteMetier.SQLReader("DROP TABLE IF EXISTS _solid_view_histo_traemission", delegate (SQLReaderResult data)
             {
             });
-            ContexteMetier.SQLReader(string.Format("CREATE LOCAL TEMPORARY TABLE _solid_view_histo_traemission AS SELECT * FROM _view_histo_traemission WHERE qte <> 0", crit), delegate (SQLReaderResult data)
+            ContexteMetier.SQLReader(string.Format("CREATE LOCAL TEMPORARY TABLE _solid_view_histo_traemission AS SELECT * FROM _view_histo_traemission WHERE qte <> 0{0}", crit), delegate (SQLReaderResult data)
             {
             });
             ContexteMetier.SQLReader("CREATE INDEX ix__solid_view_histo_traemissionno_article ON _solid_view_histo_traemission USING btree(no_article)", delegate (SQLReaderResult data)
@@ -1407,7 +1405,7 @@ namespace norteRo.Utilitaire.Inventaires
             ContexteMetier.SQLReader("DROP TABLE IF EXISTS _solid_view_histo_receptransit", delegate (SQLReaderResult data)
             {
             });
-            ContexteMetier.SQLReader(string.Format("CREATE LOCAL TEMPORARY TABLE _solid_view_histo_receptransit AS SELECT * FROM _view_histo_receptransit WHERE qte <> 0", crit), delegate (SQLReaderResult data)
+            ContexteMetier.SQLReader(string.Format("CREATE LOCAL TEMPORARY TABLE _solid_view_histo_receptransit AS SELECT * FROM _view_histo_receptransit WHERE qte <> 0{0}", crit), delegate (SQLReaderResult data)
             {
             });
             ContexteMetier.SQLReader("CREATE INDEX ix__solid_view_histo_receptransitno_article ON _solid_view_histo_receptransit USING btree(no_article)", delegate (SQLReaderResult data)
@@ -1416,7 +1414,7 @@ namespace norteRo.Utilitaire.Inventaires
             ContexteMetier.SQLReader("DROP TABLE IF EXISTS _solid_view_histo_vtegros", delegate (SQLReaderResult data)
             {
             });
-            ContexteMetier.SQLReader(string.Format("CREATE LOCAL TEMPORARY TABLE _solid_view_histo_vtegros AS SELECT * FROM _view_histo_vtegros WHERE qte <> 0", crit), delegate (SQLReaderResult data)
+            ContexteMetier.SQLReader(string.Format("CREATE LOCAL TEMPORARY TABLE _solid_view_histo_vtegros AS SELECT * FROM _view_histo_vtegros WHERE qte <> 0{0}", crit), delegate (SQLReaderResult data)
             {
             });
             ContexteMetier.SQLReader("CREATE INDEX ix__solid_view_histo_vtegrosno_article ON _solid_view_histo_vtegros USING btree(no_article)", delegate (SQLReaderResult data)
@@ -1425,7 +1423,7 @@ namespace norteRo.Utilitaire.Inventaires
             ContexteMetier.SQLReader("DROP TABLE IF EXISTS _solid_view_histo_trareception", delegate (SQLReaderResult data)
             {
             });
-            ContexteMetier.SQLReader(string.Format("CREATE LOCAL TEMPORARY TABLE _solid_view_histo_trareception AS SELECT * FROM _view_histo_trareception WHERE qte <> 0", crit), delegate (SQLReaderResult data)
+            ContexteMetier.SQLReader(string.Format("CREATE LOCAL TEMPORARY TABLE _solid_view_histo_trareception AS SELECT * FROM _view_histo_trareception WHERE qte <> 0{0}", crit), delegate (SQLReaderResult data)
             {
             });
             ContexteMetier.SQLReader("CREATE INDEX ix__solid_view_histo_trareceptionno_article ON _solid_view_histo_trareception USING btree(no_article)", delegate (SQLReaderResult data)
@@ -1434,7 +1432,7 @@ namespace norteRo.Utilitaire.Inventaires
             ContexteMetier.SQLReader("DROP TABLE IF EXISTS _solid_view_histo_mvt", delegate (SQLReaderResult data)
             {
             });
-            ContexteMetier.SQLReader(string.Format("CREATE LOCAL TEMPORARY TABLE _solid_view_histo_mvt AS SELECT * FROM _view_histo_mvt WHERE qte <> 0", crit), delegate (SQLReaderResult data)
+            ContexteMetier.SQLReader(string.Format("CREATE LOCAL TEMPORARY TABLE _solid_view_histo_mvt AS SELECT * FROM _view_histo_mvt WHERE qte <> 0{0}", crit), delegate (SQLReaderResult data)
             {
             });
             ContexteMetier.SQLReader("CREATE INDEX ix__solid_view_histo_mvtno_article ON _solid_view_histo_mvt USING btree(no_article)", delegate (SQLReaderResult data)
@@ -1443,7 +1441,7 @@ namespace norteRo.Utilitaire.Inventaires
             ContexteMetier.SQLReader("DROP TABLE IF EXISTS _solid_view_histo_traemissiontheorique", delegate (SQLReaderResult data)
             {
             });
-            ContexteMetier.SQLReader(string.Format("CREATE LOCAL TEMPORARY TABLE _solid_view_histo_traemissiontheorique AS SELECT * FROM _view_histo_traemissiontheorique WHERE qte <> 0", crit), delegate (SQLReaderResult data)
+            ContexteMetier.SQLReader(string.Format("CREATE LOCAL TEMPORARY TABLE _solid_view_histo_traemissiontheorique AS SELECT * FROM _view_histo_traemissiontheorique WHERE qte <> 0{0}", crit), delegate (SQLReaderResult data)
             {
             });
             ContexteMetier.SQLReader("CREATE INDEX ix__solid_view_histo_traemissiontheoriqueno_article ON _solid_view_histo_traemissiontheorique USING btree(no_article)", delegate (SQLReaderResult data)
@@ -1464,7 +1462,7 @@ namespace norteRo.Utilitaire.Inventaires
                 base.EvConstruction += delegate (object sender, TRefTable.EventArgsConstruction e)
                 {
                     new TClassTables(e.Parent, new MetierInventaire.Ref_InvMagasin());
-                    e.Parent.SetLecture("stat", 0);
+                    e.Parent.SetLecture("state", 0);
                 };
             }
         }

@@ -93,7 +93,7 @@ namespace norteRo.StockMini
                         sbReqAl.Append(mFilter.SQLFilter);
                     }
 
-                    sbReqAl.Append("GROUP BY aa.no_alerte, a.no_article, GREATEST(a.stock, 0), aa.no_alerte_article, m.code_modele, lt.libelle, mag.nom");
+                    sbReqAl.Append(" GROUP BY aa.no_alerte, a.no_article, GREATEST(a.stock, 0), aa.no_alerte_article, m.code_modele, lt.libelle, mag.nom");
 
                     //suppression des articles sortis du filtre
                     StringBuilder sbDel = new StringBuilder("SELECT DISTINCT no_alerte_article FROM alerte_article AS aa ");
@@ -103,7 +103,7 @@ namespace norteRo.StockMini
                     sbDel.Append("LEFT JOIN modele AS m ON (c.no_modele = m.no_modele) ");
                     sbDel.Append("LEFT JOIN libtaille AS lt ON (a.no_libtaille = lt.no_libtaille) ");
                     sbDel.Append("LEFT JOIN magasin AS mag ON (a.no_magasin = mag.no_magasin) ");
-                    sbDel.AppendFormat("WHERE {0}) AND aa.no_alerte = {1}", mFilter.SQLFilter, no_alerte);
+                    sbDel.AppendFormat("WHERE {0}) AND aa.no_alerte = {1}", mFilter.SQLFilter == "" ? "true" : mFilter.SQLFilter, no_alerte);
 
                     List<string> noAlerteArtADel = new List<string>();
 
@@ -164,7 +164,7 @@ namespace norteRo.StockMini
                             int stockMag = SqlDataResult.DataReader.GetInt32(2) + stockGlob; //Un petit +stockGlob c'est pour les articles encore non renvoyé dans le serveur
                             string noAlerteArticle = SqlDataResult.DataReader.IsDBNull(3) ? null : SqlDataResult.DataReader.GetString(3);
 
-                            champsInsert.Add(new Field("no_article", noArticle));
+                            champsInsert = new Fields { champsInsert[0], champsInsert[1], champsInsert[2], new Field("no_article", noArticle) };
 
                             switch (dicoAlertes[no_alerte].type)
                             {

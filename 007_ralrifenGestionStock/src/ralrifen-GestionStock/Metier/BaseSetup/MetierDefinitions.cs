@@ -13,7 +13,6 @@ using TemplateObjet.Interfaces;
 
 using IOLicence;
 
-using Logger;
 
 using ManagedReports;
 using ManagedReports.Elements;
@@ -446,7 +445,7 @@ namespace norteRo.Metier.BaseSetup
 			CalculBrique = 32,
 			[TagCategory("<ParameBrowseSequenceXml ")]
 			Browse = 64,
-			All = Category.Divers | Category.Analyse | Category.Graphique | Category.Rapport | Category.Brique | Category.Browse,
+			All = Category.Divers | Category.Analyse | Category.Graphique | Category.Rapport | Category.Brique | Category.CalculBrique | Category.Browse,
 		}
 
 		public static FileDescriptor ResolveFileDescription(string content)
@@ -568,6 +567,7 @@ namespace norteRo.Metier.BaseSetup
 						{
 							if (DicParameBrowseSequence[browseXml.ParameBrowseSequence.GuidBrowse].Revision < Revision)
 							{
+								browseXml.ParameBrowseSequence.Revision = Revision;
 								DicParameBrowseSequence[browseXml.ParameBrowseSequence.GuidBrowse] = browseXml.ParameBrowseSequence;
 							}
 						}

@@ -12,8 +12,6 @@ using RepGestionBase.Replication;
 using RepGestionSQL;
 using RepCommon;
 using RepMetier;
-using GestionBase.MetierData;
-using torbeZo.Plan.Dat;
 using TemplateObjet;
 using TemplateObjet.API;
 using logger;
@@ -745,7 +743,7 @@ namespace norteRo.Metier.Mouvement
         {
 			_ParamsValues = ParamsValues;
             TransactionClient = true;
-            RepPriorities = Constantes.RepPriorities.Modere;
+            RepPriorities = RepCommon.Constantes.RepPriorities.Modere;
 
             // --------------------------------------------------------------------------
             // --- On charge les class des magasins
@@ -1709,7 +1707,7 @@ namespace norteRo.Metier.Mouvement
                     long No_Magasin = (long)SoldeMagasin["no_magasin"];
 
                     if (_DicNomMagasins.ContainsKey(No_Magasin))
-                        SoldeMagasins.GetTables("soldeprix").RemoveAll();
+                        SoldeMagasin.GetTables("soldeprix").RemoveAll();
                 }
 
                 if (_ModeleEnCours != null)

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Windows.Forms;
-using IOBase = GestionBase.IOBase;
+using Replication = RepGestionBase.Replication;
 
 using RepMetier;
 using RepCommon;
@@ -13,9 +13,7 @@ using logger;
 using LoadResources;
 
 using IOLicence;
-using Metier.Devises;
 
-using norteRo.Metier.Magasin;
 
 namespace norteRo.Metier.Mouvement
 {
@@ -529,8 +527,8 @@ namespace norteRo.Metier.Mouvement
             _TarifcationEncours = Tarification;
             lock (MutexRead)
             {
-                if ((GetMvtEntPolitiquePrixCession() & PolitiquePrixCession.Tarification) != PolitiquePrixCession.Tarification ||
-                    _ModeleEnCours == null)
+                if ((GetMvtEntPolitiquePrixCession() & PolitiquePrixCession.Tarification) == PolitiquePrixCession.Tarification &&
+                    _ModeleEnCours != null)
                 {
                     TClassTables Criteres = _ModeleEnCours.GetTables("critmod");
                     foreach (TClassTable MvtMagasins in (TClassTable)_MvtEnt.GetTables("mvtmagasin"))
@@ -557,8 +555,8 @@ namespace norteRo.Metier.Mouvement
             }
             lock (MutexRead)
             {
-                if ((GetMvtEntPolitiquePrixCession() & PolitiquePrixCession.Tarification) == PolitiquePrixCession.Tarification &&
-                    _ModeleEnCours != null)
+                if ((GetMvtEntPolitiquePrixCession() & PolitiquePrixCession.Tarification) == PolitiquePrixCession.Tarification ||
+                    _ModeleEnCours == null)
                 {
                     return;
                 }

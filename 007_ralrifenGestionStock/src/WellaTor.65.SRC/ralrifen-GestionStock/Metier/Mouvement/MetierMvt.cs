@@ -9,7 +9,6 @@ using RepCommon;
 using RepGestionBase;
 using RepGestionSQL;
 using RepGestionBase.Replication;
-using RepGestionBase.Pool;
 using TemplateObjet;
 using TemplateObjet.API;
 using logger;
@@ -22,11 +21,6 @@ namespace norteRo.Metier.Mouvement
     {
         #region variables
 
-        private TClassTable _MvtEnt = null;
-        private TClassTable _ModeleEnCours = null;
-        private readonly IParamsValues _ParamsValues;
-        private Boolean _ForceSauveEntete = false;
-        private Object _SaisiePrix = null;
         private Dictionary<Int64, List<TClassTable>> _DicMagasinExist = new Dictionary<long, List<TClassTable>>();
         private Dictionary<string, MagicNumber> _DicMvtMagasin = new Dictionary<string, MagicNumber>();
         #endregion
@@ -107,7 +101,7 @@ namespace norteRo.Metier.Mouvement
         /// Clonage => type brouillon / collection
         /// </summary>
         private void CloneMvt(ContexteMetier ContexteMetier, List<TClassTable> ListMvtMagasins, List<Int64> ListeCritmod, CloneType CloneType,
-            Int64 No_Collection = 0L, Int64 No_Magasin = 0L, Int64 No_MagasinLien = 0L, TypeUniversalMvt TypeUniversalMvt = TypeUniversalMvt.Aucun, Decimal Coef_Pa = -1)
+            Int64 No_Collection = 0L, Int64 No_MagasinDemande = 0L, Int64 No_MagasinLienDemande = 0L, TypeUniversalMvt TypeUniversalMvt = TypeUniversalMvt.Aucun, Decimal Coef_Pa = -1)
         {
             //Si on veut faire un Annule, il y aura 2 passes
             if (CloneType == CloneType.Annule && !GetAnnuleBon())
@@ -125,6 +119,7 @@ namespace norteRo.Metier.Mouvement
             //Pour chaque table mvtmagasin
             foreach (TClassTable tmvtmagasinOriginal in ListMvtMagasins)
             {
+                Int64 No_Magasin = No_MagasinDemande, No_MagasinLien = No_MagasinLienDemande;
 
                 //si l'émission et la recpetion sont dans le même workflow, on à fait que le clone sur l'émission
                 if ((TypeRealMvt)tmvtmagasinOriginal["typeent"] != TypeRealMvt.EmissionStock)
@@ -364,7 +359,7 @@ namespace norteRo.Metier.Mouvement
                                 {
 
                                     Boolean blQteExist = false;
-                                    Int32 iQuantite = mvtTransfertOriginal.GetQuantite(No_LibTaille, MvtTransfert.TypeLigneAffiche.Demande, out blQteExist);
+                                    Int32 iQuantite = mvtTransfertOriginal.GetQuantite(No_LibTaille, MvtTransfert.TypeLigneAffiche.Demande, ref blQteExist);
                                     if (blQteExist)
                                     {
                                         mvtTransfertNew.SetQuantite(ContexteMetier, No_LibTaille, iQuantite);
@@ -616,7 +611,7 @@ namespace norteRo.Metier.Mouvement
                 //Pour chaque mvtlig
                 foreach (TClassTable tmvtligOriginal in (TClassTable)tmvtmagasinOriginal.GetTables("mvtlig"))
                 {
-                    long No_Modele = ((TClassTable)tclasstablesCritMod).GetNo((Int64)tmvtligOriginal["no_critmod"]).MagicNumber;
+                    long No_Modele = ((TClassTable)tclasstablesCritMod).GetNo((Int64)tmvtligOriginal["no_critmod"]).MagicNumber.Magic;
 
                     foreach (TClassTable tmvtdetOriginal in (TClassTable)tmvtligOriginal.GetTables("mvtdet"))
                     {

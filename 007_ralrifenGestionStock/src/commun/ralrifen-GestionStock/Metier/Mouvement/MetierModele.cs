@@ -10,7 +10,6 @@ using RepMetier;
 using logger;
 using ralrifen_Systeme.Utilitaire;
 using LoadResources;
-using ralrifen_Systeme.Common;
 
 namespace norteRo.Metier.Mouvement
 {
@@ -55,7 +54,7 @@ namespace norteRo.Metier.Mouvement
 
         #region " Photos "
 
-        private Dictionary<uint, Int64> _SavedPhotos = new Dictionary<uint, long>();
+        private Dictionary<long, Int64> _SavedPhotos = new Dictionary<long, long>();
 
         /// <summary>
         /// Affecte le numéro de la photo à tous les critères du modèle en cours.
@@ -233,7 +232,7 @@ namespace norteRo.Metier.Mouvement
         public Instructions ModificationGrille(ContexteMetier ContexteMetier, long NewNo_Grille_Taille, long NoModele)
         {
             Instructions inst = new Instructions();
-            inst.Add(_ModificationGrille(ContexteMetier, _NewNo_Grille_Taille.Value, NoModele));
+            inst.Add(_ModificationGrille(ContexteMetier, NewNo_Grille_Taille, NoModele));
 
             if (inst.Count > 0)
                 if (GetModeleNoModele() != NoModele)
@@ -1434,7 +1433,7 @@ WHERE c.no_critmod = {0} and af.no_critmod = {1}", no_critmodConserver, no_critm
                 sqlarticle.Append("premiere_date_vte = least(a.premiere_date_vte, COALESCE(a1.premiere_date_vte, a.premiere_date_vte)), ");
                 sqlarticle.Append("derniere_date_vte  = greatest(a.derniere_date_vte, COALESCE(a1.derniere_date_vte, a.derniere_date_vte)) ");
                 sqlarticle.Append("FROM article AS a1 ");
-                sqlarticle.AppendFormat("WHERE a1.no_critmod = {0} AND a1.no_magasin = a.no_magasin AND a1.no_libtaille = a.no_libtaille AND a.no_critmod = {1}", no_critmodConserver, no_critmodAFusionner);
+                sqlarticle.AppendFormat("WHERE a1.no_critmod = {1} AND a1.no_magasin = a.no_magasin AND a1.no_libtaille = a.no_libtaille AND a.no_critmod = {0}", no_critmodConserver, no_critmodAFusionner);
 
                 inst.Add(new InstSQL(sqlarticle.ToString()));
 
@@ -1528,7 +1527,7 @@ WHERE c.no_modele = {0} and af.no_modele = {1}", no_modeleConserver, no_modeleAF
                 inst.Add(_Update("thememodele", "no_modele", no_modeleConserver, no_modeleAFusionner));
 
                 inst.Add(_Delete("modele", no_modeleAFusionner));
-                inst.Add(_InsertMappage("no_modele", no_modeleConserver, no_modeleAFusionner));
+                inst.Add(_InsertMappage("modele", no_modeleConserver, no_modeleAFusionner));
 
                 return inst;
             }

@@ -9,7 +9,7 @@ using RepGestionBase;
 using RepMetier;
 using TemplateObjet;
 using TemplateObjet.API;
-using TemplateObjet.ProgressTraitment;
+using static TemplateObjet.ProgressTraitment;
 using RepGestionBase.Replication;
 using RepGestionSQL;
 using logger;
@@ -369,8 +369,8 @@ namespace norteRo.Metier.Mouvement
 					if (!DicTra[strCle].ContainsKey(itMvtStock.Ordre))
 					{
 						DicTra[strCle].Add(itMvtStock.Ordre, new List<InfoTra>());
-						DicTra[strCle][itMvtStock.Ordre].Add(itMvtStock);
 					}
+					DicTra[strCle][itMvtStock.Ordre].Add(itMvtStock);
 				});
 		}
 

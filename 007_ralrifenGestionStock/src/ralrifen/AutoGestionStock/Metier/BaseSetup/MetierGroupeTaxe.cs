@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using RepClient.Gestion.Module;
 using RepGestionBase;
 using RepMetier;
 using RepCommon;
@@ -169,7 +168,7 @@ namespace norteRo.Metier.BaseSetup
                     {
                         if ((DateTime)TauxTaxe["date_debut"] <= Date 
                             && (DateTime)TauxTaxe["date_fin"] >= Date 
-                            && (TypeTaxe)TauxTaxe["ordre"] == TypeTaxe)
+                            && (TypeTaxe)Taxe["ordre"] == TypeTaxe)
                         {
                             return (decimal)TauxTaxe["taux"];
                         }

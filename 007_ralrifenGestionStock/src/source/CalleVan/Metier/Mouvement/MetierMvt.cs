@@ -11,7 +11,6 @@ using RepGestionBase;
 using RepGestionBase.Replication;
 using RepCommon;
 using RepMetier;
-using RepGestionBase.Tarification;
 using Filters;
 using norteRo.Metier.BaseSetup;
 

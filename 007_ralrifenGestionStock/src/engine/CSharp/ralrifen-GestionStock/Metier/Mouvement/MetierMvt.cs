@@ -1,16 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using RepMetier.Classes;
 using GestionBase.ClassWrite;
 using RepGestionBase;
 using RepGestionBase.Replication;
 using RepMetier;
-using CustomReports.InfoReader.Readers;
-using RepMetier.Exceptions;
-using GestionBase.Validators;
-using RepCommon.Exceptions;
-using GestionBase.Unitaire;
 using RepCommon;
 using GestionBase;
 using RepGestionSQL;
@@ -234,7 +228,7 @@ namespace norteRo.Metier.Mouvement
             /// <param name="Qte">la qte dans le csv</param>
             /// <param name="Collection">le nom de la collection dans le csv</param>
             /// <param name="Code_Bon">le code commande dans le csv</param>            
-            public MetierDiff(object[] ModCrit, object[] Taille, string Erreur, RepGestionBase.Utilitaire.Typeligne Typeligne, int Qte, string Collection, long Code_Bon)
+            public MetierDiff(object[] ModCrit, object[] Taille, string Erreur, RepGestionBase.Utilitaire.Typeligne Typeligne, int Qte, string Collection = "", long Code_Bon = 0)
             {
                 this._ModCrit = ModCrit;
                 this._Taille = Taille;
@@ -368,12 +362,12 @@ namespace norteRo.Metier.Mouvement
                     });
 
             Dictionary<Int64, REntMvt> dicEntMvt = new Dictionary<long, REntMvt>();
-            ContexteMetier.SQLReader(string.Format("SELECT no_entcde, no_fournisseur FROM entcde",
+            ContexteMetier.SQLReader(string.Format("SELECT no_entcde, no_fournisseur FROM entcde WHERE no_entcde IN({0})",
                 StringSQL.GenerationIN(this._DicCde.Keys)),
                    delegate(SQLReaderResult data)
                    {
-                       Int64 no_fournisseur = data.DataReader.GetInt32(1);
-                       Int64 no_entcde = data.DataReader.GetInt32(0);
+                       Int64 no_fournisseur = data.DataReader.GetInt64(1);
+                       Int64 no_entcde = data.DataReader.GetInt64(0);
                        REntMvt entmvt = new REntMvt();
                        if (GetMvtCdeCoefPa() != decimal.Zero)
                            entmvt.Coef_Pa = GetMvtCdeCoefPa();

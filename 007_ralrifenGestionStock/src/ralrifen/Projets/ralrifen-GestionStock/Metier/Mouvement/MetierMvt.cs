@@ -8,15 +8,9 @@ using RepMetier;
 using RepGestionSQL;
 using RepCommon;
 using RepGestionBase;
-using RepGestionBase.StructureChampsTables; using RepGestionBase.BaseService;
 using RepGestionBase.Replication;
-using TemplateObjet.Expression;
-using TemplateObjet.Rapport;
-using LienSGBDM;
 using Npgsql;
 using GestionBase;
-using RepClient;
-using torbeZoPlugIns;
 
 using ManagedReports;
 using System.Linq;
@@ -503,6 +497,11 @@ namespace norteRo.Metier.Mouvement
             ReceptionStock = 0x0080,
 
             /// <summary>
+            /// Le bon magasin d'un transfert qui reçoit la marchandise (les codes lus y sont rapprochés).
+            /// </summary>
+            Transfert = ReceptionStock,
+
+            /// <summary>
             /// Tous les devis clients.
             /// </summary>
             [System.ComponentModel.Description("Devis clients")]
@@ -823,6 +822,12 @@ namespace norteRo.Metier.Mouvement
             EmissionTra = 0x400000,
 
             /// <summary>
+            /// 400002 TSMS = Transfert préparé par le prestataire logistique (fichiers Ralvemex)
+            /// </summary>
+            [System.ComponentModel.Description("TSMS = Transfert par le prestataire logistique")]
+            TSMS = 0x400002,
+
+            /// <summary>
             /// 401000, VTR = Ventes à un autre magasin
             /// </summary>
             [System.ComponentModel.Description("VTR = Ventes à un autre magasin")]
@@ -843,6 +848,11 @@ namespace norteRo.Metier.Mouvement
             /// </summary>
             [System.ComponentModel.Description("ERT = Retour de stock après un VTR (génération d'un avoir)")]
             EmissionRet = 0x402000,
+            /// <summary>
+            ///  403000, TSM = Transfert entre une société et un magasin (facturable comme une émission)
+            /// </summary>
+            [System.ComponentModel.Description("TSM = Transfert entre société et magasin")]
+            TransfertSocieteEtMagasin = 0x403000,
             /// <summary>
             /// 40FFFF, AN = Annulation de transfert
             /// </summary>

@@ -1316,8 +1316,8 @@ namespace norteRo.Metier.Mouvement
                             + " AND ((soustype & x'FF'::integer) <> x'FF'::integer OR "
                             + "  ((soustype & x'FF'::integer) = x'FF'::integer AND (SELECT count(*) "
                             + "    FROM mvtmagasinlien AS maglien "
-                            + "    LEFT JOIN mvtmagasin AS m1  ON (m1.no_mvtmagasin = maglien.no_mvtmagasinvers and m.annulation) "
-                            + "    LEFT JOIN mvtmagasinfacture ON (mvtmagasinfacture.no_mvtmagasin = m.no_mvtmagasin) "
+                            + "    LEFT JOIN mvtmagasin AS m1  ON (m1.no_mvtmagasin = maglien.no_mvtmagasinvers and m1.annulation) "
+                            + "    LEFT JOIN mvtmagasinfacture ON (mvtmagasinfacture.no_mvtmagasin = m1.no_mvtmagasin) "
                             + "    LEFT JOIN facture ON(facture.no_facture = mvtmagasinfacture.no_facture) "
                             + "    WHERE m.no_mvtmagasin = maglien.no_mvtmagasinref and facture.t_annulation = false) = 1))");
             }
@@ -1474,7 +1474,7 @@ namespace norteRo.Metier.Mouvement
         {
             StringBuilder sql = new StringBuilder();
             sql.Append("SELECT no_mvtmagasin ");
-            sql.Append("FROM mvtmagasin ");
+            sql.Append("FROM mvtmagasin LEFT JOIN mvtmagasinlien AS maglien ON (maglien.no_mvtmagasinvers = mvtmagasin.no_mvtmagasin) ");
             sql.AppendFormat("WHERE maj = {0} AND annulation = false ", (long)OpMaj.Create);
             sql.AppendFormat("AND datevaleur >= '{0}' AND datevaleur <= '{1}' ",
                                 StringSQL.FormatSQLDate(Debut), StringSQL.FormatSQLDate(Fin));
@@ -1674,9 +1674,9 @@ namespace norteRo.Metier.Mouvement
 
             StringBuilder sql = new StringBuilder();
             sql.Append("SELECT f.no_facture, f.no_familleclient, f.no_membre, f.no_societe, f.no_magasin, se.no_pays, me.no_pays, COUNT(mvt.no_mvtmagasin) FROM facture AS f ");
-            sql.Append("FULL JOIN societe AS se ON (f.no_societee = se.no_societe) ");
-            sql.Append("FULL JOIN magasin AS me ON (me.no_magasin = f.no_magasine) ");
-            sql.Append("FULL JOIN mvtmagasinfacture AS mvt ON (mvt.no_facture = f.no_facture) ");
+            sql.Append("LEFT JOIN societe AS se ON (f.no_societee = se.no_societe) ");
+            sql.Append("LEFT JOIN magasin AS me ON (me.no_magasin = f.no_magasine) ");
+            sql.Append("LEFT JOIN mvtmagasinfacture AS mvt ON (mvt.no_facture = f.no_facture) ");
             sql.Append("WHERE f.dateimpression IS NULL ");
 
             if (NoMagasinE != "")
@@ -2874,8 +2874,8 @@ namespace norteRo.Metier.Mouvement
                     default:
                         if (typeuniversalmvt == MetierMvt.TypeUniversalMvt.ReceptionRet)
                         {
-                            OpMaj lMaj = opmaj;
-                            switch (lMaj)
+                            OpMaj lMajRet = opmaj;
+                            switch (lMajRet)
                             {
                                 case OpMaj.Create:
                                     LocMvtMagasinFacture = MvtMagasinFacture.AddNewClassTable();

@@ -22,8 +22,8 @@ namespace norteRo.Metier.Autre
         {
             TransactionClient = true;
             TailleBlockInstructions = 50;
-            JobTypes = Constantes.JobTypes.Synchro;
-            RepPriorities = Constantes.RepPriorities.Low;
+            JobTypes = RepCommon.Constantes.JobTypes.Synchro;
+            RepPriorities = RepCommon.Constantes.RepPriorities.Low;
         }
 
         /// <summary>
@@ -64,7 +64,7 @@ namespace norteRo.Metier.Autre
         /// Méthode permettant de mettre à jour la date liée à opération de vente
         /// </summary>
         /// <param name="Date">Date à mettre à jour</param>
-        public void GetTopVenteEntDate(DateTime Date)
+        public void SetTopVenteEntDate(DateTime Date)
         {
             _TopVentes["date"] = Date;
         }
@@ -78,7 +78,7 @@ namespace norteRo.Metier.Autre
         public static MetierTopVente LoadFromTopVente(ContexteMetier Contexte, DateTime Date)
         {
             MetierTopVente metier = new MetierTopVente();
-            metier.Load(Contexte, new ChampWhere("topventeent", string.Format("topventeent.date = {0}", StringSQL.FormatSQLDate(Date))));
+            metier.Load(Contexte, new ChampWhere("topventeent", string.Format("topventeent.date = '{0}'", StringSQL.FormatSQLDate(Date))));
             return metier;
         }
 
@@ -111,7 +111,7 @@ namespace norteRo.Metier.Autre
                     e.Parent.EvConstructionInstructions += delegate(object sender2, InstructionsEventArgs e2)
                     {
                         // insertion des instructions de suppression de toutes les entetes de top vente
-                        e2.Instructions.Insert(0, new InstructionDeleteWithCondition("topventeent", "true"));
+                        e2.Instructions.Insert(0, new InstructionDeleteWithCondition("topventeent", "true") { Erreur = false });
                     };
                 };
             }
