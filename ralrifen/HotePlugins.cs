@@ -44,6 +44,7 @@ namespace Ralrifen
         public static int Daemon(SqlConnectionsPool pool, ProgressTraitment traitment)
         {
             ReplicationDaemon daemon = DemarrerServeur(pool, traitment);
+            JoindreRoutinesStock(daemon, traitment);
             IDisposable http = DemarrerHttp(daemon);
             ArretServeur.Reset();
             UnixSignal[] signaux = { new UnixSignal(Signum.SIGINT), new UnixSignal(Signum.SIGTERM) };

@@ -81,9 +81,22 @@ $$ LANGUAGE sql IMMUTABLE;
 
 -- Date de dernière modification (t_lastmodif) : la purge (MetierSuppressionBASE) ne supprime que ce qui est en
 -- quarantaine depuis plus d'un mois.
+-- Les colonnes tenues par des déclencheurs (t_*, et celles nommées en argument) ne comptent pas pour une modification.
 CREATE OR REPLACE FUNCTION ralrifen_t_lastmodif() RETURNS trigger AS $$
+DECLARE
+    n JSONB := to_jsonb(NEW);
+    o JSONB := to_jsonb(OLD);
+    k TEXT;
 BEGIN
-    NEW.t_lastmodif := now();
+    FOR k IN SELECT jsonb_object_keys(n) LOOP
+        IF k LIKE 't\_%' OR k = ANY (TG_ARGV) THEN
+            n := n - k;
+            o := o - k;
+        END IF;
+    END LOOP;
+    IF n IS DISTINCT FROM o THEN
+        NEW.t_lastmodif := now();
+    END IF;
     RETURN NEW;
 END
 $$ LANGUAGE plpgsql;
@@ -575,7 +588,6 @@ CREATE TABLE IF NOT EXISTS mvtdet (
     no_mvtlig BIGINT NOT NULL,
     no_article BIGINT,
     ordre INTEGER NOT NULL DEFAULT 0,
-    no_libtaille BIGINT,
     qt_cde INTEGER NOT NULL DEFAULT 0,
     qt_mvt INTEGER NOT NULL DEFAULT 0,
     qt_mvtcde INTEGER NOT NULL DEFAULT 0,
@@ -594,7 +606,7 @@ CREATE TABLE IF NOT EXISTS mvtdet (
     quarantaine INTEGER NOT NULL DEFAULT 0
 );
 CREATE INDEX IF NOT EXISTS mvtdet_mvtlig ON mvtdet (no_mvtlig);
--- mvtdet.t_typeent / t_sens : type et sens du document du magasin ; t_tva : TVA unitaire (pvttc - pvht) ;
+-- mvtdet.t_typeent / t_sens : type et sens du document du magasin ; t_tva : TVA unitaire, sur pvht s'il est donné (pvht × (t_taxe1 − 1)), sinon comprise dans pvttc ;
 -- t_taxe1 / t_code_tva : coefficient (1 + taux, comme detvte.taxe1) et code de TVA du modèle dans le pays du magasin à la date de valeur.
 CREATE OR REPLACE FUNCTION ralrifen_mvtdet_t() RETURNS trigger AS $$
 BEGIN
@@ -602,7 +614,6 @@ BEGIN
         FROM mvtlig AS l JOIN mvtmagasin AS mm ON mm.no_mvtmagasin = l.no_mvtmagasin WHERE l.no_mvtlig = NEW.no_mvtlig;
     NEW.t_typeent := COALESCE(NEW.t_typeent, 0);
     NEW.t_sens := COALESCE(NEW.t_sens, 0);
-    NEW.t_tva := COALESCE(NEW.pvttc, 0) - COALESCE(NEW.pvht, 0);
     SELECT 1 + COALESCE(tt.taux, 0), COALESCE(g.code_tva, 0) INTO NEW.t_taxe1, NEW.t_code_tva
         FROM mvtlig AS l JOIN mvtmagasin AS mm ON mm.no_mvtmagasin = l.no_mvtmagasin
         JOIN magasin AS mag ON mag.no_magasin = mm.no_magasin
@@ -614,6 +625,8 @@ BEGIN
         WHERE l.no_mvtlig = NEW.no_mvtlig LIMIT 1;
     NEW.t_taxe1 := COALESCE(NEW.t_taxe1, 1);
     NEW.t_code_tva := COALESCE(NEW.t_code_tva, 0);
+    NEW.t_tva := CASE WHEN NEW.pvht IS NOT NULL THEN round(NEW.pvht * (NEW.t_taxe1 - 1), 4)
+                      WHEN NEW.pvttc IS NOT NULL THEN round(NEW.pvttc - NEW.pvttc / NEW.t_taxe1, 4) ELSE 0 END;
     RETURN NEW;
 END
 $$ LANGUAGE plpgsql;
@@ -637,10 +650,12 @@ $$ LANGUAGE plpgsql;
 DROP TRIGGER IF EXISTS mvtdet_qt ON mvtdet;
 CREATE TRIGGER mvtdet_qt AFTER INSERT OR DELETE OR UPDATE OF no_mvtlig, qt_cde, qt_mvtcde, qt_a, quarantaine ON mvtdet
     FOR EACH ROW EXECUTE FUNCTION ralrifen_mvtdet_qt();
--- Le stock de l'article suit la quantité mouvementée des documents : stock += t_sens * qt_mvt (une ligne nouvelle part de 0,
--- une ligne supprimée rend sa quantité ; émission -1, réception +1, commandes / devis / tarifs / étiquettes 0).
+-- Le stock de l'article suit la quantité mouvementée des documents : stock += t_sens * qt_mvt (une ligne nouvelle part de 0) ;
+-- émission -1, réception +1, commandes / devis / tarifs / étiquettes 0.
 CREATE OR REPLACE FUNCTION ralrifen_mvtdet_stock() RETURNS trigger AS $$
 BEGIN
+    -- Les lignes ne sont supprimées que par la purge d'un document en quarantaine (l'ORM les met en quarantaine) : sans effet sur le stock.
+    IF TG_OP = 'DELETE' THEN RETURN NULL; END IF;
     IF TG_OP <> 'INSERT' AND OLD.no_article IS NOT NULL AND OLD.qt_mvt <> 0 AND OLD.t_sens <> 0 THEN
         UPDATE article SET stock = stock - OLD.t_sens * OLD.qt_mvt WHERE no_article = OLD.no_article;
     END IF;
@@ -817,8 +832,8 @@ CREATE TABLE IF NOT EXISTS detmvt (
     pa_hc2 NUMERIC(14,4) NOT NULL DEFAULT 0,
     pa2 NUMERIC(14,4) NOT NULL DEFAULT 0,
     qtegratuite INTEGER NOT NULL DEFAULT 0,
-    metriqueqte NUMERIC(14,4) NOT NULL DEFAULT 1,
-    metriquepv NUMERIC(14,4) NOT NULL DEFAULT 1
+    metriqueqte INTEGER NOT NULL DEFAULT 1,
+    metriquepv INTEGER NOT NULL DEFAULT 1
 );
 -- Totaux d'une réception (ligmvt, entmvt : qt_liv, pa, pv, pvht) et type de l'entête recopié dans ses détails (flag_type).
 CREATE OR REPLACE FUNCTION ralrifen_entmvt_totaux(ent BIGINT) RETURNS void AS $$
@@ -848,6 +863,23 @@ CREATE TRIGGER detmvt_flag_type BEFORE INSERT OR UPDATE OF no_ligmvt ON detmvt F
 DROP TRIGGER IF EXISTS detmvt_totaux ON detmvt;
 CREATE TRIGGER detmvt_totaux AFTER INSERT OR DELETE OR UPDATE OF no_ligmvt, qt_liv, pa, pv, taxe1 ON detmvt
     FOR EACH ROW EXECUTE FUNCTION ralrifen_detmvt_t();
+-- Le stock de l'article suit les quantités livrées des réceptions et ajustements (detmvt.qt_liv, signée : un ajustement sortant
+-- ou un retour fournisseur est négatif), comme _view_histo_mvt le suppose. Les lignes emportées par la suppression de leur
+-- entête (purge d'un document en quarantaine) ne changent pas le stock.
+CREATE OR REPLACE FUNCTION ralrifen_detmvt_stock() RETURNS trigger AS $$
+BEGIN
+    IF TG_OP = 'DELETE' AND pg_trigger_depth() > 1 THEN RETURN NULL; END IF;
+    IF TG_OP <> 'INSERT' AND OLD.no_article IS NOT NULL AND OLD.qt_liv <> 0 THEN
+        UPDATE article SET stock = stock - OLD.qt_liv WHERE no_article = OLD.no_article;
+    END IF;
+    IF TG_OP <> 'DELETE' AND NEW.no_article IS NOT NULL AND NEW.qt_liv <> 0 THEN
+        UPDATE article SET stock = stock + NEW.qt_liv WHERE no_article = NEW.no_article;
+    END IF;
+    RETURN NULL;
+END
+$$ LANGUAGE plpgsql;
+DROP TRIGGER IF EXISTS detmvt_stock ON detmvt;
+CREATE TRIGGER detmvt_stock AFTER INSERT OR DELETE OR UPDATE OF qt_liv, no_article ON detmvt FOR EACH ROW EXECUTE FUNCTION ralrifen_detmvt_stock();
 CREATE OR REPLACE FUNCTION ralrifen_entmvt_flag_type() RETURNS trigger AS $$
 BEGIN
     UPDATE detmvt AS d SET flag_type = NEW.flag_type FROM ligmvt AS l WHERE l.no_ligmvt = d.no_ligmvt AND l.no_entmvt = NEW.no_entmvt;
@@ -1001,18 +1033,19 @@ CREATE TABLE IF NOT EXISTS abonnement_infosyst (
     typeinfosyst INTEGER NOT NULL,
     PRIMARY KEY (no_profil, typeinfosyst)
 );
--- Groupes de profils : de droits (rights <> '*') ou de diffusion (rights = '*') ; composition : lien profil → groupe.
+-- Groupes de profils : de droits (rights <> '*') ou de diffusion (rights = '*') ; composition : appartenance d'un profil à un
+-- groupe, active ou non, retirée par quarantaine (PMGroupProfil charge « … AND quarantaine = 0 » sur la jointure des deux tables).
 CREATE TABLE IF NOT EXISTS groupe_profils (
     no_groupe_profils BIGINT PRIMARY KEY,
     groupname VARCHAR(255) NOT NULL DEFAULT '',
-    rights TEXT NOT NULL DEFAULT '',
-    quarantaine INTEGER NOT NULL DEFAULT 0
+    rights TEXT NOT NULL DEFAULT ''
 );
 CREATE TABLE IF NOT EXISTS groupe_profils_composition (
     no_groupe_profils_composition BIGINT PRIMARY KEY,
     no_profil BIGINT NOT NULL,
     no_groupe_profils BIGINT NOT NULL,
-    actif BOOLEAN NOT NULL DEFAULT TRUE
+    actif BOOLEAN NOT NULL DEFAULT TRUE,
+    quarantaine INTEGER NOT NULL DEFAULT 0
 );
 
 CREATE TABLE IF NOT EXISTS facture (
@@ -1021,7 +1054,7 @@ CREATE TABLE IF NOT EXISTS facture (
     codefacture BIGINT,
     type INTEGER NOT NULL DEFAULT 0,
     sens INTEGER NOT NULL DEFAULT 1,
-    date DATE,
+    date DATE DEFAULT current_date,
     datecreation TIMESTAMP,
     dateexigibilite DATE,
     dateimpression TIMESTAMP,
@@ -1129,6 +1162,15 @@ END
 $$ LANGUAGE plpgsql;
 DROP TRIGGER IF EXISTS facture_t ON facture;
 CREATE TRIGGER facture_t AFTER INSERT OR UPDATE OF no_last_facture, quarantaine ON facture FOR EACH ROW EXECUTE FUNCTION ralrifen_facture_t();
+-- Une facture insérée n'a encore ni lien ni remplaçante, même copiée d'une autre (MetierFacture.ModifyFromNoFacture : CloneNew).
+CREATE OR REPLACE FUNCTION ralrifen_facture_insert_t() RETURNS trigger AS $$
+BEGIN
+    NEW.t_nolien := 0; NEW.t_no_new_facture := NULL; NEW.t_annulation := FALSE;
+    RETURN NEW;
+END
+$$ LANGUAGE plpgsql;
+DROP TRIGGER IF EXISTS facture_insert_t ON facture;
+CREATE TRIGGER facture_insert_t BEFORE INSERT ON facture FOR EACH ROW EXECUTE FUNCTION ralrifen_facture_insert_t();
 
 -- ---------------------------------------------------------------------------------------------------------------------
 -- Soldes (démarques), inventaires, alertes de stock, top des ventes, définitions d'analyses, mailings
@@ -1479,7 +1521,8 @@ BEGIN
     FOREACH t IN ARRAY ARRAY['entech', 'entmvt', 'entcde', 'facture', 'enttrabar', 'entmvtbar', 'entprixbar', 'entrecbar',
                              'soldeentete', 'invent', 'mailing'] LOOP
         EXECUTE format('DROP TRIGGER IF EXISTS %1$s_lastmodif ON %1$s', t);
-        EXECUTE format('CREATE TRIGGER %1$s_lastmodif BEFORE UPDATE ON %1$s FOR EACH ROW EXECUTE FUNCTION ralrifen_t_lastmodif()', t);
+        EXECUTE format('CREATE TRIGGER %1$s_lastmodif BEFORE UPDATE ON %1$s FOR EACH ROW EXECUTE FUNCTION ralrifen_t_lastmodif(%2$s)', t,
+                       CASE t WHEN 'entmvt' THEN '''qt_liv'', ''pa'', ''pv'', ''pvht''' ELSE '' END);
     END LOOP;
 END $$;
 

@@ -1206,7 +1206,7 @@ namespace RepMetier
             }
 
             // Gestion des calcul auto
-            if (_AutoCalCuls != null && _AutoCalCuls.Count >= 0)
+            if (_AutoCalCuls != null && _AutoCalCuls.Count >= 0 && (ForceCreation || IsCreation))
             {
                 foreach (AutoCalCul iAuto in _AutoCalCuls)
                 {

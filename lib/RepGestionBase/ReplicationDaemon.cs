@@ -207,6 +207,27 @@ namespace RepGestionBase
             return executees;
         }
 
+        /// <summary>Levé après chaque battement (Tick) : les routines que l'hôte joint au serveur (alertes de stock, purge…).</summary>
+        public event EventHandler EvBattement;
+
+        /// <summary>Appelle chaque routine jointe au battement ; l'erreur de l'une est écrite au journal et n'arrête ni les autres ni le serveur.</summary>
+        void Battement()
+        {
+            EventHandler Routines = EvBattement;
+            if (Routines == null) return;
+            foreach (EventHandler Routine in Routines.GetInvocationList())
+            {
+                try
+                {
+                    Routine(this, EventArgs.Empty);
+                }
+                catch (Exception ex)
+                {
+                    Logs.Error(ex, LoadPack.StringFormat("Routine du battement {0}", Routine.Method.Name));
+                }
+            }
+        }
+
         /// <summary>Bat toutes les <paramref name="periode"/> jusqu'à ce que <paramref name="arret"/> soit signalé.</summary>
         public void Executer(WaitHandle arret, TimeSpan periode)
         {
@@ -221,6 +242,7 @@ namespace RepGestionBase
                 {
                     Logs.Error(ex);
                 }
+                Battement();
             }
             while (!arret.WaitOne(periode));
             Logs.Info(LoadPack.Translate("Serveur arrêté"));

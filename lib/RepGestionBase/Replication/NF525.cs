@@ -31,7 +31,9 @@ namespace RepGestionBase.Replication
     /// vérifie avec elle et les données relues du document.
     ///
     /// Un document déjà signé ne l'est pas une deuxième fois : sa signature est vérifiée sur ses données actuelles (une
-    /// facture dont seule la note change est réenregistrée) ; si elle ne correspond plus, l'écriture est refusée.
+    /// facture dont seule la note change est réenregistrée) ; si elle ne correspond plus, l'écriture est refusée. Un document
+    /// inséré dans cette transaction (son numéro donné par le réplicateur : la copie d'une facture modifiée ou annulée) est signé, quelle
+    /// que soit la signature copiée.
     /// SQL : INSERT INTO nf525_chaine (chaine) VALUES (…) ON CONFLICT DO NOTHING ; SELECT derniere_signature FROM nf525_chaine
     /// WHERE chaine = … FOR UPDATE ; INSERT INTO nf525_cle … ON CONFLICT DO NOTHING ; lecture du document ;
     /// UPDATE facture SET signature = … WHERE no_facture = n ; UPDATE nf525_chaine SET derniere_signature = …, nombre = nombre + 1.
@@ -57,7 +59,7 @@ namespace RepGestionBase.Replication
 
             string Signee;
             string Donnees = DonneesDocument(Replicateur, No, out Signee);
-            if (!string.IsNullOrEmpty(Signee))
+            if (!string.IsNullOrEmpty(Signee) && !Replicateur.IsMagicConnu(Document.MagicID))
             {
                 string[] Parties = Signee.Split('\t');
                 if (Parties.Length != 3 || !Cle.Verifier(Replicateur, Donnees + "," + Parties[0] + "," + Parties[1], Parties[2]))

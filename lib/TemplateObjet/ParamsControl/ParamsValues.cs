@@ -12,7 +12,8 @@ namespace TemplateObjet.ParamsControl
     /// <summary>
     /// Les valeurs des paramètres d'un profil dans un magasin, gardées dans la base selon la ParamLocation de leur
     /// déclaration (params_base, params_magasin, params_profil, params_magasin_profil, clé params_key en minuscules).
-    /// Un paramètre sans valeur enregistrée, ou dont une dépendance n'est pas remplie, vaut sa valeur par défaut.
+    /// Un paramètre sans valeur à sa portée prend celle du magasin, puis celle de la base ; sans valeur enregistrée,
+    /// ou si une dépendance n'est pas remplie, il vaut sa valeur par défaut.
     /// </summary>
     public class ParamsValues : IParamsValues
     {
@@ -120,7 +121,11 @@ namespace TemplateObjet.ParamsControl
             foreach (ParamDependency dependance in _Set.GetDependencies(param.Name))
                 if (!Equals(GetValue(dependance.DependsOn), dependance.Value))
                     return param.DefaultValue;
-            if (!Lire(PorteeDe(param.Location), name, out texte))
+            Portee portee = PorteeDe(param.Location);
+            // Sans valeur à sa portée (ou sans magasin ni profil, comme le serveur), la valeur du magasin, puis celle de la base.
+            if (!Lire(portee, name, out texte)
+                && !(portee == Portee.MagasinProfil && Lire(Portee.Magasin, name, out texte))
+                && !(portee != Portee.Base && Lire(Portee.Base, name, out texte)))
                 return param.DefaultValue;
             try
             {

@@ -263,6 +263,9 @@ namespace norteRo.Metier.Mouvement {
                 break;
             }
             RepMetier.TClassTables MvtMagasins = _MvtEnt.GetTables("mvtmagasin");
+            // bon d'un seul magasin (réception, ajustement, vente…) demandé sans récepteur (CloneMvt : no_magasinlien NULL) : c'est le magasin émetteur
+            TypeRealMvt FamilleBon = GetMvtEntTypeEntConfiguration();
+            if (NoMagasinRecepteur == 0 && !_IsTransfert(FamilleBon) && FamilleBon != TypeRealMvt.CommandeInterne) NoMagasinRecepteur = NoMagasinEmetteur;
             // Recherche de l'entête de lecture
             RepGestionBase.Replication.MagicNumber MagicMag;
             RepGestionBase.Replication.MagicNumber MagicMagClient;
@@ -435,7 +438,6 @@ namespace norteRo.Metier.Mouvement {
                             } else if (_PolitiqueDeSaisie == PolitiqueDeSaisie.TransfertDirect) {
                                 if (TableMvtMagasin["no_mvtmagasin"] != null) {
                                     TableMvtMagasin["maj"] = OpMaj.Ajou;
-                                    _LectureMvtMagasinTraDirect(ContexteMetier, (long)TableMvtMagasin["no_mvtmagasin"], (long)TableMvtMagasin["no_magasin"], (long)TableMvtMagasin["no_magasinlien"], (TypeRealMvt)TableMvtMagasin["typeent"], DicOperation);
                                 }
                             }
                             break;

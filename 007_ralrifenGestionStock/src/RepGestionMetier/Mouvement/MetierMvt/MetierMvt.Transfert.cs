@@ -77,6 +77,7 @@ namespace norteRo.Metier.Mouvement
 							decimal PV = 0;
 							int TotalQte = 0;
 							int ManuelPA = 0;
+							int PosPamp = ListInstr.ContainsKey(kvpLigBt.Value.No_MagasinR) ? ListInstr[kvpLigBt.Value.No_MagasinR].Count : 0;
 							foreach (LigneTra.CTailles tailligTra in ligTra.Tailles.Values)
 							{
 								#region Mise à jour des tailles
@@ -333,7 +334,7 @@ namespace norteRo.Metier.Mouvement
 							{
 								if (!Cde)
 								{
-									AddIns(ListInstr, kvpLigBt.Value.No_MagasinR, new InstMajPAMP(kvpLigBt.Value.No_CritMod, kvpLigBt.Value.No_MagasinR, PA, TotalQte));
+									ListInstr[kvpLigBt.Value.No_MagasinR].Insert(PosPamp, new InstMajPAMP(kvpLigBt.Value.No_CritMod, kvpLigBt.Value.No_MagasinR, PA, TotalQte));
 									#region Echelle de prix
 									Fields fields = new Fields();
 									if (((ManuelPA & 4) == 4 && lMagasins[Convert.ToInt64(kvpLigBt.Value.No_MagasinR)].IsDepot(Convert.ToInt64(kvpLigBt.Value.No_MagasinE), lMagasins[Convert.ToInt64(kvpLigBt.Value.No_MagasinE)].No_Monnaies)) || (ManuelPA & 2) == 2)

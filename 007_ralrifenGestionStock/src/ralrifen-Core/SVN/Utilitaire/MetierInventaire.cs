@@ -442,7 +442,7 @@ namespace norteRo.Utilitaire.Inventaires
                         ContexteMetier.SQLReader(sql, delegate (SQLReaderResult data)
                         {
                             string code = data.DataReader.GetString(4).Trim();
-                            if (data.DataReader.IsDBNull(3))
+                            if (data.DataReader.IsDBNull(2))
                             {
                                 progressTraitment.Stats.CurrentNbMade += 1L;
                                 if (!codesi.Contains(code))

@@ -220,6 +220,7 @@ namespace norteRo.StockMini
                         MMsg.AppendLine(LoadResources.LoadPack.StringFormat("Si vous ne souhaitez plus recevoir ce type de message désabonnez vous de la liste '{0}'", TemplateObjet.EnumDescription.ReturnDescription(ralrifen_Systeme.IMail.TypeInfoSyst.AlerteStock)));
 
                         MMsg.SystemSend(ctx, ralrifen_Systeme.IMail.TypeInfoSyst.AlerteStock);
+                        listeAlertes.Clear();
                     }
 
                 }

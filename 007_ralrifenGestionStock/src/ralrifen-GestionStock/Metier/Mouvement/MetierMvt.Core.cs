@@ -561,9 +561,13 @@ namespace norteRo.Metier.Mouvement
             return (TypeRealMvt)(int)_MvtMagasin(MagicMagasin)["typeent"];
         }
 
-        /// <summary>Les numéros des bons magasin de cette famille (Aucune : tous) qui sont dans la base.</summary>
+        /// <summary>Les numéros des bons magasin de cette famille (Aucune : tous ; Transfert : les réceptions de transfert) qui sont dans la base.</summary>
         public List<long> GetMvtMagasinsNoMvtMagasins(TypeRealMvt TypeRealMvt)
         {
+            if (TypeRealMvt == TypeRealMvt.Transfert)
+            {
+                TypeRealMvt = TypeRealMvt.ReceptionStock;
+            }
             List<long> Result = new List<long>();
             foreach (TClassTable MvtMagasin in _Actifs(_MvtMagasins))
             {
@@ -988,7 +992,7 @@ namespace norteRo.Metier.Mouvement
         /// - émission et réception validées : qt_mvt = qt_mvtcde = qt_cde (le stock suit qt_mvt) ; à la réception, avant,
         ///   le PAMP du magasin récepteur au prix de cession (ModifierAchats) et, sauf ConserverPrix, ses prix d'achat et de vente ;
         /// - réception en attente du contrôle du récepteur : la quantité part en transit chez l'émetteur (qtraem) ;
-        /// - commande interne validée : la quantité commandée au magasin qui demande (qcip).
+        /// - commande interne validée : la quantité commandée au magasin qui demande (qcip ; son article est créé s'il n'en a pas).
         /// </summary>
         void _ReCalCulDesPrix(ContexteMetier ContexteMetier, long No_MvtEnt, Dictionary<long, Instructions> DicOperation, List<TClassTable> ListMvtMagasins, bool ModifierAchats, bool ConserverPrix)
         {
@@ -1048,6 +1052,7 @@ namespace norteRo.Metier.Mouvement
                             {
                                 if (Ligne.Qt_Cde != 0)
                                 {
+                                    _AddIns(DicOperation, No_Lien.Value, new InstArticleSansPrix(Ligne.No_Critmod.ToString(CultureInfo.InvariantCulture), No_Lien.Value.ToString(CultureInfo.InvariantCulture), Ligne.No_LibTaille.ToString(CultureInfo.InvariantCulture)));
                                     _AddIns(DicOperation, No_Lien.Value, _MajArticle(No_Lien.Value, Ligne, new UField("qcip", Ligne.Qt_Cde, "+")));
                                 }
                             }
@@ -1070,7 +1075,7 @@ namespace norteRo.Metier.Mouvement
         {
             List<LigneValidee> Lignes = new List<LigneValidee>();
             ContexteMetier.SQLReader(string.Format("SELECT d.no_mvtdet, d.qt_cde, d.qt_mvt, d.qt_mvtcde, d.qt_a, d.manuel, COALESCE(d.paht, 0), COALESCE(d.pvttc, 0), " +
-                "l.no_critmod, COALESCE(d.no_libtaille, a.no_libtaille), COALESCE(c.pm, FALSE) " +
+                "l.no_critmod, a.no_libtaille, COALESCE(c.pm, FALSE) " +
                 "FROM mvtdet AS d JOIN mvtlig AS l ON(l.no_mvtlig = d.no_mvtlig) LEFT JOIN article AS a ON(a.no_article = d.no_article) " +
                 "LEFT JOIN critmod AS c ON(c.no_critmod = l.no_critmod) WHERE l.no_mvtmagasin = {0} ORDER BY l.code_ligne, d.ordre", No_MvtMagasin),
                 delegate (SQLReaderResult Data)

@@ -96,7 +96,7 @@ namespace norteRo.Metier.Mouvement
                         l.Add(PolitiquePrixCession.Pa);
                         l.Add(PolitiquePrixCession.Pamp);
                         l.Add(PolitiquePrixCession.Pcf);
-                        if (ContexteMetier.IOLicence.ContainsAll(IOLicenceOptions.piGestion_GrilleTarifaire))
+                        if (ContexteMetier.IOLicence != null && ContexteMetier.IOLicence.ContainsAll(IOLicenceOptions.piGestion_GrilleTarifaire))
                         {
                             l.Add(PolitiquePrixCession.Tarification);
                         }
@@ -109,7 +109,7 @@ namespace norteRo.Metier.Mouvement
                         case TypeUniversalMvt.Devis:
                         case TypeUniversalMvt.CdeClient:
                         case TypeUniversalMvt.VteEnGros:
-                            if (ContexteMetier.IOLicence.ContainsAll(IOLicenceOptions.piGestion_GrilleTarifaire))
+                            if (ContexteMetier.IOLicence != null && ContexteMetier.IOLicence.ContainsAll(IOLicenceOptions.piGestion_GrilleTarifaire))
                             {
                                 l.Add(PolitiquePrixCession.Tarification);
                             }

@@ -1406,7 +1406,7 @@ WHERE cc.no_critmod = {0} and afc.no_critmod = {1}", no_critmodConserver, no_cri
 
                 List<CoupleFusion> coupleFusionList = ReadSQLlisteCoupleFusion(ContexteMetier, string.Format(@"SELECT c.no_article, af.no_article
 FROM article as c
-LEFT JOIN article AS af ON(af.no_libtaille = c.no_libtaille)
+LEFT JOIN article AS af ON(af.no_libtaille = c.no_libtaille AND af.no_magasin = c.no_magasin)
 WHERE c.no_critmod = {0} and af.no_critmod = {1}", no_critmodConserver, no_critmodAFusionner));
 
                 StringBuilder sqlarticle = new StringBuilder();

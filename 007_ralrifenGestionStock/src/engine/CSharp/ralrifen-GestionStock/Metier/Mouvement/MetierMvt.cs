@@ -700,7 +700,7 @@ namespace norteRo.Metier.Mouvement
                             Instructions iu = new Instructions();
                             foreach (REntMvt r in dicEntMvt.Values)
                             {
-                                if (r.ReadOk())
+                                if (r.ReadOk() && !this._MvtEnt.GetTables("mvtrec").Any(rec => Convert.ToString(rec["no_entmvt"]) == r.No_Interne))
                                 {
                                     InstUpdateNoInterne iun = new RepGestionBase.Replication.InstUpdateNoInterne("entmvt", new RepGestionBase.Replication.Field("maj", 2), r.No_Interne);
                                     iu.Add(iun);

@@ -497,9 +497,9 @@ namespace norteRo.Metier.Mouvement
             ReceptionStock = 0x0080,
 
             /// <summary>
-            /// Le bon magasin d'un transfert qui reçoit la marchandise (les codes lus y sont rapprochés).
+            /// Dans un transfert, le bon magasin qui reçoit la marchandise (les codes lus y sont rapprochés) : choisit les ReceptionStock.
             /// </summary>
-            Transfert = ReceptionStock,
+            Transfert = 0x0180,
 
             /// <summary>
             /// Tous les devis clients.

@@ -1316,10 +1316,10 @@ namespace norteRo.Metier.Mouvement
                             + " AND ((soustype & x'FF'::integer) <> x'FF'::integer OR "
                             + "  ((soustype & x'FF'::integer) = x'FF'::integer AND (SELECT count(*) "
                             + "    FROM mvtmagasinlien AS maglien "
-                            + "    LEFT JOIN mvtmagasin AS m1  ON (m1.no_mvtmagasin = maglien.no_mvtmagasinvers and m1.annulation) "
+                            + "    LEFT JOIN mvtmagasin AS m1  ON (m1.no_mvtmagasin = maglien.no_mvtmagasinref and m1.annulation) "
                             + "    LEFT JOIN mvtmagasinfacture ON (mvtmagasinfacture.no_mvtmagasin = m1.no_mvtmagasin) "
                             + "    LEFT JOIN facture ON(facture.no_facture = mvtmagasinfacture.no_facture) "
-                            + "    WHERE m.no_mvtmagasin = maglien.no_mvtmagasinref and facture.t_annulation = false) = 1))");
+                            + "    WHERE m.no_mvtmagasin = maglien.no_mvtmagasinvers and facture.t_annulation = false) = 1))");
             }
             else
             {
@@ -1480,9 +1480,9 @@ namespace norteRo.Metier.Mouvement
                                 StringSQL.FormatSQLDate(Debut), StringSQL.FormatSQLDate(Fin));
             if (Membre)
             {
-                sql.AppendFormat("AND typeent = {0} AND (soustype & x'2000') <> x'2000' ", (long)MetierMvt.TypeRealMvt.VenteClient);
-                sql.Append("AND ((soustype & x'FF') <> x'FF' OR "
-                            + "  ((soustype & x'FF') = x'FF' AND maglien.no_mvtmagasinref IS NOT NULL AND maglien.no_mvtmagasinref IN "
+                sql.AppendFormat("AND typeent = {0} AND (soustype & x'2000'::integer) <> x'2000'::integer ", (long)MetierMvt.TypeRealMvt.VenteClient);
+                sql.Append("AND ((soustype & x'FF'::integer) <> x'FF'::integer OR "
+                            + "  ((soustype & x'FF'::integer) = x'FF'::integer AND maglien.no_mvtmagasinref IS NOT NULL AND maglien.no_mvtmagasinref IN "
                             + "     (SELECT no_mvtmagasin FROM facture LEFT JOIN mvtmagasinfacture ON (facture.no_facture = mvtmagasinfacture.no_facture) "
                             + "      WHERE facture.t_annulation = false)))");
             }
@@ -1491,9 +1491,9 @@ namespace norteRo.Metier.Mouvement
                 //Chercher bons en sanitant le soustype
                 if (AutoFactVteInt && AutoFactTraNoCoef)
                 {
-                    sql.AppendFormat("AND typeent = {0} AND (soustype & x'2000') <> x'2000' ", (long)MetierMvt.TypeRealMvt.EmissionStock);
-                    sql.Append("AND ((soustype & x'FF') <> x'FF' OR "
-                                + "  ((soustype & x'FF') = x'FF' AND maglien.no_mvtmagasinref IS NOT NULL AND maglien.no_mvtmagasinref IN "
+                    sql.AppendFormat("AND typeent = {0} AND (soustype & x'2000'::integer) <> x'2000'::integer ", (long)MetierMvt.TypeRealMvt.EmissionStock);
+                    sql.Append("AND ((soustype & x'FF'::integer) <> x'FF'::integer OR "
+                                + "  ((soustype & x'FF'::integer) = x'FF'::integer AND maglien.no_mvtmagasinref IS NOT NULL AND maglien.no_mvtmagasinref IN "
                                 + "     (SELECT no_mvtmagasin FROM facture LEFT JOIN mvtmagasinfacture ON (facture.no_facture = mvtmagasinfacture.no_facture) "
                                 + "      WHERE facture.t_annulation = false)))");
                 }
@@ -1502,15 +1502,15 @@ namespace norteRo.Metier.Mouvement
                     string no3 = "";
                     if (AutoFactTraNoCoef)
                     {
-                        no3 = string.Format("((soustype & x'1000') <> x'1000' OR "
-                                + "  ((soustype & x'FF') = x'FF' AND maglien.no_mvtmagasinref IS NOT NULL AND maglien.no_mvtmagasinref IN "
+                        no3 = string.Format("((soustype & x'1000'::integer) <> x'1000'::integer OR "
+                                + "  ((soustype & x'FF'::integer) = x'FF'::integer AND maglien.no_mvtmagasinref IS NOT NULL AND maglien.no_mvtmagasinref IN "
                                 + "     (SELECT no_mvtmagasin FROM facture LEFT JOIN mvtmagasinfacture ON (facture.no_facture = mvtmagasinfacture.no_facture) "
                                 + "      WHERE facture.t_annulation = false))) ");
                     }
                     else
                     {
-                        no3 = string.Format("((soustype & x'1000') = x'1000' OR "
-                                + "  ((soustype & x'FF') = x'FF' AND maglien.no_mvtmagasinref IS NOT NULL AND maglien.no_mvtmagasinref IN "
+                        no3 = string.Format("((soustype & x'1000'::integer) = x'1000'::integer OR "
+                                + "  ((soustype & x'FF'::integer) = x'FF'::integer AND maglien.no_mvtmagasinref IS NOT NULL AND maglien.no_mvtmagasinref IN "
                                 + "     (SELECT no_mvtmagasin FROM facture LEFT JOIN mvtmagasinfacture ON (facture.no_facture = mvtmagasinfacture.no_facture) "
                                 + "      WHERE facture.t_annulation = false))) ");
                     }
@@ -2103,7 +2103,7 @@ namespace norteRo.Metier.Mouvement
                     tvafactures.Sort((TClassTable x, TClassTable y) => { return ((decimal)x["taxe1"]).CompareTo((decimal)y["taxe1"]); });
                     int code_ligne = 0;
                     StringBuilder montantpartaux = new StringBuilder();
-                    foreach (TClassTable item in tvafactures)
+                    foreach (TClassTable item in tvafactures.A_Afficher)
                     {
                         item["code_ligne"] = ++code_ligne;
                         montantpartaux.AppendFormat("{0}:t{1}|", Signature.FormatNF525DocumentTaxe((decimal)item["taxe1"]), Signature.FormatNF525DocumentDecimal((decimal)item["pvtttc"]));
