@@ -34,6 +34,7 @@ namespace Ralrifen
                     if (commande.Count == 0) return 0;
                     if (commande[0] == "daemon") return Hote.Daemon(pool, traitment);
                     if (commande[0] == "run") return Hote.Run(pool, traitment, commande.GetRange(1, commande.Count - 1));
+                    if (commande[0] == "open") return Hote.Open(pool, traitment, commande.GetRange(1, commande.Count - 1));
                     ULog.AppLog.Error(LoadResources.LoadPack.StringFormat("Commande inconnue : {0}", commande[0]));
                     return 2;
                 }

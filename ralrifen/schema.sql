@@ -927,6 +927,33 @@ CREATE TABLE IF NOT EXISTS detcde (
     taxe2 NUMERIC(10,6) NOT NULL DEFAULT 1,
     quarantaine INTEGER NOT NULL DEFAULT 0
 );
+-- article.cde : ce qui est commandé aux fournisseurs et ni livré ni annulé (qt_cde - qt_liv - qt_ann) sur les commandes validées
+-- (maj 2) actives ; le réapprovisionnement le déduit de ce qu'il reste à commander. Tenu à chaque changement des lignes ou de l'état.
+CREATE OR REPLACE FUNCTION ralrifen_article_cde(art BIGINT) RETURNS void AS $$
+    UPDATE article SET cde = COALESCE((SELECT SUM(GREATEST(d.qt_cde - d.qt_liv - d.qt_ann, 0)) FROM detcde AS d
+        JOIN ligcde AS l ON l.no_ligcde = d.no_ligcde JOIN entcde AS e ON e.no_entcde = l.no_entcde
+        WHERE d.no_article = art AND d.quarantaine = 0 AND l.quarantaine = 0 AND e.quarantaine = 0 AND e.maj = 2), 0)
+    WHERE no_article = art;
+$$ LANGUAGE sql;
+CREATE OR REPLACE FUNCTION ralrifen_detcde_cde() RETURNS trigger AS $$
+BEGIN
+    IF TG_OP <> 'INSERT' AND OLD.no_article IS NOT NULL THEN PERFORM ralrifen_article_cde(OLD.no_article); END IF;
+    IF TG_OP <> 'DELETE' AND NEW.no_article IS NOT NULL THEN PERFORM ralrifen_article_cde(NEW.no_article); END IF;
+    RETURN NULL;
+END
+$$ LANGUAGE plpgsql;
+DROP TRIGGER IF EXISTS detcde_cde ON detcde;
+CREATE TRIGGER detcde_cde AFTER INSERT OR DELETE OR UPDATE OF no_ligcde, no_article, qt_cde, qt_liv, qt_ann, quarantaine ON detcde
+    FOR EACH ROW EXECUTE FUNCTION ralrifen_detcde_cde();
+CREATE OR REPLACE FUNCTION ralrifen_entcde_cde() RETURNS trigger AS $$
+BEGIN
+    PERFORM ralrifen_article_cde(d.no_article) FROM detcde AS d JOIN ligcde AS l ON l.no_ligcde = d.no_ligcde
+        WHERE l.no_entcde = NEW.no_entcde AND d.no_article IS NOT NULL;
+    RETURN NULL;
+END
+$$ LANGUAGE plpgsql;
+DROP TRIGGER IF EXISTS entcde_cde ON entcde;
+CREATE TRIGGER entcde_cde AFTER UPDATE OF maj, quarantaine ON entcde FOR EACH ROW EXECUTE FUNCTION ralrifen_entcde_cde();
 
 -- ---------------------------------------------------------------------------------------------------------------------
 -- Clients, ventes en caisse, factures
@@ -960,6 +987,26 @@ CREATE TABLE IF NOT EXISTS membre (
     no_magasin BIGINT,
     quarantaine INTEGER NOT NULL DEFAULT 0
 );
+-- ---------------------------------------------------------------------------------------------------------------------
+-- Ventes en caisse (module ralrifen_Ventes : MetierJourneeVente, MetierDebit, cartes, bons, NF525). Un ticket (débit) est une
+-- ligne de ligvte dans la journée de ventes (entvte) d'un magasin, d'une date et d'une caisse ; ses articles sont dans detvte,
+-- ses règlements dans modreg. Les colonnes ajoutées après la création d'une table le sont aussi par ALTER … ADD COLUMN IF NOT
+-- EXISTS, pour les bases créées avant.
+-- ---------------------------------------------------------------------------------------------------------------------
+-- Client d'une vente : la carte (de fidélité) d'un membre, de son type (typecarte : action, options, magasins où elle vaut).
+CREATE TABLE IF NOT EXISTS typecarte (
+    no_typecarte BIGINT PRIMARY KEY,
+    libelle VARCHAR(255) NOT NULL DEFAULT '',
+    actioncarte INTEGER NOT NULL DEFAULT 0,          -- RepCommon.TypeCarte
+    optionfidelite INTEGER NOT NULL DEFAULT 0,       -- RepCommon.TDeclancheur (bits)
+    p100 NUMERIC(10,4) NOT NULL DEFAULT 0,           -- remise (%) des cartes de remise
+    point_par_euro NUMERIC(10,4) NOT NULL DEFAULT 1, -- points gagnés par unité de monnaie
+    min_point INTEGER NOT NULL DEFAULT 0,            -- seuil de points d'un cadeau
+    montant_cadeau NUMERIC(14,4) NOT NULL DEFAULT 0, -- valeur du bon cadeau au seuil
+    duree_validite INTEGER NOT NULL DEFAULT 0,       -- mois de validité d'une carte émise (0 : sans fin)
+    magasins TEXT NOT NULL DEFAULT '',               -- numéros des magasins où la carte vaut, séparés par des virgules ('' : tous)
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
 CREATE TABLE IF NOT EXISTS carte (
     no_carte BIGINT PRIMARY KEY,
     code VARCHAR(100) NOT NULL DEFAULT '',
@@ -967,12 +1014,95 @@ CREATE TABLE IF NOT EXISTS carte (
     points INTEGER NOT NULL DEFAULT 0,
     quarantaine INTEGER NOT NULL DEFAULT 0
 );
+ALTER TABLE carte ADD COLUMN IF NOT EXISTS no_typecarte BIGINT;
+ALTER TABLE carte ADD COLUMN IF NOT EXISTS date_emit DATE;
+ALTER TABLE carte ADD COLUMN IF NOT EXISTS date_validite DATE;
+ALTER TABLE carte ADD COLUMN IF NOT EXISTS date_passage DATE;
+ALTER TABLE carte ADD COLUMN IF NOT EXISTS n_passage INTEGER NOT NULL DEFAULT 0;
+ALTER TABLE carte ADD COLUMN IF NOT EXISTS total_passage INTEGER NOT NULL DEFAULT 0;
+ALTER TABLE carte ADD COLUMN IF NOT EXISTS n_article INTEGER NOT NULL DEFAULT 0;
+ALTER TABLE carte ADD COLUMN IF NOT EXISTS total_article INTEGER NOT NULL DEFAULT 0;
+ALTER TABLE carte ADD COLUMN IF NOT EXISTS vente NUMERIC(14,4) NOT NULL DEFAULT 0;
+ALTER TABLE carte ADD COLUMN IF NOT EXISTS total_vente NUMERIC(14,4) NOT NULL DEFAULT 0;
+ALTER TABLE carte ADD COLUMN IF NOT EXISTS montant_cadeaux NUMERIC(14,4) NOT NULL DEFAULT 0;
+ALTER TABLE carte ADD COLUMN IF NOT EXISTS premise NUMERIC(10,4) NOT NULL DEFAULT 0;
+CREATE INDEX IF NOT EXISTS carte_code ON carte (code);
+CREATE INDEX IF NOT EXISTS carte_membre ON carte (no_membre);
+-- Fiche du client (membre, famille, adresse) : ce que montre la caisse.
+ALTER TABLE membre ADD COLUMN IF NOT EXISTS ident VARCHAR(50) NOT NULL DEFAULT '';
+ALTER TABLE membre ADD COLUMN IF NOT EXISTS sexe INTEGER NOT NULL DEFAULT 0;
+ALTER TABLE membre ADD COLUMN IF NOT EXISTS tel2 VARCHAR(30) NOT NULL DEFAULT '';
+ALTER TABLE membre ADD COLUMN IF NOT EXISTS jj1 INTEGER NOT NULL DEFAULT 0;
+ALTER TABLE membre ADD COLUMN IF NOT EXISTS mm1 INTEGER NOT NULL DEFAULT 0;
+ALTER TABLE membre ADD COLUMN IF NOT EXISTS aa1 INTEGER NOT NULL DEFAULT 0;
+ALTER TABLE membre ADD COLUMN IF NOT EXISTS jj2 INTEGER NOT NULL DEFAULT 0;
+ALTER TABLE membre ADD COLUMN IF NOT EXISTS mm2 INTEGER NOT NULL DEFAULT 0;
+ALTER TABLE membre ADD COLUMN IF NOT EXISTS aa2 INTEGER NOT NULL DEFAULT 0;
+ALTER TABLE membre ADD COLUMN IF NOT EXISTS jj3 INTEGER NOT NULL DEFAULT 0;
+ALTER TABLE membre ADD COLUMN IF NOT EXISTS mm3 INTEGER NOT NULL DEFAULT 0;
+ALTER TABLE membre ADD COLUMN IF NOT EXISTS aa3 INTEGER NOT NULL DEFAULT 0;
+ALTER TABLE membre ADD COLUMN IF NOT EXISTS crit1 INTEGER NOT NULL DEFAULT 0;
+ALTER TABLE membre ADD COLUMN IF NOT EXISTS crit2 INTEGER NOT NULL DEFAULT 0;
+ALTER TABLE membre ADD COLUMN IF NOT EXISTS crit3 INTEGER NOT NULL DEFAULT 0;
+ALTER TABLE membre ADD COLUMN IF NOT EXISTS memo TEXT NOT NULL DEFAULT '';
+ALTER TABLE membre ADD COLUMN IF NOT EXISTS mailticket BOOLEAN NOT NULL DEFAULT FALSE; -- ticket envoyé par courriel
+ALTER TABLE membre ADD COLUMN IF NOT EXISTS date_creation DATE;
+ALTER TABLE adresses ADD COLUMN IF NOT EXISTS province VARCHAR(100) NOT NULL DEFAULT '';
+ALTER TABLE adresses ADD COLUMN IF NOT EXISTS tel1 VARCHAR(30) NOT NULL DEFAULT '';
+ALTER TABLE adresses ADD COLUMN IF NOT EXISTS fax VARCHAR(30) NOT NULL DEFAULT '';
+-- Vendeurs et caissiers.
+CREATE TABLE IF NOT EXISTS vendeur (
+    no_vendeur BIGINT PRIMARY KEY,
+    code_vendeur INTEGER NOT NULL DEFAULT 0,
+    nom VARCHAR(255) NOT NULL DEFAULT '',
+    prenom VARCHAR(255) NOT NULL DEFAULT '',
+    no_magasin BIGINT,
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+-- Rayons, familles, sous-familles (vente sans article : la sous-famille donne le libellé et la taxe).
+CREATE TABLE IF NOT EXISTS rayon (
+    no_rayon BIGINT PRIMARY KEY,
+    code_rfs VARCHAR(20) NOT NULL DEFAULT '',
+    libelle VARCHAR(255) NOT NULL DEFAULT '',
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS famille (
+    no_famille BIGINT PRIMARY KEY,
+    no_rayon BIGINT,
+    code_rfs VARCHAR(20) NOT NULL DEFAULT '',
+    libelle VARCHAR(255) NOT NULL DEFAULT '',
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS sous_famille (
+    no_sous_famille BIGINT PRIMARY KEY,
+    no_famille BIGINT,
+    code_rfs VARCHAR(20) NOT NULL DEFAULT '',
+    libelle VARCHAR(255) NOT NULL DEFAULT '',
+    no_groupe_taxe BIGINT,
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+-- Journée de ventes d'un magasin, d'une date et d'une caisse. findejournee : fin de journée faite (la caisse n'y vend plus) ;
+-- cloture : archivée avec la clôture NF525 de son mois. nur : le nœud (poste) qui l'a créée.
 CREATE TABLE IF NOT EXISTS entvte (
     no_entvte BIGINT PRIMARY KEY,
     no_magasin BIGINT NOT NULL,
     date_vte DATE,
     quarantaine INTEGER NOT NULL DEFAULT 0
 );
+ALTER TABLE entvte ADD COLUMN IF NOT EXISTS caisse SMALLINT NOT NULL DEFAULT 1;
+ALTER TABLE entvte ADD COLUMN IF NOT EXISTS libelle VARCHAR(255) NOT NULL DEFAULT '';
+ALTER TABLE entvte ADD COLUMN IF NOT EXISTS objectif NUMERIC(14,4) NOT NULL DEFAULT 0;
+ALTER TABLE entvte ADD COLUMN IF NOT EXISTS findejournee BOOLEAN NOT NULL DEFAULT FALSE;
+ALTER TABLE entvte ADD COLUMN IF NOT EXISTS cloture BOOLEAN NOT NULL DEFAULT FALSE;
+ALTER TABLE entvte ADD COLUMN IF NOT EXISTS date_findejournee TIMESTAMP;
+ALTER TABLE entvte ADD COLUMN IF NOT EXISTS date_creation TIMESTAMP;
+ALTER TABLE entvte ADD COLUMN IF NOT EXISTS no_profil BIGINT;
+ALTER TABLE entvte ADD COLUMN IF NOT EXISTS nur INTEGER;
+CREATE UNIQUE INDEX IF NOT EXISTS entvte_journee ON entvte (no_magasin, date_vte, caisse) WHERE quarantaine = 0;
+-- Un débit (ticket). n_debit : (numéro du débit dans la journée << 14) | caisse. flag : 1 en attente, 2 correction, 4 vente internet ;
+-- typevente : 1 vente extérieure. annulation : ticket annulé ; no_ligvteann : le ticket qu'il annule ; no_ligvtemodif : le ticket
+-- qu'il remplace (annulé puis modifié). passage : 1 client compté, -1 son annulation, 0 hors vente. pvtttc/pvtht/montantpartaux :
+-- totaux signés ; signature : « O|N \t précédente \t signature » (chaîne NF525 « ligvte:<NUR> »).
 CREATE TABLE IF NOT EXISTS ligvte (
     no_ligvte BIGINT PRIMARY KEY,
     no_entvte BIGINT NOT NULL,
@@ -982,6 +1112,36 @@ CREATE TABLE IF NOT EXISTS ligvte (
     flag BIGINT NOT NULL DEFAULT 0,
     quarantaine INTEGER NOT NULL DEFAULT 0
 );
+ALTER TABLE ligvte ADD COLUMN IF NOT EXISTS n_debit BIGINT NOT NULL DEFAULT 0;
+ALTER TABLE ligvte ADD COLUMN IF NOT EXISTS no_ligvtemodif BIGINT;
+ALTER TABLE ligvte ADD COLUMN IF NOT EXISTS typevente INTEGER NOT NULL DEFAULT 0;
+ALTER TABLE ligvte ADD COLUMN IF NOT EXISTS no_vendeur BIGINT;
+ALTER TABLE ligvte ADD COLUMN IF NOT EXISTS no_caissier BIGINT;
+ALTER TABLE ligvte ADD COLUMN IF NOT EXISTS code_vendeur INTEGER NOT NULL DEFAULT 0;
+ALTER TABLE ligvte ADD COLUMN IF NOT EXISTS nom_vendeur VARCHAR(255) NOT NULL DEFAULT '';
+ALTER TABLE ligvte ADD COLUMN IF NOT EXISTS prenom_vendeur VARCHAR(255) NOT NULL DEFAULT '';
+ALTER TABLE ligvte ADD COLUMN IF NOT EXISTS no_membre BIGINT;
+ALTER TABLE ligvte ADD COLUMN IF NOT EXISTS libelle TEXT NOT NULL DEFAULT '';
+ALTER TABLE ligvte ADD COLUMN IF NOT EXISTS tag VARCHAR(255) NOT NULL DEFAULT '';
+ALTER TABLE ligvte ADD COLUMN IF NOT EXISTS code_postal VARCHAR(20) NOT NULL DEFAULT '';
+ALTER TABLE ligvte ADD COLUMN IF NOT EXISTS date DATE;
+ALTER TABLE ligvte ADD COLUMN IF NOT EXISTS heure TIMESTAMP;
+ALTER TABLE ligvte ADD COLUMN IF NOT EXISTS passage INTEGER NOT NULL DEFAULT 0;
+ALTER TABLE ligvte ADD COLUMN IF NOT EXISTS no_monnaies BIGINT;
+ALTER TABLE ligvte ADD COLUMN IF NOT EXISTS symbole VARCHAR(10) NOT NULL DEFAULT '';
+ALTER TABLE ligvte ADD COLUMN IF NOT EXISTS pvtttc NUMERIC(14,4) NOT NULL DEFAULT 0;
+ALTER TABLE ligvte ADD COLUMN IF NOT EXISTS pvtht NUMERIC(14,4) NOT NULL DEFAULT 0;
+ALTER TABLE ligvte ADD COLUMN IF NOT EXISTS montantpartaux TEXT NOT NULL DEFAULT '';
+ALTER TABLE ligvte ADD COLUMN IF NOT EXISTS n_ligne INTEGER NOT NULL DEFAULT 0;
+ALTER TABLE ligvte ADD COLUMN IF NOT EXISTS rfactive BOOLEAN NOT NULL DEFAULT TRUE;  -- remise de la carte de fidélité appliquée
+ALTER TABLE ligvte ADD COLUMN IF NOT EXISTS mailticket BOOLEAN NOT NULL DEFAULT FALSE;
+ALTER TABLE ligvte ADD COLUMN IF NOT EXISTS no_profil BIGINT;
+ALTER TABLE ligvte ADD COLUMN IF NOT EXISTS signature TEXT;
+CREATE INDEX IF NOT EXISTS ligvte_entvte ON ligvte (no_entvte);
+CREATE INDEX IF NOT EXISTS ligvte_tag ON ligvte (tag);
+-- Un article vendu. pv : prix unitaire TTC de référence ; pvs : prix unitaire vendu (solde, saisie) ; pvt : total TTC de la ligne ;
+-- remise : part des remises du ticket (règlements de remise) ; pvtttc = pvt - remise (ce que la ligne a rapporté), pvtht, tva ;
+-- remiseartttc = pv * qt_vte - pvt. maj : 2 vente validée (le stock de l'article en tient compte), 0 débit en attente.
 CREATE TABLE IF NOT EXISTS detvte (
     no_detvte BIGINT PRIMARY KEY,
     no_ligvte BIGINT NOT NULL,
@@ -1005,20 +1165,233 @@ CREATE TABLE IF NOT EXISTS detvte (
     ecotaxettc NUMERIC(14,4) NOT NULL DEFAULT 0,
     quarantaine INTEGER NOT NULL DEFAULT 0
 );
+ALTER TABLE detvte ADD COLUMN IF NOT EXISTS no_libtaille BIGINT;
+ALTER TABLE detvte ADD COLUMN IF NOT EXISTS no_sous_famille BIGINT;
+ALTER TABLE detvte ADD COLUMN IF NOT EXISTS no_vendeur BIGINT;
+ALTER TABLE detvte ADD COLUMN IF NOT EXISTS no_cpcarte BIGINT;
+ALTER TABLE detvte ADD COLUMN IF NOT EXISTS code VARCHAR(100) NOT NULL DEFAULT '';
+ALTER TABLE detvte ADD COLUMN IF NOT EXISTS libelle VARCHAR(255) NOT NULL DEFAULT '';
+ALTER TABLE detvte ADD COLUMN IF NOT EXISTS pv NUMERIC(14,4) NOT NULL DEFAULT 0;
+ALTER TABLE detvte ADD COLUMN IF NOT EXISTS pvs NUMERIC(14,4) NOT NULL DEFAULT 0;
+ALTER TABLE detvte ADD COLUMN IF NOT EXISTS pvt NUMERIC(14,4) NOT NULL DEFAULT 0;
+ALTER TABLE detvte ADD COLUMN IF NOT EXISTS remiseauto NUMERIC(14,4) NOT NULL DEFAULT 0;
+ALTER TABLE detvte ADD COLUMN IF NOT EXISTS pamp NUMERIC(14,4) NOT NULL DEFAULT 0;
+ALTER TABLE detvte ADD COLUMN IF NOT EXISTS heure TIMESTAMP;
+ALTER TABLE detvte ADD COLUMN IF NOT EXISTS statut INTEGER NOT NULL DEFAULT 0;     -- ralrifen_Ventes.StatutVte
+ALTER TABLE detvte ADD COLUMN IF NOT EXISTS action BIGINT NOT NULL DEFAULT 0;      -- norteRo.QueVeuxTu.TAction
+ALTER TABLE detvte ADD COLUMN IF NOT EXISTS message_defectueux TEXT NOT NULL DEFAULT '';
+ALTER TABLE detvte ADD COLUMN IF NOT EXISTS ordre INTEGER NOT NULL DEFAULT 0;
 CREATE INDEX IF NOT EXISTS detvte_article ON detvte (no_article);
+CREATE INDEX IF NOT EXISTS detvte_ligvte ON detvte (no_ligvte);
+-- Modes de règlement : type_reg le code tapé en caisse (« es », « cb », « ft »…), flag RepCommon.ComportementReglement,
+-- typereglement RepCommon.TypeReglement ; taux : parité des devises ; p100 : remise proposée.
 CREATE TABLE IF NOT EXISTS reglement (
     no_reglement BIGINT PRIMARY KEY,
     libelle VARCHAR(255) NOT NULL DEFAULT '',
-    flag BIGINT NOT NULL DEFAULT 0,
+    flag INTEGER NOT NULL DEFAULT 0,
     quarantaine INTEGER NOT NULL DEFAULT 0
 );
+ALTER TABLE reglement ALTER COLUMN flag TYPE INTEGER;
+ALTER TABLE reglement ADD COLUMN IF NOT EXISTS type_reg VARCHAR(10) NOT NULL DEFAULT '';
+ALTER TABLE reglement ADD COLUMN IF NOT EXISTS typereglement INTEGER NOT NULL DEFAULT 0;
+ALTER TABLE reglement ADD COLUMN IF NOT EXISTS no_monnaies BIGINT;
+ALTER TABLE reglement ADD COLUMN IF NOT EXISTS taux NUMERIC(14,6) NOT NULL DEFAULT 1;
+ALTER TABLE reglement ADD COLUMN IF NOT EXISTS p100 NUMERIC(10,4) NOT NULL DEFAULT 0;
+ALTER TABLE reglement ADD COLUMN IF NOT EXISTS ordre INTEGER NOT NULL DEFAULT 0;
+-- Un règlement d'un débit. rg : montant dans la monnaie du débit ; devise : montant dans la monnaie du règlement ; no_bon : bon
+-- utilisé ; no_cpcarte : carte prépayée payée ou rechargée ; donnee : numéro de carte, libellé… ; tpe : validé par le TPE.
 CREATE TABLE IF NOT EXISTS modreg (
     no_modreg BIGINT PRIMARY KEY,
     no_ligvte BIGINT NOT NULL,
     no_reglement BIGINT,
-    montant NUMERIC(14,4) NOT NULL DEFAULT 0,
+    rg NUMERIC(14,4) NOT NULL DEFAULT 0,
     quarantaine INTEGER NOT NULL DEFAULT 0
 );
+ALTER TABLE modreg ADD COLUMN IF NOT EXISTS rg NUMERIC(14,4) NOT NULL DEFAULT 0;
+ALTER TABLE modreg ADD COLUMN IF NOT EXISTS devise NUMERIC(14,4) NOT NULL DEFAULT 0;
+ALTER TABLE modreg ADD COLUMN IF NOT EXISTS taux NUMERIC(14,6) NOT NULL DEFAULT 1;
+ALTER TABLE modreg ADD COLUMN IF NOT EXISTS p100 NUMERIC(10,4);
+ALTER TABLE modreg ADD COLUMN IF NOT EXISTS date_dif DATE;
+ALTER TABLE modreg ADD COLUMN IF NOT EXISTS no_carte BIGINT;
+ALTER TABLE modreg ADD COLUMN IF NOT EXISTS no_bon BIGINT;
+ALTER TABLE modreg ADD COLUMN IF NOT EXISTS no_cpcarte BIGINT;
+ALTER TABLE modreg ADD COLUMN IF NOT EXISTS donnee VARCHAR(255) NOT NULL DEFAULT '';
+ALTER TABLE modreg ADD COLUMN IF NOT EXISTS tpe BOOLEAN NOT NULL DEFAULT FALSE;
+ALTER TABLE modreg ADD COLUMN IF NOT EXISTS ordre INTEGER NOT NULL DEFAULT 0;
+CREATE INDEX IF NOT EXISTS modreg_ligvte ON modreg (no_ligvte);
+-- Bons (avoirs, bons d'achat, de remise, cadeaux, d'acompte) : leur code est dans code (type 2). n_retour : nombre de fois où le
+-- bon a été repris en règlement (0 : valable) ; no_ligvte : le débit qui l'a émis ; no_ligvteretour : celui qui l'a repris.
+CREATE TABLE IF NOT EXISTS bon (
+    no_bon BIGINT PRIMARY KEY,
+    no_code BIGINT,
+    type_bon INTEGER NOT NULL DEFAULT 0,
+    montant NUMERIC(14,4) NOT NULL DEFAULT 0,
+    p100 NUMERIC(10,4),
+    date_emis DATE,
+    date_validite DATE,
+    date_retour DATE,
+    n_retour INTEGER NOT NULL DEFAULT 0,
+    no_membre BIGINT,
+    no_monnaies BIGINT,
+    no_magasin BIGINT,
+    no_ligvte BIGINT,
+    no_ligvteretour BIGINT,
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE INDEX IF NOT EXISTS bon_membre ON bon (no_membre);
+-- Cartes prépayées (cpcarte) de leur type (cpparam : rechargeable, valeur maximale, validité, infos demandées, magasins).
+CREATE TABLE IF NOT EXISTS cpparam (
+    no_cpparam BIGINT PRIMARY KEY,
+    libelle VARCHAR(255) NOT NULL DEFAULT '',
+    prefixe VARCHAR(20) NOT NULL DEFAULT '',     -- début des codes des cartes de ce type
+    no_critmod BIGINT,                           -- l'article qui vend une carte de ce type
+    rechargeable BOOLEAN NOT NULL DEFAULT FALSE,
+    valeurmax BOOLEAN NOT NULL DEFAULT FALSE,
+    maxvalue NUMERIC(14,4) NOT NULL DEFAULT 0,
+    duree_validite INTEGER NOT NULL DEFAULT 12, -- mois (0 : sans fin)
+    donnerutilisateur BOOLEAN NOT NULL DEFAULT FALSE,
+    magasins TEXT NOT NULL DEFAULT '',
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS cpcarte (
+    no_cpcarte BIGINT PRIMARY KEY,
+    no_cpparam BIGINT,
+    code VARCHAR(100) NOT NULL DEFAULT '',
+    valeur NUMERIC(14,4) NOT NULL DEFAULT 0,
+    date_depart DATE,
+    date_validite DATE,
+    vendue BOOLEAN NOT NULL DEFAULT FALSE,
+    verrou BOOLEAN NOT NULL DEFAULT FALSE,
+    pw VARCHAR(50) NOT NULL DEFAULT '',
+    no_membre BIGINT,
+    nom VARCHAR(255) NOT NULL DEFAULT '',
+    message TEXT NOT NULL DEFAULT '',
+    no_magasin BIGINT,
+    no_ligvte BIGINT,
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE UNIQUE INDEX IF NOT EXISTS cpcarte_code ON cpcarte (code) WHERE quarantaine = 0;
+-- Services vendus (paramètres : ts_params, complétée en fin de fichier).
+CREATE TABLE IF NOT EXISTS tssuivis (
+    no_tssuivis BIGINT PRIMARY KEY,
+    no_ts_params BIGINT,
+    no_detvte BIGINT,
+    no_magasin BIGINT,
+    no_membre BIGINT,
+    prix NUMERIC(14,4) NOT NULL DEFAULT 0,
+    date_prevue DATE,
+    note_clients TEXT NOT NULL DEFAULT '',
+    etat INTEGER NOT NULL DEFAULT 0,
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+-- Remise en banque en aveugle : par journée et mode de règlement, le montant compté et le montant attendu.
+CREATE TABLE IF NOT EXISTS remisaveugle (
+    no_remisaveugle BIGINT PRIMARY KEY,
+    no_entvte BIGINT NOT NULL,
+    no_reglement BIGINT NOT NULL,
+    montant NUMERIC(14,4) NOT NULL DEFAULT 0,
+    attendu NUMERIC(14,4) NOT NULL DEFAULT 0,
+    essais INTEGER NOT NULL DEFAULT 0,
+    heure TIMESTAMP,
+    no_profil BIGINT,
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+-- NF525 : chaque impression d'un ticket (MetierDebit.CompteTicket) : rang 0 le ticket, puis les duplicatas ; signée (chaîne « duplicataticket:<NUR> »).
+CREATE TABLE IF NOT EXISTS duplicataticket (
+    no_duplicataticket BIGINT PRIMARY KEY,
+    no_ligvte BIGINT NOT NULL,
+    ticket INTEGER NOT NULL DEFAULT 0,
+    sansprix BOOLEAN NOT NULL DEFAULT FALSE,
+    heure TIMESTAMP,
+    no_profil BIGINT,
+    signature TEXT
+);
+-- NF525, grands totaux (RepGestionBase.Replication.InsGrandTotalNF525) : par ticket, par journée, par mois, par nœud (NUR, dans
+-- les 14 bits bas du numéro). gt : total de la période ; gtp : total perpétuel du nœud ; montantpartaux « taux:montant|… » (taux en
+-- centièmes de %, montants en centimes) ; chacun signé dans sa chaîne.
+CREATE TABLE IF NOT EXISTS grandticket (
+    no_grandticket BIGINT PRIMARY KEY,
+    no_ligvte BIGINT NOT NULL,
+    gt NUMERIC(14,4) NOT NULL DEFAULT 0,
+    gtp NUMERIC(16,4) NOT NULL DEFAULT 0,
+    heurecloture TIMESTAMP NOT NULL DEFAULT now(),
+    montantpartaux TEXT NOT NULL DEFAULT '',
+    signature TEXT
+);
+CREATE TABLE IF NOT EXISTS grandtotal (
+    no_grandtotal BIGINT PRIMARY KEY,
+    code_grandtotal VARCHAR(30) NOT NULL DEFAULT '',
+    no_entvte BIGINT NOT NULL,
+    gt NUMERIC(14,4) NOT NULL DEFAULT 0,
+    gtp NUMERIC(16,4) NOT NULL DEFAULT 0,
+    nb_ticket INTEGER NOT NULL DEFAULT 0,
+    heurecloture TIMESTAMP NOT NULL DEFAULT now(),
+    montantpartaux TEXT NOT NULL DEFAULT '',
+    signature TEXT
+);
+CREATE TABLE IF NOT EXISTS grandtotalperiode (
+    no_grandtotalperiode BIGINT PRIMARY KEY,
+    code_grandtotalperiode VARCHAR(30) NOT NULL DEFAULT '',
+    no_magasin BIGINT,
+    caisse SMALLINT,
+    date_debut DATE NOT NULL,
+    date_fin DATE NOT NULL,
+    gt NUMERIC(14,4) NOT NULL DEFAULT 0,
+    gtp NUMERIC(16,4) NOT NULL DEFAULT 0,
+    nb_ticket INTEGER NOT NULL DEFAULT 0,
+    heurecloture TIMESTAMP NOT NULL DEFAULT now(),
+    montantpartaux TEXT NOT NULL DEFAULT '',
+    signature TEXT
+);
+-- Claviers tactiles de la caisse (XML GestionVte.Tactile.ToucheTactilesXML) ; compteurs de passages à la porte des magasins.
+CREATE TABLE IF NOT EXISTS clavierstactile (
+    no_clavierstactile BIGINT PRIMARY KEY,
+    libelle VARCHAR(255) NOT NULL DEFAULT '',
+    donnees TEXT NOT NULL DEFAULT ''
+);
+CREATE TABLE IF NOT EXISTS compterpassage (
+    no_compterpassage BIGINT PRIMARY KEY,
+    no_magasin BIGINT NOT NULL,
+    date DATE NOT NULL,
+    heure TIMESTAMP NOT NULL,
+    passage INTEGER NOT NULL DEFAULT 0,
+    sens INTEGER NOT NULL DEFAULT 0,
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+-- Le stock d'un article suit ses ventes validées (detvte.maj = 2, non supprimées) : -qt_vte ; qvt compte les quantités vendues.
+CREATE OR REPLACE FUNCTION ralrifen_detvte_stock() RETURNS trigger AS $$
+BEGIN
+    IF TG_OP <> 'INSERT' AND OLD.no_article IS NOT NULL AND OLD.maj = 2 AND OLD.quarantaine = 0 THEN
+        UPDATE article SET stock = stock + OLD.qt_vte, qvt = qvt - OLD.qt_vte WHERE no_article = OLD.no_article;
+    END IF;
+    IF TG_OP <> 'DELETE' AND NEW.no_article IS NOT NULL AND NEW.maj = 2 AND NEW.quarantaine = 0 THEN
+        UPDATE article SET stock = stock - NEW.qt_vte, qvt = qvt + NEW.qt_vte,
+            premiere_date_vte = LEAST(COALESCE(premiere_date_vte, NEW.date_vte), NEW.date_vte),
+            derniere_date_vte = GREATEST(COALESCE(derniere_date_vte, NEW.date_vte), NEW.date_vte)
+        WHERE no_article = NEW.no_article;
+    END IF;
+    RETURN NULL;
+END
+$$ LANGUAGE plpgsql;
+DROP TRIGGER IF EXISTS detvte_stock ON detvte;
+CREATE TRIGGER detvte_stock AFTER INSERT OR DELETE OR UPDATE OF qt_vte, no_article, maj, quarantaine ON detvte
+    FOR EACH ROW EXECUTE FUNCTION ralrifen_detvte_stock();
+-- Modes de règlement de base (numéros fixes, sous les numéros donnés par la séquence) : la caisse tape leur code.
+INSERT INTO reglement (no_reglement, type_reg, libelle, flag, typereglement, ordre) VALUES
+    (201 << 14, 'es', 'Espèces', 0, 1, 1),
+    (202 << 14, 'ch', 'Chèque', 4, 2, 2),
+    (203 << 14, 'cb', 'Carte bancaire', 0, 3, 3),
+    (204 << 14, 'ft', 'Fin de transaction', 268435456, 0, 90),
+    (205 << 14, 're', 'Remise', 4096, 5, 10),
+    (206 << 14, 'av', 'Avoir client', 524288 | 16, 6, 20),
+    (207 << 14, 'ba', 'Bon d''achat', 5767168 | 16, 8, 21),
+    (208 << 14, 'at', 'Mise en attente', 805306368, 0, 91),
+    (209 << 14, 'rf', 'Remise fidélité', 4096 | 128, 5, 11),
+    (210 << 14, 'cp', 'Carte prépayée', 256, 9, 22),
+    (211 << 14, 'rc', 'Recharge de carte prépayée', 3670016, 9, 23),
+    (212 << 14, 'cd', 'Crédit (bon de règlement différé)', 6291456, 0, 24),
+    (213 << 14, 'cf', 'Chèque différé', 4 | 262144 | 16384, 2, 25)
+ON CONFLICT DO NOTHING;
 CREATE TABLE IF NOT EXISTS profil (
     no_profil BIGINT PRIMARY KEY,
     nom VARCHAR(255) NOT NULL DEFAULT '',
@@ -1544,3 +1917,21 @@ INSERT INTO pays (no_pays) VALUES (16384) ON CONFLICT DO NOTHING;
 INSERT INTO monnaies (no_monnaies) VALUES (16384) ON CONFLICT DO NOTHING;
 INSERT INTO societe (no_societe) VALUES (16384) ON CONFLICT DO NOTHING;
 INSERT INTO pays (no_pays, pays, codeiso) VALUES (1949696, 'france', 'FR') ON CONFLICT DO NOTHING;
+
+-- Ventes en caisse (suite) : colonnes ajoutées à des tables créées plus haut par d'autres blocs.
+-- Le magasin et la caisse où un profil vend (MetierJourneeVente.AutoCreateVente(ctx, no_profil, …)).
+ALTER TABLE profil ADD COLUMN IF NOT EXISTS no_magasin BIGINT;
+ALTER TABLE profil ADD COLUMN IF NOT EXISTS caisse SMALLINT;
+-- Identifiants d'un superviseur pour l'invite de droits des écrans (AvControl.VBVerrouNext) : motdepasse = 'sha256:<sel>:' ||
+-- encode(sha256(('<sel>' || '<mot de passe>')::bytea), 'hex') ; vide : le profil ne peut rien autoriser.
+ALTER TABLE profil ADD COLUMN IF NOT EXISTS login VARCHAR(100) NOT NULL DEFAULT '';
+ALTER TABLE profil ADD COLUMN IF NOT EXISTS motdepasse VARCHAR(255) NOT NULL DEFAULT '';
+-- Services (réparations, retouches…) : paramètres (ts_params) par sous-famille ou déclinaison, et suivi des services vendus.
+ALTER TABLE ts_params ADD COLUMN IF NOT EXISTS libelle VARCHAR(255) NOT NULL DEFAULT '';
+ALTER TABLE ts_params ADD COLUMN IF NOT EXISTS no_sous_famille BIGINT;
+ALTER TABLE ts_params ADD COLUMN IF NOT EXISTS suivi BOOLEAN NOT NULL DEFAULT FALSE;
+ALTER TABLE ts_params ADD COLUMN IF NOT EXISTS nombredecopy INTEGER NOT NULL DEFAULT 1;
+ALTER TABLE ts_params ADD COLUMN IF NOT EXISTS delai INTEGER NOT NULL DEFAULT 0;
+ALTER TABLE ts_params ADD COLUMN IF NOT EXISTS quarantaine INTEGER NOT NULL DEFAULT 0;
+-- NF525 : la clé privée de signature du nœud, créée pour la base au premier document signé et gardée avec sa clé publique.
+ALTER TABLE nf525_cle ADD COLUMN IF NOT EXISTS cle_privee TEXT;

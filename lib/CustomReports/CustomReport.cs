@@ -16,7 +16,7 @@ namespace CustomReports
     /// Un rapport : sa description (CustomReportDesc), construit (Build) pour des numéros — un document par numéro, avec les tables
     /// de ses sources —, puis rendu (RenderInto) dans un CustomReportFormater, qui en fait un PDF.
     /// </summary>
-    public class CustomReport
+    public partial class CustomReport
     {
         /// <summary>La catégorie des définitions qui sont des rapports (MetierDefinitions.Category.Rapport).</summary>
         const int CategorieRapport = 8;

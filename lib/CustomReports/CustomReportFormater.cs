@@ -5,7 +5,7 @@ using PdfSharp.Pdf;
 namespace CustomReports
 {
     /// <summary>Le document où des rapports sont rendus les uns à la suite des autres (CustomReport.RenderInto), enregistré en PDF.</summary>
-    public class CustomReportFormater
+    public partial class CustomReportFormater
     {
         internal readonly PdfDocument Document = new PdfDocument();
 

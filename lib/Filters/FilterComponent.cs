@@ -38,7 +38,7 @@ namespace Filters
     /// par son critère Magasin, celle des articles par tous). SQLFilter est "" sans condition ; il se calcule à la lecture, d'après le
     /// dernier FilterQuery et le XMLFilter du moment, dans n'importe quel ordre.
     /// </summary>
-    public class FilterComponent
+    public partial class FilterComponent
     {
         /// <summary>Un critère du filtre.</summary>
         class Critere

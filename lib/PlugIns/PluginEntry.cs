@@ -12,7 +12,7 @@ namespace PlugIns
     }
 
     /// <summary>Une entrée d'un module : un nom, la classe qui la réalise et les droits qu'il faut pour la lancer.</summary>
-    public abstract class PluginEntry
+    public abstract partial class PluginEntry
     {
         public readonly string Name;
         public readonly Type Type;

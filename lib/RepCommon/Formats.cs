@@ -31,7 +31,7 @@ namespace RepCommon
         public enum TypeJourSemaine { Jours = 0 }
     }
 
-    public static class FormatDate
+    public static partial class FormatDate
     {
         /// <summary>Jours de la semaine en bits (1 &lt;&lt; DayOfWeek) : jours d'ouverture d'un magasin (magasin.jourouverture).</summary>
         [System.Flags]

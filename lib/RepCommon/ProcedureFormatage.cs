@@ -11,7 +11,7 @@ namespace RepCommon
     /// Procédures d'affichage des colonnes des listes : chacune reçoit les paramètres de l'utilisateur (ses formats
     /// d'affichage), la transformation de la colonne, et les valeurs lues pour la colonne.
     /// </summary>
-    public static class ProcedureFormatage
+    public static partial class ProcedureFormatage
     {
         /// <summary>Nombre de champs SQL qui décrivent un magasin pour PMagasin (code_magasin, nom, ville, t_nomsociete).</summary>
         public const int NbSqlField_Magasin = 4;

@@ -35,15 +35,28 @@ namespace logger
             Args = args ?? new object[0];
         }
 
-        /// <summary>Le titre de l'erreur : sa nature et son numéro.</summary>
+        /// <summary>Code des erreurs de contrôle des objets métier (RepMetier.CMetier) : leur titre porte le texte « Classe : code … ».</summary>
+        const uint ErreurObjetMetier = 16777379;
+
+        /// <summary>
+        /// Le titre de l'erreur : sa nature et son numéro ; pour une erreur de contrôle d'un objet métier (16777379), suivis de son
+        /// texte (« … MetierJourneeVente : 7 … ») que les écrans reconnaissent.
+        /// </summary>
         public string Titre
         {
             get
             {
                 string nature = IdErr == (uint)ErrorType.UserBAD ? "Donnée incorrecte"
                     : IdErr == (uint)ErrorType.DEVMessage ? "Erreur de programmation" : "Erreur";
-                return LoadResources.LoadPack.StringFormat("{0} n°{1}", LoadResources.LoadPack.Translate(nature), IdErr);
+                string titre = LoadResources.LoadPack.StringFormat("{0} n°{1}", LoadResources.LoadPack.Translate(nature), IdErr);
+                return IdErr == ErreurObjetMetier && Args.Length > 0 ? titre + " : " + Message : titre;
             }
+        }
+
+        /// <summary>Le numéro de l'erreur en hexadécimal, sur 9 chiffres : 16777379 → « 0x0010000A3 ».</summary>
+        public string HexaNoErr
+        {
+            get { return "0x" + IdErr.ToString("X9"); }
         }
 
         /// <summary>La cause de l'erreur (son texte).</summary>
@@ -85,6 +98,13 @@ namespace logger
             : base(new UEG_Error(idErr, args).Message)
         {
             UError = new UEG_Error(idErr, args);
+        }
+
+        /// <summary>Enveloppe une exception quelconque (pour la journaliser comme une erreur codée) : son message, sans code (0).</summary>
+        public UEG_Exception(Exception inner)
+            : base(inner == null ? "" : inner.Message, inner)
+        {
+            UError = new UEG_Error(0, inner == null ? "" : inner.Message);
         }
 
         public UEG_Exception(Exception inner, int idErr, params object[] args)

@@ -66,7 +66,7 @@ namespace logger
         public JournalNF525 NF525 { get { return _NF525 ?? (_NF525 = new JournalNF525(this)); } }
 
         /// <summary>Événements techniques à tracer (loi de finances 2016, NF525), chacun avec son code.</summary>
-        public class JournalNF525
+        public partial class JournalNF525
         {
             readonly ULog _Log;
 

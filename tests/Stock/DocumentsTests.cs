@@ -107,7 +107,9 @@ INSERT INTO detvte (no_detvte, no_ligvte, no_article, no_critmod, qt_vte, date_v
   (8002703, 8002501, 8001604, 8001503, 1, '2001-03-14', 2, 10, 10.55, 1.055, 2, 0.55), (8002704, 8002502, 8001601, 8001501, 1, '2001-03-14', 2, 25, 30, 1.2, 1, 5),
   (8002705, 8002503, 8001601, 8001501, 1, '2001-03-14', 2, 25, 30, 1.2, 1, 5), (8002706, 8002504, 8001601, 8001501, 1, '2001-03-14', 2, 25, 30, 1.2, 1, 5),
   (8002707, 8002505, 8001602, 8001501, 1, '2001-03-14', 2, 25, 30, 1.2, 1, 5);
-INSERT INTO modreg (no_modreg, no_ligvte, no_reglement, montant) VALUES (8002801, 8002504, 8002601, 30), (8002802, 8002505, 8002602, 30);
+INSERT INTO modreg (no_modreg, no_ligvte, no_reglement, rg) VALUES (8002801, 8002504, 8002601, 30), (8002802, 8002505, 8002602, 30);
+-- les ventes validées ci-dessus ont passé par le stock (trigger detvte_stock) : les compteurs de départ des articles sont ceux voulus ici
+UPDATE article AS a SET stock = v.stock, qvt = v.qvt FROM (VALUES (8001601, 5, 3), (8001602, 2, 0), (8001603, 4, 1), (8001604, 1, 0)) AS v(no, stock, qvt) WHERE a.no_article = v.no;
 INSERT INTO mvtent (no_mvtent, libelle) VALUES (8003001, 'vente au prado');
 INSERT INTO mvtmagasin (no_mvtmagasin, no_mvtent, no_magasin, no_magasinlien, typeent, soustype, sens, maj, datevaleur) VALUES (8003101, 8003001, 8000101, 8000102, 64, 4198400, -1, 2, '2001-03-14');
 INSERT INTO mvtlig (no_mvtlig, no_mvtmagasin, no_critmod) VALUES (8003201, 8003101, 8001501);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.IO;
 using System.Linq;
 using logger;
 using norteRo.Metier.Mouvement;
@@ -235,6 +236,25 @@ DELETE FROM magasin WHERE no_magasin IN (" + Magasins + @"); DELETE FROM societe
         }
 
         [Fact]
+        public void LeJournalDeMiseTransfertDonneLesStocksNegatifsLaissesParLesTransfertsQuIlCree()
+        {
+            Mvt ci = Bon(Mvt.TypeUniversalMvt.CommandInterne, D, N, Rouge, 12, 1, 0); // 12 S demandés, 10 au dépôt
+            ci.SetValideMvt(_Ctx);
+            StringWriter journal = new StringWriter();
+            TextWriter sortie = ULog.Sortie;
+            ULog.Sortie = journal;
+            ULogInfo info;
+            try { info = Mvt.MiseTransfert(_Ctx, ci.GetMvtMagasinsNoMvtMagasins(Mvt.TypeRealMvt.Aucune), DateTime.Today, Collection, "t4 negatif", 1m, false, new List<long>(), new ULog("t4 negatif")); }
+            finally { ULog.Sortie = sortie; }
+
+            Assert.Equal(-2, Article(D, Rouge, 1)[0]);
+            Assert.Equal(1, info.NbWarnings); // la seule ligne qui reste négative
+            Assert.Contains("Modèles avec un stock négatif après le(s) mouvement(s)", journal.ToString());
+            Assert.Contains("T4TEE S ,Magasin", journal.ToString());
+            Assert.Contains("stock : -2", journal.ToString());
+        }
+
+        [Fact]
         public void LeControleDUneCommandeInterneParCodesBarresDonneLesEcartsPuisMetAJourLaCommande()
         {
             Mvt ci = Bon(Mvt.TypeUniversalMvt.CommandInterne, D, N, Rouge, 2, 3, 0);
@@ -351,6 +371,42 @@ DELETE FROM magasin WHERE no_magasin IN (" + Magasins + @"); DELETE FROM societe
             long annulation = Convert.ToInt64(Scalar("SELECT l.no_mvtmagasinvers FROM mvtmagasinlien l JOIN mvtmagasin m ON m.no_mvtmagasin = l.no_mvtmagasinref WHERE m.no_mvtent = " + bon.GetMvtEntNoMvtEnt()));
             Assert.Equal(new[] { "2:-3:-3" }, Details(annulation).Select(d => d[0] + ":" + d[1] + ":" + d[2]));
             Assert.Equal(10, Article(D, Rouge, 2)[0]);
+        }
+
+        /// <summary>stock:qt_dispo:qvt:pamp des articles des deux déclinaisons au dépôt et à N.</summary>
+        string Compteurs()
+        {
+            List<string> r = new List<string>();
+            _Ctx.SQLReader("SELECT no_article, stock, qt_dispo, qvt, pamp FROM article WHERE no_critmod IN (4741, 4742) AND no_magasin IN (4701, 4702) ORDER BY 1",
+                l => r.Add(string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}={1}:{2}:{3}:{4}", l.DataReader.GetInt64(0), l.DataReader.GetInt32(1), l.DataReader.GetInt32(2), l.DataReader.GetInt32(3), l.DataReader.GetDecimal(4))));
+            return string.Join(" ", r);
+        }
+
+        [Theory]
+        [InlineData(Mvt.TypeUniversalMvt.EmissionTra)]
+        [InlineData(Mvt.TypeUniversalMvt.EmissionVteTra)]
+        [InlineData(Mvt.TypeUniversalMvt.VteEnGros)]
+        public void AnnulerUnBonValideRendLeStockLaDisponibiliteLesVentesEtLePampDAvantSaValidation(Mvt.TypeUniversalMvt type)
+        {
+            Sql("UPDATE article SET pamp = 5 WHERE no_critmod = 4741 AND no_magasin = 4702; UPDATE article SET pamp = 6 WHERE no_article = 47221"); // à N : Rouge à 5, Bleu S à 6
+            string avant = Compteurs();
+            long e = type == Mvt.TypeUniversalMvt.VteEnGros ? N : D;
+            Mvt bon = Mvt.CreateMvt(_Ctx, type);
+            bon.SetAllMagasins(false); bon.SetMagasins(e, true); bon.SetMagasins(N, true);
+            if (type == Mvt.TypeUniversalMvt.EmissionVteTra) bon.SetMvtEntCoefPa(1.5m);
+            foreach (long critmod in new[] { Rouge, Bleu })
+            {
+                bon.LoadCritMod(_Ctx, critmod);
+                bon.GetTransfert(e, N, critmod).SetQuantites(_Ctx, new List<int> { 2, 2, 0 });
+                bon.Sauvegarde(_Ctx, true);
+            }
+            bon.SetValideMvt(_Ctx);
+            Assert.NotEqual(avant, Compteurs());
+            if (type != Mvt.TypeUniversalMvt.VteEnGros) Assert.Equal(type == Mvt.TypeUniversalMvt.EmissionTra ? 7.4m : 9.6m, Pamp(N, Rouge, 1)); // (6 x 5 + 4 reçus au prix de cession) / 10
+
+            Mvt.LoadFromMetierMvtEnt(_Ctx, bon.GetMvtEntNoMvtEnt().ToString()).SetCloneMvt(_Ctx, Mvt.CloneType.Annule);
+
+            Assert.Equal(avant, Compteurs());
         }
 
         [Fact]

@@ -158,8 +158,10 @@ namespace norteRo.StockMini
             string StockMini = "a.qsm";
             if (_Args.Vente)
                 StockMini = string.Format(rechercheVente, RepCommon.StringSQL.FormatSQLDate(_Args.DateVte));
-            else if (((!_Args.LissageStockMini && _Args.ForcedStockMini > 0) || (_Args.LissageStockMini && StockMini == "0")))
+            else if (!_Args.LissageStockMini && _Args.ForcedStockMini > 0)
                 StockMini = _Args.ForcedStockMini.ToString();
+            else if (_Args.LissageStockMini && _Args.ForcedStockMini >= 0)
+                StockMini = string.Format("(CASE WHEN a.qsm = 0 THEN {0} ELSE a.qsm END)", _Args.ForcedStockMini);
             WReq.Append("WHERE ");
             if (_Args.Lissage || _Args.Vente)
                 WReq.AppendFormat("true ");

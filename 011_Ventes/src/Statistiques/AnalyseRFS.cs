@@ -5,6 +5,7 @@ using LienSGBDM;
 using IOLicence;
 using RepCommon;
 using TemplateObjet;
+using ParamsControl = TemplateObjet.ParamsControl;
 
 namespace Ventes.Statistiques
 {

@@ -9,7 +9,7 @@ using LoadResources;
 using logger;
 using LienSGBDM;
 using Parametre;
-using piu_Ventes;
+using ralrifen_Ventes;
 using RepCommon;
 using RepGestionBase;
 using RepGestionSQL;
@@ -21,6 +21,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Windows.Forms;
 using TemplateObjet;
+using ParamsControl = TemplateObjet.ParamsControl;
 using Ventes.GestionVente;
 using VegaControl;
 

@@ -10,7 +10,7 @@ using logger;
 using LoadResources;
 using ImpressionDirect.Afficheur;
 using piu_ChangePrices;
-using piu_Ventes;
+using ralrifen_Ventes;
 using Ventes.HtmlFormat;
 using H = Ventes.HtmlFormat;
 using AvForm;

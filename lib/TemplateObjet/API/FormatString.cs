@@ -41,7 +41,7 @@ namespace TemplateObjet.API
         }
 
         /// <summary>Vrai si le texte est un nombre entier (chiffres, avec un signe éventuel).</summary>
-        public static bool IsNumeric(string texte)
+        public static bool IsNumeric(this string texte)
         {
             if (string.IsNullOrEmpty(texte)) return false;
             int debut = texte[0] == '-' || texte[0] == '+' ? 1 : 0;

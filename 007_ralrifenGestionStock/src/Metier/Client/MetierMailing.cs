@@ -29,13 +29,17 @@ namespace norteRo.Metier.Client
             public decimal Montant;
         }
 
-        /// <summary>Les paramètres de sélection d'un mailing : tous les clients, ou ceux des filtres (inclus ou exclus).</summary>
+        /// <summary>
+        /// Les paramètres d'un mailing : tous les clients, ou ceux des filtres (inclus ou exclus) ; les bons à leur générer ; le texte
+        /// qui leur est envoyé (mailing.message).
+        /// </summary>
         [Serializable]
         public class MailingParams
         {
             public bool AllClient;
             public BonsMailing Bons = new BonsMailing();
             public List<MailingFilter> Filters = new List<MailingFilter>();
+            public string Message = "";
         }
 
         /// <summary>Un filtre de clients du mailing : le filtre (XML du composant de filtre) et s'il ajoute ou retire ses clients.</summary>
@@ -51,9 +55,18 @@ namespace norteRo.Metier.Client
             }
         }
 
-        /// <summary>Une ligne du bilan d'un mailing.</summary>
+        /// <summary>Une ligne du bilan d'un mailing : un client choisi, son bon s'il en a reçu un, et si le message lui est parti.</summary>
         public class InfoMailing
         {
+            public long NoMembre;
+            public string Telephone = "";
+            public long? NoMagasin;
+            /// <summary>La ligne du client dans le mailing enregistré (mailingmembre), null tant qu'il n'est pas enregistré.</summary>
+            public long? NoMailingMembre;
+            public long? NoBon;
+            public string CodeBon = "";
+            public DateTime? ValiditeBon;
+            public bool Envoye;
         }
 
         private TClassTable _Mailing;

@@ -38,9 +38,9 @@ namespace norteRo.StockMini
         {
             if (x.Priorite != y.Priorite)
             {
-                if (x.Priorite < y.Priorite && x.Priorite != 0)
+                if ((x.Priorite < y.Priorite && x.Priorite != 0) || y.Priorite == 0)
                     return -1;
-                else if (x.Priorite > y.Priorite)
+                else if (x.Priorite > y.Priorite || x.Priorite == 0)
                     return 1;
             }
 

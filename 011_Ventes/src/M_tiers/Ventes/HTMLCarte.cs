@@ -4,9 +4,8 @@ using LoadResources;
 using RepCommon;
 
 using TemplateObjet.API;
-using TemplateObjet.UI;
 
-using piu_Ventes;
+using ralrifen_Ventes;
 using TemplateObjet;
 using torbeZo;
 

@@ -128,7 +128,7 @@ namespace Ventes
                 if ((((RepCommon.ComportementReglement)_Donnee[1]) &
                     RepCommon.ComportementReglement.ChequeDif) == RepCommon.ComportementReglement.ChequeDif)
                 {
-                    _Donnee[0] = FormatDate.GetDate(Text);
+                    _Donnee[0] = RepCommon.FormatDate.GetDate(Text);
                     return true;
                 }
                 else if ((((RepCommon.ComportementReglement)_Donnee[1]) &

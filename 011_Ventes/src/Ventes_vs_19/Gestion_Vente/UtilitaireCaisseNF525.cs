@@ -22,13 +22,10 @@ using RepGestionSQL;
 
 // RepMetier
 using RepMetier;
-using RepMetier.MetierBase;
 using RepMetier.MsgLog;
 using IOLicence;
 using LienSGBDM;
 using LienSGBDM.Impressions;
-using LienSGBDM.SmartAction;
-using LienSGBDM.SmartRefMethod;
 using LienSGBDM.UIs;
 using DesignProgress;
 using TemplateObjet;
@@ -92,8 +89,8 @@ namespace Ventes.GestionVente
     private VegaControl.VButton vButtonCancelFact;
     private System.Windows.Forms.Label label1;
     private VegaControl.VTextBox vRaisonSociale;
-    public piu_Ventes.MetierJourneeVente _MetierJourneeVente = null;
-    public piu_Ventes.MetierDebit _MetierDebit = null;
+    public ralrifen_Ventes.MetierJourneeVente _MetierJourneeVente = null;
+    public ralrifen_Ventes.MetierDebit _MetierDebit = null;
     private norteRo.Metier.Mouvement.MetierFacture _MetierFacture = null;
     private bool _ModifFact = false;
     private bool _MembreOk;
@@ -116,7 +113,7 @@ namespace Ventes.GestionVente
       avRechMembre.SetSqlAddColSelect("no_familleclient, ident, nom, prenom");
     }
 
-    public UtilitaireCaisseNF525(piu_Ventes.MetierJourneeVente MetierJourneeVente)
+    public UtilitaireCaisseNF525(ralrifen_Ventes.MetierJourneeVente MetierJourneeVente)
       : this()
     {
       _MetierJourneeVente = MetierJourneeVente;
@@ -149,7 +146,7 @@ namespace Ventes.GestionVente
           ActionF8 action = (ActionF8)avAction.SelectedItem;
           bool haveToChangeFact = false;
           bool printticket = false;
-          piu_Ventes.MetierDebit metierdebit = null;
+          ralrifen_Ventes.MetierDebit metierdebit = null;
           // La methode est en asynchrone
           if (_MetierDebit == null || _MetierDebit.GetLigVteNoLigVte() == null)
           {
@@ -597,7 +594,7 @@ namespace Ventes.GestionVente
       if (_MetierDebit == null || _MetierDebit.GetLigVteNDebit() != vCode.Value)
       {
         long code = vCode.Value;
-        piu_Ventes.MetierDebit metierdebit = null;
+        ralrifen_Ventes.MetierDebit metierdebit = null;
         norteRo.Metier.Mouvement.MetierFacture metierfacture = null;
         LienSGBDM.SGBDM.Action(this.FindForm(), (c) =>
         {
@@ -716,7 +713,7 @@ namespace Ventes.GestionVente
           if (ListeDebitAttente.No_LigVte != null)
           {
             ClearMembre();
-            piu_Ventes.MetierDebit metierdebit = null;
+            ralrifen_Ventes.MetierDebit metierdebit = null;
             norteRo.Metier.Mouvement.MetierFacture metierfacture = null;
             LienSGBDM.SGBDM.Action(this.FindForm(), (c) =>
             {

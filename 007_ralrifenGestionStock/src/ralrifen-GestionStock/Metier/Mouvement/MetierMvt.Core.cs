@@ -80,6 +80,7 @@ namespace norteRo.Metier.Mouvement
                     _MvtEnt.SetModifDonnee("libelle");
                 }
             };
+            EvAvantSauvegardeBlock += (sender, e) => _CompteursAnnulation();
             EvApresSauvegardeAvantCommit += (sender, e) =>
             {
                 if (_LiensEnAttente.Count > 0)
@@ -1193,6 +1194,63 @@ namespace norteRo.Metier.Mouvement
                 : new InsUpdateConditionMagic("article", new Field[] { new UField("qvt", Qte, "+") }, "no_article = (SELECT no_article FROM mvtdet WHERE no_mvtdet = {0})", new Field("no_mvtdet", Convert.ToInt64(No_MvtDet)));
             Vente.Erreur = false;
             _AddIns(DicOperation, No_Magasin, Vente);
+        }
+
+        /// <summary>
+        /// Un bon d'annulation (SetCloneMvt, CloneType.Annule : sous-type …FFFF) s'écrit validé, aux quantités opposées à celles du bon
+        /// annulé : le stock suit ses lignes, CloneMvt solde le PAMP ; le reste de ce que la validation du bon annulé avait bougé se défait
+        /// à l'écriture de ses lignes nouvelles, comme SetValideMvt l'avait fait, avec leurs quantités :
+        /// - émission d'un transfert (_LectureMvtMagasinTraDirect) : la disponibilité (qt_dispo) de l'émetteur et du récepteur ;
+        /// - vente en gros ou rétrocession (AddOperationMajVente) : les ventes (qvt) du magasin vendeur.
+        /// </summary>
+        void _CompteursAnnulation()
+        {
+            Dictionary<long, Instructions> DicOperation = new Dictionary<long, Instructions>();
+            foreach (TClassTable MvtMagasin in _Actifs(_MvtMagasins))
+            {
+                TypeRealMvt TypeEnt = (TypeRealMvt)Convert.ToInt32(MvtMagasin["typeent"]);
+                if ((Convert.ToInt32(MvtMagasin["soustype"]) & 0xFFFF) != 0xFFFF || Convert.ToInt32(MvtMagasin["maj"]) != (int)OpMaj.Valide ||
+                    (TypeEnt != TypeRealMvt.EmissionStock && TypeEnt != TypeRealMvt.VenteClient))
+                {
+                    continue;
+                }
+                long No_Magasin = (long)MvtMagasin["no_magasin"];
+                foreach (TClassTable MvtLig in _Actifs(MvtMagasin.GetTables("mvtlig")))
+                {
+                    foreach (TClassTable MvtDet in _Actifs(MvtLig.GetTables("mvtdet")))
+                    {
+                        int Qte = Convert.ToInt32(MvtDet["qt_cde"]);
+                        if (!MvtDet.IsCreation || Qte == 0 || MvtDet["no_article"] == null)
+                        {
+                            continue;
+                        }
+                        Field Article = new Field("no_article", (long)MvtDet["no_article"]);
+                        if (TypeEnt == TypeRealMvt.VenteClient)
+                        {
+                            _AddIns(DicOperation, No_Magasin, _MajCompteur("qvt", Qte, "no_article = {0}", Article));
+                        }
+                        else if (MvtMagasin["no_magasinlien"] != null)
+                        {
+                            long No_Recepteur = (long)MvtMagasin["no_magasinlien"];
+                            _AddIns(DicOperation, No_Magasin, _MajCompteur("qt_dispo", -Qte, "no_article = {0}", Article));
+                            _AddIns(DicOperation, No_Recepteur, _MajCompteur("qt_dispo", Qte, "no_magasin = {1} AND (no_critmod, no_libtaille) = (SELECT no_critmod, no_libtaille FROM article WHERE no_article = {0})",
+                                Article, new Field("no_magasin", No_Recepteur)));
+                        }
+                    }
+                }
+            }
+            foreach (KeyValuePair<long, Instructions> Operation in DicOperation)
+            {
+                SauvegardeParBlock(30, Operation.Value, new string[] { Operation.Key.ToString(CultureInfo.InvariantCulture) }, null, null, false);
+            }
+        }
+
+        static InsUpdateConditionMagic _MajCompteur(string Compteur, int Qte, string Condition, params Field[] Champs)
+        {
+            InsUpdateConditionMagic Maj = new InsUpdateConditionMagic("article", new Field[] { new UField(Compteur, Qte, "+") }, Condition, Champs);
+            Maj.Erreur = false;
+            Maj.MAJUpdate = false;
+            return Maj;
         }
 
         #endregion

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using RepGestionSQL;
 using TemplateObjet;
+using RepCommon;
 
 namespace Ventes
 {

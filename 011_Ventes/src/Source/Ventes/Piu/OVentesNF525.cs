@@ -7,67 +7,41 @@ using System.Windows.Forms;
 
 using RepGestionBase;
 using TemplateObjet.API;
-using TemplateObjet.ProgressInterface;
 using TemplateObjet;
-using TemplateObjet.WindowsLibrary;
 using Listes;
 
 using piu_ChangePrices;
-using RepMetier.Facture;
 using RepMetier.MsgLog;
 using VegaControl;
 using AvControl;
 using IOLicence;
 
-using piu_Ventes;
+using ralrifen_Ventes;
 using AvSaisie.Lieur;
 
 using LienSGBDM;
 using TemplateRecord;
 using RepCommon;
-using SqlPhotosCollection;
 using Clients;
 using AvForm;
-using Ventes.RejetConcert;
 
-using Ventes.MonnaieVirtuelle;
-using piu_Systeme.Puce;
 using Templates;
 using LoadResources;
-using piu_Systeme.Puce.TireLirePuce;
-using TemplateRecordWorkFlow;
 using System.Windows.Forms.VisualStyles;
 
-using RepGestionBase.ClassesUtilitaires;
 
-using AvSaisie.Action;
 using System.Timers;
-using TemplateObjet.RS232;
 using ProtConcert;
-using OptionSGBD;
 using OptionVente = ProtConcert.OptionTPE.OptionTpe;
 using GestionVteBis.Cartepaiement;
-using ProtConcert.OptionAnonymat;
 using GestionVteBis.Reservation;
-using GestionVteBis.Panier;
 using norteRo;
 using torbeZo;
 using Parametre;
-using GestionVteBis.FicheStock;
-using GestionVteBis.StockExterieur;
-using LecteurLC;
 using Ventes.GestionVente;
-using IMailer;
-using RepGestionMetier.Catalogue;
-using ConfClient.Cadeaux.Ventes.CadeauxCF;
 using sydaZo;
-using piu_Systeme.PrinterSpool;
-using PiuEditionsSpec;
 using AvSaisie;
-using ConfClient.Impressions;
 using Ventes.Statistiques;
-using static piu_Systeme.Pays.Paramètre.PPays;
-using static piu_Systeme.Impression.NAD.AlternanceNAD;
 #endregion
 
 namespace Ventes
@@ -593,13 +567,14 @@ Pour sortie de ce champ de saisie taper ""ab""."),
                             DesignProgress.Traitment t = new DesignProgress.Traitment();
                             t.TraitmentProc += (s, v) =>
                             {
-                                v.Result = Concert.Ventes.VentesServicesPublics.RechercheProduitCodeBarre(v.Contexte, dic);
+                                s.ContextReturnData = Concert.Ventes.VentesServicesPublics.RechercheProduitCodeBarre(new ContexteFrontEnd(s), dic);
                             };
-                            t.TraitmentComplete += (s, v) =>
+                            t.TraitmentComplete += (DesignProgress.Traitment s, Exception err, ref bool pris) =>
                             {
-                                List<sydaZo.Catalogue.ProdVersion> catalogue = v.Result as List<sydaZo.Catalogue.ProdVersion>;
+                                if (err != null) return;
+                                List<sydaZo.Catalogue.ProdVersion> catalogue = s.ContextReturnData as List<sydaZo.Catalogue.ProdVersion>;
                                 ISelection sele = _FenetreVente.GetForm().GetActiveControl() as ISelection;
-                                if (sele != null)
+                                if (sele != null && catalogue != null && catalogue.Count > 0)
                                     sele.ActiveProduit(catalogue[0].idProduct, catalogue[0].idVersion);
                             };
                             t.BeginExecute(_FenetreVente.GetForm());
@@ -683,7 +658,7 @@ Pour sortie de ce champ de saisie taper ""ab""."),
                 case Keys.F11:
                     if (_PhaseDeVente == PhaseDeVente.Vente)
                     {
-                        AnnulationDebit(ByUtilisateur: false);
+                        AnnulationDebit(Sortie: false);
                         return true;
                     }
                     break;

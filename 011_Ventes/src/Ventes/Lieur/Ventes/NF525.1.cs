@@ -4,11 +4,11 @@ using System.Text;
 using System.Windows.Forms;
 using LienSGBDM;
 using AvControl;
-using norteRo.QueVeuxTu;
+using static norteRo.QueVeuxTu;
 using piu_ChangePrices;
 using RepCommon;
 using AvForm;
-using piu_Ventes;
+using ralrifen_Ventes;
 using torbeZo;
 using DesignProgress;
 using logger;
@@ -18,7 +18,6 @@ using GestionVte.Tactile;
 using TemplateObjet;
 using ImpressionDirect.Afficheur;
 using LoadResources;
-using GenereListeNouvelle;
 using RepGestionSQL;
 using RepMetier.MsgLog;
 using GestionVte;
@@ -317,7 +316,7 @@ namespace Ventes
         #endregion
 
         #region Afficheur
-        private void _AddAfficheur(piu_Ventes.MetierDebit.DetVte DetVte)
+        private void _AddAfficheur(ralrifen_Ventes.MetierDebit.DetVte DetVte)
         {
             if (_IsAfficheur())
             {
@@ -614,7 +613,7 @@ namespace Ventes
             {
                 if (_FenetreVente.ListDetvte.SelectValide())
                 {
-                    piu_Ventes.MetierDebit.DetVte detvte = ((piu_Ventes.MetierDebit.DetVte)_FenetreVente.ListDetvte.ChampDeReference);
+                    ralrifen_Ventes.MetierDebit.DetVte detvte = ((ralrifen_Ventes.MetierDebit.DetVte)_FenetreVente.ListDetvte.ChampDeReference);
 
                     if (detvte.GetNoSequencePhoto() != null)
                     {

@@ -1,8 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using Ventes.HtmlFormat.NodePack;
-using piu_Ventes;
+using ralrifen_Ventes;
 using TemplateRecord;
 using TemplateObjet;
 using TemplateObjet.API;

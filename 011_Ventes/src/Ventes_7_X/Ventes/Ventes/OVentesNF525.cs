@@ -6,13 +6,11 @@ using Listes;
 using logger;
 using piu_ChangePrices;
 using torbeZo;
-using piu_EditionsSpec;
 using norteRo;
 using RepCommon;
 using TemplateObjet.API;
 using VegaControl;
-using piu_Ventes;
-using Parametre.API;
+using ralrifen_Ventes;
 
 namespace Ventes
 {

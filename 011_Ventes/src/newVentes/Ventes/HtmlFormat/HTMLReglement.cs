@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using TemplateObjet;
 using LoadResources;
-using piu_Ventes;
+using ralrifen_Ventes;
 using System.ComponentModel;
 
 namespace Ventes.HtmlFormat

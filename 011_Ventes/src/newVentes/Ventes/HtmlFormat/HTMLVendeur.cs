@@ -14,7 +14,7 @@ namespace Ventes.HtmlFormat
 
 		}
 
-		public List<string> Generation(piu_Ventes.MetierDebit.Vendeur Vendeur)
+		public List<string> Generation(ralrifen_Ventes.MetierDebit.Vendeur Vendeur)
 		{
 			MiniHtmlWriter writer = new MiniHtmlWriter();
 			writer.Table();

@@ -480,8 +480,6 @@ namespace norteRo.Metier.Mouvement
                                 }
 
 
-                                metierMvtClone.BlockSauvegarde();
-
                                 if (CloneType == CloneType.Annule)
                                 {
                                     //On calcul les nouvelles stocks et pam
@@ -498,6 +496,7 @@ namespace norteRo.Metier.Mouvement
                                     Decimal PaHT = 0;
                                     Int32 Qte = 0;
                                     Int64 No_AutreMagasin = 0;
+                                    Dictionary<String, Instructions> DicPamp = new Dictionary<String, Instructions>();
                                     foreach (KeyValuePair<Int64, TClassTable> aDetail in dicDetailOriginal)
                                     {
                                         if (dicDetailNew.ContainsKey(aDetail.Key))
@@ -508,14 +507,14 @@ namespace norteRo.Metier.Mouvement
                                                 TClassTable tMvtMagasin = dicDetailNew[aDetail.Key].Parent.Parent;
                                                 switch ((TypeRealMvt)tMvtMagasin["typeent"])
                                                 {
-                                                    case TypeRealMvt.EmissionStock:
+                                                    case TypeRealMvt.ReceptionStock:
                                                         if ((Boolean)tExistCritMod["pm"])
                                                         {
-                                                            if (!DicOperation.ContainsKey(((Int64)tMvtMagasin["no_magasin"]).ToString()))
+                                                            if (!DicPamp.ContainsKey(((Int64)tMvtMagasin["no_magasin"]).ToString()))
                                                             {
-                                                                DicOperation.Add(((Int64)tMvtMagasin["no_magasin"]).ToString(), new Instructions());
+                                                                DicPamp.Add(((Int64)tMvtMagasin["no_magasin"]).ToString(), new Instructions());
                                                             }
-                                                            DicOperation[((Int64)tMvtMagasin["no_magasin"]).ToString()].Add(new InstMajPAMP(((Int64)tExistCritMod["no_critmod"]).ToString(), ((Int64)tMvtMagasin["no_magasin"]).ToString(), (Decimal)dicDetailOriginal[aDetail.Key]["paht"], itQte));
+                                                            DicPamp[((Int64)tMvtMagasin["no_magasin"]).ToString()].Add(new InstMajPAMP(((Int64)tExistCritMod["no_critmod"]).ToString(), ((Int64)tMvtMagasin["no_magasin"]).ToString(), tExistCritMod.GetTables("article").GetNo(aDetail.Key)["no_libtaille"].ToString(), (Decimal)dicDetailOriginal[aDetail.Key]["paht"], itQte));
                                                         }
                                                         else
                                                         {
@@ -535,13 +534,19 @@ namespace norteRo.Metier.Mouvement
                                     if (!(Boolean)tExistCritMod["pm"] && No_AutreMagasin != 0)
                                     {
                                         //On solde le pam
-                                        if (!DicOperation.ContainsKey(No_AutreMagasin.ToString()))
+                                        if (!DicPamp.ContainsKey(No_AutreMagasin.ToString()))
                                         {
-                                            DicOperation.Add(No_AutreMagasin.ToString(), new Instructions());
+                                            DicPamp.Add(No_AutreMagasin.ToString(), new Instructions());
                                         }
-                                        DicOperation[No_AutreMagasin.ToString()].Add(new InstMajPAMP(((Int64)tExistCritMod["no_critmod"]).ToString(), No_AutreMagasin.ToString(), PaHT, Qte));
+                                        DicPamp[No_AutreMagasin.ToString()].Add(new InstMajPAMP(((Int64)tExistCritMod["no_critmod"]).ToString(), No_AutreMagasin.ToString(), PaHT, Qte));
+                                    }
+                                    //le pam se solde sur le stock qui compte encore le bon annulé : avant l'écriture des lignes du clone (le stock les suit)
+                                    foreach (KeyValuePair<String, Instructions> DicP in DicPamp)
+                                    {
+                                        SauvegardeParBlock(30, DicP.Value, new string[] { DicP.Key }, null, null, false);
                                     }
                                 }
+                                metierMvtClone.BlockSauvegarde();
                             }
                             metierMvtClone.Commit();
 

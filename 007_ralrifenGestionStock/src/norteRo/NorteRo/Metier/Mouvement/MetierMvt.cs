@@ -472,10 +472,7 @@ namespace norteRo.Metier.Mouvement
 		        }
 
                 Dictionary<string, RefErreur> dicModeleErreur = new Dictionary<string, RefErreur>();
-				ContexteMetier.Transaction(true).EvCloture += (sender, e) =>
-					{
-						EcritureJournal(ContexteMetier, dicMetierMvt, log2, No_MvtMagasins, true, cde, dicModeleErreur, NoMvtEnts);
-					};
+				ContexteMetier.ContexteTransaction transaction = ContexteMetier.Transaction(true);
 				try
 				{
 					if (cde)
@@ -483,6 +480,11 @@ namespace norteRo.Metier.Mouvement
 					else
 						ImportationTransfertAJourTransfert(ContexteMetier, dicLigne, dicMetierMvt, Libelle, No_MvtMagasins, Reliquat, Date, dicModeleErreur, instructions, log2);
 
+					//le journal après la validation des transferts créés (CreateTransfert les valide à la clôture) : les stocks négatifs sont ceux d'après les mouvements
+					transaction.EvCloture += (sender, e) =>
+					{
+						EcritureJournal(ContexteMetier, dicMetierMvt, log2, No_MvtMagasins, true, cde, dicModeleErreur, NoMvtEnts);
+					};
 					ContexteMetier.Commit();
 				}
 				catch (CancelException)

@@ -161,7 +161,7 @@ namespace Ventes
                     sender._MetierDebit.AddPayement(_PayementTypes.Pta);
                     sender._MetierDebit.SetPaid(_PayementTypes.Pta, "###PREDEBIT###");
 
-                    piu_Ventes.MetierDebit.ModReg modreg = sender._MetierDebit.GetAllPayements(_PayementTypes.Pta)[0];
+                    ralrifen_Ventes.MetierDebit.ModReg modreg = sender._MetierDebit.GetAllPayements(_PayementTypes.Pta)[0];
                     sender._MetierDebit.SetPaid(_PayementTypes.Pta, "###PREDEBIT###");
                     sender.ExecuteAfter += delegate {
                         ((ListeAvecBouton)sender._FenetreVente.ListReglement).SelectReference = modreg;

@@ -1,7 +1,6 @@
 using torbeZo;
-using piu_Ventes;
+using ralrifen_Ventes;
 using TemplateObjet;
-using RepClient;
 using System;
 using System.Collections.Generic;
 using System.Windows.Forms;

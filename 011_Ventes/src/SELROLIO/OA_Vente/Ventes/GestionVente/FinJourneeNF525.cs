@@ -4,15 +4,14 @@ using System.Windows.Forms;
 using AvForm;
 using EditionsSpec.Brouillard;
 using EditionsSpec.FeuilleJournee;
-using ExtractionWindow;
 using Filters;
 using LienSGBDM;
 using LienSGBDM.Impressions;
-using RepClient;
 using RepGestionBase;
 using RepGestionBase.Utilitaire.TacheCron;
 using RepGestionSQL;
 using piu_ChangePrices;
+using ralrifen_Ventes;
 using TemplateObjet;
 
 namespace Ventes.GestionVente

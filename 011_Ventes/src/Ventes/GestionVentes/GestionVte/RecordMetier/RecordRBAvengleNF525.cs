@@ -6,7 +6,7 @@ using System.Collections.Generic;
 
 namespace Ventes.GestionVente
 {
-    class BRb : Listes.BrowseMem<piu_Ventes.MetierRBAvengle.RemiseAvengle>
+    class BRb : Listes.BrowseMem<ralrifen_Ventes.MetierRBAvengle.RemiseAvengle>
     {
         internal Listes.BColumnHeader bReglement;
         private Listes.BColumnHeader bMontant;
@@ -47,14 +47,14 @@ namespace Ventes.GestionVente
             this.AppelLigneParLigne += (Liste, DonneeDansListe, Ligne) => { 
                 Ligne.data[bReglement.Index].donnee = DonneeDansListe.Libelle;
                 Ligne.data[bMontant.Index].donnee = new object []{DonneeDansListe.Montant, DonneeDansListe.SymboleMonnaies}; };
-            this.ValideChampSaisie += (sender, e) => { ((piu_Ventes.MetierRBAvengle.RemiseAvengle)this.Items[e.Ligne].data[Columns.Count].donnee).Montant = Convert.ToDecimal(((object[])e.ControlSaisie.Donnee)[0]); };
+            this.ValideChampSaisie += (sender, e) => { ((ralrifen_Ventes.MetierRBAvengle.RemiseAvengle)this.Items[e.Ligne].data[Columns.Count].donnee).Montant = Convert.ToDecimal(((object[])e.ControlSaisie.Donnee)[0]); };
         }
     }
 
     public class RBAvengleNF525 : TemplateRecord.RecordMetier
     {
-        piu_Ventes.MetierJourneeVente _MetierJourneeVente;
-        piu_Ventes.MetierRBAvengle _MetierRBAvengle;
+        ralrifen_Ventes.MetierJourneeVente _MetierJourneeVente;
+        ralrifen_Ventes.MetierRBAvengle _MetierRBAvengle;
         private System.ComponentModel.IContainer components;
         private BRb browse1;
 
@@ -71,7 +71,7 @@ namespace Ventes.GestionVente
             return TemplateObjet.API.FormatString.Style(String.Format((string)Reader[0], TemplateObjet.API.FormatString.Style(_MetierJourneeVente.GetNomMonnaire())));
         }
 
-        public RBAvengleNF525(piu_Ventes.MetierJourneeVente MetierJourneeVente)
+        public RBAvengleNF525(ralrifen_Ventes.MetierJourneeVente MetierJourneeVente)
             : this()
         {
             this._MetierJourneeVente = MetierJourneeVente;
@@ -107,7 +107,7 @@ namespace Ventes.GestionVente
 
         protected override RepMetier.CMetier CreationMetier()
         {
-            piu_Ventes.MetierRBAvengle MetierRBAvengle = null;
+            ralrifen_Ventes.MetierRBAvengle MetierRBAvengle = null;
 
             LienSGBDM.SGBDM.Action(this.FindForm(), c =>
                 {
@@ -159,7 +159,7 @@ namespace Ventes.GestionVente
 
         public override void SetBrowseContext(object Data)
         {
-            this._MetierJourneeVente = (piu_Ventes.MetierJourneeVente)((object[])Data)[0];
+            this._MetierJourneeVente = (ralrifen_Ventes.MetierJourneeVente)((object[])Data)[0];
             if (this.FindForm() != null) 
                 this.FindForm().Text = GetTitleOnUpdate();
         }

@@ -5,8 +5,7 @@ using LienSGBDM;
 using Listes;
 using LoadResources;
 using RepGestionBase;
-using piu_IServices;
-using piu_Ventes;
+using ralrifen_Ventes;
 using RepMetier;
 using VReport;
 

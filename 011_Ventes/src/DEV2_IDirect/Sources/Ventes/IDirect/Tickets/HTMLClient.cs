@@ -9,7 +9,6 @@ using RepCommon;
 using ImpressionDirect;
 using LoadResources;
 using torbeZo;
-using TemplateObjet.MetierString;
 
 namespace Ventes.HtmlFormat
 {

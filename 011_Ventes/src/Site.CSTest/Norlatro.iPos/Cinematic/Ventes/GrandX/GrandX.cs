@@ -7,7 +7,6 @@ using LienSGBDM;
 using RepCommon;
 using RepGestionBase;
 using RepGestionSQL;
-using RepGestionSQL.ObjetSupport;
 using TemplateObjet.ParamsControl;
 using VegaControl;
 

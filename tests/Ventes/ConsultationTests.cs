@@ -1,0 +1,287 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Globalization;
+using System.Linq;
+using norteRo;
+using ralrifen_Ventes;
+using RepGestionBase;
+using TemplateObjet;
+using TemplateObjet.ParamsControl;
+using Xunit;
+
+namespace Ralrifen.Tests.Ventes
+{
+    /// <summary>
+    /// Le jeu de données des consultations de la caisse (011) : deux magasins (Nantes : caisses 1 et 2 ; Rennes), des rayons, familles,
+    /// sous-familles et marques, des tickets signés par le module de ventes (aujourd'hui, hier, il y a une semaine, il y a 52 semaines —
+    /// le même jour de la semaine un an avant), un ticket annulé, un ticket annulé et modifié, un débit en attente, des clients
+    /// avec carte, bon et avoir, des passages comptés, un article en stock négatif. Numéros 7700000 à 7799999.
+    /// Le module ne vend qu'« à l'instant » : les tickets des jours passés sont faits à l'heure courante et marqués « vente
+    /// extérieure » ; l'historique les remet ensuite en ventes du magasin à des heures de la journée (typevente, detvte.heure :
+    /// des colonnes hors de la signature NF525 ; ligvte.heure, signée, n'est pas touchée).
+    /// Créé une fois par base (Creer est rejoué si la base n'a pas le jeu du jour).
+    /// </summary>
+    public static class JeuConsultation
+    {
+        public const long Nantes = 7700002, Rennes = 7700012, Monnaie = 7700010;
+        public const long Responsable = 7700001, Vendeuse = 7700004, CaisseRennes = 7700006, Marie = 7700003, Paul = 7700005;
+        public const long Dupont = 7700102, CarteDupont = 7700105, BonDupont = 7700121;
+        public const string TeeShirt = "7700000000019", Pull = "7700000000026", Roman = "7700000000033", Bougie = "7700000000040";
+
+        const string Nettoyage = @"
+DELETE FROM grandticket WHERE no_ligvte IN (SELECT l.no_ligvte FROM ligvte l JOIN entvte e USING (no_entvte) WHERE e.no_magasin IN (7700002, 7700012));
+DELETE FROM grandtotal WHERE no_entvte IN (SELECT no_entvte FROM entvte WHERE no_magasin IN (7700002, 7700012));
+DELETE FROM grandtotalperiode WHERE no_magasin IN (7700002, 7700012);
+DELETE FROM duplicataticket WHERE no_ligvte IN (SELECT l.no_ligvte FROM ligvte l JOIN entvte e USING (no_entvte) WHERE e.no_magasin IN (7700002, 7700012));
+DELETE FROM detvte WHERE no_ligvte IN (SELECT l.no_ligvte FROM ligvte l JOIN entvte e USING (no_entvte) WHERE e.no_magasin IN (7700002, 7700012));
+DELETE FROM modreg WHERE no_ligvte IN (SELECT l.no_ligvte FROM ligvte l JOIN entvte e USING (no_entvte) WHERE e.no_magasin IN (7700002, 7700012));
+DELETE FROM remisaveugle WHERE no_entvte IN (SELECT no_entvte FROM entvte WHERE no_magasin IN (7700002, 7700012));
+DELETE FROM ligvte WHERE no_entvte IN (SELECT no_entvte FROM entvte WHERE no_magasin IN (7700002, 7700012));
+DELETE FROM entvte WHERE no_magasin IN (7700002, 7700012);
+DELETE FROM compterpassage WHERE no_magasin IN (7700002, 7700012);
+DELETE FROM bon WHERE no_magasin IN (7700002, 7700012) OR no_membre = 7700102;
+DELETE FROM article WHERE no_magasin IN (7700002, 7700012);
+DELETE FROM critcode WHERE no_critcode BETWEEN 7700000 AND 7799999;
+DELETE FROM code WHERE no_code BETWEEN 7700000 AND 7799999;
+DELETE FROM carte WHERE no_carte BETWEEN 7700000 AND 7799999;
+DELETE FROM groupe_profils_composition WHERE no_groupe_profils_composition BETWEEN 7700000 AND 7799999;
+";
+
+        const string Referentiel = @"
+INSERT INTO monnaies (no_monnaies, libelle, symbole) VALUES (7700010, 'euro', '€') ON CONFLICT DO NOTHING;
+INSERT INTO magasin (no_magasin, code_magasin, nom, ville, no_pays, no_monnaies, t_symbole) VALUES
+    (7700002, 77, 'Boutique Nantes', 'Nantes', 1949696, 7700010, '€'), (7700012, 78, 'Boutique Rennes', 'Rennes', 1949696, 7700010, '€') ON CONFLICT DO NOTHING;
+INSERT INTO params_magasin (no_magasin, params_key, params_value) VALUES (7700002, 'taxeventedefaut', '7700020'), (7700012, 'taxeventedefaut', '7700020')
+    ON CONFLICT (no_magasin, params_key) DO UPDATE SET params_value = EXCLUDED.params_value, quarantaine = 0;
+INSERT INTO profil (no_profil, nom, no_magasin, caisse) VALUES (7700001, 'Responsable Nantes', 7700002, 1), (7700004, 'Vendeuse Nantes', 7700002, 2), (7700006, 'Caisse Rennes', 7700012, 1)
+    ON CONFLICT (no_profil) DO UPDATE SET no_magasin = EXCLUDED.no_magasin, caisse = EXCLUDED.caisse, quarantaine = 0;
+INSERT INTO groupe_profils (no_groupe_profils, groupname, rights) VALUES
+    (7700040, 'Responsables de magasin', '65;178;180;362;363;RepAnaVenteListMagasinentier;RepAnaVenteListalltype;GestionDesVentesInSchedulerNF525;Vendre;VenteElectronique'),
+    (7700041, 'Vendeurs', '65;Vendre') ON CONFLICT (no_groupe_profils) DO UPDATE SET rights = EXCLUDED.rights;
+INSERT INTO groupe_profils_composition (no_groupe_profils_composition, no_profil, no_groupe_profils, actif) VALUES
+    (7700042, 7700001, 7700040, TRUE), (7700043, 7700004, 7700041, TRUE), (7700044, 7700006, 7700041, TRUE);
+INSERT INTO vendeur (no_vendeur, code_vendeur, nom, prenom, no_magasin) VALUES
+    (7700003, 771, 'LEROUX', 'Marie', 7700002), (7700005, 772, 'MARTIN', 'Paul', 7700002), (7700007, 781, 'GUEGAN', 'Anne', 7700012) ON CONFLICT DO NOTHING;
+INSERT INTO groupe_taxe (no_groupe_taxe, libelle, code_tva) VALUES (7700020, 'TVA 20', 1), (7700021, 'TVA 5,5', 2) ON CONFLICT DO NOTHING;
+INSERT INTO taxe (no_taxe, no_groupe_taxe, no_pays, ordre) VALUES (7700022, 7700020, 1949696, 1), (7700023, 7700021, 1949696, 1) ON CONFLICT DO NOTHING;
+INSERT INTO tauxtaxe (no_tauxtaxe, no_taxe, taux, date) VALUES (7700024, 7700022, 0.2, '2000-01-01'), (7700025, 7700023, 0.055, '2000-01-01') ON CONFLICT DO NOTHING;
+INSERT INTO rayon (no_rayon, code_rfs, libelle) VALUES (7700030, 'VET', 'Vêtements'), (7700033, 'LIB', 'Librairie'), (7700036, 'MAI', 'Maison') ON CONFLICT DO NOTHING;
+INSERT INTO famille (no_famille, no_rayon, code_rfs, libelle) VALUES (7700031, 7700030, 'HAU', 'Hauts'), (7700034, 7700033, 'ROM', 'Romans'), (7700037, 7700036, 'DEC', 'Décoration') ON CONFLICT DO NOTHING;
+INSERT INTO sous_famille (no_sous_famille, no_famille, code_rfs, libelle, no_groupe_taxe) VALUES
+    (7700032, 7700031, 'TEE', 'Tee-shirts', 7700020), (7700038, 7700031, 'PUL', 'Pulls', 7700020), (7700035, 7700034, 'POC', 'Poches', 7700021), (7700039, 7700037, 'BOU', 'Bougies', 7700020) ON CONFLICT DO NOTHING;
+INSERT INTO marque (no_marque, libelle) VALUES (7700045, 'Atelier Loire'), (7700046, 'Éditions du Quai'), (7700049, 'Maison Lumière') ON CONFLICT DO NOTHING;
+INSERT INTO grille_taille (no_grille_taille, libelle) VALUES (7700047, 'U') ON CONFLICT DO NOTHING;
+INSERT INTO libtaille (no_libtaille, no_grille_taille, libelle, ordre) VALUES (7700048, 7700047, 'U', 1) ON CONFLICT DO NOTHING;
+INSERT INTO modele (no_modele, code_modele, libelle, no_grille_taille, no_groupe_taxe, no_sous_famille, no_marque) VALUES
+    (7700050, 'T77', 'Tee-shirt marin', 7700047, 7700020, 7700032, 7700045), (7700051, 'P77', 'Pull col roulé', 7700047, 7700020, 7700038, 7700045),
+    (7700052, 'R77', 'Roman de poche', 7700047, 7700021, 7700035, 7700046), (7700053, 'B77', 'Bougie parfumée', 7700047, 7700020, 7700039, 7700049) ON CONFLICT DO NOTHING;
+INSERT INTO critmod (no_critmod, no_modele) VALUES (7700060, 7700050), (7700061, 7700051), (7700062, 7700052), (7700063, 7700053) ON CONFLICT DO NOTHING;
+INSERT INTO article (no_article, no_critmod, no_libtaille, no_magasin, stock, pva) VALUES
+    (7700070, 7700060, 7700048, 7700002, 40, 25), (7700071, 7700061, 7700048, 7700002, 20, 49), (7700072, 7700062, 7700048, 7700002, 60, 8), (7700073, 7700063, 7700048, 7700002, 1, 12),
+    (7700074, 7700060, 7700048, 7700012, 40, 25), (7700075, 7700061, 7700048, 7700012, 20, 49), (7700076, 7700062, 7700048, 7700012, 60, 8), (7700077, 7700063, 7700048, 7700012, 10, 12);
+INSERT INTO code (no_code, code, type) VALUES (7700080, '7700000000019', 1), (7700081, '7700000000026', 1), (7700082, '7700000000033', 1), (7700083, '7700000000040', 1), (7700120, '7700000000057', 2);
+INSERT INTO critcode (no_critcode, no_code, no_critmod, no_libtaille) VALUES (7700090, 7700080, 7700060, 7700048), (7700091, 7700081, 7700061, 7700048), (7700092, 7700082, 7700062, 7700048), (7700093, 7700083, 7700063, 7700048);
+INSERT INTO adresses (no_adresses, adresse1, code_postal, ville) VALUES (7700100, '12 quai de la Fosse', '44000', 'Nantes') ON CONFLICT DO NOTHING;
+INSERT INTO familleclient (no_familleclient, no_adresses) VALUES (7700101, 7700100) ON CONFLICT DO NOTHING;
+INSERT INTO membre (no_membre, no_familleclient, chef, nom, prenom, no_magasin) VALUES (7700102, 7700101, TRUE, 'DUPONT', 'Claire', 7700002) ON CONFLICT DO NOTHING;
+INSERT INTO typecarte (no_typecarte, libelle, actioncarte, p100) VALUES (7700103, 'Fidélité 5 %', 2, 5) ON CONFLICT DO NOTHING;
+INSERT INTO carte (no_carte, code, no_membre, no_typecarte) VALUES (7700105, '7700000000064', 7700102, 7700103);
+INSERT INTO bon (no_bon, no_code, type_bon, montant, date_emis, no_membre, no_monnaies, no_magasin) VALUES (7700121, 7700120, 0, 15, CURRENT_DATE - 20, 7700102, 7700010, 7700002);
+";
+
+        /// <summary>Les journées du jeu : aujourd'hui (ouverte), hier, il y a 7 jours et il y a 364 jours (closes), à Nantes caisse 1.</summary>
+        public static DateTime Aujourdhui { get { return DateTime.Today; } }
+        public static DateTime Hier { get { return DateTime.Today.AddDays(-1); } }
+        public static DateTime SemainePassee { get { return DateTime.Today.AddDays(-7); } }
+        public static DateTime AnneePassee { get { return DateTime.Today.AddDays(-364); } }
+
+        /// <summary>Les tickets remarquables du jour (numéros de ligvte).</summary>
+        public static long TicketAnnule, TicketModifie, TicketRemplacant, DebitEnAttente, TicketClient;
+
+        static readonly object _Verrou = new object();
+        static long _NoPassage;
+        static string _Fait;
+
+        public static ParamsValues Params(DbFixture db, long profil, long magasin)
+        {
+            ParamsSet set = new ParamsSet();
+            PluginGestionStock stock = new PluginGestionStock();
+            stock.SetParamsList(set);
+            piu_ChangePrices.ParamVente ventes = new piu_ChangePrices.ParamVente();
+            ventes.SetParamsList(set);
+            ParamsValues p = new ParamsValues(set, () => db.Pool.GetConnection(new ProgressTraitment()), db.Pool.Delock,
+                profil.ToString(CultureInfo.InvariantCulture), magasin.ToString(CultureInfo.InvariantCulture), "w4");
+            stock.ApplyParams(p);
+            ventes.ApplyParams(p);
+            return p;
+        }
+
+        public static ContexteMetier Ctx(DbFixture db, long profil = Responsable, long magasin = Nantes)
+        {
+            return new ContexteMetier(new ProgressTraitment(), db.Pool) { UserParams = Params(db, profil, magasin), Rights = new IOLicence.Rights(true) };
+        }
+
+        public static void Sql(DbFixture db, string sql)
+        {
+            IDbConnection c = db.Pool.GetConnection(new ProgressTraitment());
+            try { using (IDbCommand cmd = c.CreateCommand()) { cmd.CommandText = sql; cmd.ExecuteNonQuery(); } }
+            finally { db.Pool.Delock(c); }
+        }
+
+        /// <summary>Crée le jeu dans la base du fixture, une fois par base et par jour.</summary>
+        public static void Creer(DbFixture db)
+        {
+            lock (_Verrou)
+            {
+                string cle = db.Url + "|" + DateTime.Today.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
+                if (_Fait == cle) return;
+                Sql(db, Nettoyage);
+                _NoPassage = 7700200;
+                Sql(db, Referentiel);
+
+                ContexteMetier c = Ctx(db);
+                // Un an avant, le même jour de la semaine ; une semaine avant ; hier : des journées closes.
+                Journee(db, AnneePassee, 300m, new[] { 10, 11, 15, 17 }, j =>
+                {
+                    Vente(db, j, Marie, new[] { TeeShirt, TeeShirt }, "cb");
+                    Vente(db, j, Paul, new[] { Pull }, "es");
+                    Vente(db, j, Marie, new[] { Roman, Roman, Roman }, "es");
+                    Vente(db, j, Marie, new[] { Pull, TeeShirt }, "cb");
+                });
+                Journee(db, SemainePassee, 400m, new[] { 10, 12, 16 }, j =>
+                {
+                    Vente(db, j, Marie, new[] { Pull, Pull }, "cb");
+                    Vente(db, j, Paul, new[] { Roman }, "es");
+                    Vente(db, j, Paul, new[] { TeeShirt, Roman }, "cb");
+                });
+                Journee(db, Hier, 400m, new[] { 11, 14, 18 }, j =>
+                {
+                    Vente(db, j, Marie, new[] { TeeShirt, TeeShirt, TeeShirt }, "cb");
+                    Vente(db, j, Paul, new[] { Roman, Roman }, "es");
+                    Vente(db, j, Marie, new[] { Pull }, "ch");
+                });
+
+                // Aujourd'hui, caisse 1 : la journée ouverte.
+                MetierJourneeVente jour = MetierJourneeVente.AutoCreateVente(c, Responsable, false, false);
+                jour.SetEntVteObjectif(500m);
+                jour.Sauvegarde(c, true);
+                Vente(db, jour, Marie, new[] { TeeShirt, TeeShirt, Roman }, "cb", 30m);
+                Vente(db, jour, Paul, new[] { Bougie, Bougie, Bougie }, "es");
+                TicketAnnule = Vente(db, jour, Marie, new[] { Roman }, "es").GetLigVteNoLigVte().Value;
+                MetierJourneeVente.AnnuleLigVte(Ctx(db), TicketAnnule, false, false, "Erreur de caisse : article scanné deux fois");
+                TicketModifie = Vente(db, jour, Paul, new[] { TeeShirt, Pull }, "cb").GetLigVteNoLigVte().Value;
+                MetierDebit m = jour.LoadCloneDebit(Ctx(db), TicketModifie, true, "Le pull est resté en rayon");
+                m.GetDetVtes().Single(l => l.Code == Pull).Remove();
+                m.GetModRegs().Single(r => r.Type_Reg == "cb").SetMontant(25m);
+                m.Sauvegarde(Ctx(db), true);
+                TicketRemplacant = m.GetLigVteNoLigVte().Value;
+
+                // La cliente Dupont : un achat avec sa carte, puis un retour en avoir.
+                MetierDebit d = jour.CreateDebit(Ctx(db), Marie);
+                d.AddDetail(Ctx(db), Pull, QueVeuxTu.TAction.Aucune, 1, null);
+                d.AddDetail(Ctx(db), Bougie, QueVeuxTu.TAction.Aucune, 1, null);
+                d.AddCarte(Ctx(db), d.LoadFromCarteClient(Ctx(db), No_Membre: Dupont).Single());
+                d.AddModReg("cb");
+                d.Sauvegarde(Ctx(db), true);
+                TicketClient = d.GetLigVteNoLigVte().Value;
+                MetierDebit retour = jour.CreateDebit(Ctx(db), Marie);
+                retour.AddDetail(Ctx(db), TeeShirt, QueVeuxTu.TAction.Avoirs, 1, null);
+                retour.AddCarte(Ctx(db), retour.LoadFromCarteClient(Ctx(db), No_Membre: Dupont).Single());
+                retour.RFDesactive();
+                retour.AddModReg("av", -25m);
+                retour.Sauvegarde(Ctx(db), true);
+
+                // Un débit en attente.
+                MetierDebit attente = jour.CreateDebit(Ctx(db), Paul);
+                attente.AddDetail(Ctx(db), Pull, QueVeuxTu.TAction.Aucune, 1, null);
+                attente.Pause();
+                DebitEnAttente = attente.GetLigVteNoLigVte().Value;
+
+                // Aujourd'hui, caisse 2 de Nantes et caisse 1 de Rennes.
+                ContexteMetier c2 = Ctx(db, Vendeuse, Nantes);
+                MetierJourneeVente caisse2 = MetierJourneeVente.AutoCreateVente(c2, Vendeuse, false, false);
+                if (caisse2.IsCreation()) caisse2.Sauvegarde(c2, true);
+                Vente(db, caisse2, Paul, new[] { Roman, Roman }, "es", null, Vendeuse, Nantes);
+                ContexteMetier c3 = Ctx(db, CaisseRennes, Rennes);
+                MetierJourneeVente rennes = MetierJourneeVente.AutoCreateVente(c3, CaisseRennes, false, false);
+                rennes.SetEntVteObjectif(250m);
+                rennes.Sauvegarde(c3, true);
+                Vente(db, rennes, 7700007, new[] { Pull, TeeShirt }, "cb", null, CaisseRennes, Rennes);
+                Vente(db, rennes, 7700007, new[] { Roman }, "es", null, CaisseRennes, Rennes);
+
+                Passages(db, Aujourdhui, new[] { 9, 10, 11, 12, 14, 15, 16, 17, 18 });
+                _Fait = cle;
+            }
+        }
+
+        /// <summary>Une journée passée : ses ventes, son objectif, puis l'historique (heures, ventes du magasin), ses passages, sa clôture.</summary>
+        static void Journee(DbFixture db, DateTime date, decimal objectif, int[] heures, Action<MetierJourneeVente> ventes)
+        {
+            ContexteMetier c = Ctx(db);
+            MetierJourneeVente j = MetierJourneeVente.CreateMetierJourneeVente(c, date, Nantes, 1, false, true, false);
+            j.SetEntVteObjectif(objectif);
+            j.Sauvegarde(c, true);
+            ventes(j);
+            long no = j.GetEntVteNoEntVte();
+            // Les tickets de la journée, dans l'ordre, aux heures données (l'un après l'autre).
+            Sql(db, string.Format(CultureInfo.InvariantCulture,
+                "UPDATE ligvte SET typevente = typevente & ~1 WHERE no_entvte = {0};" +
+                "UPDATE detvte AS d SET heure = d.date_vte + make_interval(hours => (ARRAY[{1}])[1 + (t.rang - 1) % {2}], mins => 7 * t.rang::int) " +
+                "FROM (SELECT no_ligvte, row_number() OVER (ORDER BY no_ligvte) AS rang FROM ligvte WHERE no_entvte = {0}) AS t WHERE d.no_ligvte = t.no_ligvte;",
+                no, string.Join(",", heures), heures.Length));
+            Passages(db, date, Enumerable.Range(9, 11).ToArray());
+            int erreur = j.Cloture(Ctx(db));
+            if (erreur != 0) throw new InvalidOperationException("Clôture de la journée du " + date.ToShortDateString() + " : erreur " + erreur);
+        }
+
+        /// <summary>Les entrées comptées au magasin de Nantes ce jour-là, à chaque heure donnée (plus nombreuses l'après-midi).</summary>
+        static void Passages(DbFixture db, DateTime date, int[] heures)
+        {
+            List<string> lignes = new List<string>();
+            foreach (int h in heures)
+                lignes.Add(string.Format(CultureInfo.InvariantCulture, "({0}, {1}, '{2:yyyy-MM-dd}', '{2:yyyy-MM-dd} {3:00}:30:00', {4}, 1)",
+                    _NoPassage++, Nantes, date, h, h < 12 ? 4 + h % 3 : 8 + h % 4));
+            Sql(db, "INSERT INTO compterpassage (no_compterpassage, no_magasin, date, heure, passage, sens) VALUES " + string.Join(", ", lignes));
+        }
+
+        /// <summary>Un ticket : un article par code donné, réglé dans le type donné (avec un premier montant en carte si cb est donné).</summary>
+        static MetierDebit Vente(DbFixture db, MetierJourneeVente j, long vendeur, string[] codes, string reglement, decimal? premier = null,
+            long profil = Responsable, long magasin = Nantes)
+        {
+            ContexteMetier c = Ctx(db, profil, magasin);
+            MetierDebit d = j.CreateDebit(c, vendeur);
+            foreach (IGrouping<string, string> code in codes.GroupBy(x => x))
+                d.AddDetail(c, code.Key, QueVeuxTu.TAction.Aucune, code.Count(), null);
+            if (premier != null)
+            {
+                d.AddModReg("cb", premier);
+                d.AddModReg("es");
+            }
+            else d.AddModReg(reglement);
+            d.Sauvegarde(c, true);
+            return d;
+        }
+    }
+}
+
+namespace Ralrifen.Tests.Ventes
+{
+    [Collection("db")]
+    public class ConsultationTests
+    {
+        readonly DbFixture _Db;
+
+        public ConsultationTests(DbFixture db)
+        {
+            _Db = db;
+            JeuConsultation.Creer(db);
+        }
+
+        [Fact]
+        public void LeJeuDeConsultationEstCree()
+        {
+            Assert.NotEqual(0L, JeuConsultation.TicketRemplacant);
+        }
+    }
+}
