@@ -146,8 +146,10 @@ namespace Ralrifen
         }
 
         /// <summary>
-        /// Crée la fenêtre par son constructeur public qui a le moins de paramètres. Chaque paramètre est pris de nom=valeur (son nom),
-        /// sinon de sa valeur par défaut, sinon c'est un objet créé vide dont les champs et propriétés sont pris de nom=valeur.
+        /// Crée la fenêtre par son constructeur public qui prend tous les nom=valeur donnés : le premier, du moins de paramètres au
+        /// plus, qui les prend tous et dont chaque paramètre est donné. Chaque paramètre est pris de nom=valeur (son nom), sinon de
+        /// sa valeur par défaut, sinon c'est un objet créé vide dont les champs et propriétés sont pris de nom=valeur. Sans nom=valeur,
+        /// c'est le constructeur qui a le moins de paramètres.
         /// </summary>
         static Form CreerFenetre(Type type, IList<string> affectations)
         {
@@ -158,8 +160,36 @@ namespace Ralrifen
                 if (egal <= 0) throw new ArgumentException(LoadPack.StringFormat("Argument « {0} » : il faut nom=valeur", a));
                 valeurs[a.Substring(0, egal)] = a.Substring(egal + 1);
             }
-            ConstructorInfo ctor = type.GetConstructors().OrderBy(c => c.GetParameters().Length).FirstOrDefault();
-            if (ctor == null) throw new ArgumentException(LoadPack.StringFormat("La fenêtre {0} n'a pas de constructeur public", type.FullName));
+            ConstructorInfo[] ctors = type.GetConstructors().OrderBy(c => c.GetParameters().Length).ToArray();
+            if (ctors.Length == 0) throw new ArgumentException(LoadPack.StringFormat("La fenêtre {0} n'a pas de constructeur public", type.FullName));
+            ArgumentException premiereErreur = null;
+            foreach (ConstructorInfo ctor in ctors)
+            {
+                object[] arguments;
+                try
+                {
+                    arguments = Arguments(type, ctor, valeurs);
+                }
+                catch (ArgumentException ex)
+                {
+                    if (premiereErreur == null) premiereErreur = ex;
+                    continue;
+                }
+                try
+                {
+                    return (Form)ctor.Invoke(arguments);
+                }
+                catch (TargetInvocationException ex)
+                {
+                    throw ex.InnerException;
+                }
+            }
+            throw premiereErreur;
+        }
+
+        /// <summary>Les arguments du constructeur, pris de nom=valeur ; ArgumentException si l'un manque ou si un nom=valeur n'est pas pris.</summary>
+        static object[] Arguments(Type type, ConstructorInfo ctor, Dictionary<string, string> valeurs)
+        {
             List<object> arguments = new List<object>();
             HashSet<string> utilises = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (ParameterInfo p in ctor.GetParameters())
@@ -190,14 +220,7 @@ namespace Ralrifen
             foreach (string nom in valeurs.Keys)
                 if (!utilises.Contains(nom))
                     throw new ArgumentException(LoadPack.StringFormat("La fenêtre {0} ne prend pas d'argument « {1} »", type.FullName, nom));
-            try
-            {
-                return (Form)ctor.Invoke(arguments.ToArray());
-            }
-            catch (TargetInvocationException ex)
-            {
-                throw ex.InnerException;
-            }
+            return arguments.ToArray();
         }
 
         static object Convertir(Type type, string texte)

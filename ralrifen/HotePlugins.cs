@@ -37,6 +37,8 @@ namespace Ralrifen
             ReplicationDaemon daemon = new ReplicationDaemon(pool, PluginManager.DefaultManager, traitment);
             daemon.DemanderLicence(Environment.GetEnvironmentVariable("RALRIFEN_LICENCE") ?? ServeurLicenceParDefaut);
             daemon.Initialiser();
+            // Les paramètres de l'utilisateur que lisent les modules hors écran (importations…) : ceux du serveur ; un écran les remplace par ceux de son profil.
+            Parametre.CurrentUser.Params = new Parametre.ParamsUtilisateur(daemon.CreateEnvironment().UserParams, daemon.Licence);
             return daemon;
         }
 
@@ -45,6 +47,7 @@ namespace Ralrifen
         {
             ReplicationDaemon daemon = DemarrerServeur(pool, traitment);
             JoindreRoutinesStock(daemon, traitment);
+            JoindreSitesInternet(daemon, traitment);
             IDisposable http = DemarrerHttp(daemon);
             ArretServeur.Reset();
             UnixSignal[] signaux = { new UnixSignal(Signum.SIGINT), new UnixSignal(Signum.SIGTERM) };

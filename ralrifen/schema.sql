@@ -869,10 +869,11 @@ CREATE TRIGGER detmvt_totaux AFTER INSERT OR DELETE OR UPDATE OF no_ligmvt, qt_l
 CREATE OR REPLACE FUNCTION ralrifen_detmvt_stock() RETURNS trigger AS $$
 BEGIN
     IF TG_OP = 'DELETE' AND pg_trigger_depth() > 1 THEN RETURN NULL; END IF;
-    IF TG_OP <> 'INSERT' AND OLD.no_article IS NOT NULL AND OLD.qt_liv <> 0 THEN
+    IF TG_OP <> 'INSERT' AND OLD.no_article IS NOT NULL AND OLD.qt_liv <> 0 AND OLD.flag_type < 256 THEN
         UPDATE article SET stock = stock - OLD.qt_liv WHERE no_article = OLD.no_article;
     END IF;
-    IF TG_OP <> 'DELETE' AND NEW.no_article IS NOT NULL AND NEW.qt_liv <> 0 THEN
+    -- (un changement de prix, flag_type 0x100 et plus, porte le stock revalorisé : il ne le change pas)
+    IF TG_OP <> 'DELETE' AND NEW.no_article IS NOT NULL AND NEW.qt_liv <> 0 AND NEW.flag_type < 256 THEN
         UPDATE article SET stock = stock + NEW.qt_liv WHERE no_article = NEW.no_article;
     END IF;
     RETURN NULL;
@@ -1935,3 +1936,548 @@ ALTER TABLE ts_params ADD COLUMN IF NOT EXISTS delai INTEGER NOT NULL DEFAULT 0;
 ALTER TABLE ts_params ADD COLUMN IF NOT EXISTS quarantaine INTEGER NOT NULL DEFAULT 0;
 -- NF525 : la clé privée de signature du nœud, créée pour la base au premier document signé et gardée avec sa clé publique.
 ALTER TABLE nf525_cle ADD COLUMN IF NOT EXISTS cle_privee TEXT;
+
+-- Part 008: PrestaShop mapping (ralrifen_Systeme.Utilitaire.MegaMappage) : tables de correspondance nommées (« PrestaShop-<no_si_site> »),
+-- par catégorie (« marque », « article », « logo »…), entre un numéro interne et l'identifiant d'un système extérieur ; elles
+-- gardent aussi les pointeurs de synchronisation (catégories « globalVar » et « …_syncinfo »). mode : 0 Simple, 1 Multiple.
+CREATE TABLE IF NOT EXISTS mega_mappage_map (
+    no_mega_mappage_map BIGINT PRIMARY KEY,
+    nom VARCHAR(200) NOT NULL UNIQUE,
+    mode INTEGER NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS mega_mappage_category (
+    no_mega_mappage_category BIGINT PRIMARY KEY,
+    no_mega_mappage_map BIGINT NOT NULL REFERENCES mega_mappage_map (no_mega_mappage_map) ON DELETE CASCADE,
+    nom VARCHAR(200) NOT NULL,
+    UNIQUE (no_mega_mappage_map, nom)
+);
+CREATE TABLE IF NOT EXISTS mega_mappage_item (
+    no_mega_mappage_item BIGINT PRIMARY KEY,
+    no_mega_mappage_category BIGINT NOT NULL REFERENCES mega_mappage_category (no_mega_mappage_category) ON DELETE CASCADE,
+    no_interne BIGINT NOT NULL,
+    no_externe VARCHAR(1000),
+    t_lastmodif TIMESTAMP NOT NULL DEFAULT now(),
+    UNIQUE (no_mega_mappage_category, no_interne)
+);
+CREATE INDEX IF NOT EXISTS mega_mappage_item_externe ON mega_mappage_item (no_mega_mappage_category, no_externe);
+
+-- =====================================================================================================================
+-- Part 008: web orders (sydaZo.GestionCdes, GestionFP, Importation, TransportIntegration, FIAnet) : les commandes des clients
+-- des sites (si_entcdecli, son adresse de livraison si_entcde_adr_liv, ses lignes si_ligcdecli par déclinaison et leurs
+-- détails si_detcdecli par taille, ses règlements si_modreg), les colis (si_colis, si_colisdet), les transporteurs des
+-- sites (si_transporteur) et leurs grilles de frais de port (si_grille_fports, paliers si_det_fports), les avis des
+-- internautes (si_userrating). Le bloc « iCatalog sites » qui suit pose t_lastmodif et ses déclencheurs sur ces tables.
+-- =====================================================================================================================
+-- etat : sydaZo.GestionCdes.CdeClientState (40 : annulée ; les réservations ouvertes ont un état < 40) ; typecommande :
+-- TypeCdeClient (0 commande internet, 1 réservation en magasin) ; code_ent : (compteur << 14) | NUR par type et par année
+-- (AutoNumFacture) ; fianet_sac : FIAnet_SAC.CtrlState (1 demandé, 2 en cours, 3 erreur, 4 pas bon, 5 bon, 6 excellent) ;
+-- flags : FlagsCdeCli (1 : confirmation demandée) ; date_cde_year : l'année de date_cde (unicité du code imprimable).
+CREATE TABLE IF NOT EXISTS si_entcdecli (
+    no_si_entcdecli BIGINT PRIMARY KEY,
+    no_si_site BIGINT,
+    no_magasin BIGINT,
+    no_adresses BIGINT,
+    no_membre BIGINT,
+    no_profil BIGINT,
+    no_si_entcde_adr_liv BIGINT,
+    no_si_transporteur BIGINT,
+    date_cde TIMESTAMP NOT NULL DEFAULT now(),
+    date_cde_year INTEGER GENERATED ALWAYS AS (EXTRACT(YEAR FROM date_cde)::integer) STORED,
+    etat INTEGER NOT NULL DEFAULT 0,
+    typecommande INTEGER NOT NULL DEFAULT 0,
+    code_ent BIGINT,
+    no_external BIGINT NOT NULL DEFAULT 0,
+    remise_client NUMERIC(14,4) NOT NULL DEFAULT 0,
+    frais_de_port NUMERIC(14,4) NOT NULL DEFAULT 0,
+    totalttc NUMERIC(14,4) NOT NULL DEFAULT 0,
+    texte TEXT NOT NULL DEFAULT '',
+    date_annulation TIMESTAMP,
+    fianet_sac INTEGER NOT NULL DEFAULT 0,
+    fianet_sac_info TEXT NOT NULL DEFAULT '',
+    ip VARCHAR(64) NOT NULL DEFAULT '',
+    flags INTEGER NOT NULL DEFAULT 0,
+    tag VARCHAR(255) NOT NULL DEFAULT '',
+    refrelais VARCHAR(100) NOT NULL DEFAULT '',
+    quarantaine INTEGER NOT NULL DEFAULT 0,
+    t_lastmodif TIMESTAMP NOT NULL DEFAULT now()
+);
+CREATE INDEX IF NOT EXISTS si_entcdecli_etat ON si_entcdecli (typecommande, etat);
+CREATE TABLE IF NOT EXISTS si_entcde_adr_liv (
+    no_si_entcde_adr_liv BIGINT PRIMARY KEY,
+    no_adresses BIGINT,
+    quarantaine INTEGER NOT NULL DEFAULT 0,
+    t_lastmodif TIMESTAMP NOT NULL DEFAULT now()
+);
+-- si_ligcdecli et si_detcdecli existent déjà (colonnes de liens de la partie 007) : leurs colonnes de commande.
+ALTER TABLE si_ligcdecli ADD COLUMN IF NOT EXISTS no_si_entcdecli BIGINT;
+ALTER TABLE si_ligcdecli ADD COLUMN IF NOT EXISTS codeligne BIGINT;
+ALTER TABLE si_ligcdecli ADD COLUMN IF NOT EXISTS date_pre TIMESTAMP;
+ALTER TABLE si_ligcdecli ADD COLUMN IF NOT EXISTS quarantaine INTEGER NOT NULL DEFAULT 0;
+ALTER TABLE si_ligcdecli ADD COLUMN IF NOT EXISTS t_lastmodif TIMESTAMP NOT NULL DEFAULT now();
+CREATE INDEX IF NOT EXISTS si_ligcdecli_cde ON si_ligcdecli (no_si_entcdecli);
+-- statutvte : ralrifen_Ventes.StatutVte ; taxe1/taxe2 : coefficients (1,20 pour 20 %).
+ALTER TABLE si_detcdecli ADD COLUMN IF NOT EXISTS no_si_ligcdecli BIGINT;
+ALTER TABLE si_detcdecli ADD COLUMN IF NOT EXISTS pvuttc NUMERIC(14,4) NOT NULL DEFAULT 0;
+ALTER TABLE si_detcdecli ADD COLUMN IF NOT EXISTS pvuttc_normal NUMERIC(14,4) NOT NULL DEFAULT 0;
+ALTER TABLE si_detcdecli ADD COLUMN IF NOT EXISTS qte_cde INTEGER NOT NULL DEFAULT 0;
+ALTER TABLE si_detcdecli ADD COLUMN IF NOT EXISTS qte_exp INTEGER NOT NULL DEFAULT 0;
+ALTER TABLE si_detcdecli ADD COLUMN IF NOT EXISTS qte_annul INTEGER NOT NULL DEFAULT 0;
+ALTER TABLE si_detcdecli ADD COLUMN IF NOT EXISTS taxe1 NUMERIC(10,4) NOT NULL DEFAULT 1;
+ALTER TABLE si_detcdecli ADD COLUMN IF NOT EXISTS taxe2 NUMERIC(10,4) NOT NULL DEFAULT 1;
+ALTER TABLE si_detcdecli ADD COLUMN IF NOT EXISTS date_pre TIMESTAMP;
+ALTER TABLE si_detcdecli ADD COLUMN IF NOT EXISTS statutvte INTEGER NOT NULL DEFAULT 0;
+ALTER TABLE si_detcdecli ADD COLUMN IF NOT EXISTS quarantaine INTEGER NOT NULL DEFAULT 0;
+ALTER TABLE si_detcdecli ADD COLUMN IF NOT EXISTS t_lastmodif TIMESTAMP NOT NULL DEFAULT now();
+CREATE INDEX IF NOT EXISTS si_detcdecli_lig ON si_detcdecli (no_si_ligcdecli);
+-- prisencompte : 1 quand le règlement est enregistré dans la vente du jour (tag ips:vte#<commande>;pay).
+CREATE TABLE IF NOT EXISTS si_modreg (
+    no_si_modreg BIGINT PRIMARY KEY,
+    no_si_entcdecli BIGINT,
+    no_reglement BIGINT,
+    no_bon BIGINT,
+    rg NUMERIC(14,4) NOT NULL DEFAULT 0,
+    valeurdevise NUMERIC(14,4) NOT NULL DEFAULT 0,
+    date_reg DATE NOT NULL DEFAULT current_date,
+    transacid VARCHAR(255) NOT NULL DEFAULT '',
+    prisencompte INTEGER NOT NULL DEFAULT 0,
+    quarantaine INTEGER NOT NULL DEFAULT 0,
+    t_lastmodif TIMESTAMP NOT NULL DEFAULT now()
+);
+-- no_ligvte : la vente « Expédition cde. internet n°… » du colis envoyé ; id_colis : le numéro du transporteur (Colissimo) ;
+-- poids en grammes.
+CREATE TABLE IF NOT EXISTS si_colis (
+    no_si_colis BIGINT PRIMARY KEY,
+    no_si_entcdecli BIGINT,
+    no_profil BIGINT,
+    no_adresses BIGINT,
+    no_si_transporteur BIGINT,
+    id_colis VARCHAR(100) NOT NULL DEFAULT '',
+    no_ligvte BIGINT,
+    date_envoi TIMESTAMP,
+    date_recu TIMESTAMP,
+    poids INTEGER NOT NULL DEFAULT 0,
+    quarantaine INTEGER NOT NULL DEFAULT 0,
+    t_lastmodif TIMESTAMP NOT NULL DEFAULT now()
+);
+CREATE TABLE IF NOT EXISTS si_colisdet (
+    no_si_colisdet BIGINT PRIMARY KEY,
+    no_si_colis BIGINT,
+    no_si_detcdecli BIGINT,
+    no_profil BIGINT,
+    qte_liv INTEGER NOT NULL DEFAULT 0,
+    quarantaine INTEGER NOT NULL DEFAULT 0,
+    t_lastmodif TIMESTAMP NOT NULL DEFAULT now()
+);
+-- typetransporteur : sydaZo.Parametrage.TypeTransporteur (0 retrait en magasin, 1 Colissimo…) ; no_sous_famille : la
+-- sous-famille des frais de port vendus ; webserviceparams : TransportIntegrationParams (XML) du service d'étiquettes.
+CREATE TABLE IF NOT EXISTS si_transporteur (
+    no_si_transporteur BIGINT PRIMARY KEY,
+    no_si_site BIGINT,
+    nom VARCHAR(255) NOT NULL DEFAULT '',
+    description TEXT NOT NULL DEFAULT '',
+    no_sous_famille BIGINT,
+    typetransporteur INTEGER NOT NULL DEFAULT 0,
+    webserviceparams TEXT NOT NULL DEFAULT '',
+    quarantaine INTEGER NOT NULL DEFAULT 0,
+    t_lastmodif TIMESTAMP NOT NULL DEFAULT now()
+);
+-- typepalier : sydaZo.GestionFP.TypePalier (0 quantité, 1 valeur, 2 encombrement) ; un palier vaut à partir de valeurpalier.
+CREATE TABLE IF NOT EXISTS si_grille_fports (
+    no_si_grille_fports BIGINT PRIMARY KEY,
+    no_pays BIGINT,
+    no_si_transporteur BIGINT,
+    typepalier INTEGER NOT NULL DEFAULT 0,
+    quarantaine INTEGER NOT NULL DEFAULT 0,
+    t_lastmodif TIMESTAMP NOT NULL DEFAULT now()
+);
+CREATE TABLE IF NOT EXISTS si_det_fports (
+    no_si_det_fports BIGINT PRIMARY KEY,
+    no_si_grille_fports BIGINT,
+    valeurpalier INTEGER NOT NULL DEFAULT 0,
+    montantfrais NUMERIC(14,4) NOT NULL DEFAULT 0,
+    quarantaine INTEGER NOT NULL DEFAULT 0,
+    t_lastmodif TIMESTAMP NOT NULL DEFAULT now()
+);
+ALTER TABLE si_userrating ADD COLUMN IF NOT EXISTS no_si_site BIGINT;
+ALTER TABLE si_userrating ADD COLUMN IF NOT EXISTS no_membre BIGINT;
+ALTER TABLE si_userrating ADD COLUMN IF NOT EXISTS date_rating TIMESTAMP;
+ALTER TABLE si_userrating ADD COLUMN IF NOT EXISTS rate INTEGER NOT NULL DEFAULT 0;
+ALTER TABLE si_userrating ADD COLUMN IF NOT EXISTS libelle VARCHAR(255) NOT NULL DEFAULT '';
+ALTER TABLE si_userrating ADD COLUMN IF NOT EXISTS avis TEXT NOT NULL DEFAULT '';
+ALTER TABLE si_userrating ADD COLUMN IF NOT EXISTS published INTEGER NOT NULL DEFAULT 0;
+ALTER TABLE si_userrating ADD COLUMN IF NOT EXISTS quarantaine INTEGER NOT NULL DEFAULT 0;
+ALTER TABLE si_userrating ADD COLUMN IF NOT EXISTS t_lastmodif TIMESTAMP NOT NULL DEFAULT now();
+-- Date de création de la famille d'un client (clients créés par les imports de ventes et les sites).
+ALTER TABLE familleclient ADD COLUMN IF NOT EXISTS date_creation DATE;
+-- Adresses des clients : leur membre, leur libellé (« Maison », « Bureau »), leur rôle (RepCommon.TypeAdresses) et une note.
+ALTER TABLE adresses ADD COLUMN IF NOT EXISTS no_membre BIGINT;
+ALTER TABLE adresses ADD COLUMN IF NOT EXISTS libelle VARCHAR(255) NOT NULL DEFAULT '';
+ALTER TABLE adresses ADD COLUMN IF NOT EXISTS typeadresse INTEGER NOT NULL DEFAULT 0;
+ALTER TABLE adresses ADD COLUMN IF NOT EXISTS memo TEXT NOT NULL DEFAULT '';
+-- L'adresse de facturation d'un client : celle de sa famille.
+CREATE OR REPLACE VIEW _view_u_adresses_facturation AS
+    SELECT m.no_membre, f.no_adresses FROM membre AS m JOIN familleclient AS f ON (f.no_familleclient = m.no_familleclient);
+-- Pays : code ISO 3166 en minuscules (étiquettes Colissimo), expressions des numéros de ligne fixe et de mobile.
+ALTER TABLE pays ADD COLUMN IF NOT EXISTS iso_3166a2 VARCHAR(10) GENERATED ALWAYS AS (lower(codeiso)) STORED;
+ALTER TABLE pays ADD COLUMN IF NOT EXISTS regex_tel1 VARCHAR(255) NOT NULL DEFAULT '';
+ALTER TABLE pays ADD COLUMN IF NOT EXISTS regex_portable VARCHAR(255) NOT NULL DEFAULT '';
+UPDATE pays SET regex_tel1 = '^(\+33|0033|0)[1-59][0-9]{8}$', regex_portable = '^(\+33|0033|0)[67][0-9]{8}$'
+    WHERE codeiso = 'FR' AND regex_tel1 = '' AND regex_portable = '';
+-- Code douanier (système harmonisé) des rayons, familles et sous-familles (déclaration CN23 des envois hors UE).
+ALTER TABLE rayon ADD COLUMN IF NOT EXISTS hscode VARCHAR(20) NOT NULL DEFAULT '';
+ALTER TABLE famille ADD COLUMN IF NOT EXISTS hscode VARCHAR(20) NOT NULL DEFAULT '';
+ALTER TABLE sous_famille ADD COLUMN IF NOT EXISTS hscode VARCHAR(20) NOT NULL DEFAULT '';
+-- Libellé court des modes de règlement (mails et documents des commandes à distance).
+ALTER TABLE reglement ADD COLUMN IF NOT EXISTS libellecourt VARCHAR(50) NOT NULL DEFAULT '';
+-- Numéro de la transaction d'un règlement payé à distance.
+ALTER TABLE modreg ADD COLUMN IF NOT EXISTS transacid VARCHAR(255) NOT NULL DEFAULT '';
+-- Modes de règlement des ventes des commandes à distance : ep, l'acompte reçu (les règlements de la commande, portés au compte
+-- du client) ; rp, sa reprise quand le colis est vendu ; ea, l'avoir d'un remboursement ; ia / ib, avoirs et bons d'achat repris
+-- sur une commande (comportement Internet = 0x08000000) ; 32768 (2 << 14), le remboursement en espèces d'une commande annulée
+-- (SOAPRequestCancelCde, règlement « rmb »). Flags : RepCommon.ComportementReglement.
+INSERT INTO reglement (no_reglement, type_reg, libelle, flag, typereglement, ordre) VALUES
+    (214 << 14, 'ep', 'Acompte commande à distance', 4 << 19, 0, 30),
+    (215 << 14, 'rp', 'Reprise d''acompte commande à distance', 4 << 19, 0, 31),
+    (216 << 14, 'ea', 'Avoir commande à distance', 1 << 19, 6, 32),
+    (217 << 14, 'ia', 'Avoir (vente à distance)', (1 << 19) | 16 | 134217728, 6, 33),
+    (218 << 14, 'ib', 'Bon d''achat (vente à distance)', (11 << 19) | 16 | 134217728, 8, 34),
+    (2 << 14, 'rm', 'Remboursement commande à distance', 0, 1, 35)
+ON CONFLICT DO NOTHING;
+-- upper(date) : la date au format texte que lisent les commandes et les colis (UPPER(e.date_cde), upper(c.date_envoi)).
+CREATE OR REPLACE FUNCTION upper(timestamp without time zone) RETURNS text AS $$
+    SELECT to_char($1, 'YYYY-MM-DD HH24:MI:SS')
+$$ LANGUAGE sql IMMUTABLE;
+
+-- =====================================================================================================================
+-- Part 008: iCatalog sites (sydaZo.GARLEVEX) : les sites web (si_site) et ce que leurs 44 « pushers » lisent pour les pousser au
+-- serveur du site (protocole GARLEVEX) : chaque table lue porte t_lastmodif (date de dernière modification : les révisions
+-- « <ticks>-<no> » du site), tenue par ralrifen_t_lastmodif, et chaque modification est signalée au serveur (ralrifen daemon) par
+-- NOTIFY ralrifen_modif '<table>' : il invalide alors la propagation de la table (ipsPushToServer.Invalidate).
+-- Ce bloc reste le DERNIER du fichier : il complète des tables que d'autres blocs créent (les commandes web de la partie 008,
+-- les tables de la partie 007) ; ses ajouts aux tables qu'il ne crée pas ne s'appliquent qu'à celles qui existent.
+-- =====================================================================================================================
+
+-- Agrégat en tableau (ARRAY_ACCUM des versions de PostgreSQL antérieures à 8.4) ; une seule définition, quel que soit le bloc qui
+-- la donne en premier.
+DO $$ BEGIN
+    IF NOT EXISTS (SELECT 1 FROM pg_proc WHERE proname = 'array_accum') THEN
+        CREATE AGGREGATE array_accum(anycompatible) (SFUNC = array_append, STYPE = anycompatiblearray, INITCOND = '{}');
+    END IF;
+END $$;
+-- ADDSTR(a, séparateur, b) : a et b joints par le séparateur ; l'un vide ou NULL, l'autre seul ('' si les deux le sont).
+CREATE OR REPLACE FUNCTION addstr(a TEXT, sep TEXT, b TEXT) RETURNS TEXT AS $$
+    SELECT CASE WHEN COALESCE(a, '') = '' THEN COALESCE(b, '')
+                WHEN COALESCE(b, '') = '' THEN a
+                ELSE a || COALESCE(sep, '') || b END
+$$ LANGUAGE sql IMMUTABLE;
+-- ConvertToDate('aaaa-m-j') : la date, NULL si le texte n'en est pas une (29 février d'une année non bissextile…).
+CREATE OR REPLACE FUNCTION converttodate(t TEXT) RETURNS DATE AS $$
+BEGIN
+    RETURN to_date(t, 'YYYY-MM-DD');
+EXCEPTION WHEN OTHERS THEN
+    RETURN NULL;
+END
+$$ LANGUAGE plpgsql IMMUTABLE;
+
+-- Les sites web. site_type : 1 iCatalog (IPS, GARLEVEX), 2 PrestaShop (ConfigSiteInternet.SiteTypes). Un site iCatalog est connecté si
+-- main_domain_name (hôte[:port][/chemin] de son serveur, ex. 127.0.0.1:7470) est donné et auth_id a au moins 16 caractères.
+-- ips_sync : 0 à jour, 10 (totale) / 11 (données seules) resynchronisation demandée, 20+n préparée sur le site, 30+n en cours d'envoi.
+-- stock_method : sydaZo.Parametrage.StockMethod ; stock_differe : 1 le stock des autres magasins est « différé » ;
+-- flags : sydaZo.GestionCdes.Enums.FlagsConfigSite ; params (ConfigSite), payment_config (IPSPaymentConfig),
+-- mails_template (ParametrageMails) : XML ; checkpoint : points de reprise (JSON) de l'envoi au module PrestashopPolarisLink (LinkApi).
+CREATE TABLE IF NOT EXISTS si_site (
+    no_si_site BIGINT PRIMARY KEY,
+    libelle VARCHAR(255) NOT NULL DEFAULT '',
+    site_type INTEGER NOT NULL DEFAULT 1,
+    main_domain_name VARCHAR(255) NOT NULL DEFAULT '',
+    auth_id VARCHAR(255) NOT NULL DEFAULT '',
+    ips_sync INTEGER NOT NULL DEFAULT 0,
+    title VARCHAR(255) NOT NULL DEFAULT '',
+    description TEXT NOT NULL DEFAULT '',
+    keywords TEXT NOT NULL DEFAULT '',
+    contact_mail VARCHAR(255) NOT NULL DEFAULT '',
+    no_magasin BIGINT,
+    no_vendeur BIGINT,
+    caisse INTEGER NOT NULL DEFAULT 1,
+    no_profil BIGINT,
+    no_typecarte BIGINT,
+    stock_method INTEGER NOT NULL DEFAULT 0,
+    stock_differe INTEGER NOT NULL DEFAULT 0,
+    newproducts_days INTEGER NOT NULL DEFAULT 30,
+    closed INTEGER NOT NULL DEFAULT 0,
+    flags INTEGER NOT NULL DEFAULT 0,
+    no_sequencephoto BIGINT,
+    no_si_template BIGINT,
+    params TEXT DEFAULT '',
+    payment_config TEXT DEFAULT '',
+    mails_template TEXT DEFAULT '',
+    checkpoint TEXT,
+    t_lastmodif TIMESTAMP NOT NULL DEFAULT now(),
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+ALTER TABLE si_site ADD COLUMN IF NOT EXISTS checkpoint TEXT;
+-- Réglages XML vides par défaut : un site enregistré sans réglages a ceux par défaut (ConfigSiteInternet lit '' ainsi, NULL comme illisible).
+ALTER TABLE si_site ALTER COLUMN params SET DEFAULT '';
+ALTER TABLE si_site ALTER COLUMN payment_config SET DEFAULT '';
+ALTER TABLE si_site ALTER COLUMN mails_template SET DEFAULT '';
+-- Les thèmes graphiques des sites (path : le dossier du thème sur le serveur du site).
+CREATE TABLE IF NOT EXISTS si_template (
+    no_si_template BIGINT PRIMARY KEY,
+    libelle VARCHAR(255) NOT NULL DEFAULT '',
+    path VARCHAR(255) NOT NULL DEFAULT '',
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+-- Les gammes de prix proposées à la recherche sur un site.
+CREATE TABLE IF NOT EXISTS si_gamme_prix (
+    no_si_gamme_prix BIGINT PRIMARY KEY,
+    no_si_site BIGINT NOT NULL,
+    libelle VARCHAR(255) NOT NULL DEFAULT '',
+    prixmini NUMERIC(14,4),
+    prixmaxi NUMERIC(14,4),
+    t_lastmodif TIMESTAMP NOT NULL DEFAULT now(),
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+-- Les redirections permanentes (301) d'un site : anciennes adresses vers les nouvelles.
+CREATE TABLE IF NOT EXISTS si_alias_redirection (
+    no_si_alias_redirection BIGINT PRIMARY KEY,
+    no_si_site BIGINT NOT NULL,
+    url_source VARCHAR(1000) NOT NULL DEFAULT '',
+    url_destination VARCHAR(1000) NOT NULL DEFAULT '',
+    date_redirection TIMESTAMP NOT NULL DEFAULT now(),
+    t_lastmodif TIMESTAMP NOT NULL DEFAULT now(),
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+-- Les groupes de mots clés (theme.no_groupetheme).
+CREATE TABLE IF NOT EXISTS groupetheme (
+    no_groupetheme BIGINT PRIMARY KEY,
+    libelle VARCHAR(255) NOT NULL DEFAULT '',
+    t_lastmodif TIMESTAMP NOT NULL DEFAULT now(),
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+ALTER TABLE theme ADD COLUMN IF NOT EXISTS no_groupetheme BIGINT;
+
+-- Ce que chaque site publie des fiches (rangées si_<table> par site, tenues par les modules PMSi* : libellé, textes, adresse
+-- « smart_url », photos propres au site, ordre, publication). Une par (site, enregistrement) : ipsSite.CopySite y écrit par cette clé.
+DO $$
+DECLARE t TEXT;
+BEGIN
+    FOREACH t IN ARRAY ARRAY['marque', 'magasin', 'categorie1', 'categorie2', 'categorie3', 'categorie4', 'niveau1', 'niveau2', 'niveau3',
+                             'niveau4', 'rayon', 'famille', 'sous_famille', 'theme', 'modele', 'critmod'] LOOP
+        EXECUTE format('CREATE TABLE IF NOT EXISTS si_%1$s (no_si_%1$s BIGINT PRIMARY KEY, no_%1$s BIGINT)', t);
+        EXECUTE format('ALTER TABLE si_%1$s ADD COLUMN IF NOT EXISTS no_si_site BIGINT', t);
+        EXECUTE format('ALTER TABLE si_%1$s ADD COLUMN IF NOT EXISTS libelle VARCHAR(255) NOT NULL DEFAULT ''''', t);
+        EXECUTE format('ALTER TABLE si_%1$s ADD COLUMN IF NOT EXISTS description TEXT NOT NULL DEFAULT ''''', t);
+        EXECUTE format('ALTER TABLE si_%1$s ADD COLUMN IF NOT EXISTS summary TEXT NOT NULL DEFAULT ''''', t);
+        IF t NOT IN ('magasin', 'niveau1', 'niveau2', 'niveau3', 'niveau4', 'modele', 'critmod') THEN
+            EXECUTE format('ALTER TABLE si_%1$s ADD COLUMN IF NOT EXISTS smart_url VARCHAR(255) NOT NULL DEFAULT ''''', t);
+        END IF;
+        IF t NOT IN ('niveau1', 'niveau2', 'niveau3', 'niveau4', 'modele', 'critmod') THEN
+            EXECUTE format('ALTER TABLE si_%1$s ADD COLUMN IF NOT EXISTS no_sequencephoto BIGINT', t);
+        END IF;
+        IF t IN ('rayon', 'famille', 'sous_famille') THEN
+            EXECUTE format('ALTER TABLE si_%1$s ADD COLUMN IF NOT EXISTS ordre INTEGER NOT NULL DEFAULT 0', t);
+        END IF;
+        IF t IN ('magasin', 'critmod') THEN
+            EXECUTE format('ALTER TABLE si_%1$s ADD COLUMN IF NOT EXISTS published INTEGER NOT NULL DEFAULT 0', t);
+        END IF;
+        EXECUTE format('ALTER TABLE si_%1$s ADD COLUMN IF NOT EXISTS t_lastmodif TIMESTAMP NOT NULL DEFAULT now()', t);
+        EXECUTE format('ALTER TABLE si_%1$s ADD COLUMN IF NOT EXISTS quarantaine INTEGER NOT NULL DEFAULT 0', t);
+        IF NOT EXISTS (SELECT 1 FROM pg_constraint WHERE conname = format('si_%s_site_unique', t)) THEN
+            EXECUTE format('ALTER TABLE si_%1$s ADD CONSTRAINT si_%1$s_site_unique UNIQUE (no_si_site, no_%1$s)', t);
+        END IF;
+    END LOOP;
+END $$;
+-- Une déclinaison prend ses photos de critmod, pas du site (« SELECT no_sequencephoto FROM critmod LEFT JOIN si_critmod » des
+-- exportateurs) : la colonne qu'une version antérieure de ce bloc lui avait donnée est retirée (de même pour modèles et niveaux).
+ALTER TABLE si_critmod DROP COLUMN IF EXISTS no_sequencephoto;
+ALTER TABLE si_modele DROP COLUMN IF EXISTS no_sequencephoto;
+DO $$ DECLARE t TEXT; BEGIN
+    FOREACH t IN ARRAY ARRAY['si_niveau1', 'si_niveau2', 'si_niveau3', 'si_niveau4'] LOOP
+        EXECUTE format('ALTER TABLE %1$s DROP COLUMN IF EXISTS no_sequencephoto', t);
+    END LOOP;
+END $$;
+ALTER TABLE si_marque ADD COLUMN IF NOT EXISTS description2 TEXT;
+ALTER TABLE si_modele ADD COLUMN IF NOT EXISTS home_rating INTEGER NOT NULL DEFAULT 0;
+ALTER TABLE si_modele ADD COLUMN IF NOT EXISTS user_rating INTEGER NOT NULL DEFAULT 0;
+-- Nom générique et code couleur d'une valeur de déclinaison sur le site (PMSiNiveau).
+DO $$
+DECLARE t TEXT;
+BEGIN
+    FOREACH t IN ARRAY ARRAY['si_niveau1', 'si_niveau2', 'si_niveau3', 'si_niveau4'] LOOP
+        EXECUTE format('ALTER TABLE %1$s ADD COLUMN IF NOT EXISTS generic_name VARCHAR(255) NOT NULL DEFAULT ''''', t);
+        EXECUTE format('ALTER TABLE %1$s ADD COLUMN IF NOT EXISTS code_couleur VARCHAR(20) NOT NULL DEFAULT ''''', t);
+    END LOOP;
+END $$;
+-- si_critmod.flags : sydaZo.PluginMetier.SICritmodFlags (1 : toujours en stock) ; nb_visits : visites comptées par le site.
+ALTER TABLE si_critmod ADD COLUMN IF NOT EXISTS flags INTEGER NOT NULL DEFAULT 0;
+ALTER TABLE si_critmod ADD COLUMN IF NOT EXISTS date_first_publish TIMESTAMP;
+ALTER TABLE si_critmod ADD COLUMN IF NOT EXISTS new_until TIMESTAMP;
+ALTER TABLE si_critmod ADD COLUMN IF NOT EXISTS nb_visits INTEGER NOT NULL DEFAULT 0;
+
+-- Colonnes que les pushers lisent sur des tables d'autres parties, sous le nom que le site leur connaît.
+-- Client : mot de passe du compte web, flag (1 : accepte la lettre d'information) ; famille : magasin du client.
+ALTER TABLE membre ADD COLUMN IF NOT EXISTS motdepasse VARCHAR(255) NOT NULL DEFAULT '';
+ALTER TABLE membre ADD COLUMN IF NOT EXISTS flag INTEGER NOT NULL DEFAULT 0;
+ALTER TABLE familleclient ADD COLUMN IF NOT EXISTS no_magasin BIGINT;
+-- Adresse : son membre et son libellé (« Domicile », « Bureau »…), sous lesquels le site la connaît.
+ALTER TABLE adresses ADD COLUMN IF NOT EXISTS no_membre BIGINT;
+ALTER TABLE adresses ADD COLUMN IF NOT EXISTS libelle VARCHAR(255) NOT NULL DEFAULT '';
+-- Bon : libellé et drapeaux montrés sur le site.
+ALTER TABLE bon ADD COLUMN IF NOT EXISTS libelle VARCHAR(255) NOT NULL DEFAULT '';
+ALTER TABLE bon ADD COLUMN IF NOT EXISTS flag INTEGER NOT NULL DEFAULT 0;
+-- Type de carte : ses options en XML (RepCommon.Tools.SerialiseurOption), tirées de son action : une carte de remise (actioncarte 2)
+-- a l'option TRemise de son pourcentage p100.
+ALTER TABLE typecarte ADD COLUMN IF NOT EXISTS paramobject TEXT GENERATED ALWAYS AS (
+    CASE WHEN actioncarte = 2 THEN '<SerialiseurOption xmlns:xsi="http://www.w3.org/2001/XMLSchema-instance"><OptionCarte xsi:type="TRemise">'
+        || '<PourcentageDefaut>' || p100::TEXT || '</PourcentageDefaut><ForcerPourcentageDefaut>false</ForcerPourcentageDefaut></OptionCarte></SerialiseurOption>'
+    END) STORED;
+-- Les magasins où vaut un type de carte (typecarte.magasins : numéros séparés par des virgules, '' : tous).
+CREATE OR REPLACE VIEW cartemagasin AS
+    SELECT t.no_typecarte, m.no_magasin
+    FROM typecarte AS t JOIN magasin AS m
+        ON (btrim(t.magasins) = '' OR m.no_magasin::TEXT = ANY (string_to_array(replace(t.magasins, ' ', ''), ',')));
+-- Le code (table code) d'une carte : celui qui porte son numéro (carte.code).
+CREATE OR REPLACE VIEW codecarte AS
+    SELECT c.no_carte, co.no_code FROM carte AS c JOIN code AS co ON (co.code = c.code AND c.code <> '');
+
+-- Valeurs lues par les pushers sous un autre nom que celui de la colonne qui les tient : fonctions sur la ligne, que PostgreSQL
+-- appelle pour t.<nom> quand la table n'a pas de colonne de ce nom (notation fonctionnelle des attributs).
+CREATE OR REPLACE FUNCTION nom(sequencephoto) RETURNS VARCHAR AS $$ SELECT $1.libelle $$ LANGUAGE sql STABLE;
+CREATE OR REPLACE FUNCTION nom(marque) RETURNS VARCHAR AS $$ SELECT $1.libelle $$ LANGUAGE sql STABLE;
+CREATE OR REPLACE FUNCTION code_rayon(rayon) RETURNS VARCHAR AS $$ SELECT $1.code_rfs $$ LANGUAGE sql STABLE;
+CREATE OR REPLACE FUNCTION code_rf(famille) RETURNS VARCHAR AS $$ SELECT $1.code_rfs $$ LANGUAGE sql STABLE;
+CREATE OR REPLACE FUNCTION code_famille(famille) RETURNS VARCHAR AS $$ SELECT $1.code_rfs $$ LANGUAGE sql STABLE;
+CREATE OR REPLACE FUNCTION code_sous_famille(sous_famille) RETURNS VARCHAR AS $$ SELECT $1.code_rfs $$ LANGUAGE sql STABLE;
+CREATE OR REPLACE FUNCTION tel1(membre) RETURNS VARCHAR AS $$ SELECT $1.tel $$ LANGUAGE sql STABLE;
+CREATE OR REPLACE FUNCTION pourcentage(bon) RETURNS NUMERIC AS $$ SELECT $1.p100 $$ LANGUAGE sql STABLE;
+CREATE OR REPLACE FUNCTION p_rem(carte) RETURNS NUMERIC AS $$ SELECT $1.premise $$ LANGUAGE sql STABLE;
+-- (Le contenu d'une photo, en Base64, est la colonne photo.data de la partie 009, lue telle quelle par le pusher des photos.)
+DROP FUNCTION IF EXISTS data(photo);
+
+-- Date de dernière modification (révision GARLEVEX) des tables que les pushers lisent, et signal de modification au serveur.
+CREATE OR REPLACE FUNCTION ralrifen_notifie_modif() RETURNS trigger AS $$
+BEGIN
+    PERFORM pg_notify('ralrifen_modif', TG_TABLE_NAME);
+    RETURN NULL;
+END
+$$ LANGUAGE plpgsql;
+DO $$
+DECLARE t TEXT;
+BEGIN
+    FOREACH t IN ARRAY ARRAY['pays', 'photo', 'sequencephoto', 'listesequencephoto', 'magasin', 'collection', 'categorie1', 'categorie2',
+                             'categorie3', 'categorie4', 'rayon', 'famille', 'sous_famille', 'marque', 'groupetheme', 'theme', 'thememodele',
+                             'modele', 'niveau1', 'niveau2', 'niveau3', 'niveau4', 'critmod', 'grille_taille', 'libtaille', 'article',
+                             'soldeentete', 'soldemagasin', 'soldeprix', 'membre', 'familleclient', 'typecarte', 'carte', 'adresses', 'bon',
+                             'si_site', 'si_gamme_prix', 'si_alias_redirection',
+                             'si_marque', 'si_magasin', 'si_categorie1', 'si_categorie2', 'si_categorie3', 'si_categorie4', 'si_niveau1',
+                             'si_niveau2', 'si_niveau3', 'si_niveau4', 'si_rayon', 'si_famille', 'si_sous_famille', 'si_theme', 'si_modele',
+                             'si_critmod',
+                             'si_transporteur', 'si_entcdecli', 'si_entcde_adr_liv', 'si_ligcdecli', 'si_detcdecli', 'si_modreg', 'si_colis',
+                             'si_colisdet', 'si_grille_fports', 'si_det_fports', 'si_userrating'] LOOP
+        CONTINUE WHEN to_regclass(t) IS NULL;
+        EXECUTE format('ALTER TABLE %1$s ADD COLUMN IF NOT EXISTS t_lastmodif TIMESTAMP NOT NULL DEFAULT now()', t);
+        IF t <> 'soldeentete' THEN
+            EXECUTE format('DROP TRIGGER IF EXISTS %1$s_lastmodif ON %1$s', t);
+            EXECUTE format('CREATE TRIGGER %1$s_lastmodif BEFORE UPDATE ON %1$s FOR EACH ROW EXECUTE FUNCTION ralrifen_t_lastmodif()', t);
+        END IF;
+        EXECUTE format('DROP TRIGGER IF EXISTS %1$s_notifie ON %1$s', t);
+        EXECUTE format('CREATE TRIGGER %1$s_notifie AFTER INSERT OR UPDATE OR DELETE ON %1$s FOR EACH STATEMENT EXECUTE FUNCTION ralrifen_notifie_modif()', t);
+    END LOOP;
+END $$;
+
+-- Part 003: Ralvemex (evleNex) : fichiers « SED » échangés avec l'entrepôt Ralvemex (TacheRalvemex exporte articles DA,
+-- commandes fournisseurs DR, transferts et commandes clients DO ; TacheRalvemexImport relit les expéditions DX).
+-- Étiquette d'une commande fournisseur exportée (« c<no_entcde> »), comme mvtmagasin.tag (« t<no_mvtmagasin + 1000> ») :
+-- un document étiqueté n'est réexporté que si sa date est à plus de NJour jours.
+ALTER TABLE entcde ADD COLUMN IF NOT EXISTS tag VARCHAR(255) NOT NULL DEFAULT '';
+-- (Les fichiers DX traités sont notés dans filecontrol avec le type 0 : table de la partie 009 ; l'agrégat array_accum est défini
+-- avec les tables des sites iCatalog.)
+
+-- Part 006: place de marché Jalrelix (galreTo) : la tâche « MarketPlace Jalrelix » importe les commandes de la place de marché
+-- comme ventes (entvte/ligvte, étiquette « MarketPlace : <id> »), publie magasins, société et stock (article.t_lastmodif).
+-- Date de début d'une collection : les commandes fournisseurs importées vont à la prochaine collection qui commence.
+ALTER TABLE collection ADD COLUMN IF NOT EXISTS date_debut DATE;
+
+-- Part 009: Référencier (mellaNia) : les paramétrages d'importation des fournisseurs (param_referencier.donneexml : colonnes et
+-- options de chaque genre de fichier), les correspondances de leurs codes avec les numéros de la base (ref_* : un code sans
+-- numéro attend que l'utilisateur le lui donne), les fichiers déjà importés (filecontrol : empreinte MD5, taille, genre ; 003
+-- y note ses fichiers DX avec le genre 0), les grilles de colis, et les colonnes que les importations écrivent.
+CREATE TABLE IF NOT EXISTS param_referencier (
+    no_param_referencier BIGINT PRIMARY KEY,
+    libelle VARCHAR(255) NOT NULL DEFAULT '',
+    no_fournisseur BIGINT,
+    donneexml TEXT NOT NULL DEFAULT '',
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS filecontrol (
+    no_filecontrol BIGINT PRIMARY KEY,
+    md5 VARCHAR(32) NOT NULL,
+    size BIGINT NOT NULL,
+    type INTEGER NOT NULL DEFAULT 0,
+    date_import TIMESTAMP NOT NULL DEFAULT now(),
+    UNIQUE (md5, size, type)
+);
+DO $$
+DECLARE t TEXT;
+BEGIN
+    -- Correspondances code du fournisseur → numéro (NULL : à donner), une par code et par paramétrage.
+    FOREACH t IN ARRAY ARRAY['sous_famille', 'marque', 'collection', 'saison', 'magasin', 'niveau1', 'niveau2', 'niveau3', 'niveau4',
+                             'categorie1', 'categorie2', 'categorie3', 'categorie4'] LOOP
+        EXECUTE format('CREATE TABLE IF NOT EXISTS ref_%1$s (no_ref_%1$s BIGINT PRIMARY KEY, no_%1$s BIGINT)', t);
+        EXECUTE format('ALTER TABLE ref_%1$s ADD COLUMN IF NOT EXISTS code_%1$s VARCHAR(50) NOT NULL DEFAULT %2$L', t, '');
+        EXECUTE format('ALTER TABLE ref_%1$s ADD COLUMN IF NOT EXISTS no_param_referencier BIGINT', t);
+        EXECUTE format('ALTER TABLE ref_%1$s ADD COLUMN IF NOT EXISTS quarantaine INTEGER NOT NULL DEFAULT 0', t);
+        EXECUTE format('CREATE UNIQUE INDEX IF NOT EXISTS ref_%1$s_code ON ref_%1$s (code_%1$s, no_param_referencier)', t);
+    END LOOP;
+END $$;
+-- Tailles : le code du fournisseur (« grille-taille » avec Code_Grille) donne le libellé de la taille.
+CREATE TABLE IF NOT EXISTS ref_taille (
+    no_ref_taille BIGINT PRIMARY KEY,
+    code_taille VARCHAR(50) NOT NULL DEFAULT '',
+    libtaille VARCHAR(100),
+    no_param_referencier BIGINT,
+    quarantaine INTEGER NOT NULL DEFAULT 0,
+    UNIQUE (code_taille, no_param_referencier)
+);
+-- Les modèles créés dans la sous-famille par défaut, liés au code de sous-famille du fournisseur qui n'avait pas de correspondance.
+CREATE TABLE IF NOT EXISTS ref_rfs_modele (
+    no_ref_sous_famille BIGINT NOT NULL,
+    no_modele BIGINT NOT NULL
+);
+CREATE TABLE IF NOT EXISTS colisgrille (
+    no_colisgrille BIGINT PRIMARY KEY,
+    libelle VARCHAR(255) NOT NULL DEFAULT '',
+    quarantaine INTEGER NOT NULL DEFAULT 0
+);
+-- L'image des photos, en base64 (MetierSequencePhoto, tâches de photos).
+ALTER TABLE photo ADD COLUMN IF NOT EXISTS data TEXT NOT NULL DEFAULT '';
+ALTER TABLE sous_famille ADD COLUMN IF NOT EXISTS no_etiquette BIGINT;
+-- Bons et commandes importés avec une seconde monnaie (prix du fichier) ; action : commande modifiée par une importation.
+ALTER TABLE entmvt ADD COLUMN IF NOT EXISTS no_double_monnaie BIGINT;
+ALTER TABLE detmvt ADD COLUMN IF NOT EXISTS pv2 NUMERIC(14,4) NOT NULL DEFAULT 0;
+ALTER TABLE entcde ADD COLUMN IF NOT EXISTS multi BOOLEAN NOT NULL DEFAULT FALSE;
+ALTER TABLE entcde ADD COLUMN IF NOT EXISTS parite NUMERIC(18,8) NOT NULL DEFAULT 1;
+ALTER TABLE entcde ADD COLUMN IF NOT EXISTS no_double_monnaie BIGINT;
+ALTER TABLE entcde ADD COLUMN IF NOT EXISTS action BOOLEAN NOT NULL DEFAULT FALSE;
+ALTER TABLE detcde ADD COLUMN IF NOT EXISTS pa2 NUMERIC(14,4) NOT NULL DEFAULT 0;
+ALTER TABLE detcde ADD COLUMN IF NOT EXISTS pa_hc2 NUMERIC(14,4) NOT NULL DEFAULT 0;
+ALTER TABLE detcde ADD COLUMN IF NOT EXISTS pv2 NUMERIC(14,4) NOT NULL DEFAULT 0;
+ALTER TABLE pamonnaies ADD COLUMN IF NOT EXISTS pa_hc NUMERIC(14,4) NOT NULL DEFAULT 0;
+ALTER TABLE pamonnaies ADD COLUMN IF NOT EXISTS pamodif NUMERIC(14,4) NOT NULL DEFAULT 0;
+CREATE UNIQUE INDEX IF NOT EXISTS pamonnaies_article ON pamonnaies (no_article, no_monnaies);
+ALTER TABLE familleclient ADD COLUMN IF NOT EXISTS date_creation DATE;
+-- Réception sur commande : la quantité livrée d'un détail de commande (detcde.qt_liv) suit les détails de réception qui le
+-- désignent (detmvt.no_detcde), comme l'importation des réceptions sur commande le suppose pour répartir les quantités reçues.
+CREATE OR REPLACE FUNCTION ralrifen_detmvt_detcde() RETURNS trigger AS $$
+BEGIN
+    IF TG_OP <> 'INSERT' AND OLD.no_detcde IS NOT NULL AND OLD.qt_liv <> 0 THEN
+        UPDATE detcde SET qt_liv = qt_liv - OLD.qt_liv WHERE no_detcde = OLD.no_detcde;
+    END IF;
+    IF TG_OP <> 'DELETE' AND NEW.no_detcde IS NOT NULL AND NEW.qt_liv <> 0 THEN
+        UPDATE detcde SET qt_liv = qt_liv + NEW.qt_liv WHERE no_detcde = NEW.no_detcde;
+    END IF;
+    RETURN NULL;
+END
+$$ LANGUAGE plpgsql;
+DROP TRIGGER IF EXISTS detmvt_detcde ON detmvt;
+CREATE TRIGGER detmvt_detcde AFTER INSERT OR DELETE OR UPDATE OF qt_liv, no_detcde ON detmvt FOR EACH ROW EXECUTE FUNCTION ralrifen_detmvt_detcde();

@@ -1405,6 +1405,7 @@ namespace RepMetier
             switch (_RefTable.TypeInsWrite)
             {
                 case TypeInsWrite.Normal:
+                case TypeInsWrite.NoRigths:
                 case TypeInsWrite.AllFields:
                 case TypeInsWrite.CreationQuandEcriture:
                 case TypeInsWrite.EcritureQuandLectureSeul:
@@ -1572,6 +1573,7 @@ namespace RepMetier
                     break;
 
                 case TypeInsWrite.Manuel:
+                case TypeInsWrite.WithLimitedRigths:
                     _Instruction = _RefTable.OnCreateInstructionForManual(_Comportement.Table, Fields);
                     break;
 
@@ -1940,6 +1942,21 @@ namespace RepMetier
             {
                 _TableDonnee[Champ].Lecture = Donnee;
                 _TableDonnee[Champ]._MagicField = null;
+            }
+        }
+
+        /// <summary>Donne au champ, comme valeur lue, la valeur vide de son type : "" pour un texte, 0 pour un nombre, null sinon.</summary>
+        public virtual void SetLecture(string Champ)
+        {
+            if (!_Comportement.IsChampExist(Champ))
+                return;
+            switch (_Comportement._ChampsStructure[Champ].Type)
+            {
+                case RepCommon.TClassChampStruct.TypeDeChamps.String: SetLecture(Champ, ""); break;
+                case RepCommon.TClassChampStruct.TypeDeChamps.Int: SetLecture(Champ, 0); break;
+                case RepCommon.TClassChampStruct.TypeDeChamps.Decimal: SetLecture(Champ, 0m); break;
+                case RepCommon.TClassChampStruct.TypeDeChamps.Double: SetLecture(Champ, 0d); break;
+                default: SetLecture(Champ, null); break;
             }
         }
 

@@ -132,13 +132,19 @@ namespace AvForm
             if (ApresParentReactive != null) ApresParentReactive(this, EventArgs.Empty);
         }
 
+        /// <summary>
+        /// Le nom sous lequel la position de la fenêtre est gardée : son type ; une fenêtre qui montre des contenus différents
+        /// (la fenêtre des fiches) le complète du type de son contenu.
+        /// </summary>
+        protected virtual string NomPosition { get { return GetType().FullName; } }
+
         /// <summary>Le fichier où la position de ce type de fenêtre est gardée.</summary>
         string FichierPosition
         {
             get
             {
                 string dossier = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ralrifen", "fenetres");
-                return Path.Combine(dossier, GetType().FullName + ".pos");
+                return Path.Combine(dossier, NomPosition + ".pos");
             }
         }
 

@@ -247,7 +247,12 @@ namespace Browse
                     resultat.DataReader.GetValues(valeurs);
                     feuilles.Add(Ligne(plan, valeurs));
                 }
-                if (Join_collapse_limit > 0) Executer(r, "RESET join_collapse_limit");
+                if (Join_collapse_limit > 0)
+                {
+                    // La connexion n'exécute une autre commande qu'une fois le lecteur fermé.
+                    resultat.DataReader.Close();
+                    Executer(r, "RESET join_collapse_limit");
+                }
             };
             lecteur.Execute(Source);
 

@@ -60,7 +60,7 @@ namespace CustomReports
                 return File.Exists(Valeur) ? SerializableXml<CustomReportDesc>.LoadFromXMLWithError(File.ReadAllText(Valeur)) : null;
 
             string Condition = "uid = '" + FormatString.SqlEscape(FormatString.SimpleUID(Valeur)) + "'";
-            if (FormatString.IsNumeric(Valeur))
+            if (FormatString.IsInt64(Valeur))
                 Condition += " OR no_definitions = " + long.Parse(Valeur, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture);
             string Def = null;
             ctx.SQLReader(string.Format(CultureInfo.InvariantCulture,

@@ -76,6 +76,12 @@ namespace PlugIns
             }
         }
 
+        /// <summary>Le récepteur SOAP de ce nom (sans tenir compte de la casse), null si aucun module chargé n'en a.</summary>
+        public PluginSOAP SearchSOAPByEntryName(string name)
+        {
+            lock (_Sync) return _Entries.OfType<PluginSOAP>().FirstOrDefault(e => string.Equals(e.Name, name, StringComparison.OrdinalIgnoreCase));
+        }
+
         public PluginEntry[] GetAllEntries()
         {
             lock (_Sync) return _Entries.ToArray();

@@ -53,8 +53,13 @@ namespace RepCommon
         public string GetName(int i) { return _Reader.GetName(i); }
         public int GetOrdinal(string name) { return _Reader.GetOrdinal(name); }
         public DataTable GetSchemaTable() { return _Reader.GetSchemaTable(); }
-        /// <summary>Toute valeur en texte (les numéros lus en texte) ; NULL vaut null.</summary>
-        public string GetString(int i) { object v = _Reader.GetValue(i); return v == DBNull.Value ? null : Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture); }
+        /// <summary>Toute valeur en texte (les numéros lus en texte, les dates au format SQL : StringSQL.FormatSQLDateTime) ; NULL vaut null.</summary>
+        public string GetString(int i)
+        {
+            object v = _Reader.GetValue(i);
+            if (v is DateTime) return StringSQL.FormatSQLDateTime((DateTime)v);
+            return v == DBNull.Value ? null : Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture);
+        }
         public object GetValue(int i) { return _Reader.GetValue(i); }
         public int GetValues(object[] values) { return _Reader.GetValues(values); }
         public bool IsDBNull(int i) { return _Reader.IsDBNull(i); }

@@ -26,6 +26,16 @@ namespace RepCommon
         InventaireCorrectifSortant = 0x83,
         /// <summary>Retour fournisseur (RF).</summary>
         RetourFournisseur = 0x85,
+        /// <summary>Réception directe de saison (LD).</summary>
+        Recu = 0x01,
+        /// <summary>Réception directe de réassort (RLD).</summary>
+        RepLD = 0x40,
+        /// <summary>Ajustement sur erreurs (AE), entrant ou sortant selon le signe des quantités.</summary>
+        AEnt = 0x82,
+        /// <summary>Bon de retour fournisseur (RF) : le nom que lui donne le Référencier.</summary>
+        BonRetourFournisseur = RetourFournisseur,
+        /// <summary>Changement de prix (CP) : ses quantités sont le stock revalorisé, elles ne le changent pas.</summary>
+        ChangementDePrix = 0x100,
     }
 
     /// <summary>Ordre d'une taxe dans son groupe (taxe.ordre ; les requêtes lisent la taxe 1 avec « ordre = 1 » et la taxe 2 avec « ordre = 10 »).</summary>

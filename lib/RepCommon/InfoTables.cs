@@ -44,6 +44,18 @@ namespace RepCommon
             return TryGetValue(table, out t) ? t : null;
         }
 
+        /// <summary>
+        /// La longueur maximale des textes de la colonne (varchar(n) : n) ; int.MaxValue pour une colonne sans limite (text),
+        /// absente ou qui n'est pas un texte.
+        /// </summary>
+        public int TailleTextField(string table, string champ)
+        {
+            InfoTable t = ReturnObject(table);
+            DescriptionChamp c = t == null ? null : t.Champs.ReturnObject(champ);
+            if (c == null || c.Taille <= 0 || (c.TypeSQL ?? "").IndexOf("char", StringComparison.OrdinalIgnoreCase) < 0) return int.MaxValue;
+            return c.Taille;
+        }
+
         /// <summary>Lit le schéma par la connexion (ouverte) donnée.</summary>
         public static InfoTables GetShema(IDbConnection connection)
         {

@@ -17,7 +17,7 @@ namespace RepCommon
         /// <summary>-1 : en cours d'écriture / en erreur.</summary>
         Interne = -1, Manuel = Interne, Insert = Interne, annuler = Interne,
         /// <summary>0 : brouillon.</summary>
-        OpAucune = 0, aucune = OpAucune, Creat = OpAucune, Read = OpAucune,
+        OpAucune = 0, aucune = OpAucune, Aucune = OpAucune, Creat = OpAucune, Read = OpAucune,
         /// <summary>1 : en attente de validation (contrôle du récepteur).</summary>
         EnAttente = 1, SansOpSauf = EnAttente, modifier = EnAttente, Delete = EnAttente,
         /// <summary>2 : validé.</summary>

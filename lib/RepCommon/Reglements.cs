@@ -52,6 +52,10 @@ namespace RepCommon
         EstLocalCodePostal = 0x20000,
         /// <summary>Chèque différé (date de remise en banque).</summary>
         ChequeDif = 0x40000,
+        /// <summary>Mode accepté pour les commandes de vente à distance (sites internet).</summary>
+        Internet = 0x08000000,
+        /// <summary>La remise accordée sur une commande à distance, réglée comme une remise (PourcentageRemise).</summary>
+        ESPECES_RENDU = PourcentageRemise,
 
         /// <summary>Masque de la justification du règlement (bits 19 à 26).</summary>
         ExceptionJustificatif = 0x07F80000,
@@ -93,6 +97,8 @@ namespace RepCommon
         Remise = 5,
         [Description("Avoir client")]
         AvoirClients = 6,
+        /// <summary>Autre nom des avoirs clients (vente à distance).</summary>
+        Avoir = AvoirClients,
         [Description("Bon d'avance")]
         BonDAdvance = 7,
         [Description("Bon cadeau / crédit")]
@@ -132,38 +138,5 @@ namespace RepCommon
         public bool Passage { get { return (Valeur & BitPassage) != 0; } }
         /// <summary>Les points comptent les articles.</summary>
         public bool Article { get { return (Valeur & BitArticle) != 0; } }
-    }
-
-    /// <summary>Codes EAN 13 (et EAN 8) : chiffres et clé de contrôle.</summary>
-    public static class Ean13
-    {
-        /// <summary>Vrai si le texte n'a que des chiffres (et au moins un).</summary>
-        public static bool Numeric(string Code)
-        {
-            if (string.IsNullOrEmpty(Code)) return false;
-            foreach (char c in Code)
-                if (c < '0' || c > '9') return false;
-            return true;
-        }
-
-        /// <summary>La clé (dernier chiffre) d'un code sans sa clé : pondération 3 / 1 depuis la droite.</summary>
-        public static int CalCulKey(string CodeSansCle)
-        {
-            if (!Numeric(CodeSansCle)) throw new ArgumentException(LoadResources.LoadPack.StringFormat("Le code {0} n'est pas numérique", CodeSansCle));
-            int Somme = 0;
-            for (int i = 0; i < CodeSansCle.Length; i++)
-            {
-                int Chiffre = CodeSansCle[CodeSansCle.Length - 1 - i] - '0';
-                Somme += i % 2 == 0 ? Chiffre * 3 : Chiffre;
-            }
-            return (10 - Somme % 10) % 10;
-        }
-
-        /// <summary>Vrai si le code numérique (8 ou 13 chiffres, ou tout code d'au moins 2 chiffres) porte la bonne clé.</summary>
-        public static bool VerificationKey(string Code)
-        {
-            if (!Numeric(Code) || Code.Length < 2) return false;
-            return CalCulKey(Code.Substring(0, Code.Length - 1)) == Code[Code.Length - 1] - '0';
-        }
     }
 }

@@ -16,9 +16,10 @@ namespace RepCommon
         // Drapeaux propres des autres parties (007, 008) : lus, avec leur marque en plus.
         Cache = Lecture | 4,
         ReadCopie = Lecture | 8,
-        Special = 16,
-        MAJ = 32,
-        Global = 64,
+        /// <summary>Modes d'écriture des tables annexes par site (si_*, 008) : lues et écrites, avec leur marque (Global : création permise ; Special, MAJ : mise à jour).</summary>
+        Special = Lu_Ecrit | 16,
+        MAJ = Lu_Ecrit | 32,
+        Global = Lu_Ecrit | 64,
         /// <summary>Lu, et écrit seulement à la création de l'enregistrement.</summary>
         CREATION = Lecture | 128, Create = CREATION,
         CreationDifferee = 256,

@@ -45,7 +45,7 @@ namespace RepCommon
             if (parties.Length == 1)
             {
                 string c = parties[0];
-                if (!FormatString.IsNumeric(c) || (c.Length != 4 && c.Length != 6 && c.Length != 8)) throw new System.FormatException("Date invalide : " + t);
+                if (!TemplateObjet.API.Ean13.Numeric(c) || (c.Length != 4 && c.Length != 6 && c.Length != 8)) throw new System.FormatException("Date invalide : " + t);
                 jour = int.Parse(c.Substring(0, 2), System.Globalization.CultureInfo.InvariantCulture);
                 mois = int.Parse(c.Substring(2, 2), System.Globalization.CultureInfo.InvariantCulture);
                 if (c.Length > 4) annee = int.Parse(c.Substring(4), System.Globalization.CultureInfo.InvariantCulture);
@@ -53,7 +53,7 @@ namespace RepCommon
             else if (parties.Length == 2 || parties.Length == 3)
             {
                 foreach (string p in parties)
-                    if (!FormatString.IsNumeric(p) || p[0] == '-' || p[0] == '+') throw new System.FormatException("Date invalide : " + t);
+                    if (!TemplateObjet.API.Ean13.Numeric(p) || p[0] == '-' || p[0] == '+') throw new System.FormatException("Date invalide : " + t);
                 jour = int.Parse(parties[0], System.Globalization.CultureInfo.InvariantCulture);
                 mois = int.Parse(parties[1], System.Globalization.CultureInfo.InvariantCulture);
                 if (parties.Length == 3) annee = int.Parse(parties[2], System.Globalization.CultureInfo.InvariantCulture);

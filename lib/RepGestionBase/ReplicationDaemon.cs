@@ -18,7 +18,7 @@ namespace RepGestionBase
     /// Le serveur : il tient le pool de la base, la licence, les modules chargés et leurs paramètres,
     /// exécute les entrées des modules et, à chaque battement, les tâches planifiées dans la table crontab.
     /// </summary>
-    public class ReplicationDaemon
+    public partial class ReplicationDaemon
     {
         public class DaemonEnvironment
         {
@@ -30,8 +30,10 @@ namespace RepGestionBase
 
         public class DaemonConfig
         {
-            /// <summary>Le dossier des fichiers temporaires du serveur.</summary>
+            /// <summary>Le dossier des fichiers temporaires du serveur, terminé par le séparateur (les tâches y ajoutent leur sous-dossier : TmpPath + "ImportSed").</summary>
             public string TmpPath;
+            /// <summary>Le serveur mandataire (proxy) des échanges de fichiers (FTP) ; sans hôte, les échanges sont directs.</summary>
+            public NetworkLayer.Utilitaires.VNWURL Proxy = new NetworkLayer.Utilitaires.VNWURL();
         }
 
         public readonly SqlConnectionsPool SqlPool;
@@ -58,7 +60,7 @@ namespace RepGestionBase
             Traitment = traitment;
             Environment.LicenceID = pool.BDD_UID;
             Environment.NUR = pool.BDD_NUR;
-            Config.TmpPath = Path.Combine(Path.GetTempPath(), "ralrifen");
+            Config.TmpPath = Path.Combine(Path.GetTempPath(), "ralrifen") + Path.DirectorySeparatorChar;
             Directory.CreateDirectory(Config.TmpPath);
         }
 
@@ -265,7 +267,7 @@ namespace RepGestionBase
     }
 
     /// <summary>Le contexte d'un travail du serveur sur une connexion : il lit et écrit par elle.</summary>
-    public class ContexteReplicateur : ContexteMetier
+    public partial class ContexteReplicateur : ContexteMetier
     {
         public ContexteReplicateur(ProgressTraitment traitment, RepEnvironment environment, IDbConnection sqlConnection)
             : base(traitment, new SqlDirectConnection(environment.Daemon.SqlPool, sqlConnection))

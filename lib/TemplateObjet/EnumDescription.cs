@@ -7,7 +7,7 @@ namespace TemplateObjet
     public static class EnumDescription
     {
         /// <summary>Le texte de l'attribut [Description] de la valeur, traduit ; sinon son nom.</summary>
-        public static string ReturnDescription(Enum value)
+        public static string ReturnDescription(this Enum value)
         {
             FieldInfo field = value.GetType().GetField(value.ToString());
             if (field != null)

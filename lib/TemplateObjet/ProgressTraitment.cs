@@ -70,6 +70,7 @@ namespace TemplateObjet
         public void Cancel()
         {
             _Cancelled = true;
+            AnnulerJetons();
             ProgressTraitment[] enfants;
             lock (_Enfants) enfants = _Enfants.ToArray();
             OnCancel();

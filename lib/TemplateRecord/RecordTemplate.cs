@@ -172,6 +172,9 @@ namespace TemplateRecord
             }
 
             public IBrowseRecordFormTemplate GetContain() { return _Fiche; }
+
+            /// <summary>La position et la taille sont gardées pour chaque type de fiche (chacune a sa taille).</summary>
+            protected override string NomPosition { get { return base.NomPosition + "." + _Fiche.GetType().FullName; } }
         }
     }
 }

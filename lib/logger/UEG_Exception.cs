@@ -22,8 +22,18 @@ namespace logger
             { 16777231, "La requête SQL a échoué : {0}" },
             { 16777251, "Impossible de se connecter au serveur SQL {0}" },
             { 16777252, "Aucune connexion SQL n'est disponible" },
+            { 16777319, "Le paramétrage d'importation n'a pas de colonne pour : {0}" },
+            { 16777320, "Le paramétrage d'importation demandé n'existe pas" },
+            { 16777325, "Plusieurs déclinaisons correspondent aux valeurs du modèle" },
+            { 16777326, "Aucun magasin n'est choisi pour l'importation" },
+            { 16777331, "Le code de sous-famille du fichier est plus long que la colonne des codes" },
+            { 16777334, "Commande {0} inconnue" },
+            { 0x01000080, "Valeur incorrecte ou manquante dans le fichier : {0}" },
+            { 0x01000081, "Une valeur du fichier est trop longue pour sa colonne" },
             { 33554570, "Le nom du serveur est vide" },
             { 33554595, "Erreur de communication réseau" },
+            { (uint)eThrowErrNetworkLayer.DaemonMain_Exception11, "Traitement interrompu : {0}" },
+            { (uint)eThrowErrNetworkLayer.TransfertFiles_Exception01, "Le contrôle des fichiers déjà transférés n'a pas pu être lu" },
         };
 
         public readonly uint IdErr;
@@ -98,6 +108,12 @@ namespace logger
             : base(new UEG_Error(idErr, args).Message)
         {
             UError = new UEG_Error(idErr, args);
+        }
+
+        /// <summary>Erreur de la couche réseau et des échanges de fichiers (texte du catalogue, arguments éventuels).</summary>
+        public UEG_Exception(eThrowErrNetworkLayer idErr, params object[] args)
+            : this((int)idErr, args)
+        {
         }
 
         /// <summary>Enveloppe une exception quelconque (pour la journaliser comme une erreur codée) : son message, sans code (0).</summary>

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using LoadResources;
 using RepCommon;
+using TemplateObjet.API;
 using TemplateObjet;
 using RepGestionBase;
 using RepMetier;
@@ -13,7 +14,7 @@ namespace ralrifen_Ventes
     /// Metier Bon : un bon (table bon, son code dans code, type 2) — avoir, bon d'achat, de remise, cadeau, d'acompte — émis par un
     /// débit au nom d'un membre et repris en règlement (n_retour, date_retour).
     /// </summary>
-    public class MetierBon : CMetier
+    public partial class MetierBon : CMetier
     {
         private TClassTable _Bon;
 

@@ -118,9 +118,12 @@ namespace ralrifen_Ventes
                 set { _T["taxe1"] = value; }
             }
 
-            public decimal PAMP { get { return Dec(_T, "pamp"); } }
+            public decimal PAMP { get { return Dec(_T, "pamp"); } set { _T["pamp"] = value; } }
             public DateTime? Heure { get { return Date(_T, "heure"); } set { _T["heure"] = value; } }
-            public int Maj { get { return Int(_T, "maj"); } }
+            /// <summary>L'état de la ligne (detvte.maj : 2 validée, elle compte dans le stock) ; donné, il reste celui de la ligne à
+            /// l'enregistrement (009 : une vente importée sans toucher au stock garde OpMaj.Aucune).</summary>
+            public OpMaj Maj { get { return (OpMaj)Int(_T, "maj"); } set { _MajImposee = value; _T["maj"] = (int)value; } }
+            private OpMaj? _MajImposee;
 
             /// <summary>Total hors démarque et remise : PV × quantité.</summary>
             public decimal PVHS { get { return Arrondi(PV * QT_Vte); } }
@@ -188,6 +191,7 @@ namespace ralrifen_Ventes
                 _T["remiseartht"] = decimal.Round((PVHS - PVT) / Taxe, 4, MidpointRounding.AwayFromZero);
                 _T["date_vte"] = _Debit._MetierJourneeVente.GetEntVteDateVte();
                 if (Heure == null) _T["heure"] = Maintenant;
+                if (_MajImposee != null) Maj = (int)_MajImposee.Value;
                 if (Int(_T, "maj") != Maj) _T["maj"] = Maj;
             }
 

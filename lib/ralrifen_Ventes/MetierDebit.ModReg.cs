@@ -68,6 +68,12 @@ namespace ralrifen_Ventes
             /// <summary>Remise en fraction (0,10 pour 10 %) des remises en pourcentage, sinon null.</summary>
             public decimal? P100 { get { return _T == null ? null : (decimal?)_T["p100"]; } }
             public string Donnee { get { return _T == null ? "" : Str(_T, "donnee"); } }
+            /// <summary>Le numéro de la transaction du paiement à distance (autorisation bancaire), modreg.transacid.</summary>
+            public string TransacId
+            {
+                get { return _T == null ? "" : Str(_T, "transacid"); }
+                set { if (_T != null) _T["transacid"] = value ?? ""; }
+            }
 
             /// <summary>Date de remise (chèques différés, échéances).</summary>
             public DateTime? Date_Dif

@@ -715,10 +715,10 @@ namespace ralrifen_Ventes
             return !GetLigVteExterieur() && GetModRegs(true).Any(M => M.TypeReglement == TypeReglement.Especes || M.TypeReglement == TypeReglement.Cheque);
         }
 
-        /// <summary>Le mode de règlement en espèces de la journée (null sans journée lue).</summary>
-        public MetierJourneeVente.Reglement GetEspece()
+        /// <summary>Le mode de règlement en espèces de la dernière journée de vente lue (null si aucune ne l'a été).</summary>
+        public static MetierJourneeVente.Reglement GetEspece()
         {
-            return _MetierJourneeVente == null ? null : _MetierJourneeVente.GetReglementEspeces();
+            return MetierJourneeVente.DerniereReglementEspeces();
         }
         #endregion
 

@@ -22,7 +22,7 @@ namespace ralrifen_Ventes
     /// (erreur « MetierJourneeVente : 6 / 7 »).
     /// Les modes de règlement (reglement) sont lus avec la journée : la caisse les cherche par leur code ou leur numéro.
     /// </summary>
-    public class MetierJourneeVente : CMetier
+    public partial class MetierJourneeVente : CMetier
     {
         private const int ErrAttrBdD = 16777379;
 
@@ -272,6 +272,15 @@ namespace ralrifen_Ventes
         }
 
         /// <summary>
+        /// La journée de ventes de ce magasin, de cette date et de cette caisse (les ventes d'un site Internet sur la caisse du site),
+        /// lue, ou nouvelle (IsCreation : à écrire par Sauvegarde) si elle n'existe pas.
+        /// </summary>
+        public static MetierJourneeVente AutoCreateVente(ContexteMetier Contexte, DateTime Date, long No_Magasin, short Caisse, bool Exterieur, bool HorsPoste)
+        {
+            return _AutoCreateVente(Contexte, Date, No_Magasin, Caisse, Exterieur, HorsPoste);
+        }
+
+        /// <summary>
         /// Une journée de ventes neuve (pas encore écrite) de ce magasin, de cette date et de cette caisse ; Sauvegarder : écrite aussitôt.
         /// Une journée qui existe déjà est refusée à l'écriture (erreur 4).
         /// </summary>
@@ -374,6 +383,7 @@ namespace ralrifen_Ventes
                 _OrdreCheque = Ligne.DataReader.GetString(8);
             });
             _Reglements.Clear();
+            _DerniersReglements = _Reglements;
             Contexte.SQLReader("SELECT no_reglement, type_reg, libelle, flag, typereglement, no_monnaies, taux, p100 FROM reglement WHERE quarantaine = 0 ORDER BY ordre, no_reglement", Ligne =>
                 _Reglements.Add(new Reglement
                 {

@@ -98,7 +98,8 @@ namespace Port
         {
             if (Debit == null) throw new ArgumentNullException("Debit");
             long? no = Debit.GetLigVteNoLigVte();
-            int duplicata = no == null || SansPrix ? 0 : ImpressionsPrecedentes(no.Value);
+            // Le rang de cette impression : compté et signé dans la base (duplicataticket) ; sans contexte, par les documents déjà imprimés.
+            int duplicata = no == null ? 0 : Contexte != null && Debit.IsSigne() ? Debit.CompteTicket(Contexte, SansPrix) : SansPrix ? 0 : ImpressionsPrecedentes(no.Value);
             string texte = TexteTicket(Debit, SansPrix, duplicata);
             bool courriel = IsVirtuel && Debit.IsPostEMail && !Force;
             string nom = "ticket-" + (no == null ? "0" : no.Value.ToString(CultureInfo.InvariantCulture)) + (SansPrix ? "-sansprix" : duplicata > 0 ? "-duplicata" + duplicata : "");
@@ -114,7 +115,9 @@ namespace Port
                 Contexte.Logs.Info(LoadPack.StringFormat("Ticket {0} imprimé : {1}", Debit.GetCodeTicket(), chemin));
         }
 
-        /// <summary>Le nombre de fois où le ticket a déjà été imprimé (ses documents dans le dossier de l'imprimante et des courriels).</summary>
+        /// <summary>
+        /// Sans base : le nombre de fois où le ticket a déjà été imprimé (ses documents dans le dossier de l'imprimante et des courriels).
+        /// </summary>
         private int ImpressionsPrecedentes(long No_LigVte)
         {
             int n = 0;

@@ -15,7 +15,7 @@ namespace Ralrifen.Tests.Ventes
     /// <summary>
     /// Le jeu de données des consultations de la caisse (011) : deux magasins (Nantes : caisses 1 et 2 ; Rennes), des rayons, familles,
     /// sous-familles et marques, des tickets signés par le module de ventes (aujourd'hui, hier, il y a une semaine, il y a 52 semaines —
-    /// le même jour de la semaine un an avant), un ticket annulé, un ticket annulé et modifié, un débit en attente, des clients
+    /// hier un an avant, le même jour de la semaine), un ticket annulé, un ticket annulé et modifié, un débit en attente, des clients
     /// avec carte, bon et avoir, des passages comptés, un article en stock négatif. Numéros 7700000 à 7799999.
     /// Le module ne vend qu'« à l'instant » : les tickets des jours passés sont faits à l'heure courante et marqués « vente
     /// extérieure » ; l'historique les remet ensuite en ventes du magasin à des heures de la journée (typevente, detvte.heure :
@@ -57,7 +57,7 @@ INSERT INTO params_magasin (no_magasin, params_key, params_value) VALUES (770000
 INSERT INTO profil (no_profil, nom, no_magasin, caisse) VALUES (7700001, 'Responsable Nantes', 7700002, 1), (7700004, 'Vendeuse Nantes', 7700002, 2), (7700006, 'Caisse Rennes', 7700012, 1)
     ON CONFLICT (no_profil) DO UPDATE SET no_magasin = EXCLUDED.no_magasin, caisse = EXCLUDED.caisse, quarantaine = 0;
 INSERT INTO groupe_profils (no_groupe_profils, groupname, rights) VALUES
-    (7700040, 'Responsables de magasin', '65;178;180;362;363;RepAnaVenteListMagasinentier;RepAnaVenteListalltype;GestionDesVentesInSchedulerNF525;Vendre;VenteElectronique'),
+    (7700040, 'Responsables de magasin', '65;178;180;362;363;RepAnaVenteListMagasinentier;RepAnaVenteListalltype;GestionDesVentesInSchedulerNF525;Vendre;VenteElectronique;VenteElectroniqueSaisie'),
     (7700041, 'Vendeurs', '65;Vendre') ON CONFLICT (no_groupe_profils) DO UPDATE SET rights = EXCLUDED.rights;
 INSERT INTO groupe_profils_composition (no_groupe_profils_composition, no_profil, no_groupe_profils, actif) VALUES
     (7700042, 7700001, 7700040, TRUE), (7700043, 7700004, 7700041, TRUE), (7700044, 7700006, 7700041, TRUE);
@@ -86,15 +86,18 @@ INSERT INTO adresses (no_adresses, adresse1, code_postal, ville) VALUES (7700100
 INSERT INTO familleclient (no_familleclient, no_adresses) VALUES (7700101, 7700100) ON CONFLICT DO NOTHING;
 INSERT INTO membre (no_membre, no_familleclient, chef, nom, prenom, no_magasin) VALUES (7700102, 7700101, TRUE, 'DUPONT', 'Claire', 7700002) ON CONFLICT DO NOTHING;
 INSERT INTO typecarte (no_typecarte, libelle, actioncarte, p100) VALUES (7700103, 'Fidélité 5 %', 2, 5) ON CONFLICT DO NOTHING;
-INSERT INTO carte (no_carte, code, no_membre, no_typecarte) VALUES (7700105, '7700000000064', 7700102, 7700103);
+INSERT INTO carte (no_carte, code, no_membre, no_typecarte, date_emit) VALUES (7700105, '7700000000064', 7700102, 7700103, CURRENT_DATE - 400);
 INSERT INTO bon (no_bon, no_code, type_bon, montant, date_emis, no_membre, no_monnaies, no_magasin) VALUES (7700121, 7700120, 0, 15, CURRENT_DATE - 20, 7700102, 7700010, 7700002);
 ";
 
-        /// <summary>Les journées du jeu : aujourd'hui (ouverte), hier, il y a 7 jours et il y a 364 jours (closes), à Nantes caisse 1.</summary>
+        /// <summary>
+        /// Les journées du jeu : aujourd'hui (ouverte), hier, il y a 7 jours et hier un an avant (364 jours plus tôt : le même jour
+        /// de la semaine ; closes), à Nantes caisse 1.
+        /// </summary>
         public static DateTime Aujourdhui { get { return DateTime.Today; } }
         public static DateTime Hier { get { return DateTime.Today.AddDays(-1); } }
         public static DateTime SemainePassee { get { return DateTime.Today.AddDays(-7); } }
-        public static DateTime AnneePassee { get { return DateTime.Today.AddDays(-364); } }
+        public static DateTime AnneePassee { get { return Hier.AddDays(-364); } }
 
         /// <summary>Les tickets remarquables du jour (numéros de ligvte).</summary>
         public static long TicketAnnule, TicketModifie, TicketRemplacant, DebitEnAttente, TicketClient;
@@ -265,23 +268,432 @@ INSERT INTO bon (no_bon, no_code, type_bon, montant, date_emis, no_membre, no_mo
     }
 }
 
+
 namespace Ralrifen.Tests.Ventes
 {
+    using System.IO;
+    using System.Text.RegularExpressions;
+    using RepGestionSQL;
+    using System.Reflection;
+    using System.Windows.Forms;
+    using global::Ventes;
+    using global::Ventes.GestionVente;
+    using global::Ventes.Statistiques;
+    using LienSGBDM;
+    using Listes;
+    using RepCommon;
+    using VegaControl;
+
+    /// <summary>
+    /// Les consultations de la caisse (issue 10), par le code de 011 : la liste des journées et de leurs tickets (arbre, objectif,
+    /// passages, état ; codes NF525, chaîne des annulations ; voir, réimprimer, annuler avec motif, annuler et modifier, message,
+    /// recherche par code NF525), les grands totaux, le C.A. par heure et par rayon/famille/sous-famille/vendeur/marque, la
+    /// pastille des stocks négatifs, le panneau d'information d'un ticket, les comptes et bons d'un client ; puis les règles
+    /// (droits, une seule fois les passages d'un magasin, duplicata, pages HTML bien formées). Sur le jeu JeuConsultation.
+    /// </summary>
     [Collection("db")]
-    public class ConsultationTests
+    public class ConsultationTests : IDisposable
     {
         readonly DbFixture _Db;
+        readonly string _Peripheriques = Path.Combine(Path.GetTempPath(), "w4-peripheriques-" + Guid.NewGuid().ToString("N"));
+        readonly CultureInfo _Culture = CultureInfo.CurrentCulture, _CultureDefaut = CultureInfo.DefaultThreadCurrentCulture;
 
         public ConsultationTests(DbFixture db)
         {
             _Db = db;
+            // Les écrans comme en magasin : montants et dates à la française, sur ce fil et sur ceux des lectures.
+            CultureInfo.CurrentCulture = CultureInfo.DefaultThreadCurrentCulture = CultureInfo.GetCultureInfo("fr-FR");
             JeuConsultation.Creer(db);
+            Environment.SetEnvironmentVariable(ImpressionDirect.ParamIDirect.Reglage, _Peripheriques);
+        }
+
+        public void Dispose()
+        {
+            foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
+                if (!f.IsDisposed) f.Dispose();
+            Environment.SetEnvironmentVariable(ImpressionDirect.ParamIDirect.Reglage, null);
+            CultureInfo.CurrentCulture = _Culture;
+            CultureInfo.DefaultThreadCurrentCulture = _CultureDefaut;
+            if (Directory.Exists(_Peripheriques)) Directory.Delete(_Peripheriques, true);
+        }
+
+        // ------------------------------------------------------------------------------------------------ outils
+
+        /// <summary>Ouvre un écran comme « ralrifen open », pour un profil (sa session : magasin, caisse, droits), et le montre.</summary>
+        Form Ouvrir(string type, long profil = JeuConsultation.Responsable)
+        {
+            Form f = Hote.PreparerEcran(_Db.Pool, new ProgressTraitment(), new[] { type, "--profil", profil.ToString(CultureInfo.InvariantCulture) });
+            f.Show();
+            Pomper(() => true);
+            return f;
+        }
+
+        /// <summary>Fait tourner l'interface jusqu'à la condition (10 s au plus).</summary>
+        static bool Pomper(Func<bool> fini)
+        {
+            DateTime limite = DateTime.Now.AddSeconds(10);
+            do
+            {
+                Application.DoEvents();
+                if (fini()) return true;
+                System.Threading.Thread.Sleep(20);
+            } while (DateTime.Now < limite);
+            return fini();
+        }
+
+        static T Champ<T>(object o, string nom)
+        {
+            for (Type t = o.GetType(); t != null; t = t.BaseType)
+            {
+                FieldInfo f = t.GetField(nom, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+                if (f != null) return (T)f.GetValue(o);
+            }
+            throw new MissingFieldException(o.GetType().Name, nom);
+        }
+
+        static T Fenetre<T>() where T : Form
+        {
+            T f = null;
+            // Une fenêtre qui lit ses données en fond reste désactivée jusqu'à la fin de sa lecture.
+            Pomper(() => (f = Application.OpenForms.OfType<T>().FirstOrDefault(x => x.Visible && x.Enabled)) != null);
+            return f;
+        }
+
+        object Scalar(string sql) { return JeuConsultation.Ctx(_Db).SQLReader(sql); }
+
+        static string Code(long no) { return Signature.FormatNF525DocumentTicket(no); }
+
+        /// <summary>La liste des journées ouverte, la journée du jour de Nantes caisse 1 choisie.</summary>
+        ListeVentesNF525 Liste(long profil = JeuConsultation.Responsable, short caisse = 1)
+        {
+            ListeVentesNF525 l = (ListeVentesNF525)Ouvrir(typeof(ListeVentesNF525).FullName, profil);
+            global::Browse.Browse jours = Champ<global::Browse.Browse>(l, "browse1");
+            long jour = Convert.ToInt64(Scalar(string.Format(CultureInfo.InvariantCulture,
+                "SELECT no_entvte FROM entvte WHERE no_magasin = {0} AND caisse = {1} AND date_vte = CURRENT_DATE", JeuConsultation.Nantes, caisse)));
+            jours.SelectReference = jour.ToString(CultureInfo.InvariantCulture);
+            Pomper(() => Champ<global::Browse.Browse>(l, "browse2").Items.Count > 0);
+            return l;
+        }
+
+        static BListViewItem Ligne(global::Browse.Browse b, long reference)
+        {
+            return b.Items.Cast<BListViewItem>().FirstOrDefault(i => !i.Noeud && Convert.ToString(i.Donnee(b.Columns.Count)) == reference.ToString(CultureInfo.InvariantCulture));
+        }
+
+        /// <summary>Une vente du jour à Nantes caisse 1, faite pour le test (les autres tickets du jeu restent tels quels).</summary>
+        long NouveauTicket(params string[] codes)
+        {
+            ContexteMetier c = JeuConsultation.Ctx(_Db);
+            MetierJourneeVente j = MetierJourneeVente.AutoCreateVente(c, JeuConsultation.Responsable, false, false);
+            MetierDebit d = j.CreateDebit(c, JeuConsultation.Marie);
+            foreach (string code in codes) d.AddDetail(c, code, QueVeuxTu.TAction.Aucune, 1, null);
+            d.AddModReg("es");
+            d.Sauvegarde(c, true);
+            return d.GetLigVteNoLigVte().Value;
+        }
+
+        /// <summary>Choisit le ticket dans la liste (relue), puis clique sur le bouton.</summary>
+        static void Cliquer(ListeVentesNF525 l, long ticket, string bouton)
+        {
+            Pomper(() => l.Enabled);
+            global::Browse.Browse tickets = Champ<global::Browse.Browse>(l, "browse2");
+            tickets.GeneListeNonThread();
+            tickets.SelectReference = ticket.ToString(CultureInfo.InvariantCulture);
+            Champ<Button>(l, bouton).PerformClick();
+        }
+
+        /// <summary>Donne le motif dans la fenêtre qui le demande et la valide.</summary>
+        static void Motif(string texte)
+        {
+            ActionMessageTicket m = Fenetre<ActionMessageTicket>();
+            Assert.NotNull(m);
+            Champ<VTextBox>(m, "vTextBoxMotif").Text = texte;
+            Champ<Button>(m, "vOk").PerformClick();
+        }
+
+        // ------------------------------------------------------------------------------------------------ les jobs
+
+        [Fact]
+        public void LesJourneesMontrentObjectifCaPassagesEtEtatEtSeRangentEnArbre()
+        {
+            ListeVentesNF525 l = Liste();
+            global::Browse.Browse jours = Champ<global::Browse.Browse>(l, "browse1");
+            BListViewItem aujourdhui = jours.SelectedItem;
+            decimal ca = Convert.ToDecimal(Scalar("SELECT SUM(d.pvt - d.remise) FROM detvte d JOIN ligvte l USING (no_ligvte) JOIN entvte e USING (no_entvte) " +
+                "WHERE e.no_magasin = 7700002 AND e.caisse = 1 AND e.date_vte = CURRENT_DATE AND l.flag & 1 = 0 AND l.quarantaine = 0 AND d.quarantaine = 0"));
+            Assert.Equal(500m, aujourdhui.data[Champ<BColumnHeader>(l, "cObjectif").Index].Decimal);
+            Assert.Equal(ca, aujourdhui.data[Champ<BColumnHeader>(l, "cRealise").Index].Decimal);
+            Assert.Equal(71m, aujourdhui.data[Champ<BColumnHeader>(l, "cPassage").Index].Decimal);
+            Assert.Equal("En cours", jours.TexteCase(aujourdhui, Champ<BColumnHeader>(l, "browseColumnHeader4"), false));
+            BListViewItem hier = jours.Items.Cast<BListViewItem>().First(i => i.data[0].donnee is DateTime && (DateTime)i.data[0].donnee == JeuConsultation.Hier);
+            Assert.Equal("Terminée", jours.TexteCase(hier, Champ<BColumnHeader>(l, "browseColumnHeader4"), false).Trim());
+
+            // En arbre : date, puis magasin, puis les caisses ; le nœud de la date porte l'objectif des journées du jour.
+            Champ<CheckBox>(l, "vTree").Checked = true;
+            Pomper(() => jours.Items.Cast<BListViewItem>().Any(i => i.Noeud));
+            BListViewItem date = jours.Items.Cast<BListViewItem>().First(i => i.Noeud);
+            Assert.Equal(1, date.NiveauAbs);
+            Assert.Equal(750m, date.data[Champ<BColumnHeader>(l, "cObjectif").Index].Decimal);
         }
 
         [Fact]
-        public void LeJeuDeConsultationEstCree()
+        public void LesTicketsDuJourPortentLeurCodeNF525LeursReglementsEtLaChaineDesAnnulations()
         {
-            Assert.NotEqual(0L, JeuConsultation.TicketRemplacant);
+            ListeVentesNF525 l = Liste();
+            global::Browse.Browse tickets = Champ<global::Browse.Browse>(l, "browse2");
+            BListViewItem client = Ligne(tickets, JeuConsultation.TicketClient);
+            Assert.Equal(Code(JeuConsultation.TicketClient), tickets.TexteCase(client, Champ<BColumnHeader>(l, "bNVente"), false));
+            Assert.StartsWith("CB : 57,95", tickets.TexteCase(client, Champ<BColumnHeader>(l, "bRg1"), false));
+            Assert.Equal("DUPONT", tickets.TexteCase(client, Champ<BColumnHeader>(l, "bNom"), false));
+            long annulation = Convert.ToInt64(Scalar("SELECT no_ligvte FROM ligvte WHERE no_ligvteann = " + JeuConsultation.TicketAnnule));
+            Assert.Equal(Code(JeuConsultation.TicketAnnule), tickets.TexteCase(Ligne(tickets, annulation), Champ<BColumnHeader>(l, "bNVteA"), false));
+            Assert.Equal("Erreur de caisse : article scanné deux fois", tickets.TexteCase(Ligne(tickets, annulation), Champ<BColumnHeader>(l, "bNote"), false));
+
+            // Le suivi : le ticket modifié, son annulation et son remplaçant sous le code du ticket d'origine.
+            global::Browse.Browse suivi = Champ<global::Browse.Browse>(l, "browse3");
+            suivi.GeneListeNonThread();
+            int i = suivi.Items.Cast<BListViewItem>().ToList().FindIndex(x => x.Noeud && Convert.ToString(x.data[0].donnee).Contains(Code(JeuConsultation.TicketModifie)));
+            Assert.True(i >= 0);
+            Assert.Equal(new[] { JeuConsultation.TicketModifie, JeuConsultation.TicketRemplacant }.Select(n => n.ToString(CultureInfo.InvariantCulture)),
+                suivi.Items.Cast<BListViewItem>().Skip(i + 1).TakeWhile(x => !x.Noeud).Select(x => Convert.ToString(x.Donnee(suivi.Columns.Count)))
+                    .Where(r => r == JeuConsultation.TicketModifie.ToString(CultureInfo.InvariantCulture) || r == JeuConsultation.TicketRemplacant.ToString(CultureInfo.InvariantCulture)));
+            Assert.Equal("1-000" + Scalar("SELECT lpad((n_debit >> 14)::text, 3, '0') FROM ligvte WHERE no_ligvte = " + JeuConsultation.TicketModifie),
+                suivi.TexteCase(suivi.Items[i + 1], Champ<BColumnHeader>(l, "bSMCodeDebit"), false));
+        }
+
+        [Fact]
+        public void VoirUnTicketMontreSesLignesEtLePanneauDuClientAvecSesLiens()
+        {
+            ListeVentesNF525 l = Liste();
+            Cliquer(l, JeuConsultation.TicketClient, "vVoir");
+            StandardVentesNF525 caisse = Fenetre<StandardVentesNF525>();
+            Assert.NotNull(caisse);
+            Assert.True(Pomper(() => caisse.ListDetvte.Liste != null && caisse.ListDetvte.Liste.Count == 2 && caisse.InfoHtml != ""));
+            Assert.Equal(new[] { JeuConsultation.Pull, JeuConsultation.Bougie }, caisse.ListDetvte.Liste.Select(d => d.Code));
+            string html = caisse.InfoHtml;
+            Assert.Contains("1-000008", html);
+            Assert.Contains("DUPONT Claire", html);
+            Assert.Contains("7 700000 000064", html);
+            Assert.Contains("Avoirs", html);
+            BienFormee(html);
+        }
+
+        /// <summary>Chaque tableau, ligne, case et lien du panneau est fermé.</summary>
+        static void BienFormee(string html)
+        {
+            foreach (string balise in new[] { "table", "tr", "td", "th", "a" })
+                Assert.True(Regex.Matches(html, "<" + balise + "[ >]").Count == Regex.Matches(html, "</" + balise + ">").Count, "<" + balise + "> mal fermé");
+        }
+
+        [Fact]
+        public void UnTicketSeReimprimeEnDuplicataNumerote()
+        {
+            long no = NouveauTicket(JeuConsultation.Roman);
+            ListeVentesNF525 l = Liste();
+            string dossier = Path.Combine(_Peripheriques, "ticket");
+            Cliquer(l, no, "vImprimer");
+            Assert.True(Pomper(() => Directory.Exists(dossier) && Directory.GetFiles(dossier).Length == 1));
+            Cliquer(l, no, "vImprimer");
+            Assert.True(Pomper(() => Directory.GetFiles(dossier).Length == 2));
+            string[] textes = Directory.GetFiles(dossier).OrderBy(f => f).Select(File.ReadAllText).ToArray();
+            Assert.DoesNotContain("DUPLICATA", textes[0]);
+            Assert.Contains("DUPLICATA N° 1", textes[1]);
+            Assert.Contains("NF525 " + Code(no), textes[1]);
+            Assert.Equal(2L, Convert.ToInt64(Scalar("SELECT COUNT(*) FROM duplicataticket WHERE signature IS NOT NULL AND no_ligvte = " + no)));
+        }
+
+        [Fact]
+        public void AnnulerUnTicketDemandeUnMotifEtEcritUnTicketDAnnulationSigne()
+        {
+            long no = NouveauTicket(JeuConsultation.Roman, JeuConsultation.Roman);
+            ListeVentesNF525 l = Liste();
+            Cliquer(l, no, "vAnnuler");
+            ActionMessageTicket m = Fenetre<ActionMessageTicket>();
+            Assert.False(Champ<Button>(m, "vOk").Enabled);                       // le motif est obligatoire
+            Motif("Client parti sans payer");
+            Assert.True(Pomper(() => Scalar("SELECT no_ligvte FROM ligvte WHERE no_ligvteann = " + no) != null));
+            Assert.Equal(new object[] { true }, new[] { Scalar("SELECT annulation FROM ligvte WHERE no_ligvte = " + no) });
+            Assert.Equal("Client parti sans payer", Scalar("SELECT libelle FROM ligvte WHERE signature IS NOT NULL AND pvtttc = -16 AND no_ligvteann = " + no));
+        }
+
+        [Fact]
+        public void AnnulerEtModifierOuvreLaCaisseSurUneCopieDuTicketAvecLesLiensDuClient()
+        {
+            long no = JeuConsultation.TicketClient;
+            ListeVentesNF525 l = Liste();
+            Cliquer(l, no, "vAnnuleModif");
+            Motif("Mauvais article");
+            StandardVentesNF525 caisse = Fenetre<StandardVentesNF525>();
+            Assert.NotNull(caisse);
+            Assert.True(Pomper(() => caisse.ListDetvte.Liste != null && caisse.ListDetvte.Liste.Count == 2 && caisse.InfoHtml.Contains("Bons")));
+            Assert.Equal(new[] { JeuConsultation.Pull, JeuConsultation.Bougie }, caisse.ListDetvte.Liste.Select(d => d.Code));
+            Assert.Equal(61m, caisse.ListReglement.Liste.Sum(r => r.Rg));
+            // La copie est un débit en cours : le panneau propose les bons de la cliente, par des liens.
+            Assert.Matches("<a [^>]*href=\"[^\"]+\"[^>]*>", caisse.InfoHtml);
+            BienFormee(caisse.InfoHtml);
+            // Rien n'est encore annulé : le ticket d'origine l'est à l'enregistrement de sa copie.
+            Assert.False((bool)Scalar("SELECT annulation FROM ligvte WHERE no_ligvte = " + no));
+        }
+
+        [Fact]
+        public void LeMessageDUnTicketSeChangeSansToucherASaSignature()
+        {
+            long no = NouveauTicket(JeuConsultation.Bougie);
+            string signature = (string)Scalar("SELECT signature FROM ligvte WHERE no_ligvte = " + no);
+            ListeVentesNF525 l = Liste();
+            Cliquer(l, no, "vLibelle");
+            ModificationMessageTicket m = Fenetre<ModificationMessageTicket>();
+            Assert.NotNull(m);
+            Champ<VTextBox>(m, "vTextBoxMessage").Text = "Cadeau pour Noël";
+            Champ<Button>(m, "vOk").PerformClick();
+            Assert.True(Pomper(() => "Cadeau pour Noël".Equals(Scalar("SELECT libelle FROM ligvte WHERE no_ligvte = " + no))));
+            Assert.Equal(signature, Scalar("SELECT signature FROM ligvte WHERE no_ligvte = " + no));
+        }
+
+        [Fact]
+        public void UnTicketSeRetrouveParSonCodeNF525()
+        {
+            ListeVentesNF525 l = Liste();
+            VTextBox code = Champ<VTextBox>(l, "vTextCodeTicket");
+            code.Text = Code(JeuConsultation.TicketClient);
+            Assert.True(code.OnValidating());
+            StandardVentesNF525 caisse = Fenetre<StandardVentesNF525>();
+            Assert.NotNull(caisse);
+            Assert.True(Pomper(() => caisse.InfoHtml.Contains("1-000008")));
+        }
+
+        [Fact]
+        public void LesGrandsTotauxParTicketJourEtMoisDuPoste()
+        {
+            Form g = Ouvrir(typeof(GrandX).FullName);
+            global::Browse.Browse tickets = Champ<global::Browse.Browse>(g, "bGT");
+            Assert.Contains(tickets.Items.Cast<BListViewItem>(), i => tickets.TexteCase(i, Champ<BColumnHeader>(g, "bGTCodeTicket"), false) == Code(JeuConsultation.TicketClient));
+            TabControl onglets = Champ<TabControl>(g, "vTabControl1");
+            onglets.SelectedIndex = 1;
+            global::Browse.Browse jours = Champ<global::Browse.Browse>(g, "bGJ");
+            Pomper(() => jours.Items.Count > 0);
+            Assert.Contains(jours.Items.Cast<BListViewItem>(), i => Convert.ToString(i.data[0].donnee) == JeuConsultation.Hier.ToString("yyyyMMdd", CultureInfo.InvariantCulture) + "-1");
+            onglets.SelectedIndex = 2;
+            global::Browse.Browse mois = Champ<global::Browse.Browse>(g, "bGM");
+            Pomper(() => mois.Items.Count > 0);
+            Assert.Contains(mois.Items.Cast<BListViewItem>(), i => Convert.ToString(i.data[0].donnee) == JeuConsultation.AnneePassee.ToString("yyyyMM", CultureInfo.InvariantCulture) + "-1");
+        }
+
+        [Fact]
+        public void LeCaParHeureSeCompareAuMemeJourDeLaSemaineUnAnAvant()
+        {
+            Ouvrir(typeof(ListeVentesNF525).FullName);
+            ParameCaisse p = new ParameCaisse { No_Magasin = JeuConsultation.Nantes.ToString(CultureInfo.InvariantCulture), DateDeb = JeuConsultation.Hier, DateFin = JeuConsultation.Hier, CaisseDeb = 1, CaisseFin = 1 };
+            AnalyseCaTrancheHoraire a = new AnalyseCaTrancheHoraire(p);
+            a.Show();
+            GraphStat.Statistique graphe = Champ<GraphStat.Statistique>(a, "statistique1");
+            Assert.True(Pomper(() => graphe.Stat.Count == 6));
+            var series = graphe.Stat.Series.Select(s => s.Value).ToList();
+            // Hier : 75 € à 11 h, 16 € à 14 h, 49 € à 18 h ; un an avant, le même jour de la semaine : 50 € à 10 h…
+            Assert.Equal(75m, series[0].Valeur("11 h"));
+            Assert.Equal(49m, series[0].Valeur("18 h"));
+            Assert.Equal(140m, series[0].Total());
+            Assert.Equal(50m, series[3].Valeur("10 h"));
+            Assert.Equal(197m, series[3].Total());
+            Assert.Equal(3m, series[1].Total());                                    // 3 clients
+            Assert.Equal(91m, series[2].Total());                                   // 91 entrées
+
+            // Indices de passage : débits / entrées par heure.
+            Champ<TabControl>(a, "vTabControl1").SelectedIndex = 1;
+            GraphStat.Statistique indices = Champ<GraphStat.Statistique>(a, "statistique2");
+            Assert.True(Pomper(() => indices.Stat.Count == 10));
+            Assert.Equal(3m, indices.Stat.Series[0].Value.Total());
+        }
+
+        [Fact]
+        public void LeCaParRayonFamilleSousFamilleVendeurEtMarque()
+        {
+            Ouvrir(typeof(ListeVentesNF525).FullName);
+            ParameCaisse p = new ParameCaisse { No_Magasin = JeuConsultation.Nantes.ToString(CultureInfo.InvariantCulture), DateDeb = JeuConsultation.SemainePassee, DateFin = JeuConsultation.SemainePassee, CaisseDeb = 1, CaisseFin = 1 };
+            AnalyseRFS a = new AnalyseRFS(p);
+            a.Show();
+            // Il y a une semaine : 2 pulls (98 €) et un tee-shirt (25 €) d'Atelier Loire, 2 romans (16 €) des Éditions du Quai.
+            Assert.Equal(new[] { "HAU - Hauts:123", "ROM - Romans:16" }, Lignes(a, "browseF"));
+            Assert.Equal(new[] { "PUL - Pulls:98", "POC - Poches:16", "TEE - Tee-Shirts:25" }.OrderBy(x => x), Lignes(a, "browseSF").OrderBy(x => x));
+            Assert.Equal(new[] { "771 Marie LEROUX:98", "772 Paul MARTIN:41" }, Lignes(a, "browseV"));
+            Assert.Equal(new[] { "Atelier Loire:123", "Éditions Du Quai:16" }, Lignes(a, "browseM"));
+        }
+
+        static string[] Lignes(Form f, string grille)
+        {
+            global::Browse.Browse b = Champ<global::Browse.Browse>(f, grille);
+            b.GeneListeNonThread();
+            return b.Items.Cast<BListViewItem>().Where(i => !i.Noeud)
+                .Select(i => b.TexteCase(i, (BColumnHeader)b.Columns[0], false) + ":" + decimal.Round(i.data[1].Decimal, 2).ToString("0.##", CultureInfo.InvariantCulture)).ToArray();
+        }
+
+        [Fact]
+        public void LaPastilleDesStocksNegatifsCompteLesArticlesDuMagasin()
+        {
+            Form l = Ouvrir(typeof(ListeVentesNF525).FullName);
+            int negatifs = Convert.ToInt32(Scalar("SELECT COUNT(*) FROM article WHERE stock < 0 AND no_magasin = 7700002"));
+            Assert.True(negatifs > 0);
+            VToolStripButton pastille = new VToolStripButton();
+            INegatifPlugin.CountNegatif(l, pastille);
+            Assert.True(Pomper(() => pastille.PuceText != null && pastille.PuceText != ""));
+            Assert.Equal("-" + negatifs, pastille.PuceText);
+        }
+
+        [Fact]
+        public void LesComptesEtLesBonsDUnClientAvecLeursTotaux()
+        {
+            OComptes comptes = null;
+            OBons bons = null;
+            SQLDirectReader lecteur = new SQLDirectReader(_Db.Pool, "SELECT 1");
+            lecteur.RawTraitement += r =>
+            {
+                comptes = OComptes.CreateToMembre(JeuConsultation.Dupont.ToString(CultureInfo.InvariantCulture), DateTime.Today, r);
+                bons = OBons.CreateToMembre(JeuConsultation.Dupont.ToString(CultureInfo.InvariantCulture), DateTime.Today, JeuConsultation.Monnaie.ToString(CultureInfo.InvariantCulture), r);
+            };
+            lecteur.Execute(new ProgressTraitment());
+            Assert.Equal(1, comptes.NBAvoir);
+            Assert.Equal(-25m, comptes.TotalAvoir);
+            Assert.Equal(0, comptes.NBCredit + comptes.NBAcompte + comptes.NBArrhes + comptes.NBChequeDif);
+            Assert.Equal(new[] { 15m, 25m }, bons.Select(b => b.Montant).OrderBy(m => m));
+            Assert.Equal("7700000000057", bons.Single(b => b.Montant == 15m).Code);
+            Assert.Throws<Exception>(() => bons.RemoveAt(0));
+        }
+
+        // ------------------------------------------------------------------------------------------------ les règles
+
+        [Fact]
+        public void SansLesDroitsDAnalyseLeVendeurNeVoitQueSonMagasinEtSaCaisse()
+        {
+            Ouvrir(typeof(ListeVentesNF525).FullName, JeuConsultation.Vendeuse);
+            ParameCaisse p = new ParameCaisse { No_Magasin = "", DateDeb = JeuConsultation.Aujourdhui, DateFin = JeuConsultation.Aujourdhui, CaisseDeb = 0, CaisseFin = 99 };
+            AnalyseRFS a = new AnalyseRFS(p);
+            Assert.Contains("e.caisse % 100 = 2", Champ<global::Browse.Browse>(a, "browseSF").SqlAddWhere);
+            a.Show();
+            Assert.Equal(new[] { "ROM - Romans:16" }, Lignes(a, "browseF"));   // la caisse 2 de Nantes seulement
+        }
+
+        [Fact]
+        public void LeMessageDemandeSonDroitPropreEtLesPassagesNeComptentQuUneFoisParMagasin()
+        {
+            ListeVentesNF525 l = Liste(JeuConsultation.Vendeuse, 2);
+            global::Browse.Browse tickets = Champ<global::Browse.Browse>(l, "browse2");
+            tickets.Selected = 0;
+            Assert.True(Champ<Button>(l, "vAnnuler").Enabled);                    // droit 65
+            Assert.False(Champ<Button>(l, "vLibelle").Enabled);                   // sans GestionDesVentesInSchedulerNF525
+            global::Browse.Browse jours = Champ<global::Browse.Browse>(l, "browse1");
+            Assert.Equal(0m, jours.SelectedItem.data[Champ<BColumnHeader>(l, "cPassage").Index].Decimal);   // caisse 2 : comptés sur la caisse 1
+        }
+
+        [Fact]
+        public void SaisiesDeCaisseJoursDeLaSemaineEtPastilleSansMagasin()
+        {
+            Assert.Equal(new DateTime(2026, 3, 5), FormatDate.GetDate("05/03/2026"));
+            Assert.Equal(new DateTime(2026, 3, 5), FormatDate.GetDate("050326"));
+            Assert.Throws<FormatException>(() => FormatDate.GetDate("31/02/2026"));
+            Assert.Equal("BA1234", TemplateObjet.API.FormatString.SuppressionEspace(" BA12 34 "));
+            Assert.Equal("Claire", TemplateObjet.API.FormatString.UcFirst("claire"));
+            Assert.Equal(CultureInfo.CurrentCulture.DateTimeFormat.GetDayName(DayOfWeek.Sunday), StringSQL.Jour(0).ToLower(CultureInfo.CurrentCulture));
+            Assert.Equal(StringSQL.Jour(1), StringSQL.Jour(8));
         }
     }
 }

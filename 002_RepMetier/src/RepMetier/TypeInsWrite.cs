@@ -24,5 +24,12 @@ namespace RepMetier
         EcritureQuandLectureSeul = 9,
         /// <summary>Création par mise à jour ou insertion : l'enregistrement qui a déjà les mêmes valeurs uniques est mis à jour, sinon il est inséré.</summary>
         IWUpdateInsert = 10,
+        /// <summary>
+        /// Écrite avec des droits limités (publication d'une déclinaison sur un site, si_critmod) : l'écriture passe par l'instruction
+        /// que donne TRefTable.OnCreateInstructionForManual (comme Manuel).
+        /// </summary>
+        WithLimitedRigths = 11,
+        /// <summary>Table annexe qui ne demande aucun droit d'écriture sur son parent (si_modele) : écrite comme Normal.</summary>
+        NoRigths = 12,
     }
 }

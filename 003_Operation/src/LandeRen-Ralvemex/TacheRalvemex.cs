@@ -665,7 +665,7 @@ namespace evleNex
                                     LC.Append("".PadRight(35));
                                     LC.Append(_PadRight(cp, 9));
                                     LC.Append(_PadRight(ville, 35));
-                                    LC.Append("FR");
+                                    LC.Append(CodeIso);
                                     LC.Append(_PadRight(tel, 20));
                                     LC.Append(_PadRight(mal, 60));
                                     LC.Append(codeserv.PadRight(13));

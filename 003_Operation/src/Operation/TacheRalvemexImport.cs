@@ -10,11 +10,10 @@ using norteRo.Metier.Mouvement;
 using RepGestionSQL;
 using System.IO;
 using logger;
-using piu_Systeme.Utilitaire;
+using ralrifen_Systeme.Utilitaire;
 using RepCommon;
 using mellaNia.Utilitaire;
 using LoadResources;
-using TemplateObjet.Tools;
 
 namespace evleNex
 {
@@ -63,11 +62,11 @@ namespace evleNex
                                     ListFiles.Add(API, "");
                                     try
                                     {
-                                        Ftp.Download(ctx.ProgressTraitment, API, PathPackage + "\\" + API);
+                                        Ftp.Download(ctx.ProgressTraitment, API, PathPackage + Path.DirectorySeparatorChar + API);
                                     }
                                     catch (Exception e)
                                     {
-                                        throw new Exception("Erreur sur le fichier " + PathPackage + "\\" + API, e);
+                                        throw new Exception("Erreur sur le fichier " + PathPackage + Path.DirectorySeparatorChar + API, e);
                                     }
                                 }
                             }
@@ -79,13 +78,13 @@ namespace evleNex
                     }
                     else
                     {
-                        _Configuration.URL.Path = _Configuration.URL.Path.Replace( '/', '\\').TrimEnd(new char[] { '\\' });
+                        _Configuration.URL.Path = _Configuration.URL.Path.Replace( '/', Path.DirectorySeparatorChar).TrimEnd(new char[] { Path.DirectorySeparatorChar });
                         foreach (FileInfo API in new DirectoryInfo(_Configuration.URL.Path).GetFiles())
                         {
                             if (!ListFiles.ContainsKey(API.Name) && _ControleMapp(API.Name))
                             {
                                 ListFiles.Add(API.Name, "");
-                                API.CopyTo(PathPackage + "\\" + API.Name, true);
+                                API.CopyTo(PathPackage + Path.DirectorySeparatorChar + API.Name, true);
                             }
                         }
                     }
@@ -106,7 +105,7 @@ namespace evleNex
 
                     foreach (string NomFichier in ListFiles.Keys)
                     {
-                        bool ETrouve = ControleDuFichier(ctx.ProgressTraitment, PathPackage + @"\" + NomFichier, ctx.SqlConnection);
+                        bool ETrouve = ControleDuFichier(ctx.ProgressTraitment, PathPackage + Path.DirectorySeparatorChar + NomFichier, ctx.SqlConnection);
                         if (ETrouve)
                         {
                             _ULog.Info(LoadPack.StringFormat("Le fichier \"{0}\" a déjà été traité. Il est donc ignoré", new FileInfo(NomFichier).Name.ToUpper()));
@@ -115,7 +114,7 @@ namespace evleNex
 
                         ctx.Logs.NF525.Audit140_ImportationDonnees(LoadPack.StringFormat("Importation d'un transfert SED du fichier : {0}", NomFichier));
 
-                        StreamReader FichierIn = new StreamReader(PathPackage + @"\" + NomFichier);
+                        StreamReader FichierIn = new StreamReader(PathPackage + Path.DirectorySeparatorChar + NomFichier);
                         try
                         {
                             _ULog.Info(LoadPack.StringFormat("Mise à jour du fichier : {0}",NomFichier));
@@ -208,7 +207,7 @@ namespace evleNex
                                     continue;
                                 }
 
-                                MetierMvt.MiseTransfertBarre(ctx, Dico.DicCode, MvtMagNo[0], ref _ULog, DateTime.Now, true, MetierMvt.TypeUniversalMvt.TSMS,"",1m, AddControlFile(PathPackage + @"\" + NomFichier));
+                                MetierMvt.MiseTransfertBarre(ctx, Dico.DicCode, MvtMagNo[0], ref _ULog, DateTime.Now, true, MetierMvt.TypeUniversalMvt.TSMS,"",1m, AddControlFile(PathPackage + Path.DirectorySeparatorChar + NomFichier));
                             }
                         }
                         catch(Exception e)
@@ -241,7 +240,7 @@ namespace evleNex
                 finally
                 {
                     _ULog.Info("Fin du traitement");
-                    OutArgs.Message += "\n" + API.SUlogInfo.GetLien(_ULog);
+                    OutArgs.Message += "\n" + TemplateObjet.API.SUlogInfo.GetLien(_ULog);
                 }
             }
         }

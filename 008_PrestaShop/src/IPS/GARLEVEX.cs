@@ -16,11 +16,8 @@ using RepCommon.Utilitaires;
 using RepGestionBase;
 using RepGestionBase.Replication;
 using RepGestionSQL;
-using RepGestionSQL.Requetes;
 using TemplateObjet;
 using sydaZo.Parametrage;
-using sydaZo.SQLManagement;
-using sydaZo.CommonData;
 using sydaZo.GARLEVEX.ipsPushers;
 
 namespace sydaZo.GARLEVEX

@@ -31,7 +31,6 @@ namespace sydaZo.PrestaShop {
     using torbeZo;
     using logger;
     using LoadResources;
-    using ST = ralrifen_Systeme.Utilitaire.MegaMappageSelectType;
     using System.Collections.Concurrent;
     using NetworkLayer.Utilitaires;
     using System.ComponentModel;
@@ -1500,6 +1499,7 @@ namespace sydaZo.PrestaShop {
                                                     Product psSetDefault = new Product(this);
                                                     if(psSetDefault.Load(values["id_product"])) {
                                                         EModele.SetDefaultCombination(this, psSetDefault, null);
+                                                        psSetDefault.Store();
                                                     }
                                                 }
                                             }
@@ -1892,7 +1892,7 @@ namespace sydaZo.PrestaShop {
                         },
                         null,
                         new IFilter[] {
-                            new FilterValues("id", (ICollection)productStockActivationCheckList.Keys)
+                            new FilterValues("id", productStockActivationCheckList.Keys)
                         }
                     );
                     ReadValues(
@@ -1909,7 +1909,7 @@ namespace sydaZo.PrestaShop {
                         },
                         null,
                         new IFilter[] {
-                            new FilterValues("id_product", (ICollection)productStockActivationCheckList.Keys)
+                            new FilterValues("id_product", productStockActivationCheckList.Keys)
                         }
                     );
                     foreach(KeyValuePair<string, int> item in productStockActivationCheckList) {
@@ -1986,7 +1986,7 @@ namespace sydaZo.PrestaShop {
                         },
                         null,
                         new IFilter[] {
-                            new FilterValues("id", (ICollection)psWorkOnCombinations.Keys)
+                            new FilterValues("id", psWorkOnCombinations.Keys)
                         }
                     );
                 }
@@ -2015,7 +2015,7 @@ namespace sydaZo.PrestaShop {
                         },
                         null,
                         new IFilter[] {
-                            new FilterValues("id", (ICollection)psWorkOnProducts.Keys)
+                            new FilterValues("id", psWorkOnProducts.Keys)
                         }
                     );
                 }

@@ -278,7 +278,7 @@ namespace sydaZo.TransportIntegration.WebserviceColissimo
         public static bool ColisEstCompatible(ContexteMetier ctx, sydaZo.GestionCdes.Colis colis)
         {
             if (colis == null) return false;
-            if (!ctx.IOLicence.ContainsAllSpecifics("colissimo")) return false;
+            if (ctx.IOLicence == null || !ctx.IOLicence.ContainsAllSpecifics("colissimo")) return false;
             TransportIntegrationParams param = SerializableXml<TransportIntegrationParams>.LoadFromXML(colis.Transporteur.WebserviceParams);
             if (param == null || param.Type != TransportServiceType.WebserviceColissimo || param.ParamsColissimo == null) return false;
             return true;

@@ -2,11 +2,9 @@ using System;
 using System.Collections.Generic;
 
 using RepCommon;
-using RepCommon.Cache;
 using RepGestionBase.Replication;
 using RepGestionSQL;
 using RepMetier;
-using RepMetier.Metier;
 
 namespace sydaZo.PluginMetier.PluginTable
 	{

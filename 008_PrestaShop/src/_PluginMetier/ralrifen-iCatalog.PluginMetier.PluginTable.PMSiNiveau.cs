@@ -3,11 +3,9 @@ using System.Collections.Generic;
 using System.Drawing;
 
 using RepCommon;
-using RepCommon.Cache;
 using RepGestionBase.Replication;
 using RepGestionSQL;
 using RepMetier;
-using RepMetier.Metier;
 using TemplateObjet.API;
 
 namespace sydaZo.PluginMetier.PluginTable

@@ -5,7 +5,6 @@ using System.IO;
 
 using TemplateObjet;
 using TemplateObjet.ParamsControl;
-using TemplateObjet.ParamsControl.Element;
 
 using mellaNia.Common;
 using mellaNia.Utilitaire;

@@ -400,7 +400,9 @@ namespace Ventes
             this.cRealise = Colonne(this.browse1, "C.A. réalisé", SqlRealise, 90, ColumnCasing.Currency_WithDefaultCurrency, ContentAlignment.MiddleRight);
             this.cPCent = Colonne(this.browse1, "% réalisé", "SDIV(" + SqlRealise + ", e.objectif)", 70, ColumnCasing.Percent, ContentAlignment.MiddleRight);
             this.cPassage = Colonne(this.browse1, "Passages",
-                "(SELECT COALESCE(SUM(cp.passage), 0) FROM compterpassage AS cp WHERE cp.no_magasin = e.no_magasin AND cp.date = e.date_vte AND cp.quarantaine = 0 AND cp.sens <> 2)",
+                // Les entrées comptées au magasin ce jour-là, sur la journée de sa première caisse (les totaux ne les comptent qu'une fois).
+                "(SELECT COALESCE(SUM(cp.passage), 0) FROM compterpassage AS cp WHERE cp.no_magasin = e.no_magasin AND cp.date = e.date_vte AND cp.quarantaine = 0 AND cp.sens <> 2 " +
+                "AND e.caisse = (SELECT MIN(ep.caisse) FROM entvte AS ep WHERE ep.no_magasin = e.no_magasin AND ep.date_vte = e.date_vte AND ep.quarantaine = 0))",
                 70, ColumnCasing.Number, ContentAlignment.MiddleRight);
             this.browseColumnHeader4 = Colonne(this.browse1, "État", "e.cloture, e.findejournee", 90, ColumnCasing.RIEN);
             this.browseColumnHeader4.procStyle = _TransformeEtat;
@@ -491,6 +493,9 @@ namespace Ventes
             // 
             Grille(this.browse3, "browse3", "{9D1A6E33-2F4C-4C1B-8E0A-5B7D2C9F4A31}");
             this.bSMCodeDebit = Colonne(this.browse3, "Débit", "l.n_debit", 110, ColumnCasing.RIEN);
+            // Le débit « caisse-numéro », comme dans les tickets (le constructeur le fait pour bCodedebit).
+            Browse.AutoFormat.ForceFormat(this.bSMCodeDebit, Browse.FormatHeaderType.Caisse, "l");
+            this.bSMCodeDebit.procStyle = this._TransformeNdebit3;
             this.bSMDateVente = Colonne(this.browse3, "Date", "e.date_vte", 80, ColumnCasing.Standard);
             this.bSMCaisse = Colonne(this.browse3, "Caisse", "e.caisse", 45, ColumnCasing.Integer, ContentAlignment.MiddleRight);
             this.bSMNVente = Colonne(this.browse3, "N° ticket", "l.no_ligvte", 100, ColumnCasing.MAJUSCULES);
@@ -671,6 +676,8 @@ namespace Ventes
             this.vTextCodeTicket.TabIndex = 11;
             this.vToolTip.SetToolTip(this.vTextCodeTicket, "Taper le numéro NF525 imprimé sur le ticket pour l'ouvrir");
             this.vTextCodeTicket.Validated += new EventHandler(this.vTextCodeTicket_Validated);
+            // Entrée vaut Tab (le code lu sur le ticket par une douchette se termine par Entrée) ; vide, la zone garde le focus.
+            this.vTextCodeTicket.PressTabKey += (s, e) => e.Cancel = this.vTextCodeTicket.Text.Trim() == "";
             this.vLabel1.Anchor = ((AnchorStyles)((AnchorStyles.Bottom | AnchorStyles.Left)));
             this.vLabel1.Location = new Point(340, 584);
             this.vLabel1.Name = "vLabel1";

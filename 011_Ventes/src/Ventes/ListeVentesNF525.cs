@@ -394,7 +394,7 @@ namespace Ventes
       {
         this.vAnnuleModif.Enabled = true;
         this.vAnnuler.Enabled = true;
-        this.vLibelle.Enabled = true;
+        this.vLibelle.Enabled = SGBDM.Replicateur.CurrentRights.ContainsAll(CSTRights.GestionDesVentesInSchedulerNF525);
       }
     }
 

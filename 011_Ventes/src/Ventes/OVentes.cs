@@ -414,21 +414,31 @@ namespace Ventes
             }
             else if (No_LigVte != null && clone)
             {
+                // Annuler et modifier : seulement dans une journée qui reçoit encore des ventes (une journée terminée, archivée ou
+                // d'un autre poste refuse) ; celle d'un autre jour, magasin ou caisse après confirmation.
                 switch (etat)
                 {
+                    case MetierJourneeVente.EtatVente.Archivé:
+                        System.Windows.Forms.MessageBox.Show(Form,
+                                                 LoadPack.Translate("Les ventes clôturées ne peuvent être modifiées"),
+                                                 LoadPack.Translate("Attention"),
+                                                 MessageBoxButtons.OK,
+                                                 MessageBoxIcon.Hand);
+                        return;
                     case MetierJourneeVente.EtatVente.Cloturé:
                         System.Windows.Forms.MessageBox.Show(Form,
                                                  LoadPack.Translate("La vente est clôturée"),
                                                  LoadPack.Translate("Attention"),
                                                  MessageBoxButtons.OK,
                                                  MessageBoxIcon.Asterisk);
-                        break;
+                        return;
                     case MetierJourneeVente.EtatVente.Encours:
-                        System.Windows.Forms.MessageBox.Show(Form,
-                                                 LoadPack.Translate("La vente est clôturée"),
+                        if (System.Windows.Forms.MessageBox.Show(Form,
+                                                 LoadPack.Translate("Le magasin, la caisse ou la date de la journée de ventes ne correspond pas au poste ou à la date d'aujourd'hui.\nVoulez-vous continuer ?"),
                                                  LoadPack.Translate("Attention"),
-                                                 MessageBoxButtons.OK,
-                                                 MessageBoxIcon.Asterisk);
+                                                 MessageBoxButtons.YesNo,
+                                                 MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button2) != DialogResult.Yes)
+                            return;
                         break;
                     case MetierJourneeVente.EtatVente.MauvaisPosteDeSaisie:
                         System.Windows.Forms.MessageBox.Show(Form,
@@ -436,7 +446,7 @@ namespace Ventes
                                                  LoadPack.Translate("Attention"),
                                                  MessageBoxButtons.OK,
                                                  MessageBoxIcon.Asterisk);
-                        break;
+                        return;
                     default:
                         break;
                 }

@@ -9,7 +9,7 @@ namespace GestionBase.ClassWrite
     /// interne revient du réplicateur (SetNoInterne). Tant qu'il n'a pas de numéro, ses enregistrements fils le désignent par le
     /// numéro magique de son insertion (le même envoi peut insérer l'en-tête et ses lignes).
     /// </summary>
-    public abstract class ClassWrite
+    public abstract partial class ClassWrite
     {
         internal readonly string Table;
         internal readonly MagicNumber Magic = MagicNumber.CreateMagic();

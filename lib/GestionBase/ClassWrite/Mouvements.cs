@@ -14,7 +14,7 @@ namespace GestionBase.ClassWrite
     /// code_ent, entmulti) VALUES (nouveau numéro, …, AutoCode code_ent par no_collection, AutoMulti entmulti commun aux en-têtes écrits
     /// ensemble). No_Entcde est la commande reçue : ses lignes la désignent par no_ligcde / no_detcde (entmvt n'a pas de colonne pour elle).
     /// </summary>
-    public class REntMvt : ClassWrite
+    public partial class REntMvt : ClassWrite
     {
         public REntMvt() : base("entmvt")
         {
@@ -57,8 +57,12 @@ namespace GestionBase.ClassWrite
                     new Field("tag", TagMvt ?? ""),
                     new AutoCode("code_ent", "no_collection", "", ""),
                     Contexte.Multi(Table, "entmulti"),
+                    new Field("multi", Multi),
+                    new Field("parite", Parite),
+                    ChampNo("no_double_monnaie", No_Double_Monnaie),
                 }));
             }
+            Rendre(Instructions);
             foreach (RLigMvt Ligne in LigMvts)
                 Ligne.Ecrire(Instructions, Contexte, this);
         }
@@ -71,7 +75,7 @@ namespace GestionBase.ClassWrite
     }
 
     /// <summary>Les bons d'entrée écrits ensemble (un par magasin d'un même document) : ils partagent leur numéro entmulti.</summary>
-    public class REntMvts : TClassWrites<REntMvt>
+    public partial class REntMvts : TClassWrites<REntMvt>
     {
     }
 
@@ -80,7 +84,7 @@ namespace GestionBase.ClassWrite
     /// no_entmvt, no_critmod, no_ligcde, pm, code_ligne, ligmulti) VALUES (nouveau numéro, le bon (No_Entmvt, sinon le numéro donné
     /// à son en-tête dans le même envoi), …, AutoCode code_ligne par no_entmvt, AutoMulti ligmulti).
     /// </summary>
-    public class RLigMvt : ClassWrite
+    public partial class RLigMvt : ClassWrite
     {
         public RLigMvt() : base("ligmvt")
         {
@@ -116,6 +120,7 @@ namespace GestionBase.ClassWrite
                     new AutoMulti("ligmulti"),
                 }));
             }
+            Rendre(Instructions);
             foreach (RDetMvt Detail in DetMvts)
                 Detail.Ecrire(Instructions, Contexte, this);
         }
@@ -132,7 +137,7 @@ namespace GestionBase.ClassWrite
     /// no_ligmvt, no_article, no_detcde, no_libtaille, qt_liv, pa_hc, pa, pv, taxe1, taxe2) ; l'article est No_Article, ou celui que
     /// SetArticle fait créer dans le même envoi quand le magasin n'en a pas ; taxe1/taxe2 (coefficients) viennent de SetTaxes.
     /// </summary>
-    public class RDetMvt : ClassWrite
+    public partial class RDetMvt : ClassWrite
     {
         RArticle _Article;
         LTaxes _Taxes;
@@ -191,7 +196,12 @@ namespace GestionBase.ClassWrite
                 new Field("pv", PV),
                 new Field("taxe1", _Taxes == null ? decimal.One : _Taxes.Taxe1),
                 new Field("taxe2", _Taxes == null ? decimal.One : _Taxes.Taxe2),
+                new Field("pa2", PA2),
+                new Field("pa_hc2", PA_HC2),
+                new Field("pv2", PV2),
             }));
+            if (PaMonnaies != null) PaMonnaies.Ecrire(Instructions, Article);
+            Rendre(Instructions);
         }
 
         internal override void Figer()
@@ -206,7 +216,7 @@ namespace GestionBase.ClassWrite
     /// SQL : SELECT no_article FROM article WHERE no_critmod = c AND no_magasin = m AND no_libtaille = t LIMIT 1 ; s'il n'y en a pas,
     /// INSERT INTO article (no_article, no_critmod, no_libtaille, no_magasin, pa, pa_hc, pva) VALUES (nouveau numéro, …) RETURNING no_article.
     /// </summary>
-    public class RArticle : ClassWrite
+    public partial class RArticle : ClassWrite
     {
         public RArticle() : base("article")
         {
@@ -223,16 +233,19 @@ namespace GestionBase.ClassWrite
         internal override void Ecrire(Instructions Instructions, EcritureContexte Contexte)
         {
             if (Ecrit || ReadOk()) return;
-            Instructions.Add(new InsArticleManquant(new Field[]
+            List<Field> Champs = new List<Field>
             {
                 new MagicField("no_article", "", Magic),
-                ChampNo("no_critmod", No_Critmod),
+                CritModParent ?? ChampNo("no_critmod", No_Critmod),
                 ChampNo("no_libtaille", No_LibTaille),
                 ChampNo("no_magasin", No_Magasin),
                 new Field("pa", PA),
                 new Field("pa_hc", PA_HC),
                 new Field("pva", PVA),
-            }));
+            };
+            if (!PasDeQSM) Champs.Add(new Field("qsm", QSM));
+            Instructions.Add(new InsArticleManquant(Champs.ToArray()));
+            Rendre(Instructions);
         }
 
         /// <summary>L'insertion d'un article qui reprend l'article déjà créé pour la même variante, taille et magasin.</summary>
@@ -258,7 +271,7 @@ namespace GestionBase.ClassWrite
     /// Une commande fournisseur (entcde) : son fournisseur et son magasin, et son numéro une fois écrite (ManageReappro l'écrit par
     /// InstructionInsert et lui donne le numéro revenu).
     /// </summary>
-    public class TEntCde : ClassWrite
+    public partial class TEntCde : ClassWrite
     {
         public TEntCde() : base("entcde")
         {
@@ -270,13 +283,11 @@ namespace GestionBase.ClassWrite
 
         internal override void Ecrire(Instructions Instructions, EcritureContexte Contexte)
         {
-            if (Ecrit || ReadOk()) return;
-            Instructions.Add(new InsInsertMagic(Table, new Field[]
-            {
-                new MagicField("no_entcde", "", Magic),
-                ChampNo("no_fournisseur", No_Fournisseur),
-                ChampNo("no_magasin", No_Magasin),
-            }));
+            if (!Ecrit && !ReadOk())
+                Instructions.Add(new InsInsertMagic(Table, ChampsEntete(Contexte)));
+            Rendre(Instructions);
+            foreach (TLigCde Ligne in LigCdes)
+                Ligne.Ecrire(Instructions, Contexte, this);
         }
     }
 

@@ -10,7 +10,7 @@ using TemplateObjet.API;
 namespace ManagedReports.Elements
 {
     /// <summary>Les éléments (briques) dont se servent les éditions et les rapports, par UID.</summary>
-    public class EMElementLibrary
+    public partial class EMElementLibrary
     {
         /// <summary>Les catégories des définitions qui sont des éléments (MetierDefinitions.Category.Brique et CalculBrique).</summary>
         const int CategorieBrique = 16, CategorieCalculBrique = 32;
@@ -25,8 +25,14 @@ namespace ManagedReports.Elements
         /// </summary>
         public static EMElementLibrary CreateFromBdd(ContexteMetier ctx)
         {
+            return CreateFromBdd(ctx, "quarantaine = 0 AND category IN ({0}, {1})");
+        }
+
+        /// <summary>La bibliothèque des éléments de la table definitions qui répondent à la condition ({0}, {1} : les catégories des briques).</summary>
+        static EMElementLibrary CreateFromBdd(ContexteMetier ctx, string Condition)
+        {
             EMElementLibrary Library = new EMElementLibrary();
-            ctx.SQLReader(string.Format("SELECT no_definitions, category, def FROM definitions WHERE quarantaine = 0 AND category IN ({0}, {1}) ORDER BY revision, no_definitions",
+            ctx.SQLReader(string.Format("SELECT no_definitions, category, def FROM definitions WHERE " + Condition + " ORDER BY revision, no_definitions",
                 CategorieBrique, CategorieCalculBrique),
                 Resultat =>
                 {

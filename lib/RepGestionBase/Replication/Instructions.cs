@@ -14,6 +14,12 @@ namespace RepGestionBase.Replication
         /// <summary>Vrai (par défaut) : une mise à jour ou suppression qui ne touche aucune ligne est une erreur.</summary>
         public bool Erreur = true;
 
+        /// <summary>
+        /// Les instructions filles, exécutées après celle-ci : les insertions filles d'une insertion reçoivent son numéro interne
+        /// (InstructionInsert) ; celles d'une mise à jour s'exécutent telles quelles après elle (InsUpdateMagic).
+        /// </summary>
+        public readonly Instructions Instructions = new Instructions();
+
         protected Instruction(string Table)
         {
             this.Table = (Table ?? "").Trim();
@@ -163,6 +169,8 @@ namespace RepGestionBase.Replication
         protected internal void Inserer(Replicateur Replicateur, Field Parent)
         {
             List<Field> Champs = new List<Field>(Fields.Where(f => f != null));
+            // Un champ du numéro de la mère donné vide (l'enregistrement parent n'avait pas encore de numéro) reçoit celui de la mère.
+            if (Parent != null) Champs.RemoveAll(f => f.Name == Parent.Name && !(f is MagicField) && !(f is AutoCalCul) && string.IsNullOrEmpty(f.Value));
             if (Parent != null && Champs.All(f => f.Name != Parent.Name)) Champs.Add(Parent);
 
             List<string> Noms = new List<string>();
@@ -235,11 +243,27 @@ namespace RepGestionBase.Replication
     /// </summary>
     public class InstructionInsert : InsInsertMagic
     {
-        public readonly Instructions Instructions = new Instructions();
-
         public InstructionInsert(string Table, params Field[] Fields) : base(Table, Fields) { }
 
         public InstructionInsert(string Table, IEnumerable<Field> Fields) : base(Table, Fields) { }
+
+        /// <summary>
+        /// Insertion avec des calculs automatiques (AutoMulti, AutoNumFacture…) : chacun s'ajoute aux champs, sauf si un champ
+        /// de l'insertion donne déjà une valeur à son champ (un numéro imposé par le site qui a créé l'enregistrement).
+        /// </summary>
+        public InstructionInsert(string Table, IEnumerable<Field> Fields, params AutoCalCul[] AutoCalCuls)
+            : base(Table, AvecCalculs(Fields, AutoCalCuls)) { }
+
+        static IEnumerable<Field> AvecCalculs(IEnumerable<Field> Fields, AutoCalCul[] AutoCalCuls)
+        {
+            List<Field> Champs = new List<Field>(Fields ?? new Field[0]);
+            foreach (AutoCalCul Auto in AutoCalCuls ?? new AutoCalCul[0])
+                if (Auto != null && !Champs.Any(f => f != null && f.Name == Auto.Name && !string.IsNullOrEmpty(f.Value) && f.Value != Field.Nil)) Champs.Add(Auto);
+            return Champs;
+        }
+
+        /// <summary>L'instruction elle-même, pour la lier à une autre (InstArticle.Liens : l'article du détail inséré).</summary>
+        public Instruction IdInsttruction { get { return this; } }
 
         public override void Executer(Replicateur Replicateur)
         {
@@ -344,7 +368,13 @@ namespace RepGestionBase.Replication
             if (MagicNumber != null) No = Replicateur.ValeurMagic(MagicNumber.Magic, "", NomNo_Interne);
             else if (MagicField != null) No = MagicField.ValeurSQL(Replicateur);
             else No = new Field(NomNo_Interne, No_Interne).ValeurSQL(Replicateur);
-            Modifier(Replicateur, string.Format("UPDATE {0} SET {1} WHERE {2} = {3}", Table, Affectations(Replicateur, Fields), NomNo_Interne, No));
+            if (Fields.Count(f => f != null) > 0)
+                Modifier(Replicateur, string.Format("UPDATE {0} SET {1} WHERE {2} = {3}", Table, Affectations(Replicateur, Fields.Where(f => f != null)), NomNo_Interne, No));
+            foreach (Instruction Fille in Instructions)
+            {
+                Replicateur.Contexte.ProgressTraitment.CancelCheck();
+                Fille.Executer(Replicateur);
+            }
         }
     }
 
@@ -363,6 +393,8 @@ namespace RepGestionBase.Replication
     public class InstUpdateNoInterne : InsUpdateMagic
     {
         public InstUpdateNoInterne(string Table, Field Field, string No_Interne) : base(Table, new[] { Field }, No_Interne) { }
+
+        public InstUpdateNoInterne(string Table, Field[] Fields, string No_Interne) : base(Table, Fields, No_Interne) { }
     }
 
     /// <summary>

@@ -189,6 +189,12 @@ namespace RepGestionBase.Replication
         public Fields() { }
         public Fields(IEnumerable<Field> Fields) : base(Fields) { }
 
+        /// <summary>Ajoute tous ces champs.</summary>
+        public void Add(params Field[] Fields)
+        {
+            AddRange(Fields);
+        }
+
         /// <summary>Le dernier champ de ce nom, ou null.</summary>
         public Field ReturnObject(string Name)
         {

@@ -6,7 +6,7 @@ namespace TemplateObjet.API
     public static partial class FormatString
     {
         /// <summary>Échappe un texte pour un littéral SQL entre apostrophes (standard_conforming_strings).</summary>
-        public static string SqlEscape(string texte)
+        public static string SqlEscape(this string texte)
         {
             return texte == null ? null : texte.Replace("'", "''");
         }
@@ -40,15 +40,15 @@ namespace TemplateObjet.API
             return sb.ToString();
         }
 
-        /// <summary>Vrai si le texte est un nombre entier (chiffres, avec un signe éventuel).</summary>
+        /// <summary>
+        /// Vrai si le texte est un nombre dans la culture courante : chiffres, avec un signe et une virgule décimale éventuels (les
+        /// montants saisis en caisse : « 12,50 »). Un entier seul : IsInt64 ; des chiffres seuls : Ean13.Numeric.
+        /// </summary>
         public static bool IsNumeric(this string texte)
         {
-            if (string.IsNullOrEmpty(texte)) return false;
-            int debut = texte[0] == '-' || texte[0] == '+' ? 1 : 0;
-            if (debut == texte.Length) return false;
-            for (int i = debut; i < texte.Length; i++)
-                if (texte[i] < '0' || texte[i] > '9') return false;
-            return true;
+            decimal nombre;
+            return !string.IsNullOrEmpty(texte) && texte.Trim() == texte
+                && decimal.TryParse(texte, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, CultureInfo.CurrentCulture, out nombre);
         }
 
         /// <summary>Un identifiant (GUID…) sous sa forme simple : sans espaces ni accolades, en minuscules.</summary>

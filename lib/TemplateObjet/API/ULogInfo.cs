@@ -24,5 +24,16 @@ namespace TemplateObjet.API
         {
             return log == null ? new ULogInfo("", 0, 0) : new ULogInfo(log.Journal, log.NbWarnings, log.NbErreurs);
         }
+
+        /// <summary>
+        /// Le renvoi au journal d'un traitement, à joindre à son message de fin : le nom du journal où lire le détail et ses
+        /// nombres d'avertissements et d'erreurs (vide si le traitement n'a pas ouvert de journal).
+        /// </summary>
+        public static string GetLien(ULog log)
+        {
+            ULogInfo Info = GetUlogInfo(log);
+            if (Info.Journal == "") return "";
+            return LoadResources.LoadPack.StringFormat("Journal « {0} » : {1} avertissement(s), {2} erreur(s)", Info.Journal, Info.NbWarnings, Info.NbErreurs);
+        }
     }
 }

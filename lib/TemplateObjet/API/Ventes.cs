@@ -28,7 +28,7 @@ namespace TemplateObjet.API
         }
 
         /// <summary>Le texte avec sa première lettre en majuscule, le reste tel quel (prénoms, libellés) ; null donne "".</summary>
-        public static string UcFirst(string texte)
+        public static string UcFirst(this string texte)
         {
             if (string.IsNullOrEmpty(texte)) return texte ?? "";
             string t = texte.Trim();
@@ -54,7 +54,7 @@ namespace TemplateObjet.API
         {
             if (code == null) return "";
             string c = code.Trim();
-            if (!IsNumeric(c) || c[0] == '-' || c[0] == '+') return c;
+            if (!Ean13.Numeric(c)) return c;
             if (c.Length == 13) return c.Substring(0, 1) + " " + c.Substring(1, 6) + " " + c.Substring(7, 6);
             if (c.Length == 8) return c.Substring(0, 4) + " " + c.Substring(4, 4);
             return c;

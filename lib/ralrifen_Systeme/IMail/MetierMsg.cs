@@ -17,7 +17,7 @@ namespace ralrifen_Systeme.IMail
     /// affiché de l'expéditeur est le produit donné au message. Le serveur de courrier (SMTP) est le réglage RALRIFEN_SMTP du
     /// démarrage (« hôte:port », par défaut 127.0.0.1:25).
     /// </summary>
-    public class MetierMsg
+    public partial class MetierMsg
     {
         /// <summary>Le serveur de courrier quand RALRIFEN_SMTP n'est pas donné : celui de cette machine.</summary>
         const string ServeurSMTPParDefaut = "127.0.0.1:25";
@@ -85,6 +85,7 @@ namespace ralrifen_Systeme.IMail
                 Message.BodyEncoding = Encoding.UTF8;
                 Message.IsBodyHtml = true;
                 Message.Headers.Add("X-Ralrifen-InfoSyst", TypeInfoSyst.ToString());
+                AjouterPiecesJointes(Message);
 
                 string Serveur = ServeurSMTP();
                 using (SmtpClient Client = CreerClient(Serveur))
@@ -94,13 +95,13 @@ namespace ralrifen_Systeme.IMail
         }
 
         /// <summary>Le serveur de courrier du réglage RALRIFEN_SMTP (« hôte:port »).</summary>
-        static string ServeurSMTP()
+        internal static string ServeurSMTP()
         {
             string Serveur = Environment.GetEnvironmentVariable("RALRIFEN_SMTP");
             return string.IsNullOrWhiteSpace(Serveur) ? ServeurSMTPParDefaut : Serveur.Trim();
         }
 
-        static SmtpClient CreerClient(string Serveur)
+        internal static SmtpClient CreerClient(string Serveur)
         {
             int Port = 25;
             string Hote = Serveur;

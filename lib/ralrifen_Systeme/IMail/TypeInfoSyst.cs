@@ -11,5 +11,11 @@ namespace ralrifen_Systeme.IMail
         /// <summary>Nouvelles alertes de stock déclenchées (ScanStockIdealAlerts).</summary>
         [Description("Alertes de stock")]
         AlerteStock = 1,
+        /// <summary>Commandes internet à préparer (réglées ou affectées à un préparateur).</summary>
+        [Description("Commandes internet")]
+        IPSCde = 2,
+        /// <summary>Réservations internet à traiter en magasin.</summary>
+        [Description("Réservations internet")]
+        IPSResa = 3,
     }
 }

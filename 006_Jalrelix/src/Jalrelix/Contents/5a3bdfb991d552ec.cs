@@ -19,7 +19,7 @@ namespace galreTo
 
         protected override void Run(ContexteReplicateur ctx, CronTache.CronTacheRunOutArgs OutArgs)
         {
-            System.DateTime dateSynchro = this.LastExecution.AddMinutes(-1);
+            System.DateTime dateSynchro = this.LastExecution == System.DateTime.MinValue ? new System.DateTime(1900, 1, 1) : this.LastExecution.AddMinutes(-1);
 
             if (this._Configuration.SynchroTotal == true)
             {

@@ -7,7 +7,7 @@ using RepMetier;
 namespace ralrifen_Systeme
 {
     /// <summary>Metier Pays : un pays (table pays : nom, province, code ISO).</summary>
-    public class MetierPays : CMetier
+    public partial class MetierPays : CMetier
     {
         private TClassTable _Pays;
 

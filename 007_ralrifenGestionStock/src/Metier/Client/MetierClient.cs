@@ -9,7 +9,7 @@ namespace torbeZo
     /// <summary>
     /// Metier Client : un membre (membre) de sa famille client (familleclient), avec l'adresse de la famille (adresses).
     /// </summary>
-    public class MetierClient : CMetier
+    public partial class MetierClient : CMetier
     {
         private TClassTable _Membre;
 

@@ -8,13 +8,15 @@ namespace norteRo.Metier.Mouvement
     /// Metier Disponibilité : la disponibilité à la vente de chaque taille d'une déclinaison, au détail (dispotaille.dispo) et par
     /// lot (dispopack) ; critmod.t_dispo dit si une taille au moins est disponible.
     /// </summary>
-    public class MetierDisponibilite : CMetier
+    public partial class MetierDisponibilite : CMetier
     {
         /// <summary>Disponibilité d'une taille (dispotaille.dispo / dispopack) : plus la valeur est haute, plus la taille est disponible.</summary>
         public enum TypeDispo
         {
             /// <summary>Jamais disponible (aussi la disponibilité d'une taille sans ligne dans dispotaille).</summary>
             Jamais = 0,
+            /// <summary>Disponibilité non donnée (009 : le fichier n'a pas la colonne) : la valeur en base est gardée.</summary>
+            None = -1,
         }
 
         private TClassTable _CritMod;

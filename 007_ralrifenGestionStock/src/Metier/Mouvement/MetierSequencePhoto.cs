@@ -12,7 +12,7 @@ namespace norteRo.Metier.Mouvement
     /// partagée par les déclinaisons (critmod.no_sequencephoto) et les logos des magasins. Une séquence se clone pour qu'une
     /// déclinaison ait la sienne, qui pointe sur les mêmes photos.
     /// </summary>
-    public class MetierSequencePhoto : CMetier
+    public partial class MetierSequencePhoto : CMetier
     {
         private readonly IParamsValues _ParamsValues;
         private TClassTable _SequencePhoto;

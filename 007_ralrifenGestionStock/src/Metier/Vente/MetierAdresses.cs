@@ -6,7 +6,7 @@ using RepMetier;
 namespace torbeZo
 {
     /// <summary>Metier Adresses : une adresse (table adresses), celle d'une famille client ou d'un destinataire de facture.</summary>
-    public class MetierAdresses : CMetier
+    public partial class MetierAdresses : CMetier
     {
         private TClassTable _Adresses;
 

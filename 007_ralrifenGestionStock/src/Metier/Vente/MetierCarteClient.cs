@@ -19,7 +19,7 @@ namespace torbeZo
     /// par une carte pas encore écrite (IsCreation) : on le vend comme client, sans avantages de carte.
     /// Les compteurs (passages, articles, ventes, points) sont tenus par les tickets qui portent la carte (MetierDebit).
     /// </summary>
-    public class MetierCarteClient : CMetier
+    public partial class MetierCarteClient : CMetier
     {
         /// <summary>Sexe du membre (membre.sexe).</summary>
         public enum SexeMembre

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using RepCommon;
+using TemplateObjet.API;
 using RepGestionBase;
 
 namespace norteRo
@@ -31,6 +32,14 @@ namespace norteRo
         public enum TAction : long
         {
             Aucune = 0,
+            /// <summary>Vente simple de l'article (aucune action particulière).</summary>
+            Add = Aucune,
+            /// <summary>Vente de l'article (vente à distance importée d'un site : aucune action particulière).</summary>
+            A_VENDRE = Aucune,
+            /// <summary>Sortie d'un article du catalogue (expédition d'un colis de commande à distance : aucune action particulière).</summary>
+            SORTIE_ARTICLE_CATALOGUE = Aucune,
+            /// <summary>Prestation sans stock vendue sur une sous-famille (frais de port d'une expédition : aucune action particulière).</summary>
+            PRESTATION_SANS_STOCK = Aucune,
             /// <summary>Un code d'émetteur (bon, carte) a été cherché.</summary>
             EmetteurExiste = 1L << 0,
             /// <summary>Un code barre d'article a été cherché.</summary>

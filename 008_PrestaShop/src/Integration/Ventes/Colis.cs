@@ -10,7 +10,7 @@ using ManagedReports.Elements;
 using sydaZo.TransportIntegration;
 using sydaZo.TransportIntegration.WebserviceColissimo;
 using ralrifen_Ventes;
-using norteRo.QueVeuxTu;
+using norteRo;
 using RepCommon;
 using RepCommon.Constantes;
 using RepGestionBase;
@@ -21,15 +21,11 @@ using TemplateObjet;
 using TemplateObjet.ParamsControl;
 using VReport.Formaters;
 using VReport.Renderer;
-using sydaZo.GestionCdes.Events;
 using sydaZo.Parametrage;
 using logger;
 using InfosReaders;
-using InfosReaders.InfosPanier;
 using ralrifen_Systeme;
 using CustomReports;
-using norteRo.Metier.Vente;
-using sydaZo.Integration.SiteInternet;
 
 namespace sydaZo.GestionCdes
 {

@@ -34,7 +34,40 @@ namespace sydaZo.PrestaShop
         SyncRayon = 524288,
         SyncFamille = 1048576,
         ExportInfos = 2097152,
-        NoStockSync = 4194304
+        NoStockSync = 4194304,
+        NoPromoSync = 8388608,
+
+        // Autres noms des mêmes options (le drapeau posé signifie « le faire »)
+        OverwritePA = PAHT,
+        UpdatePA = PAHT,
+        NoUpdatePrices = PAHT,
+        DontExportPurshase = PAHT,
+        OverwriteDimensions = ManageDimensions,
+        ForceDimensions = ManageDimensions,
+        OverwriteTags = ManageTags,
+        ForceUpdateTag = ManageTags,
+        SendTags = ManageTags,
+        OverwriteDescription = ManageDescriptions,
+        ForceDescription = ManageDescriptions,
+        ContentManagement = ManageDescriptions,
+        OverwriteName = ManageLibelles,
+        ForceName = ManageLibelles,
+        SendCategory = ManageCategories,
+        DontManageCategories = ManageCategories,
+        OverwriteURL = ManageURL,
+        ForceSmartUrl = ManageURL,
+        SmartUrlRwt = ManageURL,
+        Activate = AutoActive,
+        ForceVisibility = AutoActive,
+        ActiveIfAvailable = AutoActiveOnStock,
+        UseAutoDisableOption = AutoActiveOnStock,
+        OverwritePhotos = ManagePhotos,
+        ImagesOnAllReferences = ManagePhotos,
+        DontModifyPhotos = ManagePhotos,
+        UseNiveauJumele = MonoNiveau,
+        LinkRayon = SyncRayon,
+        LinkFamily = SyncFamille,
+        UseInformationsEtendues = ExportInfos
     }
 
     public interface IFilter

@@ -3,7 +3,6 @@ using LoadResources;
 using RepGestionBase;
 using RepGestionSQL;
 using ralrifen_Systeme;
-using ralrifen_Systeme.Journal;
 using ralrifen_Systeme.Utilitaire;
 using sydaZo.PrestaShop;
 using IOLicence;
@@ -21,7 +20,7 @@ namespace sydaZo.PrestaShop.Cron {
 		protected override void Run(ContexteReplicateur ctx, CronTacheRunOutArgs OutArgs) {
 
 			// test option pour prestashop
-			if (!ctx.RepEnvironment.Daemon.Licence.ContainsAll(IOLicenceOptions.Export_Prestashop))
+			if (ctx.RepEnvironment.Daemon.Licence == null || !ctx.RepEnvironment.Daemon.Licence.ContainsAll(IOLicenceOptions.Export_Prestashop))
 				throw new LException("Vous ne disposez pas de l'option de pont PrestaShop, la tâche de synchronisation est désactivée.");
 
 			// le serveur local doit absolument être le réplicateur principal

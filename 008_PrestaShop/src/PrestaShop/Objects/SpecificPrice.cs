@@ -141,7 +141,7 @@ namespace sydaZo.PrestaShop.Objects
 			_CartID.Value =
 			_CombinationID.Value =
 			_CountryID.Value =
-			_CurrencyID.Value =
+			_SpecificPriceRuleID.Value =
 			_CustomerGroupID.Value =
 			_CustomerID.Value = "0";
 			_FromQty.Value = 1;

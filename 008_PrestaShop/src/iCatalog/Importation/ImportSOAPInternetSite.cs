@@ -4,22 +4,16 @@ using System.Windows.Forms;
 using LoadResources;
 using RepCommon;
 using RepGestionBase;
-using RepGestionBase.Ext;
 using RepGestionBase.Replication;
 using RepGestionBase.Utilitaire.TacheCron;
 using RepGestionSQL;
 using TemplateObjet;
 using NetworkLayer.Utilitaires;
 using ralrifen_Systeme.Utilitaire;
-using RepGestionBase.Remise;
 using InfosReaders;
-using RepMetier.Objets;
-using RepGestionBase.ObsoleteTools;
 using System.Security.Cryptography;
 using sydaZo.GestionCdes;
 using sydaZo.GestionCdes.Enums;
-using ralrifen_Ventes.EditionsBase;
-using sydaZo.Importation.Reponses;
 using PlugIns;
 using sydaZo.Importation.Requests;
 
@@ -66,7 +60,7 @@ namespace sydaZo.Importation
 		
 		protected override PluginEntry[] GetEntries()
 		{
-			return new [] {
+			return new PluginEntry[] {
 				new PluginCronTache(LoadResources.LoadPack.Translate("Importation des commandes Internet"), typeof(ImportSOAPInternetSite), "iCatalog.PluginsTacheCron.ArgsImportSOAPInternetSiteConf, iCatalog", LoadResources.LoadPack.Translate("Import - Export"), new IOLicence.CSTRights[]{}),
 				new PluginSOAP("soap-internet", typeof(SOAPInternetSite))
 			};

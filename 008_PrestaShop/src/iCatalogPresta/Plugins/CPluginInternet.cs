@@ -1,25 +1,12 @@
 using LoadResources;
 using PlugIns;
 using RepGestionBase;
-using TemplateObjet.Obj;
-using TemplateObjet.Search;
 using TemplateObjet.ParamsControl;
 using RepMetier;
 using RepCommon;
-using RepGestionBase.Sql.Select;
-using RepMetier.TWebSite;
 using CustomReports;
-using sydaZo.TWebSite.Model;
-using sydaZo.TWebSite.Control;
-using TemplateObjet.Search.Expressions;
-using RepGestionBase.Sql.Expressions;
 using IOLicence;
-using Parametre;
-using sydaZo.ProcedureStock;
 using RepGestionBase.Replication;
-using TemplateObjet.Options;
-using TemplateObjet.Edition;
-using RepGestionSQL.Sql.Delete.Expressions;
 
 namespace sydaZo
 {

@@ -4,6 +4,7 @@ using InfosReaders;
 using RepGestionBase.Replication;
 using RepCommon;
 using LoadResources;
+using ralrifen_Ventes;
 
 namespace sydaZo.GestionCdes
 {

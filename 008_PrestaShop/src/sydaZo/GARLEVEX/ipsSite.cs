@@ -8,6 +8,7 @@ using System.Text;
 using ICSharpCode.SharpZipLib.Zip;
 
 using RepGestionBase;
+using Replication = RepGestionBase.Replication;
 using IOLicence;
 using RepGestionSQL;
 using RepCommon;
@@ -491,7 +492,7 @@ namespace sydaZo.GARLEVEX
                             }
                         });
 
-                    if (((ps_weblet_options)pswebservice.Configuration._SpecificConfig.Options & ps_weblet_options.ExportCategories) > 0)
+                    if ((pswebservice.Configuration._SpecificConfig.Options & PrestaShopSyncOptions.ManageCategories) > 0)
                     {
                         if (pswebservice.Configuration.Config.CategoryIndex > 0 && (int)pswebservice.Configuration.Config.CategoryIndex < 5)
                         {

@@ -63,6 +63,7 @@ namespace mellaNia.ExportationEDI
 					if (NoMarque != Convert.ToString(oSql[8]))
 					{
 						NoMarque = Convert.ToString(oSql[8]);
+						NoMagRPT = "";
 
 						_UNH = new UNH(UNB.UNA);
 						_UNH.NumeroDeReferenceDuMessage = CalCulNoEdi().ToString();

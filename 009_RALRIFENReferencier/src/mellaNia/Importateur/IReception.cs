@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using RepCommon;
 using RepGestionSQL;
 using GestionBase.ClassWrite;
-using GestionBase.Gestion;
 using GestionBase;
 using TemplateObjet;
 using RepGestionBase.Replication;

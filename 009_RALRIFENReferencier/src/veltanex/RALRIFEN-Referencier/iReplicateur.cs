@@ -12,7 +12,6 @@ using RepGestionSQL;
 using RepGestionBase;
 
 using RepGestionBase.Replication;
-using RepClient;
 using mellaNia.Common;
 using System.Data.SqlClient;
 using TemplateObjet.API;

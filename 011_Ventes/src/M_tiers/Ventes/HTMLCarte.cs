@@ -177,6 +177,7 @@ namespace Ventes.HtmlFormat
                 Writer.Tr();
                 Writer.Td(eCarte.Perime.ToString(), 3);
                 Writer.AddBody(@"<blink>" + LoadPack.Translate("Périmé") + @"</blink>");
+                Writer.TdFin();
                 Writer.TrFin();
             }
 
@@ -185,6 +186,7 @@ namespace Ventes.HtmlFormat
                 Writer.Tr();
                 Writer.Td(eCarte.Invalide.ToString(), 3);
                 Writer.AddBody(@"<blink>" + LoadPack.Translate("Invalide dans ce magasin") + @"</blink>");
+                Writer.TdFin();
                 Writer.TrFin();
             }
 

@@ -150,7 +150,7 @@ namespace Ventes
 
             SQLDirectReader Reader = new SQLDirectReader(Source.SQLConnection,
                 String.Format("SELECT e.date_vte, c.rg, r.type_reg, r.libelle, c.date_dif,r.flag " +
-                "FROM modreg AS c LEFT JOIN ligvte as l USING(no_ligvte) LEFT JOIN carte as ca USING(no_carte) LEFT JOIN entvte as e USING(no_entvte) " +
+                "FROM modreg AS c LEFT JOIN ligvte as l USING(no_ligvte) LEFT JOIN carte as ca ON (ca.no_carte = l.no_carte) LEFT JOIN entvte as e ON (e.no_entvte = l.no_entvte) " +
                 "LEFT JOIN reglement AS r USING(no_reglement) WHERE ca.no_membre = '{0}' AND " +
                 "(r.flag & {1} IN('{2}', '{3}', '{4}', '{5}') OR  r.flag & {6} = '{6}') " +
                 "AND c.quarantaine <> '{7}'",

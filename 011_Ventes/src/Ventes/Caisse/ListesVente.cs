@@ -88,7 +88,7 @@ namespace Ventes
             Ligne.data[Statut.Index].donnee = new object[] { d.Statut };
             Ligne.data[Defectueux.Index].donnee = new object[] { d.Defectueux ? CarteDefaut.Oui : CarteDefaut.Non };
             // L'icône de la ligne : mise à jour du stock faite (vente validée) ou non.
-            Ligne.data[Code.Index].Apparence = d.Maj == 2 ? 1 : (d.Maj < 0 ? 0 : -1);
+            Ligne.data[Code.Index].Apparence = (int)d.Maj == 2 ? 1 : ((int)d.Maj < 0 ? 0 : -1);
         }
     }
 

@@ -68,7 +68,7 @@ namespace Ventes.GestionVente
                 Instructions ins = new Instructions();
                 ins.Add(new InsUpdateMagic("ligvte", new Field[] { new Field("libelle", message) }, _No_LigVte.ToString()));
                 c.SendToReplicateur(ins);
-                c.Logs.Info(LoadPack.StringFormat("Message du ticket {0} modifié : « {1} » → « {2} »", Signature.FormatNF525DocumentNoInterne(_No_LigVte), _Ancien, message));
+                c.Logs.Info(LoadPack.StringFormat("Message du ticket {0} modifié : « {1} » → « {2} »", Signature.FormatNF525DocumentTicket(_No_LigVte), _Ancien, message));
             }, t =>
             {
                 DialogResult = DialogResult.OK;

@@ -13,6 +13,8 @@ namespace ralrifen_Systeme.Utilitaire
         Aucune = 0,
         /// <summary>L'exécution est comptée dans la table crontab (dernière exécution, erreur, message) même lancée hors planification.</summary>
         ForceTaskAccounting = 1,
+        /// <summary>La tâche ne reçoit pas de fichiers (009 : retaillage des photos, qui ne travaille que sur la base).</summary>
+        NoDownload = 2,
     }
 
     /// <summary>

@@ -16,7 +16,7 @@ using sydaZo.GestionCdes.FIAnet;
 using TemplateObjet;
 using TemplateObjet.API;
 using TemplateObjet.ParamsControl;
-using TemplateObjet.ParamsControl.TypeParametre;
+using static TemplateObjet.ParamsControl.TypeParametre;
 using CustomReports;
 using VReport.Formaters;
 using ManagedReports.Elements;
@@ -24,10 +24,9 @@ using ralrifen_Systeme.IMail;
 using System.Text.RegularExpressions;
 using sydaZo.Parametrage;
 using torbeZo;
-using norteRo.Metier.Vente;
 using norteRo.Metier.BaseSetup;
 using ralrifen_Ventes;
-using norteRo.QueVeuxTu;
+using static norteRo.QueVeuxTu;
 using norteRo.Metier.Mouvement;
 using sydaZo.GestionFP;
 
@@ -1254,7 +1253,7 @@ namespace sydaZo.GestionCdes
         }
 
         private void FIAnetSACCtrl() {
-            if (this._CurrentData.CdeClient == TypeCdeClient.Standard && this.SiteInternet.IPSConfig.FIAnet_Id != "" && this._CurrentData.FIAnetSAC == FIAnet_SAC.CtrlState.Aucune) {
+            if (this._CurrentData.CdeClient == TypeCdeClient.Standard && this.SiteInternet.IPSConfig.FIAnet_Id != "" && this._CurrentData.FIAnetSAC == FIAnet_SAC.CtrlState.Aucun) {
                 if (this.Etat == CdeClientState.VALIDEE || this.Etat == CdeClientState.PAYEE) {
                     this._CurrentData.FIAnetSAC = FIAnet_SAC.CtrlState.Demande;
                 }
@@ -1453,7 +1452,7 @@ namespace sydaZo.GestionCdes
                     sqlinst.Instructions.Add(isql);
             }
 
-            if (LigneModified && this._OriginData.EtatCde != CdeClientState.ANNULEE && this._CurrentData.EtatCde != CdeClientState.PERDUE && this._OriginData.EtatCde != CdeClientState.SAISIE && this._CurrentData.EtatCde != CdeClientState.SAISIE) {
+            if (LigneModified && this._CurrentData.EtatCde != CdeClientState.ANNULEE && this._CurrentData.EtatCde != CdeClientState.PERDUE && this._OriginData.EtatCde != CdeClientState.SAISIE && this._CurrentData.EtatCde != CdeClientState.SAISIE) {
                 if (this.CdeClient == TypeCdeClient.Standard)
                     this.Messages(ctx, TypeMailSiteInternet.ModificationCde);
             }
@@ -2099,7 +2098,7 @@ namespace sydaZo.GestionCdes
             List<MetierBon> avalidate = new List<MetierBon>();
             foreach (MetierDebit debit in MetierDebit.LoadTag(ctx, string.Format("ips:vte#{0};%", this.NoCde), true, true)) {
                 foreach (MetierBon bon in debit.GetBonDebit(ctx)) {
-                    if (bon.GetTypeReglementBon() == TypeReglement.Bon && bon.GetBonNRetour() == 0) {
+                    if (bon.GetTypeReglementBon() == ComportementReglement.Acompte && bon.GetBonNRetour() == 0) {
                         avalidate.Add(bon);
                     }
                 }
@@ -2231,10 +2230,11 @@ namespace sydaZo.GestionCdes
 
                 ctx.SendToReplicateur(instructions);
             }
-            finally {
+            catch {
                 foreach (InfosCdeCliReglement reglt in toSave) {
                     reglt._DejaPrisEnCompte = false;
                 }
+                throw;
             }
         }
 
@@ -2370,11 +2370,11 @@ namespace sydaZo.GestionCdes
             public string No_Magasin = "";
             public DateTime Date_Annulation = DateTime.MinValue;
             public long Code_Ent = 0;
-            public FIAnet_SAC.CtrlState FIAnetSAC = FIAnet_SAC.CtrlState.Aucune;
+            public FIAnet_SAC.CtrlState FIAnetSAC = FIAnet_SAC.CtrlState.Aucun;
             public string FIAnetSACInfo = "";
             public string InternauteIP = "";
             public string Tag = "";
-            public FlagsCdeCli Flags = FlagsCdeCli.None;
+            public FlagsCdeCli Flags = FlagsCdeCli.Normale;
         }
     }
     #endregion

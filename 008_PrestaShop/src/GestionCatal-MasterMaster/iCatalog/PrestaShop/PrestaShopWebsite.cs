@@ -7,8 +7,6 @@ namespace sydaZo.PrestaShop
     using sydaZo.PrestaShop.Sync;
     using RepGestionBase;
     using RepMetier;
-    using RepMetier.Modeles;
-    using RepMetier.Referentiels;
     using NetworkLayer.Utilitaires;
     using System;
     using System.Drawing;

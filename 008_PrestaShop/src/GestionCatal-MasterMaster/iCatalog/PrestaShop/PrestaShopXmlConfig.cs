@@ -33,6 +33,10 @@ namespace sydaZo.PrestaShop
                 {
                     _URL += "/";
                 }
+                if (!_URL.EndsWith("/api/"))
+                {
+                    _URL += "api/";
+                }
             }
         }
         [XmlElement("api_key")]

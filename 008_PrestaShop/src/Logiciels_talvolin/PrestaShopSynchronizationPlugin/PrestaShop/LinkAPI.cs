@@ -20,6 +20,7 @@ using RepGestionBase;
 using RepGestionSQL;
 using RepCommon;
 using RepCommon.Constantes;
+using HttpClient = System.Net.Http.HttpClient;
 
 namespace sydaZo.PrestaShop.LinkApi {
     public class LinkApi {
@@ -583,7 +584,9 @@ namespace sydaZo.PrestaShop.LinkApi {
                         var task = new Func<Task<HttpResponseMessage>>(() => {
                             if (processStream != null) {
                                 processStream.Seek(0, SeekOrigin.Begin);
-                                return httpClient.PutAsync(_ModuleURL + webServiceName, new StreamContent(processStream), ctx.ProgressTraitment.CreateCancelToken());
+                                var content = new StreamContent(processStream);
+                                if (contentType != null) content.Headers.ContentType = new MediaTypeHeaderValue(contentType);
+                                return httpClient.PutAsync(_ModuleURL + webServiceName, content, ctx.ProgressTraitment.CreateCancelToken());
                             } else {
                                 return httpClient.GetAsync(_ModuleURL + webServiceName, HttpCompletionOption.ResponseContentRead, ctx.ProgressTraitment.CreateCancelToken());
                             }
@@ -673,7 +676,7 @@ namespace sydaZo.PrestaShop.LinkApi {
                 for (int i = 0; i < uses.Length; i++) {
                     if (config.ParametrageNiveaux[i] != PrestaShopNiveauDetail.Toujours) {
                         uses[i] = (config.ParametrageNiveaux[i] == PrestaShopNiveauDetail.Automatique);
-                        if (config.ParametrageNiveaux[i] == PrestaShopNiveauDetail.Ignorer) {
+                        if (config.ParametrageNiveaux[i] == PrestaShopNiveauDetail.Automatique) {
                             var hasDifferentIndexes = false;
                             var prevIndex = data[0][i];
                             foreach (var f in data) {
@@ -798,7 +801,7 @@ namespace sydaZo.PrestaShop.LinkApi {
                                     });
                                     using (MemoryStream memStream2 = new MemoryStream()) {
                                         var compressRes = compress && (limitedPhotoList.Count > 100);
-                                        using (var tmpPhotosWriter = new NonClosableStreamWriter(compressRes ? new GZipStream(memStream2, CompressionMode.Compress) : (Stream)memStream2)) {
+                                        using (var tmpPhotosWriter = new NonClosableStreamWriter(compressRes ? new GZipStream(new NonClosingStream(memStream2), CompressionMode.Compress) : (Stream)memStream2)) {
                                             tmpPhotosWriter.Write(args.photosManager.GetPhotoList());
                                         }
                                         foreach (var resePhoto in SerializableJSON<LinkApiPhotosResponse[]>.LoadFromJSON(SendToAPI(ctx, "photoInfo", memStream2, compressRes ? "application/gzip" : "text/plain"))) {
@@ -819,7 +822,7 @@ namespace sydaZo.PrestaShop.LinkApi {
                                         });
                                         if (photoData != null) {
                                             ctx.Logs.DoStep("Envoi de photo ({0}/{1})", curNbPhotos, totalNbPhotos);
-                                            SendToAPI(ctx, string.Format("storePhoto?id={0}&etag={1}", p.Key, p.Value), photoData);
+                                            SendToAPI(ctx, string.Format("storePhoto&id={0}&etag={1}", p.Key, p.Value), photoData);
                                         }
                                     }
                                 }
@@ -829,6 +832,7 @@ namespace sydaZo.PrestaShop.LinkApi {
 
                     using (var l = ctx.Logs.Do("Envoi des données au serveur")) {
                         SendToAPI(ctx, "enqueue", memStream, compress ? "application/gzip" : "application/xml");
+                        SaveSyncInfos(ctx);
                     } // l
                 } // using
             } // ulog

@@ -1,4 +1,3 @@
-using TemplateObjet.Xml;
 using TemplateObjet;
 using System.Xml.Serialization;
 using System.Xml.Schema;

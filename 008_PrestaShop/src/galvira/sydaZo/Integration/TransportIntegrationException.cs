@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using TemplateObjet;
 using sydaZo.Parametrage;
-using RepMetier.Data.SpecializedFeatures;
 using System.ComponentModel;
 using sydaZo.GestionCdes;
 

@@ -4,22 +4,16 @@ using LoadResources;
 using sydaZo.GestionCdes;
 using RepGestionBase;
 using ralrifen_Systeme.Utilitaire;
-using Objets.Metier;
 using System.Diagnostics;
 using RepCommon;
 using InfosReaders;
-using RepMetier.Objets;
-using RepGestionBase.Remise;
 using RepGestionSQL;
-using RepGestionBase.Ext;
 using RepGestionBase.Replication;
-using RepGestionBase.ObsoleteTools;
 using RepGestionBase.Utilitaire.TacheCron;
 using Parametre;
 using System.Windows.Forms;
 using PlugIns;
 using IOLicence;
-using sydaZo.Importation.Reponses;
 using NetworkLayer.Utilitaires;
 using System.Xml.Serialization;
 
@@ -60,7 +54,7 @@ namespace sydaZo.Importation.Requests
 			}
 			
 			string NoReturn = ExtractNoFromReturn(Cde.Sauvegarde(Context), "si_entcdecli");
-			if (Cde.Etat == CdeClientState.Finalisee && CdeState != CdeClientState.Finalisee)
+			if (Cde.Etat == CdeClientState.PAYEE && CdeState != CdeClientState.PAYEE)
 				Cde.AnnounceCommande(Context);
 
 			return NoReturn;

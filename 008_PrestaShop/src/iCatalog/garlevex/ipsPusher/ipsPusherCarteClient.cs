@@ -3,7 +3,6 @@ using System.IO;
 using RepCommon;
 using RepCommon.Tools;
 using RepGestionSQL;
-using RepGestion;
 using torbeZo;
 using LoadResources;
 

@@ -17,7 +17,7 @@ namespace sydaZo.GARLEVEX.ipsPushers
             StringToComplete.Append(" LEFT JOIN modele AS am ON (am.no_modele = ac.no_modele) ");
             StringToComplete.Append(" LEFT JOIN si_critmod AS si_ac ON (si_ac.no_critmod = ac.no_critmod AND si_ac.no_si_site = ");
             StringToComplete.Append(Config.NoSiSite);
-            StringToComplete.Append(") LEFT JOIN si_modele AS si_am ON (si_am.no_modele = am.no_modele AND si_ac.no_si_site = ");
+            StringToComplete.Append(") LEFT JOIN si_modele AS si_am ON (si_am.no_modele = am.no_modele AND si_am.no_si_site = ");
             StringToComplete.Append(Config.NoSiSite);
             StringToComplete.Append(") ");
         }

@@ -4,7 +4,6 @@ using System.Data;
 using RepCommon;
 using RepCommon.Tools;
 using RepGestionSQL;
-using RepGestion;
 using torbeZo;
 using System.Globalization;
 using TemplateObjet;

@@ -1,7 +1,6 @@
 using RepGestionBase;
 using RepMetier;
-using RepMetier.CMetier;
-using sydaZo.TWebSite.Model;
+using static RepMetier.CMetier;
 using RepGestionBase.Replication;
 using System.Globalization;
 using System;

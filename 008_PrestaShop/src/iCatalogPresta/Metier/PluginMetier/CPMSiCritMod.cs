@@ -1,17 +1,9 @@
 using System;
 using System.Collections.Generic;
-using RepMetier.CMetier;
+using static RepMetier.CMetier;
 using RepGestionBase.Replication;
 using RepCommon;
-using RepGestionSQL.Sql.Delete.Expressions;
-using RepCommon.Sql.Expressions;
-using RepGestionBase.Sql.Expressions;
-using RepGestionBase.Sql.Select.Expressions;
-using RepGestionBase.Expressions;
 using RepMetier;
-using Synchronisation.TreeForLoadClassTable;
-using RepMetier.TWebSite;
-using RepMetier.TWebSite.TWspi.cuse;
 using System.ComponentModel;
 using sydaZo.PluginMetier;
 
@@ -76,7 +68,7 @@ namespace sydaZo
                         if (t_si_critmod.IsCreation && !t_si_critmod.IsModificationChamps)
                             t_si_critmod.LectureON(TypeRW.Write);
                         else
-                            t_si_critmod.LectureON(TypeRW.Read);
+                            t_si_critmod.LectureON(TypeRW.Ecriture);
                     }
                 }
             });
@@ -86,7 +78,7 @@ namespace sydaZo
                 // on remet en lecture seule
                 foreach (TClassTable t_critmod in _Parent.GetTables("critmod"))
                     foreach (TClassTable t_si_critmod in t_critmod.GetTables("si_critmod"))
-                        t_si_critmod.LectureON(TypeRW.Read);
+                        t_si_critmod.LectureON(TypeRW.Ecriture);
 
             });
         }

@@ -1,17 +1,9 @@
 using System;
 using System.Collections.Generic;
-using RepMetier.CMetier;
+using static RepMetier.CMetier;
 using RepGestionBase.Replication;
 using RepCommon;
-using RepGestionSQL.Sql.Delete.Expressions;
-using RepCommon.Sql.Expressions;
-using RepGestionBase.Sql.Expressions;
-using RepGestionBase.Sql.Select.Expressions;
-using RepGestionBase.Expressions;
 using RepMetier;
-using Synchronisation.TreeForLoadClassTable;
-using RepMetier.TWebSite;
-using RepMetier.TWebSite.TWspi.cuse;
 using sydaZo.PluginMetier;
 
 namespace sydaZo
@@ -52,7 +44,7 @@ namespace sydaZo
                     if (t_si_modele.IsCreation && !t_si_modele.IsModificationChamps)
                         t_si_modele.LectureON(TypeRW.Write);
                     else
-                        t_si_modele.LectureON(TypeRW.Read);
+                        t_si_modele.LectureON(TypeRW.Ecriture);
                 }
             });
 
@@ -60,7 +52,7 @@ namespace sydaZo
             {
                 // on remet en lecture seule
                 foreach (TClassTable t_si_modele in _Parent.GetTables("si_modele"))
-                    t_si_modele.LectureON(TypeRW.Read);
+                    t_si_modele.LectureON(TypeRW.Ecriture);
             });
         }
 

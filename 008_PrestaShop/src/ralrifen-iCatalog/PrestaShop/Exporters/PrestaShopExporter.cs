@@ -3,14 +3,11 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
 using logger;
-using sydaZo.Lists;
 using sydaZo.PrestaShop.Objects;
 using RepCommon;
 using RepGestionBase;
 using RepGestionSQL;
-using templateobjet;
 using ralrifen_Systeme.Utilitaire;
-using RepMetier.Ventes;
 using System.IO;
 
 namespace sydaZo.PrestaShop.Exporters

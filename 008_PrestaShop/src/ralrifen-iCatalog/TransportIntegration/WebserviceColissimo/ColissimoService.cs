@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text;
 using System.Net.Http;
 using System.Web.Script.Serialization;
-using appInfo = LoadResources.Load;
 using System.Reflection;
 using LoadResources;
 using logger;
@@ -84,7 +83,7 @@ namespace sydaZo.TransportIntegration.WebserviceColissimo
             }
         }
 
-        private const string URL = "https://ws.colissimo.fr/sls-ws/SlsServiceWSRest";
+        private static string URL { get { return Environment.GetEnvironmentVariable("RALRIFEN_COLISSIMO") ?? "https://ws.colissimo.fr/sls-ws/SlsServiceWSRest"; } }
 
         public ColissimoService()
         {

@@ -2,7 +2,6 @@ using System;
 using LoadResources;
 using System.Net.Http;
 using System.Web.Script.Serialization;
-using appInfo = LoadResources.Load;
 using System.Web;
 using logger;
 

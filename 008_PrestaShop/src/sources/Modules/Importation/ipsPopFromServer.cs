@@ -3,9 +3,7 @@ using System.Text;
 using System.IO;
 using System.Threading;
 using TemplateObjet;
-using TemplateObjet.Tools;
 using NetworkLayer;
-using NetworkLayer.Comm;
 using NetworkLayer.Utilitaires;
 using LoadResources;
 using RepGestionBase;
@@ -102,13 +100,14 @@ namespace sydaZo.GARLEVEX
 		public void Stop()
 		{
 			_Ended = true;
-			if(_Thread == null)
+			Thread thread = _Thread; // le thread remet lui-même _Thread à null à sa fin
+			if(thread == null)
 				return;
 			System.Net.WebClient webclient=_WebClient;
 			_WebClient = null;
 			if (webclient != null)
 				webclient.CancelAsync();
-			_Thread.Join();
+			thread.Join();
 		}
 		#endregion
 
@@ -207,7 +206,7 @@ namespace sydaZo.GARLEVEX
 					else 
 					{
 						_Logs.DoChange("attente données à importer");
-						Thread.Sleep(30000);
+						_Traitment.CancelableSleep(30000);
 						break;
 					}
 					break;

@@ -1,5 +1,4 @@
 using System;
-using RepMetier.Reports;
 using TemplateObjet;
 using logger;
 

@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using LoadResources;
-using Objets100cViews;
 using sydaZo.PrestaShop.Objects;
-using Utilitaires;
 
 namespace sydaZo.PrestaShop.Exporters
 {
@@ -488,7 +486,7 @@ namespace sydaZo.PrestaShop.Exporters
             switch (_WorkMode)
             {
                 case Mode.Categorie:
-                    return string.Format("s.no_categorie{0} IN ({1})", _IndexCategorie, EModele.GetModelePublishedQuery(this.WebService.Configuration.NoSite, "_m.no_sous_famille"));
+                    return string.Format("s.no_categorie{0} IN ({1})", _IndexCategorie, EModele.GetModelePublishedQuery(this.WebService.Configuration.NoSite, "_m.no_categorie" + _IndexCategorie));
                 case Mode.Famille:
                     return string.Format("s.no_famille IN (SELECT no_famille FROM sous_famille WHERE no_sous_famille IN ({0}))", EModele.GetModelePublishedQuery(this.WebService.Configuration.NoSite, "_m.no_sous_famille"));
                 case Mode.Rayon:

@@ -9,7 +9,6 @@ using RepMetier;
 using RepGestionBase;
 using RepGestionSQL;
 using RepGestionBase.Replication;
-using RepGestionBase.GestionEtats;
 using logger;
 using ralrifen_Ventes;
 using torbeZo;

@@ -9,12 +9,10 @@ using LoadResources;
 using logger;
 using TemplateObjet;
 using ralrifen_Systeme.Utilitaire;
-using ralrifen_Systeme.Utilitaire.Download;
 using ICSharpCode.SharpZipLib.Zip;
 using RepGestionSQL;
 using RepGestionBase.Replication;
 using RepCommon;
-using RepGestionBase.RepCollections;
 
 namespace mellaNia.TacheCron
 {
@@ -168,7 +166,7 @@ namespace mellaNia.TacheCron
 		{
 			Operation Operation = new Operation();
 			Operation.Instructions.Add(Instructions);
-			Operation.Priority = Constantes.RepPriorities.TresBasse;
+			Operation.Priority = RepCommon.Constantes.RepPriorities.TresBasse;
 			
 			return Operation.TraitementOperation(ctx.ProgressTraitment, ctx.RepEnvironment, ctx.SqlConnection);
 		}
@@ -177,7 +175,7 @@ namespace mellaNia.TacheCron
 		{
 			Operation Operation = new Operation();
 			Operation.Instructions.Add(Instruction);
-			Operation.Priority = Constantes.RepPriorities.TresBasse;
+			Operation.Priority = RepCommon.Constantes.RepPriorities.TresBasse;
 
 			return Operation.TraitementOperation(ctx.ProgressTraitment, ctx.RepEnvironment, ctx.SqlConnection);
 		}

@@ -33,22 +33,22 @@ namespace Ventes
 
         public new void RemoveRange(int index, int count)
         {
-            throw new Exception("Fonction OComptes non supportée");
+            throw new Exception("Fonction OBons non supportée");
         }
 
         public new void RemoveAt(int index)
         {
-            throw new Exception("Fonction OComptes non supportée");
+            throw new Exception("Fonction OBons non supportée");
         }
 
         public new void RemoveAll(Predicate<OBon> OBon)
         {
-            throw new Exception("Fonction OComptes non supportée");
+            throw new Exception("Fonction OBons non supportée");
         }
 
         public new void Remove(OBon OBon)
         {
-            throw new Exception("Fonction OComptes non supportée");
+            throw new Exception("Fonction OBons non supportée");
         }
 
         public new void Sort()

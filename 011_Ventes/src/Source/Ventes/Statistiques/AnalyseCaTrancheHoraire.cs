@@ -422,7 +422,7 @@ namespace Ventes.Statistiques
             recherche.Append("(d.no_ligvte = l.no_ligvte) ");
             recherche.AppendFormat("WHERE l.no_entvte IN({0}) ", Commande);
             recherche.Append("AND l.flag & 3 = 0 and l.annulation = false and l.no_ligvteann is null ");
-            recherche.AppendFormat("AND (l.typevente & {0}) <> {0}",
+            recherche.AppendFormat("AND (l.typevente & {0}) <> {0} ",
                 1);
             recherche.AppendFormat("GROUP BY {0} ORDER BY {0}", ChampRech);
             return recherche;
@@ -529,7 +529,7 @@ namespace Ventes.Statistiques
             recherche.Append("(mo.no_monnaies = m.no_monnaies) ");
             recherche.AppendFormat("WHERE l.no_entvte IN({0}) ", Commande);
             recherche.Append("AND l.flag & 3 = 0 and l.annulation = false and l.no_ligvteann is null ");
-            recherche.AppendFormat("AND (l.typevente & {0}) <> {0}",
+            recherche.AppendFormat("AND (l.typevente & {0}) <> {0} ",
                 1);
             recherche.Append("GROUP BY date_part('hour', d.heure), mo.symbole ORDER BY date_part('hour', d.heure)");
             return recherche;

@@ -312,6 +312,7 @@ namespace Ventes.HtmlFormat
                                 MiniHtml.TdClass( eAlerte.bCadeaux.ToString());
                                 MiniHtml.AddBody(string.Format("<a href=\"codecadeaux:{0}\" id=\"codebarre\">", HttpUtility.UrlEncode(new MetierCarteClient.InfoCadeaux().ToJSON())));
                                 MiniHtml.AddBody("Annuler le bon de remise");
+                                MiniHtml.AddBody("</a>");
                                 MiniHtml.TdFin();
                                 MiniHtml.TrFin();
                            }

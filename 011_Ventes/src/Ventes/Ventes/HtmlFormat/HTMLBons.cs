@@ -82,6 +82,7 @@ namespace Ventes.HtmlFormat
                     MiniHtml.ThFin();
                     MiniHtml.ThClass("tr_"+eBon.bDateValide.ToString());
                     MiniHtml.AddBody(EnumDescription.ReturnDescription(eBon.bDateValide));
+                    MiniHtml.ThFin();
                     MiniHtml.TrFin();
                         
                     
@@ -126,7 +127,7 @@ namespace Ventes.HtmlFormat
                     {
                         MiniHtml.Tr();
                         MiniHtml.TdClass(eBon.bType.ToString());
-                        MiniHtml.AddBody(LoadPack.Translate("Carte prépayée</br>") + FormatString.FormatageCodeBarre(reg.GetCodeCode()));
+                        MiniHtml.AddBody(LoadPack.Translate("Carte prépayée") + "<br/>" + FormatString.FormatageCodeBarre(reg.GetCodeCode()));
                         MiniHtml.TdFin();
                         if (reg.MetierCPParam.OptionCP.Rechargeable)
                         {

@@ -9,7 +9,7 @@ using TemplateObjet;
 using RepGestionBase.Utilitaire.TacheCron;
 using torbeZo;
 using RepMetier;
-using Parametre.User;
+using Replication = RepGestionBase.Replication;
 
 namespace sydaZo.Importation.Requests
 {
@@ -130,7 +130,7 @@ namespace sydaZo.Importation.Requests
                     _AssureIsANo("NoMagasin", NoMagasin);
                     client.SetFamilleClientNoMagasin(Convert.ToInt64(NoMagasin));
                 }
-                else
+                else if (Context.RepNoMagasin != "")
                 {
                     client.SetFamilleClientNoMagasin(Convert.ToInt64(Context.RepNoMagasin));
                 }

@@ -23,7 +23,7 @@ namespace sydaZo.PrestaShop.Exporters
         }
         public override string MapLocalName
         {
-            get { return "adresse"; }
+            get { return "adresses"; }
         }
 
         public override string GetAlternativeReferenceFor( Address obj )

@@ -156,7 +156,7 @@ namespace sydaZo.PrestaShop.Exporters
         protected override string GetSqlWhere()
         {
             if( WebService.Configuration._SpecificConfig.CatalogMethod == PrestaShopCatalogMethod.Strict )
-                return String.Format( @"s.no_magasin = {0} AND s.pva > 0 AND (lt.libelle <> '.' AND lt.libelle <> '') AND ({1} > 1)",
+                return String.Format( @"s.no_magasin = {0} AND s.pva > 0 AND (lt.libelle <> '.' AND lt.libelle <> '') AND ({1} > 0)",
                     WebService.Configuration.NoMagasinRef, EModele.GetModeleNbRefsSqlField( WebService.Configuration.NoSite, "m.no_modele" ) );
 
             return String.Format( @"s.no_magasin = {0} AND s.pva > 0 AND (lt.libelle <> '.' AND lt.libelle <> '')",

@@ -21,12 +21,13 @@ namespace sydaZo.GestionCdes.FIAnet
       Abandon = 8
     }
 
-    const string _FIAnetCdeValidURL_Production = "https://secure.FIA-NET.com/fscreener/engine/stacking.cgi";
-    const string _FIAnetCdeValidURL_Test = "https://secure.FIA-NET.com/pprod/engine/stacking.cgi";
-    const string _FIAnetBackOfficeURL_Production = "https://secure.FIA-NET.com/fscreener/BO/visucheck_detail.php?sid={0}&log={1}&pwd={2}&rid={3}";
-    const string _FIAnetBackOfficeURL_Test = "https://secure.FIA-NET.com/pprod/BO/visucheck_detail.php?sid={0}&log={1}&pwd={2}&rid={3}";
-    const string _FIAnetCheckURL_Production = "https://secure.FIA-NET.com/fscreener/get_validation.cgi?SiteID={0}&Pwd={1}&RefID={2}&Mode=mini&RepFT=0";
-    const string _FIAnetCheckURL_Test = "https://secure.FIA-NET.com/pprod/engine/get_validation.cgi?SiteID={0}&Pwd={1}&RefID={2}&Mode=mini&RepFT=0";
+    static string _FIAnetServeur { get { return Environment.GetEnvironmentVariable("RALRIFEN_FIANET") ?? "https://secure.FIA-NET.com"; } }
+    static string _FIAnetCdeValidURL_Production { get { return _FIAnetServeur + "/fscreener/engine/stacking.cgi"; } }
+    static string _FIAnetCdeValidURL_Test { get { return _FIAnetServeur + "/pprod/engine/stacking.cgi"; } }
+    static string _FIAnetBackOfficeURL_Production { get { return _FIAnetServeur + "/fscreener/BO/visucheck_detail.php?sid={0}&log={1}&pwd={2}&rid={3}"; } }
+    static string _FIAnetBackOfficeURL_Test { get { return _FIAnetServeur + "/pprod/BO/visucheck_detail.php?sid={0}&log={1}&pwd={2}&rid={3}"; } }
+    static string _FIAnetCheckURL_Production { get { return _FIAnetServeur + "/fscreener/get_validation.cgi?SiteID={0}&Pwd={1}&RefID={2}&Mode=mini&RepFT=0"; } }
+    static string _FIAnetCheckURL_Test { get { return _FIAnetServeur + "/pprod/engine/get_validation.cgi?SiteID={0}&Pwd={1}&RefID={2}&Mode=mini&RepFT=0"; } }
 
     string _FIAnet_SiteId = "", _FIAnet_Log = "", _FIAnet_Pwd = "";
     bool _ProductionMode;
@@ -241,7 +242,7 @@ namespace sydaZo.GestionCdes.FIAnet
     public bool Submit(TemplateObjet.ProgressTraitment SubmitTraitment, RepGestionBase.RepEnvironment RepEnv, IEnumerable<string> NoCde)
     {
       //Uniquement en version "services" du logiciel
-      if (RepEnv.Daemon.Licence.GetOption(IOLicence.IOLicenceOptions.GestionUniteFabrication) != "3")
+      if (RepEnv.Daemon.Licence == null || RepEnv.Daemon.Licence.GetOption(IOLicence.IOLicenceOptions.GestionUniteFabrication) != "3")
         return false;
 
       bool pushed = false;

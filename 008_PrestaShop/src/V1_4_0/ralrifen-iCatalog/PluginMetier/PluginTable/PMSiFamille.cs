@@ -4,7 +4,7 @@ using RepCommon;
 using RepGestionBase.Replication;
 using RepGestionSQL;
 using RepMetier;
-using RepMetier.Helper;
+using static RepMetier.CMetier;
 using logger;
 
 namespace sydaZo.PluginMetier.PluginTable

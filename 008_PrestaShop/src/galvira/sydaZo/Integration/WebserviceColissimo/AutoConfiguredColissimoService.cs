@@ -1,7 +1,6 @@
 using System.Text;
 using TemplateObjet.ParamsControl;
 using TemplateObjet;
-using RepMetier.Data.SpecializedFeatures;
 
 namespace sydaZo.TransportIntegration.WebserviceColissimo
 {

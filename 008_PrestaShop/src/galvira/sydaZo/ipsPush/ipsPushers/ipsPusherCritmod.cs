@@ -1,16 +1,10 @@
 using System.Linq;
 using System.Text;
 using RepGestionSQL;
-using torbeZoResources;
 using System.Web;
 using TemplateObjet;
 using sydaZo.Parametrage.PaymentsConfig;
-using TemplateObjet.Layout;
 using TemplateObjet.ParamsControl;
-using RepMetier.Designer.Gateway;
-using RepMetier.Designer;
-using RepMetier.Forms;
-using RepMetier.Data.SpecializedFeatures;
 using NetworkLayer;
 using System.Windows.Forms;
 

@@ -1,5 +1,4 @@
 using RepGestionSQL;
-using torbeZoResources;
 
 namespace sydaZo.GARLEVEX.ipsPushers
 { 

@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Text;
 using RepGestionSQL;
-using torbeZoResources;
 
 namespace sydaZo.GARLEVEX.ipsPushers
 {

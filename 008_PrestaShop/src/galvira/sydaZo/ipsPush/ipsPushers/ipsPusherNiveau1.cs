@@ -1,7 +1,5 @@
 using RepGestionSQL;
 using TemplateObjet;
-using RepMetier.Designer;
-using torbeZoResources;
 
 namespace sydaZo.GARLEVEX.ipsPushers
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using RepGestionBase.Metier;
 using InfosReaders;
 using RepGestionSQL;
 using sydaZo.GestionCdes.Enums;

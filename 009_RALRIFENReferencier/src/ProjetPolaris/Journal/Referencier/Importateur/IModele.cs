@@ -22,6 +22,7 @@ using RepMetier;
 using RepGestionSQL;
 using RepGestionBase;
 using RepGestionBase.Replication;
+using Replication = RepGestionBase.Replication;
 
 using ralrifen_Systeme.Utilitaire;
 
@@ -1798,7 +1799,7 @@ ORDER BY lt.no_grille_taille, lt.ordre"));
 					}
 					else
 					{
-						dicTaille = new Dictionary<string, _ITaille>();
+						dicTaille = new Dictionary<string, _ITaille>(StringComparer.OrdinalIgnoreCase);
 						listGrille.Add(no_grille_taille, dicTaille);
 					}
 

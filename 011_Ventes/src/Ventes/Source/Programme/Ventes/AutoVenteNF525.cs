@@ -15,6 +15,7 @@ namespace Ventes
     {
         public AutoVenteNF525()
         {
+            InitializeComponent();
             Shown += AutoVente_Shown;
             
             SauvePos = false;
@@ -37,7 +38,7 @@ namespace Ventes
                                  ModifVenteNF525 l = new ModifVenteNF525();
                                  AvForm.VForm f = l.CreateRecordWindow(this);
                                  l.SetBrowseContext(dependances);
-                                 f.ApresParentReactive += ((sender1, e1) => { if (((AvForm.VForm)sender1).DialogResult != DialogResult.OK) { Close(); } });
+                                 f.ApresParentReactive += ((sender1, e1) => { if (((AvForm.VForm)sender1).DialogResult != DialogResult.OK) { Close(); } else AutoVente_Shown(this, EventArgs.Empty); });
                                  f.Owner = this;
                                  l.LoadData("", false);
                              }

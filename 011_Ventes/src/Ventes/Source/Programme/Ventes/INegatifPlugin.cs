@@ -97,7 +97,9 @@ namespace Ventes
             long qte = 0;
             SGBDM.Action(Form,
                      (ContexteFrontEnd c) => {
-                                                 qte = (long)c.SQLReader(string.Format("SELECT count(no_article) FROM article where stock < 0 and no_magasin = {0}", c.RepNoMagasin));
+                                                 // Sans magasin (profil hors magasin), pas de stock à contrôler.
+                                                 if (!string.IsNullOrEmpty(c.RepNoMagasin))
+                                                     qte = (long)c.SQLReader(string.Format("SELECT count(no_article) FROM article where stock < 0 and no_magasin = {0}", c.RepNoMagasin));
                                                   },
                      (Traitment t) => {
                                           if (qte == 0)
@@ -128,7 +130,7 @@ namespace Ventes
             long qte = 0;
             SGBDM.Action(Form,
                      (ContexteFrontEnd c) =>
-                                                  qte = (long)c.SQLReader(string.Format("SELECT count(no_article) FROM article where stock < 0 and no_magasin = {0}", c.RepNoMagasin)),
+                                                  qte = string.IsNullOrEmpty(c.RepNoMagasin) ? 0 : (long)c.SQLReader(string.Format("SELECT count(no_article) FROM article where stock < 0 and no_magasin = {0}", c.RepNoMagasin)),
                      (Traitment t) =>
                                           {
                                               if (qte == 0)

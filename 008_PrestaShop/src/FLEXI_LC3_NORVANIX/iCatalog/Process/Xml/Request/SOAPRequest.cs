@@ -9,6 +9,7 @@ using RepCommon;
 using InfosReaders;
 using TemplateObjet;
 using torbeZo;
+using ralrifen_Ventes;
 namespace sydaZo.Importation.Requests {
 	[System.Xml.Serialization.XmlIncludeAttribute(typeof (SOAPRequestMembre))]
 	[System.Xml.Serialization.XmlIncludeAttribute(typeof (SOAPRequestVisit))]

@@ -37,7 +37,6 @@ namespace Ventes.HtmlFormat
             LigneTableClient(html, Infoclient.identifiant, WebUtility.HtmlEncode(InfosClient.Trim()));
 
             // Envoie mail
-            html.Tr();
             if (ParamIDirect.OptionIDirect.PortTicket.IsVirtuel && metiercarteclient.IsPostEMail)
             {
                 html.Tr();
@@ -64,6 +63,7 @@ namespace Ventes.HtmlFormat
                 html.TdFin();
                 html.TrFin();
             }
+            html.Tr();
             html.Th("th_" + Infoclient.adresse);
             html.AddBody(EnumDescription.ReturnDescription(Infoclient.adresse));
             html.ThFin();
@@ -75,6 +75,7 @@ namespace Ventes.HtmlFormat
             html.AddBodyLn(WebUtility.HtmlEncode(string.Format("{0} {1}", metiercarteclient.GetMembreCodePostal(), FormatString.Style(metiercarteclient.GetMembreVille()))));
             html.AddBodyLn(WebUtility.HtmlEncode(string.Format("{0} {1}", FormatString.Style(metiercarteclient.GetMembrePays()), FormatString.Style(metiercarteclient.GetMembreProvince()))));
             html.TdFin();
+            html.TrFin();
 
             LigneTableClient(html, Infoclient.teld, WebUtility.HtmlEncode(metiercarteclient.GetAdresseTel1()));
             LigneTableClient(html, Infoclient.telp, WebUtility.HtmlEncode(metiercarteclient.GetMembreTel1()));
@@ -113,7 +114,6 @@ namespace Ventes.HtmlFormat
             LigneTableClient(html, Infoclient.crit3, (int)metiercarteclient.GetMembreCrit3());
             LigneTableClient(html, Infoclient.datecreate, string.Format("{0:D}", metiercarteclient.GetMembreDateCreation()));
             LigneTableClient(html, Infoclient.memo, WebUtility.HtmlEncode(metiercarteclient.GetMembreMemo()).Replace("\n", "<br>"));
-            html.TrFin();
 
             html.TableFin();
             return html.GenerationBody();

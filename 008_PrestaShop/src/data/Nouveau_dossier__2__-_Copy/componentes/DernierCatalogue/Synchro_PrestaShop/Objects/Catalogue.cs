@@ -1,12 +1,7 @@
-using RepMetier.Metier;
 using RepCommon;
 using RepGestionSQL;
 using RepGestionBase;
 using System.Data;
-using ICSharpCode.SharpZipLib.Zip;
-using ICSharpCode.SharpZipLib.Core;
-using sydaZo.PrestaShop.Rest.Data;
-using sydaZo.PrestaShop.Rest.Schema;
 using System.Net.Http;
 using sydaZo.PrestaShop.Types;
 

@@ -279,7 +279,7 @@ LEFT JOIN categorie4 AS c4 USING(no_categorie4)
 LEFT JOIN sous_famille AS sf USING(no_sous_famille)
 LEFT JOIN collection AS cl USING(no_collection)
 
-WHERE(lt.libelle <> '.' or lt.libelle <> '') and (
+WHERE(lt.libelle <> '.' and lt.libelle <> '') and (
 no_article IN(SELECT no_article FROM detcde as dc LEFT JOIN ligcde USING(no_ligcde)
 LEFT JOIN entcde as e USING(no_entcde) WHERE  (dc.qt_cde - dc.qt_ann) <> 0 and e.date_ent >= '{0}' and e.date_ent < '{1}')
 or no_article IN(SELECT no_article FROM detmvt as dm LEFT JOIN ligmvt USING(no_ligmvt)
@@ -312,41 +312,42 @@ ORDER BY ma.nom, code_modele, n1.libelle, n2.libelle, n3.libelle, n4.libelle, lt
                 {
                     StringBuilder ligne = new StringBuilder();
                     ligne.Append("\"");
-                    ligne.Append(data.DataReader.GetString(0).Trim());
+                    ligne.Append((data.DataReader.GetString(0) ?? "").Trim());
                     ligne.Append("\";\"");
-                    ligne.Append(data.DataReader.GetString(1).Trim());
+                    ligne.Append((data.DataReader.GetString(1) ?? "").Trim());
                     ligne.Append("\";\"");
-                    ligne.Append(data.DataReader.GetString(2).Trim());
+                    ligne.Append((data.DataReader.GetString(2) ?? "").Trim());
                     ligne.Append("\";\"");
-                    ligne.Append(data.DataReader.GetString(3).Trim());
+                    ligne.Append((data.DataReader.GetString(3) ?? "").Trim());
                     ligne.Append("\";\"");
-                    ligne.Append(data.DataReader.GetString(4).Trim());
+                    ligne.Append((data.DataReader.GetString(4) ?? "").Trim());
                     ligne.Append("\";\"");
-                    ligne.Append(data.DataReader.GetString(5).Trim());
+                    ligne.Append((data.DataReader.GetString(5) ?? "").Trim());
                     ligne.Append("\";\"");
-                    ligne.Append(data.DataReader.GetString(6).Trim());
+                    ligne.Append((data.DataReader.GetString(6) ?? "").Trim());
                     ligne.Append("\";\"");
-                    ligne.Append(data.DataReader.GetString(7).Trim());
+                    ligne.Append((data.DataReader.GetString(7) ?? "").Trim());
                     ligne.Append("\";\"");
-                    ligne.Append(data.DataReader.GetString(8).Trim());
+                    ligne.Append((data.DataReader.GetString(8) ?? "").Trim());
                     ligne.Append("\";\"");
-                    ligne.Append(data.DataReader.GetString(9).Trim());
+                    ligne.Append((data.DataReader.GetString(9) ?? "").Trim());
                     ligne.Append("\";\"");
-                    ligne.Append(data.DataReader.GetString(10).Trim());
+                    ligne.Append((data.DataReader.GetString(10) ?? "").Trim());
                     ligne.Append("\";\"");
-                    ligne.Append(data.DataReader.GetString(11).Trim());
+                    ligne.Append((data.DataReader.GetString(11) ?? "").Trim());
                     ligne.Append("\";");
-                    ligne.Append(data.DataReader.GetString(12).Trim());
+                    ligne.Append((data.DataReader.GetString(12) ?? "").Trim());
                     ligne.Append(";");
-                    ligne.Append(data.DataReader.GetString(13).Trim());
+                    ligne.Append((data.DataReader.GetString(13) ?? "").Trim());
                     ligne.Append(";\"");
-                    ligne.Append(data.DataReader.GetString(14).Trim());
+                    ligne.Append((data.DataReader.GetString(14) ?? "").Trim());
                     ligne.Append("\";\"");
-                    ligne.Append(data.DataReader.GetString(15).Trim());
+                    ligne.Append((data.DataReader.GetString(15) ?? "").Trim());
                     ligne.Append("\";\"");
-                    ligne.Append(data.DataReader.GetString(16).Trim());
+                    ligne.Append((data.DataReader.GetString(16) ?? "").Trim());
                     ligne.Append("\";\"");
-                    ligne.Append(data.DataReader.GetString(17).Trim());
+                    ligne.Append((data.DataReader.GetString(17) ?? "").Trim());
+                    ligne.Append("\"");
 
                     file.WriteLine(ligne);
                 });
@@ -524,16 +525,19 @@ ORDER BY ma.nom, code_modele, n1.libelle, n2.libelle, n3.libelle, n4.libelle, lt
             {
                 // vérifie existance journée de vente
                 long? no_entvte = null;
+                bool cloturee = false;
                 ContexteMetier.SQLReader(
                     string.Format("SELECT no_entvte, cloture FROM entvte LEFT JOIN magasin as m USING(no_magasin) WHERE m.code_magasin = '{0}' AND caisse = '{1}' AND date_vte = '{2}'",
                         EchapSQL(vente.code_magasin), _AdherentSync.Caisse, EchapSQL(vente.date)),
                         (data =>
                         {
                             no_entvte = data.DataReader.GetInt64(0);
-                            if (data.DataReader.GetBoolean(1))
+                            if (cloturee = data.DataReader.GetBoolean(1))
                                 _ULog.Error(LoadPack.StringFormat("Journée de vente du {0:d} du magasin {1} de la caisse {2} est clôturée ", StringSQL.FromSQLDateTime(vente.date),
                                     vente.code_magasin, _AdherentSync.Caisse));
                         }));
+                if (cloturee)
+                    continue;
 
 
                 // récupération des informations (code magasin, no_pays)
@@ -595,7 +599,7 @@ ORDER BY ma.nom, code_modele, n1.libelle, n2.libelle, n3.libelle, n4.libelle, lt
                             break;
                         }
 
-                        var dtvt = det.AddDetail(ContexteMetier, detail.code_ean, QueVeuxTu.TAction.Avoir, detail.qte.Value, Convert.ToDecimal(detail.pvuttc, NumberFormatInfo.InvariantInfo));                        
+                        var dtvt = det.AddDetail(ContexteMetier, detail.code_ean, QueVeuxTu.TAction.Add, detail.qte.Value, Convert.ToDecimal(detail.pvuttc, NumberFormatInfo.InvariantInfo));                        
                         if (!dtvt.IsCritMod)
                         {
                             _ULog.Error("Impossible d'importer le commande : {0}, une référence {1} est inconnue", vente.id, detail.code_ean);
