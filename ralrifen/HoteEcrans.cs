@@ -86,7 +86,7 @@ namespace Ralrifen
             CurrentUser.Params = new ParamsUtilisateur(valeurs, daemon.Licence);
 
             Type type = TrouverFenetre(nomType);
-            Form fenetre = CreerFenetre(type, affectations);
+            Form fenetre = typeof(Form).IsAssignableFrom(type) ? CreerFenetre(type, affectations) : FenetreHote(type, affectations, magasin);
             WindowsManager.Manager.MainWindow = fenetre;
             return fenetre;
         }
@@ -140,7 +140,7 @@ namespace Ralrifen
                 }
             if (type == null)
                 throw new ArgumentException(LoadPack.StringFormat("Aucune fenêtre « {0} » dans les assemblages à côté du programme", nomType));
-            if (!typeof(Form).IsAssignableFrom(type) || type.IsAbstract)
+            if ((!typeof(Form).IsAssignableFrom(type) && !EstHebergeable(type)) || type.IsAbstract)
                 throw new ArgumentException(LoadPack.StringFormat("« {0} » n'est pas une fenêtre", nomType));
             return type;
         }

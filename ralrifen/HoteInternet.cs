@@ -17,11 +17,13 @@ namespace Ralrifen
     /// est signalée par la base (NOTIFY ralrifen_modif '&lt;table&gt;', déclencheurs de schema.sql, quel que soit le programme qui
     /// l'a faite) et invalide la propagation de cette table (si_site : la configuration des sites est rechargée).
     /// À l'arrêt du serveur (ArretServeur), l'écoute des modifications, la propagation et l'écoute des sites s'arrêtent.
+    /// Les routines des commandes de ces sites (HoteCommandes.cs) sont jointes avec eux.
     /// </summary>
     public static partial class Hote
     {
         public static void JoindreSitesInternet(ReplicationDaemon daemon, ProgressTraitment traitment)
         {
+            JoindreRoutinesCommandes(daemon, traitment);
             ProgressTraitment demons = daemon.GetGeneralTraitment();
             ipsPushToServer propagation = new ipsPushToServer(daemon, demons);
             bool demarree = false;

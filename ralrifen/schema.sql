@@ -2143,6 +2143,11 @@ INSERT INTO reglement (no_reglement, type_reg, libelle, flag, typereglement, ord
     (218 << 14, 'ib', 'Bon d''achat (vente à distance)', (11 << 19) | 16 | 134217728, 8, 34),
     (2 << 14, 'rm', 'Remboursement commande à distance', 0, 1, 35)
 ON CONFLICT DO NOTHING;
+-- Part 011: pta, le prépaiement des commandes clients reprises en caisse (Ctrl+F5) : leurs règlements pas encore pris en compte
+-- dans une vente (si_modreg.prisencompte = 0), portés par la vente qui livre la commande (OVentesNF525._PayementTypes.Pta).
+INSERT INTO reglement (no_reglement, type_reg, libelle, flag, typereglement, ordre) VALUES
+    (219 << 14, 'pta', 'Prépaiement commande client', 134217728, 0, 36)
+ON CONFLICT DO NOTHING;
 -- upper(date) : la date au format texte que lisent les commandes et les colis (UPPER(e.date_cde), upper(c.date_envoi)).
 CREATE OR REPLACE FUNCTION upper(timestamp without time zone) RETURNS text AS $$
     SELECT to_char($1, 'YYYY-MM-DD HH24:MI:SS')
@@ -2481,3 +2486,8 @@ END
 $$ LANGUAGE plpgsql;
 DROP TRIGGER IF EXISTS detmvt_detcde ON detmvt;
 CREATE TRIGGER detmvt_detcde AFTER INSERT OR DELETE OR UPDATE OF qt_liv, no_detcde ON detmvt FOR EACH ROW EXECUTE FUNCTION ralrifen_detmvt_detcde();
+
+-- Part 005: e-commerce site screens (iCatalog.*) : les écrans des sites (WebsitesList, WebsiteModif, WebsitePrestaShop, l'onglet
+-- Internet des magasins) lisent et écrivent si_site, si_template, si_magasin, sequencephoto/listesequencephoto/photo (parties 007
+-- et 008) ; ils y ajoutent la langue d'un site : son code ISO 639-1 (iCatalog.ManageWebsites.CodeISO : fr, en, de…).
+ALTER TABLE si_site ADD COLUMN IF NOT EXISTS code_iso VARCHAR(5) NOT NULL DEFAULT 'fr';

@@ -117,6 +117,19 @@ namespace AvForm
             base.OnLoad(e);
         }
 
+        protected override void OnShown(EventArgs e)
+        {
+            // Centrée sur un parent petit ou près d'un bord, la fenêtre reste dans l'écran (comme CenterToParent sous Windows).
+            if (!DesignMode && WindowState == FormWindowState.Normal && _AutoVisible)
+            {
+                Rectangle ecran = Screen.FromControl(this).WorkingArea;
+                int x = Math.Max(ecran.Left, Math.Min(Left, ecran.Right - Width));
+                int y = Math.Max(ecran.Top, Math.Min(Top, ecran.Bottom - Height));
+                if (x != Left || y != Top) Location = new Point(x, y);
+            }
+            base.OnShown(e);
+        }
+
         protected override void OnFormClosing(FormClosingEventArgs e)
         {
             if (!_Tue && ControlFermeture != null) ControlFermeture(this, e);

@@ -119,10 +119,18 @@ namespace AvTextBox
             Montrer(Texte ?? "");
         }
 
-        /// <summary>Montre ce texte sans changer le choix.</summary>
+        /// <summary>
+        /// Montre ce texte comme s'il avait été tapé : l'enregistrement qu'il désigne seul (un seul dont un champ commence par lui)
+        /// devient le choix, sans prévenir l'écran ; sinon le choix ne change pas (011 UtilitaireCaisseNF525 : le pays d'une facture,
+        /// gardé en texte, FixeValeur("0", pays) puis InitText(pays)).
+        /// </summary>
         public void InitText(string Texte)
         {
             Montrer(Texte ?? "");
+            string texte = (Texte ?? "").Trim();
+            if (texte == "" || SGBDM.ListeConnexions == null || Definition == null) return;
+            List<KeyValuePair<string, string>> trouves = Chercher(texte, 2);
+            if (trouves.Count == 1) _Choix = trouves[0].Key;
         }
 
         /// <summary>Efface le choix et le texte.</summary>

@@ -54,7 +54,7 @@ namespace Listes
 
         /// <summary>Les données de la dernière action (création, modification, sélection).</summary>
         [Browsable(false)]
-        public BrowseEventDataArgs LastBrowseClickEvent { get; private set; }
+        public BrowseEventDataArgs LastBrowseClickEvent { get; protected set; }
 
         public Button BCreer { get { return _BCreer; } set { Relier(ref _BCreer, value, (s, e) => AppelCreation(this)); } }
         public Button BModifier { get { return _BModifier; } set { Relier(ref _BModifier, value, (s, e) => AppelModification(false)); } }

@@ -9,16 +9,15 @@ namespace RepGestionBase
 
         /// <summary>
         /// Le traitement général sous lequel tournent les démons du serveur (propagation vers les sites web, écoute des sites), enfant
-        /// du traitement du serveur : son annulation (à l'arrêt des démons) les arrête sans annuler le serveur. Une fois annulé, l'appel
-        /// suivant en donne un nouveau.
+        /// du traitement du serveur : son annulation (à l'arrêt des démons) les arrête sans annuler le serveur, y compris ceux qui
+        /// démarreraient encore après elle.
         /// </summary>
         public ProgressTraitment GetGeneralTraitment()
         {
             lock (Environment)
             {
-                if (_General == null || _General.IsCancelled)
+                if (_General == null)
                 {
-                    if (_General != null) Traitment.Unregister(_General);
                     _General = new ProgressTraitment(Logs, "Démons du serveur");
                     Traitment.Register(_General);
                 }

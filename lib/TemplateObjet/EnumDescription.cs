@@ -13,6 +13,11 @@ namespace TemplateObjet
             if (field != null)
                 foreach (DescriptionAttribute attr in field.GetCustomAttributes(typeof(DescriptionAttribute), false))
                     return LoadResources.LoadPack.Translate(attr.Description);
+            // Une valeur qui a plusieurs noms (alias) : la description de celui de ses noms qui en a une.
+            foreach (FieldInfo autre in value.GetType().GetFields(BindingFlags.Public | BindingFlags.Static))
+                if (Equals(autre.GetValue(null), value))
+                    foreach (DescriptionAttribute attr in autre.GetCustomAttributes(typeof(DescriptionAttribute), false))
+                        return LoadResources.LoadPack.Translate(attr.Description);
             return value.ToString();
         }
     }

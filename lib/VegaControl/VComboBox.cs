@@ -76,8 +76,9 @@ namespace VegaControl
                 Items.Clear();
                 Type type = TrouverType(_Enumeration);
                 if (type == null) return;
+                HashSet<object> vues = new HashSet<object>();
                 foreach (object valeur in Enum.GetValues(type))
-                    Items.Add(new Element((Enum)valeur));
+                    if (vues.Add(valeur)) Items.Add(new Element((Enum)valeur));
                 if (Items.Count > 0) SelectedIndex = 0;
             }
         }

@@ -14,7 +14,7 @@ namespace logger
     }
 
     /// <summary>Une erreur codée : son numéro et ses arguments.</summary>
-    public class UEG_Error
+    public partial class UEG_Error
     {
         /// <summary>Textes des codes connus ; les autres codes affichent leurs arguments.</summary>
         static readonly Dictionary<uint, string> Catalogue = new Dictionary<uint, string>
@@ -88,7 +88,8 @@ namespace logger
             get
             {
                 string format;
-                if (Catalogue.TryGetValue(IdErr, out format))
+                // Un code générique donné avec son propre texte (sans {0} dans le catalogue) affiche ce texte.
+                if (Catalogue.TryGetValue(IdErr, out format) && (Args.Length == 0 || format.Contains("{")))
                 {
                     try { return string.Format(format, Args); }
                     catch (FormatException) { }

@@ -56,11 +56,17 @@ namespace ralrifen_Ventes
 
         private void _AttacheCarte(ContexteMetier Contexte, MetierCarteClient Carte, bool Nouvelle)
         {
+            // La même carte reprise (sa fiche modifiée) garde ses cadeaux ; une autre carte perd ceux de la précédente et leurs remises.
+            bool Meme = Carte != null && _MetierCarteClient != null && Carte.GetCarteClientNoCarte() == _MetierCarteClient.GetCarteClientNoCarte();
             _MetierCarteClient = Carte;
             _Comptes = null;
             _LBons = null;
             _LCPCarte = null;
-            if (Nouvelle) _CadeauxChoisis.Clear();
+            if (Nouvelle && !Meme)
+            {
+                _CadeauxChoisis.Clear();
+                foreach (ModReg M in _ModRegs.Where(M => M.IsRemise && M.Donnee == RemiseCadeau).ToList()) M.Remove();
+            }
             if (Carte == null)
             {
                 RecalculRemisesAuto();
@@ -407,9 +413,9 @@ namespace ralrifen_Ventes
             if (_CdeClis.Count > 0)
             {
                 ContexteMetier Ctx = Contexte;
-                if (Ctx.SQLReader("SELECT to_regclass('si_modreg')") != null)
+                if (Ctx.SQLReader("SELECT to_regclass('si_modreg')::text") != null)
                     Ctx.SQLReader(string.Format(CultureInfo.InvariantCulture,
-                        "SELECT COALESCE(SUM(rg), 0), MAX(date_reg) FROM si_modreg WHERE no_si_entcdecli IN ({0}) AND NOT COALESCE(prisencompte, FALSE) AND quarantaine = 0",
+                        "SELECT COALESCE(SUM(rg), 0), MAX(date_reg) FROM si_modreg WHERE no_si_entcdecli IN ({0}) AND prisencompte = 0 AND quarantaine = 0",
                         string.Join(",", _CdeClis.Select(C => C.ToString(CultureInfo.InvariantCulture)))), L =>
                     {
                         Total = L.DataReader.GetDecimal(0);
@@ -438,12 +444,17 @@ namespace ralrifen_Ventes
             }
         }
 
-        /// <summary>Ajoute le règlement du mode de ce code (le nom de la valeur) pour le prépaiement des commandes, dans la limite du reste à payer.</summary>
+        /// <summary>Ajoute (ou ajuste) le règlement du mode de ce code (le nom de la valeur) pour le prépaiement des commandes, dans la limite du reste à payer.</summary>
         public ModReg AddPayement(Enum Type)
         {
             DateTime Dernier;
             decimal Prepaiement = _PrepaiementCommandes(out Dernier);
-            return AddModReg(Type.ToString(), Math.Max(0m, Math.Min(Prepaiement, GetResteAPayer())));
+            // Un seul règlement de ce mode : repris à chaque ligne de commande ajoutée, il suit ce qui reste à payer.
+            List<ModReg> Deja = GetAllPayements(Type);
+            decimal Montant = Math.Max(0m, Math.Min(Prepaiement, GetResteAPayer() + (Deja.Count > 0 ? Deja[0].Rg : 0m)));
+            if (Deja.Count == 0) return AddModReg(Type.ToString(), Montant);
+            Deja[0].SetMontant(Montant);
+            return Deja[0];
         }
 
         /// <summary>Marque payés (Reference dans leur donnée) les règlements du mode de ce code ; à l'enregistrement, les prépaiements des commandes sont pris en compte.</summary>
@@ -620,7 +631,9 @@ namespace ralrifen_Ventes
                 }
                 else
                 {
-                    Fields F = new Fields { new UField("valeur", D.PVT, "+"), new Field("vendue", Signe > 0) };
+                    // Vendue, la carte vaut ce qui a été payé (une carte préparée porte déjà le prix de sa ligne : il ne s'y ajoute pas) ;
+                    // son annulation lui reprend le montant de la ligne.
+                    Fields F = new Fields { Signe > 0 ? new Field("valeur", D.PVT) : new UField("valeur", D.PVT, "+"), new Field("vendue", Signe > 0) };
                     if (Signe > 0)
                     {
                         F.Add(new Field("date_depart", Date));
@@ -641,8 +654,21 @@ namespace ralrifen_Ventes
 
             // Prépaiements des commandes reprises, pris en compte.
             if (Signe > 0 && _CdeClis.Count > 0 && _ModRegs.Any(M => M.Donnee == PreDebit))
-                Ins.Add(new InstructionUpdateWithCondition("si_modreg", new[] { new Field("prisencompte", true) },
+                Ins.Add(new InstructionUpdateWithCondition("si_modreg", new[] { new Field("prisencompte", 1) },
                     string.Format(CultureInfo.InvariantCulture, "no_si_entcdecli IN ({0}) AND quarantaine = 0", string.Join(",", _CdeClis.Select(C => C.ToString(CultureInfo.InvariantCulture)))), false));
+            // Les lignes des commandes reprises que la vente livre : leur quantité expédiée ; la commande est livrée (50), ou en partie (30).
+            if (Signe > 0 && _CdeClis.Count > 0)
+            {
+                string Cdes = string.Join(",", _CdeClis.Select(C => C.ToString(CultureInfo.InvariantCulture)));
+                foreach (DetVte D in _DetVtes.Where(D => (D.Action & QueVeuxTu.TAction.Commande) != 0 && D.QT_Vte > 0 && D.No_CritMod != null && D.No_LibTaille != null))
+                    Ins.Add(new InstSQL(string.Format(CultureInfo.InvariantCulture, "UPDATE si_detcdecli SET qte_exp = qte_exp + {0} WHERE no_si_detcdecli = (SELECT d.no_si_detcdecli " +
+                        "FROM si_detcdecli AS d JOIN si_ligcdecli AS l ON (l.no_si_ligcdecli = d.no_si_ligcdecli) JOIN article AS a ON (a.no_article = d.no_article) " +
+                        "WHERE l.no_si_entcdecli IN ({1}) AND a.no_critmod = {2} AND a.no_libtaille = {3} AND d.quarantaine = 0 AND d.qte_cde - d.qte_annul - d.qte_exp >= {0} " +
+                        "ORDER BY l.no_si_entcdecli, d.no_si_detcdecli LIMIT 1)", D.QT_Vte, Cdes, D.No_CritMod.Value, D.No_LibTaille.Value)));
+                Ins.Add(new InstSQL(string.Format(CultureInfo.InvariantCulture, "UPDATE si_entcdecli AS e SET etat = CASE WHEN EXISTS (SELECT 1 FROM si_detcdecli AS d " +
+                    "JOIN si_ligcdecli AS l ON (l.no_si_ligcdecli = d.no_si_ligcdecli) WHERE l.no_si_entcdecli = e.no_si_entcdecli AND d.quarantaine = 0 " +
+                    "AND d.qte_cde - d.qte_annul - d.qte_exp > 0) THEN 30 ELSE 50 END WHERE e.no_si_entcdecli IN ({0}) AND e.etat < 40", Cdes)));
+            }
 
             // Compteurs de la carte du client.
             long? No_Carte = _MetierCarteClient == null ? null : _MetierCarteClient.GetCarteClientNoCarte();

@@ -182,6 +182,8 @@ namespace ralrifen_Ventes
         private List<MetierCPCarte> _LCPCarte;
         private bool _EnPause;
         private bool _Signe;
+        /// <summary>Un débit en attente repris : sa ligne est hors de la liste des débits en attente (quarantaine) tant qu'il est en cours.</summary>
+        private bool _Repris;
         /// <summary>Le ticket que ce débit remplace (annuler et modifier) et le motif de son annulation.</summary>
         private long? _No_Origine;
         private string _MotifOrigine = "";
@@ -360,6 +362,16 @@ namespace ralrifen_Ventes
                 throw new UEG_Exception((int)ErrorType.UserBAD, LoadPack.StringFormat("Le ticket {0} est enregistré : il ne peut être repris", GetCodeTicket()));
             _MetierJourneeVente = Journee;
             _Contexte = Contexte;
+            if (_EnPause && GetLigVteNoLigVte() != null && !_Repris)
+            {
+                // Le débit quitte l'attente : il n'est plus proposé aux autres reprises ; remis en attente ou enregistré, sa ligne revient ;
+                // abandonné (annulation de la saisie), il ne revient pas.
+                Instructions Ins = new Instructions();
+                Ins.Add(new InstSQL(string.Format(CultureInfo.InvariantCulture,
+                    "UPDATE ligvte SET quarantaine = 1 WHERE no_ligvte = {0} AND quarantaine = 0 AND COALESCE(signature, '') = ''", GetLigVteNoLigVte().Value)));
+                Contexte.SendToReplicateur(Ins, RepPriorities, JobTypes);
+                _Repris = true;
+            }
             if (_MetierCarteClient != null) _AttacheCarte(Contexte, _MetierCarteClient, false);
             RecalculRemisesAuto();
         }
@@ -794,8 +806,10 @@ namespace ralrifen_Ventes
             if (Regs.Any(M => M.IsRecharge && M.No_CPCarte == null)) Erreurs.Add(CErrorDebit.AchatDansReglement);
             if (Regs.Any(M => M.IsPaiementCarteInterne && (M.MetierCPCarte == null || !M.MetierCPCarte.GetCPCarteVendue() || M.Rg > M.ValeurDisponible)))
                 Erreurs.Add(CErrorDebit.ReglementInterne);
-            // Un bon ne se rend pas : les bons repris ne dépassent pas le total du débit.
-            if (Regs.Any(M => M.IsBonRetour) && Regs.Where(M => M.IsBonRetour).Sum(M => M.Rg) > Total + 0.005m)
+            // Un bon ne se rend pas : les bons repris ne dépassent pas le total du débit, plus les acomptes qu'il reçoit (un bon peut
+            // payer l'acompte d'une commande : règlement d'acompte négatif, porté au compte du client).
+            decimal AcomptesRecus = -Regs.Where(M => M.Rg < 0m && (M.ComportementReglement & ComportementReglement.ExceptionJustificatif) == ComportementReglement.Acompte).Sum(M => M.Rg);
+            if (Regs.Any(M => M.IsBonRetour) && Regs.Where(M => M.IsBonRetour).Sum(M => M.Rg) > Total + AcomptesRecus + 0.005m)
                 Erreurs.Add(CErrorDebit.BonCadeauRembourseEspece);
             return Erreurs;
         }
@@ -855,6 +869,7 @@ namespace ralrifen_Ventes
                 _EnPause = EtaitEnPause;
                 throw;
             }
+            _Repris = false;
             // Relit ce que la transaction a écrit hors de l'objet (signature).
             object Signee = Contexte.SQLReader(string.Format(CultureInfo.InvariantCulture, "SELECT signature FROM ligvte WHERE no_ligvte = {0}", GetLigVteNoLigVte() ?? 0));
             _LigVte.SetLecture("signature", Signee);
@@ -933,6 +948,12 @@ namespace ralrifen_Ventes
         /// <summary>Dans la transaction de l'enregistrement d'un ticket validé : signature NF525, grand total et effets du ticket.</summary>
         private void _ApresEcriture(object Sender, ContexteMetierNoReturnsEnTransactionEventArgs e)
         {
+            if (_Repris)
+            {
+                Instructions Retour = new Instructions();
+                Retour.Add(new InstSQL(string.Format(CultureInfo.InvariantCulture, "UPDATE ligvte SET quarantaine = 0 WHERE no_ligvte = {0}", GetLigVteNoLigVte().Value)));
+                e.ContexteMetier.SendToReplicateur(Retour, RepPriorities, JobTypes, new string[0], false);
+            }
             if (_EnPause) return;
             MagicField No = _LigVte.GetMagicField("no_ligvte");
             Instructions Ins = new Instructions();

@@ -33,7 +33,13 @@ namespace ImpressionDirect.Afficheur
                 return new[] { Cadre(Text), Droite(l2) };
             }
             string qte = Qte.ToString("0.###", CultureInfo.CurrentCulture);
-            return new[] { Cadre(Text), Droite(string.Format("{0} x {1} = {2}", qte, Montant(Prix), Montant(PrixTotal))) };
+            // La ligne la plus complète qui tient sur l'afficheur : quantité, prix et total ; sans les symboles ; la quantité et le total.
+            string l = string.Format("{0} x {1} = {2}", qte, Montant(Prix), Montant(PrixTotal));
+            if (l.Length > GestionAfficheur.Largeur)
+                l = string.Format("{0} x {1} = {2}", qte, Prix.ToString("n2", CultureInfo.CurrentCulture), PrixTotal.ToString("n2", CultureInfo.CurrentCulture));
+            if (l.Length > GestionAfficheur.Largeur)
+                l = string.Format("{0} x = {1}", qte, Montant(PrixTotal));
+            return new[] { Cadre(Text), Droite(l) };
         }
 
         private string Montant(decimal m)

@@ -236,7 +236,8 @@ namespace Port
                 d.Trait();
                 d.Ligne(LoadPack.Translate("Remise en banque"));
                 Contexte.SQLReader(string.Format(
-                    "SELECT ra.libelle, COALESCE(SUM(ra.montant), 0) FROM remisaveugle AS ra WHERE ra.no_entvte IN ({0}) GROUP BY ra.libelle ORDER BY ra.libelle", journees),
+                    "SELECT r.libelle, COALESCE(SUM(ra.montant), 0) FROM remisaveugle AS ra JOIN reglement AS r ON (r.no_reglement = ra.no_reglement) " +
+                    "WHERE ra.no_entvte IN ({0}) AND ra.quarantaine = 0 GROUP BY r.libelle, r.ordre ORDER BY r.ordre, r.libelle", journees),
                     r => d.Colonnes("  " + r.DataReader.GetString(0), Document.Montant(r.DataReader.GetDecimal(1), symbole)));
             }
             d.Trait();
@@ -362,7 +363,7 @@ namespace Port
         {
             var d = new Document();
             d.Centre(Debit.MetierJourneeVente.GetNomMagasin()).Trait('=');
-            d.Centre(LoadPack.StringFormat("FACTURE {0}", Facture.GetFactureNoFacture()));
+            d.Centre(LoadPack.StringFormat("FACTURE N° {0}", Facture.GetFactureNumero()));
             d.Trait();
             d.Ligne(Facture.GetFactureAcNom());
             d.Ligne(Facture.GetFactureAcAddr1());

@@ -72,28 +72,22 @@ namespace Stubs
             public bool Confirme;
         }
 
-        // Les références vérifiées à la réception : type, champ -> type de la rangée désignée.
+        // Les références vérifiées à la réception : type, champ -> type de la rangée désignée. Celles où l'ERP envoie toujours la rangée
+        // désignée quand il envoie celle qui la désigne (le site peut donc la réclamer) ; pas la hiérarchie du catalogue (tailles → grilles,
+        // modèles → marques et sous-familles…), que l'ERP envoie sans s'assurer de ses liens.
         static readonly string[][] References =
         {
             new[] { "critmod", "no_modele", "modele" },
-            new[] { "modele", "no_marque", "marque" },
-            new[] { "modele", "no_sous_famille", "sous_famille" },
-            new[] { "sous_famille", "no_famille", "famille" },
-            new[] { "famille", "no_rayon", "rayon" },
-            new[] { "libtaille", "no_grille_taille", "grille_taille" },
             new[] { "article", "no_critmod", "critmod" },
-            new[] { "article", "no_libtaille", "libtaille" },
             new[] { "artmag", "no_critmod", "critmod" },
             new[] { "promosdetail", "no_promos", "promos" },
             new[] { "adresse", "no_client", "client" },
             new[] { "carte_fidelite", "no_client", "client" },
-            new[] { "carte_fidelite", "no_type_carte_fidelite", "type_carte_fidelite" },
             new[] { "orderhead", "no_client", "client" },
             new[] { "orderdetail", "no_ext_orderhead", "orderhead" },
             new[] { "reglement", "no_ext_orderhead", "orderhead" },
             new[] { "colis", "no_ext_orderhead", "orderhead" },
             new[] { "colisdetail", "no_colis", "colis" },
-            new[] { "grilleports", "no_transporteur", "transporteur" },
             new[] { "detailgrilleports", "no_grilleports", "grilleports" },
             new[] { "userrating", "no_modele", "modele" },
             new[] { "userrating", "no_client", "client" },
@@ -460,8 +454,12 @@ namespace Stubs
                                 if (enfant.InnerText.Trim() == "") enfant.InnerText = numero.InnerText;
                     }
                     // Une commande porte la date où le site l'a prise.
-                    XmlElement date = type == "SOAPRequestCreateCde" ? requete.ChildNodes.OfType<XmlElement>().FirstOrDefault(x => x.LocalName == "SQLDateTime") : null;
-                    if (date != null && date.InnerText.Trim() == "") date.InnerText = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+                    if (type == "SOAPRequestCreateCde")
+                    {
+                        XmlElement date = requete.ChildNodes.OfType<XmlElement>().FirstOrDefault(x => x.LocalName == "SQLDateTime");
+                        if (date == null) date = (XmlElement)requete.AppendChild(doc.CreateElement("SQLDateTime", requete.NamespaceURI));
+                        if (date.InnerText.Trim() == "") date.InnerText = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+                    }
                     _Evenements.Add(new Evenement { Tag = ++_DernierTag, Type = type, Xml = requete.OuterXml });
                     n++;
                 }

@@ -22,7 +22,8 @@ namespace Ralrifen.Tests.PrestaShop
     /// dépublication, resynchronisation complète, envoi au module PrestashopPolarisLink. L'entrée « Synchronisation PrestaShop » qui les
     /// enchaîne est refusée faute de licence (Export_Prestashop) : les étapes sont appelées derrière ce contrôle, dans un contexte qui porte
     /// les paramètres du serveur comme celui de la tâche. Une marque avec logo, une chemise (bleue S et M, rouge M ; 3 photos) et un
-    /// t-shirt (une seule référence) publiés sur le site 8105001, magasin de référence 8100001. Données : numéros 8100000 à 8199999.
+    /// t-shirt (une seule référence) publiés sur le site 8105001 ; magasin de référence 8100001, stock des magasins publiés 8100001 et 8100002.
+    /// Données : numéros 8100000 à 8199999.
     /// </summary>
     [Collection("db")]
     public class CatalogueTests : IDisposable
@@ -33,7 +34,7 @@ namespace Ralrifen.Tests.PrestaShop
         const string Donnees = @"
 DELETE FROM mega_mappage_map WHERE nom = 'PrestaShop-8105001';
 DO $$ DECLARE t TEXT; BEGIN
-  FOREACH t IN ARRAY ARRAY['si_critmod','si_modele','si_marque','si_rayon','si_famille','si_sous_famille','si_theme','si_categorie1','si_niveau1',
+  FOREACH t IN ARRAY ARRAY['si_critmod','si_modele','si_marque','si_magasin','si_rayon','si_famille','si_sous_famille','si_theme','si_categorie1','si_niveau1',
     'listesequencephoto','sequencephoto','photo','thememodele','theme','critcode','code','article','critmod','modele','libtaille','grille_taille',
     'niveau1','categorie1','sous_famille','famille','rayon','marque','tauxtaxe','taxe','groupe_taxe','vendeur','magasin','si_site','reglement'] LOOP
     EXECUTE format('DELETE FROM %I WHERE no_%s BETWEEN 8100000 AND 8199999', t, t);
@@ -55,7 +56,8 @@ INSERT INTO marque (no_marque, libelle) VALUES (8100081, 'Garnier & Fils');
 INSERT INTO grille_taille (no_grille_taille, libelle) VALUES (8100091, 'P1 S-M-L');
 INSERT INTO libtaille (no_libtaille, no_grille_taille, libelle, ordre) VALUES (8100092, 8100091, 'S', 1), (8100093, 8100091, 'M', 2), (8100094, 8100091, 'TU', 3);
 INSERT INTO theme (no_theme, libelle) VALUES (8100101, 'Été 2026');
-INSERT INTO photo (no_photo, md5, size, data) SELECT n, md5(decode('ffd8ffe0' || lpad(to_hex(n % 65536), 4, '0') || 'ffd9', 'hex')), 8, encode(decode('ffd8ffe0' || lpad(to_hex(n % 65536), 4, '0') || 'ffd9', 'hex'), 'base64') FROM generate_series(8100111, 8100114) AS n;
+INSERT INTO photo (no_photo, md5, size, data) SELECT n, md5(j), length(j), encode(j, 'base64') FROM (SELECT n, decode('ffd8fffe0004' || lpad(to_hex(n % 65536), 4, '0') ||
+  'ffe000104a46494600010100000100010000ffdb004300100b0c0e0c0a100e0d0e1211101318281a181616183123251d283a333d3c3933383740485c4e404457453738506d51575f626768673e4d71797064785c656763ffc0000b080001000101011100ffc40014000100000000000000000000000000000007ffc40014100100000000000000000000000000000000ffda0008010100003f00407fffd9', 'hex') AS j FROM generate_series(8100111, 8100114) AS n) AS p;
 INSERT INTO sequencephoto (no_sequencephoto, libelle) VALUES (8100121, 'logo'), (8100122, 'chemise bleue'), (8100123, 'chemise rouge');
 INSERT INTO listesequencephoto (no_listesequencephoto, no_sequencephoto, no_photo, index) VALUES
   (8100131, 8100121, 8100111, 0), (8100132, 8100122, 8100112, 0), (8100133, 8100122, 8100113, 1), (8100134, 8100123, 8100114, 0);
@@ -77,9 +79,10 @@ INSERT INTO critcode (no_critcode, no_code, no_critmod, no_libtaille) VALUES
 INSERT INTO thememodele (no_thememodele, no_theme, no_modele) VALUES (8100191, 8100101, 8100141);
 
 INSERT INTO si_site (no_si_site, libelle, site_type, no_magasin, no_vendeur, caisse, no_typecarte, stock_method, params) VALUES
-  (8105001, 'P1 boutique PrestaShop', 2, 8100001, 8100011, 9, 16384, 0, NULL);
-INSERT INTO si_marque (no_si_marque, no_marque, no_si_site, libelle, description, summary, no_sequencephoto, published) VALUES
-  (8105011, 8100081, 8105001, 'Garnier', 'La maison Garnier' || chr(10) || 'depuis 1920', 'Chemises de qualité', 8100121, 1);
+  (8105001, 'P1 boutique PrestaShop', 2, 8100001, 8100011, 9, 16384, 1, NULL);
+INSERT INTO si_magasin (no_si_magasin, no_magasin, no_si_site, published) VALUES (8105041, 8100001, 8105001, 1), (8105042, 8100002, 8105001, 1);
+INSERT INTO si_marque (no_si_marque, no_marque, no_si_site, libelle, description, summary, no_sequencephoto) VALUES
+  (8105011, 8100081, 8105001, 'Garnier', 'La maison Garnier' || chr(10) || 'depuis 1920', 'Chemises de qualité', 8100121);
 INSERT INTO si_modele (no_si_modele, no_modele, no_si_site, libelle, description) VALUES
   (8105021, 8100141, 8105001, 'Chemise Oxford homme', 'Coton oxford' || chr(10) || 'Coupe droite');
 INSERT INTO si_critmod (no_si_critmod, no_critmod, no_si_site, published) VALUES (8105031, 8100151, 8105001, 1), (8105032, 8100152, 8105001, 1), (8105033, 8100153, 8105001, 1);";

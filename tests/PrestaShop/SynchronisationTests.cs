@@ -436,7 +436,7 @@ INSERT INTO si_critmod (no_si_critmod, no_si_site, no_critmod, published, libell
                 Lignes("SELECT no_si_site, libelle, COALESCE(NULLIF(summary, ''), '-'), published, COALESCE(to_char(date_first_publish, 'YYYY-MM-DD'), '-') FROM si_critmod WHERE no_critmod = 8200060 ORDER BY 1"));
             Assert.Equal(new[] { "8200141 Tee-shirt" }, Lignes("SELECT no_si_site, libelle FROM si_modele WHERE no_modele = 8200050"));
             Assert.Equal(new[] { "8200141 hauts-t-shirts-d-ete" }, Lignes("SELECT no_si_site, smart_url FROM si_categorie1 WHERE no_categorie1 = 8200170"));
-            Assert.Equal(new[] { "8200140 0 -", "8200141 0 boutique de lyon" }, Lignes("SELECT no_si_site, published, COALESCE(libelle, '-') FROM si_magasin WHERE no_magasin = 8200002 ORDER BY 1"));
+            Assert.Equal(new[] { "8200140 0 -", "8200141 0 boutique de lyon" }, Lignes("SELECT no_si_site, published, COALESCE(NULLIF(libelle, ''), '-') FROM si_magasin WHERE no_magasin = 8200002 ORDER BY 1"));
         }
 
         // ------------------------------------------------------------------------------------------------ paramètres « internet »

@@ -110,6 +110,9 @@ INSERT INTO params_magasin_profil (no_magasin, no_profil, params_key, params_val
 INSERT INTO si_transporteur (no_si_transporteur, no_si_site, nom, no_sous_famille, typetransporteur, webserviceparams) VALUES
     (9400400, 9400300, 'Colissimo', 9400032, 1, '<TransportIntegrationParams><Type>WebserviceColissimo</Type><ParamsColissimo><TypeProduit>DOS</TypeProduit><Assurance>false</Assurance><PoidsEmballage>100</PoidsEmballage><PoidsAutomatique>true</PoidsAutomatique></ParamsColissimo></TransportIntegrationParams>')
     ON CONFLICT DO NOTHING;
+DELETE FROM bon WHERE no_bon = 9400121;
+INSERT INTO code (no_code, code, type) VALUES (9400120, '9400000000047', 2) ON CONFLICT DO NOTHING;
+INSERT INTO bon (no_bon, no_code, type_bon, montant, date_emis, no_membre, no_monnaies, no_magasin) VALUES (9400121, 9400120, 0, 20, '2020-01-01', 9400102, 9400010, 9400002);
 INSERT INTO si_grille_fports (no_si_grille_fports, no_pays, no_si_transporteur, typepalier) VALUES (9400410, 1949696, 9400400, 0);
 INSERT INTO si_det_fports (no_si_det_fports, no_si_grille_fports, valeurpalier, montantfrais) VALUES (9400411, 9400410, 1, 6.90), (9400412, 9400410, 3, 4.90);
 ";
@@ -610,6 +613,22 @@ INSERT INTO si_det_fports (no_si_det_fports, no_si_grille_fports, valeurpalier, 
             cde.Confirme(_Ctx);
             Assert.Equal(CdeClientState.LIVREE, cde.Etat);
             Assert.Throws<ArgumentException>(() => cde.GetColis().Single().ChangeQty(Critmod, M, 1));   // plus rien à livrer
+        }
+
+        [Fact]
+        public void UnAvoirPaieUnePartieDeLaCommande()
+        {
+            CommandeClient cde = Nouvelle(2);
+            cde.AddReglementBon(_Ctx, 9400121);
+            cde.AddReglement(_Ctx, CB, cde.ResteAPayer, "AUTH-BON");
+            cde.Sauvegarde(_Ctx);
+            cde = Charger(cde.NoCde);
+            Assert.Equal(CdeClientState.PAYEE, cde.Etat);
+            Assert.Equal(new object[] { 20m, "9400121" }, Lignes("SELECT rg, no_bon::text FROM si_modreg WHERE no_bon IS NOT NULL AND no_si_entcdecli = " + cde.NoCde).Single());
+            Assert.Equal("av 20.0000, cb 86.7000, ep -106.7000",
+                Valeur("SELECT string_agg(r.type_reg || ' ' || m.rg, ', ' ORDER BY r.type_reg) FROM modreg m JOIN reglement r USING (no_reglement) JOIN ligvte l USING (no_ligvte) WHERE l.tag = 'ips:vte#" + cde.NoCde + ";pay'"));
+            Assert.Equal(1, Valeur("SELECT n_retour FROM bon WHERE no_bon = 9400121"));   // le bon est repris
+            Assert.Throws<global::LoadResources.LException>(() => Nouvelle(1).AddReglementBon(_Ctx, 9400121));   // et ne resert pas
         }
 
         [Fact]

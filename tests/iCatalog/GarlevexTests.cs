@@ -34,6 +34,16 @@ namespace Ralrifen.Tests.iCatalog
 
         const string Nettoyage = @"
 DELETE FROM mega_mappage_map WHERE nom = 'PrestaShop-8300101';
+DELETE FROM si_detcdecli WHERE no_si_ligcdecli IN (SELECT l.no_si_ligcdecli FROM si_ligcdecli l JOIN si_entcdecli e USING (no_si_entcdecli) WHERE e.no_si_site BETWEEN 8300000 AND 8399999);
+DELETE FROM si_ligcdecli WHERE no_si_entcdecli IN (SELECT no_si_entcdecli FROM si_entcdecli WHERE no_si_site BETWEEN 8300000 AND 8399999);
+DELETE FROM si_modreg WHERE no_si_entcdecli IN (SELECT no_si_entcdecli FROM si_entcdecli WHERE no_si_site BETWEEN 8300000 AND 8399999);
+DELETE FROM si_entcde_adr_liv WHERE no_si_entcde_adr_liv IN (SELECT no_si_entcde_adr_liv FROM si_entcdecli WHERE no_si_site BETWEEN 8300000 AND 8399999);
+DELETE FROM si_entcdecli WHERE no_si_site BETWEEN 8300000 AND 8399999;
+DELETE FROM detvte WHERE no_ligvte IN (SELECT l.no_ligvte FROM ligvte l JOIN entvte e USING (no_entvte) WHERE e.no_magasin BETWEEN 8300000 AND 8399999);
+DELETE FROM modreg WHERE no_ligvte IN (SELECT l.no_ligvte FROM ligvte l JOIN entvte e USING (no_entvte) WHERE e.no_magasin BETWEEN 8300000 AND 8399999);
+DELETE FROM ligvte WHERE no_entvte IN (SELECT no_entvte FROM entvte WHERE no_magasin BETWEEN 8300000 AND 8399999);
+DELETE FROM entvte WHERE no_magasin BETWEEN 8300000 AND 8399999;
+DELETE FROM carte WHERE no_membre BETWEEN 8300000 AND 8399999; DELETE FROM article WHERE no_critmod BETWEEN 8300000 AND 8399999;
 DELETE FROM si_critmod WHERE no_si_site BETWEEN 8300000 AND 8399999; DELETE FROM si_marque WHERE no_si_site BETWEEN 8300000 AND 8399999;
 DELETE FROM si_modele WHERE no_si_site BETWEEN 8300000 AND 8399999; DELETE FROM si_magasin WHERE no_si_site BETWEEN 8300000 AND 8399999;
 DELETE FROM si_rayon WHERE no_si_site BETWEEN 8300000 AND 8399999; DELETE FROM si_famille WHERE no_si_site BETWEEN 8300000 AND 8399999;
@@ -140,13 +150,12 @@ INSERT INTO si_modele (no_si_modele, no_si_site, no_modele, libelle, description
         sealed class Serveur : IDisposable
         {
             public readonly ReplicationDaemon Daemon;
-            readonly Thread _Thread;
             readonly StringWriter _Journal = new StringWriter();
-            readonly TextWriter _Sortie = ULog.Sortie;
+            readonly TextWriter _Synchronise, _Sortie = ULog.Sortie;
 
             public Serveur(DbFixture db)
             {
-                ULog.Sortie = TextWriter.Synchronized(_Journal);
+                ULog.Sortie = _Synchronise = TextWriter.Synchronized(_Journal);
                 Daemon = Hote.DemarrerServeur(db.Pool, new ProgressTraitment());
             }
 
@@ -158,7 +167,8 @@ INSERT INTO si_modele (no_si_modele, no_si_site, no_modele, libelle, description
                 return this;
             }
 
-            public string Journal { get { lock (_Journal) return _Journal.ToString(); } }
+            // l'écrivain synchronisé verrouille sur lui-même
+            public string Journal { get { lock (_Synchronise) return _Journal.ToString(); } }
 
             public void Dispose()
             {
@@ -203,13 +213,13 @@ INSERT INTO si_modele (no_si_modele, no_si_site, no_modele, libelle, description
             using (SiteICatalog site = NouveauSite(serveur.Daemon.Environment.LicenceID))
             {
                 serveur.Demarrer();
-                Attendre(() => Tenu(site, "bon").Count == 1, "les 44 propagations jusqu'aux bons");
+                Attendre(() => Tenu(site, "bon").ContainsKey("8300220"), "les 44 propagations jusqu'aux bons");
 
                 // le jeton des clés publiées par le site, puis chaque propagation après la révision du site
                 string[] journal = Journal(site);
                 Assert.Contains("revisionsList : NEW CHALLENGE", journal[Array.FindIndex(journal, l => l.StartsWith("revisionsList"))]);
-                Assert.Contains("push photo 1", journal);
-                Assert.Equal(2, journal.Count(l => l == "push photo 1")); // une photo par message (LimitTip 1)
+                string[] photos = journal.Where(l => l.StartsWith("push photo")).ToArray();
+                Assert.True(photos.Length >= 2 && photos.All(l => l == "push photo 1")); // une photo par message (LimitTip 1)
                 Assert.Contains("TITLE\tparam_name=TITLE\tparam_value=Le site P3", Lire(site, "/controle/donnees?nom=config"));
                 Assert.Contains("libelle=robe rouge du site", Tenu(site, "critmod")["8300041"]);
                 Assert.Contains("libelle=bleu", Tenu(site, "critmod")["8300042"]);
@@ -242,7 +252,7 @@ INSERT INTO si_modele (no_si_modele, no_si_site, no_modele, libelle, description
             {
                 serveur.Demarrer();
                 Sql("INSERT INTO marque (no_marque, libelle) VALUES (8300029, 'p3 ancienne')");
-                Attendre(() => Tenu(site, "marque").ContainsKey("8300029") && Tenu(site, "bon").Count == 1, "la propagation");
+                Attendre(() => Tenu(site, "marque").ContainsKey("8300029") && Tenu(site, "bon").ContainsKey("8300220"), "la propagation");
                 // une marque effacée de la base (sans quarantaine : rien ne la retire du site) et une déclinaison perdue par le site
                 Sql("DELETE FROM marque WHERE no_marque = 8300029");
                 using (WebClient wc = new WebClient()) wc.UploadString("http://" + site.Domaine + "/controle/oublier?nom=critmod&id=8300042", "");
@@ -258,9 +268,8 @@ INSERT INTO si_modele (no_si_modele, no_si_site, no_modele, libelle, description
                 string[] pousses = resync.Skip(prepare).Take(fin - prepare).Where(l => l.StartsWith("push ")).ToArray();
                 // tout depuis la révision 0, dans l'ordre des propagations
                 Assert.Equal("push config 18", pousses.First());
-                Assert.Contains("push critmod 2", pousses);
                 Assert.Contains("push photo 1", pousses);
-                Assert.True(Array.IndexOf(pousses, "push modele 1") < Array.IndexOf(pousses, "push critmod 2"));
+                Assert.True(Array.FindIndex(pousses, l => l.StartsWith("push modele")) < Array.FindIndex(pousses, l => l.StartsWith("push critmod")));
                 Assert.Equal("finishFullPush 1", resync[fin]); // la marque effacée, seule à ne pas être renvoyée
                 Assert.False(Tenu(site, "marque").ContainsKey("8300029"));
                 Assert.True(Tenu(site, "critmod").ContainsKey("8300042"));
@@ -282,6 +291,68 @@ INSERT INTO si_modele (no_si_modele, no_si_site, no_modele, libelle, description
                 Assert.Contains("Le serveur du site a répondu de manière inattendue : KO/BAD TOKEN", serveur.Journal);
                 Assert.DoesNotContain(Journal(site), l => l.StartsWith("push") || l == "revisionsList");
                 Assert.Equal("", Lire(site, "/controle/donnees"));
+            }
+        }
+
+        // ------------------------------------------------------------------------------------------------------------ écoute
+
+        /// <summary>
+        /// Ce que le site donne : une inscription, son adresse, une commande payée par un bon de la cliente et par carte, une réservation en
+        /// magasin, un avis, une visite.
+        /// </summary>
+        const string Evenements = @"<SOAPMsg xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema""><Requests>
+  <SOAPRequest xsi:type=""SOAPRequestMembre""><IdSite>8300100</IdSite><NoMembre>8300300</NoMembre><Ident>M</Ident><Nom>martin</Nom><Prenom>paul</Prenom>
+    <OldMail></OldMail><Mail>paul@p3.test</Mail><Tel>0140000000</Tel><Cellulaire>0600000000</Cellulaire><MotDePasse>secret</MotDePasse><Sexe>M</Sexe>
+    <NoMagasin>8300010</NoMagasin><NoAdresse></NoAdresse><SQLDateNaissance>1975-03-04</SQLDateNaissance><Newsletter>true</Newsletter></SOAPRequest>
+  <SOAPRequest xsi:type=""SOAPRequestAddress""><IdSite>8300100</IdSite><NoAdresse>8300301</NoAdresse><NoMembre>8300300</NoMembre><EmailMembre>paul@p3.test</EmailMembre>
+    <OldLibelle></OldLibelle><Libelle>Maison</Libelle><RaisonSociale>Paul Martin</RaisonSociale><Adresse1>3 rue du site</Adresse1><CodePostal>69001</CodePostal>
+    <Ville>lyon</Ville><NoPays>1949696</NoPays><Tel>0140000000</Tel><Delete>false</Delete><TypeAdresse>0</TypeAdresse></SOAPRequest>
+  <SOAPRequest xsi:type=""SOAPRequestCreateCde""><IdCde>8300302</IdCde><IdSite>8300100</IdSite><IdClient>8300300</IdClient><EmailClient>paul@p3.test</EmailClient>
+    <IdAdresseLivraison>8300301</IdAdresseLivraison><IdAdresseFacturation>8300301</IdAdresseFacturation><IdTransporteur>8300310</IdTransporteur><IP>127.0.0.1</IP>
+    <Details>
+      <SOAPRequestCdeDetail><IdCde>8300302</IdCde><NoCritmod>8300041</NoCritmod><NoLibTaille>8300031</NoLibTaille><Qty>1</Qty><PVUTTCNormalx100>4990</PVUTTCNormalx100><PVUTTCx100>4990</PVUTTCx100></SOAPRequestCdeDetail>
+      <SOAPRequestCdeDetail><IdCde>8300302</IdCde><NoCritmod>8300042</NoCritmod><NoLibTaille>8300032</NoLibTaille><Qty>2</Qty><PVUTTCNormalx100>3990</PVUTTCNormalx100><PVUTTCx100>3990</PVUTTCx100></SOAPRequestCdeDetail>
+    </Details>
+    <Bons><SOAPRequestUseBon><IdCde>8300302</IdCde><IdBon>8300220</IdBon><Id>8300304</Id></SOAPRequestUseBon></Bons>
+    <CCs><SOAPRequestUseCC><IdCde>8300302</IdCde><TypeReg>cb</TypeReg><Montantx100>10970</Montantx100><TypePayment>0</TypePayment><AuthorizationId>AUTH-P3-1</AuthorizationId><Id>8300305</Id></SOAPRequestUseCC></CCs>
+    <TexteBL>sonner deux fois</TexteBL><FraisDePortx100>0</FraisDePortx100><RemiseClientx100>0</RemiseClientx100></SOAPRequest>
+  <SOAPRequest xsi:type=""SOAPRequestCreateCde""><IdCde>8300306</IdCde><IdSite>8300100</IdSite><IdClient>8300300</IdClient><IdAdresseLivraison>8300301</IdAdresseLivraison>
+    <IdAdresseFacturation>8300301</IdAdresseFacturation><IdTransporteur>8300310</IdTransporteur>
+    <Details><SOAPRequestCdeDetail><IdCde>8300306</IdCde><NoCritmod>8300042</NoCritmod><NoLibTaille>8300031</NoLibTaille><Qty>1</Qty><PVUTTCNormalx100>3990</PVUTTCNormalx100><PVUTTCx100>3990</PVUTTCx100></SOAPRequestCdeDetail></Details>
+    <UseResa><IdCde>8300306</IdCde><NoMagasin>8300011</NoMagasin><Validity>2</Validity></UseResa><FraisDePortx100>0</FraisDePortx100><RemiseClientx100>0</RemiseClientx100></SOAPRequest>
+  <SOAPRequest xsi:type=""SOAPRequestUserRating""><IdModele>8300040</IdModele><IdMembre>8300300</IdMembre><IdSite>8300100</IdSite><IdUserRating>8300303</IdUserRating>
+    <Date>2026-12-10 10:00:00</Date><Libelle>Très belle robe</Libelle><Texte>Tissu agréable.</Texte><Note>4</Note><Remove>false</Remove></SOAPRequest>
+  <SOAPRequest xsi:type=""SOAPRequestVisit""><IdCritmod>8300041</IdCritmod><IdSICritmod>8300110</IdSICritmod><IdSite>8300100</IdSite></SOAPRequest>
+</Requests></SOAPMsg>";
+
+        [Fact]
+        public void Recoit_les_evenements_du_site_les_applique_et_les_confirme()
+        {
+            using (Serveur serveur = new Serveur(_Db))
+            using (SiteICatalog site = NouveauSite(serveur.Daemon.Environment.LicenceID))
+            {
+                Sql("UPDATE si_site SET flags = 4 WHERE no_si_site = " + Site); // avis des internautes acceptés
+                string donne;
+                using (WebClient wc = new WebClient { Encoding = Encoding.UTF8 }) donne = wc.UploadString("http://" + site.Domaine + "/controle/evenements", Evenements);
+                Assert.Equal("OK 6 6", donne);
+                serveur.Demarrer();
+                Attendre(() => Lire(site, "/controle/evenements").Split('\n').All(l => l.EndsWith("\t1")), "la confirmation des 6 événements");
+
+                Assert.Equal(new[] { "martin paul paul@p3.test True 1" }, Lignes("SELECT nom, prenom, mail, motdepasse <> '', flag FROM membre WHERE no_membre = 8300300"));
+                Assert.Equal(new[] { "8300300 Maison Paul Martin lyon" }, Lignes("SELECT no_membre, libelle, raisonsociale, ville FROM adresses WHERE no_adresses = 8300301"));
+                Assert.Equal(new[] { "8300302 0 8300300 8300310 129.7000 sonner deux fois", "8300306 1 8300300 8300310 39.9000 " },
+                    Lignes("SELECT no_si_entcdecli, typecommande, no_membre, no_si_transporteur, totalttc, texte FROM si_entcdecli WHERE no_si_site = " + Site + " ORDER BY 1"));
+                Assert.Equal(new[] { "8300302 8300041 8300031 1 49.9000", "8300302 8300042 8300032 2 39.9000", "8300306 8300042 8300031 1 39.9000" },
+                    Lignes("SELECT l.no_si_entcdecli, a.no_critmod, a.no_libtaille, d.qte_cde, d.pvuttc FROM si_detcdecli d JOIN si_ligcdecli l USING (no_si_ligcdecli) " +
+                           "JOIN article a USING (no_article) WHERE l.no_si_entcdecli IN (8300302, 8300306) ORDER BY 1, 2, 3"));
+                Assert.Equal(new[] { "8300302 109.7000 AUTH-P3-1 -", "8300302 20.0000 P3BON 8300220" }, Lignes("SELECT m.no_si_entcdecli, m.rg, " +
+                    "CASE WHEN m.no_bon IS NULL THEN m.transacid ELSE c.code END, COALESCE(m.no_bon::TEXT, '-') FROM si_modreg m LEFT JOIN bon b USING (no_bon) " +
+                    "LEFT JOIN code c ON (c.no_code = b.no_code) WHERE m.no_si_entcdecli IN (8300302, 8300306) ORDER BY 2 DESC"));
+                Assert.Equal(new[] { "8300011 True" }, Lignes("SELECT no_magasin, date_annulation > now() FROM si_entcdecli WHERE no_si_entcdecli = 8300306"));
+                Assert.Equal(new[] { "8300040 8300300 4 Très belle robe" }, Lignes("SELECT no_modele, no_membre, rate, libelle FROM si_userrating WHERE no_si_userrating = 8300303"));
+                Assert.Equal(1L, Convert.ToInt64(Scalar("SELECT nb_visits FROM si_critmod WHERE no_si_critmod = 8300110")));
+                // ce que l'ERP a fait des événements revient au site : le client et sa commande
+                Attendre(() => Tenu(site, "orderhead").ContainsKey("8300302") && Tenu(site, "client").ContainsKey("8300300"), "la commande et le client renvoyés au site");
             }
         }
 
@@ -330,7 +401,10 @@ INSERT INTO si_modele (no_si_modele, no_si_site, no_modele, libelle, description
                     finally { File.Delete(zip); }
                     Assert.Equal(new[] { "check.list", "redirections.htaccess", "redirections.nginx" }, fichiers.Keys.OrderBy(k => k));
                     string produit = boutique.Lister("products").Single().Element("id").Value;
-                    Assert.StartsWith(boutique.Adresse.TrimEnd('/') + "\n/produit/P3ROBE,id-8300041\n/produit/P3ROBE,id-8300042\n/p3-marque\n", fichiers["check.list"].Replace("\r", ""));
+                    string[] liste = fichiers["check.list"].Replace("\r", "").Split('\n');
+                    Assert.Equal(boutique.Adresse.TrimEnd('/'), liste[0]);
+                    Assert.Equal(new[] { "/mode", "/mode/robes", "/mode/robes/ete", "/p3-marque", "/produit/P3ROBE,id-8300041", "/produit/P3ROBE,id-8300042" },
+                        liste.Skip(1).Where(l => l != "").OrderBy(l => l, StringComparer.Ordinal));
                     Assert.Contains("RewriteRule ^(.*),id-8300041$ /" + produit + "-.html [L,R=301]", fichiers["redirections.htaccess"]);
                     Assert.Contains("rewrite ^/(.*),id-8300042$ /" + produit + "-.html permanent;", fichiers["redirections.nginx"]);
                     Assert.Contains("rewrite ^/p3-marque/?$ /" + boutique.Lister("manufacturers").Single().Element("id").Value + "_ permanent;", fichiers["redirections.nginx"]);

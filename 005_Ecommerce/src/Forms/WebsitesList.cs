@@ -186,6 +186,7 @@ namespace iCatalog.ManageWebsites
 						this.bColumnTemplate});
 			this.browse.GuidBrowse = "{922A8EB5-1E39-41D9-92DB-C61FB3663F28}";
 			this.browse.SqlAddColSelect = "s.site_type";
+			this.browse.SqlAddWhere = "s.quarantaine = 0";
 			this.browse.SqlAddTable = "si_site AS s LEFT JOIN magasin AS m ON (m.no_magasin = s.no_magasin) LEFT JOIN si_" +
 				"template AS st ON (st.no_si_template = s.no_si_template)";
 			this.browse.SqlChampDeReference = "s.no_si_site";

@@ -462,6 +462,7 @@ namespace Ventes
                                              LoadPack.Translate("Attention"),
                                              MessageBoxButtons.OK,
                                              MessageBoxIcon.Hand);
+                        if (Liste == null) Form.Close();
                         break;
                      case MetierJourneeVente.EtatVente.Cloturé:
                         System.Windows.Forms.MessageBox.Show(Form,
@@ -469,6 +470,7 @@ namespace Ventes
                                              LoadPack.Translate("Attention"),
                                              MessageBoxButtons.OK,
                                              MessageBoxIcon.Hand);
+                        if (Liste == null) Form.Close();
                         break;
                      case MetierJourneeVente.EtatVente.MauvaisPosteDeSaisie:
                         System.Windows.Forms.MessageBox.Show(Form,
@@ -476,6 +478,7 @@ namespace Ventes
                                              LoadPack.Translate("Attention"),
                                              MessageBoxButtons.OK,
                                              MessageBoxIcon.Hand);
+                        if (Liste == null) Form.Close();
                         break;
                      case MetierJourneeVente.EtatVente.Encours:
                         {

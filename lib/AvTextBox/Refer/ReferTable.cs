@@ -68,7 +68,7 @@ namespace AvTextBox.Refer
                         new[] { "libelle" }, "Canevas", "libelle");
                 case AvRechFile.table.type_carte:
                 case AvRechFile.table.Type_Carte_Fidelite:
-                    return new ReferTable("type_carte", "no_type_carte", "libelle", "quarantaine = 0", "Types de carte",
+                    return new ReferTable("typecarte", "no_typecarte", "libelle", "quarantaine = 0", "Types de carte",
                         new[] { "libelle" }, "Type de carte", "libelle");
                 case AvRechFile.table.Profil_Client:
                     return new ReferTable("profil", "no_profil", "nom", "quarantaine = 0", "Profils",

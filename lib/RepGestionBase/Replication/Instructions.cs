@@ -484,6 +484,9 @@ namespace RepGestionBase.Replication
             this.Erreur = Erreur;
         }
 
+        /// <summary>Suppression des enregistrements qui vérifient la condition écrite Query ; Erreur : ne toucher aucune ligne est une erreur.</summary>
+        public InstructionDeleteWithCondition(string Table, string Query, bool Erreur) : this(Table, Query, new Field[0], Erreur) { }
+
         public override void Executer(Replicateur Replicateur)
         {
             Modifier(Replicateur, string.Format("DELETE FROM {0} WHERE {1}", Table, Condition(Replicateur, Query, ConditionFields)));

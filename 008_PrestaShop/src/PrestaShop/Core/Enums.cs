@@ -67,7 +67,29 @@ namespace sydaZo.PrestaShop
         UseNiveauJumele = MonoNiveau,
         LinkRayon = SyncRayon,
         LinkFamily = SyncFamille,
-        UseInformationsEtendues = ExportInfos
+        UseInformationsEtendues = ExportInfos,
+
+        // Les noms de l'écran du site PrestaShop (005 WebsitePrestaShop) : mêmes bits, aucun = 0
+        None = 0,
+        HandleClassif = ManageCategories,
+        HandleDesc = ManageDescriptions,
+        HandleDimensions = ManageDimensions,
+        HandleLibs = ManageLibelles,
+        HandleTags = ManageTags,
+        HandleURL = ManageURL,
+        NotSOLD = NoSales,
+        SyncPA = PAHT,
+        AutoActiveProduct = AutoActive,
+        AutoStockProduct = AutoActiveOnStock,
+        HandlePhoto = ManagePhotos,
+        HandlePromos = SyncPromos,
+        NoExportGENCODE = DontUseGENCODEToSync,
+        VirtualDecl = MonoNiveau,
+        BindRayon = SyncRayon,
+        BindFamille = SyncFamille,
+        NoSyncPrice = DontManagePrice,
+        NoSyncStock = NoStockSync,
+        ExportInfo = ExportInfos
     }
 
     public interface IFilter
@@ -82,7 +104,10 @@ namespace sydaZo.PrestaShop
         [Description("Oui, si utilisé")]
         Toujours,
         [Description("Non, si possible")]
-        Jamais
+        Jamais,
+
+        // Le nom de l'écran du site PrestaShop (005 WebsitePrestaShop)
+        Normal = Automatique
     }
 
     public enum PrestaShopCatalogMethod
@@ -92,6 +117,12 @@ namespace sydaZo.PrestaShop
         [Description("Méthode stricte")]
         Strict,
         [Description("Méthode laxiste")]
-        Unstrict
+        Unstrict,
+
+        // Les noms de l'écran du site PrestaShop (005 WebsitePrestaShop) : produits déclinés seulement s'ils ont des déclinaisons,
+        // tout en déclinaisons, tout en produits
+        Auto = Natural,
+        AllInCombi = Strict,
+        AllInProduct = Unstrict
     }
 }

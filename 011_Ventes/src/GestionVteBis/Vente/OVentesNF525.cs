@@ -364,7 +364,7 @@ namespace Ventes
                 InitNewDebit(null, null);
                 AfficheDebit();
             }
-            finally
+            catch
             {
                 if (_MetierDebit != null)
                 {
@@ -374,6 +374,7 @@ namespace Ventes
                         AfficheDebit();
                     }
                 }
+                throw;
             }
         }
 

@@ -121,9 +121,16 @@ namespace Ventes
 
         public BReglementVente ListReglement { get { return bReglementVente; } }
 
+        /// <summary>Le total ; sur deux lignes (« Précédent rendu : » puis le montant), en plus petit pour tenir dans l'afficheur.</summary>
         public string TotalDebit
         {
-            set { vLabelTotal.Text = value ?? ""; }
+            set
+            {
+                string texte = value ?? "";
+                float taille = texte.IndexOf('\n') >= 0 ? 12F : 18F;
+                if (vLabelTotal.Font.Size != taille) vLabelTotal.Font = new Font(vLabelTotal.Font.FontFamily, taille, FontStyle.Bold);
+                vLabelTotal.Text = texte;
+            }
         }
 
         /// <summary>La dernière page d'information montrée.</summary>
@@ -224,8 +231,9 @@ namespace Ventes
                     if (_Phase == PhaseDeVente.Vente && valeur.Length > 0) _OVentes.AddReCharge(valeur);
                     break;
                 case "codecadeaux":
+                    // Le cadeau est écrit en JSON encodé pour l'adresse du lien (HTMLAlerte : HttpUtility.UrlEncode).
                     if (_Phase == PhaseDeVente.Vente && valeur.Length > 0)
-                        _OVentes.AddCadeaux(torbeZo.MetierCarteClient.InfoCadeaux.FromJSON(valeur));
+                        _OVentes.AddCadeaux(torbeZo.MetierCarteClient.InfoCadeaux.FromJSON(System.Net.WebUtility.UrlDecode(valeur)));
                     break;
                 default:
                     // Ancre de la page (« #carte »…) : toute la page est dans le panneau, rien à faire.

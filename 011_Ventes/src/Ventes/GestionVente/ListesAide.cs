@@ -137,8 +137,7 @@ namespace Ventes.GestionVente
             c.Width = Largeur;
             c.FormatChamp = Format;
             c.ColAlign = Alignement;
-            c.ListView = vListe;
-            vListe.Columns.Add(c);
+            c.ListView = vListe; // la colonne s'ajoute à la liste
             return c;
         }
     }

@@ -140,6 +140,7 @@ namespace Ventes.GestionVente
       // On teste le type d'action
       switch ((ActionF8)avAction.SelectedItem)
       {
+        case ActionF8.Facturette:
         case ActionF8.Ticket:
         case ActionF8.SansPVTicket:
           // Variables

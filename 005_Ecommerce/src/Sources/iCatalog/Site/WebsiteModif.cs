@@ -30,10 +30,11 @@ namespace iCatalog.ManageWebsites
                 var ctxt = new ContexteFrontEnd((TemplateObjet.ProgressTraitment)src);
 				// Copie les liens existants dans Site_conversion puis les transforme en nouvelles redirections
                 ipsSite.CopySite(ctxt, Convert.ToInt64(this._Reference), noPrestaShop);
-                var fichierSource = ipsSite.ConvertURL2PrestaShop(ctxt, Convert.ToInt32(this._Reference), noPrestaShop);
+                var fichierSource = ipsSite.ConvertURL2PrestaShop(ctxt, Convert.ToInt64(this._Reference), noPrestaShop);
 
                 // Construit un zip pour l'export
-                fichierResultat = Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "redirection-ips-" + SGBDM.Replicateur.CurrentLicence.LicenceID + ".zip");
+                fichierResultat = Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "redirection-ips-" + (SGBDM.Replicateur.CurrentLicence != null ? SGBDM.Replicateur.CurrentLicence.LicenceID : SGBDM.ListeConnexions.BDD_UID) + ".zip");
+                Directory.CreateDirectory(Path.GetDirectoryName(fichierResultat));
                 File.Delete(fichierResultat);
                 File.Move(fichierSource, fichierResultat);
             });

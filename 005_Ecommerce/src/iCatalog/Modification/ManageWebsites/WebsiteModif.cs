@@ -6,15 +6,13 @@ using TemplateRecord;
 using VegaControl;
 using LienSGBDM.UIs;
 using AvTextBox;
-using GestionStock;
 using Listes;
 using LoadResources;
 using SqlPhotosCollection;
 using sydaZo.Parametrage;
 using sydaZo.GestionCdes;
+using Enums = sydaZo.GestionCdes.Enums;
 using System.Resources;
-using DbConnection;
-using TemplateObjet.Bases.DAL;
 using sydaZo.Parametrage.PaymentsConfig;
 using TemplateObjet;
 using ICSharpCode.SharpZipLib.Zip;
@@ -350,6 +348,7 @@ namespace iCatalog.ManageWebsites {
 			this.vTextBoxSIPSCurrency.Text = _PayConfig.SIPS.MerchantCurrency;
 			this.vTextBoxSIPSMerchant.Text = _PayConfig.SIPS.MerchantID;
 			this.vTextBoxSIPS_TYPEREG.Text = _PayConfig.SIPS.TypeReg;
+			this.avComboBoxEnumSIPSKit.SelectedItem = _PayConfig.SIPS.Publisher;
 
 			// CHQ
 			this.vCheckBoxChequeUse.Checked = _PayConfig.CHQ.Use;

@@ -823,7 +823,7 @@ namespace sydaZo.GestionCdes
                 new KeyValuePair<string,string>("CDE_RESTE_A_PAYER", LoadPack.Translate("Reste à payer sur la commande")),
                 new KeyValuePair<string,string>("CDE_TOTALGENERAL", LoadPack.Translate("Total général TTC de la commande")),
                 new KeyValuePair<string,string>("RESUME_CDE", LoadPack.Translate("Détail de la commande")),
-                new KeyValuePair<string,string>("SITE_NAME", LoadPack.Translate("Prénom du client")),
+                new KeyValuePair<string,string>("SITE_NAME", LoadPack.Translate("Nom du site Internet")),
                 new KeyValuePair<string,string>("CLIENT_EMAIL", LoadPack.Translate("Adresse mail du client")),
                 new KeyValuePair<string,string>("CLIENT_NOM", LoadPack.Translate("Nom du client")),
                 new KeyValuePair<string,string>("CLIENT_PRENOM", LoadPack.Translate("Prénom du client")),

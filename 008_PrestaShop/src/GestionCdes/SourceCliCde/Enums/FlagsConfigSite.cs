@@ -15,5 +15,13 @@ namespace sydaZo.GestionCdes.Enums
         PaiementBons = 128,
         DoNotBlockReservation = 256,
         SendSMS = 512,
+        // Les mêmes bits sous les noms de l'écran du site (005 WebsiteModif).
+        SendMailOnUpd = MailEnabled,
+        SendSMSOnUpd = SendSMS,
+        WithAdvice = RatingEnabled,
+        CanSendModBL = RatingPostModeration,
+        PreparateurObligatoire = PreparateurIsVendeur,
+        UseAvoirRembOnline = PaiementBons,
+        UseDBCResaOnline = DoNotBlockReservation,
     }
 }

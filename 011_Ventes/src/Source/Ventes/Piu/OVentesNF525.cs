@@ -465,7 +465,7 @@ Pour sortie de ce champ de saisie taper ""ab""."),
                         }
                         else if (_FenetreVente.ListDetvte.Items.Count > 0)
                         {
-                            _FenetreVente.ListDetvte.Selected = 1;
+                            _FenetreVente.ListDetvte.Selected = 0;
                             _SelectVendeur();
                             return true;
                         }
@@ -582,6 +582,15 @@ Pour sortie de ce champ de saisie taper ""ab""."),
                         Liste.ShowOwned(_FenetreVente.GetForm());
                         return true;
                     }
+                case Keys.F5 | Keys.Control:
+                    // Les commandes clients reprises dans la vente (l'extension remplace le code standard).
+                    if (_PhaseDeVente == PhaseDeVente.Vente)
+                    {
+                        SendKeys.Flush();
+                        Executer(() => BeforeCommandeClient(this), null);
+                        return true;
+                    }
+                    break;
                 case Keys.F6:
                     if (_PhaseDeVente == PhaseDeVente.Aucun || _PhaseDeVente == PhaseDeVente.Vente)
                     {

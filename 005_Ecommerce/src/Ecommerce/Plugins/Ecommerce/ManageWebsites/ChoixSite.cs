@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel;
 using System.Windows.Forms;
-using RepGestionSQL.Defaut;
 using AvForm;
 using VegaControl;
 using VegaControl.Templates;

@@ -10,11 +10,8 @@ using iCatalog.Properties;
 using LienSGBDM.UIs;
 using Listes;
 using sydaZo.PluginMetier.PluginTable;
-using RepClient;
 using RepCommon.Constantes;
-using RepGestionBase.Defaut;
 using RepGestionBase.Replication;
-using RepGestionSQL.Defaut;
 using RepMetier;
 using SqlPhotosCollection;
 using Parametre;
@@ -58,9 +55,10 @@ namespace iCatalog.PluginsBaseSetup
 
         void SiteDefault()
         {
-            if (CurrentUser.Params.Comportement.NoWebsiteDefaut != "")
-            {
+            if (avRechFileSite.Choix == "" && !string.IsNullOrEmpty(CurrentUser.Params.Comportement.NoWebsiteDefaut))
                 avRechFileSite.Choix = CurrentUser.Params.Comportement.NoWebsiteDefaut;
+            if (avRechFileSite.Choix != "")
+            {
                 _MagicSiMagasin = _PMSiMagasin.AddSiMagasin(avRechFileSite.ChoixNo);
             }
             RefreshUI();

@@ -13,19 +13,17 @@ using Listes;
 using sydaZo.PrestaShop;
 using RepGestionSQL;
 using RepGestionBase.Replication;
-using RepCommon.ProcedureFormatage;
+using static RepCommon.ProcedureFormatage;
 using RepCommon;
 using RepGestionBase;
 using TemplateObjet.ParamsControl;
 using AvTextBox;
 using System.Text;
 using sydaZo.PrestaShop.Objects;
-using iCatalog.AssistantEasyPrestashop.Export;
 using LoadResources;
-using file = sydaZo.PrestaShop.Objects.File;
 using Parametre;
 using LienSGBDM;
-using RepGestionBase.Taille;
+using TemplateRecord;
 
 namespace iCatalog.ManageWebsites
 {
@@ -180,8 +178,7 @@ namespace iCatalog.ManageWebsites
 			this.blistViewTVA.ControlSaisies.Clear();
 			this.blistViewTVA.ControlSaisies.Add(prestaTaxesList);
 
-			this.vButtonReset.Enabled = LienSGBDM.SGBDM.Replicateur.CurrentUser != null && 
-				LienSGBDM.SGBDM.Replicateur.CurrentUser != null && LienSGBDM.SGBDM.Replicateur.CurrentUser.No_Profil == "16384";
+			this.vButtonReset.Enabled = LienSGBDM.SGBDM.Replicateur.CurrentUser != null && LienSGBDM.SGBDM.Replicateur.CurrentUser.No_Profil == "16384";
 			
 			this.bColumnHeader1.procStyle = delegate(IParamsValues userParams, IDonneeTransform opt, object[] data)
 			{
@@ -531,7 +528,6 @@ namespace iCatalog.ManageWebsites
 
 			this.PushConfigToUI();
 
-			this.vButtonReset.Enabled = true;
 			this.vButtonResync.Enabled = true;
 		}
 
@@ -868,7 +864,7 @@ namespace iCatalog.ManageWebsites
 
 		void CheckUICoherence()
 		{
-			this.vButtonReset.Enabled = this._Reference != null && this._Reference as string != "";
+			this.vButtonReset.Enabled = this._Reference != null && this._Reference as string != "" && LienSGBDM.SGBDM.Replicateur.CurrentUser != null && LienSGBDM.SGBDM.Replicateur.CurrentUser.No_Profil == "16384";
 
 			this.vLabel12.Enabled = this.vRadioButton2.Checked;
 			this.vNumericUpDownCat.Enabled = this.vRadioButton2.Checked;
@@ -957,7 +953,7 @@ namespace iCatalog.ManageWebsites
 			if (MessageBox.Show("La réinitialisation totale n'est prévue que pour le cas où vous réinstalleriez votre site PrestaShop. N'exécutez cette fonction sous aucun autre prétexte. Etes-vous sûr de vouloir tout réinitialiser ?",
 				"ATTENTION", MessageBoxButtons.YesNo) == DialogResult.Yes)
 			{
-				Replication.Instruction instruction = new RepGestionBase.Replication.InstructionDeleteWithCondition("mega_mappage_category",
+				Instruction instruction = new RepGestionBase.Replication.InstructionDeleteWithCondition("mega_mappage_category",
 						String.Format("no_mega_mappage_map IN (SELECT no_mega_mappage_map FROM mega_mappage_map WHERE nom = 'PrestaShop-{0}') AND nom NOT IN ('sous-famille', 'famille', 'rayon')", this._Reference), false);
 
 				LienSGBDM.SGBDM.SendToReplicateur(this.FindForm(), "Réinitialisation en cours", RepCommon.Constantes.RepPriorities.Absolute, null, RepCommon.Constantes.JobTypes.ReplicateurInstruction, instruction);
@@ -994,7 +990,7 @@ namespace iCatalog.ManageWebsites
 				};
 				pgr.TraitmentComplete += delegate(DesignProgress.Traitment src, Exception ex, ref bool k)
 				{
-					MessageBox.Show("La prochaine synchronisation sera bien une synchronisation complète.");
+					if (ex == null) MessageBox.Show("La prochaine synchronisation sera bien une synchronisation complète.");
 				};
 				pgr.BeginExecute(this.FindForm());
 			}

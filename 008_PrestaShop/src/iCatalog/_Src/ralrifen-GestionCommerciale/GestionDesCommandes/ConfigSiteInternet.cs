@@ -318,7 +318,7 @@ namespace sydaZo.GestionCdes
             item._StockMethod = (StockMethod)DataReader.GetInt32(DataReader.GetOrdinal(alias + "_stock_method"));
             item._StockDiffere = DataReader.GetBoolean(DataReader.GetOrdinal(alias + "_stock_differe"));
             string sparams = DataReader.GetString(DataReader.GetOrdinal(alias + "_params"));
-            if (sparams != "")
+            if (!string.IsNullOrEmpty(sparams))
             {
                 switch (item._SiteType)
                 {

@@ -12,14 +12,11 @@ using norteRo;
 using sydaZo.GestionCdes;
 using RepCommon;
 using RepGestionSQL;
-using RepGestionSQL.Templates;
-using RepGestionSQL.Templates.SQLSelectObjects;
 using TemplateObjet;
 using Parametre;
 using System;
 using System.Linq;
 using LoadResources;
-using Ventes.FondDeCaisses;
 
 namespace Ventes
 {
@@ -138,7 +135,7 @@ namespace Ventes
                                             {
                                                 num++;
                                                 string key = $"{ligneCommandeClient.Produit.NoCritmod}-{detailLigneCommandeClient.Taille.NoLibTaille}";
-                                                sender.AddArticle(Convert.ToInt64(ligneCommandeClient.Produit.NoCritmod), Convert.ToInt64(detailLigneCommandeClient.Taille.NoLibTaille), dic[key], QueVeuxTu.TAction.Commande, detailLigneCommandeClient.Qte_restante, detailLigneCommandeClient.Pvuttc, 1, TypeQuarantaine.NonPrecise);
+                                                sender.AddArticle(Convert.ToInt64(ligneCommandeClient.Produit.NoCritmod), Convert.ToInt64(detailLigneCommandeClient.Taille.NoLibTaille), dic.ContainsKey(key) ? dic[key] : "", QueVeuxTu.TAction.Commande, detailLigneCommandeClient.Qte_restante, detailLigneCommandeClient.Pvuttc, 1, TypeQuarantaine.NonPrecise);
                                             }
                                         }
                                     }

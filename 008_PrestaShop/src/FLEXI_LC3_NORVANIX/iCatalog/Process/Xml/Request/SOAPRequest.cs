@@ -521,21 +521,25 @@ namespace sydaZo.Importation.Requests {
 			try {
 				//Traitements des détails de lignes
 				foreach (SOAPRequestCdeDetail soapReqDetail in this.Details) {
+					soapReqDetail.IsFromPush = this.IsFromPush;
 					soapReqDetail.ProcessWithinCde(currentCde, Context, SqlConnection);
 				}
 				
 				//Traitements des bons
 				foreach (SOAPRequestUseBon soapReqBon in this.Bons) {
+					soapReqBon.IsFromPush = this.IsFromPush;
 					soapReqBon.ProcessWithinCde(currentCde, Context, SqlConnection);
 				}
 				
 				//Traitements des cartes cadeaux
 				foreach (SOAPRequestUseCC soapReqCC in this.CCs) {
+					soapReqCC.IsFromPush = this.IsFromPush;
 					soapReqCC.ProcessWithinCde(currentCde, Context, SqlConnection);
 				}
 				
 				//Traitement de la résa
 				if (UseResa != null) {
+					UseResa.IsFromPush = this.IsFromPush;
 					UseResa.ProcessWithinCde(currentCde, Context, SqlConnection);
 				}
 			} finally {

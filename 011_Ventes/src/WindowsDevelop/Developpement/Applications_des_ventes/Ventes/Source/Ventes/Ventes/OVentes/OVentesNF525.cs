@@ -187,6 +187,9 @@ namespace Ventes
                         _AddAfficheur(detvte);
                     else
                         _AddAfficheurTotal();
+                    // Une ligne de commande client reprise : le prépaiement des commandes (l'extension).
+                    if ((Action & TAction.Commande) != 0)
+                        Executer(() => UseCommandeClient(this), null);
 
                     if (_CartePrePayee.Identif(detvte, _FenetreVente.GetForm(), "", detvte.PVT) == 0)
                         SendKeys.Send("%a");
