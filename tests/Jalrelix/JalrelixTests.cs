@@ -357,53 +357,5 @@ INSERT INTO ref_sous_famille (no_ref_sous_famille, code_sous_famille, no_sous_fa
             }
             throw new TimeoutException("rien reçu");
         }
-
-        /// <summary>Un remplaçant de service extérieur (stubs/) lancé pour le test sur un port libre de 127.0.0.1, avec son dossier.</summary>
-        sealed class Remplacant : IDisposable
-        {
-            public readonly int Port = PortLibre();
-            public readonly string Dossier = Path.Combine(Path.GetTempPath(), "q2-" + Guid.NewGuid().ToString("N"));
-            readonly Process _Process;
-
-            /// <param name="arguments">ses arguments : {0} le dossier, {1} le port</param>
-            public Remplacant(string programme, string chemin, string arguments)
-            {
-                Directory.CreateDirectory(Dossier);
-                _Process = Process.Start(new ProcessStartInfo(programme, "\"" + Path.Combine(Racine(), chemin) + "\" " + string.Format(arguments, "\"" + Dossier + "\"", Port))
-                    { UseShellExecute = false, RedirectStandardError = true });
-                for (int i = 0; i < 100; i++)
-                {
-                    try { using (new TcpClient("127.0.0.1", Port)) return; }
-                    catch (SocketException) { Thread.Sleep(100); }
-                }
-                throw new InvalidOperationException(chemin + " ne répond pas : " + _Process.StandardError.ReadToEnd());
-            }
-
-            public string Adresse { get { return "http://127.0.0.1:" + Port; } }
-
-            static int PortLibre()
-            {
-                TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-                l.Start();
-                int port = ((IPEndPoint)l.LocalEndpoint).Port;
-                l.Stop();
-                return port;
-            }
-
-            static string Racine()
-            {
-                for (DirectoryInfo d = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); d != null; d = d.Parent)
-                    if (Directory.Exists(Path.Combine(d.FullName, "stubs", "Jalrelix"))) return d.FullName;
-                throw new DirectoryNotFoundException("stubs/");
-            }
-
-            public void Dispose()
-            {
-                if (!_Process.HasExited) _Process.Kill();
-                _Process.WaitForExit();
-                _Process.Dispose();
-                Directory.Delete(Dossier, true);
-            }
-        }
     }
 }

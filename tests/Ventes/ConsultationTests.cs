@@ -9,6 +9,7 @@ using RepGestionBase;
 using TemplateObjet;
 using TemplateObjet.ParamsControl;
 using Xunit;
+using static Ralrifen.Tests.Ventes.Interface;
 
 namespace Ralrifen.Tests.Ventes
 {
@@ -326,37 +327,6 @@ namespace Ralrifen.Tests.Ventes
             Form f = Hote.PreparerEcran(_Db.Pool, new ProgressTraitment(), new[] { type, "--profil", profil.ToString(CultureInfo.InvariantCulture) });
             f.Show();
             Pomper(() => true);
-            return f;
-        }
-
-        /// <summary>Fait tourner l'interface jusqu'à la condition (10 s au plus).</summary>
-        static bool Pomper(Func<bool> fini)
-        {
-            DateTime limite = DateTime.Now.AddSeconds(10);
-            do
-            {
-                Application.DoEvents();
-                if (fini()) return true;
-                System.Threading.Thread.Sleep(20);
-            } while (DateTime.Now < limite);
-            return fini();
-        }
-
-        static T Champ<T>(object o, string nom)
-        {
-            for (Type t = o.GetType(); t != null; t = t.BaseType)
-            {
-                FieldInfo f = t.GetField(nom, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
-                if (f != null) return (T)f.GetValue(o);
-            }
-            throw new MissingFieldException(o.GetType().Name, nom);
-        }
-
-        static T Fenetre<T>() where T : Form
-        {
-            T f = null;
-            // Une fenêtre qui lit ses données en fond reste désactivée jusqu'à la fin de sa lecture.
-            Pomper(() => (f = Application.OpenForms.OfType<T>().FirstOrDefault(x => x.Visible && x.Enabled)) != null);
             return f;
         }
 

@@ -24,6 +24,7 @@ using TemplateObjet.ParamsControl;
 using TemplateRecord;
 using VegaControl;
 using Xunit;
+using static Ralrifen.Tests.Ventes.Interface;
 
 namespace Ralrifen.Tests.Ventes
 {
@@ -791,18 +792,6 @@ INSERT INTO clavierstactile (no_clavierstactile, libelle, donnees) VALUES (78003
             Assert.Equal(decimal.Parse(montant, CultureInfo.InvariantCulture), Remises(liste).ElementAt(ligne).Montant);
         }
 
-        static bool Pomper(Func<bool> fini, int secondes = 15)
-        {
-            DateTime limite = DateTime.Now.AddSeconds(secondes);
-            do
-            {
-                Application.DoEvents();
-                if (fini()) return true;
-                System.Threading.Thread.Sleep(20);
-            } while (DateTime.Now < limite);
-            return fini();
-        }
-
         /// <summary>Fait tourner l'interface jusqu'à ce que la fenêtre soit active depuis une demi-seconde (fin des travaux en fond).</summary>
         static void Calme(Form f)
         {
@@ -812,34 +801,6 @@ INSERT INTO clavierstactile (no_clavierstactile, libelle, donnees) VALUES (78003
                 if (!f.IsDisposed && !f.Enabled || Application.OpenForms.Cast<Form>().Any(o => o.Visible && o.GetType().Name == "FenetreProgression")) depuis = DateTime.Now;
                 return (DateTime.Now - depuis).TotalMilliseconds > 500;
             });
-        }
-
-        static T Champ<T>(object o, string nom)
-        {
-            for (Type t = o.GetType(); t != null; t = t.BaseType)
-            {
-                FieldInfo f = t.GetField(nom, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
-                if (f != null) return (T)f.GetValue(o);
-            }
-            throw new MissingFieldException(o.GetType().Name, nom);
-        }
-
-        static object Appeler(object o, string nom, params object[] arguments)
-        {
-            for (Type t = o.GetType(); t != null; t = t.BaseType)
-            {
-                MethodInfo m = t.GetMethods(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)
-                    .FirstOrDefault(x => x.Name == nom && x.GetParameters().Length == arguments.Length);
-                if (m != null) return m.Invoke(o, arguments);
-            }
-            throw new MissingMethodException(o.GetType().Name, nom);
-        }
-
-        static T Fenetre<T>() where T : Form
-        {
-            T f = null;
-            Pomper(() => (f = Application.OpenForms.OfType<T>().FirstOrDefault(x => x.Visible && x.Enabled && !x.IsDisposed)) != null);
-            return f;
         }
 
         object Scalar(string sql) { return new ContexteMetier(new ProgressTraitment(), _Db.Pool).SQLReader(sql); }
