@@ -367,7 +367,7 @@ INSERT INTO si_critmod (no_si_critmod, no_si_site, no_critmod, published, libell
             Commande(h.AddMinutes(3), 0, "paypal", 36, 0, 0, 0, 6, new object[] { 1, 3, 1, "P2EAN0003", "3820000000034", 25m });           // annulée
             Pont(ws => ws.ImportSales());
 
-            string sousRequete = "SELECT l.no_ligvte FROM ligvte l JOIN entvte e USING (no_entvte) WHERE e.no_magasin = 8200001 AND e.caisse = 99 AND e.date_vte = CURRENT_DATE";
+            string sousRequete = "SELECT l.no_ligvte FROM ligvte l JOIN entvte e USING (no_entvte) WHERE e.no_magasin = 8200001 AND e.caisse = 99 AND e.date_vte >= CURRENT_DATE - 1";
             Assert.Equal(new[]
             {
                 string.Format("Commande PrestaShop 8140.500 n°{0} prestashop:8140.500/{0} 4 64.9000 durand signé", a),

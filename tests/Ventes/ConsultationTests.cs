@@ -51,7 +51,9 @@ DELETE FROM groupe_profils_composition WHERE no_groupe_profils_composition BETWE
 
         const string Referentiel = @"
 INSERT INTO monnaies (no_monnaies, libelle, symbole) VALUES (7700010, 'euro', '€') ON CONFLICT DO NOTHING;
-INSERT INTO societe (no_societe, nom, ville, no_pays) VALUES (7700950, 'Boutiques Loire SARL', 'Nantes', 1949696) ON CONFLICT DO NOTHING;
+INSERT INTO rev_entite (no_rev_entite, nom, raisonsociale, siret, adresse1, code_poste, ville, pays) VALUES
+    (7700951, 'Boutiques Loire SARL', 'Boutiques Loire SARL', '44210044400012', '2 quai de la Fosse', '44000', 'Nantes', 'france') ON CONFLICT DO NOTHING;
+INSERT INTO societe (no_societe, nom, ville, no_pays, no_rev_entite) VALUES (7700950, 'Boutiques Loire SARL', 'Nantes', 1949696, 7700951) ON CONFLICT DO NOTHING;
 INSERT INTO magasin (no_magasin, code_magasin, nom, ville, no_pays, no_monnaies, t_symbole, no_societe) VALUES
     (7700002, 77, 'Boutique Nantes', 'Nantes', 1949696, 7700010, '€', 7700950), (7700012, 78, 'Boutique Rennes', 'Rennes', 1949696, 7700010, '€', 7700950) ON CONFLICT DO NOTHING;
 INSERT INTO params_magasin (no_magasin, params_key, params_value) VALUES (7700002, 'taxeventedefaut', '7700020'), (7700012, 'taxeventedefaut', '7700020')
