@@ -35,6 +35,18 @@ namespace Ralrifen.Tests
 
         public string Adresse { get { return "http://127.0.0.1:" + Port; } }
 
+        /// <summary>Ce que lire rend d'autre que null (ce qu'un remplaçant a reçu), 5 s au plus.</summary>
+        public static string Attendre(Func<string> lire)
+        {
+            for (int i = 0; i < 50; i++)
+            {
+                string s = lire();
+                if (s != null) return s;
+                Thread.Sleep(100);
+            }
+            throw new TimeoutException("rien reçu");
+        }
+
         public static int PortLibre()
         {
             TcpListener l = new TcpListener(IPAddress.Loopback, 0);

@@ -248,7 +248,7 @@ namespace Ralrifen.Tests.Http
         public void UPnP_ouvre_les_ports_sur_la_box_et_les_referme()
         {
             var ancienne = UPNPBoxManager.SSDPEndPoint;
-            using (var box = new Stubs.BoxUPnP(0, ServeurDeTest.PortLibre()))
+            using (var box = new Stubs.BoxUPnP(0, Remplacant.PortLibre()))
             using (var s = new ServeurDeTest())
             {
                 UPNPBoxManager.SSDPEndPoint = box.SSDPEndPoint;

@@ -17,20 +17,11 @@ namespace Ralrifen.Tests.Http
         public ServeurDeTest() : base("test")
         {
             Directory.CreateDirectory(Dossier);
-            Configuration.BindAddressesList = "http://127.0.0.1:" + PortLibre();
+            Configuration.BindAddressesList = "http://127.0.0.1:" + Remplacant.PortLibre();
             Configuration.TmpDirPath = Dossier;
         }
 
         public int Port { get { return CurrentlyListenOn[0].Port; } }
-
-        public static int PortLibre()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
 
         protected override bool OnRequestAuthorization(HttpResponse response, string user, string password)
         {

@@ -44,7 +44,7 @@ namespace Ralrifen.Tests.Http
         public WebApiTests(DbFixture db)
         {
             var daemon = new ReplicationDaemon(db.Pool, new PluginManager(), new ProgressTraitment());
-            string licences = "http://127.0.0.1:" + ServeurDeTest.PortLibre() + "/licence/";
+            string licences = "http://127.0.0.1:" + Remplacant.PortLibre() + "/licence/";
             using (new Stubs.ServeurLicence(licences)) daemon.DemanderLicence(licences);
             Assert.Null(daemon.Licence);
             _Api = new HttpComponentAPIManager(_Serveur, daemon, new ProgressTraitment());

@@ -119,7 +119,7 @@ INSERT INTO ref_sous_famille (no_ref_sous_famille, code_sous_famille, no_sous_fa
         public JalrelixTests(DbFixture db)
         {
             _Db = db;
-            Sql(Nettoyage + Donnees);
+            _Db.Sql(Nettoyage + Donnees);
             _Daemon = Hote.DemarrerServeur(db.Pool, new ProgressTraitment());
             // magasins et société sont publiés une fois par jour par processus : chaque test part d'une tâche jamais lancée
             typeof(TacheJalrelix).GetField("RefDate", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, DateTime.MinValue);
@@ -127,65 +127,17 @@ INSERT INTO ref_sous_famille (no_ref_sous_famille, code_sous_famille, no_sous_fa
 
         public void Dispose()
         {
-            Sql(Nettoyage + "DELETE FROM filecontrol WHERE type <> 0 AND date_import >= '" + _Debut.ToString("yyyy-MM-dd HH:mm:ss") + "';");
-        }
-
-        void Sql(string sql)
-        {
-            IDbConnection c = _Db.Pool.GetConnection(new ProgressTraitment());
-            try { using (IDbCommand cmd = c.CreateCommand()) { cmd.CommandText = sql; cmd.ExecuteNonQuery(); } }
-            finally { _Db.Pool.Delock(c); }
-        }
-
-        object Scalar(string sql) { return new ContexteMetier(new ProgressTraitment(), _Db.Pool).SQLReader(sql); }
-
-        List<string> Lignes(string sql)
-        {
-            List<string> r = new List<string>();
-            new ContexteMetier(new ProgressTraitment(), _Db.Pool).SQLReader(sql, l =>
-            {
-                string[] v = new string[l.DataReader.FieldCount];
-                for (int i = 0; i < v.Length; i++) v[i] = l.DataReader.IsDBNull(i) ? "-" : Convert.ToString(l.DataReader.GetValue(i), System.Globalization.CultureInfo.InvariantCulture);
-                r.Add(string.Join(" ", v));
-            });
-            return r;
+            _Db.Sql(Nettoyage + "DELETE FROM filecontrol WHERE type <> 0 AND date_import >= '" + _Debut.ToString("yyyy-MM-dd HH:mm:ss") + "';");
         }
 
         /// <summary>L'entrée est refusée faute de la licence « Jalrelix » ; derrière cette vérification, la tâche est exécutée avec ces arguments.</summary>
         CronTache.CronTacheRunOutArgs DerriereLaLicence(string xml, out string journal)
         {
-            PluginEntry entry = _Daemon.Plugins.SearchEntry(Entree);
-            UnauthorizedAccessException refus = Assert.Throws<UnauthorizedAccessException>(() => _Daemon.Lancer(entry, xml, _Daemon.CreateEnvironment(), DateTime.MinValue));
-            Assert.Contains("ralrifen-Jalrelix demande une licence", refus.Message);
-
-            CronTache tache = (CronTache)Activator.CreateInstance(entry.Type, true);
-            tache.LastExecution = DateTime.MinValue;
-            tache.Configurer(xml);
-            CronTache.CronTacheRunOutArgs resultat = null;
-            IDbConnection c = _Db.Pool.GetConnection(new ProgressTraitment());
             RepEnvironment env = _Daemon.CreateEnvironment();
             Parametre.ParamsUtilisateur utilisateur = Parametre.CurrentUser.Params;
             Parametre.CurrentUser.Params = new Parametre.ParamsUtilisateur(env.UserParams, null); // l'utilisateur des importations du Référencier
-            try
-            {
-                journal = Capturer(() => resultat = tache.Executer(new ContexteReplicateur(new ProgressTraitment(ULog.AppLog.OpenLog(Entree), Entree), env, c)));
-            }
-            finally
-            {
-                Parametre.CurrentUser.Params = utilisateur;
-                _Db.Pool.Delock(c);
-            }
-            return resultat;
-        }
-
-        static string Capturer(Action action)
-        {
-            StringWriter texte = new StringWriter();
-            TextWriter log = ULog.Sortie;
-            ULog.Sortie = TextWriter.Synchronized(texte);
-            try { action(); }
-            finally { ULog.Sortie = log; }
-            return texte.ToString();
+            try { return _Db.DerriereLaLicence(_Daemon, "ralrifen-Jalrelix", Entree, xml, out journal, env); }
+            finally { Parametre.CurrentUser.Params = utilisateur; }
         }
 
         static string Args(Remplacant place, string dossier, bool importationCde)
@@ -258,7 +210,7 @@ INSERT INTO ref_sous_famille (no_ref_sous_famille, code_sous_famille, no_sous_fa
                     // le catalogue de la place de marché, importé par le Référencier : le modèle, sa couleur, ses tailles et leurs codes, dans les deux magasins
                     Assert.Contains("Le fichier jalrelix.csv est importé", journal);
                     Assert.Equal(new[] { "Polo pique MARINE m 3700000000042 8600010 29.9000", "Polo pique MARINE m 3700000000042 8600011 29.9000",
-                        "Polo pique MARINE s 3700000000035 8600010 29.9000", "Polo pique MARINE s 3700000000035 8600011 29.9000" }, Lignes(
+                        "Polo pique MARINE s 3700000000035 8600010 29.9000", "Polo pique MARINE s 3700000000035 8600011 29.9000" }, _Db.Lignes(
                         "SELECT m.libelle, n.libelle, lt.libelle, c.code, a.no_magasin, a.pva FROM article a JOIN critmod cm USING(no_critmod) JOIN modele m USING(no_modele) " +
                         "JOIN niveau1 n USING(no_niveau1) JOIN libtaille lt ON lt.no_libtaille = a.no_libtaille JOIN critcode cc ON (cc.no_critmod = a.no_critmod AND cc.no_libtaille = a.no_libtaille) " +
                         "JOIN code c ON c.no_code = cc.no_code WHERE m.code_modele = 'POLO01' AND m.no_marque = 8600060 AND m.no_sous_famille = 8600031 ORDER BY 3, 5"));
@@ -267,23 +219,23 @@ INSERT INTO ref_sous_famille (no_ref_sous_famille, code_sous_famille, no_sous_fa
                     string[] csv = File.ReadAllLines(Path.Combine(dossier, string.Format("CDEFourn-ADH86-{0}-{1}-{2}.csv", DateTime.Today.Year, DateTime.Today.Month, DateTime.Today.Day)));
                     Assert.Equal("\"3700000000011\";\"TEE01\";\"\";\"\";\"\";\"\";\"TEE\";\"Tee-shirts\";\"q2 hiver\";\"q2 hiver\";\"q2 marque\";\"S\";650;1990;\"\";\"\";\"\";\"\"",
                         csv.Single(l => l.Contains("TEE01")));
-                    string message = Attendre(() => Directory.GetFiles(Path.Combine(smtp.Dossier, "courrier", "new")).Select(File.ReadAllText).FirstOrDefault());
+                    string message = Remplacant.Attendre(() => Directory.GetFiles(Path.Combine(smtp.Dossier, "courrier", "new")).Select(File.ReadAllText).FirstOrDefault());
                     Assert.Contains("Subject: Commandes fournisseurs du mois", message);
 
                     // les commandes du jour : une vente par commande sur la journée de la caisse 5 du magasin, signée ; port et remise
                     Assert.Equal(new[] { "8600010 5 MarketPlace : 9001 44.8000 True", "8600011 5 MarketPlace : 9002 30.0000 True" },
-                        Lignes("SELECT e.no_magasin, e.caisse, l.tag, l.pvtttc, l.signature ~ '^[ON]\t' FROM ligvte l JOIN entvte e USING(no_entvte) " +
+                        _Db.Lignes("SELECT e.no_magasin, e.caisse, l.tag, l.pvtttc, l.signature ~ '^[ON]\t' FROM ligvte l JOIN entvte e USING(no_entvte) " +
                             "WHERE e.no_magasin IN (8600010, 8600011) AND e.date_vte = current_date ORDER BY l.tag"));
-                    Assert.Equal(new[] { "9001 PORT 1 5.0000", "9001 TEE01 2 39.8000", "9002 TEE01 2 39.8000" }, Lignes(
+                    Assert.Equal(new[] { "9001 PORT 1 5.0000", "9001 TEE01 2 39.8000", "9002 TEE01 2 39.8000" }, _Db.Lignes(
                         "SELECT right(l.tag, 4), COALESCE(m.code_modele, sf.code_rfs), d.qt_vte, d.pvt FROM detvte d JOIN ligvte l USING(no_ligvte) JOIN entvte e USING(no_entvte) " +
                         "LEFT JOIN critmod c ON c.no_critmod = d.no_critmod LEFT JOIN modele m ON m.no_modele = c.no_modele LEFT JOIN sous_famille sf ON sf.no_sous_famille = d.no_sous_famille " +
                         "WHERE e.no_magasin IN (8600010, 8600011) ORDER BY 1, 2"));
-                    Assert.Equal(new[] { "9001 jx 44.8000", "9002 jx 30.0000", "9002 re 9.8000" }, Lignes(
+                    Assert.Equal(new[] { "9001 jx 44.8000", "9002 jx 30.0000", "9002 re 9.8000" }, _Db.Lignes(
                         "SELECT right(l.tag, 4), g.type_reg, m.rg FROM modreg m JOIN reglement g USING(no_reglement) JOIN ligvte l USING(no_ligvte) JOIN entvte e USING(no_entvte) " +
                         "WHERE e.no_magasin IN (8600010, 8600011) ORDER BY 1, 2"));
                     // la commande d'une journée clôturée n'y est pas importée, ni une commande d'un article inconnu ; elles ne sont pas acquittées
                     Assert.Contains("Journée de vente du", journal);
-                    Assert.Equal(0L, Convert.ToInt64(Scalar("SELECT count(*) FROM ligvte WHERE no_entvte = 8600130")));
+                    Assert.Equal(0L, Convert.ToInt64(_Db.Scalar("SELECT count(*) FROM ligvte WHERE no_entvte = 8600130")));
                     Assert.Contains("9999999999994 est inconnue", journal);
                     Assert.Equal(new[] { "9001 1", "9002 1", "9003 0", "9004 0", "9005 1" },
                         Etat(place).Element("commandes").Elements().Select(c => c.Element("id").Value + " " + c.Element("exportee").Value));
@@ -296,11 +248,11 @@ INSERT INTO ref_sous_famille (no_ref_sous_famille, code_sous_famille, no_sous_fa
                     Assert.Contains("NF525 110 Exportation de données : Exportation du stock Jalrelix", journal);
 
                     // relancée le même jour : ni magasins ni fichier du mois de nouveau ; les commandes acquittées ne reviennent pas
-                    Sql("UPDATE magasin SET nom = 'q2 lyon centre' WHERE no_magasin = 8600010");
+                    _Db.Sql("UPDATE magasin SET nom = 'q2 lyon centre' WHERE no_magasin = 8600010");
                     r = DerriereLaLicence(Args(place, dossier, false), out journal);
                     Assert.False(r.IsError, r.Message + journal);
                     Assert.Equal("q2 lyon", Etat(place).Element("magasins").Elements().First().Element("nom").Value);
-                    Assert.Equal(2L, Convert.ToInt64(Scalar("SELECT count(*) FROM ligvte l JOIN entvte e USING(no_entvte) WHERE e.no_magasin IN (8600010, 8600011)")));
+                    Assert.Equal(2L, Convert.ToInt64(_Db.Scalar("SELECT count(*) FROM ligvte l JOIN entvte e USING(no_entvte) WHERE e.no_magasin IN (8600010, 8600011)")));
                 }
                 finally
                 {
@@ -330,10 +282,10 @@ INSERT INTO ref_sous_famille (no_ref_sous_famille, code_sous_famille, no_sous_fa
 
                     // la catégorie du fichier créée et reliée au profil, le modèle nouveau avec ses deux tailles, puis la commande
                     // ouverte aux fournisseurs dans le magasin de l'adhérent, sur la collection qui a commencé
-                    Assert.Equal("ETE", Scalar("SELECT c.libelle FROM categorie1 c JOIN ref_categorie1 r USING(no_categorie1) WHERE r.code_categorie1 = 'ETE' AND r.no_param_referencier = 8600140"));
-                    Assert.Equal(new[] { "l 3700000000059", "s 3700000000035" }, Lignes("SELECT lt.libelle, c.code FROM critcode cc JOIN code c USING(no_code) JOIN libtaille lt USING(no_libtaille) " +
+                    Assert.Equal("ETE", _Db.Scalar("SELECT c.libelle FROM categorie1 c JOIN ref_categorie1 r USING(no_categorie1) WHERE r.code_categorie1 = 'ETE' AND r.no_param_referencier = 8600140"));
+                    Assert.Equal(new[] { "l 3700000000059", "s 3700000000035" }, _Db.Lignes("SELECT lt.libelle, c.code FROM critcode cc JOIN code c USING(no_code) JOIN libtaille lt USING(no_libtaille) " +
                         "JOIN critmod cm ON cm.no_critmod = cc.no_critmod JOIN modele m USING(no_modele) WHERE m.code_modele = 'POLO01' ORDER BY 1"));
-                    Assert.Equal(new[] { "jx-c1 1 8600004 2027-01-15 POLO01 l 2 9.0000", "jx-c1 1 8600004 2027-01-15 POLO01 s 3 9.0000", "jx-c1 1 8600004 2027-01-15 TEE01 S 4 6.5000" }, Lignes(
+                    Assert.Equal(new[] { "jx-c1 1 8600004 2027-01-15 POLO01 l 2 9.0000", "jx-c1 1 8600004 2027-01-15 POLO01 s 3 9.0000", "jx-c1 1 8600004 2027-01-15 TEE01 S 4 6.5000" }, _Db.Lignes(
                         "SELECT e.tag, e.flag_type, e.no_collection, to_char(l.date_liv, 'YYYY-MM-DD'), m.code_modele, lt.libelle, d.qt_cde, d.pa FROM entcde e JOIN ligcde l USING(no_entcde) " +
                         "JOIN detcde d USING(no_ligcde) JOIN article a USING(no_article) JOIN critmod cm ON cm.no_critmod = a.no_critmod JOIN modele m USING(no_modele) " +
                         "JOIN libtaille lt ON lt.no_libtaille = a.no_libtaille WHERE e.no_magasin = 8600010 AND e.no_entcde <> 8600120 ORDER BY 5, 6"));
@@ -345,17 +297,6 @@ INSERT INTO ref_sous_famille (no_ref_sous_famille, code_sous_famille, no_sous_fa
                     if (Directory.Exists(dossier)) Directory.Delete(dossier, true);
                 }
             }
-        }
-
-        static string Attendre(Func<string> lire)
-        {
-            for (int i = 0; i < 50; i++)
-            {
-                string s = lire();
-                if (s != null) return s;
-                Thread.Sleep(100);
-            }
-            throw new TimeoutException("rien reçu");
         }
     }
 }

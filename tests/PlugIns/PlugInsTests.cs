@@ -31,13 +31,6 @@ namespace Ralrifen.Tests.PlugIns
             return texte.ToString();
         }
 
-        void Sql(string sql)
-        {
-            IDbConnection c = _Db.Pool.GetConnection(new ProgressTraitment());
-            try { using (IDbCommand cmd = c.CreateCommand()) { cmd.CommandText = sql; cmd.ExecuteNonQuery(); } }
-            finally { _Db.Pool.Delock(c); }
-        }
-
         object Scalar(string sql) { return SQLDirectReader.Scalar(new ProgressTraitment(), _Db.Pool, sql); }
 
         [Fact]
@@ -53,7 +46,7 @@ namespace Ralrifen.Tests.PlugIns
         public void ParametersAreStoredWhereTheirLocationSaysWithDefaultsAndDependencies()
         {
             foreach (string table in new[] { "params_base", "params_magasin", "params_profil", "params_magasin_profil" })
-                Sql("DELETE FROM " + table + " WHERE params_key LIKE 't4%'");
+                _Db.Sql("DELETE FROM " + table + " WHERE params_key LIKE 't4%'");
             ReplicationDaemon daemon = Hote.DemarrerServeur(_Db.Pool, new ProgressTraitment());
             Func<string, string, IParamsValues> valeurs = (profil, magasin) => daemon.CreateEnvironment(profil, magasin, daemon.Rights).UserParams;
 
@@ -95,7 +88,7 @@ namespace Ralrifen.Tests.PlugIns
         [Fact]
         public void CronTaskRunsOnceWithXmlArgumentsAndOnItsSchedule()
         {
-            Sql("DROP TABLE IF EXISTS t4_trace; DELETE FROM crontab WHERE nom LIKE 't4 %'");
+            _Db.Sql("DROP TABLE IF EXISTS t4_trace; DELETE FROM crontab WHERE nom LIKE 't4 %'");
             int code = -1;
             string sortie = Capturer(() => code = Program.Main(new[] { "run", "t4 tâche", "Texte=bonjour", "nombre=3" }));
             Assert.Equal(0, code);
@@ -105,7 +98,7 @@ namespace Ralrifen.Tests.PlugIns
             Assert.Equal(1L, Scalar("SELECT count(*) FROM t4_trace WHERE texte = 'bonjour' AND nombre = 3 AND premiere"));
 
             string xml = new ArgsT4 { Texte = "planifié", Nombre = 2 }.ToXml();
-            Sql("INSERT INTO crontab (nom, arguments, planification) VALUES ('t4 tâche', '" + xml.Replace("'", "''") + "', '* * * * * *')");
+            _Db.Sql("INSERT INTO crontab (nom, arguments, planification) VALUES ('t4 tâche', '" + xml.Replace("'", "''") + "', '* * * * * *')");
             Thread serveur = new Thread(() => code = Program.Main(new[] { "daemon" }));
             object message;
             try
@@ -120,7 +113,7 @@ namespace Ralrifen.Tests.PlugIns
                 });
                 message = Scalar("SELECT dernier_message FROM crontab WHERE nom = 't4 tâche' AND NOT derniere_erreur");
             }
-            finally { Sql("DELETE FROM crontab WHERE nom LIKE 't4 %'"); }
+            finally { _Db.Sql("DELETE FROM crontab WHERE nom LIKE 't4 %'"); }
             Assert.Equal(0, code);
             Assert.Contains("Serveur arrêté", sortie);
             Assert.Equal("planifié x2", message);

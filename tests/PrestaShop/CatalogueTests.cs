@@ -95,9 +95,9 @@ INSERT INTO si_critmod (no_si_critmod, no_critmod, no_si_site, published) VALUES
         public CatalogueTests(DbFixture db)
         {
             _Db = db;
-            Sql(Donnees);
+            _Db.Sql(Donnees);
             _Daemon = Hote.DemarrerServeur(db.Pool, new ProgressTraitment());
-            _Boutique = new ServeurPrestaShop(PortLibre(), _Dossier);
+            _Boutique = new ServeurPrestaShop(Remplacant.PortLibre(), _Dossier);
             _Boutique.AjouterCle(Cle);
         }
 
@@ -105,13 +105,6 @@ INSERT INTO si_critmod (no_si_critmod, no_critmod, no_si_site, published) VALUES
         {
             _Boutique.Dispose();
             Directory.Delete(_Dossier, true);
-        }
-
-        void Sql(string sql)
-        {
-            IDbConnection c = _Db.Pool.GetConnection(new ProgressTraitment());
-            try { using (IDbCommand cmd = c.CreateCommand()) { cmd.CommandText = sql; cmd.ExecuteNonQuery(); } }
-            finally { _Db.Pool.Delock(c); }
         }
 
         /// <summary>Un contexte avec les paramètres des modules du serveur, comme celui où la tâche fait ses étapes.</summary>
@@ -127,15 +120,6 @@ INSERT INTO si_critmod (no_si_critmod, no_critmod, no_si_site, published) VALUES
             return r;
         }
 
-        static int PortLibre()
-        {
-            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
         const PrestaShopSyncOptions Options = PrestaShopSyncOptions.PAHT | PrestaShopSyncOptions.ManageCategories | PrestaShopSyncOptions.ManageTags
             | PrestaShopSyncOptions.ManagePhotos | PrestaShopSyncOptions.ManageDescriptions | PrestaShopSyncOptions.ManageLibelles;
 
@@ -147,7 +131,7 @@ INSERT INTO si_critmod (no_si_critmod, no_critmod, no_si_site, published) VALUES
                 URL = _Boutique.Adresse, APIKey = Cle, CatalogMethod = methode, LangID = 1, CategoryIndex = categorie, TaxesEquv = "8100021=1",
                 CodeRFSDivers = "P1DIV", CodeRFSFraisDePort = "P1PORT", CodeRFSFraisEmballage = "P1EMB", Options = options,
             };
-            Sql(string.Format("UPDATE si_site SET params = '{0}' WHERE no_si_site = {1}", c.ToXml().Replace("'", "''"), Site));
+            _Db.Sql(string.Format("UPDATE si_site SET params = '{0}' WHERE no_si_site = {1}", c.ToXml().Replace("'", "''"), Site));
         }
 
         PrestaShopWebService Pont()
@@ -274,7 +258,7 @@ INSERT INTO si_critmod (no_si_critmod, no_critmod, no_si_site, published) VALUES
             Ecritures();
             Pont().SyncProducts();
             Assert.Empty(Ecritures());
-            Sql("UPDATE article SET pva = 59.90 WHERE no_article = 8100163; UPDATE si_marque SET libelle = 'Garnier Paris' WHERE no_si_marque = 8105011");
+            _Db.Sql("UPDATE article SET pva = 59.90 WHERE no_article = 8100163; UPDATE si_marque SET libelle = 'Garnier Paris' WHERE no_si_marque = 8105011");
             Pont().SyncProducts();
             string rouge = Associes(chemise, "combinations")[2];
             Assert.Equal(new[] { "PUT /api/manufacturers/" + Champ(marque, "id") + "/", "PUT /api/combinations/" + rouge + "/" }, Ecritures());
@@ -310,7 +294,7 @@ INSERT INTO si_critmod (no_si_critmod, no_critmod, no_si_site, published) VALUES
             Assert.Equal(declinaisons[0], Champ(chemise, "id_default_combination"));
 
             // la chemise bleue n'est plus publiée : ses deux déclinaisons sont retirées, la rouge devient celle par défaut
-            Sql("UPDATE si_critmod SET published = 0 WHERE no_critmod = 8100151");
+            _Db.Sql("UPDATE si_critmod SET published = 0 WHERE no_critmod = 8100151");
             Ecritures();
             Pont().Depublication();
             chemise = _Boutique.Lire("products", (long)chemise.Element("id"));
@@ -323,7 +307,7 @@ INSERT INTO si_critmod (no_si_critmod, no_critmod, no_si_site, published) VALUES
             Assert.Empty(Ecritures());
 
             // la rouge mise en quarantaine : plus de déclinaison, le produit est désactivé
-            Sql("UPDATE critmod SET quarantaine = 1 WHERE no_critmod = 8100152");
+            _Db.Sql("UPDATE critmod SET quarantaine = 1 WHERE no_critmod = 8100152");
             Pont().Depublication();
             chemise = _Boutique.Lire("products", (long)chemise.Element("id"));
             Assert.Empty(Associes(chemise, "combinations"));
@@ -387,7 +371,7 @@ INSERT INTO si_critmod (no_si_critmod, no_critmod, no_si_site, published) VALUES
                 (string)s.Attribute("ean") + " " + string.Join(" ", s.Elements("store").Select(m => (string)m.Attribute("code") + "=" + m.Value))));
 
             // les points de reprise sont gardés : le second envoi ne porte que le stock changé, sans photo
-            Sql("UPDATE article SET stock = 7 WHERE no_article = 8100164");
+            _Db.Sql("UPDATE article SET stock = 7 WHERE no_article = 8100164");
             _Boutique.OublierRequetes();
             ctx = Ctx();
             new sydaZo.PrestaShop.LinkApi.LinkApi(ctx, new PrestaShopWebSiteConfiguration(ctx, Site)).Sync(ctx);

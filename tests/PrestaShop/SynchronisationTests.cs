@@ -109,7 +109,7 @@ INSERT INTO si_critmod (no_si_critmod, no_si_site, no_critmod, published, libell
         public SynchronisationTests(DbFixture db)
         {
             _Db = db;
-            Sql(Nettoyage + Donnees);
+            _Db.Sql(Nettoyage + Donnees);
             _Daemon = Hote.DemarrerServeur(db.Pool, new ProgressTraitment());
         }
 
@@ -117,52 +117,13 @@ INSERT INTO si_critmod (no_si_critmod, no_si_site, no_critmod, published, libell
         {
             if (_Boutique != null) _Boutique.Dispose();
             if (Directory.Exists(_Dossier)) Directory.Delete(_Dossier, true);
-            Sql(Nettoyage);
-        }
-
-        void Sql(string sql)
-        {
-            IDbConnection c = _Db.Pool.GetConnection(new ProgressTraitment());
-            try { using (IDbCommand cmd = c.CreateCommand()) { cmd.CommandText = sql; cmd.ExecuteNonQuery(); } }
-            finally { _Db.Pool.Delock(c); }
-        }
-
-        /// <summary>Les lignes de la requête, chaque colonne en texte (null en "-"), séparées par des espaces.</summary>
-        List<string> Lignes(string sql)
-        {
-            List<string> r = new List<string>();
-            new ContexteMetier(new ProgressTraitment(), _Db.Pool).SQLReader(sql, l =>
-            {
-                string[] v = new string[l.DataReader.FieldCount];
-                for (int i = 0; i < v.Length; i++) v[i] = l.DataReader.IsDBNull(i) ? "-" : Convert.ToString(l.DataReader.GetValue(i), CultureInfo.InvariantCulture);
-                r.Add(string.Join(" ", v));
-            });
-            return r;
-        }
-
-        static string Capturer(Action action)
-        {
-            StringWriter texte = new StringWriter();
-            TextWriter log = ULog.Sortie;
-            ULog.Sortie = TextWriter.Synchronized(texte);
-            try { action(); }
-            finally { ULog.Sortie = log; }
-            return texte.ToString();
-        }
-
-        static int PortLibre()
-        {
-            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
+            _Db.Sql(Nettoyage);
         }
 
         /// <summary>Démarre la boutique (version donnée) et règle le site sur elle, comme l'écran du site enregistre si_site.params.</summary>
         void Boutique(string version = "1.6.1.24")
         {
-            _Boutique = new ServeurPrestaShop(PortLibre(), _Dossier, version);
+            _Boutique = new ServeurPrestaShop(Remplacant.PortLibre(), _Dossier, version);
             _Boutique.AjouterCle(Cle);
             PrestaShopXmlConfig c = new PrestaShopXmlConfig
             {
@@ -171,7 +132,7 @@ INSERT INTO si_critmod (no_si_critmod, no_si_site, no_critmod, published, libell
                 PaymentsEquv = "ps_checkpayment=ch;bankwire=ft;paypal=pp", ImportOrderState = "2", ImportedOrderState = "3", StockMvtReason = "1",
                 Options = PrestaShopSyncOptions.PAHT | PrestaShopSyncOptions.ManageLibelles | PrestaShopSyncOptions.SyncPromos,
             };
-            Sql(string.Format("UPDATE si_site SET params = '{0}' WHERE no_si_site = {1}", c.ToXml().Replace("'", "''"), Site));
+            _Db.Sql(string.Format("UPDATE si_site SET params = '{0}' WHERE no_si_site = {1}", c.ToXml().Replace("'", "''"), Site));
         }
 
         /// <summary>Exécute l'action avec le pont, sur un contexte du serveur (comme la tâche planifiée).</summary>
@@ -279,7 +240,7 @@ INSERT INTO si_critmod (no_si_critmod, no_si_site, no_critmod, published, libell
             // une commande valide plus récente réserve ses articles ; l'annulée non ; rien d'autre n'est réécrit
             Commande(DateTime.Now.AddMinutes(-10), 0, "paypal", 72, 0, 0, 0, 2, new object[] { 1, 1, 2, "P2EAN0001", "3820000000010", 25m });
             Commande(DateTime.Now.AddMinutes(-5), 0, "paypal", 36, 0, 0, 0, 6, new object[] { 1, 3, 1, "P2EAN0003", "3820000000034", 25m });
-            string log = Capturer(() => Pont(ws => { ws.MarkResyncAllStocks(); ws.SyncStocks(); }));
+            string log = Journal.Capturer(() => Pont(ws => { ws.MarkResyncAllStocks(); ws.SyncStocks(); }));
             Assert.Equal("1/1=5 1/2=2 1/3=5 2/0=7", Stocks());
             Assert.Single(log.Split('\n'), l => l.Contains("Mise à jour de"));
         }
@@ -329,12 +290,12 @@ INSERT INTO si_critmod (no_si_critmod, no_si_site, no_critmod, published, libell
             long adresse = _Boutique.Ajouter("addresses", E("address", E("id_customer", sophie), E("id_country", 8), E("alias", "Maison"), E("company", ""), E("lastname", "Durand"),
                 E("firstname", "Sophie"), E("address1", "12 Avenue des Tilleuls"), E("address2", ""), E("postcode", "69003"), E("city", "Lyon"), E("phone", "0478000000"), E("deleted", 0),
                 E("date_upd", maintenant)));
-            Sql("INSERT INTO membre (no_membre, no_familleclient, chef, ident, nom, prenom, mail, sexe) VALUES (8200124, 8200121, FALSE, 'm', 'leroy', 'jean', 'jean.leroy@exemple-p2.fr', 1)");
+            _Db.Sql("INSERT INTO membre (no_membre, no_familleclient, chef, ident, nom, prenom, mail, sexe) VALUES (8200124, 8200121, FALSE, 'm', 'leroy', 'jean', 'jean.leroy@exemple-p2.fr', 1)");
             Pont(ws => ws.SyncClients());
 
             // PrestaShop → ERP : Sophie devient un client (avec son adresse) du magasin du site ; Claire, reconnue par son courriel, est mise à jour
             Assert.Equal(new[] { "mme durand sophie 2 8200001 12 avenue des tilleuls 69003 lyon 1949696", "mme martin claire 2 8200002 - - - -" },
-                Lignes("SELECT m.ident, m.nom, m.prenom, m.sexe, f.no_magasin, a.adresse1, a.code_postal, a.ville, a.no_pays FROM membre m JOIN familleclient f USING (no_familleclient) " +
+                _Db.Lignes("SELECT m.ident, m.nom, m.prenom, m.sexe, f.no_magasin, a.adresse1, a.code_postal, a.ville, a.no_pays FROM membre m JOIN familleclient f USING (no_familleclient) " +
                     "LEFT JOIN adresses a ON (a.no_membre = m.no_membre) WHERE m.mail IN ('sophie.durand@exemple-p2.fr', 'claire.martin@exemple-p2.fr') ORDER BY m.nom"));
             // ERP → PrestaShop : Jean (qui a un courriel) devient un client ; Paul (sans courriel) non
             XElement jean = _Boutique.Lister("customers").Single(c => Valeur(c, "email") == "jean.leroy@exemple-p2.fr");
@@ -342,7 +303,7 @@ INSERT INTO si_critmod (no_si_critmod, no_si_site, no_critmod, published, libell
             Assert.Equal(3, _Boutique.Lister("customers").Count(c => Valeur(c, "email").EndsWith("@exemple-p2.fr")));
 
             // une adresse déjà liée, changée dans l'ERP, est renvoyée à PrestaShop
-            Sql("UPDATE adresses SET adresse1 = '14 avenue des tilleuls' WHERE no_membre IN (SELECT no_membre FROM membre WHERE mail = 'sophie.durand@exemple-p2.fr')");
+            _Db.Sql("UPDATE adresses SET adresse1 = '14 avenue des tilleuls' WHERE no_membre IN (SELECT no_membre FROM membre WHERE mail = 'sophie.durand@exemple-p2.fr')");
             Pont(ws => ws.SyncClients());
             Assert.Equal("14 avenue des tilleuls LYON", Valeur(_Boutique.Lire("addresses", adresse), "address1") + " " + Valeur(_Boutique.Lire("addresses", adresse), "city"));
         }
@@ -356,7 +317,7 @@ INSERT INTO si_critmod (no_si_critmod, no_si_site, no_critmod, published, libell
             Catalogue();
             Commande(DateTime.Now.AddHours(-3), 0, "paypal", 36, 0, 0, 0, 5, new object[] { 1, 2, 1, "P2EAN0002", "3820000000027", 25m });
             Pont(ws => ws.ImportSales());            // première fois : le pointeur part de la dernière commande, les anciennes ne sont pas reprises
-            Assert.Empty(Lignes("SELECT no_ligvte FROM ligvte l JOIN entvte e USING (no_entvte) WHERE e.no_magasin = 8200001"));
+            Assert.Empty(_Db.Lignes("SELECT no_ligvte FROM ligvte l JOIN entvte e USING (no_entvte) WHERE e.no_magasin = 8200001"));
 
             long client = _Boutique.Ajouter("customers", E("customer", E("active", 1), E("newsletter", 0), E("id_gender", 2), E("lastname", "Durand"), E("firstname", "Sophie"),
                 E("email", "sophie.durand@exemple-p2.fr"), E("date_upd", D(DateTime.Now.AddMinutes(-40)))));
@@ -373,26 +334,26 @@ INSERT INTO si_critmod (no_si_critmod, no_si_site, no_critmod, published, libell
                 string.Format("Commande PrestaShop 8140.500 n°{0} prestashop:8140.500/{0} 4 64.9000 durand signé", a),
                 string.Format("Commande PrestaShop 8140.500 n°{0} prestashop:8140.500/{0} 4 14.0000 - signé", b),
                 string.Format("Commande PrestaShop 8140.500 n°{0} prestashop:8140.500/{0} 4 20.0000 - signé", c),
-            }, Lignes("SELECT l.libelle, l.tag, l.flag, l.pvtttc, COALESCE(m.nom, '-'), CASE WHEN l.signature <> '' THEN 'signé' ELSE '-' END FROM ligvte l LEFT JOIN membre m USING (no_membre) " +
+            }, _Db.Lignes("SELECT l.libelle, l.tag, l.flag, l.pvtttc, COALESCE(m.nom, '-'), CASE WHEN l.signature <> '' THEN 'signé' ELSE '-' END FROM ligvte l LEFT JOIN membre m USING (no_membre) " +
                 "WHERE l.no_ligvte IN (" + sousRequete + ") ORDER BY l.no_ligvte"));
             Assert.Equal(new[]
             {
                 "P2EAN0001 2 60.0000 1.200000 8200030", "P2PORT 1 4.9000 1.200000 8200031",
                 "3820000000041 1 12.0000 1.200000 8200030", "P2EMB 1 2.0000 1.200000 8200032",
                 "P2DIV 1 24.0000 1.200000 8200030",
-            }, Lignes("SELECT code, qt_vte, pvt, taxe1, no_sous_famille FROM detvte WHERE no_ligvte IN (" + sousRequete + ") ORDER BY no_ligvte, no_detvte"));
+            }, _Db.Lignes("SELECT code, qt_vte, pvt, taxe1, no_sous_famille FROM detvte WHERE no_ligvte IN (" + sousRequete + ") ORDER BY no_ligvte, no_detvte"));
             Assert.Equal(new[] { "pp 64.9000", "ft 9.0000", "rb 5.0000", "ch 20.0000", "re 4.0000" },
-                Lignes("SELECT r.type_reg, m.rg FROM modreg m JOIN reglement r USING (no_reglement) WHERE m.no_ligvte IN (" + sousRequete + ") ORDER BY m.no_ligvte, m.no_modreg"));
-            Assert.Equal(new[] { "8200110 " + DateTime.Today.AddMonths(12).ToString("yyyy-MM-dd") }, Lignes("SELECT no_typecarte, to_char(date_validite, 'YYYY-MM-DD') FROM carte " +
+                _Db.Lignes("SELECT r.type_reg, m.rg FROM modreg m JOIN reglement r USING (no_reglement) WHERE m.no_ligvte IN (" + sousRequete + ") ORDER BY m.no_ligvte, m.no_modreg"));
+            Assert.Equal(new[] { "8200110 " + DateTime.Today.AddMonths(12).ToString("yyyy-MM-dd") }, _Db.Lignes("SELECT no_typecarte, to_char(date_validite, 'YYYY-MM-DD') FROM carte " +
                 "WHERE no_membre IN (SELECT no_membre FROM membre WHERE mail = 'sophie.durand@exemple-p2.fr')"));
             Assert.Equal(new[] { "3", "3", "3", "6" }, new[] { a, b, c, c + 1 }.Select(o => Valeur(_Boutique.Lire("orders", o), "current_state")));
 
             // reprises : une commande déjà importée n'est pas importée deux fois, ni par son état, ni (remise en « paiement accepté ») par son libellé
             _Boutique.Modifier("orders", a, E("order", E("current_state", 2)));
-            Sql("UPDATE mega_mappage_item SET no_externe = '" + D(h.AddHours(-1)) + "' WHERE no_interne = 7 AND no_mega_mappage_category IN (SELECT c.no_mega_mappage_category " +
+            _Db.Sql("UPDATE mega_mappage_item SET no_externe = '" + D(h.AddHours(-1)) + "' WHERE no_interne = 7 AND no_mega_mappage_category IN (SELECT c.no_mega_mappage_category " +
                 "FROM mega_mappage_category c JOIN mega_mappage_map m USING (no_mega_mappage_map) WHERE m.nom = 'PrestaShop-8200140' AND c.nom = 'globalVar')");
             Pont(ws => ws.ImportSales());
-            Assert.Equal(3, Lignes(sousRequete).Count);
+            Assert.Equal(3, _Db.Lignes(sousRequete).Count);
         }
 
         // ------------------------------------------------------------------------------------------------ champs « site » des fiches
@@ -433,10 +394,10 @@ INSERT INTO si_critmod (no_si_critmod, no_si_site, no_critmod, published, libell
             finally { _Db.Pool.Delock(cx); }
 
             Assert.Equal(new[] { "8200140 tee-shirt rouge coton bio 1 -", "8200141 tee-shirt rouge - 1 " + DateTime.Today.ToString("yyyy-MM-dd") },
-                Lignes("SELECT no_si_site, libelle, COALESCE(NULLIF(summary, ''), '-'), published, COALESCE(to_char(date_first_publish, 'YYYY-MM-DD'), '-') FROM si_critmod WHERE no_critmod = 8200060 ORDER BY 1"));
-            Assert.Equal(new[] { "8200141 Tee-shirt" }, Lignes("SELECT no_si_site, libelle FROM si_modele WHERE no_modele = 8200050"));
-            Assert.Equal(new[] { "8200141 hauts-t-shirts-d-ete" }, Lignes("SELECT no_si_site, smart_url FROM si_categorie1 WHERE no_categorie1 = 8200170"));
-            Assert.Equal(new[] { "8200140 0 -", "8200141 0 boutique de lyon" }, Lignes("SELECT no_si_site, published, COALESCE(NULLIF(libelle, ''), '-') FROM si_magasin WHERE no_magasin = 8200002 ORDER BY 1"));
+                _Db.Lignes("SELECT no_si_site, libelle, COALESCE(NULLIF(summary, ''), '-'), published, COALESCE(to_char(date_first_publish, 'YYYY-MM-DD'), '-') FROM si_critmod WHERE no_critmod = 8200060 ORDER BY 1"));
+            Assert.Equal(new[] { "8200141 Tee-shirt" }, _Db.Lignes("SELECT no_si_site, libelle FROM si_modele WHERE no_modele = 8200050"));
+            Assert.Equal(new[] { "8200141 hauts-t-shirts-d-ete" }, _Db.Lignes("SELECT no_si_site, smart_url FROM si_categorie1 WHERE no_categorie1 = 8200170"));
+            Assert.Equal(new[] { "8200140 0 -", "8200141 0 boutique de lyon" }, _Db.Lignes("SELECT no_si_site, published, COALESCE(NULLIF(libelle, ''), '-') FROM si_magasin WHERE no_magasin = 8200002 ORDER BY 1"));
         }
 
         // ------------------------------------------------------------------------------------------------ paramètres « internet »

@@ -95,67 +95,19 @@ INSERT INTO params_base (params_key, params_value) VALUES ('mailsysteme', 'robot
         public RalvemexTests(DbFixture db)
         {
             _Db = db;
-            Sql(Nettoyage + Donnees);
+            _Db.Sql(Nettoyage + Donnees);
             _Daemon = Hote.DemarrerServeur(db.Pool, new ProgressTraitment());
         }
 
         public void Dispose()
         {
-            Sql(Nettoyage);
+            _Db.Sql(Nettoyage);
         }
 
-        void Sql(string sql)
-        {
-            IDbConnection c = _Db.Pool.GetConnection(new ProgressTraitment());
-            try { using (IDbCommand cmd = c.CreateCommand()) { cmd.CommandText = sql; cmd.ExecuteNonQuery(); } }
-            finally { _Db.Pool.Delock(c); }
-        }
-
-        object Scalar(string sql) { return new ContexteMetier(new ProgressTraitment(), _Db.Pool).SQLReader(sql); }
-
-        List<string> Lignes(string sql)
-        {
-            List<string> r = new List<string>();
-            new ContexteMetier(new ProgressTraitment(), _Db.Pool).SQLReader(sql, l =>
-            {
-                string[] v = new string[l.DataReader.FieldCount];
-                for (int i = 0; i < v.Length; i++) v[i] = l.DataReader.IsDBNull(i) ? "-" : Convert.ToString(l.DataReader.GetValue(i), System.Globalization.CultureInfo.InvariantCulture);
-                r.Add(string.Join(" ", v));
-            });
-            return r;
-        }
-
-        /// <summary>
-        /// L'entrée est refusée faute de la licence « Ralvemex » ; derrière cette vérification, la tâche de l'entrée est exécutée avec
-        /// ces arguments dans un contexte du serveur (comme ReplicationDaemon.Lancer le ferait), son journal capturé.
-        /// </summary>
+        /// <summary>L'entrée est refusée faute de la licence « Ralvemex » ; derrière cette vérification, sa tâche est exécutée.</summary>
         CronTache.CronTacheRunOutArgs DerriereLaLicence(string entree, string xml, out string journal)
         {
-            PluginEntry entry = _Daemon.Plugins.SearchEntry(entree);
-            UnauthorizedAccessException refus = Assert.Throws<UnauthorizedAccessException>(() => _Daemon.Lancer(entry, xml, _Daemon.CreateEnvironment(), DateTime.MinValue));
-            Assert.Contains("piu-Ralvemex demande une licence", refus.Message);
-
-            CronTache tache = (CronTache)Activator.CreateInstance(entry.Type, true);
-            tache.LastExecution = DateTime.MinValue;
-            tache.Configurer(xml);
-            CronTache.CronTacheRunOutArgs resultat = null;
-            IDbConnection c = _Db.Pool.GetConnection(new ProgressTraitment());
-            try
-            {
-                journal = Capturer(() => resultat = tache.Executer(new ContexteReplicateur(new ProgressTraitment(ULog.AppLog.OpenLog(entree), entree), _Daemon.CreateEnvironment(), c)));
-            }
-            finally { _Db.Pool.Delock(c); }
-            return resultat;
-        }
-
-        static string Capturer(Action action)
-        {
-            StringWriter texte = new StringWriter();
-            TextWriter log = ULog.Sortie;
-            ULog.Sortie = TextWriter.Synchronized(texte);
-            try { action(); }
-            finally { ULog.Sortie = log; }
-            return texte.ToString();
+            return _Db.DerriereLaLicence(_Daemon, "piu-Ralvemex", entree, xml, out journal);
         }
 
         /// <summary>Le transfert entrepôt → Bruxelles de 3 × 38 et 2 × 40, validé ; rend le numéro de son bon de réception.</summary>
@@ -228,7 +180,7 @@ INSERT INTO params_base (params_key, params_value) VALUES ('mailsysteme', 'robot
                     Assert.Equal(DateTime.Today.AddDays(7).ToString("yyyyMMdd"), Champ(dr[1], 59, 66));
                     Assert.Equal("C8300110            3663665000024   STD000000007", dr[2].Substring(31, 48));
                     Assert.Equal("8800000000123   STD000000004", dr[3].Substring(51, 28));
-                    Assert.Equal("c8300100", Scalar("SELECT tag FROM entcde WHERE no_entcde = 8300100"));
+                    Assert.Equal("c8300100", _Db.Scalar("SELECT tag FROM entcde WHERE no_entcde = 8300100"));
 
                     // DO : le transfert vers Bruxelles (code 832, pays BE, transporteur ZIEGLER), une OPL et une OLC par taille
                     string[] dO = File.ReadAllLines(Path.Combine(dossier, "DO000001.Txt"));
@@ -240,12 +192,12 @@ INSERT INTO params_base (params_key, params_value) VALUES ('mailsysteme', 'robot
                     Assert.Equal("q2 reassort bruxelles", Champ(dO[2], 32, 101).Trim());
                     Assert.Equal(new[] { "3663665000024   " + new string(' ', 15) + "000000003", "8800000000123   " + new string(' ', 15) + "000000002" },
                         dO.Where(l => l.StartsWith("OPL")).Select(l => Champ(l, 36, 75)));
-                    Assert.Equal(id.ToLower(), Scalar("SELECT tag FROM mvtmagasin WHERE no_mvtmagasin = " + reception));
+                    Assert.Equal(id.ToLower(), _Db.Scalar("SELECT tag FROM mvtmagasin WHERE no_mvtmagasin = " + reception));
                     Assert.Equal(new[] { "ralvemexcptarticle 1", "ralvemexcptcde 1", "ralvemexcpttra 1" },
-                        Lignes("SELECT params_key, params_value FROM params_base WHERE params_key LIKE 'ralvemexcpt%' ORDER BY 1"));
+                        _Db.Lignes("SELECT params_key, params_value FROM params_base WHERE params_key LIKE 'ralvemexcpt%' ORDER BY 1"));
 
                     // le message au destinataire, les trois fichiers joints
-                    string message = Attendre(() => Directory.GetFiles(Path.Combine(smtp.Dossier, "courrier", "new")).Select(File.ReadAllText).FirstOrDefault());
+                    string message = Remplacant.Attendre(() => Directory.GetFiles(Path.Combine(smtp.Dossier, "courrier", "new")).Select(File.ReadAllText).FirstOrDefault());
                     Assert.Contains("Subject: Fichiers SED", message);
                     Assert.Contains("To: entrepot@ralvemex.test", message);
                     foreach (string f in new[] { "DA000001.Txt", "DR000001.Txt", "DO000001.Txt" })
@@ -258,7 +210,7 @@ INSERT INTO params_base (params_key, params_value) VALUES ('mailsysteme', 'robot
                     Assert.Equal("OPESOC01CC8300220" + new string(' ', 24) + "0990000000017Jean DUPONT", web[1].Substring(0, 65));
                     Assert.Equal("BE", Champ(web[1], 274, 275));
                     Assert.Equal("BPOST24      R-4521       ", Champ(web[1], 356, 381));
-                    Assert.Equal("cc8300220", Scalar("SELECT tag FROM si_entcdecli WHERE no_si_entcdecli = 8300220"));
+                    Assert.Equal("cc8300220", _Db.Scalar("SELECT tag FROM si_entcdecli WHERE no_si_entcdecli = 8300220"));
                 }
                 finally
                 {
@@ -286,7 +238,7 @@ INSERT INTO params_base (params_key, params_value) VALUES ('mailsysteme', 'robot
         {
             long reception = Transfert();
             string tag = "T" + (reception + 1000);
-            Sql("UPDATE mvtmagasin SET tag = '" + tag.ToLower() + "' WHERE no_mvtmagasin = " + reception);
+            _Db.Sql("UPDATE mvtmagasin SET tag = '" + tag.ToLower() + "' WHERE no_mvtmagasin = " + reception);
             using (Remplacant ftp = new Remplacant("/bin/sh", "stubs/ServeurFTP/ServeurFTP.sh", "{0} {1} ralvemex secret"))
             {
                 string depot = Path.Combine(ftp.Dossier, "expeditions");
@@ -315,26 +267,15 @@ INSERT INTO params_base (params_key, params_value) VALUES ('mailsysteme', 'robot
                 Assert.Contains("Le Tag : t999 n'existe pas", journal);
                 Assert.Equal(3, journal.Split('\n').Count(l => l.Contains("NF525 140 Importation de données")));
                 // les quantités expédiées : un bon de transfert du prestataire de l'entrepôt vers Bruxelles (38 : 2, 40 : 1)
-                Assert.Equal(new[] { "8300071 2", "8300072 1" }, Lignes("SELECT d.no_article, d.qt_mvt FROM mvtdet d JOIN mvtlig l USING(no_mvtlig) JOIN mvtmagasin m USING(no_mvtmagasin) "
+                Assert.Equal(new[] { "8300071 2", "8300072 1" }, _Db.Lignes("SELECT d.no_article, d.qt_mvt FROM mvtdet d JOIN mvtlig l USING(no_mvtlig) JOIN mvtmagasin m USING(no_mvtmagasin) "
                     + "WHERE m.no_magasin = 8300010 AND m.no_magasinlien = 8300011 AND m.soustype = " + (int)MetierMvt.TypeUniversalMvt.TSMS + " ORDER BY 1"));
-                Assert.Equal(1L, Convert.ToInt64(Scalar("SELECT count(*) FROM filecontrol WHERE type = 0")));
+                Assert.Equal(1L, Convert.ToInt64(_Db.Scalar("SELECT count(*) FROM filecontrol WHERE type = 0")));
 
                 // relancée : le fichier déjà traité est reconnu (contenu et taille), rien n'est appliqué deux fois
                 r = DerriereLaLicence(MiseAJour, args, out journal);
                 Assert.Contains("Le fichier \"DX000001.TXT\" a déjà été traité", journal);
-                Assert.Equal(1L, Convert.ToInt64(Scalar("SELECT count(*) FROM mvtmagasin WHERE no_magasin = 8300010 AND soustype = " + (int)MetierMvt.TypeUniversalMvt.TSMS)));
+                Assert.Equal(1L, Convert.ToInt64(_Db.Scalar("SELECT count(*) FROM mvtmagasin WHERE no_magasin = 8300010 AND soustype = " + (int)MetierMvt.TypeUniversalMvt.TSMS)));
             }
-        }
-
-        static string Attendre(Func<string> lire)
-        {
-            for (int i = 0; i < 50; i++)
-            {
-                string s = lire();
-                if (s != null) return s;
-                Thread.Sleep(100);
-            }
-            throw new TimeoutException("rien reçu");
         }
     }
 }

@@ -119,8 +119,8 @@ INSERT INTO ref_sous_famille (no_ref_sous_famille, code_sous_famille, no_sous_fa
         public ReferencierTests(DbFixture db)
         {
             _Db = db;
-            Sql(Nettoyage + Donnees);
-            Sql("INSERT INTO param_referencier (no_param_referencier, libelle, no_fournisseur, donneexml) VALUES (9100201, 'q1', 9100111, '" + Profil.Replace("'", "''") + "')");
+            _Db.Sql(Nettoyage + Donnees);
+            _Db.Sql("INSERT INTO param_referencier (no_param_referencier, libelle, no_fournisseur, donneexml) VALUES (9100201, 'q1', 9100111, '" + Profil.Replace("'", "''") + "')");
             _Daemon = Hote.DemarrerServeur(db.Pool, new ProgressTraitment());
             _ParamsAvant = Parametre.CurrentUser.Params;
             Parametre.CurrentUser.Params = new Parametre.ParamsUtilisateur(_Daemon.CreateEnvironment().UserParams, null);
@@ -130,31 +130,8 @@ INSERT INTO ref_sous_famille (no_ref_sous_famille, code_sous_famille, no_sous_fa
         public void Dispose()
         {
             Parametre.CurrentUser.Params = _ParamsAvant;
-            Sql(Nettoyage);
+            _Db.Sql(Nettoyage);
             Directory.Delete(_Dossier, true);
-        }
-
-        void Sql(string sql)
-        {
-            IDbConnection c = _Db.Pool.GetConnection(new ProgressTraitment());
-            try { using (IDbCommand cmd = c.CreateCommand()) { cmd.CommandText = sql; cmd.ExecuteNonQuery(); } }
-            finally { _Db.Pool.Delock(c); }
-        }
-
-        object Scalar(string sql) { return new ContexteMetier(new ProgressTraitment(), _Db.Pool).SQLReader(sql); }
-
-        /// <summary>Les lignes de la requête, chaque colonne en texte (null en "-"), séparées par des espaces.</summary>
-        List<string> Lignes(string sql)
-        {
-            List<string> r = new List<string>();
-            new ContexteMetier(new ProgressTraitment(), _Db.Pool).SQLReader(sql, l =>
-            {
-                string[] v = new string[l.DataReader.FieldCount];
-                for (int i = 0; i < v.Length; i++)
-                    v[i] = l.DataReader.IsDBNull(i) ? "-" : Convert.ToString(l.DataReader.GetValue(i), System.Globalization.CultureInfo.InvariantCulture);
-                r.Add(string.Join(" ", v));
-            });
-            return r;
         }
 
         /// <summary>Un dossier de fichiers à importer (créé sous le dossier du test), avec ses fichiers (nom → lignes).</summary>
@@ -181,36 +158,10 @@ INSERT INTO ref_sous_famille (no_ref_sous_famille, code_sous_famille, no_sous_fa
             return "<CronArgsImportation><Importations>" + string.Concat(importations) + "</Importations></CronArgsImportation>";
         }
 
-        /// <summary>
-        /// L'entrée est refusée faute de l'option TREFERENCIER ; derrière cette vérification, sa tâche est exécutée avec ces arguments
-        /// dans un contexte du serveur (comme ReplicationDaemon.Lancer le ferait), son journal capturé.
-        /// </summary>
+        /// <summary>L'entrée est refusée faute de l'option TREFERENCIER ; derrière cette vérification, sa tâche est exécutée.</summary>
         CronTache.CronTacheRunOutArgs DerriereLaLicence(string entree, string xml, out string journal)
         {
-            PluginEntry entry = _Daemon.Plugins.SearchEntry(entree);
-            UnauthorizedAccessException refus = Assert.Throws<UnauthorizedAccessException>(() => _Daemon.Lancer(entry, xml, _Daemon.CreateEnvironment(), DateTime.MinValue));
-            Assert.Contains("ralrifen-Referencier demande une licence", refus.Message);
-
-            CronTache tache = (CronTache)Activator.CreateInstance(entry.Type, true);
-            tache.Configurer(xml);
-            CronTache.CronTacheRunOutArgs resultat = null;
-            IDbConnection c = _Db.Pool.GetConnection(new ProgressTraitment());
-            try
-            {
-                journal = Capturer(() => resultat = tache.Executer(new ContexteReplicateur(new ProgressTraitment(ULog.AppLog.OpenLog(entree), entree), _Daemon.CreateEnvironment(), c)));
-            }
-            finally { _Db.Pool.Delock(c); }
-            return resultat;
-        }
-
-        static string Capturer(Action action)
-        {
-            StringWriter texte = new StringWriter();
-            TextWriter log = ULog.Sortie;
-            ULog.Sortie = TextWriter.Synchronized(texte);
-            try { action(); }
-            finally { ULog.Sortie = log; }
-            return texte.ToString();
+            return _Db.DerriereLaLicence(_Daemon, "ralrifen-Referencier", entree, xml, out journal);
         }
 
         /// <summary>Le catalogue : une robe en 38 et 40 (photo sur un serveur HTTP) et une jupe en S et M aux codes barres calculés.</summary>
@@ -233,14 +184,14 @@ INSERT INTO ref_sous_famille (no_ref_sous_famille, code_sous_famille, no_sous_fa
             }
             // catalogue : modèles et déclinaisons dans leur sous-famille (taxe 20 %), codes et articles dans les deux magasins, grilles créées
             Assert.Equal(new[] { "Q1JUPE Jupe coton NOIR 9100102 9100180 9100170", "Q1ROBE Robe lin BLEU 9100101 9100180 9100170" },
-                Lignes("SELECT m.code_modele, m.libelle, n.libelle, m.no_marque, m.no_sous_famille, m.no_groupe_taxe FROM modele m JOIN critmod c USING (no_modele) JOIN niveau1 n USING (no_niveau1) WHERE m.code_modele LIKE 'Q1%' ORDER BY 1"));
+                _Db.Lignes("SELECT m.code_modele, m.libelle, n.libelle, m.no_marque, m.no_sous_famille, m.no_groupe_taxe FROM modele m JOIN critmod c USING (no_modele) JOIN niveau1 n USING (no_niveau1) WHERE m.code_modele LIKE 'Q1%' ORDER BY 1"));
             Assert.Equal(new[] { "2000000000015 s", "2000000000022 m", "3091000000018 38", "3091000000025 40" },
-                Lignes("SELECT c.code, t.libelle FROM code c JOIN critcode cc USING (no_code) JOIN libtaille t USING (no_libtaille) WHERE cc.no_critmod IN " + Critmods + " ORDER BY 1").ToArray());
-            Assert.Equal(8L, Scalar("SELECT count(*) FROM article WHERE no_magasin IN (9100001, 9100002)"));
-            Assert.Equal(new[] { "12.5000 39.9000" }, Lignes("SELECT DISTINCT pa, pva FROM article a JOIN critcode cc USING (no_critmod, no_libtaille) JOIN code c USING (no_code) WHERE c.code = '3091000000018'"));
+                _Db.Lignes("SELECT c.code, t.libelle FROM code c JOIN critcode cc USING (no_code) JOIN libtaille t USING (no_libtaille) WHERE cc.no_critmod IN " + Critmods + " ORDER BY 1").ToArray());
+            Assert.Equal(8L, _Db.Scalar("SELECT count(*) FROM article WHERE no_magasin IN (9100001, 9100002)"));
+            Assert.Equal(new[] { "12.5000 39.9000" }, _Db.Lignes("SELECT DISTINCT pa, pva FROM article a JOIN critcode cc USING (no_critmod, no_libtaille) JOIN code c USING (no_code) WHERE c.code = '3091000000018'"));
             // la photo, retaillée à la taille des photos importées (1024), est la première de la séquence de la robe
-            string[] photo = Lignes("SELECT p.size, length(p.data), l.index FROM critmod c JOIN listesequencephoto l USING (no_sequencephoto) JOIN photo p USING (no_photo) WHERE c.no_critmod IN " + Critmods)[0].Split(' ');
-            using (Image img = Image.FromStream(new MemoryStream(Convert.FromBase64String((string)Scalar("SELECT p.data FROM critmod c JOIN listesequencephoto l USING (no_sequencephoto) JOIN photo p USING (no_photo) WHERE c.no_critmod IN " + Critmods)))))
+            string[] photo = _Db.Lignes("SELECT p.size, length(p.data), l.index FROM critmod c JOIN listesequencephoto l USING (no_sequencephoto) JOIN photo p USING (no_photo) WHERE c.no_critmod IN " + Critmods)[0].Split(' ');
+            using (Image img = Image.FromStream(new MemoryStream(Convert.FromBase64String((string)_Db.Scalar("SELECT p.data FROM critmod c JOIN listesequencephoto l USING (no_sequencephoto) JOIN photo p USING (no_photo) WHERE c.no_critmod IN " + Critmods)))))
                 Assert.Equal(1024, img.Width);
             Assert.Equal("0", photo[2]);
 
@@ -260,20 +211,20 @@ INSERT INTO ref_sous_famille (no_ref_sous_famille, code_sous_famille, no_sous_fa
 
             // changement de prix : un bon en brouillon (flag 0x100) avec le nouveau prix, sans toucher au stock
             Assert.Equal(new[] { "9100001 256 0 44.9000", "9100001 256 0 44.9000" },
-                Lignes("SELECT e.no_magasin, e.flag_type, e.maj, d.pv FROM entmvt e JOIN ligmvt USING (no_entmvt) JOIN detmvt d USING (no_ligmvt) WHERE e.no_magasin IN (9100001, 9100002) AND e.flag_type = 256"));
+                _Db.Lignes("SELECT e.no_magasin, e.flag_type, e.maj, d.pv FROM entmvt e JOIN ligmvt USING (no_entmvt) JOIN detmvt d USING (no_ligmvt) WHERE e.no_magasin IN (9100001, 9100002) AND e.flag_type = 256"));
             // réceptions : un bon par magasin (même entmulti), validé, étiqueté ; le stock suit
             Assert.Equal(new[] { "9100001 1 2 bl123 3", "9100002 1 2 bl123 4" },
-                Lignes("SELECT e.no_magasin, e.flag_type, e.maj, e.tag, d.qt_liv FROM entmvt e JOIN ligmvt USING (no_entmvt) JOIN detmvt d USING (no_ligmvt) WHERE e.no_magasin IN (9100001, 9100002) AND e.flag_type = 1 ORDER BY 1"));
-            Assert.Equal(1L, Scalar("SELECT count(DISTINCT entmulti) FROM entmvt WHERE no_magasin IN (9100001, 9100002) AND flag_type = 1"));
+                _Db.Lignes("SELECT e.no_magasin, e.flag_type, e.maj, e.tag, d.qt_liv FROM entmvt e JOIN ligmvt USING (no_entmvt) JOIN detmvt d USING (no_ligmvt) WHERE e.no_magasin IN (9100001, 9100002) AND e.flag_type = 1 ORDER BY 1"));
+            Assert.Equal(1L, _Db.Scalar("SELECT count(DISTINCT entmulti) FROM entmvt WHERE no_magasin IN (9100001, 9100002) AND flag_type = 1"));
             // commandes : créées, la ligne de la robe 38 portée à 8, la commande de Lyon annulée ; réception sur commande : livré 3 et 1
             Assert.Equal(new[] { "cde1 2 True 3091000000018 8 3 0", "cde1 2 True 3091000000025 5 1 0", "cde2 2 True 2000000000015 6 0 6" },
-                Lignes("SELECT e.tag, e.maj, e.action, c.code, d.qt_cde, d.qt_liv, d.qt_ann FROM entcde e JOIN ligcde USING (no_entcde) JOIN detcde d USING (no_ligcde) JOIN article a USING (no_article) " +
+                _Db.Lignes("SELECT e.tag, e.maj, e.action, c.code, d.qt_cde, d.qt_liv, d.qt_ann FROM entcde e JOIN ligcde USING (no_entcde) JOIN detcde d USING (no_ligcde) JOIN article a USING (no_article) " +
                        "JOIN critcode cc ON (cc.no_critmod = a.no_critmod AND cc.no_libtaille = a.no_libtaille) JOIN code c USING (no_code) WHERE e.no_magasin IN (9100001, 9100002) ORDER BY 1, 4"));
             Assert.Equal(new[] { "3091000000018 4 5", "3091000000025 0 4" },
-                Lignes("SELECT c.code, a.stock, a.cde FROM article a JOIN critcode cc USING (no_critmod, no_libtaille) JOIN code c USING (no_code) WHERE a.no_magasin = 9100001 AND c.code LIKE '309%' ORDER BY 1"));
+                _Db.Lignes("SELECT c.code, a.stock, a.cde FROM article a JOIN critcode cc USING (no_critmod, no_libtaille) JOIN code c USING (no_code) WHERE a.no_magasin = 9100001 AND c.code LIKE '309%' ORDER BY 1"));
             // ventes : la journée, deux tickets signés NF525 (chaînés : chacun porte la signature précédente), leurs lignes et règlements
             Assert.Equal(new[] { Hier("yyyy-MM-dd") + "-911-1-16384 Vente importee 1 119.7000 True 3 2", Hier("yyyy-MM-dd") + "-911-1-32768 Vente importee 2 25.0000 True 1 1" },
-                Lignes("SELECT l.tag, l.libelle, l.pvtttc, split_part(l.signature, chr(9), 3) <> '', (SELECT sum(qt_vte) FROM detvte d WHERE d.no_ligvte = l.no_ligvte), " +
+                _Db.Lignes("SELECT l.tag, l.libelle, l.pvtttc, split_part(l.signature, chr(9), 3) <> '', (SELECT sum(qt_vte) FROM detvte d WHERE d.no_ligvte = l.no_ligvte), " +
                        "(SELECT count(*) FROM modreg m WHERE m.no_ligvte = l.no_ligvte) FROM ligvte l JOIN entvte e USING (no_entvte) WHERE e.no_magasin = 9100001 ORDER BY l.n_debit"));
         }
 
@@ -289,12 +240,12 @@ INSERT INTO ref_sous_famille (no_ref_sous_famille, code_sous_famille, no_sous_fa
             Assert.Contains("Ligne 2 : Le code ou le modèle (9999999999994) n'existe pas dans la base", journal);
             Assert.Contains("Le fichier bl2.csv est rejeté : 1 erreur(s)", journal);
             // rien du fichier rejeté n'est écrit, pas même sa première ligne
-            Assert.Equal(new[] { "bl1 1" }, Lignes("SELECT e.tag, d.qt_liv FROM entmvt e JOIN ligmvt USING (no_entmvt) JOIN detmvt d USING (no_ligmvt) WHERE e.no_magasin = 9100001"));
+            Assert.Equal(new[] { "bl1 1" }, _Db.Lignes("SELECT e.tag, d.qt_liv FROM entmvt e JOIN ligmvt USING (no_entmvt) JOIN detmvt d USING (no_ligmvt) WHERE e.no_magasin = 9100001"));
 
             r = DerriereLaLicence(Importations, Importations_(Importation("Reception", rec)), out journal);
             Assert.Contains("0 fichier(s) importé(s), 1 rejeté(s), 1 déjà importé(s)", r.Message);
             Assert.Contains("Le fichier bl1.csv a déjà été importé, il est ignoré", journal);
-            Assert.Equal(1L, Scalar("SELECT count(*) FROM entmvt WHERE no_magasin = 9100001"));
+            Assert.Equal(1L, _Db.Scalar("SELECT count(*) FROM entmvt WHERE no_magasin = 9100001"));
         }
 
         [Fact]
@@ -315,7 +266,7 @@ INSERT INTO ref_sous_famille (no_ref_sous_famille, code_sous_famille, no_sous_fa
                 CronTache.CronTacheRunOutArgs r = DerriereLaLicence(Importations, Importations_(Importation("Reception", "depot").Replace("<Host></Host>",
                     "<Host>127.0.0.1</Host><Port>" + ftp.Port + "</Port><User>q1</User><Password>secret</Password>")), out journal);
                 Assert.False(r.IsError, journal);
-                Assert.Equal(new[] { "bl5 5" }, Lignes("SELECT e.tag, d.qt_liv FROM entmvt e JOIN ligmvt USING (no_entmvt) JOIN detmvt d USING (no_ligmvt) WHERE e.no_magasin = 9100001"));
+                Assert.Equal(new[] { "bl5 5" }, _Db.Lignes("SELECT e.tag, d.qt_liv FROM entmvt e JOIN ligmvt USING (no_entmvt) JOIN detmvt d USING (no_ligmvt) WHERE e.no_magasin = 9100001"));
                 Assert.True(File.Exists(Path.Combine(depot, "bl5.zip")));    // le fichier reste sur le serveur : filecontrol le reconnaîtra
             }
         }
@@ -391,7 +342,7 @@ INSERT INTO ref_sous_famille (no_ref_sous_famille, code_sous_famille, no_sous_fa
             Assert.Contains(s, x => x.StartsWith("BGM+73E::9+") && x.EndsWith("+9"));
             Assert.Contains("CTA+PD+00606", s);
             Assert.Equal(4, s.Count(x => x == "LOC+162+3012345000911::9" || x == "LOC+162+3012345000912::9"));
-            string ticket = Convert.ToString(Scalar("SELECT l.no_ligvte FROM ligvte l JOIN entvte e USING (no_entvte) WHERE e.no_magasin = 9100001"));
+            string ticket = Convert.ToString(_Db.Scalar("SELECT l.no_ligvte FROM ligvte l JOIN entvte e USING (no_entvte) WHERE e.no_magasin = 9100001"));
             Assert.Contains("RFF+PQ:" + ticket, s);
             Assert.Contains("MOA+203:39.9", s);
             Assert.DoesNotContain(s, x => x.StartsWith("PRI+GRP"));
@@ -407,7 +358,7 @@ INSERT INTO ref_sous_famille (no_ref_sous_famille, code_sous_famille, no_sous_fa
             CronTache.CronTacheRunOutArgs r = DerriereLaLicence(Retaillage, "<CronArgsPhotoReTaille><TailleMax>500</TailleMax></CronArgsPhotoReTaille>", out journal);
             Assert.False(r.IsError, journal);
             Assert.True(journal.Contains("Nombre de photos traitées : 1"), journal);
-            using (Image img = Image.FromStream(new MemoryStream(Convert.FromBase64String((string)Scalar("SELECT p.data FROM critmod c JOIN listesequencephoto l USING (no_sequencephoto) JOIN photo p USING (no_photo) WHERE c.no_critmod IN " + Critmods)))))
+            using (Image img = Image.FromStream(new MemoryStream(Convert.FromBase64String((string)_Db.Scalar("SELECT p.data FROM critmod c JOIN listesequencephoto l USING (no_sequencephoto) JOIN photo p USING (no_photo) WHERE c.no_critmod IN " + Critmods)))))
                 Assert.Equal(500, img.Width);
             DerriereLaLicence(Retaillage, "<CronArgsPhotoReTaille><TailleMax>500</TailleMax></CronArgsPhotoReTaille>", out journal);
             Assert.Contains("Nombre de photos traitées : 0", journal);
@@ -430,8 +381,8 @@ INSERT INTO ref_sous_famille (no_ref_sous_famille, code_sous_famille, no_sous_fa
             Assert.Contains("Aucun modèle ni code barres pour la photo INCONNU.jpg", journal);
             Assert.Equal("Nombre de photos importées : 3", r.Message);
             Assert.Equal(new[] { "Q1JUPE 0", "Q1JUPE 1", "Q1ROBE 0" },
-                Lignes("SELECT m.code_modele, l.index FROM modele m JOIN critmod c USING (no_modele) JOIN listesequencephoto l USING (no_sequencephoto) WHERE m.code_modele LIKE 'Q1%' ORDER BY 1, 2"));
-            using (Image img = Image.FromStream(new MemoryStream(Convert.FromBase64String((string)Scalar("SELECT p.data FROM critmod c JOIN modele m USING (no_modele) JOIN listesequencephoto l USING (no_sequencephoto) JOIN photo p USING (no_photo) WHERE m.code_modele = 'Q1JUPE' AND l.index = 0")))))
+                _Db.Lignes("SELECT m.code_modele, l.index FROM modele m JOIN critmod c USING (no_modele) JOIN listesequencephoto l USING (no_sequencephoto) WHERE m.code_modele LIKE 'Q1%' ORDER BY 1, 2"));
+            using (Image img = Image.FromStream(new MemoryStream(Convert.FromBase64String((string)_Db.Scalar("SELECT p.data FROM critmod c JOIN modele m USING (no_modele) JOIN listesequencephoto l USING (no_sequencephoto) JOIN photo p USING (no_photo) WHERE m.code_modele = 'Q1JUPE' AND l.index = 0")))))
                 Assert.Equal(400, img.Width);
             // les mêmes photos ne sont pas réécrites
             r = DerriereLaLicence(Photos, xml, out journal);

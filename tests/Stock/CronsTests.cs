@@ -84,51 +84,19 @@ INSERT INTO critmod (no_critmod, no_modele, no_collection, libelle) VALUES
         public CronsTests(DbFixture db)
         {
             _Db = db;
-            Sql(Nettoyage + Donnees);
+            _Db.Sql(Nettoyage + Donnees);
             _Daemon = Hote.DemarrerServeur(db.Pool, new ProgressTraitment());
         }
 
         public void Dispose()
         {
-            Sql(Nettoyage);
-        }
-
-        void Sql(string sql)
-        {
-            IDbConnection c = _Db.Pool.GetConnection(new ProgressTraitment());
-            try { using (IDbCommand cmd = c.CreateCommand()) { cmd.CommandText = sql; cmd.ExecuteNonQuery(); } }
-            finally { _Db.Pool.Delock(c); }
-        }
-
-        object Scalar(string sql) { return new ContexteMetier(new ProgressTraitment(), _Db.Pool).SQLReader(sql); }
-
-        /// <summary>Les lignes de la requête, chaque colonne en texte (null en "-"), séparées par des espaces.</summary>
-        List<string> Lignes(string sql)
-        {
-            List<string> r = new List<string>();
-            new ContexteMetier(new ProgressTraitment(), _Db.Pool).SQLReader(sql, l =>
-            {
-                string[] v = new string[l.DataReader.FieldCount];
-                for (int i = 0; i < v.Length; i++) v[i] = l.DataReader.IsDBNull(i) ? "-" : Convert.ToString(l.DataReader.GetValue(i), System.Globalization.CultureInfo.InvariantCulture);
-                r.Add(string.Join(" ", v));
-            });
-            return r;
+            _Db.Sql(Nettoyage);
         }
 
         /// <summary>Lance une entrée d'un module comme ralrifen run : droits et licence vérifiés, contexte du serveur.</summary>
         CronTache.CronTacheRunOutArgs Lancer(string entree, string xml, RepEnvironment env = null)
         {
             return _Daemon.Lancer(_Daemon.Plugins.SearchEntry(entree), xml, env ?? _Daemon.CreateEnvironment(), DateTime.MinValue);
-        }
-
-        static string Capturer(Action action)
-        {
-            StringWriter texte = new StringWriter();
-            TextWriter log = ULog.Sortie;
-            ULog.Sortie = TextWriter.Synchronized(texte);
-            try { action(); }
-            finally { ULog.Sortie = log; }
-            return texte.ToString();
         }
 
         // ------------------------------------------------------------------------------------------------------ réapprovisionnement
@@ -154,13 +122,13 @@ INSERT INTO critmod (no_critmod, no_modele, no_collection, libelle) VALUES
         /// <summary>Les bons de transfert des magasins A, B, C : « magasin(sens) article qt_cde/qt_mvt maj ».</summary>
         List<string> Transferts()
         {
-            return Lignes("SELECT m.no_magasin - 7000000, m.sens, d.no_article - 7000200, d.qt_cde, d.qt_mvt, m.maj FROM mvtmagasin m JOIN mvtlig l USING(no_mvtmagasin) JOIN mvtdet d USING(no_mvtlig) " +
+            return _Db.Lignes("SELECT m.no_magasin - 7000000, m.sens, d.no_article - 7000200, d.qt_cde, d.qt_mvt, m.maj FROM mvtmagasin m JOIN mvtlig l USING(no_mvtmagasin) JOIN mvtdet d USING(no_mvtlig) " +
                 "WHERE m.no_magasin IN (" + Magasins + ") ORDER BY 1, 2, 3, 4");
         }
 
         List<string> Stocks(params long[] articles)
         {
-            return Lignes("SELECT no_article - 7000200, stock FROM article WHERE no_article IN (" + string.Join(", ", articles) + ") ORDER BY 1");
+            return _Db.Lignes("SELECT no_article - 7000200, stock FROM article WHERE no_article IN (" + string.Join(", ", articles) + ") ORDER BY 1");
         }
 
         [Theory]
@@ -169,7 +137,7 @@ INSERT INTO critmod (no_critmod, no_modele, no_collection, libelle) VALUES
         public void LeReapproTransfereLesStocksDispoParPrioriteEtCommandeLeResteAuFournisseur(bool clotureAuto)
         {
             // A manque 3 en 38 et 2 en 39 ; B a 4 de trop en 38, C 1 ; personne n'a de 39.
-            Sql("INSERT INTO article (no_article, no_critmod, no_libtaille, no_magasin, stock, qsm, pa, pa_hc, pva) VALUES " +
+            _Db.Sql("INSERT INTO article (no_article, no_critmod, no_libtaille, no_magasin, stock, qsm, pa, pa_hc, pva) VALUES " +
                 "(7000201, 7000140, 7000121, 7000001, 0, 3, 20, 20, 50), (7000202, 7000140, 7000122, 7000001, 0, 2, 20, 20, 50), " +
                 "(7000203, 7000140, 7000121, 7000002, 5, 1, 20, 20, 50), (7000204, 7000140, 7000122, 7000002, 0, 0, 20, 20, 50), " +
                 "(7000205, 7000140, 7000121, 7000003, 2, 1, 20, 20, 50), (7000206, 7000140, 7000122, 7000003, 0, 0, 20, 20, 50)");
@@ -183,9 +151,9 @@ INSERT INTO critmod (no_critmod, no_modele, no_collection, libelle) VALUES
             int maj = clotureAuto ? 2 : 0, mvt = clotureAuto ? 1 : 0;
             Assert.Equal(new[] { "1 1 1 1 " + mvt + " " + maj, "1 1 1 2 " + 2 * mvt + " " + maj, "2 -1 3 2 " + 2 * mvt + " " + maj, "3 -1 5 1 " + mvt + " " + maj }, Transferts());
             Assert.Equal(clotureAuto ? new[] { "1 3", "3 3", "5 1" } : new[] { "1 0", "3 5", "5 2" }, Stocks(7000201, 7000203, 7000205));
-            Assert.Equal(new[] { "7000111 2 2 20.0000 50.0000" }, Lignes("SELECT e.no_fournisseur, e.maj, d.qt_cde, d.pa_hc, d.pv FROM entcde e JOIN ligcde l USING(no_entcde) JOIN detcde d USING(no_ligcde) " +
+            Assert.Equal(new[] { "7000111 2 2 20.0000 50.0000" }, _Db.Lignes("SELECT e.no_fournisseur, e.maj, d.qt_cde, d.pa_hc, d.pv FROM entcde e JOIN ligcde l USING(no_entcde) JOIN detcde d USING(no_ligcde) " +
                 "WHERE e.no_magasin = 7000001 AND d.no_article = 7000202"));
-            Assert.Equal(2, Convert.ToInt32(Scalar("SELECT cde FROM article WHERE no_article = 7000202")));
+            Assert.Equal(2, Convert.ToInt32(_Db.Scalar("SELECT cde FROM article WHERE no_article = 7000202")));
 
             if (clotureAuto) // ce qui manquait est transféré ou commandé : plus rien à faire
                 Assert.Equal("Aucun article n'a besoin d'être réapprovisionné.", Lancer("Réapprovisionnement par stocks d'alerte", xml).Message);
@@ -198,7 +166,7 @@ INSERT INTO critmod (no_critmod, no_modele, no_collection, libelle) VALUES
         public void LesPrioritesForceesCalculeesOuEnregistreesDecidentQuiEstServiEnPremier(TypePrio prio, string receptionA, string receptionB)
         {
             // A et B manquent chacun de 2, C n'en a que 3 ; B vend plus que A ; la priorité enregistrée met A avant B, la forcée B avant A.
-            Sql("INSERT INTO entmvt (no_entmvt, no_magasin, date_ent, maj) VALUES (7000311, 7000003, current_date - 10, 2);" +
+            _Db.Sql("INSERT INTO entmvt (no_entmvt, no_magasin, date_ent, maj) VALUES (7000311, 7000003, current_date - 10, 2);" +
                 "INSERT INTO ligmvt (no_ligmvt, no_entmvt, no_critmod) VALUES (7000312, 7000311, 7000140);" +
                 "INSERT INTO detmvt (no_detmvt, no_ligmvt, no_article, qt_liv) VALUES (7000313, 7000312, 7000205, 10);" +
                 "INSERT INTO article (no_article, no_critmod, no_libtaille, no_magasin, stock, qsm, pa, pa_hc, pva) VALUES " +
@@ -224,7 +192,7 @@ INSERT INTO critmod (no_critmod, no_modele, no_collection, libelle) VALUES
         public void LaCommandeVaAuFournisseurPrioritaireDeLaMarqueSiElleAtteintSonFranco(bool franco, int manque, int? commande)
         {
             // La robe vient de F1 (priorité 1, franco 100 €) ou de F3 (sans priorité, sans franco, premier par son nom) ; 20 € la pièce.
-            Sql("INSERT INTO fournisseur (no_fournisseur, nom, franco) VALUES (7000113, 'h7 a-f3', 0); INSERT INTO lienfourmarque VALUES (7000101, 7000113);" +
+            _Db.Sql("INSERT INTO fournisseur (no_fournisseur, nom, franco) VALUES (7000113, 'h7 a-f3', 0); INSERT INTO lienfourmarque VALUES (7000101, 7000113);" +
                 "INSERT INTO article (no_article, no_critmod, no_libtaille, no_magasin, stock, qsm, pa, pa_hc, pva) VALUES (7000202, 7000140, 7000122, 7000001, 0, " + manque + ", 20, 20, 50)");
             ReapproArgs args = Args(ManageReappro.MethReappro.Cde, TypePrio.ForcedPrio, true, Mag(A, 1, 0, true, false));
             args.Franco = franco;
@@ -232,7 +200,7 @@ INSERT INTO critmod (no_critmod, no_modele, no_collection, libelle) VALUES
 
             CronTache.CronTacheRunOutArgs r = Lancer("Réapprovisionnement par stocks d'alerte", args.ToXml());
 
-            Assert.Equal(commande == null ? new string[0] : new[] { F1 + " " + commande }, Lignes("SELECT e.no_fournisseur, d.qt_cde FROM entcde e JOIN ligcde l USING(no_entcde) JOIN detcde d USING(no_ligcde) WHERE e.no_magasin = 7000001"));
+            Assert.Equal(commande == null ? new string[0] : new[] { F1 + " " + commande }, _Db.Lignes("SELECT e.no_fournisseur, d.qt_cde FROM entcde e JOIN ligcde l USING(no_entcde) JOIN detcde d USING(no_ligcde) WHERE e.no_magasin = 7000001"));
             Assert.Matches(commande == null ? "^Aucun article n'a pu être réapprovisionné\\.$" : @"^\* le bon de commande \d+-\d{6} a été généré", r.Message.Trim());
         }
 
@@ -240,7 +208,7 @@ INSERT INTO critmod (no_critmod, no_modele, no_collection, libelle) VALUES
         public void EnLissageLeStockMiniForceRemplaceLesMinisNuls()
         {
             // Ni A ni B n'ont de stock mini ; le mini forcé (2) vaut pour les deux : A le reçoit de B, qui en garde 3.
-            Sql("INSERT INTO article (no_article, no_critmod, no_libtaille, no_magasin, stock, qsm, pa, pa_hc, pva) VALUES " +
+            _Db.Sql("INSERT INTO article (no_article, no_critmod, no_libtaille, no_magasin, stock, qsm, pa, pa_hc, pva) VALUES " +
                 "(7000201, 7000140, 7000121, 7000001, 0, 0, 20, 20, 50), (7000203, 7000140, 7000121, 7000002, 5, 0, 20, 20, 50)");
             ReapproArgs args = Args(ManageReappro.MethReappro.Tra, TypePrio.ForcedPrio, true, Mag(A, 1, 0, true, false), Mag(B, 0, 1, false, true));
             args.LissageStockMini = true;
@@ -256,16 +224,16 @@ INSERT INTO critmod (no_critmod, no_modele, no_collection, libelle) VALUES
         public void LeReapproALaMainSurLesVentesEtSaRequeteDeBase()
         {
             // A a vendu 3 robes en 38 depuis une semaine (et une il y a un mois) ; il lui en reste 1.
-            Sql("INSERT INTO article (no_article, no_critmod, no_libtaille, no_magasin, stock, qsm, pa, pa_hc, pva) VALUES (7000201, 7000140, 7000121, 7000001, 1, 2, 20, 20, 50);" +
+            _Db.Sql("INSERT INTO article (no_article, no_critmod, no_libtaille, no_magasin, stock, qsm, pa, pa_hc, pva) VALUES (7000201, 7000140, 7000121, 7000001, 1, 2, 20, 20, 50);" +
                 "INSERT INTO detvte (no_detvte, no_ligvte, no_article, no_critmod, qt_vte, date_vte, maj) VALUES (7000301, 0, 7000201, 7000140, 3, current_date - 1, 2), (7000302, 0, 7000201, 7000140, 1, current_date - 30, 2);" +
                 "UPDATE article SET stock = 1 WHERE no_article = 7000201");
             RepEnvironment env = _Daemon.CreateEnvironment();
             ReapproArgs args = Args(ManageReappro.MethReappro.Cde, TypePrio.ForcedPrio, true, Mag(A, 1, 0, true, false));
             string requete = " WHERE a.no_article = 7000201";
-            Assert.Equal(2, Convert.ToInt32(Scalar("SELECT a_mini FROM (" + ManageReappro.GetBaseQuery(env.UserParams, args) + requete + ") AS q")));
+            Assert.Equal(2, Convert.ToInt32(_Db.Scalar("SELECT a_mini FROM (" + ManageReappro.GetBaseQuery(env.UserParams, args) + requete + ") AS q")));
             args.Vente = true;
             args.DateVte = DateTime.Today.AddDays(-7);
-            Assert.Equal(4, Convert.ToInt32(Scalar("SELECT a_mini FROM (" + ManageReappro.GetBaseQuery(env.UserParams, args) + requete + ") AS q")));
+            Assert.Equal(4, Convert.ToInt32(_Db.Scalar("SELECT a_mini FROM (" + ManageReappro.GetBaseQuery(env.UserParams, args) + requete + ") AS q")));
 
             ManageReappro reappro = new ManageReappro(env) { Arguments = args };
             List<string> commandes = new List<string>();
@@ -274,7 +242,7 @@ INSERT INTO critmod (no_critmod, no_modele, no_collection, libelle) VALUES
 
             Assert.True(reappro.ReapproNeeded && reappro.Commandes && !reappro.Transferts);
             Assert.Single(commandes);
-            Assert.Equal(3, Convert.ToInt32(Scalar("SELECT d.qt_cde FROM entcde e JOIN ligcde l USING(no_entcde) JOIN detcde d USING(no_ligcde) WHERE e.no_magasin = 7000001")));
+            Assert.Equal(3, Convert.ToInt32(_Db.Scalar("SELECT d.qt_cde FROM entcde e JOIN ligcde l USING(no_entcde) JOIN detcde d USING(no_ligcde) WHERE e.no_magasin = 7000001")));
         }
 
         // ------------------------------------------------------------------------------------------------------ autres tâches
@@ -282,7 +250,7 @@ INSERT INTO critmod (no_critmod, no_modele, no_collection, libelle) VALUES
         [Fact]
         public void LaLocalisationDonneLesCoordonneesDes2500PremieresVillesSansCoordonnees()
         {
-            Sql("INSERT INTO code_postal (no_code_postal, code_poste, ville, no_pays) SELECT 7010000 + i, '69001', 'Lyon', 1949696 FROM generate_series(1, 2500) AS i;" +
+            _Db.Sql("INSERT INTO code_postal (no_code_postal, code_poste, ville, no_pays) SELECT 7010000 + i, '69001', 'Lyon', 1949696 FROM generate_series(1, 2500) AS i;" +
                 "INSERT INTO code_postal (no_code_postal, code_poste, ville, no_pays, lat, lng) VALUES (7000401, '33000', 'Bordeaux', 1949696, NULL, NULL), " +
                 "(7000402, '99999', 'Nulle-Part', 1949696, NULL, NULL), (7000403, '75001', 'Paris', 1949696, 1.5, 2.5)");
             string ancien = Environment.GetEnvironmentVariable("RALRIFEN_GEOCODAGE");
@@ -297,14 +265,14 @@ INSERT INTO critmod (no_critmod, no_modele, no_collection, libelle) VALUES
                 }
                 finally { Environment.SetEnvironmentVariable("RALRIFEN_GEOCODAGE", ancien); }
             }
-            Assert.Equal(new[] { "7000401 44.8378 -0.5792", "7000402 - -", "7000403 1.5 2.5" }, Lignes("SELECT no_code_postal, lat, lng FROM code_postal WHERE no_code_postal BETWEEN 7000400 AND 7000499 ORDER BY 1"));
-            Assert.Equal(new[] { "2500 45.767 4.8345" }, Lignes("SELECT count(*), min(lat), max(lng) FROM code_postal WHERE no_code_postal BETWEEN 7010000 AND 7019999"));
+            Assert.Equal(new[] { "7000401 44.8378 -0.5792", "7000402 - -", "7000403 1.5 2.5" }, _Db.Lignes("SELECT no_code_postal, lat, lng FROM code_postal WHERE no_code_postal BETWEEN 7000400 AND 7000499 ORDER BY 1"));
+            Assert.Equal(new[] { "2500 45.767 4.8345" }, _Db.Lignes("SELECT count(*), min(lat), max(lng) FROM code_postal WHERE no_code_postal BETWEEN 7010000 AND 7019999"));
         }
 
         void Inventaire()
         {
             // Inventaire du magasin A pour la robe rouge, il y a 3 jours ; depuis, A a vendu 2 robes rouges en 38.
-            Sql("INSERT INTO article (no_article, no_critmod, no_libtaille, no_magasin, stock, pamp, pva) VALUES (7000201, 7000140, 7000121, 7000001, 5, 20, 50), " +
+            _Db.Sql("INSERT INTO article (no_article, no_critmod, no_libtaille, no_magasin, stock, pamp, pva) VALUES (7000201, 7000140, 7000121, 7000001, 5, 20, 50), " +
                 "(7000202, 7000140, 7000122, 7000001, 1, 20, 50), (7000207, 7000141, 7000121, 7000001, 4, 20, 50), (7000203, 7000140, 7000121, 7000002, 9, 20, 50);" +
                 "INSERT INTO detvte (no_detvte, no_ligvte, no_article, no_critmod, qt_vte, date_vte, maj) VALUES (7000301, 0, 7000201, 7000140, 2, current_date - 1, 2), (7000302, 0, 7000201, 7000140, 1, current_date - 10, 2);" +
                 "UPDATE article SET stock = 5 WHERE no_article = 7000201;" +
@@ -319,9 +287,9 @@ INSERT INTO critmod (no_critmod, no_modele, no_collection, libelle) VALUES
             CronTache.CronTacheRunOutArgs r = Lancer("Préparation d'inventaire", new PrepInvArgs { No_Invent = Invent.ToString() }.ToXml());
 
             Assert.Equal("L'inventaire « h7 inventaire » est préparé.", r.Message);
-            Assert.Equal(new[] { "7000001 7000201 7 7 0", "7000001 7000202 1 1 0" }, Lignes("SELECT im.no_magasin, ia.no_article, ia.qsr, ia.qsb, ia.qsi FROM invnewarticle ia JOIN invmagasin im USING(no_invmagasin) WHERE im.no_invent = 7000501 ORDER BY 2"));
-            Assert.Equal(new[] { "7000140" }, Lignes("SELECT no_critmod FROM invnewcritmod WHERE no_invent = 7000501"));
-            Assert.Equal(2, Convert.ToInt32(Scalar("SELECT state FROM invent WHERE no_invent = 7000501")));
+            Assert.Equal(new[] { "7000001 7000201 7 7 0", "7000001 7000202 1 1 0" }, _Db.Lignes("SELECT im.no_magasin, ia.no_article, ia.qsr, ia.qsb, ia.qsi FROM invnewarticle ia JOIN invmagasin im USING(no_invmagasin) WHERE im.no_invent = 7000501 ORDER BY 2"));
+            Assert.Equal(new[] { "7000140" }, _Db.Lignes("SELECT no_critmod FROM invnewcritmod WHERE no_invent = 7000501"));
+            Assert.Equal(2, Convert.ToInt32(_Db.Scalar("SELECT state FROM invent WHERE no_invent = 7000501")));
         }
 
         [Fact]
@@ -329,7 +297,7 @@ INSERT INTO critmod (no_critmod, no_modele, no_collection, libelle) VALUES
         {
             Inventaire();
             Lancer("Préparation d'inventaire", new PrepInvArgs { No_Invent = Invent.ToString() }.ToXml());
-            Sql("INSERT INTO code (no_code, code, type) VALUES (7000701, 'H7-38', 0), (7000702, 'H7-39', 0), (7000703, 'H7B-38', 0), (7000704, 'H7-DBL', 0), (7000705, 'H7-DBL', 0);" +
+            _Db.Sql("INSERT INTO code (no_code, code, type) VALUES (7000701, 'H7-38', 0), (7000702, 'H7-39', 0), (7000703, 'H7B-38', 0), (7000704, 'H7-DBL', 0), (7000705, 'H7-DBL', 0);" +
                 "INSERT INTO critcode (no_critcode, no_code, no_critmod, no_libtaille) VALUES (7000711, 7000701, 7000140, 7000121), (7000712, 7000702, 7000140, 7000122), " +
                 "(7000713, 7000703, 7000141, 7000121), (7000714, 7000704, 7000140, 7000122), (7000715, 7000705, 7000140, 7000122);" +
                 "INSERT INTO entinvbar (no_entinvbar, libelle, no_magasin, no_invent) VALUES (7000601, 'h7 pda', 7000001, 7000501);" +
@@ -337,15 +305,15 @@ INSERT INTO critmod (no_critmod, no_modele, no_collection, libelle) VALUES
                 "(7000613, 7000601, 'H7B-38', 1), (7000614, 7000601, 'INCONNU', 1), (7000615, 7000601, 'H7-DBL', 5)");
 
             CronTache.CronTacheRunOutArgs r = null;
-            string journal = Capturer(() => r = Lancer("MAJINVBAR", ""));
-            Capturer(() => Lancer("MAJINVBAR", "")); // déjà reporté : rien ne change
+            string journal = Journal.Capturer(() => r = Lancer("MAJINVBAR", ""));
+            Journal.Capturer(() => Lancer("MAJINVBAR", "")); // déjà reporté : rien ne change
 
             Assert.False(r.IsError, r.Message);
-            Assert.Equal(new[] { "7000201 3", "7000202 2" }, Lignes("SELECT ia.no_article, ia.qsi FROM invnewarticle ia JOIN invmagasin im USING(no_invmagasin) WHERE im.no_invent = 7000501 ORDER BY 1"));
+            Assert.Equal(new[] { "7000201 3", "7000202 2" }, _Db.Lignes("SELECT ia.no_article, ia.qsi FROM invnewarticle ia JOIN invmagasin im USING(no_invmagasin) WHERE im.no_invent = 7000501 ORDER BY 1"));
             Assert.Contains("Liste des codes barres inconnus dans l'inventaire : INCONNU", journal);
             Assert.Contains("Liste des codes barres en doublons ou de type \"double\" : H7-DBL", journal);
             Assert.Contains("Les modèles suivants ne font pas partir de l'inventaire", journal);
-            Assert.Equal(new[] { "H7-38 3", "H7-39 2", "H7B-38 0", "INCONNU 0", "H7-DBL 0" }, Lignes("SELECT code, qte_m FROM invcode WHERE no_entinvbar = 7000601 ORDER BY no_invcode"));
+            Assert.Equal(new[] { "H7-38 3", "H7-39 2", "H7B-38 0", "INCONNU 0", "H7-DBL 0" }, _Db.Lignes("SELECT code, qte_m FROM invcode WHERE no_entinvbar = 7000601 ORDER BY no_invcode"));
         }
 
         SMSAutoOptions OptionsSMS()
@@ -362,7 +330,7 @@ INSERT INTO critmod (no_critmod, no_modele, no_collection, libelle) VALUES
         public void LesClientsChoisisRecoiventLeSmsEtUnBonEtLeMailingEstEnregistre()
         {
             // Anne (A) et Paul (B) sont dans les magasins choisis, Paul est retiré ; Léa n'a pas de téléphone, Jean est supprimé, Marc est à C.
-            Sql("INSERT INTO membre (no_membre, nom, prenom, tel, no_magasin, quarantaine) VALUES (7000801, 'martin', 'anne', '06 01 02 03 04', 7000001, 0), " +
+            _Db.Sql("INSERT INTO membre (no_membre, nom, prenom, tel, no_magasin, quarantaine) VALUES (7000801, 'martin', 'anne', '06 01 02 03 04', 7000001, 0), " +
                 "(7000802, 'durand', 'paul', '0605060708', 7000002, 0), (7000803, 'petit', 'lea', '', 7000001, 0), (7000804, 'roux', 'jean', '0699999999', 7000001, 1), " +
                 "(7000805, 'leroy', 'marc', '0611111111', 7000003, 0)");
             string ancien = Environment.GetEnvironmentVariable("RALRIFEN_SMS");
@@ -381,8 +349,8 @@ INSERT INTO critmod (no_critmod, no_modele, no_collection, libelle) VALUES
             Assert.Equal("1 SMS envoyé(s) sur 1 client(s) choisi(s), 1 bon(s) de 10 généré(s).", r.Message);
             Assert.Equal("0601020304\tLes soldes commencent : 10 euros offerts !", string.Join("\t", sms.Single().Split('\t').Skip(2)));
             Assert.Equal(new[] { "7000801 7000001 7000160 10.0000 2 " + DateTime.Today.AddDays(30).ToString("yyyy-MM-dd") + " 2" },
-                Lignes("SELECT b.no_membre, b.no_magasin, b.no_monnaies, b.montant, b.type_bon, to_char(b.date_validite, 'YYYY-MM-DD'), c.type FROM bon b JOIN code c USING(no_code) WHERE b.no_membre BETWEEN 7000800 AND 7000899"));
-            Assert.Equal(new[] { "1 Les soldes commencent : 10 euros offerts ! 7000801 True True" }, Lignes("SELECT m.type, m.message, mm.no_membre, mm.envoye, mm.no_bon = b.no_bon FROM mailing m " +
+                _Db.Lignes("SELECT b.no_membre, b.no_magasin, b.no_monnaies, b.montant, b.type_bon, to_char(b.date_validite, 'YYYY-MM-DD'), c.type FROM bon b JOIN code c USING(no_code) WHERE b.no_membre BETWEEN 7000800 AND 7000899"));
+            Assert.Equal(new[] { "1 Les soldes commencent : 10 euros offerts ! 7000801 True True" }, _Db.Lignes("SELECT m.type, m.message, mm.no_membre, mm.envoye, mm.no_bon = b.no_bon FROM mailing m " +
                 "JOIN mailingmembre mm USING(no_mailing) JOIN bon b ON (b.no_membre = mm.no_membre) WHERE mm.no_membre BETWEEN 7000800 AND 7000899"));
         }
 
@@ -396,7 +364,7 @@ INSERT INTO critmod (no_critmod, no_modele, no_collection, libelle) VALUES
 
             Assert.True(r.IsError);
             Assert.Contains("La monnaie du bon n'est pas définie ; Aucun client n'est sélectionné", r.Message);
-            Assert.Equal(0L, Scalar("SELECT count(*) FROM bon WHERE no_membre BETWEEN 7000800 AND 7000899"));
+            Assert.Equal(0L, _Db.Scalar("SELECT count(*) FROM bon WHERE no_membre BETWEEN 7000800 AND 7000899"));
         }
 
         [Fact]
@@ -404,7 +372,7 @@ INSERT INTO critmod (no_critmod, no_modele, no_collection, libelle) VALUES
         {
             // Robe (F1 : ajustement) reprise défectueuse 1 + 2 à A, 1 à B ; pull (F2 : retour) 1 à A ; veste (deux fournisseurs) 1 à A ;
             // ne comptent pas : une reprise non défectueuse, une déjà traitée, une non validée, une vente.
-            Sql("INSERT INTO article (no_article, no_critmod, no_libtaille, no_magasin, stock, pa, pa_hc, pamp, pva) VALUES (7000201, 7000140, 7000121, 7000001, 5, 20, 18, 19, 50), " +
+            _Db.Sql("INSERT INTO article (no_article, no_critmod, no_libtaille, no_magasin, stock, pa, pa_hc, pamp, pva) VALUES (7000201, 7000140, 7000121, 7000001, 5, 20, 18, 19, 50), " +
                 "(7000203, 7000140, 7000122, 7000002, 4, 20, 18, 19, 50), (7000208, 7000142, 7000121, 7000001, 2, 30, 28, 29, 70), (7000209, 7000143, 7000121, 7000001, 2, 30, 28, 29, 70);" +
                 "INSERT INTO detvte (no_detvte, no_ligvte, no_article, no_critmod, qt_vte, date_vte, maj, defectueux, gdefectueux, taxe1) VALUES " +
                 "(7000321, 0, 7000201, 7000140, -1, current_date, 2, true, false, 1.2), (7000322, 0, 7000201, 7000140, -2, current_date, 2, true, false, 1.2), " +
@@ -419,9 +387,9 @@ INSERT INTO critmod (no_critmod, no_modele, no_collection, libelle) VALUES
             Assert.False(r.IsError, r.Message);
             Assert.Equal(3, r.Message.Split(new[] { "Création du bon " }, StringSplitOptions.None).Length - 1);
             Assert.Equal(new[] { "1 7000112 133 2 8 -1 28.0000 29.0000 70.0000", "1 - 131 2 1 -3 18.0000 19.0000 50.0000", "2 - 131 2 3 -1 18.0000 19.0000 50.0000" },
-                Lignes("SELECT e.no_magasin - 7000000, e.no_fournisseur, e.flag_type, e.maj, d.no_article - 7000200, d.qt_liv, d.pa_hc, d.pa, d.pv FROM entmvt e JOIN ligmvt l USING(no_entmvt) " +
+                _Db.Lignes("SELECT e.no_magasin - 7000000, e.no_fournisseur, e.flag_type, e.maj, d.no_article - 7000200, d.qt_liv, d.pa_hc, d.pa, d.pv FROM entmvt e JOIN ligmvt l USING(no_entmvt) " +
                 "JOIN detmvt d USING(no_ligmvt) WHERE e.no_magasin IN (" + Magasins + ") ORDER BY 1, 2"));
-            Assert.Equal(new[] { "21", "22", "23", "24", "26" }, Lignes("SELECT no_detvte - 7000300 FROM detvte WHERE no_detvte BETWEEN 7000321 AND 7000329 AND gdefectueux ORDER BY 1"));
+            Assert.Equal(new[] { "21", "22", "23", "24", "26" }, _Db.Lignes("SELECT no_detvte - 7000300 FROM detvte WHERE no_detvte BETWEEN 7000321 AND 7000329 AND gdefectueux ORDER BY 1"));
             Assert.Equal(new[] { "1 2", "3 3", "8 1", "9 2" }, Stocks(7000201, 7000203, 7000208, 7000209));
             Assert.Contains("Aucun défectueux à traiter", Lancer("Gestion des défectueux", "").Message);
         }
@@ -430,7 +398,7 @@ INSERT INTO critmod (no_critmod, no_modele, no_collection, libelle) VALUES
         public void LesCartesSontEnvoyeesAuFournisseurMobileQuiRendSesPoints()
         {
             // La carte d'Anne a servi à A il y a 2 jours, celle de Paul à B il y a 40 jours.
-            Sql("INSERT INTO membre (no_membre, nom, prenom, mail) VALUES (7000801, 'martin', 'anne', 'anne@h7.test'), (7000802, 'durand', 'paul', 'paul@h7.test');" +
+            _Db.Sql("INSERT INTO membre (no_membre, nom, prenom, mail) VALUES (7000801, 'martin', 'anne', 'anne@h7.test'), (7000802, 'durand', 'paul', 'paul@h7.test');" +
                 "INSERT INTO carte (no_carte, code, no_membre, points) VALUES (7000811, 'H7C1', 7000801, 10), (7000812, 'H7C2', 7000802, 20);" +
                 "INSERT INTO entvte (no_entvte, no_magasin, date_vte) VALUES (7000821, 7000001, current_date - 2), (7000822, 7000002, current_date - 40);" +
                 "INSERT INTO ligvte (no_ligvte, no_entvte, no_carte) VALUES (7000831, 7000821, 7000811), (7000832, 7000822, 7000812)");
@@ -438,7 +406,7 @@ INSERT INTO critmod (no_critmod, no_modele, no_collection, libelle) VALUES
             args.Magasins.AddRange(new[] { A.ToString(), B.ToString() });
             using (Remplacant fidelisa = new Remplacant("python3", "stubs/Fidelisa/Fidelisa.py", "{0} 127.0.0.1:{1}"))
             {
-                Sql("INSERT INTO params_base (params_key, params_value) VALUES ('fidelisahost', '" + fidelisa.Adresse + "'), ('fidelisaprovider', 'h7'), ('fidelisaproviderkey', 'k7')");
+                _Db.Sql("INSERT INTO params_base (params_key, params_value) VALUES ('fidelisahost', '" + fidelisa.Adresse + "'), ('fidelisaprovider', 'h7'), ('fidelisaproviderkey', 'k7')");
                 Assert.Equal("1 carte(s) envoyée(s), 0 solde(s) de points mis à jour.", Lancer("Gestion des cartes sur mobiles", args.ToXml()).Message);
                 using (WebClient web = new WebClient())
                 {
@@ -450,14 +418,14 @@ INSERT INTO critmod (no_critmod, no_modele, no_collection, libelle) VALUES
                 Assert.Equal("2 carte(s) envoyée(s), 1 solde(s) de points mis à jour.", Lancer("Gestion des cartes sur mobiles", args.ToXml()).Message);
                 Assert.Contains("\"H7C2\"", File.ReadAllText(Path.Combine(fidelisa.Dossier, "h7.json")));
             }
-            Assert.Equal(new[] { "H7C1 35", "H7C2 20" }, Lignes("SELECT code, points FROM carte WHERE no_carte IN (7000811, 7000812) ORDER BY 1"));
+            Assert.Equal(new[] { "H7C1 35", "H7C2 20" }, _Db.Lignes("SELECT code, points FROM carte WHERE no_carte IN (7000811, 7000812) ORDER BY 1"));
         }
 
         [Fact]
         public void LeServeurFactureAuDemarrageLesDebitsDeLaDernierePeriodeEchue()
         {
             // Une vente à Marc hier (période échue) et une aujourd'hui (période en cours) ; facturation journalière de tous les débits.
-            Sql("INSERT INTO adresses (no_adresses, adresse1, code_postal, ville, no_pays) VALUES (7000901, '3 rue h7', '75002', 'paris', 1949696);" +
+            _Db.Sql("INSERT INTO adresses (no_adresses, adresse1, code_postal, ville, no_pays) VALUES (7000901, '3 rue h7', '75002', 'paris', 1949696);" +
                 "INSERT INTO familleclient (no_familleclient, no_adresses, flag) VALUES (7000902, 7000901, 0);" +
                 "INSERT INTO membre (no_membre, no_familleclient, chef, nom, prenom, mail) VALUES (7000903, 7000902, true, 'leroy', 'marc', 'marc@h7.test');" +
                 "INSERT INTO carte (no_carte, code, no_membre) VALUES (7000904, 'H7F', 7000903);" +
@@ -467,7 +435,7 @@ INSERT INTO critmod (no_critmod, no_modele, no_collection, libelle) VALUES
                 "(7000907, 7000906, 7000201, 7000140, 1, current_date - 1, 2, 50, 60, 1.2, 1, 10), (7000917, 7000916, 7000201, 7000140, 1, current_date, 2, 50, 60, 1.2, 1, 10);" +
                 "INSERT INTO params_base (params_key, params_value) VALUES ('autofactdebit', 'true'), ('factdebitinterval', 'Journaliere'), ('factdebitonlycredit', 'false')");
 
-            Func<string> battement = () => Capturer(() =>
+            Func<string> battement = () => Journal.Capturer(() =>
             {
                 ReplicationDaemon daemon = Hote.DemarrerServeur(_Db.Pool, new ProgressTraitment());
                 Hote.JoindreRoutinesStock(daemon, new ProgressTraitment());
@@ -476,9 +444,9 @@ INSERT INTO critmod (no_critmod, no_modele, no_collection, libelle) VALUES
             string journal = battement();
             battement(); // la vente d'hier est déjà facturée
 
-            List<string> factures = Lignes("SELECT annee, codefacture, no_membre, no_societee, pvtht, pvtttc, ac_nom, signature <> '' FROM facture WHERE no_societee = 7000161");
+            List<string> factures = _Db.Lignes("SELECT annee, codefacture, no_membre, no_societee, pvtht, pvtttc, ac_nom, signature <> '' FROM facture WHERE no_societee = 7000161");
             Assert.Equal(new[] { DateTime.Today.Year + " " + factures.Single().Split(' ')[1] + " 7000903 7000161 50.0000 60.0000 LEROY Marc True" }, factures);
-            Assert.Equal(new[] { "7000906" }, Lignes("SELECT lf.no_ligvte FROM ligvtefacture lf JOIN facture f USING(no_facture) WHERE f.no_societee = 7000161"));
+            Assert.Equal(new[] { "7000906" }, _Db.Lignes("SELECT lf.no_ligvte FROM ligvtefacture lf JOIN facture f USING(no_facture) WHERE f.no_societee = 7000161"));
             long code = long.Parse(factures.Single().Split(' ')[1]);
             Assert.Matches(@"Création de \d+ factures de ventes au détail : '\d{4}-\d{4}-\d{6}'", journal);
             Assert.Contains(string.Format("'{0}-{1:0000}-{2:000000}'", DateTime.Today.Year, code & 0x3FFF, code >> 14), journal);

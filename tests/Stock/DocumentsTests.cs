@@ -123,7 +123,7 @@ INSERT INTO mvtdet (no_mvtdet, no_mvtlig, no_article, qt_mvt, pvht, pvttc) VALUE
         public DocumentsTests(DbFixture db)
         {
             _Db = db;
-            Sql(Donnees);
+            _Db.Sql(Donnees);
             PluginGestionStock plugin = new PluginGestionStock();
             ParamsSet set = new ParamsSet();
             plugin.SetParamsList(set);
@@ -133,13 +133,6 @@ INSERT INTO mvtdet (no_mvtdet, no_mvtlig, no_article, qt_mvt, pvht, pvttc) VALUE
         }
 
         public void Dispose() { }
-
-        void Sql(string sql)
-        {
-            IDbConnection c = _Db.Pool.GetConnection(new ProgressTraitment());
-            try { using (IDbCommand cmd = c.CreateCommand()) { cmd.CommandText = sql; cmd.ExecuteNonQuery(); } }
-            finally { _Db.Pool.Delock(c); }
-        }
 
         object Scalar(string sql) { return _Ctx.SQLReader(sql); }
 
@@ -203,7 +196,7 @@ INSERT INTO mvtdet (no_mvtdet, no_mvtlig, no_article, qt_mvt, pvht, pvttc) VALUE
         [Fact]
         public void FusionDeModelesAdditionneLesCompteursDansLArticleGarde()
         {
-            Sql("INSERT INTO detvte (no_detvte, no_ligvte, no_article, no_critmod, qt_vte) VALUES (8002799, 8002502, 8001603, 8001503, 1)");
+            _Db.Sql("INSERT INTO detvte (no_detvte, no_ligvte, no_article, no_critmod, qt_vte) VALUES (8002799, 8002502, 8001603, 8001503, 1)");
             object[] a = Lignes("SELECT stock, pamp FROM article WHERE no_article = " + ArtAS).Single(), b = Lignes("SELECT stock, pamp FROM article WHERE no_article = " + ArtBS).Single();
             decimal pamp = Math.Round(((int)a[0] * (decimal)a[1] + (int)b[0] * (decimal)b[1]) / ((int)a[0] + (int)b[0]), 4);
             _Ctx.SendToReplicateur(new MetierModele.Fusion().FusionModele(_Ctx, ModA, ModB));
@@ -232,7 +225,7 @@ INSERT INTO mvtdet (no_mvtdet, no_mvtlig, no_article, qt_mvt, pvht, pvttc) VALUE
             Assert.Equal(0L, Convert.ToInt64(Scalar("SELECT count(*) FROM niveau1 WHERE no_niveau1 = " + Bleu)));
             Assert.Equal(2L, Convert.ToInt64(Scalar("SELECT count(*) FROM mappage WHERE nomtable IN ('niveau1', 'categorie1') AND vno_interne IN (" + Bleu + ", " + Homme + ")")));
 
-            Sql("UPDATE modele SET no_grille_taille = " + G2 + " WHERE no_modele = " + ModB);
+            _Db.Sql("UPDATE modele SET no_grille_taille = " + G2 + " WHERE no_modele = " + ModB);
             Assert.Throws<UEG_Exception>(() => f.FusionCritmod(_Ctx, CmARouge, CmBRouge));
             Assert.Empty(f.FusionCritmod(_Ctx, CmARouge, CmARouge));
         }
@@ -264,7 +257,7 @@ INSERT INTO mvtdet (no_mvtdet, no_mvtlig, no_article, qt_mvt, pvht, pvttc) VALUE
             Assert.Equal("facture", parNo.GetDefinitionsSelector());
             Assert.IsType<CustomReports.Description.CustomReportDesc>(parNo.GetDefinitionsObjectFromDef());
 
-            Sql("DELETE FROM mini_report_profil WHERE no_profil = '8000501'; INSERT INTO mini_report_profil (no_mini_report_profil, no_definitions, no_profil, location) VALUES (8004901, " + parNo.GetDefinitionsNoDefinitions() + ", '8000501', 'h6caisse')");
+            _Db.Sql("DELETE FROM mini_report_profil WHERE no_profil = '8000501'; INSERT INTO mini_report_profil (no_mini_report_profil, no_definitions, no_profil, location) VALUES (8004901, " + parNo.GetDefinitionsNoDefinitions() + ", '8000501', 'h6caisse')");
             Assert.Equal(new[] { "4d1f0c62-5b7e-4e1a-9a37-7c0e1f2a3b01" }, MetierDefinitions.ListFiles(_Ctx, Profil.ToString(), MetierDefinitions.Category.All, false, "h6caisse").Select(d => d.UID));
         }
 
@@ -356,7 +349,7 @@ INSERT INTO mvtdet (no_mvtdet, no_mvtlig, no_article, qt_mvt, pvht, pvttc) VALUE
         [Fact]
         public void VenteEnGrosAnnuleeDonneUnAvoirAutomatique()
         {
-            Sql("INSERT INTO mvtent (no_mvtent, libelle, no_membre) VALUES (8003002, 'gros', " + Membre + ");" +
+            _Db.Sql("INSERT INTO mvtent (no_mvtent, libelle, no_membre) VALUES (8003002, 'gros', " + Membre + ");" +
                 "INSERT INTO mvtmagasin (no_mvtmagasin, no_mvtent, no_magasin, typeent, soustype, sens, maj, datevaleur) VALUES (8003102, 8003002, " + M1 + ", 192, 12582913, -1, 2, '2001-03-14');" +
                 "INSERT INTO mvtlig (no_mvtlig, no_mvtmagasin, no_critmod) VALUES (8003202, 8003102, " + CmARouge + ");" +
                 "INSERT INTO mvtdet (no_mvtdet, no_mvtlig, no_article, qt_mvt, pvttc) VALUES (8003302, 8003202, " + ArtAS + ", 2, 30)");
@@ -366,7 +359,7 @@ INSERT INTO mvtdet (no_mvtdet, no_mvtlig, no_article, qt_mvt, pvht, pvttc) VALUE
             Assert.Empty(MetierFacture.AutoCreateFactTra(_Ctx, debut, fin, MetierFacture.ModeFacturationTra.Societe, 30, true, false, false));
 
             // la vente est annulée par un bon d'annulation (soustype ..FF) qui la référence : il est facturé en avoir
-            Sql("UPDATE mvtmagasin SET annulation = true WHERE no_mvtmagasin = 8003102;" +
+            _Db.Sql("UPDATE mvtmagasin SET annulation = true WHERE no_mvtmagasin = 8003102;" +
                 "INSERT INTO mvtmagasin (no_mvtmagasin, no_mvtent, no_magasin, typeent, soustype, sens, maj, datevaleur) VALUES (8003103, 8003002, " + M1 + ", 192, 12648447, 1, 2, '2001-03-15');" +
                 "INSERT INTO mvtlig (no_mvtlig, no_mvtmagasin, no_critmod) VALUES (8003203, 8003103, " + CmARouge + ");" +
                 "INSERT INTO mvtdet (no_mvtdet, no_mvtlig, no_article, qt_mvt, pvttc) VALUES (8003303, 8003203, " + ArtAS + ", 2, 30);" +
@@ -474,7 +467,7 @@ INSERT INTO mvtdet (no_mvtdet, no_mvtlig, no_article, qt_mvt, pvht, pvttc) VALUE
             s.Sauvegarde(_Ctx, s.GetCalCulQueryMassif(modeleA, false), new List<MetierSolde.InfoCalcul> { new MetierSolde.InfoCalcul(true, false, 0.5m) });
             Assert.Equal(new object[] { 15m, 15m, 15m }, Lignes("SELECT pvs1, pvs2, pvs3 FROM soldeprix WHERE no_article = " + ArtAS).Single());
 
-            Sql("UPDATE soldeentete SET quarantaine = 1 WHERE no_soldeentete = " + no);
+            _Db.Sql("UPDATE soldeentete SET quarantaine = 1 WHERE no_soldeentete = " + no);
             MetierSolde.MasseDelete(_Ctx, no);
             Assert.Equal(0L, Convert.ToInt64(Scalar("SELECT count(*) FROM soldemagasin WHERE no_soldeentete = " + no)));
         }
@@ -506,7 +499,7 @@ INSERT INTO mvtdet (no_mvtdet, no_mvtlig, no_article, qt_mvt, pvht, pvttc) VALUE
             Assert.Equal(Convert.ToInt32(Scalar("SELECT stock FROM article WHERE no_article = " + ArtAS)) + 6, Convert.ToInt32(Scalar("SELECT ia.qsr FROM invnewarticle ia JOIN invmagasin im USING(no_invmagasin) WHERE im.no_invent = " + no + " AND ia.no_article = " + ArtAS)));
             Assert.Equal(new[] { M1 }, Lignes("SELECT no_magasin FROM invmagasin WHERE no_invent = " + no).Select(l => Convert.ToInt64(l[0])));
 
-            Sql("DELETE FROM invnewcritmod WHERE no_invent = " + no + " AND no_critmod = " + CmABleu + ";" +
+            _Db.Sql("DELETE FROM invnewcritmod WHERE no_invent = " + no + " AND no_critmod = " + CmABleu + ";" +
                 "INSERT INTO entinvbar (no_entinvbar, libelle, no_magasin, no_invent) VALUES (" + EntInvBar + ", 'pda', " + M1 + ", " + no + ");" +
                 "INSERT INTO invcode (no_invcode, no_entinvbar, code, qte_d) VALUES (8004111, " + EntInvBar + ", '8000000000017', 3), (8004112, " + EntInvBar + ", '8000000000024', 2)," +
                 " (8004113, " + EntInvBar + ", '999', 1), (8004114, " + EntInvBar + ", '8000000000031', 4)");
@@ -528,7 +521,7 @@ INSERT INTO mvtdet (no_mvtdet, no_mvtlig, no_article, qt_mvt, pvht, pvttc) VALUE
             inv.SaisieDecode(_Ctx, "<Filtre><Critere Nom=\"Article\" ExclureTout=\"true\"><Inclure>" + ArtAM + "</Inclure></Critere></Filtre>", 15);
             Assert.Equal(new object[] { 0m, 0.15m }, Lignes("SELECT ia.decote FROM invnewarticle ia JOIN invmagasin im USING(no_invmagasin) WHERE im.no_invent = " + no + " AND ia.no_article IN (" + ArtAS + ", " + ArtAM + ") ORDER BY ia.no_article").Select(l => l[0]));
 
-            Sql("UPDATE invent SET quarantaine = 1 WHERE no_invent = " + no);
+            _Db.Sql("UPDATE invent SET quarantaine = 1 WHERE no_invent = " + no);
             MetierInventaire.MasseDelete(_Ctx, long.Parse(no));
             Assert.Equal(0L, Convert.ToInt64(Scalar("SELECT count(*) FROM invmagasin WHERE no_invent = " + no)));
         }
@@ -536,7 +529,7 @@ INSERT INTO mvtdet (no_mvtdet, no_mvtlig, no_article, qt_mvt, pvht, pvttc) VALUE
         [Fact]
         public void ConversionDAncienInventaireReserveeALAdministrateurDuTLR()
         {
-            Sql("INSERT INTO invent (no_invent, libelle, date, state, no_monnaies, newformat) VALUES (" + InventAncien + ", 'h6test ancien', '2001-01-01', 2, " + Euro + ", false);" +
+            _Db.Sql("INSERT INTO invent (no_invent, libelle, date, state, no_monnaies, newformat) VALUES (" + InventAncien + ", 'h6test ancien', '2001-01-01', 2, " + Euro + ", false);" +
                 "INSERT INTO invarticle VALUES (8004201, " + InventAncien + ", " + ArtAS + ", 7, 7, 6, 10, 0.1), (8004202, " + InventAncien + ", " + ArtAS2 + ", 3, 3, 3, 12, 0);" +
                 "INSERT INTO invcritmod VALUES (8004211, " + InventAncien + ", " + CmARouge + ")");
             Assert.False(MetierInventaire.LoadInvent(_Ctx, InventAncien.ToString()).ConversionInventaire(_Ctx)); // droits de l'utilisateur : aucun

@@ -36,7 +36,7 @@ namespace Ralrifen.Tests.Stock
         public MetierMvtTests(DbFixture db)
         {
             _Db = db;
-            Sql(Nettoyage + @"
+            _Db.Sql(Nettoyage + @"
 INSERT INTO monnaies (no_monnaies, libelle, symbole) VALUES (4791, 'euro', 'E');
 INSERT INTO societe (no_societe, nom, no_pays) VALUES (4792, 't4 sa', 1949696), (4793, 't4 franchise', 1949696);
 INSERT INTO magasin (no_magasin, code_magasin, nom, ville, no_pays, no_monnaies, no_societe, code_depot) VALUES
@@ -89,14 +89,7 @@ DELETE FROM magasin WHERE no_magasin IN (" + Magasins + @"); DELETE FROM societe
 
         public void Dispose()
         {
-            Sql(Nettoyage);
-        }
-
-        void Sql(string sql)
-        {
-            IDbConnection c = _Db.Pool.GetConnection(new ProgressTraitment());
-            try { using (IDbCommand cmd = c.CreateCommand()) { cmd.CommandText = sql; cmd.ExecuteNonQuery(); } }
-            finally { _Db.Pool.Delock(c); }
+            _Db.Sql(Nettoyage);
         }
 
         object Scalar(string sql) { return _Ctx.SQLReader(sql); }
@@ -262,7 +255,7 @@ DELETE FROM magasin WHERE no_magasin IN (" + Magasins + @"); DELETE FROM societe
             long noCi = ci.GetMvtMagasinsNoMvtMagasins(Mvt.TypeRealMvt.Aucune).Single();
             string no = _Ctx.SendToReplicateur(new Instructions { Mvt.EntTraBar("t4 controle", Collection.ToString(), DateTime.Today, 1m, Mvt.TypeUniversalMvt.ControleTraCI, "t4rs", 3, D.ToString(), N.ToString()) }).ReturnNo_Interne("enttrabar");
             _Ctx.SendToReplicateur(new Instructions { Mvt.TraCode("t4rm", 1, D.ToString(), N.ToString(), no), Mvt.TraCode("t4rl", 1, D.ToString(), N.ToString(), no), Mvt.TraCode("t4bs", 1, D.ToString(), N.ToString(), no), Mvt.TraCode("t4zz", 4, D.ToString(), N.ToString(), no) });
-            Sql(string.Format("INSERT INTO tralienbar (no_enttrabar, no_mvtmagasin) VALUES ({0}, {1})", no, noCi));
+            _Db.Sql(string.Format("INSERT INTO tralienbar (no_enttrabar, no_mvtmagasin) VALUES ({0}, {1})", no, noCi));
 
             List<Mvt.MetierDiff> diffs = Mvt.GetMetierDiffs(_Ctx, new List<string> { no });
 
@@ -321,7 +314,7 @@ DELETE FROM magasin WHERE no_magasin IN (" + Magasins + @"); DELETE FROM societe
         public void UneListeDeCodesLusSurLeTransfertDUnTagCreeLesTransfertsDuPrestataire()
         {
             Mvt mvt = Bon(Mvt.TypeUniversalMvt.EmissionTra, D, S, Rouge, 1, 1, 0);
-            Sql("UPDATE mvtmagasin SET tag = 't4-0042' WHERE no_mvtmagasin = " + Reception(mvt));
+            _Db.Sql("UPDATE mvtmagasin SET tag = 't4-0042' WHERE no_mvtmagasin = " + Reception(mvt));
             Mvt parTag = Mvt.LoadFromMetierMvtTag(_Ctx, "t4-0042");
             List<long> transfert = parTag.GetMvtMagasinsNoMvtMagasins(Mvt.TypeRealMvt.Transfert);
             Assert.Equal(new[] { Reception(mvt) }, transfert);
@@ -388,7 +381,7 @@ DELETE FROM magasin WHERE no_magasin IN (" + Magasins + @"); DELETE FROM societe
         [InlineData(Mvt.TypeUniversalMvt.VteEnGros)]
         public void AnnulerUnBonValideRendLeStockLaDisponibiliteLesVentesEtLePampDAvantSaValidation(Mvt.TypeUniversalMvt type)
         {
-            Sql("UPDATE article SET pamp = 5 WHERE no_critmod = 4741 AND no_magasin = 4702; UPDATE article SET pamp = 6 WHERE no_article = 47221"); // à N : Rouge à 5, Bleu S à 6
+            _Db.Sql("UPDATE article SET pamp = 5 WHERE no_critmod = 4741 AND no_magasin = 4702; UPDATE article SET pamp = 6 WHERE no_article = 47221"); // à N : Rouge à 5, Bleu S à 6
             string avant = Compteurs();
             long e = type == Mvt.TypeUniversalMvt.VteEnGros ? N : D;
             Mvt bon = Mvt.CreateMvt(_Ctx, type);
@@ -440,7 +433,7 @@ DELETE FROM magasin WHERE no_magasin IN (" + Magasins + @"); DELETE FROM societe
         public void LesPolitiquesDeLaCommandeInterneSontReprisesParSesTransferts()
         {
             Mvt ci = Bon(Mvt.TypeUniversalMvt.CommandInterne, D, N, Rouge, 1, 0, 0);
-            Sql("UPDATE mvtent SET politiqueprixcession = 3, politiqueprixboutique = 0 WHERE no_mvtent = " + ci.GetMvtEntNoMvtEnt()); // cession au dernier PA, prix boutique sans le dépôt
+            _Db.Sql("UPDATE mvtent SET politiqueprixcession = 3, politiqueprixboutique = 0 WHERE no_mvtent = " + ci.GetMvtEntNoMvtEnt()); // cession au dernier PA, prix boutique sans le dépôt
             ci.SetValideMvt(_Ctx);
             Mvt.MiseTransfert(_Ctx, ci.GetMvtMagasinsNoMvtMagasins(Mvt.TypeRealMvt.Aucune), DateTime.Today, Collection, "t4", 1m, false, new List<long>());
             Assert.Equal("3:0", Scalar("SELECT e.politiqueprixcession || ':' || e.politiqueprixboutique FROM mvtent e JOIN mvtmagasin m USING(no_mvtent) WHERE m.typeent = 64 AND m.no_magasin = 4701"));

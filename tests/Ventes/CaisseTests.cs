@@ -141,18 +141,11 @@ INSERT INTO si_modreg (no_si_modreg, no_si_entcdecli, no_reglement, rg, date_reg
     (7900206, 7900201, 203 << 14, 30, CURRENT_DATE - 5, 0), (7900207, 7900201, 203 << 14, 10, CURRENT_DATE - 5, 1);
 ";
 
-        public static void Sql(DbFixture db, string sql)
-        {
-            IDbConnection c = db.Pool.GetConnection(new ProgressTraitment());
-            try { using (IDbCommand cmd = c.CreateCommand()) { cmd.CommandText = sql; cmd.ExecuteNonQuery(); } }
-            finally { db.Pool.Delock(c); }
-        }
-
         /// <summary>Remet le jeu en état : plus de ventes au magasin, référentiel, clients, cartes et bons comme au départ.</summary>
         public static void Creer(DbFixture db)
         {
-            Sql(db, Nettoyage);
-            Sql(db, Referentiel);
+            db.Sql(Nettoyage);
+            db.Sql(Referentiel);
         }
     }
 
@@ -306,59 +299,26 @@ INSERT INTO si_modreg (no_si_modreg, no_si_entcdecli, no_reglement, rg, date_reg
     public class CaisseTests : IDisposable
     {
         readonly DbFixture _Db;
-        readonly string _Peripheriques = Path.Combine(Path.GetTempPath(), "t1-peripheriques-" + Guid.NewGuid().ToString("N"));
-        readonly string _Impressions = Path.Combine(Path.GetTempPath(), "t1-impressions-" + Guid.NewGuid().ToString("N"));
-        readonly CultureInfo _Culture = CultureInfo.CurrentCulture, _CultureDefaut = CultureInfo.DefaultThreadCurrentCulture;
-        readonly TextWriter _Sortie = ULog.Sortie;
-        readonly StringWriter _Journal = new StringWriter();
-        readonly Repondeur _Repondeur = new Repondeur();
-        readonly piu_ChangePrices.ParamVente.OptionsVente _Options = piu_ChangePrices.ParamVente.OptionVente;
+        readonly Poste _Poste;
 
         public CaisseTests(DbFixture db)
         {
             _Db = db;
-            CultureInfo.CurrentCulture = CultureInfo.DefaultThreadCurrentCulture = CultureInfo.GetCultureInfo("fr-FR");
+            _Poste = new Poste("t1");
             JeuCaisse.Creer(db);
-            Environment.SetEnvironmentVariable(ImpressionDirect.ParamIDirect.Reglage, _Peripheriques);
-            Environment.SetEnvironmentVariable("RALRIFEN_IMPRESSIONS", _Impressions);
-            ULog.Sortie = TextWriter.Synchronized(new Double(_Sortie, _Journal));
         }
 
         public void Dispose()
         {
-            _Repondeur.Dispose();
-            foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
-                if (!f.IsDisposed) f.Dispose();
-            ULog.Sortie = _Sortie;
-            piu_ChangePrices.ParamVente.OptionVente = _Options;
-            Environment.SetEnvironmentVariable(ImpressionDirect.ParamIDirect.Reglage, null);
-            Environment.SetEnvironmentVariable("RALRIFEN_IMPRESSIONS", null);
-            CultureInfo.CurrentCulture = _Culture;
-            CultureInfo.DefaultThreadCurrentCulture = _CultureDefaut;
-            foreach (string d in new[] { _Peripheriques, _Impressions })
-                if (Directory.Exists(d)) Directory.Delete(d, true);
+            _Poste.Dispose();
         }
-
-        /// <summary>Le journal écrit à la fois à sa place et dans le texte du test.</summary>
-        sealed class Double : TextWriter
-        {
-            readonly TextWriter _A, _B;
-            public Double(TextWriter A, TextWriter B) { _A = A; _B = B; }
-            public override System.Text.Encoding Encoding { get { return System.Text.Encoding.UTF8; } }
-            public override void Write(char value) { _A.Write(value); _B.Write(value); }
-            public override void Write(string value) { _A.Write(value); _B.Write(value); }
-            public override void WriteLine(string value) { _A.WriteLine(value); _B.WriteLine(value); }
-            public override void Flush() { _A.Flush(); _B.Flush(); }
-        }
-
-        string Journal { get { lock (_Journal) return _Journal.ToString(); } }
 
         // ------------------------------------------------------------------------------------------------ les jobs
 
         [Fact]
         public void LaCaisseSOuvreSurLaJourneeDuJourApresSaFicheEtRefuseUneJourneeTermineeOuCloturee()
         {
-            Sql("DELETE FROM entvte WHERE no_magasin = 7900002 AND caisse = 4");
+            _Db.Sql("DELETE FROM entvte WHERE no_magasin = 7900002 AND caisse = 4");
             // Un jour nouveau : la fiche de la journée s'ouvre d'abord ; validée, la journée est écrite et la vente s'ouvre dessus.
             Form lanceur = Ouvrir(JeuCaisse.CaissiereJour, 4);
             TemplateRecord.RecordTemplate.RecordWindow fiche = Fenetre<TemplateRecord.RecordTemplate.RecordWindow>();
@@ -381,15 +341,15 @@ INSERT INTO si_modreg (no_si_modreg, no_si_entcdecli, no_reglement, rg, date_reg
             Assert.True(Pomper(() => lanceur.IsDisposed || !lanceur.Visible), "Le programme ne se ferme pas avec la vente");
 
             // La journée terminée est refusée avec son message ; clôturée aussi ; la vente ne s'ouvre pas.
-            Sql("UPDATE entvte SET findejournee = TRUE WHERE no_magasin = 7900002 AND caisse = 4");
+            _Db.Sql("UPDATE entvte SET findejournee = TRUE WHERE no_magasin = 7900002 AND caisse = 4");
             lanceur = Ouvrir(JeuCaisse.CaissiereJour, 4);
             Assert.True(Pomper(() => lanceur.IsDisposed || !lanceur.Visible), "L363");
-            Assert.Contains("La journée est terminée. il n'est plus possible de la modifier", _Repondeur.Messages);
-            Sql("UPDATE entvte SET cloture = TRUE WHERE no_magasin = 7900002 AND caisse = 4");
+            Assert.Contains("La journée est terminée. il n'est plus possible de la modifier", _Poste.Repondeur.Messages);
+            _Db.Sql("UPDATE entvte SET cloture = TRUE WHERE no_magasin = 7900002 AND caisse = 4");
             lanceur = Ouvrir(JeuCaisse.CaissiereJour, 4);
             Assert.True(Pomper(() => lanceur.IsDisposed || !lanceur.Visible), "L367");
-            Assert.Contains("La journée est clôturée. il n'est plus possible de la modifier", _Repondeur.Messages);
-            Assert.Contains("Les ventes clôturées ne peuvent être modifiées", _Repondeur.Messages);
+            Assert.Contains("La journée est clôturée. il n'est plus possible de la modifier", _Poste.Repondeur.Messages);
+            Assert.Contains("Les ventes clôturées ne peuvent être modifiées", _Poste.Repondeur.Messages);
             Assert.DoesNotContain(Application.OpenForms.Cast<Form>(), f => f is StandardVentesNF525 && f.Visible && !f.IsDisposed);
             Assert.Null(Scalar("SELECT no_ligvte FROM ligvte l JOIN entvte e USING (no_entvte) WHERE e.no_magasin = 7900002 AND e.caisse = 4"));
         }
@@ -444,7 +404,7 @@ INSERT INTO si_modreg (no_si_modreg, no_si_entcdecli, no_reglement, rg, date_reg
 
             // « FT » avant que les règlements soldent le débit : refusé, l'erreur sur la recherche.
             Taper(v, "FT");
-            Assert.Contains("Les règlements ne soldent pas le débit", Journal);
+            Assert.Contains("Les règlements ne soldent pas le débit", _Poste.Journal);
             Assert.Null(Debit(v).GetLigVteNoLigVte());
             // Deux règlements : 50 € en carte, le reste en espèces (100 € donnés : le rendu).
             Taper(v, "cb50");
@@ -480,13 +440,13 @@ INSERT INTO si_modreg (no_si_modreg, no_si_entcdecli, no_reglement, rg, date_reg
             Assert.Contains(Signature.FormatNF525DocumentTicket(no), texte);
             Assert.Contains("Avoir client", texte);
             Assert.Single(Fichiers("tiroir"));
-            Assert.Contains("Rendu monnaie", File.ReadAllText(Path.Combine(_Peripheriques, "afficheur", "affichage.txt")));
+            Assert.Contains("Rendu monnaie", File.ReadAllText(Path.Combine(_Poste.Peripheriques, "afficheur", "affichage.txt")));
             // Un nouveau débit vide attend, avec le rendu du précédent.
             Assert.Null(Debit(v));
             Assert.Equal((2L << 14) | 3, v.ValeurNDebit);
             Assert.Equal(0, v.ListDetvte.Items.Count);
             Assert.Contains("53,13", Champ<VLabel>(v, "vLabelTotal").Text);
-            Assert.Empty(_Repondeur.Inattendues);
+            Assert.Empty(_Poste.Repondeur.Inattendues);
         }
 
         [Fact]
@@ -539,20 +499,20 @@ INSERT INTO si_modreg (no_si_modreg, no_si_entcdecli, no_reglement, rg, date_reg
             NouveauDebit(v);
             Taper(v, JeuCaisse.Jean);
             // F11, confirmé ; la caissière n'a pas le droit : sans superviseur, la vente continue.
-            _Repondeur.Message("Yes", "annuler la saisie");
-            _Repondeur.Superviseur(null, null);
+            _Poste.Repondeur.Message("Yes", "annuler la saisie");
+            _Poste.Repondeur.Superviseur(null, null);
             Touche(v, Keys.F11);
             Assert.NotNull(Debit(v));
             Assert.Equal(PhaseDeVente.Vente, v.Phase);
-            Assert.DoesNotContain("NF525 090", Journal);
+            Assert.DoesNotContain("NF525 090", _Poste.Journal);
             // Avec le responsable : la saisie est abandonnée (rien n'est écrit), l'abandon est journalisé (NF525), un nouveau débit attend.
-            _Repondeur.Message("Yes", "annuler la saisie");
-            _Repondeur.Superviseur("chef79", "1234");
+            _Poste.Repondeur.Message("Yes", "annuler la saisie");
+            _Poste.Repondeur.Superviseur("chef79", "1234");
             Touche(v, Keys.F11);
             Assert.True(Pomper(() => Debit(v) == null && v.Phase == PhaseDeVente.EnAttente), "L529");
-            Assert.Contains("Autorisation accordée par le superviseur Responsable Lyon", Journal);
-            Assert.Contains("NF525 090 Fonction éditeur LoginProblem : Débit 1 du", Journal);
-            Assert.Contains("1 x " + JeuCaisse.Jean + " = 59.00", Journal);
+            Assert.Contains("Autorisation accordée par le superviseur Responsable Lyon", _Poste.Journal);
+            Assert.Contains("NF525 090 Fonction éditeur LoginProblem : Débit 1 du", _Poste.Journal);
+            Assert.Contains("1 x " + JeuCaisse.Jean + " = 59.00", _Poste.Journal);
             Assert.Null(Scalar("SELECT no_ligvte FROM ligvte l JOIN entvte e USING (no_entvte) WHERE e.no_magasin = 7900002"));
             Assert.Equal((1L << 14) | 3, v.ValeurNDebit);
 
@@ -571,8 +531,8 @@ INSERT INTO si_modreg (no_si_modreg, no_si_entcdecli, no_reglement, rg, date_reg
             Appeler(liste, "Choisir");
             Assert.True(Pomper(() => v.Phase == PhaseDeVente.Vente && Debit(v) != null && Debit(v).GetLigVteNoLigVte() == no), "L549");
             Calme(v);
-            _Repondeur.Message("Yes", "annuler la saisie");
-            _Repondeur.Superviseur("chef79", "1234");
+            _Poste.Repondeur.Message("Yes", "annuler la saisie");
+            _Poste.Repondeur.Superviseur("chef79", "1234");
             Touche(v, Keys.F11);
             Assert.True(Pomper(() => Debit(v) == null && v.Phase == PhaseDeVente.EnAttente), "L554");
             Assert.Equal(1, Convert.ToInt32(Scalar("SELECT quarantaine FROM ligvte WHERE no_ligvte = " + no)));
@@ -582,7 +542,7 @@ INSERT INTO si_modreg (no_si_modreg, no_si_entcdecli, no_reglement, rg, date_reg
             Pomper(() => false, 1);
             Assert.DoesNotContain(lignes.Items.Cast<BListViewItem>(), i => Convert.ToString(i.Donnee(lignes.Columns.Count)) == no.ToString(CultureInfo.InvariantCulture));
             liste.Close();
-            Assert.Empty(_Repondeur.Inattendues);
+            Assert.Empty(_Poste.Repondeur.Inattendues);
         }
 
         [Fact]
@@ -673,7 +633,7 @@ INSERT INTO si_modreg (no_si_modreg, no_si_entcdecli, no_reglement, rg, date_reg
             Assert.True(Pomper(() => Debit(v) == null && v.Phase == PhaseDeVente.EnAttente), "L645");
             Assert.Equal(new object[] { 7900115L, 7900112L, 2m }, Lignes("SELECT no_carte, no_membre, pvtttc FROM ligvte l JOIN entvte e USING (no_entvte) WHERE e.no_magasin = 7900002").Single());
             Assert.Equal(52, Convert.ToInt32(Scalar("SELECT points FROM carte WHERE no_carte = 7900115")));
-            Assert.Empty(_Repondeur.Inattendues);
+            Assert.Empty(_Poste.Repondeur.Inattendues);
         }
 
         [Fact]
@@ -692,31 +652,31 @@ INSERT INTO si_modreg (no_si_modreg, no_si_entcdecli, no_reglement, rg, date_reg
             Calme(v);
             Assert.Equal(50m, Debit(v).GetTotalDetail());
             // Payer avec une carte : refusée verrouillée, hors de son magasin, périmée, pas encore active ; sinon par son mot de passe.
-            _Repondeur.Message("OK", "ne peut plus être utilisée");
+            _Poste.Repondeur.Message("OK", "ne peut plus être utilisée");
             Taper(v, JeuCaisse.CarteVerrouillee);
-            Sql("UPDATE cpparam SET magasins = '7700002' WHERE no_cpparam = 7900130");
-            _Repondeur.Message("OK", "pas valable dans ce magasin");
+            _Db.Sql("UPDATE cpparam SET magasins = '7700002' WHERE no_cpparam = 7900130");
+            _Poste.Repondeur.Message("OK", "pas valable dans ce magasin");
             Taper(v, JeuCaisse.CarteMotDePasse);
-            Sql("UPDATE cpparam SET magasins = '' WHERE no_cpparam = 7900130; UPDATE cpcarte SET date_validite = CURRENT_DATE - 1 WHERE no_cpcarte = 7900132");
-            _Repondeur.Message("OK", "n'est plus active depuis");
+            _Db.Sql("UPDATE cpparam SET magasins = '' WHERE no_cpparam = 7900130; UPDATE cpcarte SET date_validite = CURRENT_DATE - 1 WHERE no_cpcarte = 7900132");
+            _Poste.Repondeur.Message("OK", "n'est plus active depuis");
             Taper(v, JeuCaisse.CarteMotDePasse);
-            Sql("UPDATE cpcarte SET date_validite = CURRENT_DATE + 300, date_depart = CURRENT_DATE + 2 WHERE no_cpcarte = 7900132");
-            _Repondeur.Message("OK", "ne sera active qu'à partir du");
+            _Db.Sql("UPDATE cpcarte SET date_validite = CURRENT_DATE + 300, date_depart = CURRENT_DATE + 2 WHERE no_cpcarte = 7900132");
+            _Poste.Repondeur.Message("OK", "ne sera active qu'à partir du");
             Taper(v, JeuCaisse.CarteMotDePasse);
-            Sql("UPDATE cpcarte SET date_depart = CURRENT_DATE - 60 WHERE no_cpcarte = 7900132");
-            Assert.Equal(4, _Repondeur.Messages.Count);
+            _Db.Sql("UPDATE cpcarte SET date_depart = CURRENT_DATE - 60 WHERE no_cpcarte = 7900132");
+            Assert.Equal(4, _Poste.Repondeur.Messages.Count);
             Assert.Empty(Debit(v).GetModRegs());
             Taper(v, JeuCaisse.CarteMotDePasse);
             GestionVteBis.Cartepaiement.EntrePass pass = Fenetre<GestionVteBis.Cartepaiement.EntrePass>();
             Champ<VTextBox>(pass, "vTextBoxPass").Text = "1111";
             Champ<Button>(pass, "vOk").PerformClick();
-            Assert.Contains("Mot de passe incorrect (2 essai(s) restant(s))", Journal);
+            Assert.Contains("Mot de passe incorrect (2 essai(s) restant(s))", _Poste.Journal);
             Champ<VTextBox>(pass, "vTextBoxPass").Text = "4321";
             Champ<Button>(pass, "vOk").PerformClick();
             Assert.True(Pomper(() => Debit(v).GetModRegs().Count == 1), "L688");
             Calme(v);
             Assert.Equal(new object[] { "cp", 50m }, new object[] { Debit(v).GetModRegs()[0].Type_Reg, Debit(v).GetModRegs()[0].Rg });
-            _Repondeur.Message("Yes", "ticket de carte prépayée");
+            _Poste.Repondeur.Message("Yes", "ticket de carte prépayée");
             Taper(v, "FT");
             Assert.True(Pomper(() => Debit(v) == null && v.Phase == PhaseDeVente.EnAttente), "L692");
             long vente = Convert.ToInt64(Scalar("SELECT no_ligvte FROM ligvte l JOIN entvte e USING (no_entvte) WHERE e.no_magasin = 7900002"));
@@ -741,7 +701,7 @@ INSERT INTO si_modreg (no_si_modreg, no_si_entcdecli, no_reglement, rg, date_reg
             Taper(v, "FT");
             Assert.True(Pomper(() => Debit(v) == null && v.Phase == PhaseDeVente.EnAttente), "L710");
             Assert.Equal(30m, Scalar("SELECT valeur FROM cpcarte WHERE no_cpcarte = 7900133"));
-            Assert.Empty(_Repondeur.Inattendues);
+            Assert.Empty(_Poste.Repondeur.Inattendues);
         }
 
         [Fact]
@@ -751,7 +711,7 @@ INSERT INTO si_modreg (no_si_modreg, no_si_entcdecli, no_reglement, rg, date_reg
             NouveauDebit(v);
             // Ctrl+F5 : les commandes ouvertes du magasin ; celle de Martin est cochée (Espace) et prise.
             int vues = -1;
-            _Repondeur.Reponse(f =>
+            _Poste.Repondeur.Reponse(f =>
             {
                 BrowseRefCdeClient l = f.Controls.OfType<BrowseRefCdeClient>().FirstOrDefault();
                 if (l == null || l.Items.Count == 0) return false;
@@ -785,7 +745,7 @@ INSERT INTO si_modreg (no_si_modreg, no_si_entcdecli, no_reglement, rg, date_reg
             // Livrée, elle n'est plus proposée.
             NouveauDebit(v);
             int encore = -1;
-            _Repondeur.Reponse(f =>
+            _Poste.Repondeur.Reponse(f =>
             {
                 BrowseRefCdeClient l = f.Controls.OfType<BrowseRefCdeClient>().FirstOrDefault();
                 if (l == null || !f.Visible) return false;
@@ -797,7 +757,7 @@ INSERT INTO si_modreg (no_si_modreg, no_si_entcdecli, no_reglement, rg, date_reg
             Touche(v, Keys.F5 | Keys.Control);
             Assert.Equal(0, encore);
             Assert.Empty(Debit(v).GetDetVtes());
-            Assert.Empty(_Repondeur.Inattendues);
+            Assert.Empty(_Poste.Repondeur.Inattendues);
         }
 
         // ------------------------------------------------------------------------------------------------ outils
@@ -818,8 +778,6 @@ INSERT INTO si_modreg (no_si_modreg, no_si_entcdecli, no_reglement, rg, date_reg
         }
 
         object Scalar(string sql) { return Ctx().SQLReader(sql); }
-
-        void Sql(string sql) { JeuCaisse.Sql(_Db, sql); }
 
         List<object[]> Lignes(string sql)
         {
@@ -918,7 +876,7 @@ INSERT INTO si_modreg (no_si_modreg, no_si_entcdecli, no_reglement, rg, date_reg
 
         string[] Fichiers(string appareil)
         {
-            string d = Path.Combine(_Peripheriques, appareil);
+            string d = Path.Combine(_Poste.Peripheriques, appareil);
             return Directory.Exists(d) ? Directory.GetFiles(d).OrderBy(x => x).ToArray() : new string[0];
         }
     }

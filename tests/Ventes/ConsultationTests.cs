@@ -129,13 +129,6 @@ INSERT INTO bon (no_bon, no_code, type_bon, montant, date_emis, no_membre, no_mo
             return new ContexteMetier(new ProgressTraitment(), db.Pool) { UserParams = Params(db, profil, magasin), Rights = new IOLicence.Rights(true) };
         }
 
-        public static void Sql(DbFixture db, string sql)
-        {
-            IDbConnection c = db.Pool.GetConnection(new ProgressTraitment());
-            try { using (IDbCommand cmd = c.CreateCommand()) { cmd.CommandText = sql; cmd.ExecuteNonQuery(); } }
-            finally { db.Pool.Delock(c); }
-        }
-
         /// <summary>Crée le jeu dans la base du fixture, une fois par base et par jour.</summary>
         public static void Creer(DbFixture db)
         {
@@ -143,9 +136,9 @@ INSERT INTO bon (no_bon, no_code, type_bon, montant, date_emis, no_membre, no_mo
             {
                 string cle = db.Url + "|" + DateTime.Today.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
                 if (_Fait == cle) return;
-                Sql(db, Nettoyage);
+                db.Sql(Nettoyage);
                 _NoPassage = 7700200;
-                Sql(db, Referentiel);
+                db.Sql(Referentiel);
 
                 ContexteMetier c = Ctx(db);
                 // Un an avant, le même jour de la semaine ; une semaine avant ; hier : des journées closes.
@@ -232,7 +225,7 @@ INSERT INTO bon (no_bon, no_code, type_bon, montant, date_emis, no_membre, no_mo
             ventes(j);
             long no = j.GetEntVteNoEntVte();
             // Les tickets de la journée, dans l'ordre, aux heures données (l'un après l'autre).
-            Sql(db, string.Format(CultureInfo.InvariantCulture,
+            db.Sql(string.Format(CultureInfo.InvariantCulture,
                 "UPDATE ligvte SET typevente = typevente & ~1 WHERE no_entvte = {0};" +
                 "UPDATE detvte AS d SET heure = d.date_vte + make_interval(hours => (ARRAY[{1}])[1 + (t.rang - 1) % {2}], mins => 7 * t.rang::int) " +
                 "FROM (SELECT no_ligvte, row_number() OVER (ORDER BY no_ligvte) AS rang FROM ligvte WHERE no_entvte = {0}) AS t WHERE d.no_ligvte = t.no_ligvte;",
@@ -249,7 +242,7 @@ INSERT INTO bon (no_bon, no_code, type_bon, montant, date_emis, no_membre, no_mo
             foreach (int h in heures)
                 lignes.Add(string.Format(CultureInfo.InvariantCulture, "({0}, {1}, '{2:yyyy-MM-dd}', '{2:yyyy-MM-dd} {3:00}:30:00', {4}, 1)",
                     _NoPassage++, Nantes, date, h, h < 12 ? 4 + h % 3 : 8 + h % 4));
-            Sql(db, "INSERT INTO compterpassage (no_compterpassage, no_magasin, date, heure, passage, sens) VALUES " + string.Join(", ", lignes));
+            db.Sql("INSERT INTO compterpassage (no_compterpassage, no_magasin, date, heure, passage, sens) VALUES " + string.Join(", ", lignes));
         }
 
         /// <summary>Un ticket : un article par code donné, réglé dans le type donné (avec un premier montant en carte si cb est donné).</summary>

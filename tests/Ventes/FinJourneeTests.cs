@@ -136,18 +136,11 @@ INSERT INTO clavierstactile (no_clavierstactile, libelle, donnees) VALUES (78003
         static readonly object _Verrou = new object();
         static string _Modeles;
 
-        public static void Sql(DbFixture db, string sql)
-        {
-            IDbConnection c = db.Pool.GetConnection(new ProgressTraitment());
-            try { using (IDbCommand cmd = c.CreateCommand()) { cmd.CommandText = sql; cmd.ExecuteNonQuery(); } }
-            finally { db.Pool.Delock(c); }
-        }
-
         /// <summary>Donne ces options de vente au magasin (elles sont lues à l'ouverture de l'écran).</summary>
         public static void Options(DbFixture db, IDictionary<string, string> options)
         {
             foreach (KeyValuePair<string, string> o in options)
-                Sql(db, string.Format("INSERT INTO params_magasin (no_magasin, params_key, params_value) VALUES (7800002, '{0}', '{1}') " +
+                db.Sql(string.Format("INSERT INTO params_magasin (no_magasin, params_key, params_value) VALUES (7800002, '{0}', '{1}') " +
                     "ON CONFLICT (no_magasin, params_key) DO UPDATE SET params_value = EXCLUDED.params_value, quarantaine = 0", o.Key, o.Value));
         }
 
@@ -167,8 +160,8 @@ INSERT INTO clavierstactile (no_clavierstactile, libelle, donnees) VALUES (78003
         /// <summary>Remet le jeu en état (plus de ventes ni de factures au magasin) ; les photos et les modèles, une fois par base.</summary>
         public static void Creer(DbFixture db)
         {
-            Sql(db, Nettoyage);
-            Sql(db, Referentiel);
+            db.Sql(Nettoyage);
+            db.Sql(Referentiel);
             Options(db, OptionsDeDepart);
             lock (_Verrou)
             {
@@ -228,52 +221,19 @@ INSERT INTO clavierstactile (no_clavierstactile, libelle, donnees) VALUES (78003
     public class FinJourneeTests : IDisposable
     {
         readonly DbFixture _Db;
-        readonly string _Peripheriques = Path.Combine(Path.GetTempPath(), "t2-peripheriques-" + Guid.NewGuid().ToString("N"));
-        readonly string _Impressions = Path.Combine(Path.GetTempPath(), "t2-impressions-" + Guid.NewGuid().ToString("N"));
-        readonly CultureInfo _Culture = CultureInfo.CurrentCulture, _CultureDefaut = CultureInfo.DefaultThreadCurrentCulture;
-        readonly Repondeur _Repondeur = new Repondeur();
-        readonly piu_ChangePrices.ParamVente.OptionsVente _Options = piu_ChangePrices.ParamVente.OptionVente;
-        readonly TextWriter _Sortie = ULog.Sortie;
-        readonly StringWriter _Journal = new StringWriter();
+        readonly Poste _Poste;
 
         public FinJourneeTests(DbFixture db)
         {
             _Db = db;
-            CultureInfo.CurrentCulture = CultureInfo.DefaultThreadCurrentCulture = CultureInfo.GetCultureInfo("fr-FR");
+            _Poste = new Poste("t2");
             JeuFinJournee.Creer(db);
-            Environment.SetEnvironmentVariable(ImpressionDirect.ParamIDirect.Reglage, _Peripheriques);
-            Environment.SetEnvironmentVariable("RALRIFEN_IMPRESSIONS", _Impressions);
-            ULog.Sortie = TextWriter.Synchronized(new Double(_Sortie, _Journal));
         }
 
         public void Dispose()
         {
-            _Repondeur.Dispose();
-            ULog.Sortie = _Sortie;
-            foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
-                if (!f.IsDisposed) f.Dispose();
-            piu_ChangePrices.ParamVente.OptionVente = _Options;
-            Environment.SetEnvironmentVariable(ImpressionDirect.ParamIDirect.Reglage, null);
-            Environment.SetEnvironmentVariable("RALRIFEN_IMPRESSIONS", null);
-            CultureInfo.CurrentCulture = _Culture;
-            CultureInfo.DefaultThreadCurrentCulture = _CultureDefaut;
-            foreach (string d in new[] { _Peripheriques, _Impressions })
-                if (Directory.Exists(d)) Directory.Delete(d, true);
+            _Poste.Dispose();
         }
-
-        /// <summary>Le journal écrit à la fois à sa place et dans le texte du test.</summary>
-        sealed class Double : TextWriter
-        {
-            readonly TextWriter _A, _B;
-            public Double(TextWriter A, TextWriter B) { _A = A; _B = B; }
-            public override System.Text.Encoding Encoding { get { return System.Text.Encoding.UTF8; } }
-            public override void Write(char value) { _A.Write(value); _B.Write(value); }
-            public override void Write(string value) { _A.Write(value); _B.Write(value); }
-            public override void WriteLine(string value) { _A.WriteLine(value); _B.WriteLine(value); }
-            public override void Flush() { _A.Flush(); _B.Flush(); }
-        }
-
-        string Journal { get { lock (_Journal) return _Journal.ToString(); } }
 
         // ------------------------------------------------------------------------------------------------ les jobs
 
@@ -305,7 +265,7 @@ INSERT INTO clavierstactile (no_clavierstactile, libelle, donnees) VALUES (78003
             u = Utilitaire(v, ticket);
             Action(u, ActionF8.Tiroir);
             Assert.True(Pomper(() => Fichiers("tiroir").Length == 1));
-            Assert.Empty(_Repondeur.Inattendues);
+            Assert.Empty(_Poste.Repondeur.Inattendues);
         }
 
         [Fact]
@@ -333,8 +293,8 @@ INSERT INTO clavierstactile (no_clavierstactile, libelle, donnees) VALUES (78003
             Champ<VTextBox>(u, "vTextBoxAddr2").Text = "Bâtiment B";
             Valider(u);
             Assert.True(Pomper(() => Pdf("Utilitaire_de_caisse").Length == 2));
-            Assert.Equal(true, Scalar("SELECT t_annulation FROM facture WHERE no_facture = " + facture[0]));
-            Assert.Equal("Bâtiment B", Scalar("SELECT ac_adresse2 FROM facture WHERE no_last_facture = " + facture[0]));
+            Assert.Equal(true, _Db.Scalar("SELECT t_annulation FROM facture WHERE no_facture = " + facture[0]));
+            Assert.Equal("Bâtiment B", _Db.Scalar("SELECT ac_adresse2 FROM facture WHERE no_last_facture = " + facture[0]));
 
             // Annuler la facture : la facture en cours est annulée (remplacée par une facture vide), et imprimée.
             u = Utilitaire(v, ticket);
@@ -356,17 +316,17 @@ INSERT INTO clavierstactile (no_clavierstactile, libelle, donnees) VALUES (78003
             Champ<VTextBox>(u, "vTextBoxCodePostal").Text = "69007";
             Champ<VTextBox>(u, "vTextBoxVille").Text = "Lyon";
             Champ<AvRechFile>(u, "avRechFilePays").ChoixNo = JeuFinJournee.France;
-            _Repondeur.Message("OK", "facturette");
+            _Poste.Repondeur.Message("OK", "facturette");
             Valider(u);
             Assert.True(Pomper(() => Fichiers("facturette").Length == 1));
             Assert.Contains("dupuis anne", File.ReadAllText(Fichiers("facturette")[0]));
-            Assert.Equal("dupuis anne", Scalar("SELECT f.ac_nom FROM facture f JOIN ligvtefacture l USING (no_facture) WHERE l.no_ligvte = " + autre));
+            Assert.Equal("dupuis anne", _Db.Scalar("SELECT f.ac_nom FROM facture f JOIN ligvtefacture l USING (no_facture) WHERE l.no_ligvte = " + autre));
 
             // Le bon de réception client (son rapport, un PDF).
             u = Utilitaire(v, autre);
             Action(u, ActionF8.BonReception);
             Assert.True(Pomper(() => Pdf("Utilitaire_de_caisse").Length == 4));
-            Assert.Empty(_Repondeur.Inattendues);
+            Assert.Empty(_Poste.Repondeur.Inattendues);
         }
 
         [Fact]
@@ -396,7 +356,7 @@ INSERT INTO clavierstactile (no_clavierstactile, libelle, donnees) VALUES (78003
             Assert.NotNull(cp);
             Champ<Button>(cp, "vButtonTemplateOK").PerformClick();
             Assert.True(Pomper(() => cp.IsDisposed && v.Phase == PhaseDeVente.EnAttente));
-            Assert.Equal("", Scalar("SELECT code_postal FROM ligvte l JOIN entvte e USING (no_entvte) WHERE e.no_magasin = 7800002 AND l.pvtttc = 12.5"));
+            Assert.Equal("", _Db.Scalar("SELECT code_postal FROM ligvte l JOIN entvte e USING (no_entvte) WHERE e.no_magasin = 7800002 AND l.pvtttc = 12.5"));
 
             // Imposé : le code vide est refusé (bulle sur la zone), la fenêtre reste ; le code saisi est écrit sur le ticket.
             v.Close();
@@ -418,8 +378,8 @@ INSERT INTO clavierstactile (no_clavierstactile, libelle, donnees) VALUES (78003
             cp.CP = "69003";
             Champ<Button>(cp, "vButtonTemplateOK").PerformClick();
             Assert.True(Pomper(() => cp.IsDisposed && v.Phase == PhaseDeVente.EnAttente));
-            Assert.Equal("69003", Scalar("SELECT code_postal FROM ligvte l JOIN entvte e USING (no_entvte) WHERE e.no_magasin = 7800002 AND l.pvtttc = 120 AND l.signature IS NOT NULL"));
-            Assert.Empty(_Repondeur.Inattendues);
+            Assert.Equal("69003", _Db.Scalar("SELECT code_postal FROM ligvte l JOIN entvte e USING (no_entvte) WHERE e.no_magasin = 7800002 AND l.pvtttc = 120 AND l.signature IS NOT NULL"));
+            Assert.Empty(_Poste.Repondeur.Inattendues);
         }
 
         [Fact]
@@ -442,8 +402,8 @@ INSERT INTO clavierstactile (no_clavierstactile, libelle, donnees) VALUES (78003
             Compter(liste, 1, "100");
             ValiderFiche(remise);
             Assert.False(remise.Fenetre.IsDisposed);
-            Assert.Null(Scalar("SELECT no_remisaveugle FROM remisaveugle r JOIN entvte e USING (no_entvte) WHERE e.no_magasin = 7800002"));
-            Assert.Contains("Les montants comptés ne correspondent pas : il reste 2", Journal);
+            Assert.Null(_Db.Scalar("SELECT no_remisaveugle FROM remisaveugle r JOIN entvte e USING (no_entvte) WHERE e.no_magasin = 7800002"));
+            Assert.Contains("Les montants comptés ne correspondent pas : il reste 2", _Poste.Journal);
             // Le compte juste : les montants comptés sont écrits par mode de règlement, avec l'attendu ; le journal part sur la bande.
             Compter(liste, 0, "55");
             ValiderFiche(remise);
@@ -452,7 +412,7 @@ INSERT INTO clavierstactile (no_clavierstactile, libelle, donnees) VALUES (78003
                 "JOIN reglement g USING (no_reglement) JOIN entvte e USING (no_entvte) WHERE e.no_magasin = 7800002 ORDER BY g.ordre").Select(l => l[0]));
             Assert.Contains("écart 0,00", File.ReadAllText(Fichiers("bande").Last()));
             // Remise seule : la journée n'est pas terminée.
-            Assert.Equal(false, Scalar("SELECT findejournee FROM entvte WHERE no_magasin = 7800002 AND caisse = 1"));
+            Assert.Equal(false, _Db.Scalar("SELECT findejournee FROM entvte WHERE no_magasin = 7800002 AND caisse = 1"));
             Assert.False(v.IsDisposed);
         }
 
@@ -470,7 +430,7 @@ INSERT INTO clavierstactile (no_clavierstactile, libelle, donnees) VALUES (78003
             attente.Pause();
 
             // F12 : la confirmation, le droit (le responsable l'a), puis la remise en banque (non aveugle : l'attendu montré et proposé).
-            _Repondeur.Message("OK", "fin de journée");
+            _Poste.Repondeur.Message("OK", "fin de journée");
             Touche(v, Keys.F12, false);
             RemiseBanqueNF525 remise = Fiche<RemiseBanqueNF525>();
             BListView liste = Champ<BListView>(remise, "vListe");
@@ -482,12 +442,12 @@ INSERT INTO clavierstactile (no_clavierstactile, libelle, donnees) VALUES (78003
             // La clôture : la journée terminée, son grand total signé et chaîné, le débit en attente abandonné ; le ticket Z, le
             // brouillard et la feuille de journée, le tiroir ; la fenêtre de vente est fermée.
             Assert.True(Pomper(() => v.IsDisposed, 30));
-            Assert.Equal(true, Scalar("SELECT findejournee FROM entvte WHERE no_magasin = 7800002 AND caisse = 1"));
+            Assert.Equal(true, _Db.Scalar("SELECT findejournee FROM entvte WHERE no_magasin = 7800002 AND caisse = 1"));
             object[] gt = Lignes("SELECT g.gt, g.montantpartaux, g.signature FROM grandtotal g JOIN entvte e USING (no_entvte) WHERE e.no_magasin = 7800002 AND e.caisse = 1").Single();
             Assert.Equal(145m, gt[0]);
             Assert.Equal("550:2500|2000:12000", gt[1]);
             Assert.Equal(3, ((string)gt[2]).Split('\t').Length);
-            Assert.Equal(1, Convert.ToInt32(Scalar("SELECT quarantaine FROM ligvte WHERE no_ligvte = " + attente.GetLigVteNoLigVte())));
+            Assert.Equal(1, Convert.ToInt32(_Db.Scalar("SELECT quarantaine FROM ligvte WHERE no_ligvte = " + attente.GetLigVteNoLigVte())));
             string z = File.ReadAllText(Fichiers("ticket").Single(f => f.Contains("-z-")));
             Assert.Contains("TICKET Z", z);
             Assert.Matches("C\\.A\\. TTC +145,00 €", z);
@@ -496,7 +456,7 @@ INSERT INTO clavierstactile (no_clavierstactile, libelle, donnees) VALUES (78003
             Assert.Single(Pdf("Brouillard_de_caisse"));
             Assert.Single(Pdf("Feuille_de_journ"));
             Assert.Single(Fichiers("tiroir"));
-            Assert.Contains("VR_ACT_CAISSYS_CRT_GRAF", Journal);
+            Assert.Contains("VR_ACT_CAISSYS_CRT_GRAF", _Poste.Journal);
             // La journée terminée ne s'ouvre plus à la vente.
             Assert.Throws<UEG_Exception>(() => j.CreateDebit(JeuFinJournee.Ctx(_Db), JeuFinJournee.Julie));
         }
@@ -518,7 +478,7 @@ INSERT INTO clavierstactile (no_clavierstactile, libelle, donnees) VALUES (78003
             Calme(v);
             Assert.Equal(new[] { JeuFinJournee.Veste, JeuFinJournee.Echarpe }, Debit(v).GetDetVtes().Select(d => d.Code));
             // L'afficheur client : les lignes et le total, sur deux lignes de 20 caractères.
-            string afficheur = Path.Combine(_Peripheriques, "afficheur", "affichage.txt");
+            string afficheur = Path.Combine(_Poste.Peripheriques, "afficheur", "affichage.txt");
             Assert.True(Pomper(() => File.Exists(afficheur) && File.ReadAllText(afficheur).Contains("|            155,00 €|")));
             string texte = File.ReadAllText(afficheur);
             Assert.Contains("|Veste en laine U    |", texte);
@@ -548,7 +508,7 @@ INSERT INTO clavierstactile (no_clavierstactile, libelle, donnees) VALUES (78003
             StandardVentesNF525 v = Caisse(JeuFinJournee.Vendeur, 2);
             long ticket = Vente(2, Guide);
             // Le tiroir : refusé sans superviseur (invite annulée), ouvert avec un superviseur qui a le droit.
-            _Repondeur.Superviseur(null, null);
+            _Poste.Repondeur.Superviseur(null, null);
             UtilitaireCaisseNF525 u = Utilitaire(v, ticket);
             Action(u, ActionF8.Tiroir);
             Pomper(() => false, 2);
@@ -556,20 +516,20 @@ INSERT INTO clavierstactile (no_clavierstactile, libelle, donnees) VALUES (78003
             Calme(u);
             Champ<Button>(u, "vAnnule").PerformClick();
             Assert.True(Pomper(() => u.IsDisposed));
-            _Repondeur.Superviseur("chef78", "1234");
+            _Poste.Repondeur.Superviseur("chef78", "1234");
             u = Utilitaire(v, ticket);
             Action(u, ActionF8.Tiroir);
             Assert.True(Pomper(() => Fichiers("tiroir").Length == 1));
             // La fin de journée : refusée sans superviseur, rien n'est ouvert ni clos.
-            _Repondeur.Message("OK", "fin de journée");
-            _Repondeur.Superviseur(null, null);
+            _Poste.Repondeur.Message("OK", "fin de journée");
+            _Poste.Repondeur.Superviseur(null, null);
             Touche(v, Keys.F12, false);
             Pomper(() => false, 2);
             Assert.DoesNotContain(Application.OpenForms.Cast<Form>(), f => f is RecordTemplate.RecordWindow && f.Visible);
-            Assert.Equal(false, Scalar("SELECT findejournee FROM entvte WHERE no_magasin = 7800002 AND caisse = 2"));
+            Assert.Equal(false, _Db.Scalar("SELECT findejournee FROM entvte WHERE no_magasin = 7800002 AND caisse = 2"));
             // Autorisée par le chef de caisse : la remise en banque s'ouvre.
-            _Repondeur.Message("OK", "fin de journée");
-            _Repondeur.Superviseur("chef78", "1234");
+            _Poste.Repondeur.Message("OK", "fin de journée");
+            _Poste.Repondeur.Superviseur("chef78", "1234");
             Touche(v, Keys.F12, false);
             Assert.NotNull(Fiche<RBAvengleNF525>());
         }
@@ -650,8 +610,8 @@ INSERT INTO clavierstactile (no_clavierstactile, libelle, donnees) VALUES (78003
             l.Show();
             global::Browse.Browse jours = Champ<global::Browse.Browse>(l, "browse1");
             Assert.True(Pomper(() => l.Enabled && jours.Items.Cast<BListViewItem>().Any(i => !i.Noeud && jours.TexteCase(i, (BColumnHeader)jours.Columns[1], false).Contains("Part-Dieu"))));
-            Assert.Empty(_Repondeur.Inattendues);
-            Assert.Empty(_Repondeur.Messages);
+            Assert.Empty(_Poste.Repondeur.Inattendues);
+            Assert.Empty(_Poste.Repondeur.Messages);
         }
 
         // ------------------------------------------------------------------------------------------------ outils
@@ -679,7 +639,7 @@ INSERT INTO clavierstactile (no_clavierstactile, libelle, donnees) VALUES (78003
 
         void JourneeDuJour(short caisse)
         {
-            if (Scalar(string.Format(CultureInfo.InvariantCulture, "SELECT no_entvte FROM entvte WHERE no_magasin = 7800002 AND caisse = {0} AND date_vte = CURRENT_DATE", caisse)) == null)
+            if (_Db.Scalar(string.Format(CultureInfo.InvariantCulture, "SELECT no_entvte FROM entvte WHERE no_magasin = 7800002 AND caisse = {0} AND date_vte = CURRENT_DATE", caisse)) == null)
                 MetierJourneeVente.CreateMetierJourneeVente(JeuFinJournee.Ctx(_Db), DateTime.Today, JeuFinJournee.Magasin, caisse, false, false, true);
         }
 
@@ -803,8 +763,6 @@ INSERT INTO clavierstactile (no_clavierstactile, libelle, donnees) VALUES (78003
             });
         }
 
-        object Scalar(string sql) { return new ContexteMetier(new ProgressTraitment(), _Db.Pool).SQLReader(sql); }
-
         List<object[]> Lignes(string sql)
         {
             List<object[]> l = new List<object[]>();
@@ -819,13 +777,13 @@ INSERT INTO clavierstactile (no_clavierstactile, libelle, donnees) VALUES (78003
 
         string[] Fichiers(string appareil)
         {
-            string d = Path.Combine(_Peripheriques, appareil);
+            string d = Path.Combine(_Poste.Peripheriques, appareil);
             return Directory.Exists(d) ? Directory.GetFiles(d).OrderBy(x => x).ToArray() : new string[0];
         }
 
         string[] Pdf(string debut)
         {
-            return Directory.Exists(_Impressions) ? Directory.GetFiles(_Impressions, debut + "*.pdf").OrderBy(x => x).ToArray() : new string[0];
+            return Directory.Exists(_Poste.Impressions) ? Directory.GetFiles(_Poste.Impressions, debut + "*.pdf").OrderBy(x => x).ToArray() : new string[0];
         }
     }
 }

@@ -75,7 +75,7 @@ INSERT INTO cpcarte (no_cpcarte, no_cpparam, code, valeur, vendue) VALUES (75001
         public ModuleVentesTests(DbFixture db)
         {
             _Db = db;
-            Sql(Donnees);
+            _Db.Sql(Donnees);
             ParamsSet set = new ParamsSet();
             PluginGestionStock stock = new PluginGestionStock();
             stock.SetParamsList(set);
@@ -89,13 +89,6 @@ INSERT INTO cpcarte (no_cpcarte, no_cpparam, code, valeur, vendue) VALUES (75001
         readonly ParamsValues _Params;
 
         ContexteMetier Ctx() { return new ContexteMetier(new ProgressTraitment(), _Db.Pool) { UserParams = _Params, Rights = new IOLicence.Rights(true) }; }
-
-        void Sql(string sql)
-        {
-            IDbConnection c = _Db.Pool.GetConnection(new ProgressTraitment());
-            try { using (IDbCommand cmd = c.CreateCommand()) { cmd.CommandText = sql; cmd.ExecuteNonQuery(); } }
-            finally { _Db.Pool.Delock(c); }
-        }
 
         object Scalar(string sql) { return Ctx().SQLReader(sql); }
 
@@ -406,7 +399,7 @@ INSERT INTO cpcarte (no_cpcarte, no_cpparam, code, valeur, vendue) VALUES (75001
             MetierDebit relu = MetierDebit.LoadLigVte(Ctx(), d1.GetLigVteNoLigVte().Value, true, true);
             relu.SetLigVteLibelle("un message");
             relu.Sauvegarde(Ctx(), true);
-            Sql("UPDATE ligvte SET pvtttc = pvtttc + 1 WHERE no_ligvte = " + d1.GetLigVteNoLigVte());
+            _Db.Sql("UPDATE ligvte SET pvtttc = pvtttc + 1 WHERE no_ligvte = " + d1.GetLigVteNoLigVte());
             relu = MetierDebit.LoadLigVte(Ctx(), d1.GetLigVteNoLigVte().Value, true, true);
             relu.SetLigVteLibelle("autre message");
             Assert.Throws<UEG_Exception>(() => relu.Sauvegarde(Ctx(), true));

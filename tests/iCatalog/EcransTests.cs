@@ -85,7 +85,7 @@ INSERT INTO sous_famille (no_sous_famille, no_famille, code_rfs, libelle, no_gro
         public EcransTests(DbFixture db)
         {
             _Db = db;
-            Sql(Donnees);
+            _Db.Sql(Donnees);
         }
 
         public void Dispose()
@@ -99,13 +99,6 @@ INSERT INTO sous_famille (no_sous_famille, no_famille, code_rfs, libelle, no_gro
         }
 
         // ------------------------------------------------------------------------------------------------ outils
-
-        void Sql(string sql)
-        {
-            IDbConnection c = _Db.Pool.GetConnection(new ProgressTraitment());
-            try { using (IDbCommand cmd = c.CreateCommand()) { cmd.CommandText = sql; cmd.ExecuteNonQuery(); } }
-            finally { _Db.Pool.Delock(c); }
-        }
 
         object Scalar(string sql)
         {
@@ -220,20 +213,11 @@ INSERT INTO sous_famille (no_sous_famille, no_famille, code_rfs, libelle, no_gro
             return b.Items.Cast<BListViewItem>().FirstOrDefault(i => Convert.ToString(i.Donnee(b.Columns.Count)) == reference.ToString(CultureInfo.InvariantCulture));
         }
 
-        static int PortLibre()
-        {
-            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
         ServeurPrestaShop Boutique()
         {
             string dossier = Path.Combine(Path.GetTempPath(), "r1-prestashop-" + Guid.NewGuid().ToString("N"));
             _Fichiers.Add(dossier);
-            ServeurPrestaShop boutique = new ServeurPrestaShop(PortLibre(), dossier);
+            ServeurPrestaShop boutique = new ServeurPrestaShop(Remplacant.PortLibre(), dossier);
             boutique.AjouterCle(Cle);
             return boutique;
         }
@@ -258,7 +242,7 @@ INSERT INTO sous_famille (no_sous_famille, no_famille, code_rfs, libelle, no_gro
                 URL = boutique == null ? "http://127.0.0.1:9/" : boutique.Adresse, APIKey = Cle,
                 CodeRFSDivers = "R1DIV", CodeRFSFraisDePort = "R1PORT", CodeRFSFraisEmballage = "R1EMB",
             };
-            Sql(string.Format(CultureInfo.InvariantCulture, @"
+            _Db.Sql(string.Format(CultureInfo.InvariantCulture, @"
 INSERT INTO si_site (no_si_site, libelle, site_type, main_domain_name, description, keywords, no_magasin, no_vendeur, no_typecarte, no_si_template, auth_id)
   VALUES ({0}, 'essai-r1-lyon', 1, 'WWW.Essai-R1.FR', 'Boutique en ligne', 'mode, lyon', 8800002, 8800003, 8800020, 8800030, 'cle-du-site-essai-r1-0123456789');
 INSERT INTO si_site (no_si_site, libelle, site_type, main_domain_name, no_magasin, no_vendeur, no_typecarte, params, auth_id)
@@ -527,7 +511,7 @@ INSERT INTO si_magasin (no_si_magasin, no_magasin, no_si_site, libelle, descript
             }
 
             // L'audit : une adresse redirigée vers une page qui répond, une redirigée vers une page absente, une non redirigée.
-            int port = PortLibre();
+            int port = Remplacant.PortLibre();
             using (HttpListener site = new HttpListener())
             {
                 site.Prefixes.Add("http://127.0.0.1:" + port + "/");
@@ -651,7 +635,7 @@ INSERT INTO si_magasin (no_si_magasin, no_magasin, no_si_site, libelle, descript
 
                 // « Prochaine resync complète. » : les repères de synchronisation du site sont effacés. « Réinitialisation totale » (réservée
                 // au profil 16384) : les correspondances autres que rayons, familles et sous-familles sont effacées.
-                Sql(string.Format(CultureInfo.InvariantCulture, @"
+                _Db.Sql(string.Format(CultureInfo.InvariantCulture, @"
 INSERT INTO mega_mappage_map (no_mega_mappage_map, nom, mode) VALUES (8800110, 'PrestaShop-{0}', 1) ON CONFLICT (nom) DO NOTHING;
 INSERT INTO mega_mappage_category (no_mega_mappage_category, no_mega_mappage_map, nom)
   SELECT c, m.no_mega_mappage_map, n FROM mega_mappage_map m, (VALUES (8800111, 'modele_syncinfo'), (8800112, 'marque'), (8800113, 'famille')) AS v(c, n)
@@ -683,7 +667,7 @@ INSERT INTO mega_mappage_item (no_mega_mappage_item, no_mega_mappage_category, n
         public void LOngletInternetDuMagasinChoisitLeSiteParDefautEtEnregistreSesInformationsAvecLeMagasin()
         {
             Sites();
-            Sql("INSERT INTO params_magasin_profil (no_magasin, no_profil, params_key, params_value) VALUES (8800002, 8800001, 'nowebsitedefaut', '" + SiteIps + "')");
+            _Db.Sql("INSERT INTO params_magasin_profil (no_magasin, no_profil, params_key, params_value) VALUES (8800002, 8800001, 'nowebsitedefaut', '" + SiteIps + "')");
             Form f = Ouvrir("iCatalog.PluginsBaseSetup.Magasin", Gerant, "--magasin", Lyon.ToString(CultureInfo.InvariantCulture));
             Hote.FicheMagasin fiche = Assert.IsType<Hote.FicheMagasin>(f);
             Magasin onglet = Tous(f).OfType<Magasin>().Single();

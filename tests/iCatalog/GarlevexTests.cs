@@ -107,38 +107,20 @@ INSERT INTO si_modele (no_si_modele, no_si_site, no_modele, libelle, description
         public GarlevexTests(DbFixture db)
         {
             _Db = db;
-            Sql(Nettoyage + Donnees);
+            _Db.Sql(Nettoyage + Donnees);
         }
 
         public void Dispose()
         {
-            Sql(Nettoyage);
+            _Db.Sql(Nettoyage);
             if (Directory.Exists(_Dossier)) Directory.Delete(_Dossier, true);
-        }
-
-        void Sql(string sql)
-        {
-            IDbConnection c = _Db.Pool.GetConnection(new ProgressTraitment());
-            try { using (IDbCommand cmd = c.CreateCommand()) { cmd.CommandText = sql; cmd.ExecuteNonQuery(); } }
-            finally { _Db.Pool.Delock(c); }
-        }
-
-        object Scalar(string sql) { return new ContexteMetier(new ProgressTraitment(), _Db.Pool).SQLReader(sql); }
-
-        static int PortLibre()
-        {
-            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
         }
 
         /// <summary>Le site iCatalog de remplacement et le site si_site qui le désigne.</summary>
         SiteICatalog NouveauSite(string licenceID, string authID = AuthID)
         {
-            SiteICatalog site = new SiteICatalog(PortLibre(), _Dossier, licenceID, authID) { AttentePop = 2000 };
-            Sql(string.Format("INSERT INTO si_site (no_si_site, libelle, site_type, main_domain_name, auth_id, no_magasin, no_vendeur, caisse, no_typecarte, title, contact_mail) " +
+            SiteICatalog site = new SiteICatalog(Remplacant.PortLibre(), _Dossier, licenceID, authID) { AttentePop = 2000 };
+            _Db.Sql(string.Format("INSERT INTO si_site (no_si_site, libelle, site_type, main_domain_name, auth_id, no_magasin, no_vendeur, caisse, no_typecarte, title, contact_mail) " +
                 "VALUES ({0}, 'p3site', 1, '{1}', '{2}', 8300010, 8300015, 1, 8300210, 'Le site P3', 'contact@p3.test')", Site, site.Domaine, AuthID));
             return site;
         }
@@ -235,7 +217,7 @@ INSERT INTO si_modele (no_si_modele, no_si_site, no_modele, libelle, description
                 // une modification dans la base (NOTIFY) : seul ce qui a changé part ; le site réclame (KOK) ce qu'il a perdu
                 using (WebClient wc = new WebClient()) wc.UploadString("http://" + site.Domaine + "/controle/oublier?nom=modele&id=8300040", "");
                 int avant = Journal(site).Length;
-                Sql("UPDATE critmod SET libelle = 'rouge vif' WHERE no_critmod = 8300042");
+                _Db.Sql("UPDATE critmod SET libelle = 'rouge vif' WHERE no_critmod = 8300042");
                 Attendre(() => Tenu(site, "critmod")["8300042"].Contains("libelle=rouge vif"), "la déclinaison modifiée");
                 string[] ensuite = Journal(site).Skip(avant).Where(l => l.StartsWith("push")).ToArray();
                 Assert.Equal("push critmod 1 : KOK (modele:8300040)", ensuite[0]);
@@ -251,15 +233,15 @@ INSERT INTO si_modele (no_si_modele, no_si_site, no_modele, libelle, description
             using (SiteICatalog site = NouveauSite(serveur.Daemon.Environment.LicenceID))
             {
                 serveur.Demarrer();
-                Sql("INSERT INTO marque (no_marque, libelle) VALUES (8300029, 'p3 ancienne')");
+                _Db.Sql("INSERT INTO marque (no_marque, libelle) VALUES (8300029, 'p3 ancienne')");
                 Attendre(() => Tenu(site, "marque").ContainsKey("8300029") && Tenu(site, "bon").ContainsKey("8300220"), "la propagation");
                 // une marque effacée de la base (sans quarantaine : rien ne la retire du site) et une déclinaison perdue par le site
-                Sql("DELETE FROM marque WHERE no_marque = 8300029");
+                _Db.Sql("DELETE FROM marque WHERE no_marque = 8300029");
                 using (WebClient wc = new WebClient()) wc.UploadString("http://" + site.Domaine + "/controle/oublier?nom=critmod&id=8300042", "");
                 int avant = Journal(site).Length;
 
-                Sql("UPDATE si_site SET ips_sync = 10 WHERE no_si_site = " + Site);
-                Attendre(() => Journal(site).Skip(avant).Any(l => l.StartsWith("finishFullPush")) && Convert.ToInt32(Scalar("SELECT ips_sync FROM si_site WHERE no_si_site = " + Site)) == 0,
+                _Db.Sql("UPDATE si_site SET ips_sync = 10 WHERE no_si_site = " + Site);
+                Attendre(() => Journal(site).Skip(avant).Any(l => l.StartsWith("finishFullPush")) && Convert.ToInt32(_Db.Scalar("SELECT ips_sync FROM si_site WHERE no_si_site = " + Site)) == 0,
                     "la fin de la resynchronisation et ips_sync à 0");
 
                 string[] resync = Journal(site).Skip(avant).Where(l => !l.StartsWith("pop") && !l.Contains("NEW CHALLENGE")).ToArray();
@@ -280,10 +262,10 @@ INSERT INTO si_modele (no_si_modele, no_si_site, no_modele, libelle, description
         public void Un_site_sans_identifiant_valide_n_est_pas_connecte_et_un_jeton_refuse_arrete_l_envoi()
         {
             using (Serveur serveur = new Serveur(_Db))
-            using (SiteICatalog site = new SiteICatalog(PortLibre(), _Dossier, serveur.Daemon.Environment.LicenceID, "un-autre-identifiant-du-site"))
+            using (SiteICatalog site = new SiteICatalog(Remplacant.PortLibre(), _Dossier, serveur.Daemon.Environment.LicenceID, "un-autre-identifiant-du-site"))
             {
                 // le site 8300100 signe avec un AuthID que son serveur ne connaît pas ; le site 8300102 n'a pas d'AuthID valide (< 16 caractères)
-                Sql(string.Format("INSERT INTO si_site (no_si_site, libelle, site_type, main_domain_name, auth_id, no_magasin) VALUES " +
+                _Db.Sql(string.Format("INSERT INTO si_site (no_si_site, libelle, site_type, main_domain_name, auth_id, no_magasin) VALUES " +
                     "({0}, 'p3site', 1, '{1}', '{2}', 8300010), (8300102, 'p3court', 1, '{1}', 'court', 8300010)", Site, site.Domaine, AuthID));
                 serveur.Demarrer();
                 Attendre(() => serveur.Journal.Contains("BAD TOKEN") && Journal(site).Count(l => l.Contains("KO BAD TOKEN")) >= 2, "le refus du jeton");
@@ -331,26 +313,26 @@ INSERT INTO si_modele (no_si_modele, no_si_site, no_modele, libelle, description
             using (Serveur serveur = new Serveur(_Db))
             using (SiteICatalog site = NouveauSite(serveur.Daemon.Environment.LicenceID))
             {
-                Sql("UPDATE si_site SET flags = 4 WHERE no_si_site = " + Site); // avis des internautes acceptés
+                _Db.Sql("UPDATE si_site SET flags = 4 WHERE no_si_site = " + Site); // avis des internautes acceptés
                 string donne;
                 using (WebClient wc = new WebClient { Encoding = Encoding.UTF8 }) donne = wc.UploadString("http://" + site.Domaine + "/controle/evenements", Evenements);
                 Assert.Equal("OK 6 6", donne);
                 serveur.Demarrer();
                 Attendre(() => Lire(site, "/controle/evenements").Split('\n').All(l => l.EndsWith("\t1")), "la confirmation des 6 événements");
 
-                Assert.Equal(new[] { "martin paul paul@p3.test True 1" }, Lignes("SELECT nom, prenom, mail, motdepasse <> '', flag FROM membre WHERE no_membre = 8300300"));
-                Assert.Equal(new[] { "8300300 Maison Paul Martin lyon" }, Lignes("SELECT no_membre, libelle, raisonsociale, ville FROM adresses WHERE no_adresses = 8300301"));
+                Assert.Equal(new[] { "martin paul paul@p3.test True 1" }, _Db.Lignes("SELECT nom, prenom, mail, motdepasse <> '', flag FROM membre WHERE no_membre = 8300300"));
+                Assert.Equal(new[] { "8300300 Maison Paul Martin lyon" }, _Db.Lignes("SELECT no_membre, libelle, raisonsociale, ville FROM adresses WHERE no_adresses = 8300301"));
                 Assert.Equal(new[] { "8300302 0 8300300 8300310 129.7000 sonner deux fois", "8300306 1 8300300 8300310 39.9000 " },
-                    Lignes("SELECT no_si_entcdecli, typecommande, no_membre, no_si_transporteur, totalttc, texte FROM si_entcdecli WHERE no_si_site = " + Site + " ORDER BY 1"));
+                    _Db.Lignes("SELECT no_si_entcdecli, typecommande, no_membre, no_si_transporteur, totalttc, texte FROM si_entcdecli WHERE no_si_site = " + Site + " ORDER BY 1"));
                 Assert.Equal(new[] { "8300302 8300041 8300031 1 49.9000", "8300302 8300042 8300032 2 39.9000", "8300306 8300042 8300031 1 39.9000" },
-                    Lignes("SELECT l.no_si_entcdecli, a.no_critmod, a.no_libtaille, d.qte_cde, d.pvuttc FROM si_detcdecli d JOIN si_ligcdecli l USING (no_si_ligcdecli) " +
+                    _Db.Lignes("SELECT l.no_si_entcdecli, a.no_critmod, a.no_libtaille, d.qte_cde, d.pvuttc FROM si_detcdecli d JOIN si_ligcdecli l USING (no_si_ligcdecli) " +
                            "JOIN article a USING (no_article) WHERE l.no_si_entcdecli IN (8300302, 8300306) ORDER BY 1, 2, 3"));
-                Assert.Equal(new[] { "8300302 109.7000 AUTH-P3-1 -", "8300302 20.0000 P3BON 8300220" }, Lignes("SELECT m.no_si_entcdecli, m.rg, " +
+                Assert.Equal(new[] { "8300302 109.7000 AUTH-P3-1 -", "8300302 20.0000 P3BON 8300220" }, _Db.Lignes("SELECT m.no_si_entcdecli, m.rg, " +
                     "CASE WHEN m.no_bon IS NULL THEN m.transacid ELSE c.code END, COALESCE(m.no_bon::TEXT, '-') FROM si_modreg m LEFT JOIN bon b USING (no_bon) " +
                     "LEFT JOIN code c ON (c.no_code = b.no_code) WHERE m.no_si_entcdecli IN (8300302, 8300306) ORDER BY 2 DESC"));
-                Assert.Equal(new[] { "8300011 True" }, Lignes("SELECT no_magasin, date_annulation > now() FROM si_entcdecli WHERE no_si_entcdecli = 8300306"));
-                Assert.Equal(new[] { "8300040 8300300 4 Très belle robe" }, Lignes("SELECT no_modele, no_membre, rate, libelle FROM si_userrating WHERE no_si_userrating = 8300303"));
-                Assert.Equal(1L, Convert.ToInt64(Scalar("SELECT nb_visits FROM si_critmod WHERE no_si_critmod = 8300110")));
+                Assert.Equal(new[] { "8300011 True" }, _Db.Lignes("SELECT no_magasin, date_annulation > now() FROM si_entcdecli WHERE no_si_entcdecli = 8300306"));
+                Assert.Equal(new[] { "8300040 8300300 4 Très belle robe" }, _Db.Lignes("SELECT no_modele, no_membre, rate, libelle FROM si_userrating WHERE no_si_userrating = 8300303"));
+                Assert.Equal(1L, Convert.ToInt64(_Db.Scalar("SELECT nb_visits FROM si_critmod WHERE no_si_critmod = 8300110")));
                 // ce que l'ERP a fait des événements revient au site : le client et sa commande
                 Attendre(() => Tenu(site, "orderhead").ContainsKey("8300302") && Tenu(site, "client").ContainsKey("8300300"), "la commande et le client renvoyés au site");
             }
@@ -362,7 +344,7 @@ INSERT INTO si_modele (no_si_modele, no_si_site, no_modele, libelle, description
         public void Migre_le_site_IPS_vers_une_boutique_PrestaShop()
         {
             string dossierPS = Path.Combine(Path.GetTempPath(), "p3-prestashop-" + Guid.NewGuid().ToString("N"));
-            using (ServeurPrestaShop boutique = new ServeurPrestaShop(PortLibre(), dossierPS))
+            using (ServeurPrestaShop boutique = new ServeurPrestaShop(Remplacant.PortLibre(), dossierPS))
             {
                 try
                 {
@@ -373,7 +355,7 @@ INSERT INTO si_modele (no_si_modele, no_si_site, no_modele, libelle, description
                         TaxesEquv = "8300025=1", CodeRFSDivers = "811", CodeRFSFraisDePort = "811", CodeRFSFraisEmballage = "811",
                         Options = PrestaShopSyncOptions.PAHT | PrestaShopSyncOptions.ManageCategories | PrestaShopSyncOptions.ManageLibelles,
                     };
-                    Sql(string.Format("INSERT INTO si_site (no_si_site, libelle, site_type, main_domain_name, auth_id, no_magasin) VALUES ({0}, 'p3site', 1, 'www.p3.test', '{1}', 8300010);" +
+                    _Db.Sql(string.Format("INSERT INTO si_site (no_si_site, libelle, site_type, main_domain_name, auth_id, no_magasin) VALUES ({0}, 'p3site', 1, 'www.p3.test', '{1}', 8300010);" +
                         "INSERT INTO si_site (no_si_site, libelle, site_type, no_magasin, no_vendeur, caisse, params) VALUES ({2}, 'p3 prestashop', 2, 8300010, 8300015, 9, '{3}')",
                         Site, AuthID, SitePS, config.ToXml().Replace("'", "''")));
                     ReplicationDaemon daemon = Hote.DemarrerServeur(_Db.Pool, new ProgressTraitment());
@@ -381,12 +363,12 @@ INSERT INTO si_modele (no_si_modele, no_si_site, no_modele, libelle, description
                     ContexteMetier ctx = new ContexteMetier(new ProgressTraitment(), _Db.Pool) { UserParams = daemon.CreateEnvironment().UserParams };
 
                     ipsSite.CopySite(ctx, Site, SitePS);
-                    Assert.Equal(new[] { "8300041 1 robe rouge du site 2001-01-01", "8300042 1  2001-01-01" }, Lignes("SELECT no_critmod, published, libelle, " +
+                    Assert.Equal(new[] { "8300041 1 robe rouge du site 2001-01-01", "8300042 1  2001-01-01" }, _Db.Lignes("SELECT no_critmod, published, libelle, " +
                         "to_char(date_first_publish, 'YYYY-MM-DD') FROM si_critmod WHERE no_si_site = " + SitePS + " ORDER BY 1"));
-                    Assert.Equal(new[] { "8300020 p3-marque la marque" }, Lignes("SELECT no_marque, smart_url, summary FROM si_marque WHERE no_si_site = " + SitePS));
-                    Assert.Equal(new[] { "8300040 Robe d'été Une robe légère" }, Lignes("SELECT no_modele, libelle, description FROM si_modele WHERE no_si_site = " + SitePS));
+                    Assert.Equal(new[] { "8300020 p3-marque la marque" }, _Db.Lignes("SELECT no_marque, smart_url, summary FROM si_marque WHERE no_si_site = " + SitePS));
+                    Assert.Equal(new[] { "8300040 Robe d'été Une robe légère" }, _Db.Lignes("SELECT no_modele, libelle, description FROM si_modele WHERE no_si_site = " + SitePS));
                     ipsSite.CopySite(ctx, Site, SitePS); // déjà copié : rien ne change
-                    Assert.Equal(2L, Scalar("SELECT count(*) FROM si_critmod WHERE no_si_site = " + SitePS));
+                    Assert.Equal(2L, _Db.Scalar("SELECT count(*) FROM si_critmod WHERE no_si_site = " + SitePS));
 
                     // le catalogue exporté vers la boutique, puis les redirections des anciennes adresses vers les nouvelles
                     new PrestaShopWebService(ctx, new PrestaShopWebSiteConfiguration(ctx, SitePS)).SyncProducts();
@@ -414,16 +396,5 @@ INSERT INTO si_modele (no_si_modele, no_si_site, no_modele, libelle, description
             }
         }
 
-        List<string> Lignes(string sql)
-        {
-            List<string> r = new List<string>();
-            new ContexteMetier(new ProgressTraitment(), _Db.Pool).SQLReader(sql, l =>
-            {
-                string[] v = new string[l.DataReader.FieldCount];
-                for (int i = 0; i < v.Length; i++) v[i] = l.DataReader.IsDBNull(i) ? "-" : Convert.ToString(l.DataReader.GetValue(i), System.Globalization.CultureInfo.InvariantCulture);
-                r.Add(string.Join(" ", v));
-            });
-            return r;
-        }
     }
 }

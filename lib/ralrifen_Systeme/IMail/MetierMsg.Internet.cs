@@ -9,6 +9,7 @@ using LoadResources;
 using logger;
 using RepGestionBase;
 using TemplateObjet;
+using ralrifen_Systeme.Utilitaire;
 
 namespace ralrifen_Systeme.IMail
 {
@@ -161,8 +162,8 @@ namespace ralrifen_Systeme.IMail
                     Message.IsBodyHtml = true;
                     if (TypeInfo != "") Message.Headers.Add("X-Ralrifen-InfoSyst", TypeInfo);
                     AjouterPiecesJointes(Message);
-                    string Serveur = ServeurSMTP();
-                    using (SmtpClient Client = CreerClient(Serveur))
+                    string Serveur = CronTache.ServeurSMTP();
+                    using (SmtpClient Client = CronTache.CreerClient(Serveur))
                         Client.Send(Message);
                     ctx.Logs.Info(LoadPack.StringFormat("Message « {0} » envoyé par {1} à {2}", _Sujet, Serveur, Message.To.ToString()));
                 }

@@ -144,8 +144,8 @@ namespace ralrifen_Systeme.IMail
                         Message.IsBodyHtml = true;
                         foreach (UMessageAttachment P in _PiecesJointes)
                             Message.Attachments.Add(new Attachment(P.DataFilename, P.ContentType) { Name = P.Name });
-                        string Serveur = MetierMsg.ServeurSMTP();
-                        using (SmtpClient Client = MetierMsg.CreerClient(Serveur))
+                        string Serveur = CronTache.ServeurSMTP();
+                        using (SmtpClient Client = CronTache.CreerClient(Serveur))
                             Client.Send(Message);
                         ctx.Logs.Info(LoadPack.StringFormat("Courriel « {0} » envoyé par {1} à {2}", Message.Subject, Serveur, Message.To.ToString()));
                     }

@@ -17,6 +17,26 @@ namespace ralrifen_Systeme.Utilitaire
         /// <summary>Le serveur de courrier quand RALRIFEN_SMTP n'est pas donné : celui de cette machine.</summary>
         const string ServeurSMTPParDefaut = "127.0.0.1:25";
 
+        /// <summary>Le serveur de courrier du réglage RALRIFEN_SMTP (« hôte:port »).</summary>
+        public static string ServeurSMTP()
+        {
+            string Serveur = Environment.GetEnvironmentVariable("RALRIFEN_SMTP");
+            return string.IsNullOrWhiteSpace(Serveur) ? ServeurSMTPParDefaut : Serveur.Trim();
+        }
+
+        /// <summary>Le client SMTP du serveur « hôte:port » (port 25 par défaut).</summary>
+        public static SmtpClient CreerClient(string Serveur)
+        {
+            int Port = 25;
+            string Hote = Serveur;
+            int i = Serveur.LastIndexOf(':');
+            if (i > 0 && int.TryParse(Serveur.Substring(i + 1), NumberStyles.Integer, CultureInfo.InvariantCulture, out Port))
+                Hote = Serveur.Substring(0, i);
+            else
+                Port = 25;
+            return new SmtpClient(Hote, Port) { DeliveryMethod = SmtpDeliveryMethod.Network, EnableSsl = false, Timeout = 30000 };
+        }
+
         /// <summary>
         /// Livre les fichiers produits par la tâche :
         /// - à l'adresse URL : par FTP quand elle a un hôte (ftp://utilisateur:motdepasse@hôte:port/dossier, au travers du
@@ -111,16 +131,8 @@ namespace ralrifen_Systeme.Utilitaire
                         Flux.Add(F);
                         Message.Attachments.Add(new Attachment(F, Noms[i]));
                     }
-                    string Serveur = Environment.GetEnvironmentVariable("RALRIFEN_SMTP");
-                    Serveur = string.IsNullOrWhiteSpace(Serveur) ? ServeurSMTPParDefaut : Serveur.Trim();
-                    int Port = 25;
-                    string Hote = Serveur;
-                    int j = Serveur.LastIndexOf(':');
-                    if (j > 0 && int.TryParse(Serveur.Substring(j + 1), NumberStyles.Integer, CultureInfo.InvariantCulture, out Port))
-                        Hote = Serveur.Substring(0, j);
-                    else
-                        Port = 25;
-                    using (SmtpClient Client = new SmtpClient(Hote, Port) { DeliveryMethod = SmtpDeliveryMethod.Network, EnableSsl = false, Timeout = 30000 })
+                    string Serveur = ServeurSMTP();
+                    using (SmtpClient Client = CreerClient(Serveur))
                         Client.Send(Message);
                     ctx.Logs.Info(LoadPack.StringFormat("Message « {0} » envoyé par {1} à {2} avec {3} fichier(s)", Message.Subject, Serveur, Message.To.ToString(), Fichiers.Length));
                 }
