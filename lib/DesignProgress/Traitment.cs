@@ -203,7 +203,7 @@ namespace DesignProgress
             }
         }
 
-        /// <summary>Écrit l'erreur au journal et la montre à l'utilisateur (une annulation demandée par l'utilisateur n'est pas montrée).</summary>
+        /// <summary>Écrit l'erreur au journal et la montre à l'utilisateur (une annulation demandée par l'utilisateur n'est pas montrée, ni une erreur dont la fenêtre est fermée).</summary>
         internal static void MontrerErreur(IWin32Window proprietaire, Exception erreur, ULog journal)
         {
             CancelException annulation = erreur as CancelException;
@@ -213,7 +213,8 @@ namespace DesignProgress
                 return;
             }
             journal.Error(erreur);
-            if (!AvecInterface) return;
+            // la fenêtre qui attendait a été fermée : personne à qui la montrer, elle reste au journal
+            if (!AvecInterface || (proprietaire is Control && ((Control)proprietaire).IsDisposed)) return;
             UEG_Exception codee = erreur as UEG_Exception;
             string titre = codee != null ? codee.UError.Titre : LoadPack.Translate("Erreur");
             string texte = codee != null ? codee.UError.Message + Environment.NewLine + Environment.NewLine + codee.UError.Solution : erreur.Message;
