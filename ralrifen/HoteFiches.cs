@@ -118,9 +118,6 @@ namespace Ralrifen
                 Charger();
             }
 
-            /// <summary>Le magasin, chargé avec les PluginMetiers de l'onglet (null avant la fin du chargement).</summary>
-            public MetierMagasin Metier { get { return _Metier; } }
-
             void Charger()
             {
                 List<PluginMetier> plugins = ((IPluginMetier)_Onglet).PluginMetiers;

@@ -100,10 +100,6 @@ namespace ralrifen_Systeme.IMail
         /// <summary>Le texte du SMS.</summary>
         public string SmallBody = "";
 
-        public IEnumerable<string> MailRecipients { get { return _Courriels; } }
-        public IEnumerable<string> SMSRecipients { get { return _Numeros; } }
-        public IEnumerable<UMessageAttachment> Attachments { get { return _PiecesJointes; } }
-
         public void AddRecipient(string Destinataire)
         {
             if (string.IsNullOrWhiteSpace(Destinataire)) return;

@@ -51,16 +51,6 @@ namespace torbeZo
         public void SetAdressesTel1(string Valeur) { _Champs["tel1"] = Valeur ?? ""; }
         #endregion
 
-        /// <summary>Le numéro de l'adresse (après Sauvegarde pour une adresse nouvelle ; null avant).</summary>
-        public long? GetAdressesNoAdresses()
-        {
-            if (_NoEcrit != null) return _NoEcrit;
-            if (_Adresses == null || base.IsCreation()) return _NoForce;
-            return Convert.ToInt64(_Adresses["no_adresses"], CultureInfo.InvariantCulture);
-        }
-
-        long? _NoEcrit;
-
         /// <summary>Écrit l'adresse : création, ou mise à jour des champs changés.</summary>
         public override void Sauvegarde(ContexteMetier ContexteMetier, bool Reload = false)
         {
@@ -69,8 +59,7 @@ namespace torbeZo
             if (IsCreation())
             {
                 if (_NoForce != null) F.Add(new Field("no_adresses", _NoForce.Value));
-                NoReturns Retours = ContexteMetier.SendToReplicateur(new InstructionInsert("adresses", F));
-                _NoEcrit = _NoForce ?? Convert.ToInt64(Retours.ReturnNo_Interne("adresses"), CultureInfo.InvariantCulture);
+                ContexteMetier.SendToReplicateur(new InstructionInsert("adresses", F));
             }
             else if (F.Count > 0)
                 ContexteMetier.SendToReplicateur(new InstructionUpdate("adresses", F, Convert.ToString(_Adresses["no_adresses"], CultureInfo.InvariantCulture)));

@@ -2,7 +2,11 @@ namespace ralrifen_Systeme.Utilitaire
 {
     public abstract partial class CronTache
     {
-        /// <summary>Vrai si la tâche écrit son journal en lignes datées par opération (Do/DoStep), faux pour un journal de texte simple.</summary>
+        /// <summary>
+        /// Vrai si la tâche écrit son journal en lignes datées par opération (Do/DoStep), faux pour un journal de texte simple.
+        /// Ces deux réglages sont déclarés par les tâches (PrestaShopCron) ; le journal de ce serveur est toujours en lignes datées
+        /// et il n'est transmis à personne : aucun des deux n'est lu.
+        /// </summary>
         public virtual bool ModernLog { get { return false; } }
 
         /// <summary>
