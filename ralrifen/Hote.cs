@@ -11,7 +11,7 @@ namespace Ralrifen
 {
     /// <summary>
     /// L'hôte du programme : ouvre le pool de connexions sur la base, et sur une base qui ne les a pas,
-    /// crée les tables du fichier schema.sql livré avec le programme.
+    /// crée les tables du fichier schema.sql livré avec le programme, et les modèles d'impression (Modeles/) qu'elle n'a pas.
     /// </summary>
     public static partial class Hote
     {
@@ -35,6 +35,7 @@ namespace Ralrifen
             {
                 IDbConnection connexion = pool.GetConnection(traitment);
                 pool.Delock(connexion);
+                ImporterModeles(pool, traitment);
             }
             if (!pool.Is_SGBDM_Updated)
                 traitment.Logs.Warning(LoadPack.StringFormat("Le serveur PostgreSQL {0} est plus ancien que la version conseillée {1}", pool.Version_Actuelle, pool.Version_A_Avoir));

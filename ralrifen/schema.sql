@@ -607,6 +607,7 @@ CREATE TABLE IF NOT EXISTS mvtdet (
 );
 CREATE INDEX IF NOT EXISTS mvtdet_mvtlig ON mvtdet (no_mvtlig);
 -- mvtdet.t_typeent / t_sens : type et sens du document du magasin ; t_tva : TVA unitaire, sur pvht s'il est donné (pvht × (t_taxe1 − 1)), sinon comprise dans pvttc ;
+-- pvttc : sur une ligne qui n'a que pvht (émissions de transfert, ventes internes), pvht × t_taxe1, suivant pvht quand il change ;
 -- t_taxe1 / t_code_tva : coefficient (1 + taux, comme detvte.taxe1) et code de TVA du modèle dans le pays du magasin à la date de valeur.
 CREATE OR REPLACE FUNCTION ralrifen_mvtdet_t() RETURNS trigger AS $$
 BEGIN
@@ -625,6 +626,10 @@ BEGIN
         WHERE l.no_mvtlig = NEW.no_mvtlig LIMIT 1;
     NEW.t_taxe1 := COALESCE(NEW.t_taxe1, 1);
     NEW.t_code_tva := COALESCE(NEW.t_code_tva, 0);
+    IF NEW.pvht IS NOT NULL AND (NEW.pvttc IS NULL OR TG_OP = 'UPDATE' AND NEW.pvht IS DISTINCT FROM OLD.pvht
+                                 AND NEW.pvttc = round(OLD.pvht * OLD.t_taxe1, 4)) THEN
+        NEW.pvttc := round(NEW.pvht * NEW.t_taxe1, 4);
+    END IF;
     NEW.t_tva := CASE WHEN NEW.pvht IS NOT NULL THEN round(NEW.pvht * (NEW.t_taxe1 - 1), 4)
                       WHEN NEW.pvttc IS NOT NULL THEN round(NEW.pvttc - NEW.pvttc / NEW.t_taxe1, 4) ELSE 0 END;
     RETURN NEW;
@@ -633,6 +638,7 @@ $$ LANGUAGE plpgsql;
 DROP TRIGGER IF EXISTS mvtdet_t ON mvtdet;
 CREATE TRIGGER mvtdet_t BEFORE INSERT OR UPDATE OF no_mvtlig, pvht, pvttc, t_typeent, t_sens ON mvtdet
     FOR EACH ROW EXECUTE FUNCTION ralrifen_mvtdet_t();
+UPDATE mvtdet SET pvttc = round(pvht * t_taxe1, 4) WHERE pvttc IS NULL AND pvht IS NOT NULL;
 -- mvtmagasin.t_qt_cde / t_qt_mvtcde / t_qt_a : sommes des quantités de ses détails.
 CREATE OR REPLACE FUNCTION ralrifen_mvtmagasin_qt(mvtmag BIGINT) RETURNS void AS $$
     UPDATE mvtmagasin AS mm SET t_qt_cde = s.cde, t_qt_mvtcde = s.mvtcde, t_qt_a = s.a
@@ -1763,6 +1769,10 @@ CREATE TABLE IF NOT EXISTS mini_report_profil (
     no_profil BIGINT NOT NULL,
     location VARCHAR(100) NOT NULL DEFAULT ''
 );
+-- Les modèles d'impression livrés avec le programme (Modeles/*.xml, importés au démarrage dans definitions) pour les formats que
+-- nul module ne déclare : factures (FACTURE_DETAIL_1, repli de tous les formats de facture) et bon de réception client.
+INSERT INTO params_base (params_key, params_value) VALUES ('customreport_facture_detail_1', '{4d1f0c62-5b7e-4e1a-9a37-7c0e1f2a3b01}'),
+    ('customreport_bon_reception_client', '{e3a5b7c9-1d2f-4a6b-8c0e-2f4a6c8e0a01}') ON CONFLICT DO NOTHING;
 
 -- Mailings (MetierMailing) : l'envoi, ses destinataires et les bons qu'il a générés.
 CREATE TABLE IF NOT EXISTS mailing (
@@ -1917,7 +1927,9 @@ INSERT INTO marque (no_marque) VALUES (16384) ON CONFLICT DO NOTHING;
 INSERT INTO pays (no_pays) VALUES (16384) ON CONFLICT DO NOTHING;
 INSERT INTO monnaies (no_monnaies) VALUES (16384) ON CONFLICT DO NOTHING;
 INSERT INTO societe (no_societe) VALUES (16384) ON CONFLICT DO NOTHING;
-INSERT INTO pays (no_pays, pays, codeiso) VALUES (1949696, 'france', 'FR') ON CONFLICT DO NOTHING;
+-- codeiso : langue et pays, « fr-FR » (Ralvemex en lit le pays, la géolocalisation ses deux dernières lettres) ; 'FR' des bases d'avant.
+INSERT INTO pays (no_pays, pays, codeiso) VALUES (1949696, 'france', 'fr-FR') ON CONFLICT DO NOTHING;
+UPDATE pays SET codeiso = 'fr-FR' WHERE no_pays = 1949696 AND codeiso = 'FR';
 
 -- Ventes en caisse (suite) : colonnes ajoutées à des tables créées plus haut par d'autres blocs.
 -- Le magasin et la caisse où un profil vend (MetierJourneeVente.AutoCreateVente(ctx, no_profil, …)).
@@ -2118,11 +2130,18 @@ ALTER TABLE adresses ADD COLUMN IF NOT EXISTS memo TEXT NOT NULL DEFAULT '';
 CREATE OR REPLACE VIEW _view_u_adresses_facturation AS
     SELECT m.no_membre, f.no_adresses FROM membre AS m JOIN familleclient AS f ON (f.no_familleclient = m.no_familleclient);
 -- Pays : code ISO 3166 en minuscules (étiquettes Colissimo), expressions des numéros de ligne fixe et de mobile.
-ALTER TABLE pays ADD COLUMN IF NOT EXISTS iso_3166a2 VARCHAR(10) GENERATED ALWAYS AS (lower(codeiso)) STORED;
+-- iso_3166a2 : le pays de codeiso (ce qui suit le tiret) ; la colonne des bases d'avant, lower(codeiso), est refaite.
+DO $$ BEGIN
+    IF EXISTS (SELECT 1 FROM information_schema.columns WHERE table_schema = current_schema() AND table_name = 'pays'
+               AND column_name = 'iso_3166a2' AND generation_expression NOT LIKE '%regexp_replace%') THEN
+        ALTER TABLE pays DROP COLUMN iso_3166a2;
+    END IF;
+END $$;
+ALTER TABLE pays ADD COLUMN IF NOT EXISTS iso_3166a2 VARCHAR(10) GENERATED ALWAYS AS (lower(regexp_replace(codeiso, '^.*-', ''))) STORED;
 ALTER TABLE pays ADD COLUMN IF NOT EXISTS regex_tel1 VARCHAR(255) NOT NULL DEFAULT '';
 ALTER TABLE pays ADD COLUMN IF NOT EXISTS regex_portable VARCHAR(255) NOT NULL DEFAULT '';
 UPDATE pays SET regex_tel1 = '^(\+33|0033|0)[1-59][0-9]{8}$', regex_portable = '^(\+33|0033|0)[67][0-9]{8}$'
-    WHERE codeiso = 'FR' AND regex_tel1 = '' AND regex_portable = '';
+    WHERE codeiso = 'fr-FR' AND regex_tel1 = '' AND regex_portable = '';
 -- Code douanier (système harmonisé) des rayons, familles et sous-familles (déclaration CN23 des envois hors UE).
 ALTER TABLE rayon ADD COLUMN IF NOT EXISTS hscode VARCHAR(20) NOT NULL DEFAULT '';
 ALTER TABLE famille ADD COLUMN IF NOT EXISTS hscode VARCHAR(20) NOT NULL DEFAULT '';

@@ -97,12 +97,12 @@ namespace AvTextBox
             set { Choisir(value == 0 ? "" : value.ToString(CultureInfo.InvariantCulture), null, true); }
         }
 
-        /// <summary>Choisit le numéro sans prévenir l'écran (son libellé est lu dans la base) ; null : aucun.</summary>
+        /// <summary>Le numéro choisi (null : aucun) ; l'affecter le choisit comme ChoixNo (son libellé est lu dans la base, l'écran est prévenu).</summary>
         [Browsable(false), DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
         public long? NextGenChoix
         {
             get { long no = ChoixNo; return no == 0 ? (long?)null : no; }
-            set { Choisir(value.HasValue ? value.Value.ToString(CultureInfo.InvariantCulture) : "", null, false); }
+            set { Choisir(value.HasValue ? value.Value.ToString(CultureInfo.InvariantCulture) : "", null, true); }
         }
 
         /// <summary>Le texte montré.</summary>

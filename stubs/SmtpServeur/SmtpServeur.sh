@@ -9,4 +9,5 @@ if [ $# -lt 1 ]; then
     echo "usage: $0 <folder> [host:port]" >&2
     exit 2
 fi
+mkdir -p "$1/cur" "$1/new" "$1/tmp"
 exec /usr/bin/python3 -m aiosmtpd -n -l "${2:-127.0.0.1:2525}" -c aiosmtpd.handlers.Mailbox "$1"

@@ -79,7 +79,7 @@ INSERT INTO ligcde (no_ligcde, no_entcde, no_critmod, date_liv, code_ligne) VALU
   (8300110, 8300100, 8300060, current_date + 7, 16384), (8300111, 8300101, 8300060, current_date + 2, 16384), (8300113, 8300103, 8300060, current_date, 16384);
 INSERT INTO detcde (no_detcde, no_ligcde, no_article, qt_cde, qt_liv, qt_ann) VALUES
   (8300120, 8300110, 8300071, 10, 2, 1), (8300121, 8300110, 8300072, 4, 0, 0), (8300122, 8300111, 8300072, 6, 0, 0), (8300124, 8300113, 8300071, 1, 0, 0);
-INSERT INTO adresses (no_adresses, adresse1, code_postal, ville, no_pays, tel1) VALUES (8300210, '3 avenue louise', '1050', 'ixelles', 8300001, '+3221111111');
+INSERT INTO adresses (no_adresses, adresse1, code_postal, ville, no_pays, tel1) VALUES (8300210, '3 rue nationale', '59800', 'lille', 1949696, '0321111111');
 INSERT INTO familleclient (no_familleclient, no_adresses) VALUES (8300211, 8300210);
 INSERT INTO membre (no_membre, no_familleclient, chef, nom, prenom, mail) VALUES (8300212, 8300211, TRUE, 'dupont', 'jEAN', 'jean.dupont@q2.test');
 INSERT INTO carte (no_carte, code, no_membre) VALUES (8300213, '0990000000017', 8300212);
@@ -150,7 +150,7 @@ INSERT INTO params_base (params_key, params_value) VALUES ('mailsysteme', 'robot
         {
             long reception = Transfert();
             string dossier = Path.Combine(Path.GetTempPath(), "q2-sed-" + Guid.NewGuid().ToString("N"));
-            using (Remplacant smtp = new Remplacant("/bin/sh", "stubs/SmtpServeur/SmtpServeur.sh", "{0}/courrier 127.0.0.1:{1}"))
+            using (Remplacant smtp = new Remplacant("/bin/sh", "stubs/SmtpServeur/SmtpServeur.sh", "{0} 127.0.0.1:{1}"))
             {
                 string avant = Environment.GetEnvironmentVariable("RALRIFEN_SMTP");
                 Environment.SetEnvironmentVariable("RALRIFEN_SMTP", "127.0.0.1:" + smtp.Port);
@@ -197,18 +197,18 @@ INSERT INTO params_base (params_key, params_value) VALUES ('mailsysteme', 'robot
                         _Db.Lignes("SELECT params_key, params_value FROM params_base WHERE params_key LIKE 'ralvemexcpt%' ORDER BY 1"));
 
                     // le message au destinataire, les trois fichiers joints
-                    string message = Remplacant.Attendre(() => Directory.GetFiles(Path.Combine(smtp.Dossier, "courrier", "new")).Select(File.ReadAllText).FirstOrDefault());
+                    string message = Remplacant.Attendre(() => Directory.GetFiles(Path.Combine(smtp.Dossier, "new")).Select(File.ReadAllText).FirstOrDefault());
                     Assert.Contains("Subject: Fichiers SED", message);
                     Assert.Contains("To: entrepot@ralvemex.test", message);
                     foreach (string f in new[] { "DA000001.Txt", "DR000001.Txt", "DO000001.Txt" })
                         Assert.Contains("filename=" + f, message);
 
-                    // les commandes internet du site : client belge, carte 099…, service du transporteur et point relais ; compteur des DO suivant
+                    // les commandes internet du site : client en France (pays du schéma, « fr-FR »), carte 099…, service du transporteur et point relais ; compteur des DO suivant
                     r = DerriereLaLicence(Exportation, ArgsExportation(dossier, true), out journal);
                     Assert.False(r.IsError, r.Message + journal);
                     string[] web = File.ReadAllLines(Path.Combine(dossier, "DO000002.Txt"));
                     Assert.Equal("OPESOC01CC8300220" + new string(' ', 24) + "0990000000017Jean DUPONT", web[1].Substring(0, 65));
-                    Assert.Equal("BE", Champ(web[1], 274, 275));
+                    Assert.Equal("FR", Champ(web[1], 274, 275));
                     Assert.Equal("BPOST24      R-4521       ", Champ(web[1], 356, 381));
                     Assert.Equal("cc8300220", _Db.Scalar("SELECT tag FROM si_entcdecli WHERE no_si_entcdecli = 8300220"));
                 }

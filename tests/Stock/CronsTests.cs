@@ -290,6 +290,7 @@ INSERT INTO critmod (no_critmod, no_modele, no_collection, libelle) VALUES
             Assert.Equal(new[] { "7000001 7000201 7 7 0", "7000001 7000202 1 1 0" }, _Db.Lignes("SELECT im.no_magasin, ia.no_article, ia.qsr, ia.qsb, ia.qsi FROM invnewarticle ia JOIN invmagasin im USING(no_invmagasin) WHERE im.no_invent = 7000501 ORDER BY 2"));
             Assert.Equal(new[] { "7000140" }, _Db.Lignes("SELECT no_critmod FROM invnewcritmod WHERE no_invent = 7000501"));
             Assert.Equal(2, Convert.ToInt32(_Db.Scalar("SELECT state FROM invent WHERE no_invent = 7000501")));
+            Assert.Equal("L'inventaire 7009999 n'existe pas", Lancer("Préparation d'inventaire", new PrepInvArgs { No_Invent = "7009999" }.ToXml()).Message);
         }
 
         [Fact]

@@ -113,7 +113,7 @@ UPDATE article AS a SET stock = v.stock, qvt = v.qvt FROM (VALUES (8001601, 5, 3
 INSERT INTO mvtent (no_mvtent, libelle) VALUES (8003001, 'vente au prado');
 INSERT INTO mvtmagasin (no_mvtmagasin, no_mvtent, no_magasin, no_magasinlien, typeent, soustype, sens, maj, datevaleur) VALUES (8003101, 8003001, 8000101, 8000102, 64, 4198400, -1, 2, '2001-03-14');
 INSERT INTO mvtlig (no_mvtlig, no_mvtmagasin, no_critmod) VALUES (8003201, 8003101, 8001501);
-INSERT INTO mvtdet (no_mvtdet, no_mvtlig, no_article, qt_mvt, pvht, pvttc) VALUES (8003301, 8003201, 8001601, 2, 20, 24);
+INSERT INTO mvtdet (no_mvtdet, no_mvtlig, no_article, qt_mvt, pvht) VALUES (8003301, 8003201, 8001601, 2, 20);
 ";
 
         readonly DbFixture _Db;
@@ -383,10 +383,6 @@ INSERT INTO mvtdet (no_mvtdet, no_mvtlig, no_article, qt_mvt, pvht, pvttc) VALUE
         [Fact]
         public void ImpressionEnPdfPuisDuplicataSigne()
         {
-            MetierDefinitions.Import(_Ctx, File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Modeles", "facture.rapport.xml")));
-            foreach (string b in new[] { "facture-entete.brique.xml", "facture-lignes.brique.xml", "facture-lignes-pu.calcul.xml", "facture-tva.brique.xml" })
-                MetierDefinitions.Import(_Ctx, File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Modeles", b)));
-            _Params.SetValue(CustomReport.GetParamName("FACTURE_DETAIL_1"), "{4d1f0c62-5b7e-4e1a-9a37-7c0e1f2a3b01}");
             string no = MetierFacture.CreateOrFacture(_Ctx, LvCarte.ToString(), true).GetFactureNoFacture().ToString();
             MetierFacture.TypeRecepteurFacture[] tous = (MetierFacture.TypeRecepteurFacture[])Enum.GetValues(typeof(MetierFacture.TypeRecepteurFacture));
             Assert.Equal(new[] { no }, MetierFacture.GetFacturesNotPrintedForType(_Ctx, tous, "", Soc1.ToString()).Select(i => i.NoFacture.ToString()));

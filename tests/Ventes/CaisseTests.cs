@@ -482,11 +482,14 @@ INSERT INTO si_modreg (no_si_modreg, no_si_entcdecli, no_reglement, rg, date_reg
             Assert.True(Pomper(() => v.Phase == PhaseDeVente.Vente && Debit(v) != null && Debit(v).GetLigVteNoLigVte() == no), "L499");
             Calme(v);
             Assert.Equal(1, Convert.ToInt32(Scalar("SELECT quarantaine FROM ligvte WHERE no_ligvte = " + no)));
-            // Il se finit comme une vente : le même débit, validé et signé.
+            // Il se finit comme une vente : le même débit, validé et signé ; 60 € tapés en espèces, le rendu montré après FT.
             MetierDebit repris = Debit(v);
-            Taper(v, "cb");
+            Taper(v, "es60");
             Taper(v, "FT");
             Assert.True(Pomper(() => repris.IsSigne() && v.Phase == PhaseDeVente.EnAttente), "L506");
+            Calme(v);
+            Assert.Contains("6,00", Champ<VLabel>(v, "vLabelTotal").Text);
+            Assert.Contains("Rendu monnaie", File.ReadAllText(Path.Combine(_Poste.Peripheriques, "afficheur", "affichage.txt")));
             Assert.Equal(new object[] { 0L, false, 0 }, Lignes("SELECT flag, signature IS NULL, quarantaine FROM ligvte WHERE no_ligvte = " + no).Single());
             Assert.Equal(1, Convert.ToInt32(Scalar("SELECT COUNT(*) FROM ligvte l JOIN entvte e USING (no_entvte) WHERE e.no_magasin = 7900002")));
             Assert.Single(Fichiers("ticket"));

@@ -78,9 +78,6 @@ INSERT INTO profil (no_profil, nom, no_magasin, caisse, no_rev_user) VALUES (780
     ON CONFLICT (no_profil) DO UPDATE SET no_magasin = EXCLUDED.no_magasin, caisse = EXCLUDED.caisse, no_rev_user = 7800502, quarantaine = 0;
 INSERT INTO profil (no_profil, nom, login, motdepasse) VALUES (7800007, 'Chef de caisse', 'chef78', 'sha256:t2:' || encode(sha256(('t2' || '1234')::bytea), 'hex'))
     ON CONFLICT (no_profil) DO UPDATE SET login = EXCLUDED.login, motdepasse = EXCLUDED.motdepasse, no_magasin = NULL, quarantaine = 0;
-INSERT INTO params_profil (no_profil, params_key, params_value) VALUES
-    (7800001, 'customreport_facture_detail_1', '{4d1f0c62-5b7e-4e1a-9a37-7c0e1f2a3b01}'), (7800001, 'customreport_bon_reception_client', '{e3a5b7c9-1d2f-4a6b-8c0e-2f4a6c8e0a01}')
-    ON CONFLICT (no_profil, params_key) DO UPDATE SET params_value = EXCLUDED.params_value;
 INSERT INTO groupe_profils (no_groupe_profils, groupname, rights) VALUES
     (7800040, 'Responsables Part-Dieu', '65;Vendre;Vendre_AccesFinDeJournée;VenteElectronique;VenteElectroniqueSaisie;Vente_DebitEnAttenteMesDebits_Ajout;Vente_DebitEnAttenteMesDebits_Sortie;VR_ACT_CAISSYS_CRT_GRAF;CSTRights_Gestion_Insert_NF525_Tiroir_custom;CSTRights_Gestion_Update_NF525_Facture'),
     (7800041, 'Vendeurs Part-Dieu', '65;Vendre;Vente_DebitEnAttenteMesDebits_Ajout;Vente_DebitEnAttenteMesDebits_Sortie'),
@@ -119,6 +116,8 @@ INSERT INTO critcode (no_critcode, no_code, no_critmod, no_libtaille) VALUES (78
 INSERT INTO adresses (no_adresses, adresse1, code_postal, ville, no_pays) VALUES (7800100, '8 quai Saint-Vincent', '69001', 'Lyon', 1949696) ON CONFLICT DO NOTHING;
 INSERT INTO familleclient (no_familleclient, no_adresses) VALUES (7800101, 7800100) ON CONFLICT DO NOTHING;
 INSERT INTO membre (no_membre, no_familleclient, chef, nom, prenom, no_magasin) VALUES (7800102, 7800101, TRUE, 'MOREAU', 'Luc', 7800002) ON CONFLICT DO NOTHING;
+INSERT INTO typecarte (no_typecarte, libelle) VALUES (7800104, 'Client Part-Dieu') ON CONFLICT DO NOTHING;
+INSERT INTO carte (no_carte, code, no_membre, no_typecarte) VALUES (7800103, '7800000000108', 7800102, 7800104) ON CONFLICT DO NOTHING;
 INSERT INTO clavierstactile (no_clavierstactile, libelle, donnees) VALUES (7800300, 'Caisse Part-Dieu',
     '<ClavierTactile taille=""56""><Touche libelle=""Veste"" code=""7800000000016"" ligne=""0"" colonne=""0"" couleur=""#cfe2ff""/><Touche libelle=""Écharpe"" code=""7800000000023"" ligne=""0"" colonne=""1""/><Touche libelle=""Guide"" code=""7800000000030"" ligne=""0"" colonne=""2""/><Touche libelle=""Espèces"" code=""ES"" ligne=""0"" colonne=""4"" couleur=""#d4edda""/><Touche libelle=""CB"" code=""CB"" ligne=""0"" colonne=""5"" couleur=""#d4edda""/><Touche libelle=""FT"" code=""FT"" ligne=""0"" colonne=""6"" largeur=""2"" couleur=""#f8d7da""/></ClavierTactile>')
     ON CONFLICT (no_clavierstactile) DO UPDATE SET donnees = EXCLUDED.donnees;
@@ -134,7 +133,7 @@ INSERT INTO clavierstactile (no_clavierstactile, libelle, donnees) VALUES (78003
         };
 
         static readonly object _Verrou = new object();
-        static string _Modeles;
+        static string _Photos;
 
         /// <summary>Donne ces options de vente au magasin (elles sont lues à l'ouverture de l'écran).</summary>
         public static void Options(DbFixture db, IDictionary<string, string> options)
@@ -157,7 +156,7 @@ INSERT INTO clavierstactile (no_clavierstactile, libelle, donnees) VALUES (78003
             return new ContexteMetier(new ProgressTraitment(), db.Pool) { UserParams = p, Rights = new IOLicence.Rights(true) };
         }
 
-        /// <summary>Remet le jeu en état (plus de ventes ni de factures au magasin) ; les photos et les modèles, une fois par base.</summary>
+        /// <summary>Remet le jeu en état (plus de ventes ni de factures au magasin) ; les photos, une fois par base (les modèles d'impression sont ceux que le programme livre).</summary>
         public static void Creer(DbFixture db)
         {
             db.Sql(Nettoyage);
@@ -165,14 +164,10 @@ INSERT INTO clavierstactile (no_clavierstactile, libelle, donnees) VALUES (78003
             Options(db, OptionsDeDepart);
             lock (_Verrou)
             {
-                if (_Modeles == db.Url) return;
+                if (_Photos == db.Url) return;
                 Photo(db, "t2-photo-veste-1", Color.SteelBlue);
                 Photo(db, "t2-photo-veste-2", Color.Sienna);
-                ContexteMetier c = Ctx(db);
-                foreach (string f in new[] { "facture.rapport.xml", "facture-entete.brique.xml", "facture-lignes.brique.xml", "facture-lignes-pu.calcul.xml",
-                    "facture-tva.brique.xml", "bon-reception-client.rapport.xml", "bon-reception-client-entete.brique.xml", "bon-reception-client-lignes.brique.xml" })
-                    norteRo.Metier.BaseSetup.MetierDefinitions.Import(c, File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Modeles", f)));
-                _Modeles = db.Url;
+                _Photos = db.Url;
             }
         }
 
@@ -308,6 +303,22 @@ INSERT INTO clavierstactile (no_clavierstactile, libelle, donnees) VALUES (78003
             Champ<Button>(u, "vAnnule").PerformClick();
             Assert.True(Pomper(() => u.IsDisposed));
 
+            // La facture d'une vente au client (sa carte) : il est repris, son adresse choisie par « … » garde son nom.
+            ContexteMetier c = JeuFinJournee.Ctx(_Db);
+            MetierDebit d = MetierJourneeVente.AutoCreateVente(c, JeuFinJournee.Responsable, false, false).CreateDebit(c, JeuFinJournee.Julie);
+            d.AddCarte(c, null, JeuFinJournee.Moreau, null);
+            d.AddDetail(c, Guide, QueVeuxTu.TAction.Aucune, 1, null);
+            d.AddModReg("es", null);
+            d.Sauvegarde(c, true);
+            u = Utilitaire(v, d.GetLigVteNoLigVte().Value);
+            Selection(u, ActionF8.Facture);
+            Champ<AvRecherche>(u, "avRechercheAddrCli").ChoixNo = 7800100;
+            Assert.True(Pomper(() => Champ<VTextBox>(u, "vTextBoxVille").Text == "Lyon"));
+            Assert.Equal("MOREAU Luc", Champ<VTextBox>(u, "vTextBoxNomClient").Text);
+            Valider(u);
+            Assert.True(Pomper(() => Pdf("Utilitaire_de_caisse").Length == 4));
+            Assert.Equal(new object[] { "moreau luc", JeuFinJournee.Moreau }, Lignes("SELECT f.ac_nom, f.no_membre FROM facture f JOIN ligvtefacture l USING (no_facture) WHERE l.no_ligvte = " + d.GetLigVteNoLigVte()).Single());
+
             // La facturette (slip 18 : le choix ne faisait rien) : une facture au nom saisi, imprimée sur l'imprimante des facturettes.
             long autre = Vente(1, Guide);
             u = Utilitaire(v, autre);
@@ -325,7 +336,7 @@ INSERT INTO clavierstactile (no_clavierstactile, libelle, donnees) VALUES (78003
             // Le bon de réception client (son rapport, un PDF).
             u = Utilitaire(v, autre);
             Action(u, ActionF8.BonReception);
-            Assert.True(Pomper(() => Pdf("Utilitaire_de_caisse").Length == 4));
+            Assert.True(Pomper(() => Pdf("Utilitaire_de_caisse").Length == 5));
             Assert.Empty(_Poste.Repondeur.Inattendues);
         }
 

@@ -13,7 +13,8 @@ namespace TemplateObjet.ParamsControl
     /// Les valeurs des paramètres d'un profil dans un magasin, gardées dans la base selon la ParamLocation de leur
     /// déclaration (params_base, params_magasin, params_profil, params_magasin_profil, clé params_key en minuscules).
     /// Un paramètre sans valeur à sa portée prend celle du magasin, puis celle de la base ; sans valeur enregistrée,
-    /// ou si une dépendance n'est pas remplie, il vaut sa valeur par défaut.
+    /// ou si une dépendance n'est pas remplie, il vaut sa valeur par défaut. Un paramètre non déclaré est gardé par profil :
+    /// sans valeur du profil, il prend celle du magasin, puis celle de la base (sinon null).
     /// </summary>
     public class ParamsValues : IParamsValues
     {
@@ -117,7 +118,7 @@ namespace TemplateObjet.ParamsControl
             string texte;
             Param param = _Set.GetParam(name);
             if (param == null)
-                return Lire(Portee.Profil, name, out texte) ? texte : null;
+                return Lire(Portee.Profil, name, out texte) || Lire(Portee.Magasin, name, out texte) || Lire(Portee.Base, name, out texte) ? texte : null;
             foreach (ParamDependency dependance in _Set.GetDependencies(param.Name))
                 if (!Equals(GetValue(dependance.DependsOn), dependance.Value))
                     return param.DefaultValue;

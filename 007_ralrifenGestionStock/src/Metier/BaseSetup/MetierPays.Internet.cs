@@ -8,8 +8,8 @@ namespace ralrifen_Systeme
         /// <summary>La province (ou l'état) du pays.</summary>
         public string GetPaysProvince() { return _Pays["province"] as string ?? ""; }
 
-        /// <summary>Le code ISO 3166 à deux lettres, en minuscules (fr, be…).</summary>
-        public string GetPaysCodeISO3166a2() { return (_Pays["codeiso"] as string ?? "").Trim().ToLowerInvariant(); }
+        /// <summary>Le code ISO 3166 à deux lettres, en minuscules (fr, be…) : le pays de codeiso (« fr-FR »), comme pays.iso_3166a2.</summary>
+        public string GetPaysCodeISO3166a2() { return Regex.Replace((_Pays["codeiso"] as string ?? "").Trim(), "^.*-", "").ToLowerInvariant(); }
 
         /// <summary>L'expression régulière des numéros de ligne fixe du pays ("" si elle n'est pas renseignée).</summary>
         public string GetPaysRegexTel1() { return _Pays["regex_tel1"] as string ?? ""; }

@@ -25,6 +25,7 @@ namespace Ventes
         /// <summary>
         /// Le débit est fini et ses droits accordés : il est enregistré (lignes, détails, règlements, signature NF525 chaînée au
         /// ticket précédent : MetierDebit.Sauvegarde), relu tel qu'écrit, puis imprimé (QueueQMF1Print), qui ouvre un nouveau débit.
+        /// Le rendu de monnaie est retenu avant l'écriture (qui l'ajoute en règlement) pour l'affichage du précédent rendu.
         /// En cas d'erreur le débit reste à l'écran et l'erreur est montrée sur la recherche.
         /// </summary>
         private void FinDeDebitAutorise(MetierDebit metierdebit, MetierDebit metierdebitold, bool isclone)
@@ -33,6 +34,7 @@ namespace Ventes
                 return;
             MetierDebit enregistre = null;
             _VerrouFT = true;
+            _RenduMonnaies = metierdebit.GetRenduMonnaies();
             SGBDM.Action(_FenetreVente.GetForm(), c =>
             {
                 metierdebit.Sauvegarde(c);

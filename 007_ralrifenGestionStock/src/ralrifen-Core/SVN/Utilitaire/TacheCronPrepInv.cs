@@ -27,9 +27,9 @@ namespace norteRo.Utilitaire.Inventaires
             if (string.IsNullOrEmpty(_Configuration.No_Invent))
                 throw new logger.UEG_Exception((int)logger.ErrorType.UserBAD, LoadPack.Translate("Aucun inventaire n'est choisi pour la préparation"));
 
-            MetierInventaire Inventaire = MetierInventaire.LoadInvent(ctx, _Configuration.No_Invent);
-            if (Inventaire.GetInventNoInvent() == null)
+            if (Convert.ToInt64(ctx.SQLReader(string.Format("SELECT count(*) FROM invent WHERE no_invent = {0}", long.Parse(_Configuration.No_Invent)))) == 0)
                 throw new logger.UEG_Exception((int)logger.ErrorType.UserBAD, LoadPack.StringFormat("L'inventaire {0} n'existe pas", _Configuration.No_Invent));
+            MetierInventaire Inventaire = MetierInventaire.LoadInvent(ctx, _Configuration.No_Invent);
 
             ctx.Logs.Info(LoadPack.StringFormat("Préparation de l'inventaire « {0} » du {1:d}", Inventaire.GetInventLibelle(), Inventaire.GetInventDate()));
             Inventaire.PreparationInventaire(ctx, _Configuration.UnInvParMagasin, _Configuration.ForceSaisieZero);
