@@ -181,12 +181,12 @@ namespace ralrifen_Ventes
             RecalculRemisesAuto();
         }
 
-        /// <summary>Recalcule la remise de la carte du client (carte de remise valable, fidélisation active) sur les lignes du débit.</summary>
+        /// <summary>Recalcule la remise de la carte du client (carte de remise valable, fidélisation active) sur les lignes du débit, sauf d'une vente internet (prix du site).</summary>
         public void RecalculRemisesAuto()
         {
             if (_Signe || _MetierJourneeVente == null) return;
             ModReg Existante = _ModRegs.FirstOrDefault(M => M.IsRemiseAuto);
-            decimal Remise = IsRFActive ? _RemiseCarte() : 0m;
+            decimal Remise = IsRFActive && (Int64Flag & 4) == 0 ? _RemiseCarte() : 0m;
             if (Remise == 0m)
             {
                 if (Existante != null) Existante.Remove();

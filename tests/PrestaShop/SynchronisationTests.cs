@@ -88,7 +88,7 @@ INSERT INTO critcode (no_critcode, no_code, no_critmod, no_libtaille) VALUES (82
   (8200092, 8200082, 8200061, 8200041), (8200093, 8200083, 8200060, 8200041), (8200094, 8200084, 8200060, 8200042), (8200095, 8200085, 8200061, 8200041),
   (8200096, 8200086, 8200062, 8200041), (8200097, 8200087, 8200062, 8200041);
 INSERT INTO reglement (no_reglement, type_reg, libelle, flag) VALUES (8200100, 'rg', 'Règlement site', 0), (8200101, 'rb', 'Bon de réduction site', 0), (8200102, 'pp', 'Paypal', 0);
-INSERT INTO typecarte (no_typecarte, libelle, actioncarte, duree_validite) VALUES (8200110, 'p2 carte web', 0, 12);
+INSERT INTO typecarte (no_typecarte, libelle, actioncarte, p100, duree_validite) VALUES (8200110, 'p2 carte web', 2, 5, 12);
 INSERT INTO adresses (no_adresses, adresse1, code_postal, ville, no_pays) VALUES (8200120, '3 rue des lilas', '75011', 'paris', 1949696);
 INSERT INTO familleclient (no_familleclient, no_adresses, no_magasin) VALUES (8200121, 8200120, 8200002);
 INSERT INTO membre (no_membre, no_familleclient, chef, ident, nom, prenom, mail, sexe) VALUES
@@ -322,7 +322,7 @@ INSERT INTO si_critmod (no_si_critmod, no_si_site, no_critmod, published, libell
             long client = _Boutique.Ajouter("customers", E("customer", E("active", 1), E("newsletter", 0), E("id_gender", 2), E("lastname", "Durand"), E("firstname", "Sophie"),
                 E("email", "sophie.durand@exemple-p2.fr"), E("date_upd", D(DateTime.Now.AddMinutes(-40)))));
             DateTime h = DateTime.Now.AddMinutes(-30);
-            long a = Commande(h, client, "paypal", 64.90m, 4.90m, 0, 0, 2, new object[] { 1, 1, 2, "P2EAN0001", "3820000000010", 25m });   // EAN, port
+            long a = Commande(h, client, "paypal", 64.90m, 4.90m, 0, 0, 2, new object[] { 1, 1, 2, "P2EAN0001", "3820000000010", 25m });   // EAN, port, carte du site (5 %) : montants de la boutique
             long b = Commande(h.AddMinutes(1), 0, "bankwire", 9, 0, 2, 5, 2, new object[] { 2, 0, 1, "ZZZ", "3820000000041", 10m });       // GENCODE, emballage, bon
             long c = Commande(h.AddMinutes(2), 0, "ps_checkpayment", 20, 0, 0, 0, 2, new object[] { 9, 0, 1, "", "", 20m });             // inconnu, sous-payé
             Commande(h.AddMinutes(3), 0, "paypal", 36, 0, 0, 0, 6, new object[] { 1, 3, 1, "P2EAN0003", "3820000000034", 25m });           // annulée
