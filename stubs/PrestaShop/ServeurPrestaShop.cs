@@ -14,6 +14,7 @@
 //   DELETE /api/<res>/<id>/         (products take their combinations, stock, supplier links, prices and images with them)
 //   GET|HEAD /api/images/<base>/[<id>/[<image>/]], POST /api/images/<base>/<id>/ (multipart, part "image"), DELETE likewise
 //       base = products (several images per product, ids given here), manufacturers, categories, suppliers (one logo each).
+//   Every object has the fields of its resource that the bridge sends or reads, empty or at their default when not given (Champs).
 //   Computed as PrestaShop does: product quantity (its stock_availables) and associations/combinations|images, category
 //   level_depth and nb_products_recursive, manufacturer link_rewrite; a product or combination gets its stock_availables row.
 //   A key without a right on a resource/method is refused: 405 <errors><error><code>25</code><message>…</message></error></errors>.
@@ -380,6 +381,57 @@ namespace Stubs
             { "manufacturers", new[] { "link_rewrite" } },
         };
 
+        /// <summary>
+        /// Les champs de chaque ressource (ceux que le pont envoie ou lit), que la boutique garde et rend même quand on ne les lui donne pas :
+        /// « champ » vide, « champ=valeur » cette valeur, « champ=* » traduit (une valeur vide par langue), « champ=@ » la date de création.
+        /// </summary>
+        static readonly Dictionary<string, string> Champs = new Dictionary<string, string>
+        {
+            { "addresses", "id_customer=0,id_country=0,alias,company,lastname,firstname,address1,address2,postcode,city,phone,phone_mobile,deleted=0,date_upd=@" },
+            { "categories", "id_parent=0,active=0,id_shop_default=1,name=*,link_rewrite=*,meta_title=*,meta_description=*,description=*" },
+            { "combinations", "id_product=0,reference,supplier_reference,ean13,quantity=0,minimal_quantity=0,wholesale_price=0.000000,price=0.000000,default_on=0" },
+            { "configurations", "name,value" },
+            { "countries", "id_zone=0,iso_code,name=*" },
+            { "currencies", "name,iso_code,iso_code_num,sign,active=0" },
+            { "customers", "id_shop=1,id_gender=0,id_default_group=0,lastname,firstname,email,passwd,birthday=0000-00-00,active=0,newsletter=0,optin=0,date_upd=@" },
+            { "languages", "name,iso_code,active=0" },
+            { "manufacturers", "name,active=0,meta_title=*,meta_description=*,description=*" },
+            { "order_details", "id_order=0,product_id=0,product_attribute_id=0,product_ean13,product_reference,product_supplier_reference,product_quantity=0," +
+                "product_quantity_refunded=0,product_price=0.000000,unit_price_tax_excl=0.000000,unit_price_tax_incl=0.000000,total_price_tax_excl=0.000000," +
+                "total_price_tax_incl=0.000000,reduction_amount=0.000000,reduction_percent=0.000000,tax_rate=0.000000" },
+            { "order_histories", "id_order=0,id_order_state=0,date_add=@" },
+            { "order_states", "logable=0,invoice=0,delivery=0,hidden=0,send_email=0,name=*" },
+            { "orders", "id_shop=1,id_customer=0,current_state=0,valid=0,payment,total_paid=0.000000,total_shipping=0.000000,total_wrapping=0.000000," +
+                "total_discounts=0.000000,carrier_tax_rate=0.000000,invoice_date=0000-00-00 00:00:00,delivery_date=0000-00-00 00:00:00,date_add=@,date_upd=@" },
+            { "product_option_values", "id_attribute_group=0,name=*" },
+            { "product_options", "group_type,name=*,public_name=*" },
+            { "product_suppliers", "id_product=0,id_product_attribute=0,id_supplier=0,id_currency=0,product_supplier_reference,product_supplier_price_te=0.000000" },
+            { "products", "id_manufacturer=0,id_supplier=0,id_category_default=0,id_default_combination,id_tax_rules_group=0,id_shop_default=1,id_default_image=0," +
+                "reference,supplier_reference,ean13,price=0.000000,wholesale_price=0.000000,minimal_quantity=0,out_of_stock=0,active=0,available_for_order=0," +
+                "show_price=0,advanced_stock_management=0,width=0.000000,height=0.000000,depth=0.000000,weight=0.000000,name=*,link_rewrite=*,meta_title=*," +
+                "meta_description=*,description=*" },
+            { "specific_prices", "id_shop=0,id_cart=0,id_product=0,id_product_attribute=0,id_currency=0,id_country=0,id_group=0,id_customer=0," +
+                "id_specific_price_rule=0,price=0.000000,from_quantity=0,reduction=0.000000,reduction_tax=0,reduction_type,from=0000-00-00 00:00:00,to=0000-00-00 00:00:00" },
+            { "stock_availables", "id_product=0,id_product_attribute=0,id_shop=0,id_shop_group=0,quantity=0,depends_on_stock=0" },
+            { "stock_movement_reasons", "name=*" },
+            { "stock_movements", "id_product=0,id_product_attribute=0,id_stock_mvt_reason=0,quantity=0" },
+            { "suppliers", "name,active=0,link_rewrite,meta_title=*,meta_description=*,description=*" },
+            { "tags", "id_lang=0,name" },
+            { "tax_rule_groups", "name,active=0" },
+            { "taxes", "rate=0.000000,name=*" },
+        };
+
+        /// <summary>Ajoute à un objet créé les champs de sa ressource qu'on ne lui a pas donnés, à leur valeur par défaut.</summary>
+        void Completer(string ressource, XElement objet)
+        {
+            string champs;
+            if (!Champs.TryGetValue(ressource, out champs)) return;
+            foreach (string[] c in champs.Split(',').Select(c => c.Split(new[] { '=' }, 2)))
+                if (objet.Element(c[0]) == null)
+                    objet.Add(new XElement(c[0], c.Length == 1 ? "" : c[1] == "*" ? (object)_Donnees["languages"].Keys.Select(l => new XElement("language", new XAttribute("id", l), ""))
+                        : c[1] == "@" ? DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) : c[1]));
+        }
+
         static void Nettoyer(string ressource, XElement objet)
         {
             objet.Elements("id").Remove();
@@ -433,6 +485,7 @@ namespace Stubs
         long Creer(string ressource, XElement objet)
         {
             Nettoyer(ressource, objet);
+            Completer(ressource, objet);
             long id = ++_Derniers[ressource];
             objet.AddFirst(new XElement("id", id));
             _Donnees[ressource][id] = objet;

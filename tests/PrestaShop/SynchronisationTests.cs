@@ -287,9 +287,8 @@ INSERT INTO si_critmod (no_si_critmod, no_si_site, no_critmod, published, libell
                 E("email", "Sophie.Durand@Exemple-P2.fr"), E("date_upd", maintenant)));
             long claire = _Boutique.Ajouter("customers", E("customer", E("active", 1), E("newsletter", 0), E("id_gender", 2), E("lastname", "Martin"), E("firstname", "Claire"),
                 E("email", "claire.martin@exemple-p2.fr"), E("date_upd", maintenant)));
-            long adresse = _Boutique.Ajouter("addresses", E("address", E("id_customer", sophie), E("id_country", 8), E("alias", "Maison"), E("company", ""), E("lastname", "Durand"),
-                E("firstname", "Sophie"), E("address1", "12 Avenue des Tilleuls"), E("address2", ""), E("postcode", "69003"), E("city", "Lyon"), E("phone", "0478000000"), E("deleted", 0),
-                E("date_upd", maintenant)));
+            long adresse = _Boutique.Ajouter("addresses", E("address", E("id_customer", sophie), E("id_country", 8), E("alias", "Maison"), E("lastname", "Durand"),
+                E("firstname", "Sophie"), E("address1", "12 Avenue des Tilleuls"), E("postcode", "69003"), E("city", "Lyon")));   // les seuls champs requis
             _Db.Sql("INSERT INTO membre (no_membre, no_familleclient, chef, ident, nom, prenom, mail, sexe) VALUES (8200124, 8200121, FALSE, 'm', 'leroy', 'jean', 'jean.leroy@exemple-p2.fr', 1)");
             Pont(ws => ws.SyncClients());
 
