@@ -41,6 +41,11 @@ namespace Ralrifen
                 traitment.Logs.Error(LoadPack.Translate("Usage : ralrifen open <Espace.Fenetre> --profil N [--magasin N] [--caisse N] [nom=valeur …]"));
                 return 2;
             }
+            catch (UnauthorizedAccessException ex)
+            {
+                traitment.Logs.Error(ex.Message);
+                return 3;
+            }
             Application.ThreadException += (s, e) => MontrerErreur(e.Exception);
             traitment.Logs.Info(LoadPack.StringFormat("Écran {0} ouvert", fenetre.GetType().FullName));
             Application.Run(fenetre);

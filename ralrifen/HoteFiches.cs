@@ -11,6 +11,7 @@ using Listes;
 using LoadResources;
 using norteRo.Metier.BaseSetup;
 using RepMetier;
+using Templates;
 using VegaControl;
 using VegaControl.Templates;
 
@@ -50,6 +51,14 @@ namespace Ralrifen
                 foreach (string nom in valeurs.Keys)
                     if (!string.Equals(nom, "reference", StringComparison.OrdinalIgnoreCase))
                         throw new ArgumentException(LoadPack.StringFormat("La fiche {0} ne prend que reference=N, pas « {1} »", type.FullName, nom));
+                // Dans le programme, les fiches d'un assemblage qui a des fenêtres de gestion (ex. WebsiteModif, WebsitePrestaShop et
+                // WebsitesList) ne s'ouvrent que depuis elles, qui ne permettent de créer et de modifier qu'avec leurs droits (Rights) :
+                // ouverte seule, la fiche les demande aussi.
+                foreach (Type t in type.Assembly.GetTypes().Where(x => typeof(ManagingWindow).IsAssignableFrom(x) && !x.IsAbstract))
+                    using (ManagingWindow gestion = (ManagingWindow)Activator.CreateInstance(t))
+                        if (gestion.Rights != 0 && !SGBDM.Replicateur.CurrentRights.ContainsAll(gestion.Rights))
+                            throw new UnauthorizedAccessException(LoadPack.StringFormat("Droits insuffisants pour la fiche {0} (il faut le droit {1} de {2})",
+                                type.FullName, (int)gestion.Rights, t.FullName));
                 IBrowseRecordFormTemplate fiche = (IBrowseRecordFormTemplate)Activator.CreateInstance(type);
                 Form fenetre = fiche.CreateRecordWindow(null);
                 fiche.LoadData(reference ?? "", false);

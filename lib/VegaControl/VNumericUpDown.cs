@@ -16,6 +16,17 @@ namespace VegaControl
             set { Value = Math.Max(Minimum, Math.Min(Maximum, value)); }
         }
 
+        /// <summary>
+        /// Le texte vient d'être mis à la valeur : la prochaine modification du texte est une saisie. Sous Mono, ChangingText restait
+        /// levé quand le texte ne changeait pas (« 0 » au départ, ou la valeur qui vient d'être saisie) : la frappe suivante n'était pas
+        /// prise pour une saisie, et Value ne la lisait pas.
+        /// </summary>
+        protected override void UpdateEditText()
+        {
+            base.UpdateEditText();
+            ChangingText = false;
+        }
+
         protected override void OnValueChanged(EventArgs e)
         {
             base.OnValueChanged(e);

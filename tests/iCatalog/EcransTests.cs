@@ -594,7 +594,11 @@ INSERT INTO si_magasin (no_si_magasin, no_magasin, no_si_site, libelle, descript
                 PrestaShopXmlConfig encours = Champ<PrestaShopXmlConfig>(fiche, "_CurrentCfg");
                 Assert.True(Pomper(() => encours.CodeRFSFraisDePort == "R1PORT" && encours.CodeRFSFraisEmballage == "R1EMB" && encours.CodeRFSDivers == "R1DIV" && f.Enabled),
                     encours.CodeRFSFraisDePort + "/" + encours.CodeRFSFraisEmballage + "/" + encours.CodeRFSDivers + "/" + f.Enabled + "/" + (encours == Champ<PrestaShopXmlConfig>(fiche, "_CurrentCfg")));
-                Champ<VNumericUpDown>(fiche, "vNumericUpDownCaisse").ValueInt = 7;
+                // « Caisse Internet » tapée puis quittée par Tab.
+                VNumericUpDown caisse = Champ<VNumericUpDown>(fiche, "vNumericUpDownCaisse");
+                caisse.Focus();
+                caisse.Controls.OfType<TextBox>().Single().Text = "7";
+                f.SelectNextControl(caisse, true, true, true, true);
                 AvComboBoxEnum methode = Champ<AvComboBoxEnum>(fiche, "avComboBoxEnumMethodStock");
                 Assert.Equal(3, methode.Items.Count);
                 methode.SelectedItem = PrestaShopCatalogMethod.AllInCombi;
@@ -607,10 +611,18 @@ INSERT INTO si_magasin (no_si_magasin, no_magasin, no_si_site, libelle, descript
                 Champ<VCheckBox>(fiche, "vCheckBoxDoNotSyncStock").Checked = true;
                 Champ<AvComboBoxMap>(fiche, "avComboBoxMapCurrency").SelectedItem = "1";
                 Champ<AvComboBoxMap>(fiche, "avComboBoxMapSMR").SelectedItem = "2";
+                // Une correspondance de règlements saisie dans la grille (la case s'ouvre au clic, au double clic, à F2 ; Tab passe à la
+                // suivante) : une ligne vide s'ajoute pour la suivante.
+                Champ<VTabControl>(fiche, "vTabControl1").SelectedTab = Champ<VTabPage>(fiche, "vTabPage4");
                 BListView reglements = Champ<BListView>(fiche, "blistViewRegls");
-                BListViewItem derniere = reglements.Items.Cast<BListViewItem>().Last();
-                derniere.data[0].donnee = "carte bancaire";
-                derniere.data[1].donnee = "CB";
+                int derniere = reglements.Items.Count - 1;
+                reglements.EditCase(derniere, 0);
+                Assert.True(reglements.CaseEditActivate);
+                reglements.Controls.OfType<AvRControl>().Single().Controls.OfType<TextBox>().Single().Text = "carte bancaire";
+                Assert.True(reglements.ValiderSaisie(true));
+                reglements.Controls.OfType<AvRControl>().Single().Controls.OfType<TextBox>().Single().Text = "CB";
+                Assert.True(reglements.ValiderSaisie(false));
+                Assert.Equal(derniere + 2, reglements.Items.Count);
                 BListView tva = Champ<BListView>(fiche, "blistViewTVA");
                 BListViewItem tva20 = tva.Items.Cast<BListViewItem>().First(i => Convert.ToString(((object[])i.data[0].donnee)[0]).StartsWith("TVA 20 (essai R1)"));
                 string taxe20 = taxes.First(t => t.Value == "FR Taux standard (20%)").Key;
@@ -706,7 +718,7 @@ INSERT INTO mega_mappage_item (no_mega_mappage_item, no_mega_mappage_category, n
         // ------------------------------------------------------------------------------------------------ droits
 
         [Fact]
-        public void SansLeDroitDesSitesLaListeSeConsulteSansCreerModifierNiSupprimer()
+        public void SansLeDroitDesSitesLaListeSeConsulteSansCreerModifierNiSupprimerEtSesFichesNeSOuvrentPasSeules()
         {
             Sites();
             WebsitesList liste = (WebsitesList)Ouvrir(typeof(WebsitesList).FullName, SansDroit);
@@ -715,6 +727,11 @@ INSERT INTO mega_mappage_item (no_mega_mappage_item, no_mega_mappage_category, n
             Assert.False(Champ<Button>(liste, "vButtonCreate").Visible);
             Assert.False(Champ<Button>(liste, "vButtonModify").Visible);
             Assert.False(Champ<Button>(liste, "vButtonDelete").Visible);
+
+            // Ouvertes seules, les fiches de la liste demandent aussi son droit (225).
+            Assert.Throws<UnauthorizedAccessException>(() => Ouvrir(typeof(WebsiteModif).FullName, SansDroit, "reference=" + SiteIps));
+            Assert.Throws<UnauthorizedAccessException>(() => Ouvrir(typeof(WebsitePrestaShop).FullName, SansDroit, "reference=" + SitePs));
+            Assert.Empty(Application.OpenForms.OfType<TemplateRecord.RecordTemplate.RecordWindow>());
         }
     }
 }
