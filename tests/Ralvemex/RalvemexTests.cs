@@ -166,10 +166,12 @@ INSERT INTO params_base (params_key, params_value) VALUES ('mailsysteme', 'robot
                     Assert.Equal(6, da.Length);
                     Assert.Equal("DDA000001            ", da[0].Substring(0, 21));
                     Assert.Equal(new[] { 514, 91, 514, 91 }, da.Skip(1).Take(4).Select(l => l.Length));
-                    Assert.Equal("RAEMSOC013663665000024   ROBE01 BLEU 38", da[1].Substring(0, 39));
-                    Assert.Equal("Robe lin", Champ(da[1], 61, 130).Trim());
-                    Assert.Equal("1000010A" + "00000" + "0000000000" + "000000030" + "000000020" + "000000010" + "000000000" + "000003990", Champ(da[1], 341, 408));
-                    Assert.Equal("RABMSOC018800000000123   8800000000123", da[4].Substring(0, 38));
+                    // (les tailles viennent dans l'ordre où la base rend les articles)
+                    string rae38 = da.Single(l => l.StartsWith("RAEMSOC013663665000024"));
+                    Assert.Equal("RAEMSOC013663665000024   ROBE01 BLEU 38", rae38.Substring(0, 39));
+                    Assert.Equal("Robe lin", Champ(rae38, 61, 130).Trim());
+                    Assert.Equal("1000010A" + "00000" + "0000000000" + "000000030" + "000000020" + "000000010" + "000000000" + "000003990", Champ(rae38, 341, 408));
+                    Assert.Contains(da, l => l.StartsWith("RABMSOC018800000000123   8800000000123"));
                     Assert.DoesNotContain(da, l => l.Contains("4006381333931") || l.Contains("3663665000017"));
                     Assert.StartsWith("F000000006", da[5]);
 
