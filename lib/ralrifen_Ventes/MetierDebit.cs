@@ -692,13 +692,16 @@ namespace ralrifen_Ventes
             return M;
         }
 
-        /// <summary>Le change à rendre : l'excédent des règlements s'il ne dépasse pas les espèces reçues ; 0 sinon.</summary>
+        /// <summary>
+        /// Le change à rendre, en négatif comme le règlement de rendu (la caisse en montre l'opposé) : moins l'excédent des règlements
+        /// s'il ne dépasse pas les espèces reçues ; 0 sinon.
+        /// </summary>
         public decimal GetRenduMonnaies()
         {
             decimal Exces = GetTotalReg() - GetTotalDetail();
             if (Exces <= 0m) return 0m;
             decimal Especes = GetModRegs().Where(M => M.TypeReglement == TypeReglement.Especes).Sum(M => M.Rg);
-            return Exces <= Especes ? Exces : 0m;
+            return Exces <= Especes ? -Exces : 0m;
         }
 
         /// <summary>Vrai si le débit est soldé (règlements = total, ou excédent rendu en espèces) et n'est pas vide.</summary>
@@ -706,7 +709,7 @@ namespace ralrifen_Ventes
         {
             if (IsVide()) return false;
             decimal Ecart = GetTotalReg() - GetTotalDetail();
-            return Math.Abs(Ecart) < 0.005m || (Ecart > 0m && GetRenduMonnaies() == Ecart);
+            return Math.Abs(Ecart) < 0.005m || (Ecart > 0m && GetRenduMonnaies() == -Ecart);
         }
 
         /// <summary>Vrai si le débit n'a ni ligne ni règlement.</summary>
@@ -890,10 +893,10 @@ namespace ralrifen_Ventes
             {
                 decimal Rendu = GetRenduMonnaies();
                 MetierJourneeVente.Reglement Especes = _MetierJourneeVente.GetReglementEspeces();
-                if (Rendu > 0m && Especes != null)
+                if (Rendu < 0m && Especes != null)
                 {
                     ModReg R = _NouveauReglement(Especes);
-                    R.SetMontant(-Rendu);
+                    R.SetMontant(Rendu);
                     R.SetRendu();
                 }
             }

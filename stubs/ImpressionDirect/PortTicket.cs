@@ -162,7 +162,7 @@ namespace Port
                 d.Colonnes(LoadPack.Translate("TOTAL TTC"), Document.Montant(Debit.GetTotalDetail(), symbole));
                 foreach (MetierDebit.ModReg m in Debit.GetModRegs(false))
                     d.Colonnes(m.Libelle, Document.Montant(m.Rg, symbole));
-                decimal rendu = Debit.GetRenduMonnaies();
+                decimal rendu = -Debit.GetRenduMonnaies();
                 if (rendu != 0m) d.Colonnes(LoadPack.Translate("Rendu"), Document.Montant(rendu, symbole));
                 string taux = Debit.GetLigVteMontantParTaux();
                 if (taux.Length > 0)

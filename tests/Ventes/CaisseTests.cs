@@ -411,7 +411,7 @@ INSERT INTO si_modreg (no_si_modreg, no_si_entcdecli, no_reglement, rg, date_reg
             Taper(v, "es");
             Assert.Equal(46.87m, Debit(v).GetModRegs()[3].Rg);
             Modifier(v, v.ListReglement, 3, v.ListReglement.Montant, "100");
-            Assert.Equal(53.13m, Debit(v).GetRenduMonnaies());
+            Assert.Equal(-53.13m, Debit(v).GetRenduMonnaies());
 
             string precedente = DerniereSignature();
             MetierDebit debit = Debit(v);
@@ -488,11 +488,11 @@ INSERT INTO si_modreg (no_si_modreg, no_si_entcdecli, no_reglement, rg, date_reg
             Taper(v, "FT");
             Assert.True(Pomper(() => repris.IsSigne() && v.Phase == PhaseDeVente.EnAttente), "L506");
             Calme(v);
-            Assert.Contains("6,00", Champ<VLabel>(v, "vLabelTotal").Text);
-            Assert.Contains("Rendu monnaie", File.ReadAllText(Path.Combine(_Poste.Peripheriques, "afficheur", "affichage.txt")));
+            Assert.Matches("rendu :\\s+6,00", Champ<VLabel>(v, "vLabelTotal").Text);
+            Assert.Matches("Rendu monnaie[\\s|]+6[,.]00", File.ReadAllText(Path.Combine(_Poste.Peripheriques, "afficheur", "affichage.txt")));
             Assert.Equal(new object[] { 0L, false, 0 }, Lignes("SELECT flag, signature IS NULL, quarantaine FROM ligvte WHERE no_ligvte = " + no).Single());
             Assert.Equal(1, Convert.ToInt32(Scalar("SELECT COUNT(*) FROM ligvte l JOIN entvte e USING (no_entvte) WHERE e.no_magasin = 7900002")));
-            Assert.Single(Fichiers("ticket"));
+            Assert.Matches("Rendu +6,00", File.ReadAllText(Fichiers("ticket").Single()));
         }
 
         [Fact]

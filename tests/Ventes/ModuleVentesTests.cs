@@ -156,7 +156,7 @@ INSERT INTO cpcarte (no_cpcarte, no_cpparam, code, valeur, vendue) VALUES (75001
             Assert.Equal(55m, d.GetTotalDetail());
             d.AddModReg("cb", 20m);
             d.AddModReg("es", 40m);
-            Assert.Equal(5m, d.GetRenduMonnaies());
+            Assert.Equal(-5m, d.GetRenduMonnaies());
             Assert.True(d.IsEquilibrer());
             d.Sauvegarde(Ctx(), true);
 
