@@ -24,10 +24,8 @@ namespace Ralrifen
         /// </summary>
         static void ImporterModeles(SqlConnectionsPool pool, ProgressTraitment traitment)
         {
-            string dossier = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Modeles");
-            if (!Directory.Exists(dossier)) return;
             ContexteMetier ctx = new ContexteMetier(traitment, pool);
-            foreach (string fichier in Directory.GetFiles(dossier, "*.xml").OrderBy(f => f.Contains(".rapport.") ? 1 : 0))
+            foreach (string fichier in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Modeles"), "*.xml").OrderBy(f => f.Contains(".rapport.") ? 1 : 0))
             {
                 string xml = File.ReadAllText(fichier);
                 if (MetierDefinitions.LoadFromDefinitions(ctx, MetierDefinitions.ResolveFileDescription(xml).UID).GetDefinitionsNoDefinitions() == "")

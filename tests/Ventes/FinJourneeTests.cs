@@ -304,20 +304,15 @@ INSERT INTO clavierstactile (no_clavierstactile, libelle, donnees) VALUES (78003
             Assert.True(Pomper(() => u.IsDisposed));
 
             // La facture d'une vente au client (sa carte) : il est repris, son adresse choisie par « … » garde son nom.
-            ContexteMetier c = JeuFinJournee.Ctx(_Db);
-            MetierDebit d = MetierJourneeVente.AutoCreateVente(c, JeuFinJournee.Responsable, false, false).CreateDebit(c, JeuFinJournee.Julie);
-            d.AddCarte(c, null, JeuFinJournee.Moreau, null);
-            d.AddDetail(c, Guide, QueVeuxTu.TAction.Aucune, 1, null);
-            d.AddModReg("es", null);
-            d.Sauvegarde(c, true);
-            u = Utilitaire(v, d.GetLigVteNoLigVte().Value);
+            long client = Vente(1, JeuFinJournee.Moreau, new[] { Guide }, ("es", null));
+            u = Utilitaire(v, client);
             Selection(u, ActionF8.Facture);
             Champ<AvRecherche>(u, "avRechercheAddrCli").ChoixNo = 7800100;
             Assert.True(Pomper(() => Champ<VTextBox>(u, "vTextBoxVille").Text == "Lyon"));
             Assert.Equal("MOREAU Luc", Champ<VTextBox>(u, "vTextBoxNomClient").Text);
             Valider(u);
             Assert.True(Pomper(() => Pdf("Utilitaire_de_caisse").Length == 4));
-            Assert.Equal(new object[] { "moreau luc", JeuFinJournee.Moreau }, Lignes("SELECT f.ac_nom, f.no_membre FROM facture f JOIN ligvtefacture l USING (no_facture) WHERE l.no_ligvte = " + d.GetLigVteNoLigVte()).Single());
+            Assert.Equal(new object[] { "moreau luc", JeuFinJournee.Moreau }, Lignes("SELECT f.ac_nom, f.no_membre FROM facture f JOIN ligvtefacture l USING (no_facture) WHERE l.no_ligvte = " + client).Single());
 
             // La facturette (slip 18 : le choix ne faisait rien) : une facture au nom saisi, imprimée sur l'imprimante des facturettes.
             long autre = Vente(1, Guide);
@@ -397,8 +392,8 @@ INSERT INTO clavierstactile (no_clavierstactile, libelle, donnees) VALUES (78003
         public void LaRemiseEnBanqueEnAveugleParCtrlF12EnregistreLesMontantsComptesEtRefuseLesEcarts()
         {
             StandardVentesNF525 v = Caisse();
-            Vente(1, new[] { Veste }, ("cb", 100m), ("es", null));
-            Vente(1, new[] { Echarpe }, ("es", null));
+            Vente(1, null, new[] { Veste }, ("cb", 100m), ("es", null));
+            Vente(1, null, new[] { Echarpe }, ("es", null));
             // Ctrl+F12 : la remise en banque seule ; en aveugle, ni montant attendu montré ni montant proposé.
             Touche(v, Keys.F12 | Keys.Control, false);
             RBAvengleNF525 remise = Fiche<RBAvengleNF525>();
@@ -432,8 +427,8 @@ INSERT INTO clavierstactile (no_clavierstactile, libelle, donnees) VALUES (78003
         {
             JeuFinJournee.Options(_Db, new Dictionary<string, string> { { "enaveugle", "false" } });
             StandardVentesNF525 v = Caisse();
-            Vente(1, new[] { Veste }, ("cb", null));
-            Vente(1, new[] { Guide, Guide }, ("es", null));
+            Vente(1, null, new[] { Veste }, ("cb", null));
+            Vente(1, null, new[] { Guide, Guide }, ("es", null));
             // Un débit en attente : perdu à la fin de journée.
             MetierJourneeVente j = MetierJourneeVente.AutoCreateVente(JeuFinJournee.Ctx(_Db), JeuFinJournee.Responsable, false, false);
             MetierDebit attente = j.CreateDebit(JeuFinJournee.Ctx(_Db), JeuFinJournee.Marc);
@@ -632,16 +627,17 @@ INSERT INTO clavierstactile (no_clavierstactile, libelle, donnees) VALUES (78003
         /// <summary>Un ticket du jour à la caisse donnée, fait par le module de ventes : un article par code, réglé en espèces.</summary>
         long Vente(short caisse, params string[] codes)
         {
-            return Vente(caisse, codes, ("es", null));
+            return Vente(caisse, null, codes, ("es", null));
         }
 
-        /// <summary>Un ticket du jour à la caisse donnée : ses articles et ses règlements (montant null : le reste).</summary>
-        long Vente(short caisse, string[] codes, params (string, decimal?)[] reglements)
+        /// <summary>Un ticket du jour à la caisse donnée : le client (sa carte) s'il est donné, ses articles et ses règlements (montant null : le reste).</summary>
+        long Vente(short caisse, long? membre, string[] codes, params (string, decimal?)[] reglements)
         {
             ContexteMetier c = JeuFinJournee.Ctx(_Db);
             JourneeDuJour(caisse);
             MetierJourneeVente j = MetierJourneeVente.AutoCreateVente(c, caisse == 2 ? JeuFinJournee.Vendeur : JeuFinJournee.Responsable, false, false);
             MetierDebit d = j.CreateDebit(c, JeuFinJournee.Julie);
+            if (membre != null) d.AddCarte(c, null, membre, null);
             foreach (string code in codes) d.AddDetail(c, code, QueVeuxTu.TAction.Aucune, 1, null);
             foreach ((string, decimal?) r in reglements) d.AddModReg(r.Item1, r.Item2);
             d.Sauvegarde(c, true);
