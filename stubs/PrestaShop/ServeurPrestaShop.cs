@@ -11,6 +11,7 @@
 //   GET|HEAD /api/<res>/<id>/       one object (404 if it does not exist)
 //   POST /api/<res>/                raw XML <prestashop><obj>…</obj></prestashop> (or form field xml=): 201 + the created object with its id
 //   PUT  /api/<res>/<id>/           the fields sent replace the ones kept: 200 + the object
+//   date_add (POST) and date_upd (POST, PUT) are the shop's own stamp, whatever is sent.
 //   DELETE /api/<res>/<id>/         (products take their combinations, stock, supplier links, prices and images with them)
 //   GET|HEAD /api/images/<base>/[<id>/[<image>/]], POST /api/images/<base>/<id>/ (multipart, part "image"), DELETE likewise
 //       base = products (several images per product, ids given here), manufacturers, categories, suppliers (one logo each).
@@ -196,7 +197,7 @@ namespace Stubs
             }
         }
 
-        /// <summary>Crée un objet comme le ferait un POST (par exemple une commande passée sur la boutique) ; rend son numéro.</summary>
+        /// <summary>Crée un objet comme le ferait un POST (par exemple une commande passée sur la boutique), mais aux dates données ; rend son numéro.</summary>
         public long Ajouter(string ressource, XElement objet)
         {
             lock (_Sync) return Creer(ressource, new XElement(objet));
@@ -890,6 +891,9 @@ namespace Stubs
                             else erreur = Verifier(ressource, objet);
                         }
                         if (erreur != null) { Erreur(ctx, 400, 31, erreur); return; }
+                        // la boutique date elle-même, quoi qu'on lui envoie : date_add à la création, date_upd à la création et à chaque changement
+                        objet.Elements().Where(c => c.Name == "date_add" || c.Name == "date_upd").Remove();
+                        if (garde != null && garde.Element("date_upd") != null) objet.Add(new XElement("date_upd", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)));
                         if (methode == "POST") id = Creer(ressource, objet);
                         else Fusionner(ressource, id, objet);
                         Xml(ctx, methode == "POST" ? 201 : 200, Sortie(ressource, _Donnees[ressource][id]));

@@ -289,8 +289,10 @@ INSERT INTO si_critmod (no_si_critmod, no_si_site, no_critmod, published, libell
                 E("email", "claire.martin@exemple-p2.fr"), E("date_upd", maintenant)));
             long adresse = _Boutique.Ajouter("addresses", E("address", E("id_customer", sophie), E("id_country", 8), E("alias", "Maison"), E("lastname", "Durand"),
                 E("firstname", "Sophie"), E("address1", "12 Avenue des Tilleuls"), E("postcode", "69003"), E("city", "Lyon")));   // les seuls champs requis
-            _Db.Sql("INSERT INTO membre (no_membre, no_familleclient, chef, ident, nom, prenom, mail, sexe) VALUES (8200124, 8200121, FALSE, 'm', 'leroy', 'jean', 'jean.leroy@exemple-p2.fr', 1)");
-            Pont(ws => ws.SyncClients());
+            _Db.Sql("INSERT INTO membre (no_membre, no_familleclient, chef, ident, nom, prenom, mail, sexe) VALUES (8200124, 8200121, FALSE, 'm', 'leroy', 'jean', 'jean.leroy@exemple-p2.fr', 1);" +
+                "INSERT INTO carte (no_carte, code, no_membre, no_typecarte, date_emit, date_validite) VALUES (8200125, 'P2JEAN', 8200124, 8200110, CURRENT_DATE, CURRENT_DATE + 365)");
+            Commande(DateTime.Now.AddHours(-3), 0, "paypal", 24, 0, 0, 0, 5, new object[] { 9, 0, 1, "", "", 20m });     // d'où part le pointeur des ventes
+            Pont(ws => { ws.SyncClients(); ws.ImportSales(); });
 
             // PrestaShop → ERP : Sophie devient un client (avec son adresse) du magasin du site ; Claire, reconnue par son courriel, est mise à jour
             Assert.Equal(new[] { "mme durand sophie 2 8200001 12 avenue des tilleuls 69003 lyon 1949696", "mme martin claire 2 8200002 - - - -" },
@@ -305,6 +307,13 @@ INSERT INTO si_critmod (no_si_critmod, no_si_site, no_critmod, published, libell
             _Db.Sql("UPDATE adresses SET adresse1 = '14 avenue des tilleuls' WHERE no_membre IN (SELECT no_membre FROM membre WHERE mail = 'sophie.durand@exemple-p2.fr')");
             Pont(ws => ws.SyncClients());
             Assert.Equal("14 avenue des tilleuls LYON", Valeur(_Boutique.Lire("addresses", adresse), "address1") + " " + Valeur(_Boutique.Lire("addresses", adresse), "city"));
+
+            // la commande que Jean, exporté, passe ensuite sur la boutique (son compte n'y est pas retouché) est une vente signée au montant de la
+            // boutique, à lui et avec sa carte (5 %) : la boutique a daté son compte à l'exportation, le pas des clients l'a relu et lié
+            Commande(DateTime.Now, long.Parse(Valeur(jean, "id")), "paypal", 24, 0, 0, 0, 2, new object[] { 9, 0, 1, "", "", 20m });
+            Pont(ws => { ws.SyncClients(); ws.ImportSales(); });
+            Assert.Equal(new[] { "24.0000 leroy 8200125 signé" }, _Db.Lignes("SELECT l.pvtttc, m.nom, l.no_carte, CASE WHEN l.signature <> '' THEN 'signé' ELSE '-' END " +
+                "FROM ligvte l JOIN entvte e USING (no_entvte) LEFT JOIN membre m ON (m.no_membre = l.no_membre) WHERE e.no_magasin = 8200001"));
         }
 
         // ------------------------------------------------------------------------------------------------ commandes → ventes
