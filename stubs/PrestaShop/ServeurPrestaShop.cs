@@ -430,7 +430,13 @@ namespace Stubs
             foreach (string[] c in champs.Split(',').Select(c => c.Split(new[] { '=' }, 2)))
                 if (objet.Element(c[0]) == null)
                     objet.Add(new XElement(c[0], c.Length == 1 ? "" : c[1] == "*" ? (object)_Donnees["languages"].Keys.Select(l => new XElement("language", new XAttribute("id", l), ""))
-                        : c[1] == "@" ? DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) : c[1]));
+                        : c[1] == "@" ? Maintenant() : c[1]));
+        }
+
+        /// <summary>L'heure de la boutique, au format de ses dates (date_add, date_upd).</summary>
+        static string Maintenant()
+        {
+            return DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
         }
 
         static void Nettoyer(string ressource, XElement objet)
@@ -893,7 +899,7 @@ namespace Stubs
                         if (erreur != null) { Erreur(ctx, 400, 31, erreur); return; }
                         // la boutique date elle-même, quoi qu'on lui envoie : date_add à la création, date_upd à la création et à chaque changement
                         objet.Elements().Where(c => c.Name == "date_add" || c.Name == "date_upd").Remove();
-                        if (garde != null && garde.Element("date_upd") != null) objet.Add(new XElement("date_upd", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)));
+                        if (garde != null && garde.Element("date_upd") != null) objet.Add(new XElement("date_upd", Maintenant()));
                         if (methode == "POST") id = Creer(ressource, objet);
                         else Fusionner(ressource, id, objet);
                         Xml(ctx, methode == "POST" ? 201 : 200, Sortie(ressource, _Donnees[ressource][id]));
