@@ -303,7 +303,9 @@ INSERT INTO si_critmod (no_si_critmod, no_si_site, no_critmod, published, libell
             Assert.Equal("LEROY Jean 1900-01-01", Valeur(jean, "lastname") + " " + Valeur(jean, "firstname") + " " + Valeur(jean, "birthday"));
             Assert.Equal(3, _Boutique.Lister("customers").Count(c => Valeur(c, "email").EndsWith("@exemple-p2.fr")));
 
-            // une adresse déjà liée, changée dans l'ERP, est renvoyée à PrestaShop
+            // une adresse déjà liée, changée dans l'ERP, est renvoyée à PrestaShop (après le passage qui relit une fois, aux mêmes valeurs,
+            // l'adresse que le pont a renvoyée : la boutique l'a datée)
+            Pont(ws => ws.SyncClients());
             _Db.Sql("UPDATE adresses SET adresse1 = '14 avenue des tilleuls' WHERE no_membre IN (SELECT no_membre FROM membre WHERE mail = 'sophie.durand@exemple-p2.fr')");
             Pont(ws => ws.SyncClients());
             Assert.Equal("14 avenue des tilleuls LYON", Valeur(_Boutique.Lire("addresses", adresse), "address1") + " " + Valeur(_Boutique.Lire("addresses", adresse), "city"));
