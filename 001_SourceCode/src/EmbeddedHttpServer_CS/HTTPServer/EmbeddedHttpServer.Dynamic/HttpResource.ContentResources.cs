@@ -285,6 +285,7 @@ namespace EmbeddedHttpServer.Core
                     {
                         lock (_CacheBuildingSyncObj)
                         {
+                            if (!File.Exists(fileNameStr))
                             using (var inStream = GetStream())
                             {
                                 using (var imgFromStream = System.Drawing.Image.FromStream(inStream))
@@ -401,6 +402,7 @@ namespace EmbeddedHttpServer.Core
                         // phase de préparation du cache
                         lock (_CacheBuildingSyncObj)
                         {
+                            if (!File.Exists(fileNameStr))
                             using (var tmpWS = File.Open(fileNameStr, FileMode.Create, FileAccess.Write, FileShare.None))
                             {
                                 using (var tmpWSW = new StreamWriter(tmpWS, Encoding.UTF8))
@@ -448,6 +450,7 @@ namespace EmbeddedHttpServer.Core
                     {
                         lock (_CacheBuildingSyncObj)
                         {
+                            if (!File.Exists(fileNameStr + "-packed"))
                             using (var tmpWS = File.Open(fileNameStr + "-packed", FileMode.Create, FileAccess.Write, FileShare.None))
                             {
                                 using (var tmpWSW = new StreamWriter(tmpWS))
