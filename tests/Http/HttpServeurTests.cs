@@ -129,6 +129,7 @@ namespace Ralrifen.Tests.Http
                 Assert.Equal("a=3 b=2 corps=", post.Texte);
                 var blocs = s.Envoyer("POST /lire HTTP/1.1\r\nContent-Type: text/plain\r\nTransfer-Encoding: chunked\r\n\r\n5\r\nbonjo\r\n3;x=y\r\nur!\r\n0\r\n\r\n")[0];
                 Assert.Equal("a= b= corps=bonjour!", blocs.Texte);
+                Assert.Equal("a=4 b= corps=", s.Envoyer("GET http://localhost/lire?a=4 HTTP/1.1\r\nHost: localhost\r\n\r\n")[0].Texte);   // URI absolue, puis Host
 
                 Assert.Equal(404, s.Get("/rien").Code);
                 var erreur = s.Get("/boum");

@@ -345,6 +345,8 @@ namespace EmbeddedHttpServer.Core
 			switch (key)
 			{
 				case "host":
+					if (_UriLine == null)
+						break;
 					var sb = new StringBuilder();
 					if (IsSSL)
 						sb.Append("https://");
