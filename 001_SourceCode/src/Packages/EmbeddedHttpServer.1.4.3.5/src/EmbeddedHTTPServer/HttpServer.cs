@@ -263,12 +263,15 @@ namespace EmbeddedHttpServer
 
 
                 lock (_FreeEndPoints)
+                {
+                    _FreeEndPoints.Clear();
                     for (int i = 0; i < _EndPoints.Length; i++)
                     {
                         var virtualSlot = new HttpVirtualSlot();
                         _EndPoints[i] = virtualSlot;
                         _FreeEndPoints.Enqueue(virtualSlot);
                     }
+                }
                 _FreeEndChanges.Set();
                 CleanResourcesTmpDir();
 
@@ -325,6 +328,7 @@ namespace EmbeddedHttpServer
                     int end = ssl_port + 500;
                     for (; ssl_port < end; ssl_port++)
                     {
+                        var portListeners = new List<HttpServerSlot>();
                         try
                         {
                             var listsDirs = new List<ListenAddressDirective>();
@@ -342,16 +346,22 @@ namespace EmbeddedHttpServer
                                 var sslListener = new HttpServerSlot(this, new TcpListener(localEndpoint), true, _Statitics.GetOrCreateForLAD(bind));
                                 sslListener.TcpListener.Start();
                                 sslListener.TcpListener.BeginAcceptTcpClient(OnNewConnection, sslListener);
-                                accessPoints.Add(sslListener);
+                                portListeners.Add(sslListener);
                                 //connecte le démarrage de l'écoute
                                 this.Logs.Info("écoute automatique en SSL sur {0}", bind);
                             }
 
+                            accessPoints.AddRange(portListeners);
                             break; //quite la boucle
                         }
-                        catch
+                        catch (Exception ex)
                         {
-
+                            foreach (var l in portListeners)
+                            {
+                                l.IsClosed = true;
+                                l.TcpListener.Stop();
+                            }
+                            Logs.Log(LogLevel.Debug, "ne peut écouter en SSL sur le port {0}", ex, ssl_port);
                         }
                     }
                 }
