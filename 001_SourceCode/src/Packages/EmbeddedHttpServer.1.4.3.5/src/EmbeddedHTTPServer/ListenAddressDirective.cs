@@ -30,7 +30,7 @@ namespace EmbeddedHttpServer
             {
                 var uri = new Uri(url.Replace("://*", "://0.0.0.0"));
                 bool ssl = uri.Scheme == Uri.UriSchemeHttps;
-                int port = !uri.IsDefaultPort ? uri.Port : ssl ? 443 : defaultPort;
+                int port = !uri.IsDefaultPort || HasExplicitPort(url) ? uri.Port : ssl ? 443 : defaultPort;
                 IPAddress ip;
                 if (IPAddress.TryParse(uri.Host.Trim('[', ']'), out ip))
                     ret.Add(new ListenAddressDirective(ip, port, ssl));
@@ -39,6 +39,18 @@ namespace EmbeddedHttpServer
                         ret.Add(new ListenAddressDirective(adr, port, ssl));
             }
             return ret.ToArray();
+        }
+
+        private static bool HasExplicitPort(string url)
+        {
+            int start = url.IndexOf("://", StringComparison.Ordinal);
+            start = start < 0 ? 0 : start + 3;
+            int end = url.IndexOfAny(new[] { '/', '?', '#' }, start);
+            string authority = end < 0 ? url.Substring(start) : url.Substring(start, end - start);
+            int at = authority.LastIndexOf('@');
+            if (at >= 0) authority = authority.Substring(at + 1);
+            int colon = authority.LastIndexOf(':');
+            return colon > authority.LastIndexOf(']') && colon < authority.Length - 1;
         }
 
         public override bool Equals(object obj)
