@@ -815,7 +815,7 @@ namespace EmbeddedHttpServer.Core
 								{
 									stream.Seek(range.Begin, SeekOrigin.Begin);
 									long length = range.Length;
-									int readData = 0;
+									long readData = 0;
 									if (ranges.Length > 1)
 									{
 										Write(partBoundary, 0, partBoundary.Length);
