@@ -1083,6 +1083,11 @@ namespace RepMetier
                     ICT = ContextTransaction.InterContexteTransaction;
                 }
             }
+            catch
+            {
+                RollBack();
+                throw;
+            }
             finally
             {
                 ContextTransaction.ExitMonitor(MutexRead);
