@@ -473,10 +473,10 @@ namespace RepMetier
         {
             for (int Cpt = Index; Cpt < Index + Count; Cpt++)
             {
-                _ClassTables[Index].Clear();
+                _ClassTables[Cpt].Clear();
 
-                _RemoveNo(_ClassTables[Index]);
-                _DicClass.Remove(_ClassTables[Index]._MagicNumber.Magic);
+                _RemoveNo(_ClassTables[Cpt]);
+                _DicClass.Remove(_ClassTables[Cpt]._MagicNumber.Magic);
             }
 
             _ClassTables.RemoveRange(Index, Count);
