@@ -622,7 +622,7 @@ namespace evleNex
                                 string modele = SqlDataResult.DataReader.GetString(15);
                                 string couleur = SqlDataResult.DataReader.GetString(16);
                                 string taille = SqlDataResult.DataReader.GetString(17);
-                                string[] codesCartes = SqlDataResult.DataReader.GetValue(18) as string[];
+                                string[] codesCartes = SqlDataResult.DataReader.GetValue(18) as string[] ?? new string[] { "" };
                                 string prenomCli = SqlDataResult.DataReader.GetString(19);
                                 string noTransporteur = SqlDataResult.DataReader.GetString(20);
                                 string codepartenaire = SqlDataResult.DataReader.GetString(21);
