@@ -67,7 +67,7 @@ namespace evleNex
                 Int32 i = 1;
                 do
                 {
-                    ODir = new DirectoryInfo(@".");
+                    ODir = new DirectoryInfo(_Configuration.URL.Path);
                     Listfi = ODir.GetFiles("S" + RalvemexParam + "*.txt");
                     if (Listfi.Length == 0)
                         break;
