@@ -476,7 +476,10 @@ namespace iCatalog.ManageWebsites
 		void GetCodeFromControl(string noRFS, GetCodeFromControlCallBack callback)
 		{
 			if (noRFS == null || noRFS == "")
+			{
+				callback("");
 				return;
+			}
 
 			string codeRFS = "";
 
