@@ -459,7 +459,7 @@ ORDER BY ma.nom, code_modele, n1.libelle, n2.libelle, n3.libelle, n4.libelle, lt
         public int? CountCommandesEnCours()
         {
             if (_CookieAwareWebClient == null)
-                Connexion();
+                _CookieAwareWebClient = Connexion();
             if (_CookieAwareWebClient == null)
                 return null;
 
