@@ -113,6 +113,7 @@ namespace norteRo.Metier.Mouvement
                     mvt = qtetotal;
                     mvtCde = qtetotal;
                     taillecde.Qte -= qtetotal;
+                    qtetotal = 0;
                     if (reliquat == false)
                     {
                         A = taillecde.Qte;
