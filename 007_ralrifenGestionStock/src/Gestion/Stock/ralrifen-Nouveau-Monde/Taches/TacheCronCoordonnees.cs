@@ -33,8 +33,8 @@ namespace norteRo.GeoLocalisation
                         v.no_code_postal = SqlDataResult.DataReader.GetString(0);
                         v.code_postal = SqlDataResult.DataReader.GetString(1);
                         v.ville = SqlDataResult.DataReader.GetString(2);
-                        v.pays = SqlDataResult.DataReader.GetString(3);
-                        string iso = SqlDataResult.DataReader.GetString(4);
+                        v.pays = SqlDataResult.DataReader.IsDBNull(3) ? "" : SqlDataResult.DataReader.GetString(3);
+                        string iso = SqlDataResult.DataReader.IsDBNull(4) ? "" : SqlDataResult.DataReader.GetString(4);
                         if (iso.Length >= 2)
                             v.isoPays = iso.Substring(iso.Length - 2, 2);
                         villes.Add(v);
