@@ -88,7 +88,7 @@ namespace norteRo.Metier.Mouvement {
 								if (ContexteMetier.UserParams.LocalComportement.OptionsRRTParDepot) {
 									ContexteMetier.SQLReader($"SELECT (no_societe = COALESCE((SELECT no_societe FROM magasin WHERE no_magasin = {infotra.No_MagasinR} AND code_depot <> {infotra.No_MagasinE}), no_societe)) and code_depot <> {infotra.No_MagasinR}, code_depot FROM magasin WHERE no_magasin = {infotra.No_MagasinE}",
 										data => {
-											dicSociete.Add(clemagasin, data.DataReader.GetBoolean(0) || data.DataReader.IsDBNull(1) ? (long?)null : data.DataReader.GetInt64(1));
+											dicSociete.Add(clemagasin, data.DataReader.IsDBNull(1) || data.DataReader.GetBoolean(0) ? (long?)null : data.DataReader.GetInt64(1));
 										});
 								} else {
 									dicSociete.Add(clemagasin, null);
