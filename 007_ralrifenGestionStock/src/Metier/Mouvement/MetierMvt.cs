@@ -149,7 +149,7 @@ namespace norteRo.Metier.Mouvement
                 sb.Append("LEFT JOIN libtaille AS lt ON(a.no_libtaille = lt.no_libtaille) ");
                 sb.Append("LEFT JOIN mvtmagasinlien AS mml ON(mml.no_mvtmagasinvers = mm.no_mvtmagasin) ");
                 sb.AppendFormat("WHERE mml.no_mvtmagasinref = {0} AND d.qt_mvt > 0 " +
-                    "AND a.no_libtaille NOT IN( SELECT distinct a1.no_libtaille FROM mvtdet AS d1 " +
+                    "AND (a.no_critmod, a.no_libtaille) NOT IN( SELECT distinct a1.no_critmod, a1.no_libtaille FROM mvtdet AS d1 " +
                     "LEFT JOIN mvtlig AS l1 ON (d1.no_mvtlig = l1.no_mvtlig) " +
                     "LEFT JOIN mvtmagasin AS mm1 ON(l1.no_mvtmagasin = mm1.no_mvtmagasin) " +
                     "LEFT JOIN article AS a1 ON(a1.no_article = d1.no_article) " +
