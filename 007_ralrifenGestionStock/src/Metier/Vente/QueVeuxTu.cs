@@ -331,14 +331,14 @@ namespace norteRo
                 {
                     Action = ActionArticle,
                     No_CritMod = Ligne.DataReader.GetInt64(0),
-                    No_LibTaille = Ligne.DataReader.GetInt64(1),
+                    No_LibTaille = Ligne.DataReader.IsDBNull(1) ? (long?)null : Ligne.DataReader.GetInt64(1),
                     Code = Ligne.DataReader.GetString(2),
                     Stock = Ligne.DataReader.GetInt32(3),
                     Quarantaine = Ligne.DataReader.GetInt32(4) == 0 ? TypeQuarantaine.Actif : TypeQuarantaine.Quarantaine,
                     Libelle = (Ligne.DataReader.GetString(5) + " " + (Ligne.DataReader.IsDBNull(6) ? "" : Ligne.DataReader.GetString(6))).Trim(),
                 });
             });
-            if (Informations.Count > 0 || ActionArticle != TAction.Aucune) return;
+            if (Informations.Count > 0) return;
 
             // Bons, cartes prépayées, cartes clients.
             Action |= TAction.EmetteurExiste;
