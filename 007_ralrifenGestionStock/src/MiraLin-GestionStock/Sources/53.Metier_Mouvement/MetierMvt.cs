@@ -99,7 +99,8 @@ namespace norteRo.Metier.Mouvement
 						mvtdet["pcf"] = Article["pa_hc"];
 						GetPAHT(Article, mvtdet, "paht");
 						TClassTable Article2 = GetArticle((long)no_magasinlien, MagicCritmod, ordre);
-						GetPCHT(Article2, mvtdet, "pvht", no_magasin, (long)no_magasinlien, PolitiquePrixCession.Pamp);
+						if (Article2 != null)
+							GetPCHT(Article2, mvtdet, "pvht", no_magasin, (long)no_magasinlien, PolitiquePrixCession.Pamp);
 					}
 				}
 				break;
@@ -113,7 +114,8 @@ namespace norteRo.Metier.Mouvement
 						mvtdet["pcf"] = Article["pa_hc"];
 						GetPAHT(Article, mvtdet, "paht");
 						TClassTable Article2 = GetArticle((long)no_magasinlien, MagicCritmod, ordre);
-						GetPCHT(Article2, mvtdet, "pvht", no_magasin, (long)no_magasinlien, PolitiquePrixCession.Pa);
+						if (Article2 != null)
+							GetPCHT(Article2, mvtdet, "pvht", no_magasin, (long)no_magasinlien, PolitiquePrixCession.Pa);
 					}
 				}
 				break;
