@@ -596,6 +596,10 @@ namespace norteRo.Metier.Mouvement
             }
             lock (MutexRead)
             {
+                if (_ModeleEnCours == null)
+                {
+                    return;
+                }
                 TClassTables Criteres = _ModeleEnCours.GetTables("critmod");
                 foreach (TClassTable MvtMagasins in (TClassTable)_MvtEnt.GetTables("mvtmagasin"))
                 {
