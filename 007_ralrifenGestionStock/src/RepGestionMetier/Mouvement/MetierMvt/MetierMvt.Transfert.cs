@@ -94,9 +94,7 @@ namespace norteRo.Metier.Mouvement
 										foreach (var Taille in kvpLigBt.Value.Tailles)
 											if (!ListLigneTra[clelecode2].Tailles.ContainsKey(Taille.Key))
 											{
-												ListLigneTra[clelecode2].Tailles.Add(Taille.Key, Taille.Value);
-												Taille.Value.Qte = 0;
-												Taille.Value.No_MvtDet = 0;
+												ListLigneTra[clelecode2].Tailles.Add(Taille.Key, Taille.Value.CloneZero());
 											}
 										if (CalculClePrix(kvpLigBt.Value) != CalculClePrix(ListLigneTra[clelecode2]))
 											throw new UEG_Exception(150995046);
@@ -309,15 +307,16 @@ namespace norteRo.Metier.Mouvement
 													byOrder = Taille.Metamorphose(tailligTra.Ordre, tailligTra.No_LibTaille, tailligTra.Qte);
 													break;
 												}
-												ListLigneTra[clelecode2].Tailles.Add(tailligTra.Ordre.ToString(),
-													byOrder);
+												if (!ListLigneTra[clelecode2].Tailles.ContainsKey(tailligTra.Ordre.ToString()))
+													ListLigneTra[clelecode2].Tailles.Add(tailligTra.Ordre.ToString(),
+														byOrder);
 
 												PA = byOrder.PaE;
 												PV = byOrder.PvE;
 												ManuelPA = byOrder.Manuel;
 												TotalQte += tailligTra.Qte;
 											}
-											else
+											else if (!ListLigneTra[clelecode2].Tailles.ContainsKey(tailligTra.Ordre.ToString()))
 												ListLigneTra[clelecode2].Tailles.Add(tailligTra.Ordre.ToString(),
 													tailligTra);
 											AjoutTailleTranfert(ContexteMetier, kvpLigBt.Value.No_MvtMagasin.ToString(), ListLigneTra[clelecode2],
