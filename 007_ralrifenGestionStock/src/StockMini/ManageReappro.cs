@@ -1135,13 +1135,11 @@ namespace norteRo.StockMini
                         StockArticle Ar = _ArtRPrioritaires[kv.Key][m.No_Mag];//article of the receiving shop
 
                         bool done = false;
-                        bool r = false;
 
                         foreach (KeyValuePair<string, StockArticle> trsMag in _ArtEPrioritaires[kv.Key])
                         {
                             if (Qenvoi.ContainsKey(trsMag.Value.No_Magasin))
                             {
-                                r = true;
                                 QteMag mE = Qenvoi[trsMag.Value.No_Magasin];
                                 if (mE.Qte == qte)//exact match
                                 {
@@ -1158,7 +1156,7 @@ namespace norteRo.StockMini
                                 }
                             }
                         }
-                        if (!r && !done)
+                        if (!done)
                         {
                             foreach (QteMag mE in ListE)
                             {
