@@ -358,7 +358,8 @@ namespace norteRo.Metier.Mouvement
                                                             this.GetMvtEntNoMvtEnt()),
                     delegate(SQLReaderResult data)
                     {
-                        listcritmod.Add(data.DataReader.GetInt64(0));
+                        if (!data.DataReader.IsDBNull(0))
+                            listcritmod.Add(data.DataReader.GetInt64(0));
                     });
 
             Dictionary<Int64, REntMvt> dicEntMvt = new Dictionary<long, REntMvt>();
