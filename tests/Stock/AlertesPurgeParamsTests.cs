@@ -171,6 +171,10 @@ namespace Ralrifen.Tests.Stock
                 Battements(scan);
                 // beta 38 : 1 < 0,2 × 11 ; alpha 39 : 1 < 0,2 × 9 ; alpha 38 : 5 ≥ 0,2 × 7.
                 Assert.Equal("1:11 2:13 3:12 3:13", EnAlerte());
+                // beta 39 : aucune vente depuis la date de la règle, 0 < 0,2 × 4.
+                Sql("INSERT INTO article (no_article, no_critmod, no_libtaille, no_magasin, stock) VALUES (6000014, " + Critmod + ", 6000032, " + Beta + ", 4)");
+                Battements(scan);
+                Assert.Equal("1:11 2:13 3:12 3:13 3:14", EnAlerte());
             }
         }
 

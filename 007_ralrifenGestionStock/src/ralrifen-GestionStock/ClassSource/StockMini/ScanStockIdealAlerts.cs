@@ -72,9 +72,9 @@ namespace norteRo.StockMini
                     string no_alerte = kvp.Key;
 
                     // sélection des articles aptes à déclancher une alerte selon le filtre
-                    StringBuilder sbReqAl = new StringBuilder("SELECT SUM(dv.qt_vte), a.no_article, GREATEST(a.stock, 0), aa.no_alerte_article, m.code_modele, lt.libelle, mag.nom ");
+                    StringBuilder sbReqAl = new StringBuilder("SELECT COALESCE(SUM(dv.qt_vte), 0), a.no_article, GREATEST(a.stock, 0), aa.no_alerte_article, m.code_modele, lt.libelle, mag.nom ");
                     sbReqAl.Append("FROM article AS a ");
-                    sbReqAl.Append("LEFT JOIN detvte AS dv ON (a.no_article = dv.no_article) ");
+                    sbReqAl.AppendFormat("LEFT JOIN detvte AS dv ON (a.no_article = dv.no_article AND dv.date_vte > '{0}' AND dv.maj = 2) ", StringSQL.FormatSQLDate(kvp.Value.date));
                     sbReqAl.Append("LEFT JOIN critmod AS c ON (a.no_critmod = c.no_critmod) ");
                     sbReqAl.Append("LEFT JOIN modele AS m ON (c.no_modele = m.no_modele) ");
                     sbReqAl.AppendFormat(@"LEFT JOIN alerte_article AS aa ON (a.no_article = aa.no_article AND aa.no_alerte = '{0}') ", kvp.Key);
@@ -86,7 +86,6 @@ namespace norteRo.StockMini
                     mFilter.XMLFilter = kvp.Value.XmlFilter;
 
                     sbReqAl.Append("WHERE (COALESCE(aa.enAlerte, false) = false) ");
-                    sbReqAl.AppendFormat(" AND dv.date_vte > '{0}' AND dv.maj = 2 ", StringSQL.FormatSQLDate(kvp.Value.date));
                     if (mFilter.SQLFilter != "")
                     {
                         sbReqAl.Append(" AND ");
