@@ -371,7 +371,7 @@ namespace norteRo.Metier.BaseSetup
 			ctx.SQLReader(strQuery.ToString(),
 				(result) =>
 				{
-					files.Add(new FileDescriptor(result.DataReader.GetString(8), result.DataReader.GetString(0), result.DataReader.GetString(2), result.DataReader.GetInt32(3), result.DataReader.GetString(4), (Category)result.DataReader.GetInt32(5), result.DataReader.GetString(1), result.DataReader.GetString(6), result.DataReader.GetString(7), result.DataReader.GetBoolean(9)));
+					files.Add(new FileDescriptor(result.DataReader.GetString(8), result.DataReader.GetString(0), result.DataReader.GetString(2), result.DataReader.GetInt32(3), result.DataReader.GetString(4), (Category)result.DataReader.GetInt32(5), result.DataReader.GetString(1), (result.DataReader.IsDBNull(6) ? null : result.DataReader.GetString(6)), (result.DataReader.IsDBNull(7) ? null : result.DataReader.GetString(7)), result.DataReader.GetBoolean(9)));
 				}
 			);
 
