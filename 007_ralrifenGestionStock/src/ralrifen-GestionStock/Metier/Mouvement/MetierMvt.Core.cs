@@ -1076,7 +1076,7 @@ namespace norteRo.Metier.Mouvement
         {
             List<LigneValidee> Lignes = new List<LigneValidee>();
             ContexteMetier.SQLReader(string.Format("SELECT d.no_mvtdet, d.qt_cde, d.qt_mvt, d.qt_mvtcde, d.qt_a, d.manuel, COALESCE(d.paht, 0), COALESCE(d.pvttc, 0), " +
-                "l.no_critmod, a.no_libtaille, COALESCE(c.pm, FALSE) " +
+                "l.no_critmod, COALESCE(a.no_libtaille, 0), COALESCE(c.pm, FALSE) " +
                 "FROM mvtdet AS d JOIN mvtlig AS l ON(l.no_mvtlig = d.no_mvtlig) LEFT JOIN article AS a ON(a.no_article = d.no_article) " +
                 "LEFT JOIN critmod AS c ON(c.no_critmod = l.no_critmod) WHERE l.no_mvtmagasin = {0} ORDER BY l.code_ligne, d.ordre", No_MvtMagasin),
                 delegate (SQLReaderResult Data)
@@ -1539,6 +1539,7 @@ namespace norteRo.Metier.Mouvement
                 {
                     foreach (KeyValuePair<TClassTable, bool> Detail in _Details())
                     {
+                        if (Detail.Value && (TypeRealMvt)(int)Detail.Key.Parent.Parent["typeent"] == TypeRealMvt.EmissionStock) continue;
                         return _Valeur(Detail.Key["pvht"]);
                     }
                     return 0M;
@@ -1547,6 +1548,7 @@ namespace norteRo.Metier.Mouvement
                 {
                     foreach (KeyValuePair<TClassTable, bool> Detail in _Details())
                     {
+                        if (Detail.Value && (TypeRealMvt)(int)Detail.Key.Parent.Parent["typeent"] == TypeRealMvt.EmissionStock) continue;
                         Detail.Key["pvht"] = value;
                         Detail.Key["manuel"] = Convert.ToInt32(Detail.Key["manuel"]) | (int)SaisiePrix.FixePv;
                     }
