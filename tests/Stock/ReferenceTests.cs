@@ -180,6 +180,10 @@ namespace Ralrifen.Tests.Stock
             t.SetTauxTaxeTaux(tva, t.AddTauxTaxe(tva, new DateTime(2014, 1, 1)), 0.2m);
             var federale = t.AddTaxe(France, TypeTaxe.Federale);
             t.SetTauxTaxeTaux(federale, t.AddTauxTaxe(federale, new DateTime(2000, 1, 1)), 0.05m);
+            const long Belgique = 5000010;
+            Sql("INSERT INTO pays (no_pays, pays) VALUES (" + Belgique + ", 't5 belgique') ON CONFLICT DO NOTHING");
+            var belge = t.AddTaxe(Belgique, TypeTaxe.Nouvelle);
+            t.SetTauxTaxeTaux(belge, t.AddTauxTaxe(belge, new DateTime(2000, 1, 1)), 0.21m);
             t.Sauvegarde(ctx, true);
 
             MetierGroupeTaxe l = MetierGroupeTaxe.LoadFromGroupeTaxe(ctx, t.RetourRef());
@@ -191,6 +195,10 @@ namespace Ralrifen.Tests.Stock
             Assert.Equal(0.05m, l.GetTauxTaxeTaux(France, DateTime.Today, TypeTaxe.Federale));
             Assert.Equal(120m, l.CalculHT(16384, DateTime.Today, 120m, 2));
             Assert.Equal(2, MetierGroupeTaxe.LoadFromGroupeTaxe(ctx, Convert.ToInt64(t.RetourRef()), France, new DateTime(2010, 1, 1)).GetTaxes(France).Count);
+            // Les taxes lues pour un pays laissent celles des autres pays à l'enregistrement.
+            l.GetTaxes(France);
+            l.Sauvegarde(ctx, true);
+            Assert.Single(MetierGroupeTaxe.LoadFromGroupeTaxe(ctx, t.RetourRef()).GetTaxes(Belgique));
         }
 
         [Fact]

@@ -310,7 +310,14 @@ namespace norteRo.Metier.BaseSetup
             /// </summary>
             public DateTime Date
             {
-                get { return (DateTime)_TauxTaxe["date"]; }
+                get
+                {
+                    Object Tmp = _TauxTaxe["date"];
+                    if (Tmp == null)
+                        return DateTime.MinValue;
+                    else
+                        return (DateTime)Tmp;
+                }
             }
             /// <summary>
             /// quarantaineに保存する
@@ -442,10 +449,10 @@ namespace norteRo.Metier.BaseSetup
                     {
                         List.Add(new Taxe(ClassTmp));
                     }
-                    else
-                    {
-                        ClassTmp.Delete();
-                    }
+                }
+                else
+                {
+                    ClassTmp.Delete();
                 }
             }
             return List;
