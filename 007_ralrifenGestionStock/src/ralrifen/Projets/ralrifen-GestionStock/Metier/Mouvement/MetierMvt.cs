@@ -108,11 +108,14 @@ namespace norteRo.Metier.Mouvement
                         int Qte;
 
                         Qte = _StockDebutEmetteur.GetQuantite(Taille);
+                        bool UniquementProvenance = false;
+                        int QteRestant = _StockDebutEmetteur.GetQuantite(Taille, MvtTransfert.TypeLigneAffiche.StockFin, ref UniquementProvenance);
                         TotalStock += Qte;
                         if (Qte != 0)
                         {
                             QteReparti qr = new QteReparti();
                             qr.QteEmetteur = Qte;
+                            qr.QteEmetteurRestant = QteRestant + GetQuantite(Taille);
                             qr.Post = Taille;
                             list.Add(qr);
                         }
