@@ -55,7 +55,7 @@ namespace norteRo.Metier.Mouvement
 
 
                 if (!SqlDataResult.DataReader.IsDBNull(8))
-                    info.OptionsCoefLocal = SqlDataResult.DataReader.GetBoolean(8);
+                    info.OptionsCoefLocal = Convert.ToBoolean(SqlDataResult.DataReader.GetString(8));
 
                 if (!SqlDataResult.DataReader.IsDBNull(9))
                     info.OptionsCoefDepot = StringSQL.SQLToDecimal(SqlDataResult.DataReader.GetString(9));
@@ -64,7 +64,7 @@ namespace norteRo.Metier.Mouvement
                     info.OptionsCoefMagasin = StringSQL.SQLToDecimal(SqlDataResult.DataReader.GetString(10));
 
                 if (!SqlDataResult.DataReader.IsDBNull(11))
-                    info.OptionsPolitiquePrixCessionVteLocal = SqlDataResult.DataReader.GetBoolean(11);
+                    info.OptionsPolitiquePrixCessionVteLocal = Convert.ToBoolean(SqlDataResult.DataReader.GetString(11));
 
                 if (!SqlDataResult.DataReader.IsDBNull(12))
                     info.OptionsPolitiquePrixCessionVteMagasin = (PolitiquePrixCession)Enum.Parse(typeof(PolitiquePrixCession), SqlDataResult.DataReader.GetString(12), true);
@@ -189,7 +189,7 @@ namespace norteRo.Metier.Mouvement
             long no_Modele;
             long.TryParse(No_Modele, out no_Modele);
             base.LoadPartiel(Contexte, null, new ChampWhere[]{
-                new ChampWhere("modele", String.Format("modele.no_modele = (SELECT no_modele FROM critmod WHERE no_critmod = {0})", no_Modele))});
+                new ChampWhere("modele", String.Format("modele.no_modele = {0}", no_Modele))});
         }
         public void LoadMvtLig(ContexteMetier Contexte, string No_MvtLig)
         {
