@@ -230,6 +230,13 @@ namespace sydaZo.GestionFP
             {
                 Palier pal = _Paliers[MontantPalier];
 
+                if (NewMontantPalier != MontantPalier && _Paliers.ContainsKey(NewMontantPalier))
+                {
+                    if (!_Paliers[NewMontantPalier].Zombie)
+                        return;
+                    _Paliers.Remove(NewMontantPalier);
+                }
+
                 _Paliers.Remove(MontantPalier);
                 _PaliersTries.Remove(pal);
 
