@@ -94,7 +94,7 @@ namespace sydaZo.PrestaShop.Objects
             
             var wbClt = WebService.GetWebClient();
             var strBldr = new StringBuilder();
-            strBldr.Append(GetResourceURL(null));
+            strBldr.Append(GetResourceURL(null, true));
             strBldr.Append("?");
             
             if (filters != null)
