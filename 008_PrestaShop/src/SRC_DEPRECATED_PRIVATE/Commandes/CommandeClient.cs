@@ -1245,6 +1245,7 @@ namespace sydaZo.GestionCdes
             }
 
             SendMessages(ctx, this._Messages);
+            this._Messages.Clear();
 
             if (this._AffectMsgAfterSave) {
                 this.Announce(ctx);

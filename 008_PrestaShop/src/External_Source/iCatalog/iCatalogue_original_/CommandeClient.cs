@@ -1244,6 +1244,7 @@ namespace sydaZo.GestionCdes
             }
 
             SendMessages(ctx, this._Messages);
+            this._Messages.Clear();
 
             if (this._AffectMsgAfterSave) {
                 this.Announce(ctx);
@@ -1699,6 +1700,7 @@ namespace sydaZo.GestionCdes
         /// </summary>
         public void LoadBarCodes(ProgressTraitment LoadingTraitment, ISqlConnectionsPool SqlPool) {
             IDbConnection cnx = SqlPool.GetConnection(LoadingTraitment);
+            try {
 
             StringBuilder sql = new StringBuilder();
             sql.Append("SELECT c.code, cc.no_libtaille, cc.no_critmod FROM code AS c LEFT JOIN critcode AS cc ON (cc.no_code = c.no_code) ");
@@ -1722,6 +1724,9 @@ namespace sydaZo.GestionCdes
                 }
             };
             Reader.Execute(LoadingTraitment);
+            } finally {
+                SqlPool.Delock(cnx);
+            }
         }
 
         public InfosCodeBarres GetInfosBarCode(string cb) {
@@ -2165,7 +2170,7 @@ namespace sydaZo.GestionCdes
             else if (montant_recus < 0) {
                 decimal montant_a_fournir = -montant_recus;
                 decimal montant_fourni = 0;
-                foreach (MetierBon bon in GetBonRetourAcompte(ctx, montant_recus)) {
+                foreach (MetierBon bon in GetBonRetourAcompte(ctx, montant_a_fournir)) {
                     decimal mont = bon.GetBonMontant();
                     Debit.AddBonModReg(ctx, bon.GetBonNoBon()).Rg = mont;
                     montant_a_fournir -= mont;
