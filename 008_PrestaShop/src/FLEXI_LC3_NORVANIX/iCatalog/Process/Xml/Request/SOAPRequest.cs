@@ -111,7 +111,7 @@ namespace sydaZo.Importation.Requests {
 						while (SqlDataResult.DataReader.Read())	{
 							Reader.CancelCheck();
 							NoMembre = SqlDataResult.DataReader.GetString(0);
-							noAdresseFamilleClient = SqlDataResult.DataReader.GetString(1);
+							noAdresseFamilleClient = SqlDataResult.DataReader.IsDBNull(1) ? "" : SqlDataResult.DataReader.GetString(1);
 						}
 					};
 					sqlMembre.Execute(Context.ProgressTraitment);
@@ -128,7 +128,7 @@ namespace sydaZo.Importation.Requests {
 						while (SqlDataResult.DataReader.Read())	{
 							Reader.CancelCheck();
 							NoMembre = SqlDataResult.DataReader.GetString(0);
-							noAdresseFamilleClient = SqlDataResult.DataReader.GetString(1);
+							noAdresseFamilleClient = SqlDataResult.DataReader.IsDBNull(1) ? "" : SqlDataResult.DataReader.GetString(1);
 						}
 					};
 					sqlMembre.Execute(Context.ProgressTraitment);
@@ -142,7 +142,7 @@ namespace sydaZo.Importation.Requests {
 			if (NoAdresse == "") {
 				SQLDirectReader sqlAdresse = new SQLDirectReader(Context.Pool, 
 					String.Format("SELECT a.no_adresses FROM adresses AS a " +
-					              "WHERE (a.no_membre = '{0}' OR a.no_adresses = '{1}') AND a.libelle = '{2}'",
+					              "WHERE (a.no_membre = '{0}' OR a.no_adresses = '{1}') AND lower(a.libelle) = '{2}'",
 					              NoMembre, noAdresseFamilleClient, StringSQL.AddSlash(OldLibelle.ToLower())));
 				sqlAdresse.DatasTraitment += delegate(SQLDirectReader Reader, SQLReaderResult SqlDataResult) {
 					while (SqlDataResult.DataReader.Read())	{
