@@ -235,7 +235,7 @@ namespace sydaZo.GARLEVEX
                                             Site.NoMagasinsStockImm += ", " + SqlDataResult.DataReader.GetString(0);
                                         else
                                             Site.NoMagasinsStockDiff += ", " + SqlDataResult.DataReader.GetString(0);
-                                        if (SqlDataResult.DataReader.GetInt64(1) >= 0)
+                                        if (SqlDataResult.DataReader.GetInt64(1) > 0)
                                             Site.NoMagasinsPV += ", " + SqlDataResult.DataReader.GetString(0);
                                     }
                                 };
