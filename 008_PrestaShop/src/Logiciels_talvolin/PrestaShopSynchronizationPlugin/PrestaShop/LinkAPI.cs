@@ -579,7 +579,6 @@ namespace sydaZo.PrestaShop.LinkApi {
                 using (ctx.Logs.Do("Envoi vers le serveur ({0:F02}ko - essai n°{1}/{2})", (processStream.Length / 1024), nbAttempts, nbTries)) {
                     ctx.ProgressTraitment.CancelCheck();
                     try {
-                        nbAttempts--;
                         ctx.ProgressTraitment.CreateCancelToken();
                         var task = new Func<Task<HttpResponseMessage>>(() => {
                             if (processStream != null) {
@@ -605,7 +604,7 @@ namespace sydaZo.PrestaShop.LinkApi {
                         return r.Result;
                     } catch (IOException e) {
                         ctx.ProgressTraitment.CancelCheck();
-                        if (nbAttempts <= 0)
+                        if (nbAttempts >= nbTries)
                             throw new LException("trop d'erreur lors de l'envoi des informations au serveur", e);
                         else {
                             ctx.Logs.Warning(e, "erreur lors de l'envoi des informations au serveur, réessai");
