@@ -140,7 +140,7 @@ namespace sydaZo.GARLEVEX.ipsPushers
                             if (dd is DBNull || dd == null)
                             {
                                 fin = result.DataReader.GetDateTime(13);
-                                for (int ii = i; ii <= 6; ++ii)
+                                for (int ii = i + 1; ii <= 6; ++ii)
                                 {
                                     done.Add(nosoldeen + ii.ToString());
                                     Trash(Message, nosoldeen, ii);
