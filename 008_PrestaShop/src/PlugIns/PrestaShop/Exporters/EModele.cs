@@ -552,10 +552,10 @@ namespace sydaZo.PrestaShop.Exporters
             if (listIDs.Count == new_no_listphotop.Count && listIDs.Count == no_photos.Length)
             {
                 bool test = true;
-                for (int i = 0; i < new_no_listphotop.Count; i++)
+                for (int i = 0; i < no_photos.Length; i++)
                 {
-                    int ord = correspondanceDico[new_no_listphotop[i]];
-                    if (ord.ToString() != listIDs[i])
+                    int ord;
+                    if (!correspondanceDico.TryGetValue(no_photos[i], out ord) || ord.ToString() != listIDs[i])
                     {
                         test = false;
                         break;
