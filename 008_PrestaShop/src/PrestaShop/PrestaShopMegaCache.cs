@@ -30,7 +30,7 @@ namespace sydaZo.PrestaShop
             if (cache.Properties == null)
             {
                 PrestaShopIgnoreAttribute propertyVersion = null;
-                var attributes = objectType.GetCustomAttributes(false) as object[];
+                var attributes = objectType.GetCustomAttributes(typeof(PrestaShopIgnoreAttribute), false) as object[];
                 foreach (PrestaShopIgnoreAttribute att in attributes)
                 {
                     if (att.SpecificVersion <= version)
