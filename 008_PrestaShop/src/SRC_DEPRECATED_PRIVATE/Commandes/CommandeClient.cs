@@ -1701,6 +1701,7 @@ namespace sydaZo.GestionCdes
         /// </summary>
         public void LoadBarCodes(ProgressTraitment LoadingTraitment, ISqlConnectionsPool SqlPool) {
             IDbConnection cnx = SqlPool.GetConnection(LoadingTraitment);
+            try {
 
             StringBuilder sql = new StringBuilder();
             sql.Append("SELECT c.code, cc.no_libtaille, cc.no_critmod FROM code AS c LEFT JOIN critcode AS cc ON (cc.no_code = c.no_code) ");
@@ -1724,6 +1725,9 @@ namespace sydaZo.GestionCdes
                 }
             };
             Reader.Execute(LoadingTraitment);
+            } finally {
+                SqlPool.Delock(cnx);
+            }
         }
 
         public InfosCodeBarres GetInfosBarCode(string cb) {
@@ -2167,7 +2171,7 @@ namespace sydaZo.GestionCdes
             else if (montant_recus < 0) {
                 decimal montant_a_fournir = -montant_recus;
                 decimal montant_fourni = 0;
-                foreach (MetierBon bon in GetBonRetourAcompte(ctx, montant_recus)) {
+                foreach (MetierBon bon in GetBonRetourAcompte(ctx, montant_a_fournir)) {
                     decimal mont = bon.GetBonMontant();
                     Debit.AddBonModReg(ctx, bon.GetBonNoBon()).Rg = mont;
                     montant_a_fournir -= mont;
@@ -2232,10 +2236,11 @@ namespace sydaZo.GestionCdes
 
                 ctx.SendToReplicateur(instructions);
             }
-            finally {
+            catch {
                 foreach (InfosCdeCliReglement reglt in toSave) {
                     reglt._DejaPrisEnCompte = false;
                 }
+                throw;
             }
         }
 
