@@ -427,20 +427,20 @@ namespace sydaZo.TransportIntegration.WebserviceColissimo
                         {
                             qte += quantity;
                             etq.letter.customsDeclarations.contents.article.Add(new CustomsDeclarationsArticle(
-                                r.DataReader.GetString(0).Trim(),
+                                r.DataReader.IsDBNull(0) ? null : r.DataReader.GetString(0).Trim(),
                                 r.DataReader.GetString(4),
-                                r.DataReader.GetString(5),
-                                r.DataReader.GetString(6),
-                                r.DataReader.GetString(7),
-                                r.DataReader.GetString(8),
-                                r.DataReader.GetString(9),
+                                r.DataReader.IsDBNull(5) ? null : r.DataReader.GetString(5),
+                                r.DataReader.IsDBNull(6) ? null : r.DataReader.GetString(6),
+                                r.DataReader.IsDBNull(7) ? null : r.DataReader.GetString(7),
+                                r.DataReader.IsDBNull(8) ? null : r.DataReader.GetString(8),
+                                r.DataReader.IsDBNull(9) ? null : r.DataReader.GetString(9),
                                 Math.Round(r.DataReader.GetDecimal(3), 2),
                                 Math.Round(r.DataReader.GetDecimal(1) / 1000, 2),
                                 r.DataReader.GetInt32(2),
                                 colis.Commande.SiteInternet.Magasin.Monnaie.CodeInternationnal,
-                                r.DataReader.GetString(10),
+                                r.DataReader.IsDBNull(10) ? null : r.DataReader.GetString(10),
                                 r.DataReader.GetString(11),
-                                r.DataReader.GetString(12) == null ? null : ConversionPaysPolarisVersColissimo(r.DataReader.GetString(12), r.DataReader.GetString(13), r.DataReader.GetString(14))
+                                r.DataReader.IsDBNull(12) ? null : ConversionPaysPolarisVersColissimo(r.DataReader.GetString(12), r.DataReader.IsDBNull(13) ? null : r.DataReader.GetString(13), r.DataReader.IsDBNull(14) ? null : r.DataReader.GetString(14))
                                 ));
                         }
                     });
