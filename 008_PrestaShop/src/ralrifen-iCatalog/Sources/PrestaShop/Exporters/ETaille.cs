@@ -64,7 +64,7 @@ namespace sydaZo.PrestaShop.Exporters
 
 		protected override bool OnFillItem(sydaZo.PrestaShop.Objects.ProductOptionValue obj, WorkData data)
 		{
-			obj.Name.SetValue(WebService.Configuration._SpecificConfig.LangID, ConvertToGenericName(FirstNotNull(GetStringData(data, "t_libelle").ToUpper(), "TU"), 0));
+			obj.Name.SetValue(WebService.Configuration._SpecificConfig.LangID, ConvertToGenericName(FirstNotNull(GetStringData(data, "t_libelle")?.ToUpper(), "TU"), 0));
 			obj.ProductOptionGroupID.Value = WebService.ProductOptionExporter.AssureExistsOnPrestashopFor(EProductOption.TAILLE).ToString();
 
 			return true;
