@@ -369,7 +369,8 @@ namespace sydaZo.GARLEVEX
                                 for (int i = 0; i < result.DataReader.FieldCount; ++i)
                                 {
                                     string k = result.DataReader.GetName(i);
-                                    string dv = result.DataReader.GetString(i);
+                                    object v = result.DataReader.GetValue(i);
+                                    string dv = v is DBNull ? null : (v is DateTime ? StringSQL.FormatSQLDateTime((DateTime)v) : Convert.ToString(v));
 
                                     if (dv != donnees[result.DataReader.GetInt64(0)][k])
                                     {
@@ -479,7 +480,7 @@ namespace sydaZo.GARLEVEX
                         (SQLReaderResult result) =>
                         {
                             long oldMarqueId = result.DataReader.GetInt64(0);
-                            string reecriture = result.DataReader.GetString(1);
+                            string reecriture = result.DataReader.IsDBNull(1) ? "" : result.DataReader.GetString(1);
                             if (reecriture != "")
                             {
                                 String newMarqueId = pswebservice.MarqueExporter.FindPrestaShopIDFor(oldMarqueId);
@@ -501,8 +502,8 @@ namespace sydaZo.GARLEVEX
                                                         WHERE si_critmod.no_si_site = {0} AND si_critmod.published > 0 AND critmod.quarantaine = 0", ipsId, pswebservice.Configuration.Config.CategoryIndex),
                                 (SQLReaderResult result) =>
                                 {
-                                    long oldCategorieId = result.DataReader.GetInt64(0);
-                                    string reecriture = result.DataReader.GetString(1);
+                                    long oldCategorieId = result.DataReader.IsDBNull(0) ? 0 : result.DataReader.GetInt64(0);
+                                    string reecriture = result.DataReader.IsDBNull(1) ? "" : result.DataReader.GetString(1);
                                     if (reecriture != "")
                                     {
                                         String newCategorieId = pswebservice.CategorieNoExporter.FindPrestaShopIDFor(oldCategorieId);
@@ -523,8 +524,8 @@ namespace sydaZo.GARLEVEX
                                                         WHERE si_critmod.no_si_site = {0} AND si_critmod.published > 0 AND critmod.quarantaine = 0", ipsId, pswebservice.Configuration.Config.CategoryIndex),
                                 (SQLReaderResult result) =>
                                 {
-                                    long oldCategorieId = result.DataReader.GetInt64(0);
-                                    string reecriture = result.DataReader.GetString(1);
+                                    long oldCategorieId = result.DataReader.IsDBNull(0) ? 0 : result.DataReader.GetInt64(0);
+                                    string reecriture = result.DataReader.IsDBNull(1) ? "" : result.DataReader.GetString(1);
                                     if (reecriture != "")
                                     {
                                         String newCategorieId = pswebservice.CategorieRFSExporter.FindPrestaShopIDFor(oldCategorieId);
@@ -543,8 +544,8 @@ namespace sydaZo.GARLEVEX
                                                         WHERE si_critmod.no_si_site = {0} AND si_critmod.published > 0 AND critmod.quarantaine = 0", ipsId, pswebservice.Configuration.Config.CategoryIndex),
                                 (SQLReaderResult result) =>
                                 {
-                                    long oldCategorieId = result.DataReader.GetInt64(0);
-                                    string reecriture = result.DataReader.GetString(1);
+                                    long oldCategorieId = result.DataReader.IsDBNull(0) ? 0 : result.DataReader.GetInt64(0);
+                                    string reecriture = result.DataReader.IsDBNull(1) ? "" : result.DataReader.GetString(1);
                                     if (reecriture != "")
                                     {
                                         String newCategorieId = pswebservice.CategorieFamilleExporter.FindPrestaShopIDFor(oldCategorieId);
@@ -564,8 +565,8 @@ namespace sydaZo.GARLEVEX
                                                         WHERE si_critmod.no_si_site = {0} AND si_critmod.published > 0 AND critmod.quarantaine = 0", ipsId, pswebservice.Configuration.Config.CategoryIndex),
                                 (SQLReaderResult result) =>
                                 {
-                                    long oldCategorieId = result.DataReader.GetInt64(0);
-                                    string reecriture = result.DataReader.GetString(1);
+                                    long oldCategorieId = result.DataReader.IsDBNull(0) ? 0 : result.DataReader.GetInt64(0);
+                                    string reecriture = result.DataReader.IsDBNull(1) ? "" : result.DataReader.GetString(1);
                                     if (reecriture != "")
                                     {
                                         String newCategorieId = pswebservice.CategorieRayonExporter.FindPrestaShopIDFor(oldCategorieId);
