@@ -266,7 +266,7 @@ namespace mellaNia.Importateur
             if (ch2.Actif)
             {
                 DescriptionChamp message_erreur = this.IExtracteur.InfoTables.ReturnObject("vendeur").Champs.ReturnObject("code_vendeur");
-                No_Vendeur = IExtracteur.DonneeMoiLeNoDe(Source, string.Format(this._RVendeur, ALaBonneTaille(ch2.Champ, message_erreur)));
+                No_Vendeur = IExtracteur.DonneeMoiLeNoDe(Source, string.Format(this._RVendeur, ALaBonneTaille(ch2.Champ, message_erreur).Replace("'", "''")));
                 if (No_Vendeur == "")
                 {
                     this.MessageErr(LoadPack.StringFormat("Le code vendeur {0} n'existe pas", ALaBonneTaille(ch2.Champ, message_erreur)));
@@ -481,7 +481,7 @@ namespace mellaNia.Importateur
             if (chVend.Actif)
             {
                 DescriptionChamp message_erreur = this.IExtracteur.InfoTables.ReturnObject("vendeur").Champs.ReturnObject("code_vendeur");
-                detail.No_Vendeur = IExtracteur.DonneeMoiLeNoDe(Source, string.Format(this._RVendeur, ALaBonneTaille(chVend.Champ, message_erreur)));
+                detail.No_Vendeur = IExtracteur.DonneeMoiLeNoDe(Source, string.Format(this._RVendeur, ALaBonneTaille(chVend.Champ, message_erreur).Replace("'", "''")));
                 if (detail.No_Vendeur == "")
                 {
                     this.MessageErr(LoadPack.StringFormat("Le code vendeur {0} n'existe pas", ALaBonneTaille(chVend.Champ, message_erreur)));
