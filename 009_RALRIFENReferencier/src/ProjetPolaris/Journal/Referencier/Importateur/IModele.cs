@@ -1501,12 +1501,22 @@ WHERE no_modele = '{0}' and code_sous_famille is not null", stModele.No_Modele),
 							if (TmpImg == null)
 							{
 								HttpWebRequest request = WebRequest.Create(ListeCheminDeLaPhoto[i]) as HttpWebRequest;
-								request.AllowAutoRedirect = false;
-
-								using (HttpWebResponse response = request.GetResponse() as HttpWebResponse)
+								if (request != null)
 								{
-									// Redirect = 302
-									if (response.StatusCode != HttpStatusCode.OK)
+									request.AllowAutoRedirect = false;
+
+									try
+									{
+										using (HttpWebResponse response = request.GetResponse() as HttpWebResponse)
+										{
+											// Redirect = 302
+											if (response.StatusCode != HttpStatusCode.OK)
+											{
+												continue;
+											}
+										}
+									}
+									catch (WebException)
 									{
 										continue;
 									}
@@ -2107,7 +2117,7 @@ ORDER BY cpt desc, distance asc,  CASE WHEN cptl2 - cptnum2 <> 0 THEN SDIV( cptl
 			if (_InfoImportation[OptionImportion.PASurTTC].TBool == TBool.True)
 			{
 				decimal taux = 0;
-				SQLDirectReader readergrp = new SQLDirectReader(_IExtracteur.SqlConnection, String.Format("SELECT taux FROM groupe_taxe LEFT JOIN taxe USING(no_groupe_taxe) LEFT JOIN tauxtaxe USING(no_taxe) WHERE no_groupe_taxe = {0} AND date_debut >= '{1}' AND date_fin <= '{1}' and ordre = 1 ", no_taxe, StringSQL.FormatSQLDate(DateTime.UtcNow)));
+				SQLDirectReader readergrp = new SQLDirectReader(_IExtracteur.SqlConnection, String.Format("SELECT taux FROM groupe_taxe LEFT JOIN taxe USING(no_groupe_taxe) LEFT JOIN tauxtaxe USING(no_taxe) WHERE no_groupe_taxe = {0} AND date_debut <= '{1}' AND date_fin >= '{1}' and ordre = 1 ", no_taxe, StringSQL.FormatSQLDate(DateTime.UtcNow)));
 				readergrp.DatasTraitment += new SQLDirectReader.DataTraitmentEventHandler(delegate(SQLDirectReader Reader, SQLReaderResult SqlDataResult)
 				{
 					while (SqlDataResult.DataReader.Read())
