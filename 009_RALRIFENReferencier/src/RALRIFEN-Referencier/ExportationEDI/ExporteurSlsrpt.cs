@@ -225,7 +225,7 @@ namespace mellaNia.ExportationEDI
 			sql.AppendFormat("AND m.no_marque  IN({0}) AND d.date_vte >= '{2}' AND d.date_vte <= '{1}' AND d.qt_vte <> 0 ", StringSQL.GenerationIN(_Marque), StringSQL.FormatSQLDate(_Date), StringSQL.FormatSQLDate(dateDuVendreDi));
 			sql.Append("GROUP BY d.date_vte, d.pvt, d.taxe1, d.remise, d.pv, d.qt_vte, d.no_detvte, a.no_magasin, m.no_marque ");
 			sql.Append("HAVING MAX(co.code) is not null ");
-			sql.Append("ORDER BY d.date_vte, a.no_magasin, m.no_marque ");
+			sql.Append("ORDER BY m.no_marque, d.date_vte, a.no_magasin ");
 
 			return sql.ToString();
 		}
