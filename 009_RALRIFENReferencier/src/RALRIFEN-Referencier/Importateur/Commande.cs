@@ -263,7 +263,6 @@ namespace mellaNia.Importateur
                         st.PCF = (decimal)(((object[])readGencod.ContextReturnDatas)[4]);
                         st.Pa_Reel = (decimal)(((object[])readGencod.ContextReturnDatas)[4]);
                     }
-                    _ForcerMonnaies = false;
                 }
                 else
                 {
@@ -283,7 +282,6 @@ namespace mellaNia.Importateur
                     {
                         st.Pa_Reel = (decimal)(((object[])readGencod.ContextReturnDatas)[4]);
                     }
-                    _ForcerMonnaies = false;
                 }
                 else
                 {
@@ -303,7 +301,6 @@ namespace mellaNia.Importateur
                     {
                         st.Pv = (decimal)(((object[])readGencod.ContextReturnDatas)[5]);
                     }
-                    _ForcerMonnaies = false;
                 }
                 else
                 {
@@ -445,6 +442,7 @@ namespace mellaNia.Importateur
             Dictionary<string, List<TEntCde>> dicEntCdesetSynthese = new Dictionary<string, List<TEntCde>>();
             Dictionary<TEntCde, List<TLigCde>> dicLigCdes = new Dictionary<TEntCde, List<TLigCde>>();
             Dictionary<string, Dictionary<string, List<TLigCde>>> dicSynthese = new Dictionary<string, Dictionary<string, List<TLigCde>>>();
+            Dictionary<TEntCde, string> dicTagSynthese = new Dictionary<TEntCde, string>();
 
             InfoTable infotable = this.IExtracteur.InfoTables.ReturnObject("entcde");
             DescriptionChamp desclib = infotable.Champs.ReturnObject("libelle");
@@ -605,6 +603,7 @@ namespace mellaNia.Importateur
                         }
 
                         dicEntCdes.Add(sDic, entcde);
+                        dicTagSynthese.Add(entcde, infidentcdepolaris.Actif ? lignecde.TagPolaris : lignecde.Tag);
 
                         sDic = string.Format("{0}-{1:d}-{2}", lignecde.No_Collection, lignecde.DateCde, infidentcdepolaris.Actif ? lignecde.TagPolaris : lignecde.Tag);
 
@@ -994,7 +993,7 @@ namespace mellaNia.Importateur
 
 
 
-                string dictoken = string.Format("{0}-{1:d}-{2}", entcdes[0].No_Collection, entcdes[0].Date_Ent, entcdes[0].Tag);
+                string dictoken = string.Format("{0}-{1:d}-{2}", entcdes[0].No_Collection, entcdes[0].Date_Ent, dicTagSynthese[lEntcde[0]]);
                 Dictionary<string, List<TLigCde>> dleligcdes = dicSynthese[dictoken];
                 foreach (List<TLigCde> ligcdes in dleligcdes.Values)
                 {
