@@ -232,7 +232,6 @@ namespace mellaNia.Importateur
 							NouvelleTaille.PCF = (decimal) ((object[]) read_gencode.ContextReturnDatas)[4];
 							NouvelleTaille.PA_Reel = (decimal) ((object[]) read_gencode.ContextReturnDatas)[4];
 						}
-						_ForcerMonnaies = false;
 					}
 					else
 						MessageErr(LoadPack.StringFormat("Il n'a pas de prix d'achat catalogue dans le magasin {0} pour le gencod({0})", v_gencod, rec.No_Magasin));
@@ -250,7 +249,6 @@ namespace mellaNia.Importateur
                     {
 						if ((decimal) ((object[]) read_gencode.ContextReturnDatas)[4] != 0)
 							NouvelleTaille.PA_Reel = (decimal) ((object[]) read_gencode.ContextReturnDatas)[4];
-						_ForcerMonnaies = false;
 					}
 					else
 						MessageErr(LoadPack.StringFormat("Il n'a pas de prix d'achat réel dans le magasin {0} pour le gencod({0})", v_gencod, rec.No_Magasin));
@@ -268,7 +266,6 @@ namespace mellaNia.Importateur
                     {
 						if ((decimal) ((object[]) read_gencode.ContextReturnDatas)[5] != 0)
 							NouvelleTaille.Pv = (decimal) ((object[]) read_gencode.ContextReturnDatas)[5];
-						_ForcerMonnaies = false;
 					}
 					else
 						MessageErr(LoadPack.StringFormat("Il n'a pas de prix de vente dans le magasin {0} pour le gencod({0})", v_gencod, rec.No_Magasin));
