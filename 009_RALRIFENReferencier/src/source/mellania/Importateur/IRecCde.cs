@@ -241,7 +241,6 @@ namespace mellaNia.Importateur
 							st.PCF = (decimal)ContextReturn[4];
 							st.PA_Reel = (decimal)ContextReturn[4];
 						}
-                        _ForcerMonnaies = false;
                     }
                     else
 					{
@@ -262,7 +261,6 @@ namespace mellaNia.Importateur
 						{
 							st.PA_Reel = (decimal)ContextReturn[4];
 						}
-                        _ForcerMonnaies = false;
 					}
 					else
 					{
@@ -283,7 +281,6 @@ namespace mellaNia.Importateur
 						{
 							st.Pv = (decimal)ContextReturn[5];
 						}
-                        _ForcerMonnaies = false;
                     }
                     else
 					{
@@ -483,6 +480,7 @@ namespace mellaNia.Importateur
 					}
 					#endregion
 					#region Entete réception -> REntMvt
+					LigneRmarker.TagCde = ALaBonneTaille(LigneRmarker.TagCde, DescrTagCode);
 					Key = String.Format("{0}-{1}-{2:d}-{3}-{4}", LigneRmarker.No_Magasin, LigneRmarker.No_Collection, LigneRmarker.DateLiv, LigneRmarker.TagCde, LigneRmarker.TagMvt);
 					REntMvt LeMvt = null;
 					#region Entete définitive
@@ -703,7 +701,7 @@ namespace mellaNia.Importateur
                                         {
                                             LeArt.PA = LigneRmarkerStructTaille.PCF * _Coef_Pa;
                                         }
-                                        if (InfoPa.Actif)
+                                        if (InfoPv.Actif)
                                         {
                                             LeArt.PVA = LigneRmarkerStructTaille.Pv;
                                         }
@@ -769,7 +767,7 @@ namespace mellaNia.Importateur
 										{
 											LeDetMvt.PA = LigneRmarkerStructTaille.PCF * _Coef_Pa;
 										}
-										if (InfoPa.Actif)
+										if (InfoPv.Actif)
 										{
 											LeDetMvt.PV = LigneRmarkerStructTaille.Pv;
 										}
