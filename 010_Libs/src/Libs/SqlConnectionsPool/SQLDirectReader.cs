@@ -362,7 +362,7 @@ namespace RepGestionSQL
         public static void ReadScalarListStringDataTraitment(SQLDirectReader Reader, SQLReaderResult ReaderResult)
         {
             List<string> ScalarResult = Reader.ContextReturnData as List<string>;
-            if (ScalarResult == null) ScalarResult = Reader.ContextDatas[0] as List<string>;
+            if (ScalarResult == null && Reader.ContextDatas != null && Reader.ContextDatas.Length > 0) ScalarResult = Reader.ContextDatas[0] as List<string>;
             if (ScalarResult == null)
             {
                 ScalarResult = new List<string>();
