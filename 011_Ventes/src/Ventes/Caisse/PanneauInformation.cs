@@ -186,7 +186,7 @@ namespace Ventes
             {
                 _Clignotement.Stop();
                 _Clignotants.Clear();
-                foreach (Control c in Controls) c.Dispose();
+                while (Controls.Count > 0) Controls[0].Dispose();
                 Controls.Clear();
                 int largeur = Math.Max(100, ClientSize.Width - SystemInformation.VerticalScrollBarWidth - 4);
                 int y = 2;
