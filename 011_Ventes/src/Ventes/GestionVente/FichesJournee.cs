@@ -132,7 +132,10 @@ namespace Ventes
                 long magasin = Convert.ToInt64(SGBDM.Replicateur.CurrentToken.NoMagasin == "" ? Parametre.CurrentUser.Params.No_Magasin : SGBDM.Replicateur.CurrentToken.NoMagasin, CultureInfo.InvariantCulture);
                 nouvelle = MetierJourneeVente.CreateMetierJourneeVente(new ContexteFrontEnd(new Traitment()), jour, magasin, caisse, false, false, false);
                 if (nouvelle == null) return false;
+                string libelle = vTextLibelle.Text;
                 DataLoaded(nouvelle);
+                vTextLibelle.Text = libelle;
+                vTextObjectif.Text = texte;
             }
             _Journee.SetEntVteLibelle(vTextLibelle.Text.Trim());
             _Journee.SetEntVteObjectif(objectif);
