@@ -149,6 +149,8 @@ namespace Ventes
 
                          if (enCours != null)
                          {
+                             var trouve = NoDebit;
+                             NoDebit = null;
                              do
                              {
                                  var requete = "SELECT no_ligvte, 0 as no_vendeur FROM ligvte WHERE no_ind_deb LIKE '" + _MetierDebit.GetLigVteDebitEnAttente() + "' AND (statut = 0 OR statut IS NULL) AND et_detail LIKE 0 ";
@@ -174,16 +176,17 @@ namespace Ventes
                                      requete += " LIMIT " + (3 + cpt) + ",1";
                                  }
 
-                                 NoDebit = Context.SQL_SelectValue(requete);
+                                 trouve = Context.SQL_SelectValue(requete);
 
-                                 if (NoDebit != null)
+                                 if (trouve != null)
                                  {
+                                     NoDebit = trouve;
                                      metierdebit = new MetierDebit(Context.CommandContext(), NoDebit);
                                      no_vendeur = metierdebit.GetVendeur().No_Vendeur;
                                      cpt--;
                                  }
                              }
-                             while (NoDebit != null);
+                             while (trouve != null);
 
                              ((SGBDM)Context).ForceRefresh = true;
                          }
@@ -622,12 +625,13 @@ namespace Ventes
                             long NoSequence = (long)detvte.GetNoSequencePhoto();
                             if (_FenetreVente.Diaporama != null && NoSequence != _FenetreVente.Diaporama.NoDiaporama)
                                 _FenetreVente.Diaporama.NoDiaporama = NoSequence;
-                            else if (NoSequence != _FenetreVente.Diaporama.NoDiaporama)
+                            else if (_FenetreVente.Diaporama != null && NoSequence != _FenetreVente.Diaporama.NoDiaporama)
                                 _FenetreVente.Diaporama.NoDiaporama = 0;
                         }
                         catch
                         {
-                            _FenetreVente.Diaporama.NoDiaporama = 0;
+                            if (_FenetreVente.Diaporama != null)
+                                _FenetreVente.Diaporama.NoDiaporama = 0;
                         }
                     }
                     else
@@ -662,7 +666,7 @@ namespace Ventes
                     _ProcessClaviers = new Process();
                     _ProcessClaviers.StartInfo = new ProcessStartInfo();
                     _ProcessClaviers.StartInfo.FileName = "osk.exe";
-                    _ProcessClaviers.StartInfo.WorkingDirectory = "%HOMEDRIVE%%HOMEPATH%";
+                    _ProcessClaviers.StartInfo.WorkingDirectory = Environment.ExpandEnvironmentVariables("%HOMEDRIVE%%HOMEPATH%");
                     _ProcessClaviers.Start();
                 }
                 else if (_ProcessClaviers.HasExited)
