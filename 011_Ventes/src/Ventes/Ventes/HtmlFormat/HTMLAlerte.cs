@@ -462,6 +462,10 @@ namespace Ventes.HtmlFormat
                             ts = TimeSpan.MinValue;
                         }
                     }
+                    if (ts != TimeSpan.MinValue && ts.Days > 182)
+                        ts = new DateTime(date_vte.Year - 1, Mois, Jour, 0, 0, 0) - new DateTime(date_vte.Year, date_vte.Month, date_vte.Day, 0, 0, 0);
+                    else if (ts != TimeSpan.MinValue && ts.Days < -182)
+                        ts = new DateTime(date_vte.Year + 1, Mois, Jour, 0, 0, 0) - new DateTime(date_vte.Year, date_vte.Month, date_vte.Day, 0, 0, 0);
 
 
                     if (ts.Days <= 7 && ts.Days >= 0)
