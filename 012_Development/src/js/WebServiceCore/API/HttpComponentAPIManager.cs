@@ -816,7 +816,7 @@ namespace WebServiceCore.API
         {
             if (args.AskingType == typeof(HttpServer) || args.AskingType.IsSubclassOf(typeof(HttpServer)))
             {
-                args.InstanceResolved = this;
+                args.InstanceResolved = args.HttpServer;
             }
             if (this.ResolvePlugsInstance != null)
             {
