@@ -229,7 +229,15 @@ namespace Filters
                     if (Table != null) _Colonnes[Table].Add(Resultat.DataReader.GetString(1));
                 }
             };
-            Lecteur.Execute(new ProgressTraitment());
+            try
+            {
+                Lecteur.Execute(new ProgressTraitment());
+            }
+            catch
+            {
+                foreach (string T in Inconnues) _Colonnes.Remove(T);
+                throw;
+            }
         }
 
         /// <summary>Les tables (et alias) des clauses FROM / JOIN de premier niveau de la requête, dans l'ordre.</summary>
