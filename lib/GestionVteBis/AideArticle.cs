@@ -17,11 +17,14 @@ namespace GestionVteBis
         /// <summary>Le code barres choisi.</summary>
         public string Ret = "";
 
+        private long _magasin;
+
         public AideArticle(bool ListeDesMagasin, bool LigneCommande, bool LigneDateCommande, bool LigneVente, DateTime DateVente, string No_Monnaies, string No_Magasin)
         {
             Text = LoadPack.Translate("Recherche d'un article");
             long magasin;
             if (!long.TryParse(No_Magasin, NumberStyles.Integer, CultureInfo.InvariantCulture, out magasin)) magasin = 0;
+            _magasin = magasin;
             Colonne("Code barres", "(SELECT MIN(TRIM(co.code)) FROM critcode AS cc JOIN code AS co ON (co.no_code = cc.no_code) WHERE cc.no_critmod = a.no_critmod AND cc.no_libtaille = a.no_libtaille AND co.quarantaine = 0)", 110, ColumnCasing.RIEN);
             Colonne("Modèle", "m.code_modele", 80, ColumnCasing.MAJUSCULES);
             Colonne("Libellé", "m.libelle", 180, ColumnCasing.MAJUSCULES_et_minuscules);
@@ -48,9 +51,9 @@ namespace GestionVteBis
 
         protected override string Condition(string Recherche)
         {
-            if (Recherche.Length == 0) return "a.no_article IN (SELECT no_article FROM article WHERE stock > 0 ORDER BY derniere_date_vte DESC NULLS LAST LIMIT 200)";
+            if (Recherche.Length == 0) return string.Format(CultureInfo.InvariantCulture, "a.no_article IN (SELECT no_article FROM article WHERE stock > 0 AND no_magasin = {0} ORDER BY derniere_date_vte DESC NULLS LAST LIMIT 200)", _magasin);
             return string.Format("(m.code_modele ILIKE '{0}%' OR m.libelle ILIKE '%{0}%' OR c.libelle ILIKE '%{0}%' OR EXISTS (SELECT 1 FROM critcode AS cc JOIN code AS co ON (co.no_code = cc.no_code) " +
-                "WHERE cc.no_critmod = a.no_critmod AND cc.no_libtaille = a.no_libtaille AND co.code = '{0}'))", Recherche);
+                "WHERE cc.no_critmod = a.no_critmod AND cc.no_libtaille = a.no_libtaille AND co.code = '{0}'))", Recherche.Replace("'", "''"));
         }
 
         protected override bool Retenir()
