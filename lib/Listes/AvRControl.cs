@@ -164,7 +164,7 @@ namespace Listes
                 decimal base_ = ConvertionMetrique.BasePv(SystemeMetrique, taille);
                 quantite = (int)Math.Round(valeur * base_ / taille, MidpointRounding.AwayFromZero);
                 if (quantite == 0 && valeur != 0) quantite = Math.Sign(valeur);
-                _Donnee = new object[] { quantite, ConvertionMetrique.AfficheQte(SystemeMetrique, quantite, taille) };
+                _Donnee = new object[] { quantite, ConvertionMetrique.AfficheQte(SystemeMetrique, quantite, Taille > 0 ? Taille : TailleConvert) };
             }
             else
             {
