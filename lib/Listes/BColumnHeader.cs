@@ -54,6 +54,7 @@ namespace Listes
             set
             {
                 if (_ListView == value) return;
+                if (_ListView != null && _ListView.Columns.Contains(this)) _ListView.Columns.Remove(this);
                 _ListView = value;
                 if (value != null && !value.Columns.Contains(this)) value.Columns.Add(this);
             }
