@@ -273,7 +273,7 @@ namespace RepGestionBase.Replication
             {
                 Replicateur.Contexte.ProgressTraitment.CancelCheck();
                 InsInsertMagic Insertion = Fille as InsInsertMagic;
-                if (Insertion != null && Parent != null && !(Fille is InstructionInsert)) Insertion.Inserer(Replicateur, Parent);
+                if (Insertion != null && Parent != null && !(Fille is InstructionInsert) && !(Fille is InstInsertToUpdateMagic) && !(Fille is InstArticleSansPrix)) Insertion.Inserer(Replicateur, Parent);
                 else if (Fille is InstructionInsert && Parent != null) ((InstructionInsert)Fille).ExecuterSous(Replicateur, Parent);
                 else Fille.Executer(Replicateur);
             }
@@ -287,7 +287,7 @@ namespace RepGestionBase.Replication
             {
                 InsInsertMagic Insertion = Fille as InsInsertMagic;
                 if (Fille is InstructionInsert && Moi != null) ((InstructionInsert)Fille).ExecuterSous(Replicateur, Moi);
-                else if (Insertion != null && Moi != null) Insertion.Inserer(Replicateur, Moi);
+                else if (Insertion != null && Moi != null && !(Fille is InstInsertToUpdateMagic) && !(Fille is InstArticleSansPrix)) Insertion.Inserer(Replicateur, Moi);
                 else Fille.Executer(Replicateur);
             }
         }
@@ -704,7 +704,7 @@ namespace RepGestionBase.Replication
             if (Existant != null)
             {
                 MagicField No = Fields.ReturnObject("no_article") as MagicField;
-                if (No != null) Replicateur.SetMagic(No.MagicID, Existant, Table, "no_article");
+                Replicateur.SetMagic(No != null ? No.MagicID : MagicNumber.Magic, Existant, Table, "no_article");
                 return;
             }
             base.Executer(Replicateur);
