@@ -33,7 +33,7 @@ namespace RepGestionBase.Replication
     ///               signature précédente.
     /// Signature : RSA 2048, PKCS#1 v1.5, SHA-256 des données en UTF-8, écrite en base64url sans remplissage. La clé est celle de la
     /// base pour le nœud : créée au premier document signé, gardée dans nf525_cle (clé privée et clé publique, empreinte SHA-256,
-    /// NUR) ; toute signature se vérifie avec les clés publiques du nœud et les données relues du document.
+    /// NUR) ; toute signature se vérifie avec les clés publiques des nœuds et les données relues du document.
     ///
     /// Un document déjà signé ne l'est pas une deuxième fois : sa signature est vérifiée sur ses données actuelles (une
     /// facture dont seule la note change est réenregistrée) ; si elle ne correspond plus, l'écriture est refusée. Un document
@@ -321,7 +321,7 @@ namespace RepGestionBase.Replication
     /// La clé RSA (2048 bits) qui signe les documents NF525 d'une base sur un nœud (voir InsSignerVente). Elle est propre à la base :
     /// créée au premier document signé sur le nœud, dans la transaction qui le signe (verrou nommé « nf525_cle:&lt;NUR&gt; » : deux
     /// signatures ne créent pas deux clés), et gardée dans nf525_cle avec sa clé publique. Les signatures se vérifient avec toutes les
-    /// clés publiques du nœud (celles d'avant aussi).
+    /// clés publiques de nf525_cle (celles des autres nœuds et celles d'avant aussi).
     /// </summary>
     internal class CleNF525
     {
@@ -400,7 +400,7 @@ namespace RepGestionBase.Replication
                 return Base64Url(_Rsa.SignData(Encoding.UTF8.GetBytes(Donnees), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
         }
 
-        /// <summary>Vrai si la signature est celle des données par l'une des clés publiques du nœud (nf525_cle).</summary>
+        /// <summary>Vrai si la signature est celle des données par l'une des clés publiques des nœuds de la base (nf525_cle).</summary>
         public static bool Verifier(Replicateur Replicateur, string Donnees, string Valeur)
         {
             byte[] Octets;
@@ -408,7 +408,7 @@ namespace RepGestionBase.Replication
             catch (FormatException) { return false; }
             byte[] Texte = Encoding.UTF8.GetBytes(Donnees);
             List<string> Publiques = new List<string>();
-            Replicateur.Lire(string.Format(CultureInfo.InvariantCulture, "SELECT cle_publique FROM nf525_cle WHERE nur = {0} ORDER BY date_creation", Replicateur.NURCode),
+            Replicateur.Lire("SELECT cle_publique FROM nf525_cle ORDER BY nur, date_creation",
                 Ligne => Publiques.Add(Ligne.GetString(0)));
             foreach (string Publique in Publiques)
                 using (RSACryptoServiceProvider Rsa = new RSACryptoServiceProvider())
