@@ -76,6 +76,10 @@ namespace SqlPhotosCollection
             _Image.Dock = DockStyle.Fill;
             _Image.SizeMode = PictureBoxSizeMode.Zoom;
             _Image.Click += (s, e) => Suivante();
+            AllowDrop = true;
+            _Image.AllowDrop = true;
+            _Image.DragEnter += (s, e) => OnDragEnter(e);
+            _Image.DragDrop += (s, e) => OnDragDrop(e);
 
             _Ajouter = new ToolStripMenuItem(LoadPack.Translate("Ajouter une photo..."), null, (s, e) => ChoisirPhotos());
             _Retirer = new ToolStripMenuItem(LoadPack.Translate("Retirer cette photo"), null, (s, e) => RetirerPhoto());
