@@ -51,7 +51,7 @@ namespace GraphStat
         void Redessiner()
         {
             _Legende.SuspendLayout();
-            foreach (Control c in _Legende.Controls) c.Dispose();
+            for (int i = _Legende.Controls.Count - 1; i >= 0; i--) _Legende.Controls[i].Dispose();
             _Legende.Controls.Clear();
             for (int i = 0; i < _Stat.Series.Count; i++)
             {
