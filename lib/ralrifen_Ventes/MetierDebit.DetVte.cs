@@ -270,7 +270,7 @@ namespace ralrifen_Ventes
                 _T["code"] = Code;
                 _T["action"] = (long)Action;
                 long? No_Groupe_Taxe = null;
-                decimal Prix = 0m, Pamp = 0m;
+                decimal Prix = 0m, Pamp = 0m, EcoTaxeHt = 0m;
                 long? No_Article = null;
                 bool Trouve = false;
                 if (No_Critmod != null)
@@ -288,7 +288,7 @@ namespace ralrifen_Ventes
                         _T["libelle"] = (L.DataReader.GetString(3) + " " + L.DataReader.GetString(4)).Trim();
                         No_Groupe_Taxe = L.DataReader.IsDBNull(5) ? (long?)null : L.DataReader.GetInt64(5);
                         if (!L.DataReader.IsDBNull(6)) _T["no_sous_famille"] = L.DataReader.GetInt64(6);
-                        _T["ecotaxettc"] = L.DataReader.GetDecimal(7);
+                        EcoTaxeHt = L.DataReader.GetDecimal(7);
                     });
                 }
                 if (Trouve)
@@ -319,6 +319,7 @@ namespace ralrifen_Ventes
                 _T["taxe1"] = Taxe;
                 _T["code_tva"] = CodeTva;
 
+                if (Trouve) _T["ecotaxettc"] = Arrondi(EcoTaxeHt * Taxe);
                 decimal Reference = Pv ?? Prix;
                 _T["pv"] = Reference;
                 decimal Vendu = Reference;

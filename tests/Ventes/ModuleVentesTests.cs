@@ -145,6 +145,7 @@ INSERT INTO cpcarte (no_cpcarte, no_cpparam, code, valeur, vendue) VALUES (75001
         [Fact]
         public void VenteAvecPlusieursArticlesEtReglementsEstEnregistreeEtSignee()
         {
+            _Db.Sql("UPDATE modele SET ecotaxeht = 0.5 WHERE no_modele = 7500050");
             MetierJourneeVente j = Journee();
             MetierDebit d = j.CreateDebit(Ctx(), Vendeur);
             QueVeuxTu q = new QueVeuxTu { No_Magasin = Magasin };
@@ -166,6 +167,7 @@ INSERT INTO cpcarte (no_cpcarte, no_cpparam, code, valeur, vendue) VALUES (75001
             Assert.Equal(new[] { "cb:20.00", "es:40.00", "es:-5.00" },
                 Lignes("SELECT r.type_reg, m.rg FROM modreg m JOIN reglement r USING (no_reglement) WHERE no_ligvte = " + no + " ORDER BY no_modreg").Select(l => l[0] + ":" + ((decimal)l[1]).ToString("0.00", CultureInfo.InvariantCulture)));
             Assert.Equal(8, Convert.ToInt32(Scalar("SELECT stock FROM article WHERE no_article = 7500070")));
+            Assert.Equal(0.6m, decimal.Round(Convert.ToDecimal(Scalar("SELECT ecotaxettc FROM detvte WHERE no_ligvte = " + no + " AND no_article = 7500070")), 2));   // 0,50 HT + 20 %
             Assert.NotEqual("", d.GetLigVteSignature());
             Assert.Equal(55m, decimal.Round(Convert.ToDecimal(Scalar("SELECT gt FROM grandticket WHERE no_ligvte = " + no)), 2));
             Assert.Equal(d.GetCodeTicket(), Signature.FormatNF525DocumentTicket(no));
