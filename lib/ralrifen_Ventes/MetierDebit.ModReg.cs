@@ -251,7 +251,7 @@ namespace ralrifen_Ventes
             internal void SetCPCarte(MetierCPCarte Carte)
             {
                 _CPCarte = Carte;
-                if (Carte.GetCPCarteNoCPCarte() != null) _T["no_cpcarte"] = Carte.GetCPCarteNoCPCarte().Value;
+                _T["no_cpcarte"] = Carte.GetCPCarteNoCPCarte();
                 _T["donnee"] = Carte.GetCodeCode();
             }
 
@@ -291,7 +291,7 @@ namespace ralrifen_Ventes
                 if (IsPaiementCarteInterne && !Carte.IsCreation())
                 {
                     decimal Reste = _Debit.GetResteAPayer() + Rg;
-                    SetMontant(Math.Max(0m, Math.Min(Carte.GetCPCarteValeur(), Reste)));
+                    SetMontant(Math.Max(0m, Math.Min(ValeurDisponible, Reste)));
                 }
             }
             #endregion
