@@ -22,7 +22,7 @@ using static Ralrifen.Tests.Ventes.Interface;
 namespace Ralrifen.Tests.Ventes
 {
     /// <summary>
-    /// Le jeu de données de la caisse (issue 11) : la boutique de Lyon (magasin 7900002, caisses 3 et 4), ses vendeurs, ses articles
+    /// Le jeu de données de la caisse : la boutique de Lyon (magasin 7900002, caisses 3 et 4), ses vendeurs, ses articles
     /// (jean, chemise, album, foulard, carte cadeau), des sous-familles, deux clients (Durand : deux cartes de remise, un avoir de 20 € ;
     /// Martin : une carte à points, une carte prépayée rechargeable), des cartes prépayées (à vendre, vendue avec mot de passe,
     /// verrouillée), les profils (caissière sans droit d'annulation, responsable avec tous les droits et un mot de passe de
@@ -289,7 +289,7 @@ INSERT INTO si_modreg (no_si_modreg, no_si_entcdecli, no_reglement, rg, date_reg
     }
 
     /// <summary>
-    /// La caisse (issue 11) par le code de 011, ouverte comme « ralrifen open Ventes.AutoVenteNF525 --profil N --magasin N --caisse N » :
+    /// La caisse par le code de 011, ouverte comme « ralrifen open Ventes.AutoVenteNF525 --profil N --magasin N --caisse N » :
     /// l'ouverture sur la journée du jour, la vente (codes tapés dans la recherche, détail et règlements modifiés dans leurs listes,
     /// « FT », contrôles, droits, enregistrement signé et chaîné, impressions sur les appareils de remplacement), l'attente et la
     /// reprise, l'annulation de la saisie, le client et sa fidélité, les cartes prépayées. Les touches et les boutons sont joués

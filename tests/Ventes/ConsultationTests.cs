@@ -282,7 +282,7 @@ namespace Ralrifen.Tests.Ventes
     using VegaControl;
 
     /// <summary>
-    /// Les consultations de la caisse (issue 10), par le code de 011 : la liste des journées et de leurs tickets (arbre, objectif,
+    /// Les consultations de la caisse, par le code de 011 : la liste des journées et de leurs tickets (arbre, objectif,
     /// passages, état ; codes NF525, chaîne des annulations ; voir, réimprimer, annuler avec motif, annuler et modifier, message,
     /// recherche par code NF525), les grands totaux, le C.A. par heure et par rayon/famille/sous-famille/vendeur/marque, la
     /// pastille des stocks négatifs, le panneau d'information d'un ticket, les comptes et bons d'un client ; puis les règles

@@ -29,7 +29,7 @@ using static Ralrifen.Tests.Ventes.Interface;
 namespace Ralrifen.Tests.Ventes
 {
     /// <summary>
-    /// Le jeu de la fin de journée et des utilitaires de la caisse (issue 11) : la boutique de la Part-Dieu (magasin 7800002, caisses
+    /// Le jeu de la fin de journée et des utilitaires de la caisse : la boutique de la Part-Dieu (magasin 7800002, caisses
     /// 1 à 4), sa société (factures), ses vendeurs, trois articles (la veste a deux photos), un client avec son adresse, un clavier
     /// tactile, les profils (responsable : droits de fin de journée, du tiroir, de modification des factures ; vendeur : vendre
     /// seulement ; chef de caisse : superviseur « chef78 » / 1234), les options de vente du magasin (remise en aveugle, code postal,
@@ -204,7 +204,7 @@ INSERT INTO clavierstactile (no_clavierstactile, libelle, donnees) VALUES (78003
     }
 
     /// <summary>
-    /// Les utilitaires de la caisse et la fin de journée (issue 11), par le code de 011, la caisse ouverte comme « ralrifen open
+    /// Les utilitaires de la caisse et la fin de journée, par le code de 011, la caisse ouverte comme « ralrifen open
     /// Ventes.AutoVenteNF525 --profil N --magasin N --caisse N » : F8 (réimpression avec et sans prix, facture créée, modifiée, annulée,
     /// facturette, bon de réception client, tiroir avec son droit), Ctrl+F8, le code postal du client en fin de transaction (imposé ou
     /// non), la remise en banque en aveugle (Ctrl+F12 : montants comptés, écarts refusés), la fin de journée (F12 : remise en banque,
