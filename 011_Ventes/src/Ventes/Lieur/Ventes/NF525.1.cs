@@ -149,7 +149,7 @@ namespace Ventes
 
                          if (enCours != null)
                          {
-                             var trouve = NoDebit;
+                             long? trouve;
                              NoDebit = null;
                              do
                              {
