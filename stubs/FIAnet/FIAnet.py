@@ -5,7 +5,7 @@
 #   GET /{fscreener|pprod}/engine/stacking.cgi?siteid=<id>&controlcallback=<XML <stack><control>…</control></stack>>
 #       submits orders: each <control> is kept under its <infocommande><refid> and evaluated; answer
 #       <stackfast><result avancement="encours" refid="…"/></stackfast>, or <unluck>reason</unluck> (unknown site, bad XML, no refid).
-#   GET /{fscreener|pprod}[/engine]/get_validation.cgi?SiteID=<id>&Pwd=<password>&RefID=<refid>&Mode=mini&RepFT=0
+#   GET /{fscreener|pprod}/engine/get_validation.cgi?SiteID=<id>&Pwd=<password>&RefID=<refid>&Mode=mini&RepFT=0
 #       → <result retour="absente"/> for an order never submitted; else <result retour="trouvee"><transaction avancement="encours"/>
 #       on the first check after submission (the analysis is under way), then <transaction avancement="traitee"><analyse>
 #       <eval info="…">score</eval></analyse><detail>…</detail></transaction> : score 100 (excellent) up to 150 EUR, -1 (good) up
@@ -62,7 +62,7 @@ class Service(BaseHTTPRequestHandler):
         chemin = url.path.rstrip('/')
         if chemin.endswith('/stacking.cgi'):
             return self.soumettre(q)
-        if chemin.endswith('/get_validation.cgi'):
+        if chemin.endswith('/engine/get_validation.cgi'):
             return self.verifier(q)
         if chemin.endswith('/visucheck_detail.php'):
             c = COMMANDES.get((q.get('sid'), q.get('rid')))

@@ -11,7 +11,7 @@
 # <folder>/referencier.csv (the catalogue) and <folder>/commandesfourn/*.csv (supplier orders; a file's modification time is the
 # date its orders were modified).
 # API (a session cookie, given by api_Connexion, is required by the other api_* calls; answers "erreur : …" otherwise):
-#   GET  api_Connexion?login=&password=                 "ok" (and the session cookie) or "erreur : …"
+#   POST api_Connexion  body (form): login=&password=   "ok" (and the session cookie) or "erreur : …"
 #   GET  api_RechercheSociete?filtreCodeAdherent==X     {"page","pages","rows","results":[societe…]}
 #   GET  api_RechercheMagasin?filtreCodeExterne==N      {"page","pages","rows","results":[magasin…]}
 #   GET  api_CreationMagasin?id_societe=&code=&nom=[&mail&telephone&adresse1..3&ville&code_postal&pays]   the new id
@@ -105,11 +105,6 @@ class Service(BaseHTTPRequestHandler):
         action = url.path[len(BASE):]
         with VERROU:
             etat = lire()
-            if action == 'api_Connexion':
-                cookie = self.connecter(etat, q.get('login'), q.get('password'))
-                if cookie is None:
-                    return self.repondre(200, 'erreur : identifiant ou mot de passe incorrect')
-                return self.repondre(200, 'ok', entetes=cookie)
             if action == 'ui_Login':
                 cookie = self.connecter(etat, q.get('email'), q.get('passwd'))
                 if cookie is None:
@@ -220,6 +215,12 @@ class Service(BaseHTTPRequestHandler):
                 etat['commandes'].append(vente)
                 ecrire(etat)
                 return self.repondre(200, vente['id'])
+            if action == 'api_Connexion':
+                f = {k: v[0] for k, v in parse_qs(corps.decode('utf-8'), keep_blank_values=True).items()}
+                cookie = self.connecter(etat, f.get('login'), f.get('password'))
+                if cookie is None:
+                    return self.repondre(200, 'erreur : identifiant ou mot de passe incorrect')
+                return self.repondre(200, 'ok', entetes=cookie)
             if action != 'api_PubStock':
                 return self.send_error(404)
             if not self.session():

@@ -1,7 +1,8 @@
 #!/usr/bin/env python3
 # Stand-in for the SOAP import source of the cron "Importation des commandes Internet" (sydaZo.Importation.ImportSOAPInternetSite,
 # base RepGestionBase.Utilitaire.TacheCron.CronTacheImportSOAP): a POP3 mailbox (RFC 1939) where the web sites drop their
-# SOAPMsg XML messages. The cron's argument ServerURL (VNWURL "pop3://user:password@host:port", default localhost:110) points at it.
+# SOAPMsg XML messages. The cron's argument ServerURL (VNWURL "pop3://host:port", default localhost:110) points at it; with a user and
+# password the task first asks STLS, which this stand-in (no TLS) refuses, so they are never sent.
 # Each file of <folder> (*.xml or *.eml, in name order) is one message: a file without headers is served with a header block
 # (From, Subject, Content-Type text/xml) and its text as the body. DELE marks a message, QUIT deletes the marked files
 # (RSET unmarks). Commands: USER, PASS, STAT, LIST, UIDL, RETR, TOP, DELE, NOOP, RSET, QUIT. Every session is appended to

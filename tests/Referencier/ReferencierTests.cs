@@ -246,6 +246,11 @@ INSERT INTO ref_sous_famille (no_ref_sous_famille, code_sous_famille, no_sous_fa
             Assert.Contains("0 fichier(s) importé(s), 1 rejeté(s), 1 déjà importé(s)", r.Message);
             Assert.Contains("Le fichier bl1.csv a déjà été importé, il est ignoré", journal);
             Assert.Equal(1L, _Db.Scalar("SELECT count(*) FROM entmvt WHERE no_magasin = 9100001"));
+
+            // des ventes d'un magasin inconnu : le fichier est ignoré, avec la raison
+            string ventes = Fichiers("ventes", "ventes.csv", "e;MAG99;" + Hier("dd/MM/yyyy") + ";1|d;1;v1|l;3091000000018;1;39.90;39.90|r;es;39.90");
+            DerriereLaLicence(Importations, Importations_(Importation("Vente", ventes)), out journal);
+            Assert.Contains("Le code magasin (MAG99) n'est pas défini, le fichier est ignoré", journal);
         }
 
         [Fact]

@@ -291,6 +291,10 @@ INSERT INTO critmod (no_critmod, no_modele, no_collection, libelle) VALUES
             Assert.Equal(new[] { "7000140" }, _Db.Lignes("SELECT no_critmod FROM invnewcritmod WHERE no_invent = 7000501"));
             Assert.Equal(2, Convert.ToInt32(_Db.Scalar("SELECT state FROM invent WHERE no_invent = 7000501")));
             Assert.Equal("L'inventaire 7009999 n'existe pas", Lancer("Préparation d'inventaire", new PrepInvArgs { No_Invent = "7009999" }.ToXml()).Message);
+            // Préparé de nouveau sur une sélection vide (déclinaison inexistante) : ce que la préparation précédente avait pris est retiré.
+            _Db.Sql("UPDATE invent SET filtre = replace(filtre, '<Inclure>7000140</Inclure>', '<Inclure>7009999</Inclure>') WHERE no_invent = 7000501");
+            Lancer("Préparation d'inventaire", new PrepInvArgs { No_Invent = Invent.ToString() }.ToXml());
+            Assert.Empty(_Db.Lignes("SELECT no_critmod FROM invnewcritmod WHERE no_invent = 7000501"));
         }
 
         [Fact]

@@ -394,6 +394,13 @@ INSERT INTO si_det_fports (no_si_det_fports, no_si_grille_fports, valeurpalier, 
         [Fact]
         public void ImportationSOAPDesEvenementsDuSite()
         {
+            // Une boîte à mot de passe qui n'offre pas TLS (STLS) : la tâche s'arrête avant d'envoyer les identifiants.
+            using (Remplacant boite = new Remplacant("python3", "stubs/SourceSOAP/SourceSOAP.py", "{0} 127.0.0.1:{1} q1 secret"))
+            {
+                ImportSOAPInternetSite tache = new ImportSOAPInternetSite();
+                tache.Configurer("<ImportSOAPInternetSiteCronArgs><ServerURL><Host>127.0.0.1</Host><Port>" + boite.Port + "</Port><User>q1</User><Password>secret</Password></ServerURL></ImportSOAPInternetSiteCronArgs>");
+                Assert.Contains("a refusé : -ERR", tache.Executer(_Ctx).Message);
+            }
             using (Remplacant boite = new Remplacant("python3", "stubs/SourceSOAP/SourceSOAP.py", "{0} 127.0.0.1:{1}"))
             {
                 string client = "louis.martin@client94.exemple";
@@ -522,6 +529,10 @@ INSERT INTO si_det_fports (no_si_det_fports, no_si_grille_fports, valeurpalier, 
                 cde = Charger(cde.NoCde);
                 Assert.Equal(FIAnet_SAC.CtrlState.Excellent, cde.FIANetSACEval);
                 Assert.Equal("montant faible, client identifié", cde.FIANetSACInfo);
+                // En production, le contrôle passe par /fscreener/engine/.
+                Sql("UPDATE si_entcdecli SET fianet_sac = 2 WHERE no_si_entcdecli = " + cde.NoCde + "; UPDATE si_site SET params = replace(params, '<FIAnet_Production>false', '<FIAnet_Production>true') WHERE no_si_site = " + Site);
+                FIAnet_SAC.Process(_Ctx.ProgressTraitment, _Ctx.RepEnvironment, ConfigSiteInternet.CreateFromNos(_Ctx.ProgressTraitment, _Ctx.Pool, Site));
+                Assert.Equal(FIAnet_SAC.CtrlState.Excellent, Charger(cde.NoCde).FIANetSACEval);
             }
         }
 

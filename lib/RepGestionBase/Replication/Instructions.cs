@@ -594,7 +594,7 @@ namespace RepGestionBase.Replication
                 Modifier(Replicateur, string.Format("DELETE FROM {0} WHERE {1} IN({2})", Table, NomNo_Interne, Liste));
                 return;
             }
-            List<object> Valeurs = new List<object> { No_Internes.Count == 0 ? "NULL" : Liste };
+            List<object> Valeurs = new List<object> { No_Internes.Count == 0 ? "SELECT NULL::bigint WHERE FALSE" : Liste };
             Valeurs.AddRange(ConditionFields.Select(f => (object)f.ValeurSQL(Replicateur)));
             Modifier(Replicateur, string.Format("DELETE FROM {0} WHERE {1}", Table, string.Format(Query, Valeurs.ToArray())));
         }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
 using System.IO;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Text;
 using LoadResources;
@@ -75,12 +76,12 @@ namespace RepGestionBase.Utilitaire.TacheCron
             OutArgs.Message = OutArgs.Message == "" ? bilan : bilan + "\n" + OutArgs.Message;
         }
 
-        /// <summary>Client POP3 minimal (RFC 1939) : USER/PASS, LIST, RETR, DELE, QUIT.</summary>
+        /// <summary>Client POP3 minimal (RFC 1939) : STLS (RFC 2595) puis USER/PASS, LIST, RETR, DELE, QUIT.</summary>
         sealed class Pop3 : IDisposable
         {
             readonly TcpClient _Client;
-            readonly StreamReader _Lecteur;
-            readonly Stream _Flux;
+            StreamReader _Lecteur;
+            Stream _Flux;
 
             public Pop3(VNWURL url)
             {
@@ -92,6 +93,12 @@ namespace RepGestionBase.Utilitaire.TacheCron
                 Reponse();
                 if (!string.IsNullOrEmpty(url.User))
                 {
+                    // les identifiants ne passent qu'une fois la session chiffrée
+                    Commande("STLS");
+                    SslStream tls = new SslStream(_Flux);
+                    tls.AuthenticateAsClient(url.Host);
+                    _Flux = tls;
+                    _Lecteur = new StreamReader(_Flux, new UTF8Encoding(false));
                     Commande("USER " + url.User);
                     Commande("PASS " + url.Password);
                 }

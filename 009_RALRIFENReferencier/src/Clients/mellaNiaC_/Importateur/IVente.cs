@@ -184,7 +184,8 @@ namespace mellaNia.Importateur
                 {
                     vte.No_Magasin = NoMagasin(Source, ALaBonneTaille(ch2.Champ, descMagasin));
                 }
-                vte.Code_Magasin = Convert.ToInt32(IExtracteur.DonneeMoiLeNoDe(Source, string.Format("SELECT code_magasin FROM magasin WHERE no_magasin = {0}", vte.No_Magasin)));
+                if (_AModifier(vte.No_Magasin))
+                    vte.Code_Magasin = Convert.ToInt32(IExtracteur.DonneeMoiLeNoDe(Source, string.Format("SELECT code_magasin FROM magasin WHERE no_magasin = {0}", vte.No_Magasin)));
             }
             else
             {

@@ -26,7 +26,7 @@ namespace sydaZo.GestionCdes.FIAnet
     static string _FIAnetCdeValidURL_Test { get { return _FIAnetServeur + "/pprod/engine/stacking.cgi"; } }
     static string _FIAnetBackOfficeURL_Production { get { return _FIAnetServeur + "/fscreener/BO/visucheck_detail.php?sid={0}&log={1}&pwd={2}&rid={3}"; } }
     static string _FIAnetBackOfficeURL_Test { get { return _FIAnetServeur + "/pprod/BO/visucheck_detail.php?sid={0}&log={1}&pwd={2}&rid={3}"; } }
-    static string _FIAnetCheckURL_Production { get { return _FIAnetServeur + "/fscreener/get_validation.cgi?SiteID={0}&Pwd={1}&RefID={2}&Mode=mini&RepFT=0"; } }
+    static string _FIAnetCheckURL_Production { get { return _FIAnetServeur + "/fscreener/engine/get_validation.cgi?SiteID={0}&Pwd={1}&RefID={2}&Mode=mini&RepFT=0"; } }
     static string _FIAnetCheckURL_Test { get { return _FIAnetServeur + "/pprod/engine/get_validation.cgi?SiteID={0}&Pwd={1}&RefID={2}&Mode=mini&RepFT=0"; } }
 
     string _FIAnet_SiteId = "", _FIAnet_Log = "", _FIAnet_Pwd = "";

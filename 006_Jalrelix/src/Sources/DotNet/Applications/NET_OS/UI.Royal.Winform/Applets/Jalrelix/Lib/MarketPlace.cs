@@ -646,10 +646,10 @@ ORDER BY ma.nom, code_modele, n1.libelle, n2.libelle, n3.libelle, n4.libelle, lt
 
             string url = GetURLWork() + "api_Connexion";
 
-            url += string.Format("?login={0}&password={1}", HttpUtility.UrlEncode(_AdherentSync.UserName), HttpUtility.UrlEncode(_AdherentSync.Password));
+            System.Collections.Specialized.NameValueCollection identifiants = new System.Collections.Specialized.NameValueCollection { { "login", _AdherentSync.UserName }, { "password", _AdherentSync.Password } };
             try
             {
-                string result = wc.DownloadString(url);
+                string result = wc.Encoding.GetString(wc.UploadValues(url, identifiants));
                 if (result.ToLower().Contains("ok"))
                     return wc;
 
